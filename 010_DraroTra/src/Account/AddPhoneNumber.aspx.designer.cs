@@ -1,0 +1,9 @@
+namespace DraroTra.Account
+{
+    public partial class AddPhoneNumber
+    {
+        protected global::System.Web.UI.WebControls.Literal ErrorMessage;
+
+        protected global::System.Web.UI.WebControls.TextBox PhoneNumber;
+    }
+}

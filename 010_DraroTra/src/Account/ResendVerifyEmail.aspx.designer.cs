@@ -1,0 +1,15 @@
+namespace DraroTra.Account
+{
+    public partial class ResendVerifyEmail
+    {
+        protected global::System.Web.UI.WebControls.PlaceHolder loginForm;
+
+        protected global::System.Web.UI.WebControls.PlaceHolder ErrorMessage;
+
+        protected global::System.Web.UI.WebControls.Literal FailureText;
+
+        protected global::System.Web.UI.WebControls.TextBox Email;
+
+        protected global::System.Web.UI.WebControls.PlaceHolder DisplayEmail;
+    }
+}

@@ -1,0 +1,8 @@
+using System.Web.Http;
+
+namespace DraroTra.Controllers
+{
+    public partial class VRDataController : ApiController
+    {
+    }
+}

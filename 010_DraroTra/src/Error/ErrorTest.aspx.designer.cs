@@ -1,0 +1,7 @@
+namespace DraroTra.Error
+{
+    public partial class ErrorTest
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Web.UI;
+
+namespace DraroTra
+{
+  public partial class Licenses : Page
+  {
+    public string urlPrefix;
+    public int MaxLicLengthMonths;
+
+    // What we'd really like to do is only allow our customers to create licenses for a limited time.  We would
+    // like to do this without preventing customers from using temporary licenses for multiple machines.
+    // What if, instead, we set the limit on how long the license itself will be valid, and then renew the defined
+    // limit to "now + MaxLicLengthMonths" whenever the license is about to expire?
+
+    public string MaxLicExpDate;
+
+
+    public string DefaultCustomerEmail;
+
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+      this.urlPrefix = this.Page.ResolveClientUrl("~").TrimEnd('/');
+      // This month limit is fixed per request and not read from configuration.
+      MaxLicLengthMonths = 3;
+
+      // Until the FlexLM-mandated expiration, the Length Limit field can be anything up to MaxLicLengthMonths into
+      // the future, but when the hard limit is less than that, we don't want to allow users to enter any date at
+      // all after the FlexLM-mandated expiration.
+
+      // First set the hard-coded date that corresponds to the limit we'd expect to obtain were it not for the 
+      // license file expiration:
+      if (Global.FlexLicManager.WebApplicationLicenseExpiryDate.HasValue)
+      {
+        // The "zzz" offset produces, for example, "2025-03-31T00:00:00+02:00", an ISO form that
+        // browser date parsing accepts.
+        this.MaxLicExpDate = Global.FlexLicManager.WebApplicationLicenseExpiryDate.Value.ToString("yyyy-MM-ddTHH:mm:sszzz");
+      }
+      else
+      {
+        // Given case is stupid, but we know we can never hit it, because if we didn't even enter in to the license
+        // server web app, this webpage code won't be executed:
+        this.MaxLicExpDate = DateTime.Now.AddYears(2).ToString("yyyy-MM-ddTHH:mm:sszzz");
+      }
+
+      // Now get the default customer email, which we need from the current app.config file.  Note that in theory
+      // it's possible to NOT have a default licensee if purely node-based licensing is enabled... but we don't
+      // currently support that option)
+      var defCustEmail = ConfigurationManager.AppSettings["DefaultDeviceLicensee"];
+      // When the setting is missing or blank, DefaultCustomerEmail stays null and the markup has
+      // to cope with that.
+      if (!String.IsNullOrWhiteSpace(defCustEmail))
+      {
+        // The value is lowercased so it compares equal to stored emails regardless of how it was
+        // typed in config.
+        this.DefaultCustomerEmail = defCustEmail.ToLower();
+      }
+
+      // Verify that we've finished going through the startup steps before letting site visitors access devices.  For now there
+      // are only 2 steps, so just verify that the first one has been completed:
+      if (!Global.HasCompletedStep(Global.StartupSteps.CheckFlexLmLicenses))
+      {
+        var queryStr = "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode(this.Request.RawUrl);
+        // Redirect(false) does not stop execution, so if both checks fail, the PageNotFound
+        // redirect below overrides this one.
+        this.Response.Redirect("~/Error/PleaseWait" + queryStr, false);
+        this.Context.ApplicationInstance.CompleteRequest();
+      }
+
+      // If the FlexLM manager is not managing device-based licensing, the devices are features are entirely disabled:
+      if (!Global.FlexLicManager.DeviceBasedLicensing)
+      {
+        // This runs even after the wait redirect above, so the last Redirect call decides the
+        // Location header.
+        this.Response.Redirect("~/Error/PageNotFound", false);
+        this.Context.ApplicationInstance.CompleteRequest();
+      }
+    }
+  }
+}
