@@ -245,7 +245,7 @@ namespace TDPManager.TDP
         /// <summary>
         /// Save the backing package file.
         /// </summary>
-        public bool Save(string path, bool overwrite)
+        public bool Save(string path, bool overwrite = true)
         {
             // An existing file at a different path needs confirmation before being overwritten;
             // the path comparison ignores case.
