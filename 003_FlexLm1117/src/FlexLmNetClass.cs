@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using FlexLm1114;
 
 namespace FlexLm1117 {
 public partial class FlexLmNetClass : IDisposable {

@@ -7,6 +7,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using msclr.interop.details;
+using FlexLm1117;
 
 internal partial class Module1
 {
