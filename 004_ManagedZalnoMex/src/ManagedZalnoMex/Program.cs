@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Resources;
 using System.Threading;
 using System.Xml;
-using FlexLm1119;
+using FlexLm1117;
 using GcoDrClr;
 
 namespace ManagedZalnoMex {

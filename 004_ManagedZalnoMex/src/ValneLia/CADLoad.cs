@@ -751,7 +751,7 @@ namespace ValneLia
             {
                 Shininess = reader.ReadSingle();
             }
-            if (version == 2)
+            if (version >= 2)
             {
                 if (properties.HasFlag(Properties.HasMapFiles))
                 {

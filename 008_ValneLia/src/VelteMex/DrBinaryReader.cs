@@ -30,12 +30,13 @@ namespace VelteMex
             Assy = null;
             Details = null;
 
-            // A file whose first byte is not VERSION leaves Assy and Details null and ReadOk
-            // false, so the queries below return nothing instead of throwing.
-            if (BinReader.ReadByte() == VERSION)
+            // A file whose first byte is not a version from VERSION to 3 leaves Assy and Details
+            // null and ReadOk false, so the queries below return nothing instead of throwing.
+            byte version = BinReader.ReadByte();
+            if (version >= VERSION && version <= 3)
             {
-                Assy = new AssemblyDefinition(BinReader);
-                Details = new ObjectDetailManager(BinReader);
+                Assy = new AssemblyDefinition(BinReader, version);
+                Details = new ObjectDetailManager(BinReader, version);
                 ReadOk = true;
             }
         }
@@ -251,10 +252,11 @@ namespace VelteMex
             AssemblyDefinition assy = null;
             ObjectDetailManager details = null;
 
-            if (BinReader.ReadByte() == VERSION)
+            byte version = BinReader.ReadByte();
+            if (version >= VERSION && version <= 3)
             {
-                assy = new AssemblyDefinition(BinReader);
-                details = new ObjectDetailManager(BinReader);
+                assy = new AssemblyDefinition(BinReader, version);
+                details = new ObjectDetailManager(BinReader, version);
             }
             else
             {
@@ -284,12 +286,13 @@ namespace VelteMex
 
             AssemblyDefinition assy = null;
 
-            if (BinReader.ReadByte() == VERSION)
+            byte version = BinReader.ReadByte();
+            if (version >= VERSION && version <= 3)
             {
-                assy = new AssemblyDefinition(BinReader);
+                assy = new AssemblyDefinition(BinReader, version);
                 // The details block is parsed only to advance the reader past it; its value is not
                 // used.
-                var details = new ObjectDetailManager(BinReader);
+                var details = new ObjectDetailManager(BinReader, version);
             }
             else
             {

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ManagedZalnoMex;
+using Xunit;
+
+// The converter's own steps after its licence check, driven as Main drives them.
+public class ConverterTests
+{
+    const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+    static readonly Type Program = typeof(DrBinaryReader).Assembly.GetType("ManagedZalnoMex.Program");
+    static readonly Type VelteProgram = typeof(VelteMex.DrBinaryReader).Assembly.GetType("VelteMex.Program");
+
+    const string Model = @"<psobject_obj units='1'>
+<obj_counts pdn_instance_count='3' pdn_object_count='4' obj_material_count='1'><obj_block_count details='2'>
+<obj_detail_count name='box' objects='1' vertices='4' faces='2'/><obj_detail_count name='tri' objects='1' vertices='3' faces='1'/>
+</obj_block_count></obj_counts>
+<pdn_object name='NULL'><children><child id='sub1'/></children></pdn_object>
+<pdn_object name='asm'><children><child id='p1'/><child id='p2'/></children></pdn_object>
+<pdn_object name='box'/><pdn_object name='tri'/>
+<pdn_instance name='sub1' child='asm'/>
+<pdn_instance name='p1' child='box' transform='0,1,0,-1,0,0,0,0,1' position='10,0,0'/>
+<pdn_instance name='p2' child='tri' position='0,5,0' scale='2'/>
+<obj_block><obj_detail name='box'>o boxface
+v 0 0 0
+v 1 0 0
+v 1 1 0
+v 0 1 0
+vt 0 0
+vt 1 0
+vt 1 1
+vt 0 1
+usemtl red
+f 1 2 3
+f 1 3 4
+</obj_detail><obj_detail name='tri'>o tri1
+v 0 0 0
+v 1 0 0
+v 0 1 0
+f 1 2 3
+</obj_detail><obj_material>newmtl red
+Kd 1 0 0
+map_Kd tex.png
+</obj_material></obj_block></psobject_obj>";
+
+    static object Call(Type t, string name, params object[] args) => t.GetMethod(name, All).Invoke(null, args);
+    static object Field(string name) => Program.GetField(name, All).GetValue(null);
+
+    static string Dir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "zalnomex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // Parses as a fresh process would: the fields a run may leave set are put back first.
+    static void Parse(params string[] args)
+    {
+        foreach (var f in new[] { "m_binFilePath", "m_objFilePath" }) Program.GetField(f, All).SetValue(null, null);
+        Program.GetField("m_pmiXmlFilePath", All).SetValue(null, "");
+        Call(Program, "ReadCommandLineArgs", new object[] { args });
+    }
+
+    static bool Convert(string xml, string bin, params string[] options)
+    {
+        Parse(new[] { xml, bin }.Concat(options).ToArray());
+        return (bool)Call(Program, "ConvertGcoToDrBinary", new Dictionary<string, string>(), new NameValueCollection());
+    }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(3)]
+    public void ConvertsAndReadsBackWithBothReaders(int version)
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "model.xml"), bin = Path.Combine(dir, "model.bin");
+        string leaf = Path.Combine(dir, "leaf.txt"), sub = Path.Combine(dir, "sub.txt"), vleaf = Path.Combine(dir, "vleaf.txt"), vsub = Path.Combine(dir, "vsub.txt");
+        File.WriteAllText(xml, Model);
+        File.WriteAllText(Path.Combine(dir, "tex.png"), "PNG");
+
+        Assert.True(Convert(xml, bin, "max_version", version.ToString(), "leafnode_file", leaf, "subassynode_file", sub));
+        Assert.Equal(version, File.ReadAllBytes(bin)[0]);
+        Call(Program, "GetDrFileStats", bin, leaf, sub);
+        Assert.Equal(new[] { "sub1:p1", "sub1:p2" }, File.ReadAllLines(leaf));
+        Assert.Equal(new[] { "sub1" }, File.ReadAllLines(sub));
+
+        int t = 0, ti = 0, v = 0, vi = 0;
+        using (var reader = new DrBinaryReader(bin))
+        {
+            reader.GetCounts(ref t, ref ti, ref v, ref vi);
+            Assert.Equal(new[] { 3, 3, 7, 7 }, new[] { t, ti, v, vi });
+            Assert.Equal(new[] { "model", "asm", "box", "tri" }, reader.Assy.Objects.Keys);
+            Assert.Equal("boxface", reader.Details.GetModel("box").Objects[0].Name);
+            Assert.Equal(version == 3 ? "tex.png" : null, reader.Details._materialDefs["red"].MapFiles?["Texture"]);
+
+            using (var form = new BinInspector(reader))
+            {
+                form.Show();
+                var text = form.Controls[0].Controls.OfType<RichTextBox>().Single().Text;
+                Assert.Contains("Instances: 3", text);
+                Assert.Contains("max: 10\t7\t0", text);
+                Assert.Equal(2, form.Controls[0].Controls.OfType<TreeView>().Single().Nodes[0].Nodes[0].Nodes[0].Nodes[0].Nodes.Count);
+            }
+        }
+
+        using (var reader = new VelteMex.DrBinaryReader(bin))
+        {
+            t = ti = v = vi = 0;
+            reader.GetCounts(ref t, ref ti, ref v, ref vi);
+            Assert.Equal(new[] { 3, 3, 7, 7 }, new[] { t, ti, v, vi });
+            Assert.Equal(new[] { "p1", "p2" }, reader.GetLeafNodes());
+            Assert.Equal(new[] { "sub1" }, reader.GetSubAssyNodes());
+        }
+        Call(VelteProgram, "GetDrFileStats", bin, vleaf, vsub);
+        Assert.Equal(File.ReadAllLines(leaf), File.ReadAllLines(vleaf));
+        Assert.Equal(File.ReadAllLines(sub), File.ReadAllLines(vsub));
+    }
+
+    [Fact]
+    public void MalformedFilesAreRefused()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "bad.xml"), bin = Path.Combine(dir, "bad.bin");
+        File.WriteAllText(xml, Model.Substring(0, Model.Length / 2));
+        Assert.False(Convert(xml, bin));
+        Assert.True(File.Exists(xml));
+
+        // Version 1: no root name, units 0, no instances, one object claiming 1000 children the file lacks.
+        using (var w = new BinaryWriter(File.Create(bin)))
+        {
+            w.Write((byte)1);
+            foreach (var n in new[] { 0, 0, 0, 1, 0, 1000 }) w.Write(n);
+        }
+        Assert.Throws<InvalidDataException>(() => new DrBinaryReader(bin));
+    }
+
+    [Fact]
+    public void XmlHelpersFindPathsAndRenameTheRootPart()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "m.xml"), leaf = Path.Combine(dir, "l.txt");
+        File.WriteAllText(xml, Model);
+        var read = new LeafNodeRead(xml);
+        read.WriteListOfPathsToFile(leaf, read.ExtractLeafNodePaths(null));
+        Assert.Equal(new[] { "sub1:p1", "sub1:p2" }, File.ReadAllLines(leaf));
+        Assert.False(new EditIntermediateXml(xml).IsPartWithRoot());
+
+        File.WriteAllText(xml, "<psobject_obj><obj_counts pdn_instance_count='1' pdn_object_count='2'><obj_block_count details='1'><obj_detail_count name='root'/>"
+            + "</obj_block_count></obj_counts><pdn_object name='NULL'><children><child id='root'/></children></pdn_object><pdn_instance name='root' child='root'/></psobject_obj>");
+        var edit = new EditIntermediateXml(xml);
+        Assert.True(edit.IsPartWithRoot());
+        edit.RenamePartWithRoot("bracket");
+        var text = File.ReadAllText(xml);
+        Assert.Contains("<child id=\"bracket\" />", text);
+        Assert.Contains("<pdn_instance child=\"root\" name=\"bracket\" />", text);
+    }
+
+    [Fact]
+    public void ParsesOptions()
+    {
+        Parse("in.gco", "out.dat");
+        Assert.Equal("out.bin", Field("m_binFilePath"));
+
+        Parse("in.gco", "count_only", "leafnode_file", "l.txt");
+        Assert.Null(Field("m_binFilePath"));
+        Assert.True((bool)Field("m_countOnly"));
+        Assert.Equal("l.txt", Field("m_leafFilePath"));
+
+        Parse("in.gco", "out.x", "obj");
+        Assert.Equal("out.obj", Field("m_objFilePath"));
+        Assert.Null(Field("m_binFilePath"));
+
+        Parse("in.gco", "o.bin", "max_version", "zz");
+        Assert.Equal((byte)3, Field("m_maxWriteVersion"));
+        Parse("in.gco", "o.bin", "max_version", "1", "retain_texture");
+        Assert.Equal((byte)2, Field("m_maxWriteVersion"));
+
+        Parse("in.gco", "o.bin", "units_mm", "25.4");
+        Assert.True((bool)Field("m_setUnits"));
+        Assert.Equal(25.4, Field("m_unitsMm"));
+        Parse("in.gco", "o.bin", "units_mm", "abc");
+        Assert.False((bool)Field("m_setUnits"));
+
+        Parse("in.bellelin", "o.bin", "pmi_xml_file");
+        Assert.Equal("in_bellelin.xml", Field("m_pmiXmlFilePath"));
+    }
+}
