@@ -448,16 +448,22 @@ namespace RunCadverterSolidworks
             (
                 delegate (object sender, DataReceivedEventArgs e)
                 {
-                    stdOutWriter.WriteLine(e.Data);
-                    stdOutWriter.Flush();
+                    lock (stdOutWriter) //stdout and stderr arrive on two threads
+                    {
+                        stdOutWriter.WriteLine(e.Data);
+                        stdOutWriter.Flush();
+                    }
                 }
             );
             process.ErrorDataReceived += new DataReceivedEventHandler
             (
                 delegate (object sender, DataReceivedEventArgs e)
                 {
-                    stdOutWriter.WriteLine(e.Data);
-                    stdOutWriter.Flush();
+                    lock (stdOutWriter) //stdout and stderr arrive on two threads
+                    {
+                        stdOutWriter.WriteLine(e.Data);
+                        stdOutWriter.Flush();
+                    }
                 }
             );
 

@@ -111,7 +111,7 @@ namespace RunCadverterSolidworks
                 cpm.WriteToLogFile(message);
             }
 
-            message = "# Screen file:     " + logFilepath;
+            message = "# Log file:        " + logFilepath;
             Console.WriteLine(message);
             cpm.WriteToLogFile(message);
 

@@ -1,0 +1,1 @@
+cad_run.cmd
