@@ -318,7 +318,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 	//All implement the function from Net, and call it
 	public override void PerformBoolAction(int modelRef, int actionId, bool value)
     {
-        if (actionId == (int)XRServer.LayoutAction.TableView)
+        if (actionId == (int)XRServer.LayoutAction.ToggleTableView)
         {
             _tableView = value;
             _container = null;
@@ -363,7 +363,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntBoolAction(int modelRef, int actionId, int iValue, bool bValue)
     {
-        if (actionId == (int)XRServer.LayoutAction.DeleteComponent)
+        if (actionId == (int)XRServer.LayoutAction.RemoveComponent)
         {
             if (_added.ContainsKey(iValue)) _added.Remove(iValue);
             else if (_scenery.ContainsKey(iValue)) _scenery.Remove(iValue);
@@ -396,7 +396,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntBoolStringAction(int modelRef, int actionId, int iValue, bool bValue, string text)
     {
-        if (actionId == (int)XRServer.LayoutAction.AddReferenceComponent)
+        if (actionId == (int)XRServer.LayoutAction.AddComponent)
         {
             _added.Add(iValue, new AddData() { id = new System.Guid(text), isComponent = bValue, additiveExperiences = new List<System.Guid>() });
         }
@@ -404,7 +404,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntBoolStringStringArrayAction(int modelRef, int actionId, int iValue, bool bValue, string text, string[] texts)
     {
-        if (actionId == (int)XRServer.LayoutAction.AddReferenceComponent)
+        if (actionId == (int)XRServer.LayoutAction.AddComponent)
         {
             List<System.Guid> addedGuids = new List<System.Guid>();
             foreach (string guid in texts)
@@ -453,18 +453,18 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntVectorArrayAction(int modelRef, int actionId, int value, Vector3[] vectors)
     {
-        if (actionId == (int)XRServer.LayoutAction.Transform)
+        if (actionId == (int)XRServer.LayoutAction.TransformComponent)
         {
             if (_transformed.ContainsKey(value))
                 _transformed[value] = vectors;
             else
                 _transformed.Add(value, vectors);
         }
-        else if (actionId == (int)XRServer.LayoutAction.ContainerResize)
+        else if (actionId == (int)XRServer.LayoutAction.TransformComponentContainer)
         {
             _container = vectors;
         }
-        else if (actionId == (int)XRServer.LayoutAction.SealerLine)
+        else if (actionId == (int)XRServer.LayoutAction.SealerGunLine)
         {
             _sealerGunLine.Add(new KeyValuePair<int, Vector3[]>(value, vectors));
         }
@@ -534,7 +534,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntIntAction(int modelRef, int actionId, int iValue1, int iValue2)
     {
-        if (actionId == (int)XRServer.LayoutAction.PoseableComponentPose)
+        if (actionId == (int)XRServer.LayoutAction.ChangePoseablePose)
         {
             if (_poseablePoses.ContainsKey(iValue1))
             {
@@ -549,7 +549,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformBoolStringAction(int modelRef, int actionId, bool bValue, string sValue)
     {
-        if (actionId == (int)XRServer.LayoutAction.ChecklistToLoad)
+        if (actionId == (int)XRServer.LayoutAction.ChecklistLoad)
         {
             // New checklist experience loaded
             _checklistToLoad = new KeyValuePair<bool, string>(bValue, sValue);
@@ -560,7 +560,7 @@ class NetworkedServerLayout : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntIntVectorAction(int modelRef, int actionId, int iValue1, int iValue2, Vector3 vectorValue)
     {
-        if (actionId == (int)XRServer.LayoutAction.GroupComponent)
+        if (actionId == (int)XRServer.LayoutAction.GroupingComponent)
         {
             // index 1 - is model ref
             // 2nd is -1 if ungroup else group id 

@@ -22,7 +22,7 @@ public class ServerCADModel : MonoBehaviour, ICADModel
         {
             if (additionalExperienceIds != null)
             {
-                Console.WriteLine(string.Format("ServerCADModel:LoadModel({0},{1},{2},{3},{4})", expType, string.Join(',', additionalExperienceIds), modelID, expId, useLayoutHeightOffset));
+                Console.WriteLine(string.Format("ServerCADModel:LoadModel({0},{1},{2},{3},{4})", expType, string.Join(",", additionalExperienceIds), modelID, expId, useLayoutHeightOffset));
             }
             else
             {

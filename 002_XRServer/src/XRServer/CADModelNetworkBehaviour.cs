@@ -228,6 +228,15 @@ namespace XRServer
             _selectedComponent = selected;
         }
         
+        /// <summary>
+        /// Tells every client to load the model with the given experience settings.
+        /// </summary>
+        [ClientRpc]
+        private void LoadModelClientRpc(ExperienceType expType, NGOString[] additionalExperienceIds, string modelID, string expId, bool useLayoutHeightOffset)
+        {
+            _cadModel.LoadModel(expType, additionalExperienceIds.ToArray(), modelID, expId, useLayoutHeightOffset);
+        }
+
         [ClientRpc]
         private void ComponentSelectClientRpc(string instanceName)
         {

@@ -212,7 +212,7 @@ namespace XRServer
         [ServerRpc]
         public void IntVectorArrayActionServerRpc(int actionType, int modelRef, int actionId, int value, Vector3[] vectors)
         {
-            if (_isVerbose) Log($"[NetworkManager Server] IntVectorArrayAction({actionType}, {modelRef}, {actionId}, {value}, {string.Join(',', vectors)}) [ID={OwnerClientId}]");
+            if (_isVerbose) Log($"[NetworkManager Server] IntVectorArrayAction({actionType}, {modelRef}, {actionId}, {value}, {string.Join(",", vectors)}) [ID={OwnerClientId}]");
 
             _networkedActionManager.PerformIntVectorArrayAction(actionType, modelRef, actionId, value, vectors);
 

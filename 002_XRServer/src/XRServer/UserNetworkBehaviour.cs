@@ -149,6 +149,23 @@ namespace XRServer
             _userBehaviour.SetTransform(position, rotation);
         }
 
+        /// <summary>
+        /// The user picks a model and experience; the server loads it for the whole session.
+        /// </summary>
+        [ServerRpc] public void LoadServerRpc(string modelId, ExperienceType expType, string expId, bool useLayoutHeightOffset, NGOString[] additiveExperiences)
+        {
+            if (_isVerbose) Log($"UserNetworkBehaviour.CmdLoad({modelId}, {expType}, {expId}) [ID={OwnerClientId}]");
+            _userBehaviour.Load(modelId, expType, expId, useLayoutHeightOffset, additiveExperiences.ToArray());
+        }
+
+        /// <summary>
+        /// Sets the comment permissions that every user in the session starts with.
+        /// </summary>
+        [ServerRpc] public void SetDefaultCommentsPermissionsServerRpc(CommentsPermissions permissions)
+        {
+            _userBehaviour.SetDefaultCommentsPermissions(permissions);
+        }
+
         [ServerRpc] public void SetAnchorIdServerRpc(string id)
         {
             if (_isVerbose) Log($"UserNetworkBehaviour.CmdSetAnchorId({id}) [ID={OwnerClientId}]");

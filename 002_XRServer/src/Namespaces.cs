@@ -1,0 +1,4 @@
+// The client app's namespaces that some of these scripts name in using lines; nothing of theirs is used on the server.
+namespace Extensions { }
+namespace XRMediation { }
+namespace Assets.Scripts.Interaction { }
