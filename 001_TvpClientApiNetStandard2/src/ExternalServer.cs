@@ -60,6 +60,7 @@ namespace TvpClientApi_NetStandard2
             // Sign-in counts as successful only when auth cookies come back. Any HTTP status with
             // no cookies leaves the previous sign-in state unchanged and returns false.
             Cookie[] authCookies = HttpMessaging.ExtractAuthCookiesFromResponse((HttpWebResponse)response.Result, this._serverUrl);
+            response.Result.Close();
             if ((authCookies != null) && (authCookies.Length > 0))
             {
                 this._authCookies = authCookies;
@@ -83,6 +84,7 @@ namespace TvpClientApi_NetStandard2
             response.Wait();
 
             HttpWebResponse webResponse = (HttpWebResponse)response.Result;
+            webResponse.Close();
 
             // Local state is cleared once the request completes, whatever status it returns. This
             // method only ever returns true.

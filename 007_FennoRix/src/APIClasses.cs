@@ -24,6 +24,8 @@ namespace FennoRix
                 // property, because Headers.Add throws for it.
                 if (header.Key == HttpRequestHeader.Accept)
                     req.Accept = header.Value;
+                else if (header.Key == HttpRequestHeader.IfModifiedSince)
+                    req.IfModifiedSince = DateTime.Parse(header.Value, System.Globalization.CultureInfo.InvariantCulture);
                 else
                     req.Headers.Add(header.Key, header.Value);
             }
@@ -132,7 +134,7 @@ namespace FennoRix
             // Every part, including the first form field, starts with CRLF before its
             // "--boundary". The file part opens with the same CRLF-boundary bytes, and the body
             // ends with "--boundary--" and no CRLF after it.
-            Stream requestStream = req.GetRequestStream();
+            using (Stream requestStream = req.GetRequestStream())
             {
                 // build multipart form body from all form fields
                 byte[] boundarybytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
@@ -196,7 +198,7 @@ namespace FennoRix
                     req.CookieContainer.Add(new Uri(url), cookie);
             }
 
-            Stream requestStream = req.GetRequestStream();
+            using (Stream requestStream = req.GetRequestStream())
             {
                 // build multipart form body from all form fields
                 byte[] boundarybytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
@@ -290,7 +292,7 @@ namespace FennoRix
                     req.CookieContainer.Add(new Uri(url), cookie);
             }
 
-            Stream requestStream = req.GetRequestStream();
+            using (Stream requestStream = req.GetRequestStream())
             {
                 // build multipart form body from all form fields
                 byte[] boundarybytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
@@ -450,7 +452,7 @@ namespace FennoRix
 
                 // StreamReader detects UTF-8 by default from a byte-order mark, whatever charset
                 // the response declares.
-                StreamReader sr = new StreamReader(resStream);
+                using StreamReader sr = new StreamReader(resStream);
 
                 return sr.ReadToEnd();
             }

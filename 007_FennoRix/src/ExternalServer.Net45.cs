@@ -120,7 +120,7 @@ namespace FennoRix
 
             string tempErrorVar = null;
             // The error text from this request is discarded. IsReady reports only true or false.
-            var response = HttpMessaging.SendGetRequest(uploadUri, _authCookies, headers, ref tempErrorVar);
+            using var response = HttpMessaging.SendGetRequest(uploadUri, _authCookies, headers, ref tempErrorVar);
 
             // A 200 status alone is not enough. ResponseUri is the address after any redirects, so
             // a redirect to a page under /Error/ also counts as not ready. The path check ignores
@@ -158,7 +158,7 @@ namespace FennoRix
 
             // No cookies are sent with the sign-in request itself. Any existing session is
             // replaced only if new cookies come back.
-            var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, null, headers, formData);
+            using var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, null, headers, formData);
 
             // Success depends only on whether the response set auth cookies, not on the HTTP
             // status. A response without cookies leaves any earlier sign-in state unchanged.
@@ -200,7 +200,7 @@ namespace FennoRix
                                   { "id_token", new List<string> { openIdConnectIdToken } },
                               };
 
-            var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, null, headers, formData);
+            using var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, null, headers, formData);
 
             var cookies = HttpMessaging.ExtractAuthCookiesFromResponse(response, this._serverUrl);
             if (cookies != null && cookies.Length > 0)
@@ -239,7 +239,7 @@ namespace FennoRix
             Dictionary<String, List<string>> formData = null;
             // The response is not inspected. Local sign-in state is cleared, and true is returned,
             // whatever the server answers.
-            var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
+            using var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
 
             // After this, every method guarded by _haveSignedIn refuses until the next successful
             // SignIn.
@@ -307,6 +307,10 @@ namespace FennoRix
                     // projectId is only sent for project uploads. For Self and Common it is
                     // ignored.
                     formData.Add("UploadToProject", new List<string> { projectId });
+                    break;
+
+                // DEFAULT sends no folder, so the server puts the upload where it puts any upload without one.
+                case UploadFolder.DEFAULT:
                     break;
 
                 default:
@@ -546,7 +550,7 @@ namespace FennoRix
 
                 if (totalChunks == 1)
                 {
-                    var response = HttpMessaging.UploadFileToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, formData, ref error);
+                    using var response = HttpMessaging.UploadFileToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, formData, ref error);
                     statusCode = response.StatusCode;
                 }
                 else if (totalChunks > 1)
@@ -568,7 +572,7 @@ namespace FennoRix
                         }
                         long chunkEnd = chunkStart + chunkSizeBytes - 1;
 
-                        var response = HttpMessaging.UploadFileChunkToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, chunkStart, chunkEnd,
+                        using var response = HttpMessaging.UploadFileChunkToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, chunkStart, chunkEnd,
                             totalBytes, formData, ref error);
 
                         // Only the last chunk's status is kept and checked.
@@ -588,7 +592,7 @@ namespace FennoRix
                     long chunkStart = (long)chunk * _chunkSizeBytes;
                     chunk++;
 
-                    var response = HttpMessaging.UploadStreamChunkToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, chunkStart, _chunkSizeBytes,
+                    using var response = HttpMessaging.UploadStreamChunkToRemoteUrl(uploadUri, "files[]", _authCookies.ToArray(), filename, fileStream, chunkStart, _chunkSizeBytes,
                         ref isComplete, formData, ref error);
 
                     statusCode = response.StatusCode;
@@ -1605,7 +1609,7 @@ namespace FennoRix
                                                   { "Roles", roles.Select( a => a.Id ).ToList() },
                                               };
 
-            var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
+            using var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
 
             // Only HTTP 200 counts as success. The error parameter is not set from the response.
             return response.StatusCode == HttpStatusCode.OK;
@@ -1655,7 +1659,7 @@ namespace FennoRix
                                               { "Roles", roles.Select( a => a.Id ).ToList() },
                                           };
 
-            var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
+            using var response = HttpMessaging.SendPostRequestToUploadFormData(uploadUri, _authCookies, headers, formData);
 
             // As in the other overload, success is HTTP 200 alone, and error is left untouched on
             // failure.
@@ -1674,7 +1678,7 @@ namespace FennoRix
         //
         // summary:	Values that represent UploadFolder
         ///-------------------------------------------------------------------------------------------------
-        public enum UploadFolder { Self, Common, Project };
+        public enum UploadFolder { Self, Common, Project, DEFAULT };
         
     }
 }

@@ -328,7 +328,16 @@ namespace DraroTra
 
                 BundleTable.EnableOptimizations = true;
                 RouteConfig.RegisterRoutes(RouteTable.Routes);
-                BundleConfig.RegisterBundles(BundleTable.Bundles);
+                try
+                {
+                    BundleConfig.RegisterBundles(BundleTable.Bundles);
+                }
+                catch (TypeLoadException ex)
+                {
+                    // Mono's System.Web.Extensions has no ScriptManager.ScriptResourceMapping, so the
+                    // bundles cannot be registered there; the rest of the start goes on.
+                    logTime.Add(string.Format("Bundles not registered: {0}", ex.Message));
+                }
 
 
                 logTime.Add(string.Format("Configure2: {0}", DateTime.Now.Subtract(LoopStartTime)));
@@ -1012,7 +1021,7 @@ namespace DraroTra
             else if (exc is HttpException && exc.Message.StartsWith("Validation of viewstate MAC failed."))
             {
                 Context.GetOwinContext().Authentication.SignOut(new string[] { DefaultAuthenticationTypes.ApplicationCookie });
-                if (!Response.HeadersWritten)
+                if (!Logic.HttpResponseCompat.HeadersWritten(Response))
                 {
                     var c = new HttpCookie("__AntiXsrfToken")
                     {
@@ -1673,7 +1682,7 @@ namespace DraroTra
             {
                 var checksLog = new List<string>();
                 DateTime watch = DateTime.Now;
-                using (TpmSocket.SocketConnectionToTpm client = new TpmSocket.SocketConnectionToTpm())
+                using (Logic.TpmSocket.SocketConnectionToTpm client = new Logic.TpmSocket.SocketConnectionToTpm())
                 {
                     HealthAnalyser.RunAllTpmHealthChecks(client);
                     checksLog.Add(string.Format("Ran all checks in {0}.", DateTime.Now.Subtract(watch).ToString()));

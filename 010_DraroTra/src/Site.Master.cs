@@ -88,7 +88,7 @@ namespace DraroTra
                 }
                 // Setting a cookie after headers are flushed would throw; in that case this
                 // request still uses the new token, and the next request issues another one.
-                if(!Response.HeadersWritten)
+                if(!Logic.HttpResponseCompat.HeadersWritten(Response))
                     Response.Cookies.Set(responseCookie);
             }
 

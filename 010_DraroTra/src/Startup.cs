@@ -282,8 +282,8 @@ namespace DraroTra
 			if (externalLoginsAvailable)
 			{
 				// Check license to see if external login providers are allowed
-				FlexLm1114.FlexLmNetClass flexlm = null;
-				flexlm = new FlexLm1114.FlexLmNetClass(ConfigurationManager.AppSettings["TheoremLicenceFile"]);
+				FlexLm1117.FlexLmNetClass flexlm = null;
+				flexlm = new FlexLm1117.FlexLmNetClass(ConfigurationManager.AppSettings["TheoremLicenceFile"]);
 				bool licensing2021 = false;
 				bool tryBool11 = false;
 				if (bool.TryParse(ConfigurationManager.AppSettings["Licensing2021"], out tryBool11))

@@ -72,7 +72,7 @@ namespace DraroTra.Account
                     action_description += string.Format(" code={0}, timestepMatched={1}, remaingseconds={2}",
                         AuthCode.Text, timeStepMatched, remainingSeconds);
 
-                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT", true, DraroTra.Models.UsageLogSeverities.Important_Audit, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
+                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT", true, (int)LogSeverity.Important, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
                 }
                 else
                 {
@@ -84,7 +84,7 @@ namespace DraroTra.Account
                     action_description += string.Format(" code={0}, timestepMatched={1}, remaingseconds={2}",
                         AuthCode.Text, timeStepMatched, remainingSeconds);
 
-                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT Fail", true, DraroTra.Models.UsageLogSeverities.Important_Audit, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
+                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT Fail", true, (int)LogSeverity.Important, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
                 }
             }
         }

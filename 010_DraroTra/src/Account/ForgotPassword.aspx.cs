@@ -45,7 +45,7 @@ namespace DraroTra.Account
                     ErrorMessage.Visible = true;
 
                     string action_description = string.Format("Password reset requested for Email={0} but {1}", Email.Text, FailureText.Text);
-                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPasswordFail", false, DraroTra.Models.UsageLogSeverities.Important_Audit, null, action_description);
+                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPasswordFail", false, (int)LogSeverity.Important, null, action_description);
 
                     return;
                 }
@@ -59,7 +59,7 @@ namespace DraroTra.Account
                         ErrorMessage.Visible = true;
 
                         string action_description = string.Format("Password reset requested for Email={0} but {1}", Email.Text, FailureText.Text);
-                        DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPasswordFail", false, DraroTra.Models.UsageLogSeverities.Important_Audit, null, action_description);
+                        DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPasswordFail", false, (int)LogSeverity.Important, null, action_description);
 
                         string returnUrl = new Uri(Request.Url, "/Account/ResendVerifyEmail").AbsoluteUri.ToString();
                         String verifySentText = string.Format("Please check your inbox for an email verification link. If missing or expired request it to be resent using this page: {0}", returnUrl);
@@ -74,7 +74,7 @@ namespace DraroTra.Account
                     DisplayEmail.Visible = true;
 
                     string sent_description = string.Format("Password reset request sent for Email={0}", Email.Text);
-                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPassword", false, DraroTra.Models.UsageLogSeverities.Important_Audit, null, sent_description);
+                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPassword", false, (int)LogSeverity.Important, null, sent_description);
                 }
                 else if (allowResetNoEmail)
                 {
@@ -110,7 +110,7 @@ namespace DraroTra.Account
                     DisplayEmail.Visible = true;
 
                     string action_description = string.Format("Password reset requested for Email={0}", Email.Text);
-                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPassword", false, DraroTra.Models.UsageLogSeverities.Important_Audit, null, action_description);
+                    DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPassword", false, (int)LogSeverity.Important, null, action_description);
                 }
                 else
                 {

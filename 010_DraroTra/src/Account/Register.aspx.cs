@@ -78,7 +78,7 @@ namespace DraroTra.Account
                 {
                     // The verification e-mail is sent only when both settings parse as true, and a
                     // missing or invalid setting counts as false.
-                    LicensingHelper.SendVerificationEmailToUser(manager, user, contactName, email);
+                    LicensingHelper.SendVerificationEmailToUser(manager, user, contactName, email, Request.Url);
 
                     // add log entry
                     string verificationMsg = string.Format("Email={0}", email);

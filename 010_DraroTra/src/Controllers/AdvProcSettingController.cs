@@ -144,7 +144,7 @@ namespace DraroTra.Controllers
             // that is not found.
             if (!Guid.TryParse(id, out guid))
             {
-                UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, fileName: null, failureReason: "Id is not a valid GUID");
+                UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, null, "Id is not a valid GUID");
                 return new HttpResponseMessage(HttpStatusCode.NotFound);
             }
 
@@ -164,7 +164,7 @@ namespace DraroTra.Controllers
                 if (fi == null || !fi.Exists)
                 {
                     var response = new HttpResponseMessage(HttpStatusCode.NotFound);
-                    UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, fileName: null, failureReason: "File not found");
+                    UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, null, "File not found");
                     return response;
                 }
                 else
@@ -183,7 +183,7 @@ namespace DraroTra.Controllers
 
                     if (!userHasPermission)
                     {
-                        UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, fi.Name, failureReason: "User doesn\'t have access to containing folder");
+                        UsageLogHelper.RecordModelAccessFailEvent(User.Identity.GetUserId(), id, fi.Name, "User doesn\'t have access to containing folder");
                         return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent("Please log in with an account with sufficient privileges", Encoding.UTF8) };
                     }
 
@@ -264,7 +264,7 @@ namespace DraroTra.Controllers
             if (!User.IsInRole("Admin") && !User.IsInRole("SubAdmin"))
             {
                 string msg = string.Format("User does not have permission to upload files.");
-                UsageLogHelper.AddUsageLogEntry("FileUpload", "Denied", true, accessLevel: 1, userId: User.Identity.GetUserId(), resultinfo: msg);
+                UsageLogHelper.AddUsageLogEntry("FileUpload", "Denied", true, 1, userId: User.Identity.GetUserId(), msg);
 
                 var errorDT = new DataTable("files");
                 errorDT.Columns.Add("name", typeof(string));
@@ -415,11 +415,11 @@ namespace DraroTra.Controllers
                                             advProcSettingFile = db.AdvProcSettingFiles.Where(a => a.Id == existingId).FirstOrDefault();
                                             if (advProcSettingFile != null)
                                             {
-                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, accessLevel: 1, userId: User.Identity.GetUserId(), resultinfo: "Found existing file with given id");
+                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, 1, userId: User.Identity.GetUserId(), "Found existing file with given id");
                                             }
                                             else
                                             {
-                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, accessLevel: 1, userId: User.Identity.GetUserId(), resultinfo: "Existing file not found with given Id, will save as new");
+                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, 1, userId: User.Identity.GetUserId(), "Existing file not found with given Id, will save as new");
                                                 doOverwrite = false;
                                             }
                                         }
@@ -428,11 +428,11 @@ namespace DraroTra.Controllers
                                             advProcSettingFile = db.AdvProcSettingFiles.Where(a => a.Name == fi.Name && a.Type == dataType).OrderByDescending(m => m.ModifiedDate).FirstOrDefault();
                                             if (advProcSettingFile != null)
                                             {
-                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, accessLevel: 1, userId: User.Identity.GetUserId(), resultinfo: "Found existing file with given name/type combo");
+                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, 1, userId: User.Identity.GetUserId(), "Found existing file with given name/type combo");
                                             }
                                             else
                                             {
-                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, accessLevel: 1, userId: User.Identity.GetUserId(), resultinfo: "Existing file not found with given Id or name/type combo, will save as new");
+                                                UsageLogHelper.AddUsageLogEntry("Adv Proc Setting Upload", "Overwrite", true, 1, userId: User.Identity.GetUserId(), "Existing file not found with given Id or name/type combo, will save as new");
                                                 doOverwrite = false;
                                             }
                                         }
@@ -507,7 +507,7 @@ namespace DraroTra.Controllers
                                     }
 
                                     string actionInfo = string.Format("id={0} name={1}", newSystemFileId, Path.GetFileName(sourcePath));
-                                    UsageLogHelper.AddUsageLogEntry("FileUpload", "AdvProcSettingFileCopied", true, accessLevel: 1, userId: userId, resultinfo: actionInfo);
+                                    UsageLogHelper.AddUsageLogEntry("FileUpload", "AdvProcSettingFileCopied", true, 1, userId: userId, actionInfo);
                                 }
 
                                 // The response row describes the staged source file, not the
@@ -636,7 +636,7 @@ namespace DraroTra.Controllers
 
                             if (streamProvider.FileData.Count > 1)
                             {
-                                UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaved", true, accessLevel: 2, userId: User.Identity.GetUserId(), resultinfo: string.Format("Multiple files found in same upload request for {0}", fileName));
+                                UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaved", true, 2, userId: User.Identity.GetUserId(), string.Format("Multiple files found in same upload request for {0}", fileName));
                             }
 
                             foreach (MultipartFileData fileData in streamProvider.FileData)
@@ -657,7 +657,7 @@ namespace DraroTra.Controllers
                                 // extension, becomes the chunk's database Id.
                                 string fullPath = fileData.LocalFileName;
 
-                                UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaved", true, accessLevel: 2, userId: User.Identity.GetUserId(), resultinfo: string.Format("Chunk of file {0} (bytes {1} to {2} of {3}) uploaded by {4}.",
+                                UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaved", true, 2, userId: User.Identity.GetUserId(), string.Format("Chunk of file {0} (bytes {1} to {2} of {3}) uploaded by {4}.",
                                     fileName2, rangeFrom3, rangeTo2, chunkSize, User.Identity.GetUserName()));
 
                                 StringBuilder sb = new StringBuilder();
@@ -727,7 +727,7 @@ namespace DraroTra.Controllers
                                     }
                                     else
                                     {
-                                        UsageLogHelper.AddUsageLogEntry("FileUpload", "AllChunksReceived", false, accessLevel: 2, userId: null, resultinfo: string.Format("All chunks of {0} have been received will reassemble.", fileName));
+                                        UsageLogHelper.AddUsageLogEntry("FileUpload", "AllChunksReceived", false, 2, userId: null, string.Format("All chunks of {0} have been received will reassemble.", fileName));
 
                                         string fileGuid;
                                         string userFileDir;
@@ -797,7 +797,7 @@ namespace DraroTra.Controllers
                                             db.SaveChanges();
 
                                             string actionInfo = string.Format("id={0} name={1}", newSystemFileId, Path.GetFileName(sourcePath));
-                                            UsageLogHelper.AddUsageLogEntry("FileUpload", "AdvProcSettingFileFileCopied", true, accessLevel: 1, userId: userId, resultinfo: actionInfo);
+                                            UsageLogHelper.AddUsageLogEntry("FileUpload", "AdvProcSettingFileFileCopied", true, 1, userId: userId, actionInfo);
                                         }
 
                                         var fi2 = new FileInfo(sourcePath);
@@ -832,7 +832,7 @@ namespace DraroTra.Controllers
                             string errorInfo = string.Format("Faulted = {0}, Canceled = {1}", t.IsFaulted, t.IsCanceled);
                             ExceptionUtility.LogExceptionToFile(t.Exception, "upload fault/cancel");
 
-                            UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaveFailed", true, accessLevel: 2, userId: User.Identity.GetUserId(), resultinfo: string.Format("Chunk of file uploaded by {0} failed to upload.", User.Identity.GetUserName()));
+                            UsageLogHelper.AddUsageLogEntry("FileUpload", "FileChunkSaveFailed", true, 2, userId: User.Identity.GetUserId(), string.Format("Chunk of file uploaded by {0} failed to upload.", User.Identity.GetUserName()));
 
                             var row = dt.NewRow();
                             row["error"] = "Upload failed.";
@@ -1082,8 +1082,8 @@ namespace DraroTra.Controllers
                                 // see what the permissions on the folder are for this user
 
                                 string folderId = FolderHelper.GetItemFolderId(db, currentAdvProcSettingFileId);
-                                Schema.UserFolderPermission permission = FolderHelper.GetFolderUserPermission(db, folderId, id, false);
-                                if (permission < Schema.UserFolderPermission.Full)
+                                FolderHelper.FolderPermissionLevel permission = FolderHelper.GetFolderUserPermission(db, folderId, id, false);
+                                if (permission < FolderHelper.FolderPermissionLevel.ReadWriteManage)
                                 {
                                     userHasPermissionToDelete = false;
                                 }
@@ -1122,7 +1122,7 @@ namespace DraroTra.Controllers
                                         string failInfo = ExceptionUtility.WriteExceptionToString(ex, includeStackTrace: true);
                                         string actionInfo = string.Format("id={0} {1}", ids[i], failInfo);
 
-                                        UsageLogHelper.AddUsageLogEntry("AdvProcSettingDelete", "DeleteFailed", true, accessLevel: 3, userId: User.Identity.GetUserId(), resultinfo: actionInfo);
+                                        UsageLogHelper.AddUsageLogEntry("AdvProcSettingDelete", "DeleteFailed", true, 3, userId: User.Identity.GetUserId(), actionInfo);
 
                                         retVal = new HttpResponseMessage(HttpStatusCode.InternalServerError);
                                         retVal.Content = new StringContent("AdvProcSetting deletion failed", Encoding.UTF8);

@@ -69,8 +69,8 @@ namespace DraroTra.Controllers
         static AzureRemoteRenderingController()
         {
             string error = null;
-            _haveArrAccountInfo = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(out error);
-            _haveArrStorageAccountInfo = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(out error, out _canMakeSasUrls);
+            _haveArrAccountInfo = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(ref error);
+            _haveArrStorageAccountInfo = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(ref error, ref _canMakeSasUrls);
         }
 
         private static void GetOrUpdateArrAccessToken()
@@ -105,7 +105,7 @@ namespace DraroTra.Controllers
                 string error = null;
                 lock (_savedAccessTokenLock)
                 {
-                    if (AzureRemoteRendererHelper.GetAccessTokenForAzureRemoteRender(out accessToken, out accessTokenExpiry, out error))
+                    if (AzureRemoteRendererHelper.GetAccessTokenForAzureRemoteRender(ref accessToken, ref accessTokenExpiry, ref error))
                     {
                         _rrAccessToken = accessToken;
                         _rrAccessTokenExpiry = accessTokenExpiry;
@@ -141,7 +141,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string search = null;
             Dictionary<string, object> parsedToken = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out limit, out offset, out sortColumn, out sortOrder, out search, out parsedToken);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortColumn, ref sortOrder, ref search, ref parsedToken);
             if (string.IsNullOrWhiteSpace(sortColumn))
             {
                 sortColumn = "ModifiedDate";
@@ -176,8 +176,8 @@ namespace DraroTra.Controllers
                     supportedRegions = new string[] { region };
                 foreach (var rgn in supportedRegions)
                 {
-                    JObject resultObject;
-                    if (AzureRemoteRendererHelper.GetCurrentAzureRemoteRenderingSessions_20210101(_rrAccessToken, rgn, out resultObject))
+                    JObject resultObject = null;
+                    if (AzureRemoteRendererHelper.GetCurrentAzureRemoteRenderingSessions_20210101(_rrAccessToken, rgn, ref resultObject))
                     {
                         foreach (JObject v in resultObject.Properties().Where(a => a.Name == "sessions")
                             .Select(a => a.Value.Value<JArray>()).FirstOrDefault())
@@ -263,7 +263,7 @@ namespace DraroTra.Controllers
 
             string message = null;
             JObject createSessionResult = new JObject();
-            bool success = AzureRemoteRendererHelper.CreateAzureRemoteRenderingSession_20210101(_rrAccessToken, region, leaseTimeSpan, size, out message, out createSessionResult);
+            bool success = AzureRemoteRendererHelper.CreateAzureRemoteRenderingSession_20210101(_rrAccessToken, region, leaseTimeSpan, size, ref message, ref createSessionResult);
             string jsonResult = message;
             if (success)
             {
@@ -419,7 +419,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string search = null;
             Dictionary<string, object> parsedToken = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out limit, out offset, out sortColumn, out sortOrder, out search, out parsedToken);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortColumn, ref sortOrder, ref search, ref parsedToken);
             if (string.IsNullOrWhiteSpace(sortColumn))
             {
                 sortColumn = "ModifiedDate";
@@ -497,7 +497,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string search = null;
             Dictionary<string, object> parsedToken = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out limit, out offset, out sortColumn, out sortOrder, out search, out parsedToken);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortColumn, ref sortOrder, ref search, ref parsedToken);
             if (string.IsNullOrWhiteSpace(sortColumn))
             {
                 sortColumn = "ModifiedDate";
@@ -858,7 +858,7 @@ namespace DraroTra.Controllers
                     if (hasArrIdentity)
                     {
                         success = AzureRemoteRendererHelper.StartConversion_20210101(_rrAccessToken, accountName, inputContainerName, ParentFolder, displayName, null,
-                        accountName, outputContainerName, ParentFolder, outputFilename, null, out responseBodyObject, out arrConversionId, out errorMessage);
+                        accountName, outputContainerName, ParentFolder, outputFilename, null, ref responseBodyObject, ref arrConversionId, ref errorMessage);
                         if (success)
                         {
                             // Log the use of ARR
@@ -891,7 +891,7 @@ namespace DraroTra.Controllers
                         sasOutputUrl = AzureRemoteRendererHelper.MakeSasUrlForContainer(outputContainerName,
                         outputContainerSasPermissions, startTime, expireTime);
                         success = AzureRemoteRendererHelper.StartConversion_20210101(_rrAccessToken, accountName, inputContainerName, ParentFolder, displayName, new Uri(sasInputUrl).Query,
-                        accountName, outputContainerName, ParentFolder, outputFilename, new Uri(sasOutputUrl).Query, out responseBodyObject, out arrConversionId, out errorMessage);
+                        accountName, outputContainerName, ParentFolder, outputFilename, new Uri(sasOutputUrl).Query, ref responseBodyObject, ref arrConversionId, ref errorMessage);
                         if (success)
                         {
                             // Log the use of ARR
@@ -970,7 +970,7 @@ namespace DraroTra.Controllers
                         if (region == null || !supportedRegions.Contains(region))
                             region = "westus2";
                         JObject resultObject = new JObject();
-                        bool status = AzureRemoteRendererHelper.GetConversionProperties_20210101(_rrAccessToken, region, arrConversionId, out resultObject);
+                        bool status = AzureRemoteRendererHelper.GetConversionProperties_20210101(_rrAccessToken, region, arrConversionId, ref resultObject);
                         arrStatus = resultObject.Properties().Where(a => a.Name == "status")
                             .Select(a => a.Value.Value<string>()).FirstOrDefault();
                         arrError = resultObject.Properties().Where(a => a.Name == "error")
@@ -1081,7 +1081,7 @@ namespace DraroTra.Controllers
             if (region == null || !supportedRegions.Contains(region))
                 region = "westus2";
             JArray responseArray = new JArray();
-            var status = AzureRemoteRendererHelper.GetConversionListings_20210101_all(_rrAccessToken, region, out responseArray);
+            var status = AzureRemoteRendererHelper.GetConversionListings_20210101_all(_rrAccessToken, region, ref responseArray);
             if (status)
             {
                 foreach (JObject v in responseArray)
@@ -1146,7 +1146,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string search = null;
             Dictionary<string, object> parsedToken = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out limit, out offset, out sortColumn, out sortOrder, out search, out parsedToken);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortColumn, ref sortOrder, ref search, ref parsedToken);
             if (string.IsNullOrWhiteSpace(sortColumn))
             {
                 sortColumn = "ModifiedDate";
@@ -1302,7 +1302,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string search = null;
             Dictionary<string, object> parsedToken = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out limit, out offset, out sortColumn, out sortOrder, out search, out parsedToken);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortColumn, ref sortOrder, ref search, ref parsedToken);
             if (string.IsNullOrWhiteSpace(sortColumn))
             {
                 sortColumn = "ModifiedDate";
@@ -1511,7 +1511,7 @@ namespace DraroTra.Controllers
             string accessToken = null;
             DateTimeOffset? accessTokenExpiryTime = null;
             string error = null;
-            if (AzureRemoteRendererHelper.GetAccessTokenForAzureRemoteRender(out accessToken, out accessTokenExpiryTime, out error))
+            if (AzureRemoteRendererHelper.GetAccessTokenForAzureRemoteRender(ref accessToken, ref accessTokenExpiryTime, ref error))
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 XmlElement root = XmlHelper.CreateElement(xmlDoc, "Credentials", null);

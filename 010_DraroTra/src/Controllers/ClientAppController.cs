@@ -152,7 +152,7 @@ namespace DraroTra.Controllers
             if (retType.Contains("application/json") == true)
             {
                 // The JSON path never returns 404. An empty table still serializes with 200.
-                string sJson = JsonHelper.SerializeDataTableAsJsonString(prefs, valueNull: false, compact: true, plainText: false, valueUnwrap: true);
+                string sJson = JsonHelper.SerializeDataTableAsJsonString(prefs, false, true, false, true);
 
                 ret = new HttpResponseMessage(HttpStatusCode.OK);
                 ret.Content = new StringContent(sJson, Encoding.UTF8, "application/json");
@@ -254,7 +254,7 @@ namespace DraroTra.Controllers
             // serialize result
             if (retType.Contains("application/json") == true)
             {
-                string sJson = JsonHelper.SerializeDataTableAsJsonString(prefs, valueNull: false, compact: true, plainText: false, valueUnwrap: true);
+                string sJson = JsonHelper.SerializeDataTableAsJsonString(prefs, false, true, false, true);
 
                 ret = new HttpResponseMessage(HttpStatusCode.OK);
                 ret.Content = new StringContent(sJson, Encoding.UTF8, "application/json");
@@ -373,7 +373,7 @@ namespace DraroTra.Controllers
                     {
                         // A conflict is logged and answered with 409 before the context is
                         // disposed. Nothing is saved.
-                        UsageLogHelper.AddUsageLogEntry(actionMethod: "ClientApplicationPreference", actionName: "AddFail", isServerSideEntry: true, thisClass: 2, userID: User.Identity.GetUserId(), otherInfo: $"A property named '{name}' already exists for client {clientType}.");
+                        UsageLogHelper.AddUsageLogEntry( "ClientApplicationPreference", "AddFail", true, 2, User.Identity.GetUserId(), $"A property named '{name}' already exists for client {clientType}.");
 
                         ret = new HttpResponseMessage(HttpStatusCode.Conflict);
                         ret.Content = new StringContent($"A property named '{name}' already exists for client {clientType}.");
@@ -384,7 +384,7 @@ namespace DraroTra.Controllers
 
                 // The success log entry is written only after SaveChanges has returned inside the
                 // using block.
-                UsageLogHelper.AddUsageLogEntry(actionMethod: "ClientApplicationPreference", actionName: "Add", isServerSideEntry: true, thisClass: 2, userID: User.Identity.GetUserId(), otherInfo: $"Added setting: ClientType={clientType} Name={name}, Value={value}");
+                UsageLogHelper.AddUsageLogEntry( "ClientApplicationPreference", "Add", true, 2, User.Identity.GetUserId(), $"Added setting: ClientType={clientType} Name={name}, Value={value}");
 
                 ret = new HttpResponseMessage(HttpStatusCode.OK);
                 ret.Content = new StringContent("ClientApplicationPreference add successful", Encoding.UTF8);
@@ -492,7 +492,7 @@ namespace DraroTra.Controllers
 
             if (success == true)
             {
-                UsageLogHelper.AddUsageLogEntry(actionMethod: "ClientApplicationPreference", actionName: "Edit", isServerSideEntry: true, thisClass: 2, userID: User.Identity.GetUserId(), otherInfo: $"Added setting: Name={name}, Value={value}");
+                UsageLogHelper.AddUsageLogEntry( "ClientApplicationPreference", "Edit", true, 2, User.Identity.GetUserId(), $"Added setting: Name={name}, Value={value}");
 
                 ret = new HttpResponseMessage(HttpStatusCode.OK);
                 ret.Content = new StringContent("ClientApplicationPreference edit successful", Encoding.UTF8);
@@ -598,7 +598,7 @@ namespace DraroTra.Controllers
 
             if (success == true)
             {
-                UsageLogHelper.AddUsageLogEntry(actionMethod: "ClientApplicationPreference", actionName: "Delete", isServerSideEntry: true, thisClass: 2, userID: User.Identity.GetUserId());
+                UsageLogHelper.AddUsageLogEntry( "ClientApplicationPreference", "Delete", true, 2, User.Identity.GetUserId());
 
                 ret = new HttpResponseMessage(HttpStatusCode.OK);
                 ret.Content = new StringContent("ClientApplicationPreference delete successful", Encoding.UTF8);
@@ -703,7 +703,7 @@ namespace DraroTra.Controllers
                     ret = WebApiHelper.DataTableToCsvResponse(dtblSoftwareVersions);
                     break;
                 default:
-                    ret = WebApiHelper.DataTableToXmlResponse(dtblSoftwareVersions, rootKeyName: "Functionality");
+                    ret = WebApiHelper.DataTableToXmlResponse(dtblSoftwareVersions, "Functionality");
                     break;
             }
 
@@ -873,7 +873,7 @@ namespace DraroTra.Controllers
                     ret = WebApiHelper.DataTableToCsvResponse(dtblOidcProviders);
                     break;
                 default:
-                    ret = WebApiHelper.DataTableToXmlResponse(dtblOidcProviders, rootKeyName: "OidcProvider");
+                    ret = WebApiHelper.DataTableToXmlResponse(dtblOidcProviders, "OidcProvider");
                     break;
             }
 
@@ -1035,7 +1035,7 @@ namespace DraroTra.Controllers
                     ret = WebApiHelper.DataTableToCsvResponse(dtblSoftwareVersions);
                     break;
                 default:
-                    ret = WebApiHelper.DataTableToXmlResponse(dtblSoftwareVersions, rootKeyName: "Software");
+                    ret = WebApiHelper.DataTableToXmlResponse(dtblSoftwareVersions, "Software");
                     break;
             }
 

@@ -44,7 +44,7 @@ namespace DraroTra.Controllers
 
             string userId = User.Identity.GetUserId();
             string username = User.Identity.GetUserName();
-            bool isPM = User.IsInRole( Roles.Admin ) || User.IsInRole( Roles.SubAdmin ) || User.IsInRole( Roles.ProgramManager );
+            bool isPM = User.IsInRole( "Admin" ) || User.IsInRole( "SubAdmin" ) || User.IsInRole( "ProgramManager" );
 
             int pageIndex = -1;
             int pageSize = -1;
@@ -112,7 +112,7 @@ namespace DraroTra.Controllers
 
             string userId = User.Identity.GetUserId();
             string username = User.Identity.GetUserName();
-            bool isPM = User.IsInRole(Roles.Admin) || User.IsInRole(Roles.SubAdmin) || User.IsInRole(Roles.ProgramManager);
+            bool isPM = User.IsInRole("Admin") || User.IsInRole("SubAdmin") || User.IsInRole("ProgramManager");
             
             VRData vrData = new VRData(UTF8Encoding.UTF8);
             DataTable dt = vrData.GetExperienceFilesForModelDataTable( id );
@@ -187,7 +187,7 @@ namespace DraroTra.Controllers
 
                 if (!(folderIds == null || folderIds.Length == 0))
                 {
-                    if (!(User.IsInRole(Roles.Admin) || User.IsInRole(Roles.SubAdmin) || User.IsInRole(Roles.ProgramManager)))
+                    if (!(User.IsInRole("Admin") || User.IsInRole("SubAdmin") || User.IsInRole("ProgramManager")))
                     {
                         string[] userFolders = FolderHelper.GetFolderIdsUserCanReadFrom(context, User.Identity.GetUserId());
 
@@ -334,11 +334,11 @@ namespace DraroTra.Controllers
             }
 
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, 
-                    Roles.Admin,
-                    Roles.CadFileUploader,
-                    Roles.MetadataUploader,
-                    Roles.SubAdmin, 
-                    Roles.ProgramManager);
+                    "Admin",
+                    "CadFileUploader",
+                    "MetadataUploader",
+                    "SubAdmin", 
+                    "ProgramManager");
             if(response != null)
             {
                 return response;
@@ -614,7 +614,7 @@ namespace DraroTra.Controllers
                         List<KeyValuePair<string,string>> rends = RendererRecommendationHelper.ParseRendererRecommendationsFromFormDataNvc( nvc );
                         string userName = this.User.Identity.GetUserName();
                         rends.Add(new KeyValuePair<string, string>("Uploaded By", userName));
-                        RendererRecommendationHelper.UpdateExperienceRendererRecommendations( context, experienceFile.Id, rends, replaceExisting: true );
+                        RendererRecommendationHelper.UpdateExperienceRendererRecommendations( context, experienceFile.Id, rends, true );
                     }
 
                     // ok now lets see what pieces this experience contains (e.g. if is layout)
@@ -762,7 +762,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole( this.User, allowedRoles );
             if (response != null)
             {
@@ -915,7 +915,7 @@ namespace DraroTra.Controllers
                 context.SaveChanges();
 
                 List<KeyValuePair<string, string>> rends = RendererRecommendationHelper.ParseRendererRecommendationsFromFormDataNvc(nvc);
-                RendererRecommendationHelper.UpdateExperienceRendererRecommendations(context, id, rends, replaceExisting: true);
+                RendererRecommendationHelper.UpdateExperienceRendererRecommendations(context, id, rends, true);
 
             }
 
@@ -934,7 +934,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, allowedRoles);
             if (response != null)
             {
@@ -1059,7 +1059,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.ContentPropertyEditor, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "ContentPropertyEditor", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, allowedRoles);
             if (response != null)
             {
@@ -1095,7 +1095,7 @@ namespace DraroTra.Controllers
 
             using (ApplicationDbContext context = new ApplicationDbContext())
             {
-                RendererRecommendationHelper.UpdateExperienceRendererRecommendations(context, id, rends, replaceExisting: removeExisting );
+                RendererRecommendationHelper.UpdateExperienceRendererRecommendations(context, id, rends, removeExisting );
             }
 
             UsageLogHelper.AddUsageLogEntry( "RendererRecommendations", "UpdateForExperience", true, 2, this.User.Identity.GetUserId(),
@@ -1116,7 +1116,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, allowedRoles);
             if (response != null)
             {
@@ -1191,7 +1191,7 @@ namespace DraroTra.Controllers
 
             string eeId = null;
 
-            ExperienceDataHelper.CreateFactoryLayoutExperience(name, description, modelIds, replaceExisting: false, rends, ref eeId);
+            ExperienceDataHelper.CreateFactoryLayoutExperience(name, description, modelIds, false, rends, ref eeId);
 
             response = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
@@ -1208,7 +1208,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, allowedRoles);
             if (response != null)
             {
@@ -1283,7 +1283,7 @@ namespace DraroTra.Controllers
 
             string eeId = null;
 
-            ExperienceDataHelper.CreateFactoryLayoutExperience(name, description, modelIds, replaceExisting: false, rends, ref eeId);
+            ExperienceDataHelper.CreateFactoryLayoutExperience(name, description, modelIds, false, rends, ref eeId);
 
             response = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
@@ -1300,7 +1300,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole( this.User, allowedRoles );
             if ( response != null )
             {
@@ -1375,7 +1375,7 @@ namespace DraroTra.Controllers
 
             string eeId = null;
 
-            ExperienceDataHelper.CreateDesignReviewExperience( name, description, modelIds, replaceExisting: false, rends, ref eeId );
+            ExperienceDataHelper.CreateDesignReviewExperience( name, description, modelIds, false, rends, ref eeId );
 
             response = new HttpResponseMessage( System.Net.HttpStatusCode.OK )
             {
@@ -1394,7 +1394,7 @@ namespace DraroTra.Controllers
         {
             HttpResponseMessage response = null;
 
-            string[] allowedRoles = new string[] { Roles.Admin, Roles.CadFileUploader, Roles.MetadataUploader, Roles.SubAdmin, Roles.ProgramManager };
+            string[] allowedRoles = new string[] { "Admin", "CadFileUploader", "MetadataUploader", "SubAdmin", "ProgramManager" };
             response = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, allowedRoles);
             if (response != null)
             {

@@ -62,7 +62,7 @@ namespace DraroTra.Controllers
             if (outputFormat.Contains("application/json"))
             {
                
-                 return WebApiHelper.DataTableToJsonResponse(dt, showNulls: false, transform: 0, includeSchema: true); 
+                 return WebApiHelper.DataTableToJsonResponse(dt, false, 0, true); 
            }
             else
             {
@@ -70,7 +70,7 @@ namespace DraroTra.Controllers
                 // element under it.
                 dt.TableName = $"ArrayOfComponent";
 
-                return WebApiHelper.DataTableToXmlResponse(dt, "Component", true, showNulls: false, transform: 0);
+                return WebApiHelper.DataTableToXmlResponse(dt, "Component", true, false, 0);
             }
 
 
@@ -115,7 +115,7 @@ namespace DraroTra.Controllers
 
             if (outputFormat.Contains("application/json"))
             {
-                return WebApiHelper.DataTableToJsonResponse(dt, showNulls: false, transform: 0, includeSchema: true);
+                return WebApiHelper.DataTableToJsonResponse(dt, false, 0, true);
             }
             else
             { 
@@ -123,7 +123,7 @@ namespace DraroTra.Controllers
                 // Each row becomes an "Experience" element.
                 dt.TableName = $"ArrayOfExperience";
 
-                return WebApiHelper.DataTableToXmlResponse(dt,  "Experience", true, showNulls: false, transform: 0);
+                return WebApiHelper.DataTableToXmlResponse(dt, "Experience", true, false, 0);
             }
 
 

@@ -66,7 +66,7 @@ namespace DraroTra.Controllers
 			string sort = "desc";
 			string search = null;
 			Dictionary<string, object> filter = null;
-			ParseBootstrapTableQueryValues(request, ref limit, ref offset, ref order, ref sort, ref search, ref filter);
+			ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref order, ref sort, ref search, ref filter);
 			// Blank sort column or direction from the query falls back to newest-modified first.
 			if (string.IsNullOrWhiteSpace(order))
 			{
@@ -335,9 +335,9 @@ namespace DraroTra.Controllers
 						{
 							// Form data has other variables in it
 							NameValueCollection fd = streamProvider.FormData;
-							string sceneName = GetValuesFromNvc(fd, "Name").FirstOrDefault();
-							string sceneDesc = GetValuesFromNvc(fd, "Description").FirstOrDefault();
-							string[] folderIds = GetValuesFromNvc(fd, "Folders");
+							string sceneName = WebApiHelper.GetValuesFromNvc(fd, "Name").FirstOrDefault();
+							string sceneDesc = WebApiHelper.GetValuesFromNvc(fd, "Description").FirstOrDefault();
+							string[] folderIds = WebApiHelper.GetValuesFromNvc(fd, "Folders");
 
 							if (streamProvider.FileData.Count <= 0)
 							{
@@ -432,18 +432,18 @@ namespace DraroTra.Controllers
 						{
 							// Form data has other variables in it
 							NameValueCollection fd = streamProvider.FormData;
-							string uploadFolder = GetValuesFromNvc(fd, "UploadFolder").FirstOrDefault();
-							string targetUser = GetValuesFromNvc(fd, "UploadToUser").FirstOrDefault();
+							string uploadFolder = WebApiHelper.GetValuesFromNvc(fd, "UploadFolder").FirstOrDefault();
+							string targetUser = WebApiHelper.GetValuesFromNvc(fd, "UploadToUser").FirstOrDefault();
 							if (targetUser == null)
 							{
-								targetUser = GetValuesFromNvc(fd, "ctl00$MainContent$UserDropdownList").FirstOrDefault();
+								targetUser = WebApiHelper.GetValuesFromNvc(fd, "ctl00$MainContent$UserDropdownList").FirstOrDefault();
 							}
-							string sceneName = GetValuesFromNvc(fd, "Name").FirstOrDefault();
-							string sceneDesc = GetValuesFromNvc(fd, "Description").FirstOrDefault();
-							string[] folderIds = GetValuesFromNvc(fd, "Folders");
+							string sceneName = WebApiHelper.GetValuesFromNvc(fd, "Name").FirstOrDefault();
+							string sceneDesc = WebApiHelper.GetValuesFromNvc(fd, "Description").FirstOrDefault();
+							string[] folderIds = WebApiHelper.GetValuesFromNvc(fd, "Folders");
 
 							// uploadId to distinguish conflicting uploads of the same file at the same time
-							string uploadStartTimeString = GetValuesFromNvc(fd, "StartTime").FirstOrDefault();
+							string uploadStartTimeString = WebApiHelper.GetValuesFromNvc(fd, "StartTime").FirstOrDefault();
 
 							if (streamProvider.FileData.Count <= 0)
 							{
@@ -839,11 +839,11 @@ namespace DraroTra.Controllers
 				nvc = ParseHttpContentAsJsonFormData(request.Content);
 			}
 
-			var extSceneName = GetValuesFromNvc(nvc, "Name").FirstOrDefault();
-			var extSceneDescription = GetValuesFromNvc(nvc, "Description").FirstOrDefault();
+			var extSceneName = WebApiHelper.GetValuesFromNvc(nvc, "Name").FirstOrDefault();
+			var extSceneDescription = WebApiHelper.GetValuesFromNvc(nvc, "Description").FirstOrDefault();
 			// A missing Folders field gives an empty array, which clears the scene's folder link
 			// below.
-			var folderIds = GetValuesFromNvc(nvc, "Folders");
+			var folderIds = WebApiHelper.GetValuesFromNvc(nvc, "Folders");
 
 			bool haveData = true;
 			// An existing record gets its Name and Description overwritten, null included if the
@@ -944,8 +944,8 @@ namespace DraroTra.Controllers
 				nvc = ParseHttpContentAsJsonFormData(request.Content);
 			}
 
-			var extSceneIds = GetValuesFromNvc(nvc, "Id");
-			var folderId = GetValuesFromNvc(nvc, "Folders").FirstOrDefault();
+			var extSceneIds = WebApiHelper.GetValuesFromNvc(nvc, "Id");
+			var folderId = WebApiHelper.GetValuesFromNvc(nvc, "Folders").FirstOrDefault();
 
 			using (ApplicationDbContext dbContext = new ApplicationDbContext())
 			{
@@ -1032,7 +1032,7 @@ namespace DraroTra.Controllers
 				nvc = ParseHttpContentAsJsonFormData(request.Content);
 			}
 
-			var extSceneIds = GetValuesFromNvc(nvc, "Id");
+			var extSceneIds = WebApiHelper.GetValuesFromNvc(nvc, "Id");
 			int extScenesCount = extSceneIds.Count();
 
 			// Only permit guids as detection of malicious input
@@ -1198,7 +1198,7 @@ namespace DraroTra.Controllers
 			bool removeExisting = false;
 			// RemoveExisting defaults to false when missing or unparseable, so new recommendations
 			// are added to existing ones.
-			Boolean.TryParse(GetValuesFromNvc(nvc, "RemoveExisting").FirstOrDefault(), out removeExisting);
+			Boolean.TryParse(WebApiHelper.GetValuesFromNvc(nvc, "RemoveExisting").FirstOrDefault(), out removeExisting);
 
 			List<KeyValuePair<string, string>> recommendations = RendererRecommendationHelper.ParseRendererRecommendationsFromFormDataNvc(nvc);
 

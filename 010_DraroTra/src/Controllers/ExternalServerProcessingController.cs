@@ -598,7 +598,7 @@ namespace DraroTra.Controllers
             string search = null;
             Dictionary<string, object> filterValues = null;
 
-            WebApiHelper.ParseBootstrapTableQueryValues(request, ref limit, ref offset, ref sort, ref orderBy, ref search, ref filterValues);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sort, ref orderBy, ref search, ref filterValues);
             if (String.IsNullOrWhiteSpace(sort))
             {
                 sort = "ModifiedDate";
@@ -702,7 +702,7 @@ namespace DraroTra.Controllers
                 }
             }
 
-            ExternalFileProcessingHelper.UpdateSavedExternalServerUrls(extSrvList);
+            Global.ExternalFileProcessingHelper.UpdateSavedExternalServerUrls(extSrvList);
 
             response = new HttpResponseMessage(HttpStatusCode.OK);
             return response;

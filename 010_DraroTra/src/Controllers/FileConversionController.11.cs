@@ -363,7 +363,7 @@ namespace DraroTra.Controllers
                 int jobId = context.ConversionLogs.Where(a => a.OutputFileId == modelId).Select(a => a.TpmJobId).FirstOrDefault();
                 if (jobId > 0)
                 {
-                    using (TpmSocket.SocketConnectionToTpm tpmConn = new TpmSocket.SocketConnectionToTpm())
+                    using (Logic.TpmSocket.SocketConnectionToTpm tpmConn = new Logic.TpmSocket.SocketConnectionToTpm())
                     {
                         Global.HealthAnalyser.EnsureTpmConnectionOk(tpmConn, out bool tpmOk, out bool didUpdate);
                         if (!tpmOk)
@@ -444,7 +444,7 @@ namespace DraroTra.Controllers
                     response = WebApiHelper.DataTableToCsvResponse(dt);
                     break;
                 default:
-                    response = WebApiHelper.DataTableToXmlResponse(dt, rootName:"Format", prettyPrint:true);
+                    response = WebApiHelper.DataTableToXmlResponse(dt, "Format", true);
                     break;
             }
             return response;
@@ -502,7 +502,7 @@ namespace DraroTra.Controllers
                     response = WebApiHelper.DataTableToCsvResponse(dt);
                     break;
                 default:
-                    response = WebApiHelper.DataTableToXmlResponse(dt, rootName:"Format", prettyPrint:true);
+                    response = WebApiHelper.DataTableToXmlResponse(dt, "Format", true);
                     break;
             }
             return response;

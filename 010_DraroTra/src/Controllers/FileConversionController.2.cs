@@ -630,7 +630,7 @@ namespace DraroTra.Controllers
                                     if (mustMakeEQs && !isArchOrProd && !qsource_noexisting)
                                     {
                                         string forceEQSId = null;
-                                        string forceEQSCreation = APIExperienceCreationSource.Initial.ToString();
+                                        string forceEQSCreation = "Initial";
                                         string forceEQSname = $"Factory Layout for {mf.Name}"; //-- would be nice to have this the same  name as the viz in creation, but its not worth changing how api is called to accomadate it. so just hardcode the name here.
                                         var forceEQSmodelId = new string[] { mf.Id };
                                         bool forceEQSasAnEmpty = false;
@@ -649,7 +649,7 @@ namespace DraroTra.Controllers
                                     if (mustMakeEDRs && !isArchOrProd2 && !qdr_noexisting)
                                     {
                                         string forceEDRsId = null;
-                                        string forceEDRsCreation = APIExperienceCreationSource.Initial.ToString();
+                                        string forceEDRsCreation = "Initial";
                                         string forceEDRsname = $"Design Review for {mf.Name}"; //-- would be nice to have this the same  name as the viz in creation, but its not worth changing how api is called to accomadate it. so just hardcode the name here.
                                         var forceEDRsmodelId = new string[] { mf.Id };
                                         bool forceEDRsasAnEmpty = false;

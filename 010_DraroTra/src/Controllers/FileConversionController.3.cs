@@ -59,32 +59,32 @@ namespace DraroTra.Controllers
 
             if (!string.IsNullOrWhiteSpace(outputId))
             {
-                using (ApplicationDbContext context = new ApplicationDbContext())
+                using (ApplicationDbContext rotationContext = new ApplicationDbContext())
                 {
-                    var frs = context.FileReprocessingSchedules.Where(a => a.ModelId == outputId).FirstOrDefault();
+                    var frs = rotationContext.FileReprocessingSchedules.Where(a => a.ModelId == outputId).FirstOrDefault();
                     if (frs != null && frs.ModelRotationCount > 0)
                     {
-                        var frsmrs = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number >= frs.ModelRotationCount);
+                        var frsmrs = rotationContext.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number >= frs.ModelRotationCount);
                         var allFrsmrs = (frsmrs != null) ? frsmrs.OrderBy(a => a.Number).ToArray() : null;
                         if (allFrsmrs != null && allFrsmrs.Length > frs.ModelRotationCount)
                         {
                             foreach (var rFmrs in allFrsmrs.Skip(frs.ModelRotationCount))
                             {
                                 List<string> removedOutputPaths = new List<string>();
-                                FolderHelper.DeleteModel(context, null, rFmrs.ModelId, false, true, out removedOutputPaths);
-                                context.FileReprocessingScheduleModelRotations.Remove(rFmrs);
-                                context.SaveChanges();
+                                FolderHelper.DeleteModel(rotationContext, null, rFmrs.ModelId, false, true, out removedOutputPaths);
+                                rotationContext.FileReprocessingScheduleModelRotations.Remove(rFmrs);
+                                rotationContext.SaveChanges();
                             }
                         }
-                        string newModelName = (from mf in context.ModelFiles where mf.Id == frs.ModelId select mf.Name).FirstOrDefault();
+                        string newModelName = (from mf in rotationContext.ModelFiles where mf.Id == frs.ModelId select mf.Name).FirstOrDefault();
 
-                        var frsmrs2 = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id);
+                        var frsmrs2 = rotationContext.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id);
                         int maxNumber2 = (from a in frsmrs2 select a.Number).ToList().OrderByDescending(a => a).FirstOrDefault();
                         for (int i = maxNumber2; i >= 0; i--)
                         {
-                            var frsmrsExisting = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number == i).FirstOrDefault();
+                            var frsmrsExisting = rotationContext.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number == i).FirstOrDefault();
 
-                            var frsmrsNew = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number == i + 1).FirstOrDefault();
+                            var frsmrsNew = rotationContext.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number == i + 1).FirstOrDefault();
 
                             string newModelNameI = string.Format("{0} (Previous save {1})", newModelName, i + 1);
 
@@ -97,18 +97,18 @@ namespace DraroTra.Controllers
                                     ModelId = Guid.NewGuid().ToString(),
                                     Number = i + 1
                                 };
-                                context.FileReprocessingScheduleModelRotations.Add(frsmrsNew);
-                                context.SaveChanges();
+                                rotationContext.FileReprocessingScheduleModelRotations.Add(frsmrsNew);
+                                rotationContext.SaveChanges();
                             }
 
                             if (i > 0)
                             {
-                                FolderHelper.TransferModelToNewGuid(context, frsmrsExisting.ModelId, frsmrsNew.ModelId, newModelNameI);
+                                FolderHelper.TransferModelToNewGuid(rotationContext, frsmrsExisting.ModelId, frsmrsNew.ModelId, newModelNameI);
                             }
                             else
                             {
                                 //Copy the current model into the first rotation slot.
-                                FolderHelper.TransferModelToNewGuid(context, frs.ModelId, frsmrsNew.ModelId, newModelNameI);
+                                FolderHelper.TransferModelToNewGuid(rotationContext, frs.ModelId, frsmrsNew.ModelId, newModelNameI);
                             }
                         }
                     }
@@ -371,7 +371,7 @@ namespace DraroTra.Controllers
                     string expDesc = WebApiHelper.GetValuesFromNvc(nvc, expDescKey).FirstOrDefault();
                     string expFilePath = WebApiHelper.GetValuesFromNvc(nvc, expFilePathKey).FirstOrDefault();
 
-                    if (!string.IsNullOrWhiteSpace(expName) && !string.IsNullOrWhiteSpace(expType) && !string.IsNullOrWhiteSpace(expFilePath) && IsPathInsideFolder(expFilePath, dataDirFull) && File.Exists(expFilePath))
+                    if (!string.IsNullOrWhiteSpace(expName) && !string.IsNullOrWhiteSpace(expType) && !string.IsNullOrWhiteSpace(expFilePath) && IsPathInsideBaseFolder(expFilePath, dataDirFull) && File.Exists(expFilePath))
                     {
                         if( (string.Compare(expType, "Animation", true) == 0) && (Global.FlexLicManager.CanUseAnimation == false) )
                         {
@@ -642,7 +642,7 @@ namespace DraroTra.Controllers
                     }
 
                     string metadataFilePath = (WebApiHelper.GetValuesFromNvc(nvc, "MetadataFile").FirstOrDefault());
-                    if ((outputId != null) && (metadataFilePath != null) && IsPathInsideFolder(metadataFilePath, dataDirFull) && File.Exists(metadataFilePath))
+                    if ((outputId != null) && (metadataFilePath != null) && IsPathInsideBaseFolder(metadataFilePath, dataDirFull) && File.Exists(metadataFilePath))
                     {
                         //THIS PROCESS ONLY RUNS AFTER THE OUTPUT CONVERSION ITEMS HAVE BEEN PROPERLY CREATED
                         //This will add metadata to an existing one.  We need to run it after ALL other processing has been completed
@@ -811,7 +811,7 @@ namespace DraroTra.Controllers
             return returnValue;
         }
 
-        private static bool IsPathInsideFolder(string path, string baseFolder)
+        private static bool IsPathInsideBaseFolder(string path, string baseFolder)
         {
             try
             {

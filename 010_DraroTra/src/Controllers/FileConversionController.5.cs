@@ -16,7 +16,6 @@ using DraroTra.EFContext.Application;
 namespace DraroTra.Controllers;
 
 
-[RoutePrefix("FileConversion")]
 public partial class FileConversionController : ApiController
 {
     [HttpGet]

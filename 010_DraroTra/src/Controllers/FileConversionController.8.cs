@@ -233,7 +233,7 @@ namespace DraroTra.Controllers
                     var logmessage = $"User {User.Identity.GetUserId()} created conversion '{name}'";
                     // The log entry is written only after the conversion and its links are saved,
                     // so only completed creations are logged.
-                    UsageLogHelper.AddUsageLogEntry("SettingsChange", "NewConversion", true, (byte)UsageLogLogLevel.Information, User.Identity.GetUserId(), logmessage);
+                    UsageLogHelper.AddUsageLogEntry("SettingsChange", "NewConversion", true, (byte)LogSeverity.Info, User.Identity.GetUserId(), logmessage);
 
 
                 }
@@ -347,7 +347,7 @@ namespace DraroTra.Controllers
                     var logmessage = $"User {User.Identity.GetUserId()} edited conversion '{name}'";
                     // As with creation, the edit is logged only after all link changes and field
                     // updates have been saved.
-                    UsageLogHelper.AddUsageLogEntry("SettingsChange", "EditConversion", true, (byte)UsageLogLogLevel.Information, User.Identity.GetUserId(), logmessage);
+                    UsageLogHelper.AddUsageLogEntry("SettingsChange", "EditConversion", true, (byte)LogSeverity.Info, User.Identity.GetUserId(), logmessage);
 
                 }
             }

@@ -18,7 +18,6 @@ namespace DraroTra.Controllers
     /// <summary>
     /// Class to create graph data for charts.
     /// </summary>
-    [RoutePrefix("GraphData")]
     public partial class GraphDataController : ApiController
     {
         [System.Web.Http.HttpGet]

@@ -11,7 +11,6 @@ using System.Web.Http;
 using System.Web.Script.Serialization;
 using Microsoft.AspNet.Identity;
 using DraroTra.Logic;
-using static DraroTra.Models.LinkPerformanceMetaData;
 using System.Web.Http.Cors;
 
 namespace DraroTra.Controllers

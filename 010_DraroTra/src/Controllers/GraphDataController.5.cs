@@ -1,5 +1,5 @@
 using CredentialManagement;
-using FlexLm1114NetDll;
+using FlexLm1117;
 using Microsoft.AspNet.Identity;
 using NodaTime;
 using NodaTime.Extensions;
@@ -397,7 +397,7 @@ namespace DraroTra.Controllers
 
             // create the Json encoded String from the DataTable and send the string as the HTTP response from this method call:
             // REF: https://docs.microsoft.com/en-us/archive/msdn-magazine/2012/february/asp-net-getting-started-with-the-aspnet-web-api-and-json
-            string json = JsonHelper.SerializeDataTableAsJsonString(dataSourceTable, false, useWrappingArrayNotation: true, useCamelCasing: true, removeNonUnicodeCodePointDotNetTypes: true);
+            string json = JsonHelper.SerializeDataTableAsJsonString(dataSourceTable, false, true, true, true);
 
             response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
             response.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");

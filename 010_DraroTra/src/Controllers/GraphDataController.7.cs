@@ -222,9 +222,9 @@ namespace DraroTra.Controllers
 
                     // Dates here are not formatted, unlike the aggregated timeline output below.
                     string loginsJson = JsonHelper.SerializeDataTableAsJsonString(loginsTable,
-                        generalizeColumnTypes: false,
-                        lowerCaseInitialOnColumns: true,
-                        formattedDatesAsJson: false);
+                         false,
+                         true,
+                         false);
 
                     var loginsResponseMsg = new HttpResponseMessage(HttpStatusCode.OK);
                     loginsResponseMsg.Content = new StringContent(loginsJson, Encoding.UTF8, "application/json");
@@ -334,9 +334,9 @@ namespace DraroTra.Controllers
 
             // Get chart JSON
             string json = JsonHelper.SerializeDataTableAsJsonString(dataTable,
-                generalizeColumnTypes: false,
-                lowerCaseInitialOnColumns: true,
-                formattedDatesAsJson: true);
+                 false,
+                 true,
+                 true);
 
             // === prepare response
             var responseMsg = new HttpResponseMessage(HttpStatusCode.OK);

@@ -187,7 +187,7 @@ namespace DraroTra.Controllers
             }
 
             // Generate JSON response
-            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, prettify: false, useStringsForLongNumbers: true, useDateObjectsInsteadOfStrings: false, useDateTimeOffsetStringsInsteadOfDateObjects: true);
+            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, false, true, false, true);
 
             // Add status code and content
             response = new HttpResponseMessage(HttpStatusCode.OK);
@@ -276,7 +276,7 @@ namespace DraroTra.Controllers
             }
 
             // Generate JSON response
-            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, prettify: false, useStringsForLongNumbers: true, useDateObjectsInsteadOfStrings: true, useDateTimeOffsetStringsInsteadOfDateObjects: true);
+            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, false, true, true, true);
 
             // Add status code and content
             response = new HttpResponseMessage(HttpStatusCode.OK);
@@ -443,7 +443,7 @@ namespace DraroTra.Controllers
                 return DownloadResponse(request, WebApiHelper.ReduceToRequestedColumns(results, visibleSubmissionColumns), dataType, "UserLicense");
 
             // Generate JSON response
-            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, prettify: false, useStringsForLongNumbers: true, useDateObjectsInsteadOfStrings: true, useDateTimeOffsetStringsInsteadOfDateObjects: true);
+            string jsonString = JsonHelper.SerializeDataTableAsJsonString(results, false, true, true, true);
 
             // Add status code and content
             response = new HttpResponseMessage(HttpStatusCode.OK);

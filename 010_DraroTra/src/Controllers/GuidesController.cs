@@ -74,9 +74,9 @@ namespace DraroTra.Controllers
 			Dictionary<string, object> columnFilters = null;
 
 			WebApiHelper.ParseBootstrapTableQueryValues(request,
-					out startRow, out displayCount,
-					out sortName, out sortOrder,
-					out searchText, out columnFilters);
+					ref startRow, ref displayCount,
+					ref sortName, ref sortOrder,
+					ref searchText, ref columnFilters);
 			
 			if (string.IsNullOrWhiteSpace(sortName))
 				sortName = "ModifiedDate";
@@ -426,18 +426,18 @@ namespace DraroTra.Controllers
 						}
 						else if (overwrite)
 						{
-							userHasWritePermission = FolderHelper.GetFolderUserPermission(permCheckContext, existingFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd;
+							userHasWritePermission = FolderHelper.GetFolderUserPermission(permCheckContext, existingFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite;
 						}
 						else
 						{
-							userHasWritePermission = FolderHelper.GetFolderUserPermission(permCheckContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd;
+							userHasWritePermission = FolderHelper.GetFolderUserPermission(permCheckContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite;
 						}
 					}
 
 					if (!userHasWritePermission)
 					{
 						UsageLogHelper.AddUsageLogEntry("GuideUploadError", "PermissionDenied", true,
-								(int)UsageLog.UsageAccessTypeType.Error, userId,
+								(int)LogSeverity.Error, userId,
 								$"User {User.Identity.GetUserName()} does " +
 								$"not have permission to write to the folder {folderId}");
 
@@ -454,7 +454,7 @@ namespace DraroTra.Controllers
 						string experience1Type = "Guide";
 						string experienceName1 = $"Factory Layout for {"Guide"}";
 						ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-								false, null, out exp1item3);
+								false, null, ref exp1item3);
 
 						layoutGuid = exp1item3;
 					}
@@ -464,7 +464,7 @@ namespace DraroTra.Controllers
 						using (var subContext = new ApplicationDbContext())
 						{
 							TesSettingsHelper.GetValueByName(subContext, "DefaultLayoutForGuidesExperienceId",
-									out defaultLayoutId);
+									ref defaultLayoutId);
 						}
 
 						layoutGuid = defaultLayoutId;
@@ -481,7 +481,7 @@ namespace DraroTra.Controllers
 						{
 							// record found, editing record
 							UsageLogHelper.AddUsageLogEntry("GuideUpload", "Overwrite", true,
-									(int) UsageLog.UsageAccessTypeType.Success, userId,
+									(int) LogSeverity.Info, userId,
 									$"Found existing Guide with given id");
 
 							/////////////////////////////////////
@@ -507,7 +507,7 @@ namespace DraroTra.Controllers
 							if (!hasExistingOwnerRecord && !userHasManagePermission && enforceOwnerCheck)
 							{
 								UsageLogHelper.AddUsageLogEntry("GuideUploadError", "PermissionDenied", true,
-										(int)UsageLog.UsageAccessTypeType.Error, userId,
+										(int)LogSeverity.Error, userId,
 										$"User {User.Identity.GetUserName()} has permission to write to the folder {folderId} but is not the guide's owner");
 
 								Directory.Delete(newDir, true);
@@ -530,7 +530,7 @@ namespace DraroTra.Controllers
 							if (overwrite)
 							{
 								UsageLogHelper.AddUsageLogEntry("GuideUpload", "Overwrite", true,
-										(int) UsageLog.UsageAccessTypeType.Success, userId,
+										(int) LogSeverity.Info, userId,
 										$"Existing Guide not found with given Id, will save as a new Guide");
 								overwrite = false;
 							}
@@ -626,8 +626,8 @@ namespace DraroTra.Controllers
 							var destFolderName = FolderHelper.GetFolderName(subContext, destFolderId);
 					
 							// Verify current permissions on source and dest folder
-							if (FolderHelper.GetFolderUserPermission(subContext, sourceFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd &&
-									FolderHelper.GetFolderUserPermission(subContext, destFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd)
+							if (FolderHelper.GetFolderUserPermission(subContext, sourceFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite &&
+									FolderHelper.GetFolderUserPermission(subContext, destFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
 							{
 								FolderHelper.SetAsFolderContent(subContext, id, new []{destFolderId});
 								FolderHelper.SetModelProjectPropertyBasedOnFolder(subContext, id);
@@ -635,13 +635,13 @@ namespace DraroTra.Controllers
 								string text = $"Guide {id} moved to folder {destFolderName}.";
 						
 								UsageLogHelper.AddUsageLogEntry("GuideEdit", "FolderChange", true, 
-										(int) UsageLog.UsageAccessTypeType.Success, userId, 
+										(int) LogSeverity.Info, userId, 
 										text);
 							}
 							else
 							{
 								UsageLogHelper.AddUsageLogEntry("GuidelEdit", "FolderChangeFail", true, 
-										(int) UsageLog.UsageAccessTypeType.Success, userId, 
+										(int) LogSeverity.Info, userId, 
 										$"Lack of permissons");
 							}
 						}
@@ -651,7 +651,7 @@ namespace DraroTra.Controllers
 						{
 							var id = fileGuid;
 							var destFolderName = FolderHelper.GetFolderName(subContext, folderId);
-							if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd)
+							if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
 							{
 								FolderHelper.SetAsFolderContent(subContext, id, new []{folderId});
 								FolderHelper.SetModelProjectPropertyBasedOnFolder(subContext, id);
@@ -659,13 +659,13 @@ namespace DraroTra.Controllers
 								string text = $"Guide {id} moved to folder {destFolderName}.";
 						
 								UsageLogHelper.AddUsageLogEntry("GuideEdit", "FolderChange", true, 
-										(int) UsageLog.UsageAccessTypeType.Success, userId, 
+										(int) LogSeverity.Info, userId, 
 										text);
 							}
 							else
 							{
 								UsageLogHelper.AddUsageLogEntry("GuidelEdit", "FolderChangeFail", true, 
-										(int) UsageLog.UsageAccessTypeType.Success, userId, 
+										(int) LogSeverity.Info, userId, 
 										$"Lack of permissons");
 							}
 						}
@@ -823,14 +823,14 @@ namespace DraroTra.Controllers
 				}
 				else
 				{
-					userHasWritePermission = FolderHelper.GetFolderUserPermission(subContext, folderId, User.Identity.GetUserId()) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd;
+					userHasWritePermission = FolderHelper.GetFolderUserPermission(subContext, folderId, User.Identity.GetUserId()) >= FolderHelper.FolderPermissionLevel.ReadWrite;
 				}
 			}
 
 			if (!userHasWritePermission)
 			{
 				UsageLogHelper.AddUsageLogEntry("GuideCreateError", "PermissionDenied", true,
-						(int) UsageLog.UsageAccessTypeType.Error, User.Identity.GetUserId(),
+						(int) LogSeverity.Error, User.Identity.GetUserId(),
 						$"user {User.Identity.GetUserName()} does " +
 						$"not have permission to write to the folder {folderId}");
 				
@@ -849,7 +849,7 @@ namespace DraroTra.Controllers
 				string experience1Type = "Guide";
 				string experienceName1 = $"Factory Layout for {"Guide"}";
 				ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-						false, null, out exp1item3);
+						false, null, ref exp1item3);
 
 				layoutGuid = exp1item3;
 			}
@@ -859,7 +859,7 @@ namespace DraroTra.Controllers
 				using (var subContext = new ApplicationDbContext())
 				{
 					TesSettingsHelper.GetValueByName(subContext, "DefaultLayoutForGuidesExperienceId",
-							out defaultLayoutId);
+							ref defaultLayoutId);
 				}
 
 				layoutGuid = defaultLayoutId;
@@ -892,7 +892,7 @@ namespace DraroTra.Controllers
 				RendererRecommendationHelper.UpdateGuideRendererRecommendations(subContext, guideFile.Id, recommendations, true);
 				
 				var destFolderName = FolderHelper.GetFolderName(subContext, folderId);
-				if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd)
+				if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
 				{
 					FolderHelper.SetAsFolderContent(subContext, fileGuid, new []{folderId});
 					FolderHelper.SetModelProjectPropertyBasedOnFolder(subContext, fileGuid);
@@ -900,13 +900,13 @@ namespace DraroTra.Controllers
 					string text = $"Guide {fileGuid} moved to folder {destFolderName}.";
 						
 					UsageLogHelper.AddUsageLogEntry("GuideEdit", "FolderChange", true, 
-							(int) UsageLog.UsageAccessTypeType.Success, userId, 
+							(int) LogSeverity.Info, userId, 
 							text);
 				}
 				else
 				{
 					UsageLogHelper.AddUsageLogEntry("GuidelEdit", "FolderChangeFail", true, 
-							(int) UsageLog.UsageAccessTypeType.Success, userId, 
+							(int) LogSeverity.Info, userId, 
 							$"Lack of permissons");
 				}
 			}
@@ -1052,7 +1052,7 @@ namespace DraroTra.Controllers
 				string experience1Type = "Guide";
 				string experienceName1 = $"Factory Layout for {"Guide"}";
 				ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-						false, null, out exp1item3);
+						false, null, ref exp1item3);
 
 				layoutGuid = exp1item3;
 			}
@@ -1062,7 +1062,7 @@ namespace DraroTra.Controllers
 				using (var subContext = new ApplicationDbContext())
 				{
 					TesSettingsHelper.GetValueByName(subContext, "DefaultLayoutForGuidesExperienceId",
-							out defaultLayoutId);
+							ref defaultLayoutId);
 				}
 
 				layoutGuid = defaultLayoutId;
@@ -1075,7 +1075,7 @@ namespace DraroTra.Controllers
 				
 				// Before adding to the databases, check for permission to write to that folder.
 				// Check against the old folder; also check against the new folder if needed
-				bool userHasFolderPermission = FolderHelper.GetFolderUserPermission(subContext, oldFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd;
+				bool userHasFolderPermission = FolderHelper.GetFolderUserPermission(subContext, oldFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite;
 				if (userHasFolderPermission)
 				{
 					var guideFile = subContext.GuideFiles.Where(a => a.Id == id).FirstOrDefault();
@@ -1106,8 +1106,8 @@ namespace DraroTra.Controllers
 						var sourceFolderName = FolderHelper.GetFolderName(subContext, folderId);
 						
 						// Verify current permissions on source and dest folder
-						if (FolderHelper.GetFolderUserPermission(subContext, oldFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd &&
-								FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWriteAdd)
+						if (FolderHelper.GetFolderUserPermission(subContext, oldFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite &&
+								FolderHelper.GetFolderUserPermission(subContext, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
 						{
 							FolderHelper.SetAsFolderContent(subContext, id, new []{folderId});
 							FolderHelper.SetModelProjectPropertyBasedOnFolder(subContext, id);
@@ -1115,13 +1115,13 @@ namespace DraroTra.Controllers
 							string text = $"Guide {id} moved to folder {sourceFolderName}.";
 						
 							UsageLogHelper.AddUsageLogEntry("GuideEdit", "FolderChange", true, 
-									(int) UsageLog.UsageAccessTypeType.Success, userId, 
+									(int) LogSeverity.Info, userId, 
 									text);
 						}
 						else
 						{
 							UsageLogHelper.AddUsageLogEntry("GuidelEdit", "FolderChangeFail", true, 
-									(int) UsageLog.UsageAccessTypeType.Success, userId, 
+									(int) LogSeverity.Info, userId, 
 									$"Lack of permissons");
 						}
 					}
@@ -1214,7 +1214,7 @@ namespace DraroTra.Controllers
 						{
 							// Check permissions on this guide
 							string folderId = FolderHelper.GetItemFolderId(subContext, guideId);
-							if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) < FolderHelper.FolderPermissionLevel.ReadWriteAdd)
+							if (FolderHelper.GetFolderUserPermission(subContext, folderId, userId) < FolderHelper.FolderPermissionLevel.ReadWrite)
 							{
 								insufficientPermissionsCount++;
 								continue;
@@ -1227,7 +1227,7 @@ namespace DraroTra.Controllers
 #pragma warning disable CA1305 // Specify IFormatProvider
 								string deletedGuideLog = $"Guide Id={guideFile.Id} Name={guideFile.Name}";
 								UsageLogHelper.AddUsageLogEntry("Guide", "Delete", true,
-									(int) UsageLog.UsageAccessTypeType.Success, User.Identity.GetUserId(), deletedGuideLog);
+									(int) LogSeverity.Info, User.Identity.GetUserId(), deletedGuideLog);
 #pragma warning restore CA1305 // Specify IFormatProvider
 							}
 							subContext.GuideFiles.RemoveRange(guideFiles);

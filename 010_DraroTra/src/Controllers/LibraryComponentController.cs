@@ -207,7 +207,7 @@ namespace DraroTra.Controllers
                 }
                 else
                 {
-                    List<string> libComponentNames = PredefinedProperties.GetLibraryComponentsFromModels(dc, uid, hideCommon, includeAllUsers, includeOrphaned);
+                    List<string> libComponentNames = PredefinedProperties.GetLibraryComponentsFromModels(dc, uid, hideCommon, includeAllUsers, includeOrphaned).ToList();
                     foreach (string toolDescription in libComponentNames)
                     {
                         dataTable.Rows.Add()["Name"] = toolDescription;

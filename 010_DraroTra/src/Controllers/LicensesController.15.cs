@@ -9,7 +9,6 @@ using DraroTra.EFContext.Application;
 using DraroTra.EFContext.Licensing;
 using DraroTra.EFModels.Licensing;
 using DraroTra.Logic;
-using static DraroTra.Logic.Licensing.Core.LicensingReportsCore.LicensingReportEntry;
 namespace DraroTra.Controllers
 {
     public partial class LicensesController : ApiController

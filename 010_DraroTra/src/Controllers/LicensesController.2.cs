@@ -11,7 +11,7 @@ using DraroTra.Models;
 using System.Web.UI;
 using System.Collections.Specialized;
 using DraroTra.EFModels.Licensing.UserBased;
-using static DraroTra.Logic.FlexLm1114_9_2_2_Manager;
+using static DraroTra.Logic.FlexLmLicenseManager;
 using System.Collections.Generic;
 
 namespace DraroTra.Controllers
@@ -78,7 +78,7 @@ namespace DraroTra.Controllers
                 var error = "MachineId and Feature are required";
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input:" + error);
-                UsageLogHelper.AddUsageLogEntry("LicenseFeatureFile", "Invalid request", success: false, isClient: 2, customerId: null, username: error);
+                UsageLogHelper.AddUsageLogEntry("LicenseFeatureFile", "Invalid request", false, 2, null, error);
                 return response;
             }
 
@@ -86,7 +86,7 @@ namespace DraroTra.Controllers
             //add it to the system
             UserLicenseFeatureCheckout checkout = null;
             string removeResult = null;
-            if (!Global.FlexLicManager.CheckoutManager.Checkout(userId, inputFeatures, inputMachineId, out checkout, out removeResult))
+            if (!Global.FlexLicManager.CheckoutManager.Checkout(userId, inputFeatures, inputMachineId, ref checkout, ref removeResult))
             {
                 response = new HttpResponseMessage(HttpStatusCode.Accepted);
                 response.Content = new StringContent(removeResult, Encoding.UTF8);
@@ -186,7 +186,7 @@ namespace DraroTra.Controllers
                 var error = string.Join(", ", errors);
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input:" + error);
-                UsageLogHelper.AddUsageLogEntry("LicenseFeatureCheckin", "Invalid request", success: false, isClient: 2, customerId: null, username: error);
+                UsageLogHelper.AddUsageLogEntry("LicenseFeatureCheckin", "Invalid request", false, 2, null, error);
                 return response;
             }
 
@@ -270,7 +270,7 @@ namespace DraroTra.Controllers
                 var error = "MachineId and Feature are required";
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input:" + error);
-                UsageLogHelper.AddUsageLogEntry("LicenseFeatureHeartbeat", "Invalid request", success: false, isClient: 2, customerId: null, username: error);
+                UsageLogHelper.AddUsageLogEntry("LicenseFeatureHeartbeat", "Invalid request", false, 2, null, error);
                 return response;
             }
 
@@ -379,7 +379,7 @@ namespace DraroTra.Controllers
                 var error = string.Join(", ", errors);
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input:" + error);
-                UsageLogHelper.AddUsageLogEntry("LicenseFeatureRetainCheckin", "Invalid request", success: false, isClient: 2, customerId: null, username: error);
+                UsageLogHelper.AddUsageLogEntry("LicenseFeatureRetainCheckin", "Invalid request", false, 2, null, error);
                 return response;
             }
 
@@ -410,10 +410,10 @@ namespace DraroTra.Controllers
             UserLicenseFeatureRetainedCheckout retainCheckout = null;
             if (Global.FlexLicManager.CheckoutManager.IsRetainedCheckout(checkout))
             {
-                retainCheckout = Global.FlexLicManager.CheckoutManager.ExtendRetainCheckoutTime((UserLicenseFeatureRetainedCheckout)checkout, resultRetainDays, out removeResult);
+                retainCheckout = Global.FlexLicManager.CheckoutManager.ExtendRetainCheckoutTime((UserLicenseFeatureRetainedCheckout)checkout, resultRetainDays, ref removeResult);
             } else
             {
-                retainCheckout = Global.FlexLicManager.CheckoutManager.RetainCheckout(checkout, DateTime.Now.AddDays(resultRetainDays), out removeResult);
+                retainCheckout = Global.FlexLicManager.CheckoutManager.RetainCheckout(checkout, DateTime.Now.AddDays(resultRetainDays), ref removeResult);
             }
             if (retainCheckout != null)
             {
@@ -517,7 +517,7 @@ namespace DraroTra.Controllers
                 var error = string.Join(", ", errors);
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input:" + error);
-                UsageLogHelper.AddUsageLogEntry("LicenseFeatureRetainCheckinReturn", "Invalid request", success: false, isClient: 2, customerId: null, username: error);
+                UsageLogHelper.AddUsageLogEntry("LicenseFeatureRetainCheckinReturn", "Invalid request", false, 2, null, error);
                 return response;
             }
 
@@ -554,7 +554,7 @@ namespace DraroTra.Controllers
             //try to return it
             string removeResult = null;
             var retainedCheckout = (UserLicenseFeatureRetainedCheckout)checkout;
-            UserLicenseFeatureCheckout returnedCheckout = Global.FlexLicManager.CheckoutManager.RetainCheckoutReturn(retainedCheckout, inputKey, out removeResult);
+            UserLicenseFeatureCheckout returnedCheckout = Global.FlexLicManager.CheckoutManager.RetainCheckoutReturn(retainedCheckout, inputKey, ref removeResult);
             if (returnedCheckout != null)
             {
                 byte[] licenseBytes = Global.FlexLicManager.CheckoutManager.CreateLicenseBytes(returnedCheckout);

@@ -532,7 +532,7 @@ namespace DraroTra.Controllers
                 }
             }
 
-            string resultString = Logic.JsonHelper.SerializeDataTableAsJsonString(dt, includeTableName: false, includeColumnTypes: true, useCamelCaseNameFormatting: false, lowerCaseFirstLetter: true);
+            string resultString = Logic.JsonHelper.SerializeDataTableAsJsonString(dt, false, true, false, true);
 
             response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
             response.Content = new StringContent(resultString, Encoding.UTF8, "application/json");

@@ -19,8 +19,7 @@ using DraroTra.Logic;
 
 namespace DraroTra.Controllers
 {
-    [RoutePrefix("License")]
-    public class LicensesController : ApiController
+    public partial class LicensesController : ApiController
     {
 
 

@@ -22,7 +22,7 @@ namespace DraroTra.Controllers
     /// no-cache headers so that proxies never replay a licence or failure message.
     /// </summary>
     [RoutePrefix("License")]
-    public class LicensesController : ApiController
+    public partial class LicensesController : ApiController
     {
 
         [HttpGet]
@@ -80,7 +80,7 @@ namespace DraroTra.Controllers
                     httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK);
                     httpResponseMessage.Content = new ByteArrayContent(encryptedBytes);
                     string msg = $"Machine={machineId}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile0", "Sent", false, (int)UsageLogType.FlexLMLic, null, msg);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile0", "Sent", false, (int)LogSeverity.Info, null, msg);
                     // Checkout is recorded against the licence that was sent.
                     LicensingHelper.RecordLicenseCheckout(db, cml.Id);
                 }
@@ -96,19 +96,19 @@ namespace DraroTra.Controllers
                         string reqMType = null;
                         string reqUname = null;
                         regReqId = LicensingHelper.NewRegistrationRequest(db, machineId, reqLType, reqMType, reqUname);
-                        responseString = LicensingHelper.GetLicenseFailureMessage(db, machineId, regReqId, isFree: null, true);
+                        responseString = LicensingHelper.GetLicenseFailureMessage(db, machineId, regReqId, null, true);
                         LicensingHelper.SendNewLicenseRequestEmailNotificationToAdmin(request.GetOwinContext().GetUserManager<ApplicationUserManager>(), request.RequestUri, regReqId, machineId, reqLType, reqMType, reqUname);
                     }
                     else
                     {
-                        responseString = LicensingHelper.GetLicenseFailureMessage(db, machineId, regReqId, isFree: null, false);
+                        responseString = LicensingHelper.GetLicenseFailureMessage(db, machineId, regReqId, null, false);
                     }
                     // No licence gives 202 with a text message rather than an error status, so the
                     // client can tell the two apart by status code.
                     httpResponseMessage = new HttpResponseMessage(HttpStatusCode.Accepted);
                     httpResponseMessage.Content = new StringContent(responseString, Encoding.UTF8);
                     string msg = $"Machine={machineId}, Message={responseString}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile0", "NotSent", false, (int)UsageLogType.FlexLMLic, null, msg);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile0", "NotSent", false, (int)LogSeverity.Info, null, msg);
                 }
             }
 
@@ -187,7 +187,7 @@ namespace DraroTra.Controllers
                 httpResponseMessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 httpResponseMessage.Content = new StringContent("Invalid input");
                 string msgSentLog = $"Machine={machineId}, MachineType={reqMType}, LicenseType={cableLicType}, SuppliedUserName={suppliedAppUser}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid request", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid request", false, (int)LogSeverity.Info, null, msgSentLog);
                 return httpResponseMessage;
             }
 
@@ -249,7 +249,7 @@ namespace DraroTra.Controllers
                                 httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK);
                                 httpResponseMessage.Content = new ByteArrayContent(encryptedBytesF);
                                 string msgSentLog = $"Machine={machineId}, MachineType={reqMType}, LicenseType={cableLicType}(PendingEmailConf), SuppliedUserName={suppliedAppUser}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Sent", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Sent", false, (int)LogSeverity.Info, null, msgSentLog);
 
                                 LicensingHelper.RecordLicenseCheckout(db, cmlPending.Id);
 
@@ -277,7 +277,7 @@ namespace DraroTra.Controllers
                         httpResponseMessage = new HttpResponseMessage(HttpStatusCode.Accepted);
                         httpResponseMessage.Content = new StringContent(responseString, Encoding.UTF8);
                         string msgSentLog = $"Machine={machineId}, MachineType={reqMType}, LicenseType={cableLicType}(PendingEmailConf), SuppliedUserName={suppliedAppUser}, msg={responseString}, statuscodesent={httpResponseMessage.StatusCode.ToString()}";
-                        UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                        UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)LogSeverity.Info, null, msgSentLog);
                     }
                 }
 
@@ -294,7 +294,7 @@ namespace DraroTra.Controllers
                     httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK);
                     httpResponseMessage.Content = new ByteArrayContent(encryptedBytes);
                     string msgSentLog = $"Machine={machineId}, MachineType={reqMType}, LicenseType={cableLicType}, SuppliedUserName={suppliedAppUser}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "Sent", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "Sent", false, (int)LogSeverity.Info, null, msgSentLog);
                     // The checkout is recorded after the response and log entry are built. An
                     // exception here would lose the response, but the log entry would remain.
                     LicensingHelper.RecordLicenseCheckout(db, isFree ? cmlLookedF.Id : cmlLookedPro.Id);
@@ -355,7 +355,7 @@ namespace DraroTra.Controllers
 
                     httpResponseMessage.Content = new StringContent(responseString, Encoding.UTF8);
                     string msgSentLog = $"Machine={machineId}, MachineType={reqMType}, LicenseType={cableLicType}, SuppliedUserName={suppliedAppUser}, msg={responseString}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)LogSeverity.Info, null, msgSentLog);
 
                 }
             }
@@ -421,7 +421,7 @@ namespace DraroTra.Controllers
                 httpResponseMessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 httpResponseMessage.Content = new StringContent("Invalid input:" + msg);
                 string msgSentLog = $"Machine={machineId}, Feature={reqFeature}, SuppliedUserName={suppliedAppUser}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid request", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid request", false, (int)LogSeverity.Info, null, msgSentLog);
                 return httpResponseMessage;
             }
 
@@ -433,7 +433,7 @@ namespace DraroTra.Controllers
                 httpResponseMessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 httpResponseMessage.Content = new StringContent("Invalid feature");
                 string msgSentLog = $"Machine={machineId}, Feature={reqFeature}, SuppliedUserName={suppliedAppUser}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid feature request", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "Invalid feature request", false, (int)LogSeverity.Info, null, msgSentLog);
                 return httpResponseMessage;
             }
 
@@ -466,7 +466,7 @@ namespace DraroTra.Controllers
                     httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK);
                     httpResponseMessage.Content = new ByteArrayContent(encryptedBytes);
                     string msgSentLog = $"Machine={machineId}, Feature={reqFeature}, SuppliedUserName={suppliedAppUser}{autoAllocExtraLog}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "SentFeature", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "SentFeature", false, (int)LogSeverity.Info, null, msgSentLog);
                     LicensingHelper.RecordLicenseCheckout(db, cmlFound.Id);
 
                 }
@@ -497,7 +497,7 @@ namespace DraroTra.Controllers
                     
                     httpResponseMessage.Content = new StringContent(responseString, Encoding.UTF8);
                     string msgSentLog = $"Machine={machineId}, Feature={reqFeature}, SuppliedUserName={suppliedAppUser}, msg={responseString}, statuscode={httpResponseMessage.StatusCode.ToString()}";
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)UsageLogType.FlexLMLic, null, msgSentLog);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "NotSent", false, (int)LogSeverity.Info, null, msgSentLog);
 
                 }
             }

@@ -312,7 +312,7 @@ namespace DraroTra.Controllers
                         var templateId = Guid.NewGuid().ToString();
 
                         //Create a new template instance for the checklist
-                        var instance = new TemplateInstance()
+                        var instance = new EFModels.MultiUserSession.TemplateInstance()
                         {
                             Id = templateId,
 

@@ -79,7 +79,7 @@ namespace DraroTra.Controllers
       else
       {
         // Return in XML format
-        response = WebApiHelper.DataTableToXmlResponse(dtResult, "SessionEvent", nullify: true);
+        response = WebApiHelper.DataTableToXmlResponse(dtResult, "SessionEvent", true);
       }
 
       return response;
@@ -336,7 +336,7 @@ namespace DraroTra.Controllers
       else
       {
         // Return in XML format
-        response = WebApiHelper.DataTableToXmlResponse(recommendationsTable, "RendererRecommendation", nullify: true);
+        response = WebApiHelper.DataTableToXmlResponse(recommendationsTable, "RendererRecommendation", true);
       }
 
       return response;
@@ -386,7 +386,7 @@ namespace DraroTra.Controllers
       else
       {
         // Return in XML format
-        response = WebApiHelper.DataTableToXmlResponse(recommendationsTable, "RendererRecommendation", nullify: true);
+        response = WebApiHelper.DataTableToXmlResponse(recommendationsTable, "RendererRecommendation", true);
       }
 
       return response;

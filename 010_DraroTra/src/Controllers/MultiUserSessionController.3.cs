@@ -70,10 +70,10 @@ namespace DraroTra.Controllers
                     {
                         UsageLogHelper.AddUsageLogEntry("Sessions"
                             , "GetPortFailed",
-                            logout: false,
-                            level: 2,
-                            userid: null,
-                            entry: "FlexLm license feature is required to start sessions");
+                             false,
+                             2,
+                             null,
+                             "FlexLm license feature is required to start sessions");
 
                         response = new HttpResponseMessage(HttpStatusCode.Forbidden);
                         return response;
@@ -84,10 +84,10 @@ namespace DraroTra.Controllers
                     {
                         UsageLogHelper.AddUsageLogEntry("Sessions"
                             , "GetPortFailed",
-                            logout: false,
-                            level: 2,
-                            userid: null,
-                            entry: "FlexLm license feature is required for multiple users to join a session");
+                             false,
+                             2,
+                             null,
+                             "FlexLm license feature is required for multiple users to join a session");
 
                         response = new HttpResponseMessage(HttpStatusCode.Forbidden);
                         return response;
@@ -95,7 +95,7 @@ namespace DraroTra.Controllers
 
                     string entry = string.Format("Sent Port number {0} to User {1} so they can join {2}", mus.Port, userId, mus.Name);
                     UsageLogHelper.AddUsageLogEntry("Sessions", "GetPort",
-                        logout: false, level: 2, userid: null, entry: entry);
+                         false, 2, null, entry);
 
                     response = new HttpResponseMessage(HttpStatusCode.OK);
                     response.Content = new StringContent(mus.Port.ToString(), System.Text.Encoding.UTF8);
@@ -104,10 +104,10 @@ namespace DraroTra.Controllers
                 {
                     UsageLogHelper.AddUsageLogEntry("Sessions"
                         , "GetPortFailed",
-                        logout: false,
-                        level: 2,                        
-                        userid: null,
-                        entry: "Only invited users can join a session");
+                         false,
+                         2,                        
+                         null,
+                         "Only invited users can join a session");
 
                     response = new HttpResponseMessage(HttpStatusCode.Forbidden);
                     response.Content = new StringContent("Only invited users can join a session", System.Text.Encoding.UTF8);
@@ -117,7 +117,7 @@ namespace DraroTra.Controllers
             {
                 string entry = string.Format("SessionName={0}", sessionName);
                 UsageLogHelper.AddUsageLogEntry("Sessions", "GetPortFailed",
-                    logout: false, level: 2, userid: null, entry: entry);
+                     false, 2, null, entry);
 
 
 
@@ -212,7 +212,7 @@ namespace DraroTra.Controllers
             {
                 string entry = "SessionName or Id not supplied";
                 UsageLogHelper.AddUsageLogEntry("Sessions", "SaveFailed",
-                    logout: true, level: 2, userid: userId, entry: entry);
+                     true, 2, userId, entry);
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent(entry);
                 return response;
@@ -236,7 +236,7 @@ namespace DraroTra.Controllers
                     {
                         string entry = "User is not an invitee";
                         UsageLogHelper.AddUsageLogEntry("Sessions", "SaveFailed",
-                            logout: true, level: 2, userid: userId, entry: entry);
+                             true, 2, userId, entry);
                         response = new HttpResponseMessage(HttpStatusCode.Forbidden);
                         response.Content = new StringContent(entry);
                         return response;
@@ -264,7 +264,7 @@ namespace DraroTra.Controllers
 
             string entry2 = string.Format("Session '{0}' saved. ModelId '{1}', ExperienceName '{2}', ExperienceData '{3}'", sessionName, modelId, experienceName, experienceData);
             UsageLogHelper.AddUsageLogEntry("Sessions", "Save",
-                logout: true, level: 2, userid: userId, entry: entry2);
+                 true, 2, userId, entry2);
             response = new HttpResponseMessage(HttpStatusCode.OK);
 
 
@@ -307,7 +307,7 @@ namespace DraroTra.Controllers
                     var count = saves.Count();
                     db.MultiUserSessionSaves.RemoveRange(saves);
                     UsageLogHelper.AddUsageLogEntry("Sessions", "DeleteSave",
-       logout: true, level: 2, userid: userId, entry: string.Format("Deleted {0} saves for {1}", count, sessionName));
+        true, 2, userId, string.Format("Deleted {0} saves for {1}", count, sessionName));
                     db.SaveChanges();
                 }
             }
@@ -358,7 +358,7 @@ namespace DraroTra.Controllers
             {
                 string entry1 = "User must be an invitee of session to create invitees";
                 UsageLogHelper.AddUsageLogEntry("Sessions", "InvitationCheck",
-                    logout: true, level: 2, userid: userId, entry: entry1);
+                     true, 2, userId, entry1);
                 response = WebApiHelper.RedirectUnlessInAnyListedRole(User, new string[] { "Admin", "SubAdmin" });
                 if (response != null) return response;
             }
@@ -391,7 +391,7 @@ namespace DraroTra.Controllers
                     saved = true;
                     string entry = string.Format("{0} invited {1} to session {2}", invitor, inviteeName, sessionName);
                     UsageLogHelper.AddUsageLogEntry("MultiUserSessionInvitations", "Create",
-                        logout: true, level: 2, userid: User.Identity.GetUserId(), entry: entry);
+                         true, 2, User.Identity.GetUserId(), entry);
                 }
 
                 foreach (var inviteeEmail in inviteeEmails)
@@ -418,14 +418,14 @@ namespace DraroTra.Controllers
                     saved = true;
                     string entry = string.Format("{0} invited {1} to session {2}", invitor, inviteeName, sessionName);
                     UsageLogHelper.AddUsageLogEntry("MultiUserSessionInvitations", "Create",
-                        logout: true, level: 2, userid: User.Identity.GetUserId(), entry: entry);
+                         true, 2, User.Identity.GetUserId(), entry);
                 }
             }
 
             if (saved)
             {
                 UsageLogHelper.AddUsageLogEntry("MultiUserSessionInvitations", "Create",
-                    logout: true, level: 2, userid: User.Identity.GetUserId(), entry: null); ;
+                     true, 2, User.Identity.GetUserId(), null); ;
                 response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
                 response.Content = new StringContent("MultiUserSessionInvitations create successful", System.Text.Encoding.UTF8);
             }
@@ -505,7 +505,7 @@ namespace DraroTra.Controllers
             if (removed)
             {
                 UsageLogHelper.AddUsageLogEntry("MultiUserSessionInvitations", "Delete",
-                    logout: true, level: 2, userid: User.Identity.GetUserId(), entry: null); ;
+                     true, 2, User.Identity.GetUserId(), null); ;
                 response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
                 response.Content = new StringContent("MultiUserSessionInvitations delete successful", System.Text.Encoding.UTF8);
             }

@@ -22,8 +22,7 @@ using DraroTra.EFModels.FileConversion;
 
 namespace DraroTra.Controllers
 {
-    [RoutePrefix("MultiUserSessions")]
-    public class MultiUserSessionController : ApiController
+    public partial class MultiUserSessionController : ApiController
     {
         #region CRUD webapi for MultiUserSession DefaultSettings objects
 

@@ -28,8 +28,7 @@ namespace DraroTra.Controllers
     /// <summary>
     /// Multiuser session end points
     /// </summary>
-    [RoutePrefix("MultiUserSessions")]
-    public class MultiUserSessionController : ApiController
+    public partial class MultiUserSessionController : ApiController
     {
         [HttpGet]
         [Route("CommentList/Session/{sessionName}/newpdf")]

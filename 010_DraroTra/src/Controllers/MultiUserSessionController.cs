@@ -94,7 +94,7 @@ namespace DraroTra.Controllers
                     return response;
                 }
 
-                response = WebApiHelper.DataTableToJsonResponse(dt, includeDerivedFields:false);
+                response = WebApiHelper.DataTableToJsonResponse(dt, false);
                 string userLogText = string.Format("{0} asked for running sessions, returned {1}", User.Identity.GetUserName(), dt.Rows.Count);
                 UsageLogHelper.AddUsageLogEntry("Session", "GetRunning", true, 1, User.Identity.GetUserId(), userLogText);
             }
@@ -412,11 +412,11 @@ namespace DraroTra.Controllers
             UsageLogHelper.AddUsageLogEntry("Session", "GetInvited", true, 1, User.Identity.GetUserId(), userLogText);
             if (mediaTypeDesired.Contains("application/json"))
             {
-                response = WebApiHelper.DataTableToJsonResponse(dt, isFlatFormat: false, columnsToRemove: 0, includeDerivedFields: true);
+                response = WebApiHelper.DataTableToJsonResponse(dt, false, 0, true);
             }
             else
             {
-                response = WebApiHelper.DataTableToXmlResponse(dt, "Session", includeDerivedFields: true);
+                response = WebApiHelper.DataTableToXmlResponse(dt, "Session", true);
             }
             return response;
         }

@@ -63,11 +63,11 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string sortProperty2 = null;
             Dictionary<string, object> postBodyQueryValues = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request: request,
-                start: out startIndex, count: out pageSize,
-                sortProperty: out sortProperty, sortOrder: out sortOrder,
-                sortProperty2: out sortProperty2,
-                postBodyQueryValues: out postBodyQueryValues);
+            WebApiHelper.ParseBootstrapTableQueryValues( request,
+                 ref startIndex, ref pageSize,
+                 ref sortProperty, ref sortOrder,
+                 ref sortProperty2,
+                 ref postBodyQueryValues);
             if (string.IsNullOrWhiteSpace(sortProperty))
             {
                 sortProperty = "ModifiedDate";
@@ -111,32 +111,32 @@ namespace DraroTra.Controllers
             DataTable dt = null;
             if (isAdmin) {
                 dt = vrd.GetNonProcFileListDataTableAdmin(
-                    userId: userId,
-                    start: startIndex,
-                    count: pageSize,
-                    sortProperty: sortProperty,
-                    sortOrder: sortOrder,
-                    sortProperty2: sortProperty2,
-                    postBodyQueryValues: postBodyQueryValues,
-                    requestedDataTypes: requestedDataTypes,
-                    projectId: projectId,
-                    hideCommon: hideCommon,
-                    assocModels: assocModels,
-                    fullCount: out totalCount);
+                     userId,
+                     startIndex,
+                     pageSize,
+                     sortProperty,
+                     sortOrder,
+                     sortProperty2,
+                     postBodyQueryValues,
+                     requestedDataTypes,
+                     projectId,
+                     hideCommon,
+                     assocModels,
+                     ref totalCount);
             } else { 
                 dt = vrd.GetNonProcFileListDataTable(
-                    userId: userId,
-                    start: startIndex,
-                    count: pageSize,
-                    sortProperty: sortProperty,
-                    sortOrder: sortOrder,
-                    sortProperty2: sortProperty2,
-                    postBodyQueryValues: postBodyQueryValues,
-                    requestedDataTypes: requestedDataTypes,
-                    projectId: projectId,
-                    hideCommon: hideCommon,
-                    assocModels: assocModels,
-                    fullCount: out totalCount);
+                     userId,
+                     startIndex,
+                     pageSize,
+                     sortProperty,
+                     sortOrder,
+                     sortProperty2,
+                     postBodyQueryValues,
+                     requestedDataTypes,
+                     projectId,
+                     hideCommon,
+                     assocModels,
+                     ref totalCount);
             }
 
             // Check if the special CRC (special format, not literal CRC32 requested
@@ -156,17 +156,17 @@ namespace DraroTra.Controllers
                 // Return as JSON object in format:
                 // {"total":<nnn>,"rows":[{<row1>},{<row1>},..{<row1>}]}
                 bool isPartialList = ((startIndex != -1) && (pageSize != -1));
-                return WebApiHelper.DataTableToJsonResponse(dt: dt,
-                    partialList: isPartialList, totalCount: totalCount);
+                return WebApiHelper.DataTableToJsonResponse( dt,
+                     isPartialList, totalCount);
 
             }
             else
             {
                 // Return simple array with the requested portion.
                 bool useAltType = ((startIndex != -1) && (pageSize != -1));
-                return WebApiHelper.DataTableToXmlResponse(dt: dt,
-                    elementName: "NonProcFile", useAltSchemaType: true, useAltType: useAltType,
-                    totalCount: totalCount);
+                return WebApiHelper.DataTableToXmlResponse( dt,
+                     "NonProcFile", true, useAltType,
+                     totalCount);
             }
 
         }
@@ -293,10 +293,10 @@ namespace DraroTra.Controllers
             if (result.IsSuccessStatusCode)
             {
                 UsageLogHelper.RecordModelAccessEvent(
-                    usageLogId: userId,
-                    modelId: id,
-                    modelFilename: fi.Name,
-                    message: null);
+                     userId,
+                     id,
+                     fi.Name,
+                     null);
             }
 
             return result;
@@ -352,12 +352,12 @@ namespace DraroTra.Controllers
             {
                 string msg = string.Format("User does not have permission to upload files.");
                 UsageLogHelper.AddUsageLogEntry(
-                    scope: "FileUpload",
-                    context: "Denied",
-                    isError: true,
-                    depth: 1,
-                    userID: User.Identity.GetUserId(),
-                    text: msg);
+                     "FileUpload",
+                     "Denied",
+                     true,
+                     1,
+                     User.Identity.GetUserId(),
+                     msg);
                 DataTable dt1 = new DataTable("files");
                 dt1.Columns.Add("name", typeof(string));
                 dt1.Columns.Add("size", typeof(int));
@@ -488,12 +488,12 @@ namespace DraroTra.Controllers
 
                             // Report success
                             UsageLogHelper.AddUsageLogEntry(
-                                scope: "FileUpload",
-                                context: "FileSaved",
-                                isError: true,
-                                depth: 2,
-                                userID: User.Identity.GetUserId(),
-                                text: string.Format("File {0} uploaded by {1} was saved with Id={2}.",
+                                 "FileUpload",
+                                 "FileSaved",
+                                 true,
+                                 2,
+                                 User.Identity.GetUserId(),
+                                 string.Format("File {0} uploaded by {1} was saved with Id={2}.",
                                     System.IO.Path.GetFileName(destPath),
                                     User.Identity.GetUserName(), fileGuid));
 
@@ -508,12 +508,12 @@ namespace DraroTra.Controllers
                                 {
                                     // Report failure
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "FileUploadError",
-                                        context: "InvalidUser",
-                                        isError: true,
-                                        depth: 2,
-                                        userID: User.Identity.GetUserId(),
-                                        text: string.Format("File {0} (Id={1}) was saved but couldn't find user with the supplied id {2}. Job was not started in TPM",
+                                         "FileUploadError",
+                                         "InvalidUser",
+                                         true,
+                                         2,
+                                         User.Identity.GetUserId(),
+                                         string.Format("File {0} (Id={1}) was saved but couldn't find user with the supplied id {2}. Job was not started in TPM",
                                         System.IO.Path.GetFileName(destPath), fileGuid, User.Identity.GetUserName()));
 
                                     // Attempt to clean up.
@@ -547,19 +547,19 @@ namespace DraroTra.Controllers
                                     {
                                         projectWriteAccess = FolderHelper.GetFolderUserPermission(ctx,
                                             uploadToProject, User.Identity.GetUserId(), false)
-                                            >= FolderHelper.FolderPermissionLevel.Write;
+                                            >= FolderHelper.FolderPermissionLevel.ReadWrite;
                                     }
                                 }
                                 if (!projectWriteAccess)
                                 {
                                     // Report failure
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "FileUploadError",
-                                        context: "ProjectPermissionDenied",
-                                        isError: true,
-                                        depth: 2,
-                                        userID: User.Identity.GetUserId(),
-                                        text: string.Format("File {0} (Id={1}) was saved but the user {2} does not have permission to write to the project {3}. Job was not started in TPM",
+                                         "FileUploadError",
+                                         "ProjectPermissionDenied",
+                                         true,
+                                         2,
+                                         User.Identity.GetUserId(),
+                                         string.Format("File {0} (Id={1}) was saved but the user {2} does not have permission to write to the project {3}. Job was not started in TPM",
                                         System.IO.Path.GetFileName(destPath), fileGuid, User.Identity.GetUserName(), uploadToProject));
 
                                     // Attempt to clean up.
@@ -579,12 +579,12 @@ namespace DraroTra.Controllers
                             else if ((uploadFolder != "Self") && (uploadFolder != "Common"))
                             {
                                 UsageLogHelper.AddUsageLogEntry(
-                                    scope: "Upload",
-                                    context: "InvalidArg",
-                                    isError: true,
-                                    depth: 1,
-                                    userID: User.Identity.GetUserId(),
-                                    text: string.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.",
+                                     "Upload",
+                                     "InvalidArg",
+                                     true,
+                                     1,
+                                     User.Identity.GetUserId(),
+                                     string.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.",
                                         uploadFolder));
                                 uploadFolder = "Self";
                             }
@@ -636,7 +636,7 @@ namespace DraroTra.Controllers
                                         if (arScaleLengthStr != null)
                                         {
                                             string arScaleLengthStrNorm = null;
-                                            bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", out arScaleLengthStrNorm);
+                                            bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", ref arScaleLengthStrNorm);
                                             if (arScaleLengthStrNormOk)
                                             {
                                                 npProps.Add("ARScaleLength", arScaleLengthStrNorm);
@@ -717,9 +717,9 @@ namespace DraroTra.Controllers
 
                                     
                                     // Record success
-                                    UsageLogHelper.AddUsageLogEntry(scope: "NonProcFiles", context: "Upload", isError: true,
-                                        depth: 2, userID: userId,
-                                        text: string.Format("Associated NonProc File {0} with {1} models.", nonProcFileGuid, modelIds.Count));
+                                    UsageLogHelper.AddUsageLogEntry( "NonProcFiles", "Upload", true,
+                                         2, userId,
+                                         string.Format("Associated NonProc File {0} with {1} models.", nonProcFileGuid, modelIds.Count));
 
                                 }
 
@@ -732,24 +732,24 @@ namespace DraroTra.Controllers
                                 string additionalLogMessage = null;
                                 
                                 if (UserUploadHelper.AddFileAsContentToAppropriateFolder(
-                                    loginUserId:userId, 
-                                    uploadToUserId:uploadToUser,
-                                    fileId: nonProcFileGuid,
-                                    uploadType:uploadFolder,
-                                    subFolderId:subFolderId,
-                                    setFolderId:out setFolder,
-                                    nextLogMessage:out additionalLogMessage))
+                                    userId, 
+                                    uploadToUser,
+                                     nonProcFileGuid,
+                                    uploadFolder,
+                                    subFolderId,
+                                    ref setFolder,
+                                    ref additionalLogMessage))
                                 {
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "NonProcFileUpload", context: "SetFolder", isError: false,
-                                        depth: 2, userID: null,
-                                        text: string.Format("NonProc will be added to folder '{0}' ({1}).", setFolder, additionalLogMessage));
+                                         "NonProcFileUpload", "SetFolder", false,
+                                         2, null,
+                                         string.Format("NonProc will be added to folder '{0}' ({1}).", setFolder, additionalLogMessage));
                                 }
                                 else {
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "NonProcFileUpload", context: "SetFolderFail", isError: false,
-                                        depth: 2, userID: null,
-                                        text: string.Format("Failed to add NonProc to folder. targetId={0} type={1} subfolder={2}.",
+                                         "NonProcFileUpload", "SetFolderFail", false,
+                                         2, null,
+                                         string.Format("Failed to add NonProc to folder. targetId={0} type={1} subfolder={2}.",
                                             uploadToProject ?? uploadToUser, uploadFolder, subFolderId));
                                 }
 
@@ -861,11 +861,11 @@ namespace DraroTra.Controllers
                                 if (streamProvider.FileData.Count <= 0)
                                 {
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "FileUploadError",
-                                        context: "File not found in request",
-                                        isError: true,
-                                        depth: 2,
-                                        userID: User.Identity.GetUserId());
+                                         "FileUploadError",
+                                         "File not found in request",
+                                         true,
+                                         2,
+                                         User.Identity.GetUserId());
 
                                     resp = new HttpResponseMessage(HttpStatusCode.BadRequest);
                                     resp.Content = new StringContent("No files received", System.Text.Encoding.UTF8);
@@ -896,11 +896,11 @@ namespace DraroTra.Controllers
                                 if (streamProvider.FileData.Count > 1)
                                 {
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "FileUpload",
-                                        context: "FileChunkSaved",
-                                        isError: true,
-                                        depth: 2,
-                                        userID: User.Identity.GetUserId(), text:
+                                         "FileUpload",
+                                         "FileChunkSaved",
+                                         true,
+                                         2,
+                                         User.Identity.GetUserId(), 
                                         string.Format("Multiple files found in same upload request for {0}", file_name));
                                 }
 
@@ -915,12 +915,12 @@ namespace DraroTra.Controllers
                                     // Record the NonProc chunked file saved event.
                                     string partialFileDestPath = file_data.LocalFileName;
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "FileUpload",
-                                        context: "FileChunkSaved",
-                                        isError: true,
-                                        depth: 2,
-                                        userID: User.Identity.GetUserId(),
-                                        text: string.Format("Chunk of file {0} (bytes {1} to {2} of {3}) uploaded by {4}.",
+                                         "FileUpload",
+                                         "FileChunkSaved",
+                                         true,
+                                         2,
+                                         User.Identity.GetUserId(),
+                                         string.Format("Chunk of file {0} (bytes {1} to {2} of {3}) uploaded by {4}.",
                                             partial_file_name, partial_file_start, partial_file_end, partial_file_length, User.Identity.GetUserName()));
 
                                     // Verify the upload type folder is valid and user has suitable 
@@ -934,12 +934,12 @@ namespace DraroTra.Controllers
                                         {
                                             // Report failure
                                             UsageLogHelper.AddUsageLogEntry(
-                                                scope: "FileUploadError",
-                                                context: "InvalidUser",
-                                                isError: true,
-                                                depth: 2,
-                                                userID: User.Identity.GetUserId(),
-                                                text: string.Format("File chunk of {0} was saved but couldn't find user with the supplied id {1}. Job was not started in TPM",
+                                                 "FileUploadError",
+                                                 "InvalidUser",
+                                                 true,
+                                                 2,
+                                                 User.Identity.GetUserId(),
+                                                 string.Format("File chunk of {0} was saved but couldn't find user with the supplied id {1}. Job was not started in TPM",
                                                 partial_file_name, User.Identity.GetUserName()));
 
                                             // Attempt to clean up.
@@ -979,19 +979,19 @@ namespace DraroTra.Controllers
                                             {
                                                 projectWriteAccess = FolderHelper.GetFolderUserPermission(ctx,
                                                     uploadToProject, User.Identity.GetUserId(), false)
-                                                    >= FolderHelper.FolderPermissionLevel.Write;
+                                                    >= FolderHelper.FolderPermissionLevel.ReadWrite;
                                             }
                                         }
                                         if (!projectWriteAccess)
                                         {
                                             // Report failure
                                             UsageLogHelper.AddUsageLogEntry(
-                                                scope: "FileUploadError",
-                                                context: "ProjectPermissionDenied",
-                                                isError: true,
-                                                depth: 2,
-                                                userID: User.Identity.GetUserId(),
-                                                text: string.Format("File {0} (Id={1}) was saved but the user {2} does not have permission to write to the project. Job was not started in TPM",
+                                                 "FileUploadError",
+                                                 "ProjectPermissionDenied",
+                                                 true,
+                                                 2,
+                                                 User.Identity.GetUserId(),
+                                                 string.Format("File {0} (Id={1}) was saved but the user {2} does not have permission to write to the project. Job was not started in TPM",
                                                 Path.GetFileName(partialFileDestPath),
                                                 Path.GetFileNameWithoutExtension(partialFileDestPath), User.Identity.GetUserName()));
 
@@ -1013,12 +1013,12 @@ namespace DraroTra.Controllers
                                     else if ((uploadFolder != "Self") && (uploadFolder != "Common"))
                                     {
                                         UsageLogHelper.AddUsageLogEntry(
-                                            scope: "Upload",
-                                            context: "InvalidArg",
-                                            isError: true,
-                                            depth: 1,
-                                            userID: User.Identity.GetUserId(),
-                                            text: string.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.", uploadFolder));
+                                             "Upload",
+                                             "InvalidArg",
+                                             true,
+                                             1,
+                                             User.Identity.GetUserId(),
+                                             string.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.", uploadFolder));
                                         uploadFolder = "Self";
                                     }
 
@@ -1055,7 +1055,7 @@ namespace DraroTra.Controllers
 
                                         // See if we've received all the chunks
                                         List<UploadedFileChunk> uploadedChunks = new List<UploadedFileChunk>();
-                                        if (!FileConversionHelper.HaveReceivedAllChunksOfUploadedFile(ctx, chunk, partialUplaodsDir, out uploadedChunks))
+                                        if (!FileConversionHelper.HaveReceivedAllChunksOfUploadedFile(ctx, chunk, partialUplaodsDir, ref uploadedChunks))
                                         {
                                             // Report that we've got a chunk
                                             DataRow dr1 = dt.NewRow();
@@ -1068,11 +1068,11 @@ namespace DraroTra.Controllers
 
 
                                         UsageLogHelper.AddUsageLogEntry(
-                                            scope: "FileUpload",
-                                            context: "AllChunksReceived",
-                                            isError: false,
-                                            depth: 2,
-                                            userID: null, text:
+                                             "FileUpload",
+                                             "AllChunksReceived",
+                                             false,
+                                             2,
+                                             null, 
                                             string.Format("All chunks of {0} have been received will reassemble.", file_name));
 
                                         string fileGuid;
@@ -1159,7 +1159,7 @@ namespace DraroTra.Controllers
                                                     if (arScaleLengthStr != null)
                                                     {
                                                         string arScaleLengthStrNorm = null;
-                                                        bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", out arScaleLengthStrNorm);
+                                                        bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", ref arScaleLengthStrNorm);
                                                         if (arScaleLengthStrNormOk)
                                                         {
                                                             npProps.Add("ARScaleLength", arScaleLengthStrNorm);
@@ -1237,9 +1237,9 @@ namespace DraroTra.Controllers
                                                 ctx.SaveChanges();
 
                                                 // Record success
-                                                UsageLogHelper.AddUsageLogEntry(scope: "NonProcFiles", context: "Upload", isError: true,
-                                                    depth: 2, userID: userId,
-                                                    text: string.Format("Associated NonProc File {0} with {1} models.", nonProcFileGuid, modelIds.Count));
+                                                UsageLogHelper.AddUsageLogEntry( "NonProcFiles", "Upload", true,
+                                                     2, userId,
+                                                     string.Format("Associated NonProc File {0} with {1} models.", nonProcFileGuid, modelIds.Count));
                                             
                                         }
 
@@ -1251,20 +1251,20 @@ namespace DraroTra.Controllers
                                         string setFolder = null;
                                         string additionalLogMessage = null;
                                         if (UserUploadHelper.AddFileAsContentToAppropriateFolder(
-                                            loginUserId: userId, uploadToUserId: uploadToUser, fileId: nonProcFileGuid, uploadType: uploadFolder,
-                                            subFolderId: subFolderId, setFolderId: out setFolder, nextLogMessage: out additionalLogMessage))
+                                             userId, uploadToUser, nonProcFileGuid, uploadFolder,
+                                             subFolderId, ref setFolder, ref additionalLogMessage))
                                         {
                                             UsageLogHelper.AddUsageLogEntry(
-                                                scope: "NonProcFileUpload", context: "SetFolder", isError: false,
-                                                depth: 2, userID: null,
-                                                text: string.Format("NonProc will be added to folder '{0}' ({1}).", setFolder, additionalLogMessage));
+                                                 "NonProcFileUpload", "SetFolder", false,
+                                                 2, null,
+                                                 string.Format("NonProc will be added to folder '{0}' ({1}).", setFolder, additionalLogMessage));
                                         }
                                         else
                                         {
                                             UsageLogHelper.AddUsageLogEntry(
-                                                scope: "NonProcFileUpload", context: "SetFolderFail", isError: false,
-                                                depth: 2, userID: null,
-                                                text: string.Format("Failed to add NonProc to folder. targetId={0} type={1} subfolder={2}.",
+                                                 "NonProcFileUpload", "SetFolderFail", false,
+                                                 2, null,
+                                                 string.Format("Failed to add NonProc to folder. targetId={0} type={1} subfolder={2}.",
                                                     uploadToProject ?? uploadToUser, uploadFolder, subFolderId));
                                         }
 
@@ -1296,12 +1296,12 @@ namespace DraroTra.Controllers
                             // If it fails it returns "Faulted, Canceled --> false, true"
                             ExceptionUtility.LogExceptionToFile(t.Exception, "upload fault/cancel");
                             UsageLogHelper.AddUsageLogEntry(
-                                scope: "FileUpload",
-                                context: "FileChunkSaveFailed",
-                                isError: true,
-                                depth: 2,
-                                userID: User.Identity.GetUserId(),
-                                text: string.Format("Chunk of file uploaded by {0} failed to upload.", User.Identity.GetUserName()));
+                                 "FileUpload",
+                                 "FileChunkSaveFailed",
+                                 true,
+                                 2,
+                                 User.Identity.GetUserId(),
+                                 string.Format("Chunk of file uploaded by {0} failed to upload.", User.Identity.GetUserName()));
                             var dr = dt.NewRow();
                             dr["error"] = "Upload failed."; // json message -- we should display this on the page poperly
                             dt.Rows.Add(dr);
@@ -1319,12 +1319,12 @@ namespace DraroTra.Controllers
                 string winUser = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
                 string msg = ExceptionUtility.WriteExceptionToString(uaex);
                 UsageLogHelper.AddUsageLogEntry(
-                    scope: "FileUploadError",
-                    context: "Error",
-                    isError: true,
-                    depth: 2,
-                    userID: User.Identity.GetUserId(),
-                    text: string.Format("UnauthorizedAccessException. WinUser={0}, {1}", winUser, msg));
+                     "FileUploadError",
+                     "Error",
+                     true,
+                     2,
+                     User.Identity.GetUserId(),
+                     string.Format("UnauthorizedAccessException. WinUser={0}, {1}", winUser, msg));
                 DataTable dt1 = new DataTable("files");
                 dt1.Columns.Add("name", typeof(string));
                 dt1.Columns.Add("size", typeof(int));
@@ -1343,12 +1343,12 @@ namespace DraroTra.Controllers
             {
                 string msg = ExceptionUtility.WriteExceptionToString(ex);
                 UsageLogHelper.AddUsageLogEntry(
-                    scope: "FileUploadError",
-                    context: "Error",
-                    isError: true,
-                    depth: 2,
-                    userID: User.Identity.GetUserId(),
-                    text: "Exception raised during upload handling. " + msg);
+                     "FileUploadError",
+                     "Error",
+                     true,
+                     2,
+                     User.Identity.GetUserId(),
+                     "Exception raised during upload handling. " + msg);
                 DataTable dt1 = new DataTable("files");
                 dt1.Columns.Add("name", typeof(string));
                 dt1.Columns.Add("size", typeof(int));
@@ -1498,30 +1498,30 @@ namespace DraroTra.Controllers
                         string folderId = FolderHelper.GetItemFolderId(ctx, id);
                         if ((FolderHelper.GetFolderUserPermission(ctx,
                             folderId, userId, false)
-                            >= FolderHelper.FolderPermissionLevel.Write) &&
+                            >= FolderHelper.FolderPermissionLevel.ReadWrite) &&
                             (FolderHelper.GetFolderUserPermission(ctx,
                             newFolderIdUse, userId, false)
-                            >= FolderHelper.FolderPermissionLevel.Write))
+                            >= FolderHelper.FolderPermissionLevel.ReadWrite))
                         {
                             FolderHelper.SetAsFolderContent(ctx, id, new string[] { newFolderIdUse });
                             string logMsg = string.Format(
                                 "NonProcFile {0} moved to folder {1}.", id, folderName);
                             UsageLogHelper.AddUsageLogEntry(
-                                scope: "NonProcFileEdit",
-                                context: "FolderChange",
-                                isError: true,
-                                depth: 1,
-                                userID: userId,
-                                text: logMsg);
+                                 "NonProcFileEdit",
+                                 "FolderChange",
+                                 true,
+                                 1,
+                                 userId,
+                                 logMsg);
                         } else
                         {
                             UsageLogHelper.AddUsageLogEntry(
-                                scope: "NonProcFileEdit",
-                                context: "FolderChangeFail",
-                                isError: true,
-                                depth: 1,
-                                userID: userId,
-                                text: "Lack of permissons");
+                                 "NonProcFileEdit",
+                                 "FolderChangeFail",
+                                 true,
+                                 1,
+                                 userId,
+                                 "Lack of permissons");
                         }
                     }
 
@@ -1529,7 +1529,7 @@ namespace DraroTra.Controllers
                         string folderId = FolderHelper.GetItemFolderId(ctx, id);
                         if (FolderHelper.GetFolderUserPermission(ctx,
                                 folderId, userId, false)
-                                >= FolderHelper.FolderPermissionLevel.Write)
+                                >= FolderHelper.FolderPermissionLevel.ReadWrite)
                         {
                             NonProcFile npf = ctx.NonProcFiles.Where(a => a.Id == id).FirstOrDefault();
                             if ((npf != null) && (npf.Name != newName))
@@ -1588,7 +1588,7 @@ namespace DraroTra.Controllers
                                 if (arScaleLengthStr != null)
                                 {
                                     string arScaleLengthStrNorm = null;
-                                    bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", out arScaleLengthStrNorm);
+                                    bool arScaleLengthStrNormOk = VRData.IsValueInRange(arScaleLengthStr, "1", "1000", ref arScaleLengthStrNorm);
                                     if (arScaleLengthStrNormOk)
                                     {
                                         newPropertyValues.Add("ARScaleLength", arScaleLengthStrNorm);
@@ -1741,32 +1741,32 @@ namespace DraroTra.Controllers
                             string folderId = FolderHelper.GetItemFolderId(ctx, id);
                             if ((FolderHelper.GetFolderUserPermission(ctx,
                                 folderId, userId, false)
-                                >= FolderHelper.FolderPermissionLevel.Write) &&
+                                >= FolderHelper.FolderPermissionLevel.ReadWrite) &&
                                 (FolderHelper.GetFolderUserPermission(ctx,
                                 newFolderId, userId, false)
-                                >= FolderHelper.FolderPermissionLevel.Write))
+                                >= FolderHelper.FolderPermissionLevel.ReadWrite))
                             {
                                 FolderHelper.SetAsFolderContent(ctx, id, new string[] { newFolderId });
                                 string logMsg = string.Format(
                                     "NonProcFile {0} moved to folder {1}.", id, folderName);
                                 UsageLogHelper.AddUsageLogEntry(
-                                    scope: "NonProcFileEditMany",
-                                    context: "FolderChange",
-                                    isError: true,
-                                    depth: 1,
-                                    userID: userId,
-                                    text: logMsg);
+                                     "NonProcFileEditMany",
+                                     "FolderChange",
+                                     true,
+                                     1,
+                                     userId,
+                                     logMsg);
                             } else { 
                                 string logMsg = string.Format(
                                     "Lack of permissons to move NonProcFile {0} to folder {1}",
                                     id, folderName);
                                 UsageLogHelper.AddUsageLogEntry(
-                                    scope: "NonProcFileEditMany",
-                                    context: "FolderChangeFail",
-                                    isError: true,
-                                    depth: 1,
-                                    userID: userId,
-                                    text: logMsg);
+                                     "NonProcFileEditMany",
+                                     "FolderChangeFail",
+                                     true,
+                                     1,
+                                     userId,
+                                     logMsg);
                             }
                         }
                     }
@@ -1810,11 +1810,11 @@ namespace DraroTra.Controllers
             {
                 string dummy1 = null;
                 Dictionary<string, object> dummy2 = null;
-                WebApiHelper.ParseBootstrapTableQueryValues(request: request,
-                    start: out startIndex, count: out pageSize,
-                    sortProperty: out sortProperty, sortOrder: out sortOrder,
-                    sortProperty2: out dummy1,
-                    postBodyQueryValues: out dummy2);
+                WebApiHelper.ParseBootstrapTableQueryValues( request,
+                     ref startIndex, ref pageSize,
+                     ref sortProperty, ref sortOrder,
+                     ref dummy1,
+                     ref dummy2);
                 if (string.IsNullOrWhiteSpace(sortProperty))
                 {
                     sortProperty = "ModifiedDate";
@@ -1852,8 +1852,8 @@ namespace DraroTra.Controllers
                     // Return as JSON object in format:
                     // {"total":<nnn>,"rows":[{<row1>},{<row1>},..{<row1>}]}
                     bool isPartialList = ((startIndex != -1) && (pageSize != -1));
-                    result = WebApiHelper.DataTableToJsonResponse(dt: dt,
-                        partialList: isPartialList, totalCount: totalCount);
+                    result = WebApiHelper.DataTableToJsonResponse( dt,
+                         isPartialList, totalCount);
 
                 }
                 else
@@ -1861,10 +1861,10 @@ namespace DraroTra.Controllers
                     // Return simple array with the requested portion.
                     bool useAltType = ((startIndex != -1) && (pageSize != -1));
                     dt.TableName = "ArrayOfNonProcessedFileProperties";
-                    result = WebApiHelper.DataTableToXmlResponse(dt: dt,
-                        elementName: "NonProcessedFileProperties",
-                        useAltSchemaType: true, useAltType: useAltType,
-                        totalCount: totalCount);
+                    result = WebApiHelper.DataTableToXmlResponse( dt,
+                         "NonProcessedFileProperties",
+                         true, useAltType,
+                         totalCount);
                 }
                 return result;
 
@@ -1899,11 +1899,11 @@ namespace DraroTra.Controllers
             {
                 string dummy1 = null;
                 Dictionary<string, object> dummy2 = null;
-                WebApiHelper.ParseBootstrapTableQueryValues(request: request,
-                    start: out startIndex, count: out pageSize,
-                    sortProperty: out sortProperty, sortOrder: out sortOrder,
-                    sortProperty2: out dummy1,
-                    postBodyQueryValues: out dummy2);
+                WebApiHelper.ParseBootstrapTableQueryValues( request,
+                     ref startIndex, ref pageSize,
+                     ref sortProperty, ref sortOrder,
+                     ref dummy1,
+                     ref dummy2);
                 if (string.IsNullOrWhiteSpace(sortProperty))
                 {
                     sortProperty = "ModifiedDate";
@@ -1941,8 +1941,8 @@ namespace DraroTra.Controllers
                     // Return as JSON object in format:
                     // {"total":<nnn>,"rows":[{<row1>},{<row1>},..{<row1>}]}
                     bool isPartialList = ((startIndex != -1) && (pageSize != -1));
-                    result = WebApiHelper.DataTableToJsonResponse(dt: dt,
-                        partialList: isPartialList, totalCount: totalCount);
+                    result = WebApiHelper.DataTableToJsonResponse( dt,
+                         isPartialList, totalCount);
 
                 }
                 else
@@ -1950,10 +1950,10 @@ namespace DraroTra.Controllers
                     // Return simple array with the requested portion.
                     bool useAltType = ((startIndex != -1) && (pageSize != -1));
                     dt.TableName = "ArrayOfAssociatedModel";
-                    result = WebApiHelper.DataTableToXmlResponse(dt: dt,
-                        elementName: "AssociatedModel",
-                        useAltSchemaType: true, useAltType: useAltType,
-                        totalCount: totalCount);
+                    result = WebApiHelper.DataTableToXmlResponse( dt,
+                         "AssociatedModel",
+                         true, useAltType,
+                         totalCount);
                 }
                 return result;
 
@@ -2038,7 +2038,7 @@ namespace DraroTra.Controllers
                         string dt = rescanType[1];
 
                         string cfgVal = null;
-                        if (TesSettingsHelper.GetValueByName(ctx, cfgKey, out cfgVal))
+                        if (TesSettingsHelper.GetValueByName(ctx, cfgKey, ref cfgVal))
                         {
                             string[] paths = (cfgVal ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             scanSummaryBits.Add(string.Format("{0} {1} directories are saved in settings", paths.Length, dt));
@@ -2055,12 +2055,12 @@ namespace DraroTra.Controllers
                                     string typeName = ex.GetType().Name;
                                     string msg = string.Format("{0} on get files in '{1}'", typeName, path);
                                     UsageLogHelper.AddUsageLogEntry(
-                                        scope: "NonProcFile",
-                                        context: "ExternalDirectoryAccessFail",
-                                        isError: true,
-                                        depth: 1,
-                                        userID: userId,
-                                        text: msg);
+                                         "NonProcFile",
+                                         "ExternalDirectoryAccessFail",
+                                         true,
+                                         1,
+                                         userId,
+                                         msg);
                                     inaccessibleCnt++;
                                     continue;
                                 }
@@ -2167,12 +2167,12 @@ namespace DraroTra.Controllers
                 string htmlStr = "<ul>" + string.Join("", scanSummaryBits.Select(a => "<li>" + a + "</li>")) + "</ul>";
 
                 UsageLogHelper.AddUsageLogEntry(
-                scope: "NonProcFile",
-                context: "RescanExternalDirectory",
-                isError: true,
-                depth: 1,
-                userID: userId,
-                text: string.Join(". ", scanSummaryBits));
+                 "NonProcFile",
+                 "RescanExternalDirectory",
+                 true,
+                 1,
+                 userId,
+                 string.Join(". ", scanSummaryBits));
 
                 resp = new System.Net.Http.HttpResponseMessage(HttpStatusCode.OK);
                 resp.Content =new StringContent(htmlStr, System.Text.Encoding.UTF8);
@@ -2213,11 +2213,11 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string sortProperty2 = null;
             Dictionary<string, object> postBodyQueryValues = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request: request,
-                start: out startIndex, count: out pageSize,
-                sortProperty: out sortProperty, sortOrder: out sortOrder,
-                sortProperty2: out sortProperty2,
-                postBodyQueryValues: out postBodyQueryValues);
+            WebApiHelper.ParseBootstrapTableQueryValues( request,
+                 ref startIndex, ref pageSize,
+                 ref sortProperty, ref sortOrder,
+                 ref sortProperty2,
+                 ref postBodyQueryValues);
             if (string.IsNullOrWhiteSpace(sortProperty))
             {
                 sortProperty = "ModifiedDate";
@@ -2279,7 +2279,7 @@ namespace DraroTra.Controllers
                         string dataType = rescanType[1];
                         string cfgVal = null;
 
-                        if (TesSettingsHelper.GetValueByName(ctx, cfgKey, out cfgVal))
+                        if (TesSettingsHelper.GetValueByName(ctx, cfgKey, ref cfgVal))
                         {
                             string[] paths = (cfgVal ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -2331,9 +2331,9 @@ namespace DraroTra.Controllers
             } else
             // Return simple array with the requested portion.
             {
-                return WebApiHelper.DataTableToXmlResponse(dt: dt,
-                    elementName: "ExternalDirectory", useAltSchemaType: true, useAltType: isPartialList,
-                    totalCount: totalCount);
+                return WebApiHelper.DataTableToXmlResponse( dt,
+                     "ExternalDirectory", true, isPartialList,
+                     totalCount);
             }
 
 
@@ -2526,7 +2526,7 @@ namespace DraroTra.Controllers
                             {
                                  string folderId = FolderHelper.GetItemFolderId(ctx, id);
                                 if (FolderHelper.GetFolderUserPermission(ctx,
-                                    folderId, userId, false) < FolderHelper.FolderPermissionLevel.Write) {
+                                    folderId, userId, false) < FolderHelper.FolderPermissionLevel.ReadWrite) {
                                     canManage = false;
                                 }
                             }
@@ -2574,12 +2574,12 @@ namespace DraroTra.Controllers
                                         string exceptionStr = ExceptionUtility.WriteExceptionToString(ex);
                                         string logMsg = string.Format("id={0} {1}", Ids[i], exceptionStr);
                                         UsageLogHelper.AddUsageLogEntry(
-                                            scope: "NonProcDelete",
-                                            context: "DeleteFailed",
-                                            isError: true,
-                                            depth: 3,
-                                            userID: User.Identity.GetUserId(),
-                                            text: logMsg);
+                                             "NonProcDelete",
+                                             "DeleteFailed",
+                                             true,
+                                             3,
+                                             User.Identity.GetUserId(),
+                                             logMsg);
                                         result = new HttpResponseMessage(HttpStatusCode.InternalServerError);
                                         result.Content = new StringContent("NonProc deletion failed", System.Text.Encoding.UTF8);
                                         return result;

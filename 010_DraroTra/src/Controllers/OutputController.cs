@@ -74,7 +74,7 @@ namespace DraroTra.Controllers
 					using (ApplicationDbContext context = new ApplicationDbContext())
 					{
 						String folderId = FolderHelper.GetItemFolderId(context, modelId);
-						userHasModelAccess = FolderHelper.GetFolderUserPermission(context, folderId, uid, false) >= PermissionType.Read;
+						userHasModelAccess = FolderHelper.GetFolderUserPermission(context, folderId, uid, false) >= FolderHelper.FolderPermissionLevel.Read;
 					}
 				}
 
@@ -118,7 +118,7 @@ namespace DraroTra.Controllers
 									var missingTcSiteMsg =
 										$"Output file Id {className} is from Teamcenter site {siteUrl}" +
 										$" but we lack a site definition required to check access.";
-									UsageLogHelper.AddUsageLogEntry( "Teamcenter", "AccessCheck", true, (int) CatiaLogLevel.Error, uid, 
+									UsageLogHelper.AddUsageLogEntry( "Teamcenter", "AccessCheck", true, (int) LogSeverity.Error, uid, 
 										missingTcSiteMsg );
 								}
 								else
@@ -243,7 +243,7 @@ namespace DraroTra.Controllers
 						{
 							String folderId = FolderHelper.GetItemFolderId(context, associatedModelId);
 							userHasModelAccess = FolderHelper.GetFolderUserPermission(context, folderId, User.Identity.GetUserId())
-													>= PermissionType.Read;
+													>= FolderHelper.FolderPermissionLevel.Read;
 						}
 						else
 						{
@@ -295,7 +295,7 @@ namespace DraroTra.Controllers
 									var missingTcSiteMsg =
 										$"Output file Id {className} is from Teamcenter site {siteUrl}" +
 										$" but we lack a site definition required to check access.";
-									UsageLogHelper.AddUsageLogEntry("Teamcenter", "AccessCheck", true, (int)CatiaLogLevel.Error, uid,
+									UsageLogHelper.AddUsageLogEntry("Teamcenter", "AccessCheck", true, (int)LogSeverity.Error, uid,
 										missingTcSiteMsg);
 								}
 								else

@@ -233,7 +233,7 @@ namespace DraroTra.Controllers
             
             // Paging values stay at -1 when the helper finds none. Empty sort values fall back to
             // newest-modified first.
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out startRecordNumber, out maximumRows, out sortField, out sortOrder, out searchText, out filterClause);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref startRecordNumber, ref maximumRows, ref sortField, ref sortOrder, ref searchText, ref filterClause);
             if (string.IsNullOrWhiteSpace(sortField))
             {
                 sortField = "ModifiedDate";
@@ -333,7 +333,7 @@ namespace DraroTra.Controllers
                 
                 // Anything below ReadOnly on the root gets a bare 403 with no body, before any
                 // file query runs.
-                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.ReadOnly)
+                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.Read)
                 {
                     return new HttpResponseMessage(HttpStatusCode.Forbidden); // user doesn't have permission to project
                 }
@@ -346,7 +346,7 @@ namespace DraroTra.Controllers
                     HideCommon,
                     reqType2,
                     showSourceFormat,
-                    cadSearchProp, excludeIfPropHas,out totalResults);
+                    cadSearchProp, excludeIfPropHas,ref totalResults);
             }
                                     
             if (outputType.Contains("application/json"))
@@ -396,7 +396,7 @@ namespace DraroTra.Controllers
 
                 // The check is made on the root, so a user with rights on the project can list
                 // every subfolder under it.
-                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.ReadOnly)
+                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.Read)
                 {
                     return new HttpResponseMessage(HttpStatusCode.Forbidden); // user doesn't have permission to project
                 }
@@ -467,7 +467,7 @@ namespace DraroTra.Controllers
 
                 // Returns 403 before the tree is built, so no partial tree is sent to a user
                 // without ReadOnly on the root.
-                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.ReadOnly)
+                if (FolderHelper.GetFolderUserPermission(context, rootFolderId, userId) < FolderHelper.FolderPermissionLevel.Read)
                 {
                     return new HttpResponseMessage(HttpStatusCode.Forbidden); // user doesn't have permission to project
                 }
@@ -596,7 +596,7 @@ namespace DraroTra.Controllers
 
                 string permissionUserId = null;
                 string permissionUserEmail = null;
-                FolderHelper.FindUserIdAndEmailForFolderPermissionId(userPermissionPair.Key, userManager, out permissionUserId, out permissionUserEmail);
+                FolderHelper.FindUserIdAndEmailForFolderPermissionId(userPermissionPair.Key, userManager, ref permissionUserId, ref permissionUserEmail);
                 // "All" and prefixed country codes are stored as given, replacing whatever the
                 // user lookup returned for that key.
                 if (string.Compare(userPermissionPair.Key, "All", true) == 0)

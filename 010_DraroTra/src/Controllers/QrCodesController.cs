@@ -261,7 +261,7 @@ namespace DraroTra.Controllers
             if (!writePermissionOnDestinationFolder)
             {
                 // Log this
-                UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetCreateError", "PermissionDenied", true, (int)UsageLogHelper.UsageLoggingSeverity.Warning, User.Identity.GetUserId(),
+                UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetCreateError", "PermissionDenied", true, (int)LogSeverity.Warning, User.Identity.GetUserId(),
                     string.Format("user {0} does not have permission to write to the folder {1}", User.Identity.GetUserName(), parentFolderId));
 
                 // Return forbidden
@@ -328,13 +328,13 @@ namespace DraroTra.Controllers
                     // Log this
                     string details = string.Format("QR code image target {0} moved to folder {1}.", qrCodeImageTarget.Id, folderName);
                     UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetEdit", "FolderChange", true,
-                            (int)UsageLogHelper.UsageLoggingSeverity.Event, userId, details);
+                            (int)LogSeverity.Info, userId, details);
                 }
                 else
                 {
                     // Log this
                     UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetEdit", "FolderChangeFail", true,
-                            (int)UsageLogHelper.UsageLoggingSeverity.Event, userId, "Lack of permissons");
+                            (int)LogSeverity.Info, userId, "Lack of permissons");
                 }
             }
 
@@ -591,13 +591,13 @@ namespace DraroTra.Controllers
                         // Log this
                         string details = string.Format("QrCodeImageTarget {0} moved to folder {1}.", id, folderName);
                         UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetEdit", "FolderChange", true,
-                                (int)UsageLogHelper.UsageLoggingSeverity.Event, userId, details);
+                                (int)LogSeverity.Info, userId, details);
                     }
                     else
                     {
                         // Log this
                         UsageLogHelper.AddUsageLogEntry("QrCodeImageTargetEdit", "FolderChangeFail", true,
-                                (int)UsageLogHelper.UsageLoggingSeverity.Event, userId, "Lack of permissons");
+                                (int)LogSeverity.Info, userId, "Lack of permissons");
                     }
                 }
                 // ----- End move image target -----

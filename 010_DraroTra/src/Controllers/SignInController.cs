@@ -444,7 +444,7 @@ namespace DraroTra.Controllers
                         string msg = string.Format("Received access token\r\n  Issuer: {0}\r\n  ProviderKey: {1}\r\n No corresponding user found.\r\n DeviceType: {2}", access_token.Issuer, access_token.Subject, UsageLogHelper.SanitiseDeviceType(deviceType));
                         // The issuer, sub and cleaned device type go to the usage log so an
                         // administrator can register the missing external login.
-                        UsageLogHelper.AddUsageLogEntry("OidcSignIn", "NotFound", false, (int) CmsDB.dbo.MethodCompletionResultsEnum.NotFound, null, msg);
+                        UsageLogHelper.AddUsageLogEntry("OidcSignIn", "NotFound", false, (int) LogSeverity.Warning, null, msg);
 
                         HttpResponseMessage noAccessTokenMatchResponse = new HttpResponseMessage(HttpStatusCode.NotFound);
                         noAccessTokenMatchResponse.Content = new StringContent("No user registered against this OpenID Connect login", Encoding.UTF8);
@@ -519,7 +519,7 @@ namespace DraroTra.Controllers
                     else
                     {
                         string msg = string.Format("Received id token\r\n  Issuer: {0}\r\n  ProviderKey: {1}\r\n No correponding user found.\r\n DeviceType: {2}", id_token.Issuer, id_token.Subject, UsageLogHelper.SanitiseDeviceType(deviceType));
-                        UsageLogHelper.AddUsageLogEntry("OidcSignIn", "NotFound", false, (int)CmsDB.dbo.MethodCompletionResultsEnum.NotFound, null, msg);
+                        UsageLogHelper.AddUsageLogEntry("OidcSignIn", "NotFound", false, (int)LogSeverity.Warning, null, msg);
 
                         HttpResponseMessage noIdTokenMatchResponse = new HttpResponseMessage(HttpStatusCode.NotFound);
                         noIdTokenMatchResponse.Content = new StringContent("No user registered against this OpenID Connect login", Encoding.UTF8);

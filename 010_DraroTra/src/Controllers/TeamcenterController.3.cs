@@ -22,7 +22,6 @@ using DraroTra.EFContext.LicensingServer;
 using DraroTra.EFModels.Platform;
 using DraroTra.Logic;
 
-using static DraroTra.EFModels.FileProcessing.FileProcessingHostCompatibility.DignosticParser;
 
 namespace DraroTra.Controllers
 {

@@ -26,7 +26,6 @@ using System.Data.Entity;
 
 namespace DraroTra.Controllers
 {
-    [RoutePrefix("Teamcenter")]
     public partial class TeamcenterController : ApiController
     {
         #region Api controller endpoint methods
@@ -214,7 +213,7 @@ namespace DraroTra.Controllers
                         else
                         {
                             bool isOffsetLimitRequest = offset != -1 && limit != -1;
-                            result = WebApiHelper.DataTableToXmlResponse(dt, "Server", codeData: false, isPagedRequest: isOffsetLimitRequest, totalResultCount: totalResultCount);
+                            result = WebApiHelper.DataTableToXmlResponse(dt, "Server", false, isOffsetLimitRequest, totalResultCount);
                         }
                         return result;
                     }

@@ -22,8 +22,7 @@ namespace DraroTra.Controllers
     /// action returns 404 while the Teamcenter API is unavailable, and refuses users on the
     /// blocklist or without a mapped CDSID.
     /// </summary>
-    [RoutePrefix("Teamcenter")]
-    public class TeamcenterController : ApiController
+    public partial class TeamcenterController : ApiController
     {
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace DraroTra.Controllers
 			if (session == null)
 			{
 				string msg = "Failed to establish session with Teamcenter server. The server could be offline or our configuration (URL & credentials) invalid.";
-				Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "GetObjectData", true, (int)Logic.UsageLogHelper.ErrorCodeCategory.ExternalServiceFault, userId, msg);
+				Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "GetObjectData", true, (int)Logic.LogSeverity.Error, userId, msg);
 				HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
 				response.Content = new StringContent(msg, Encoding.UTF8);
 				return response;
@@ -99,7 +99,7 @@ namespace DraroTra.Controllers
 			string responseMsg = null;
 			// On failure, statusCode and responseMsg come from the helper and are passed through
 			// unchanged, so the caller sees the server-side status rather than a fixed one.
-			bool isSucess = Logic.TeamcenterHelper.RequestObjectDataFromTcApiServer(session.Id, uid, tcUserId, dataStream, out contentType, out statusCode, out responseMsg);
+			bool isSucess = Logic.TeamcenterHelper.RequestObjectDataFromTcApiServer(session.Id, uid, tcUserId, dataStream, ref contentType, ref statusCode, ref responseMsg);
 
 			HttpResponseMessage finalResponse = null;
 			if (isSucess == true)
@@ -170,7 +170,7 @@ namespace DraroTra.Controllers
 			string responseMsg = null;
 			// A null uid asks the helper for the tree root; the node endpoint below passes its
 			// route uid instead.
-			bool isSucess = Logic.TeamcenterHelper.GetNodeFromTeamcenter(null, tcUserId, dataStream, out contentType, out statusCode, out responseMsg);
+			bool isSucess = Logic.TeamcenterHelper.GetNodeFromTeamcenter(null, tcUserId, dataStream, ref contentType, ref statusCode, ref responseMsg);
 
 			HttpResponseMessage finalResponse = null;
 			if (isSucess == true)
@@ -233,7 +233,7 @@ namespace DraroTra.Controllers
 			MediaTypeHeaderValue contentType = null;
 			HttpStatusCode statusCode = HttpStatusCode.OK;
 			string responseMsg = null;
-			bool isSucess = Logic.TeamcenterHelper.GetNodeFromTeamcenter(uid, tcUserId, dataStream, out contentType, out statusCode, out responseMsg);
+			bool isSucess = Logic.TeamcenterHelper.GetNodeFromTeamcenter(uid, tcUserId, dataStream, ref contentType, ref statusCode, ref responseMsg);
 
 			HttpResponseMessage finalResponse = null;
 			if (isSucess == true)

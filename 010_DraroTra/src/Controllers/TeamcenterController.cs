@@ -182,14 +182,14 @@ namespace DraroTra.Controllers
                 if (tcSiteDef == null)
                 {
                     string str = "No Teamcenter server definition found for given site URL";
-                    Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import/Subscribe", isInfo: true, state: 4, importing_user: userId, string_val: str);
+                    Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import/Subscribe", true, 4, userId, str);
                     return new HttpResponseMessage(HttpStatusCode.NotFound) {Content = new StringContent(str, System.Text.Encoding.UTF8)};
                 }
                 Logic.TcSession tcSession = Logic.TeamcenterSessionManager.Instance.GetOrCreateSessionForSiteOnTcApiServer(tcSiteDef.SiteUrl);
                 if (tcSession == null)
                 {
                     string str = "Failed to establish session with Teamcenter server. The server could be offline or our configuration (URL & credentials) invalid.";
-                    Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import/Subscribe", isInfo: true, state: 4, importing_user: userId, string_val: str);
+                    Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import/Subscribe", true, 4, userId, str);
                     return new HttpResponseMessage(HttpStatusCode.InternalServerError) {Content = new StringContent(str, System.Text.Encoding.UTF8)};
                 }
                 restSessionId = tcSession.Id;
@@ -395,7 +395,7 @@ namespace DraroTra.Controllers
                     }
                     else
                     {
-                        permitted = Logic.FolderHelper.GetFolderUserPermission(context, targetProject, userId) >= Logic.FolderCollaborator.UserPermission.Edit;
+                        permitted = Logic.FolderHelper.GetFolderUserPermission(context, targetProject, userId) >= Logic.FolderHelper.FolderPermissionLevel.ReadWrite;
                     }
                 }
                 if (!permitted)
@@ -409,7 +409,7 @@ namespace DraroTra.Controllers
             else if (uploadFolder != "Self" && uploadFolder != "Common")
             {
                 // unspecified folder assumed to be Self.
-                Logic.UsageLogHelper.AddUsageLogEntry("Upload", "InvalidArg", isInfo: true, state: 1, importing_user: userId, string_val: String.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.", uploadFolder));
+                Logic.UsageLogHelper.AddUsageLogEntry("Upload", "InvalidArg", true, 1, userId, String.Format("Unexpected value '{0}' received in 'UploadFolder' field. Using 'Self'. Project or User Ids should be sent via 'UploadToProject' or 'UploadToUser' fields with 'UploadFolder' set as 'Project' or 'User' respectivly.", uploadFolder));
                 uploadFolder = "Self";
             }
 
@@ -526,7 +526,7 @@ namespace DraroTra.Controllers
                             if (errorMsg != null)
                                 str = str + " " + errorMsg;
                             statusInfo.Add(str);
-                            Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import Failure", isInfo: true, state: 4, importing_user: userId, string_val: string.Join("\r\n", statusInfo));
+                            Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import Failure", true, 4, userId, string.Join("\r\n", statusInfo));
                             newResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError);
                             newResponse.Content = new StringContent(str, System.Text.Encoding.UTF8);
                             return newResponse;
@@ -588,7 +588,7 @@ namespace DraroTra.Controllers
                             Logic.FileConversionHelper.SendEmail_OnProcessingFileForExternalServer(request, server_url_for_tpm, User.Identity.GetUserName());
                         }
 
-                        Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import", isInfo: true, state: 4, importing_user: userId, string_val: string.Join("\r\n", statusInfo));
+                        Logic.UsageLogHelper.AddUsageLogEntry("Teamcenter", "Import", true, 4, userId, string.Join("\r\n", statusInfo));
                     }
                 }
 
@@ -604,11 +604,11 @@ namespace DraroTra.Controllers
                 string targetFolderType = null;
                 if (Logic.UserUploadHelper.AddFileAsContentToAppropriateFolder(userId, targetUser, uniqueModelId, uploadFolder, subFolderIdStr, ref targetFolderName, ref targetFolderType))
                 {
-                    Logic.UsageLogHelper.AddUsageLogEntry("FileUpload", "SetFolder", isInfo: false, state: 2, importing_user: null, string_val: String.Format("Model will be added to folder '{0}' ({1}).", targetFolderName, targetFolderType));
+                    Logic.UsageLogHelper.AddUsageLogEntry("FileUpload", "SetFolder", false, 2, null, String.Format("Model will be added to folder '{0}' ({1}).", targetFolderName, targetFolderType));
                 }
                 else
                 {
-                    Logic.UsageLogHelper.AddUsageLogEntry("FileUpload", "SetFolderFail", isInfo: false, state: 2, importing_user: null, string_val: String.Format("Failed to add Model to folder. targetId={0} type={1} subfolder={2}.", targetProject ?? targetUser, uploadFolder, subFolderIdStr));
+                    Logic.UsageLogHelper.AddUsageLogEntry("FileUpload", "SetFolderFail", false, 2, null, String.Format("Failed to add Model to folder. targetId={0} type={1} subfolder={2}.", targetProject ?? targetUser, uploadFolder, subFolderIdStr));
                 }
 
                 //set any CAS TK2 JobId or external server upload values - now used by subscription re-processing as well

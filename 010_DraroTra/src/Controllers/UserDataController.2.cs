@@ -106,7 +106,7 @@ namespace DraroTra.Controllers
                     // The target id is first mapped to its folder through GetItemFolderId, and the
                     // permission is checked on that folder. Write is required here regardless of
                     // IncludeReadOnly, and the admin role does not lift it.
-                    if (FolderHelper.GetFolderUserPermission(db, selectAllowedFolderId, userId, false) < FolderHelper.FolderPermissionLevel.Write)
+                    if (FolderHelper.GetFolderUserPermission(db, selectAllowedFolderId, userId, false) < FolderHelper.FolderPermissionLevel.ReadWrite)
                     {
                         // When the target fails the check, every section is skipped and the
                         // response is an empty table, not an error status.
@@ -125,7 +125,7 @@ namespace DraroTra.Controllers
                         string usersFolderId = FolderHelper.GetUserFolderId(db, userId);
                         // The threshold is Read when read-only folders are wanted, else Write. A
                         // user without that level on their own folder gets no "Self" entry at all.
-                        if (FolderHelper.GetFolderUserPermission(db, usersFolderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write))
+                        if (FolderHelper.GetFolderUserPermission(db, usersFolderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite))
                         {
                             if (recursive == true) // true for model copy|move
                             {
@@ -168,7 +168,7 @@ namespace DraroTra.Controllers
                             // In recursive mode the other users' tree is filtered by the same
                             // Read/Write threshold as the other sections. The flat listing below
                             // applies no permission filter, only the admin check above.
-                            var tableTree = FolderHelper.GetOtherUserFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write);
+                            var tableTree = FolderHelper.GetOtherUserFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite);
                             if (contentCounts)
                             {
                                 FolderHelper.AddContentCountsToFolderTree(db, tableTree);
@@ -201,11 +201,11 @@ namespace DraroTra.Controllers
                     string commonFolderId = FolderHelper.GetCommonFolderId(db);
                     // The common folder follows the same threshold rule as the user's own folder;
                     // below the threshold the whole common section is omitted.
-                    if (FolderHelper.GetFolderUserPermission(db, commonFolderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write))
+                    if (FolderHelper.GetFolderUserPermission(db, commonFolderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite))
                     {
                         if (recursive == true) // true for model copy|move
                         {
-                            var tableTree = FolderHelper.GetCommonFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write);
+                            var tableTree = FolderHelper.GetCommonFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite);
                             if (contentCounts)
                             {
                                 FolderHelper.AddContentCountsToFolderTree(db, tableTree);
@@ -238,7 +238,7 @@ namespace DraroTra.Controllers
                     // filters them per folder by the threshold passed in.
                     if (recursive)
                     {
-                        var tableTree = FolderHelper.GetProjectFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write);
+                        var tableTree = FolderHelper.GetProjectFoldersTreeDataTableForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite);
                         if (contentCounts)
                         {
                             FolderHelper.AddContentCountsToFolderTree(db, tableTree);
@@ -253,7 +253,7 @@ namespace DraroTra.Controllers
                     {
                         // Flat project rows are sorted by name; the recursive tree keeps the
                         // helper's order.
-                        foreach (Folder folder in FolderHelper.GetProjectFoldersForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write).OrderBy(a => a.Name)) // get all project folders
+                        foreach (Folder folder in FolderHelper.GetProjectFoldersForUser(db, userId, includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite).OrderBy(a => a.Name)) // get all project folders
                         {
                             DataRow dataRow = dataTable.Rows.Add();
                             dataRow["Id"] = folder.Id;
@@ -379,7 +379,7 @@ namespace DraroTra.Controllers
                     // Unlike ReturnFolders, the target check here uses the same Read/Write
                     // threshold as the listing. Since IncludeReadOnly is never read when a target
                     // is given, this still always means Write.
-                    if (FolderHelper.GetFolderUserPermission(db, selectAllowedFolderId, userId, false) < (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write))
+                    if (FolderHelper.GetFolderUserPermission(db, selectAllowedFolderId, userId, false) < (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite))
                     {
                         ok = false;  // do not allow selecting a folder the user could not write to (including admin - must explicitly create a copy as a user)
                     }
@@ -387,7 +387,7 @@ namespace DraroTra.Controllers
                 if (ok)
                 {
                     // user must have permission to read the source folder to archive or copy it
-                    if (FolderHelper.GetFolderUserPermission(db, folderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.Write))
+                    if (FolderHelper.GetFolderUserPermission(db, folderId, userId, false) >= (includeReadOnly ? FolderHelper.FolderPermissionLevel.Read : FolderHelper.FolderPermissionLevel.ReadWrite))
                     {
                         // get the subfolders..
                         dataTable = FolderHelper.GetFolderSubFolderDescendantsTable(db, userId, folderId, includeFolder, recursive);

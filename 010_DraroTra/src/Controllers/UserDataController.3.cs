@@ -124,7 +124,7 @@ namespace DraroTra.Controllers
                     parentId = folder.Id;
                 }
                 // Now find and check permissions, for the owner, editor or writer.
-                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderPermission.Writer)
+                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderHelper.FolderPermissionLevel.ReadWrite)
                 {
                     string msg = $"Couldn't create subfolder '{newFolderName}'";
                     string detail = "Insufficient permissions";
@@ -254,7 +254,7 @@ namespace DraroTra.Controllers
                         return responseMsg;
                     }
                 }
-                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderPermission.Writer)
+                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderHelper.FolderPermissionLevel.ReadWrite)
                 {   // more logging
                     string msg = $"Couldn't edit subfolder {subfolderId}";
                     string detail = "Insufficient permissions on source folder";
@@ -282,7 +282,7 @@ namespace DraroTra.Controllers
                         responseMsg.Content = new StringContent(msg + ". " + detail, Encoding.UTF8);
                         return responseMsg;
                     }
-                    if (FolderHelper.GetFolderUserPermission(context, parent_folder.Id, user_id) < FolderPermission.Writer)
+                    if (FolderHelper.GetFolderUserPermission(context, parent_folder.Id, user_id) < FolderHelper.FolderPermissionLevel.ReadWrite)
                     {   // more logging
                         string msg = $"Couldn't edit subfolder {subfolderId}";
                         string detail = "Insufficient permissions on destination folder";
@@ -414,7 +414,7 @@ namespace DraroTra.Controllers
                 }
                 // Deleting needs Writer on the subfolder itself. The contents move to its
                 // antecedent, and this method makes no permission check on that folder.
-                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderPermission.Writer)
+                if (FolderHelper.GetFolderUserPermission(context, folder.Id, user_id) < FolderHelper.FolderPermissionLevel.ReadWrite)
                 {   // more logging
                     string msg = $"Couldn't delete subfolder {subfolderId}";
                     string detail = "Insufficient permissions";

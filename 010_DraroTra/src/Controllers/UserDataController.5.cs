@@ -245,7 +245,7 @@ namespace DraroTra.Controllers
                         );
 
                     UsageLogHelper.AddUsageLogEntry("UserAccount", "RegistrationByAdmin", true, 
-                        (int)DataStructureEnums.UsageLog.EventSourceCategory.Browser, 
+                        (int)LogSeverity.Info, 
                         User.Identity.GetUserId(), 
                         sLogEventDescription);
 
@@ -347,7 +347,7 @@ namespace DraroTra.Controllers
                     string sLogEventDescription = string.Format("Email={0}. {1}", sEmail, sErrorMessage);
                     // The failure is logged under the calling admin's Id, because no new user Id
                     // exists.
-                    UsageLogHelper.AddUsageLogEntry("UserAccount", "CreateFail", true, (int)DataStructureEnums.UsageLog.EventSourceCategory.Browser, User.Identity.GetUserId(), sLogEventDescription);
+                    UsageLogHelper.AddUsageLogEntry("UserAccount", "CreateFail", true, (int)LogSeverity.Info, User.Identity.GetUserId(), sLogEventDescription);
                     string sMessageResponse = "Failed To create user. " + sErrorMessage;
 
                     oResult = new HttpResponseMessage(HttpStatusCode.BadRequest) {

@@ -24,8 +24,7 @@ namespace DraroTra.Controllers
 {
     // The 'Models' controller has the role of serving up data to other web parts so that the
     // server can be used for central storage of 3D models to be shared around the network.
-    [RoutePrefix("Models")]
-    public class VRDataController : ApiController
+    public partial class VRDataController : ApiController
     {
 
         // Return data returns information about a 3D model file available on the server.
@@ -314,13 +313,13 @@ namespace DraroTra.Controllers
                                         sessionOfTheRightUser.Id,
                                         iman,
                                         cdsid,
-                                        out CdsidHasAccess,
-                                        out access_denied_event_string);
+                                        ref CdsidHasAccess,
+                                        ref access_denied_event_string);
                                 }
                             }
                             else
                             {
-                                TeamcenterHelper.CheckJtFileAccess(iman, cdsid, out CdsidHasAccess, out access_denied_event_string);
+                                TeamcenterHelper.CheckJtFileAccess(iman, cdsid, ref CdsidHasAccess, ref access_denied_event_string);
                             }
                         }
                         // Kept separately from CurUserIsAllowed so the log below can tell a

@@ -28,8 +28,7 @@ using DraroTra.Models.VRData.LinemodXML;
 
 namespace DraroTra.Controllers
 {
-    [RoutePrefix("Models")]
-    public class VRDataController : ApiController
+    public partial class VRDataController : ApiController
     {
 
         [HttpPut, Route("{id}"), EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]
@@ -167,19 +166,19 @@ namespace DraroTra.Controllers
                         // A move needs Write on both the source and the destination folder;
                         // otherwise only a failure log entry is written and the rest of the edit
                         // still goes ahead.
-                        if (FolderHelper.GetFolderUserPermission(db, currentFolderId, userId) >= FolderHelper.FolderPermissionLevel.Write &&
-                            FolderHelper.GetFolderUserPermission(db, newFolderId, userId) >= FolderHelper.FolderPermissionLevel.Write) // got Write all round so OK 
+                        if (FolderHelper.GetFolderUserPermission(db, currentFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite &&
+                            FolderHelper.GetFolderUserPermission(db, newFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite) // got Write all round so OK 
                         {
                             FolderHelper.SetAsFolderContent(db, id, new string[] { newFolderId });
                             // The model's project property is recalculated after the move so it
                             // reflects the new folder.
                             FolderHelper.SetModelProjectPropertyBasedOnFolder(db, id);
                             string usageLogDetails = $"Model {id} moved to folder {newFolderName}.";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.FolderChange.ToString(), true, 1, userId, usageLogDetails);
+                            UsageLogHelper.AddUsageLogEntry("ModelEdit", "FolderChange", true, 1, userId, usageLogDetails);
                         }
                         else
                         {
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.FolderChangeFail.ToString(), true, 1, userId, "Lack of permissons");
+                            UsageLogHelper.AddUsageLogEntry("ModelEdit", "FolderChangeFail", true, 1, userId, "Lack of permissons");
                         }
                     }
 
@@ -187,7 +186,7 @@ namespace DraroTra.Controllers
                     // permissions are then checked against where the model now sits.
                     currentFolderId = FolderHelper.GetItemFolderId(db, id);
                     var folderPermission = FolderHelper.GetFolderUserPermission(db, currentFolderId, userId);
-                    if (folderPermission >= FolderHelper.FolderPermissionLevel.Write) // have to full permissions
+                    if (folderPermission >= FolderHelper.FolderPermissionLevel.ReadWrite) // have to full permissions
                     {
                         var dataFile = db.ModelFiles.Where(a => a.Id == id).FirstOrDefault();
                         bool nameChangeOk = true;
@@ -209,7 +208,7 @@ namespace DraroTra.Controllers
                             dataFile.Name = newName;
                             db.SaveChanges();
                             string usageLogDetails = $"Model {id} renamed from '{oldName}' to '{newName}'.";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.NameChange.ToString(), true, 1, userId, usageLogDetails);
+                            UsageLogHelper.AddUsageLogEntry("ModelEdit", "NameChange", true, 1, userId, usageLogDetails);
 
                         }
                         // In a project folder, ":Project" is forced to the first antecedent
@@ -232,7 +231,7 @@ namespace DraroTra.Controllers
                         // Users who are neither library uploaders nor admins cannot change
                         // ":Lib_Component"; any posted value is replaced by the model's current
                         // value, and the entry is omitted if the model has none.
-                        if (!User.IsInRole(Roles.LibraryUploader.ToString()) && !User.IsInRole(Roles.Admin.ToString())) // don't allow this to be changed by non-admins and non library users
+                        if (!User.IsInRole("LibraryUploader".ToString()) && !User.IsInRole("Admin".ToString())) // don't allow this to be changed by non-admins and non library users
                         {
                             postRRs.RemoveAll(a => a.Key == ":Lib_Component");
                             string currentLibComp = RendererRecommendationHelper.GetModelRendererRecommendationValues(db, id, ":Lib_Component", false).FirstOrDefault();
@@ -244,7 +243,7 @@ namespace DraroTra.Controllers
                                 if (dataFile.Name != newName2)
                                 {
                                     string logNote = $"There is already a model in Lib_Component value '{dataFile.Name}' with this name, changed to '{newName2}'";
-                                    UsageLogHelper.AddUsageLogEntry(Enums.ActionTypeEnum.Upload.ToString(), Enums.ActionTypeEnum.EnsureUniqueModelNameLibComp.ToString(), false, 1, null, logNote);
+                                    UsageLogHelper.AddUsageLogEntry("Upload", "EnsureUniqueModelNameLibComp", false, 1, null, logNote);
                                     dataFile.Name = newName2;
                                     db.SaveChanges();
                                 }
@@ -261,7 +260,7 @@ namespace DraroTra.Controllers
                         {
                             string foldId = FolderHelper.GetItemFolderId(db, nonProcId);
                             var f = db.NonProcFiles.Where(a => a.Id == nonProcId).FirstOrDefault();
-                            if (FolderHelper.GetFolderUserPermission(db, foldId, userId) >= FolderHelper.FolderPermissionLevel.ReadOnly)//ready to connect with the nonProc
+                            if (FolderHelper.GetFolderUserPermission(db, foldId, userId) >= FolderHelper.FolderPermissionLevel.Read)//ready to connect with the nonProc
                             {
                                 if (db.ModelNonProcFiles.Where(a => a.ModelId == id && a.NonProcFileId == nonProcId).FirstOrDefault() == null) // needs creating
                                 {
@@ -274,7 +273,7 @@ namespace DraroTra.Controllers
                         foreach (var o in db.ModelNonProcFiles.Where(a => a.ModelId == id).ToArray())
                         {
                             if (postNonProcIds.Contains(o.NonProcFileId) == false &&
-                                FolderHelper.GetFolderUserPermission(db, FolderHelper.GetItemFolderId(db, o.NonProcFileId), userId) >= FolderHelper.FolderPermissionLevel.ReadOnly) db.ModelNonProcFiles.Remove(o); // had it previously certainly but not in form data
+                                FolderHelper.GetFolderUserPermission(db, FolderHelper.GetItemFolderId(db, o.NonProcFileId), userId) >= FolderHelper.FolderPermissionLevel.Read) db.ModelNonProcFiles.Remove(o); // had it previously certainly but not in form data
                         }
                         // This save commits the link adds and deletes before the property update,
                         // so the same link is not inserted twice.
@@ -285,27 +284,27 @@ namespace DraroTra.Controllers
                         // delete counts it returns are logged.
                         RendererRecommendationHelper.UpdateModelRendererRecommendations(db, id, postRRs, true, out countADDS, out countEDITS, out countDELETES);
                         string usageLogDetails2 = $"Set properties for model {id}. Added={countADDS}, Edited={countEDITS}, Deleted={countDELETES}.";
-                        UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.UpdateProperties.ToString(), true, 1, userId, usageLogDetails2);
+                        UsageLogHelper.AddUsageLogEntry("ModelEdit", "UpdateProperties", true, 1, userId, usageLogDetails2);
 
                         // Tags are updated only when the EnableTags setting is on and the user
                         // holds one of the listed admin or tag roles.
-                        if (useTagSystem && (User.IsInRole(Roles.Admin.ToString()) || User.IsInRole(Roles.SubAdmin.ToString()) ||
-                                             User.IsInRole(Roles.ProgramManager.ToString()) || 
-                                             User.IsInRole(Roles.TagAdmin.ToString()) || User.IsInRole(Roles.TagUser.ToString())))
+                        if (useTagSystem && (User.IsInRole("Admin".ToString()) || User.IsInRole("SubAdmin".ToString()) ||
+                                             User.IsInRole("ProgramManager".ToString()) || 
+                                             User.IsInRole("TagAdmin".ToString()) || User.IsInRole("TagUser".ToString())))
                         {
 
                             int countADDS3, countEDITS3, countDELETES3;
                             TagHelper.UpdateModelTags(db, id, postTags, true, out countADDS3, out countEDITS3, out countDELETES3);
                             string usageLogDetails3 = $"Set tags for model {id}. Added={countADDS3}, Edited={countEDITS3}, Deleted={countDELETES3}.";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.UpdateTags.ToString(), true, 1, userId, usageLogDetails3);
+                            UsageLogHelper.AddUsageLogEntry("ModelEdit", "UpdateTags", true, 1, userId, usageLogDetails3);
                         }
 
 
                     }
-                    else if (folderPermission >= FolderHelper.FolderPermissionLevel.Submit) // can edit properties only
+                    else if (folderPermission >= FolderHelper.FolderPermissionLevel.ReadEditproperties) // can edit properties only
                     {
 
-                        if (!User.IsInRole(Roles.LibraryUploader.ToString()) && !User.IsInRole(Roles.Admin.ToString())) // don't allow this to be changed by non-admins and non library users
+                        if (!User.IsInRole("LibraryUploader".ToString()) && !User.IsInRole("Admin".ToString())) // don't allow this to be changed by non-admins and non library users
                         {
                             postRRs.RemoveAll(a => a.Key == ":Lib_Component");
                             string currentLibComp = RendererRecommendationHelper.GetModelRendererRecommendationValues(db, id, ":Lib_Component", false).FirstOrDefault();
@@ -318,12 +317,12 @@ namespace DraroTra.Controllers
                         int countADDS, countEDITS, countDELETES;
                         RendererRecommendationHelper.UpdateModelRendererRecommendations(db, id, postRRs, true, out countADDS, out countEDITS, out countDELETES);
                         string usageLogDetails = $"Set properties for model {id}. Added={countADDS}, Edited={countEDITS}, Deleted={countDELETES}.";
-                                UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.UpdateProperties.ToString(), true, 1, userId, usageLogDetails);
+                                UsageLogHelper.AddUsageLogEntry("ModelEdit", "UpdateProperties", true, 1, userId, usageLogDetails);
                     }
                     else
                     {
                         string usageLogDetails = $"Lack of permissons to edit model {id}";
-                        UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(), ActionTypeEnum.UpdateFail.ToString(), true, 1, userId, usageLogDetails);
+                        UsageLogHelper.AddUsageLogEntry("ModelEdit", "UpdateFail", true, 1, userId, usageLogDetails);
                     }
                 }
                 // Success is returned whenever the id was valid, whatever the individual steps
@@ -335,8 +334,8 @@ namespace DraroTra.Controllers
             else
             {
                 // Severity 2 is used here, whereas every other entry in this method logs 1.
-                UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEdit.ToString(),
-                    ActionTypeEnum.EditFail.ToString(), true, 2, User.Identity.GetUserId(), $"Model Id was not supplied");
+                UsageLogHelper.AddUsageLogEntry("ModelEdit",
+                    "EditFail", true, 2, User.Identity.GetUserId(), $"Model Id was not supplied");
                 response = new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response.Content = new StringContent("Invalid input");
             }
@@ -445,18 +444,18 @@ namespace DraroTra.Controllers
                         {
                             // first is the user allowed to move it from TO this folder.
                             string currentFolderId = FolderHelper.GetItemFolderId(db, id);
-                            if (FolderHelper.GetFolderUserPermission(db, currentFolderId, userId) >= FolderHelper.FolderPermissionLevel.Write &&
-                                FolderHelper.GetFolderUserPermission(db, folderX, userId) >= FolderHelper.FolderPermissionLevel.Write) // got Write all round so OK 
+                            if (FolderHelper.GetFolderUserPermission(db, currentFolderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite &&
+                                FolderHelper.GetFolderUserPermission(db, folderX, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite) // got Write all round so OK 
                             {
                                 FolderHelper.SetAsFolderContent(db, id, new string[] { folderX });
                                 FolderHelper.SetModelProjectPropertyBasedOnFolder(db, id);
                                 string usageLogDetails = $"Model {id} moved to folder {newFolderName}.";
-                                UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEditMany.ToString(), ActionTypeEnum.FolderChange.ToString(), true, 1, userId, usageLogDetails);
+                                UsageLogHelper.AddUsageLogEntry("ModelEditMany", "FolderChange", true, 1, userId, usageLogDetails);
                             }
                             else
                             {
                                 string usageLogDetails = $"Lack of permissons to move model {id} to folder {newFolderName}";
-                                UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEditMany.ToString(), ActionTypeEnum.FolderChangeFail.ToString(), true, 1, userId, usageLogDetails);
+                                UsageLogHelper.AddUsageLogEntry("ModelEditMany", "FolderChangeFail", true, 1, userId, usageLogDetails);
                             }
                         }
                     }
@@ -472,7 +471,7 @@ namespace DraroTra.Controllers
                         // The bulk path never renames models or changes non-proc links; with Write
                         // permission it adds only the project override on top of the property
                         // update.
-                        if (folderPermission >= FolderHelper.FolderPermissionLevel.Write) // have to full permissions
+                        if (folderPermission >= FolderHelper.FolderPermissionLevel.ReadWrite) // have to full permissions
                         {
                             if (FolderHelper.IsProjectFolder(db, currentFolderId))
                             {
@@ -489,7 +488,7 @@ namespace DraroTra.Controllers
                                 }
                             }
 
-                            if (!User.IsInRole(Roles.LibraryUploader.ToString()) && !User.IsInRole(Roles.Admin.ToString())) // don't allow this to be changed by non-admins and non library users
+                            if (!User.IsInRole("LibraryUploader".ToString()) && !User.IsInRole("Admin".ToString())) // don't allow this to be changed by non-admins and non library users
                             {
                                 // ":Lib_Component" is also model-specific, and it is replaced or
                                 // removed for every id by the role check, so the value does not
@@ -505,14 +504,14 @@ namespace DraroTra.Controllers
                             int countADDS, countEDITS, countDELETES;
                             RendererRecommendationHelper.UpdateModelRendererRecommendations(db, id, postRRs, true, out countADDS, out countEDITS, out countDELETES);
                             string usageLogDetails = $"Set properties for model {id}. Added = {countADDS}, Edited = {countEDITS}, Deleted = {countDELETES}.";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEditMany.ToString(), ActionTypeEnum.UpdateProperties.ToString(), true, 1, userId, usageLogDetails);
+                            UsageLogHelper.AddUsageLogEntry("ModelEditMany", "UpdateProperties", true, 1, userId, usageLogDetails);
 
                         }
-                        else if (folderPermission >= FolderHelper.FolderPermissionLevel.Submit) // can edit properties only
+                        else if (folderPermission >= FolderHelper.FolderPermissionLevel.ReadEditproperties) // can edit properties only
                         {
                             // Same library-component restriction as the Write branch, reapplied
                             // for this model's current value.
-                            if (!User.IsInRole(Roles.LibraryUploader.ToString()) && !User.IsInRole(Roles.Admin.ToString())) // don't allow this to be changed by non-admins and non library users
+                            if (!User.IsInRole("LibraryUploader".ToString()) && !User.IsInRole("Admin".ToString())) // don't allow this to be changed by non-admins and non library users
                             {
                                 postRRs.RemoveAll(a => a.Key == ":Lib_Component");
                                 string currentLibComp = RendererRecommendationHelper.GetModelRendererRecommendationValues(db, id, ":Lib_Component", false).FirstOrDefault();
@@ -525,13 +524,13 @@ namespace DraroTra.Controllers
                             int countADDS, countEDITS, countDELETES;
                             RendererRecommendationHelper.UpdateModelRendererRecommendations(db, id, postRRs, true, out countADDS, out countEDITS, out countDELETES);
                             string usageLogDetails = $"Set properties for model {id}. Added = {countADDS}, Edited = {countEDITS}, Deleted = {countDELETES}.";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEditMany.ToString(), ActionTypeEnum.UpdateProperties.ToString(), true, 1, userId, usageLogDetails);
+                            UsageLogHelper.AddUsageLogEntry("ModelEditMany", "UpdateProperties", true, 1, userId, usageLogDetails);
 
                         }
                         else
                         {
                             string usageLogDetails = $"Lack of permissons to edit model {id}";
-                            UsageLogHelper.AddUsageLogEntry(ActionTypeEnum.ModelEditMany.ToString(), ActionTypeEnum.UpdateFail.ToString(), true, 1, userId, usageLogDetails);
+                            UsageLogHelper.AddUsageLogEntry("ModelEditMany", "UpdateFail", true, 1, userId, usageLogDetails);
                         }
                     }
                 }

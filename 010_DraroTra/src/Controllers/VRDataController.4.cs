@@ -127,8 +127,8 @@ namespace DraroTra.Controllers
               {
                 // Enforce permission for folder here.
                 string parentFolderId = FolderHelper.GetItemFolderId(context, id);
-                PermissionEnum permission = FolderHelper.GetFolderUserPermission(context, parentFolderId, userId, false);
-                if ((int)permission < (int)PermissionEnum.Modify)
+                FolderHelper.FolderPermissionLevel permission = FolderHelper.GetFolderUserPermission(context, parentFolderId, userId, false);
+                if ((int)permission < (int)FolderHelper.FolderPermissionLevel.ReadWrite)
                 {
                   OkToDelete = false;
                 }
@@ -175,8 +175,8 @@ namespace DraroTra.Controllers
       {
         // Enforce permission for folder here.
         string parentFolderId = FolderHelper.GetItemFolderId(context, id);
-        PermissionEnum folderPermission = FolderHelper.GetFolderUserPermission(context, parentFolderId, userId, false);
-        if ((int)folderPermission >= (int)PermissionEnum.Read)
+        FolderHelper.FolderPermissionLevel folderPermission = FolderHelper.GetFolderUserPermission(context, parentFolderId, userId, false);
+        if ((int)folderPermission >= (int)FolderHelper.FolderPermissionLevel.Read)
         {
           OkToProceed = true;
         }

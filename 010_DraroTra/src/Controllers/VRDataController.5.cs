@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using DraroTra.EFModels.Models;
 using DraroTra.EFContext.Application;
 using System.Text;
-using EFModels.Entities;
+using DraroTra.EFModels.Entities;
 using System.Collections.Specialized;
 using System.Net.Http.Headers;
 using System.Data.Entity;

@@ -752,7 +752,7 @@ namespace DraroTra.Controllers
                                 }
                                 else
                                 {
-                                    user_hasPermission = DraroTra.Logic.FolderHelper.GetFolderUserPermission(dbContext, targetProject, User.Identity.GetUserId(), false) >= EFContext.Application.FolderPermissionType.ReadWrite;
+                                    user_hasPermission = DraroTra.Logic.FolderHelper.GetFolderUserPermission(dbContext, targetProject, User.Identity.GetUserId(), false) >= Logic.FolderHelper.FolderPermissionLevel.ReadWrite;
                                 }
                             }
                         }

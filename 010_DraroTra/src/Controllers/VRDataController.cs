@@ -25,12 +25,12 @@ using System.Data.Entity;
 using DraroTra.LinkLog;
 using DraroTra.Globals;
 using DraroTra.SignalRDTO;
-using FlexLm1114NetDll;
+using FlexLm1117;
 
 namespace DraroTra.Controllers
 {
      [RoutePrefix("Models")]
-    public class VRDataController : ApiController
+    public partial class VRDataController : ApiController
     {
         [HttpGet]
         [Route("")]
@@ -60,7 +60,7 @@ namespace DraroTra.Controllers
             string sortOrder = "desc";
             string searchText = null;
             Dictionary<string, Object> filters = null;
-            WebApiHelper.ParseBootstrapTableQueryValues(request, out pgIdx, out pgItms, out sortProp, out sortOrder, out searchText, out filters);
+            WebApiHelper.ParseBootstrapTableQueryValues(request, ref pgIdx, ref pgItms, ref sortProp, ref sortOrder, ref searchText, ref filters);
 
             // A blank sort field or direction falls back to newest first by ModifiedDate.
             if (string.IsNullOrWhiteSpace(sortProp))
@@ -166,11 +166,11 @@ namespace DraroTra.Controllers
             // Admins and SubAdmins use a different query, which gets no write-only flag.
             if (is_admin_or_subadmin)
             {
-                dt = _vrData.GetVrDataFileListDataTable2Admin(aspnetIdentityId, true, pgIdx, pgItms, sortProp, sortOrder, searchText, filters, maxversion, include_outputs, get_associated_vrd_files, request_sources, ProjectId_or_FolderId, exclude_common, request_src_types, show_source_format, property_search, exclude_if_prop_and_prop_value_is_true, out totalModelCount);
+                dt = _vrData.GetVrDataFileListDataTable2Admin(aspnetIdentityId, true, pgIdx, pgItms, sortProp, sortOrder, searchText, filters, maxversion, include_outputs, get_associated_vrd_files, request_sources, ProjectId_or_FolderId, exclude_common, request_src_types, show_source_format, property_search, exclude_if_prop_and_prop_value_is_true, ref totalModelCount);
             }
             else
             {
-                dt = _vrData.GetVrDataFileListDataTable2(aspnetIdentityId, true, pgIdx, pgItms, sortProp, sortOrder, searchText, filters, maxversion, include_outputs, get_associated_vrd_files, request_sources, ProjectId_or_FolderId, fileopenrequest_writeperm_only, exclude_common, request_src_types, show_source_format, property_search, exclude_if_prop_and_prop_value_is_true, out totalModelCount);
+                dt = _vrData.GetVrDataFileListDataTable2(aspnetIdentityId, true, pgIdx, pgItms, sortProp, sortOrder, searchText, filters, maxversion, include_outputs, get_associated_vrd_files, request_sources, ProjectId_or_FolderId, fileopenrequest_writeperm_only, exclude_common, request_src_types, show_source_format, property_search, exclude_if_prop_and_prop_value_is_true, ref totalModelCount);
             }
 
             bool googleFilter = false;
@@ -255,7 +255,7 @@ namespace DraroTra.Controllers
                                     else
                                     {
                                         string tmpJTFileName = null;
-                                        var rc = TeamcenterHelper.RequestAccessCheckFromTcApiServer(tcSession.Id, tmpImanFileUIDs.ToArray(), userCdsid, out tmpResult, out tmpJTFileName);
+                                        var rc = TeamcenterHelper.RequestAccessCheckFromTcApiServer(tcSession.Id, tmpImanFileUIDs.ToArray(), userCdsid, ref tmpResult, ref tmpJTFileName);
                                         // A failed access call is treated as deny for every file
                                         // of this site.
                                         if (!rc)
@@ -286,7 +286,7 @@ namespace DraroTra.Controllers
                                 // With a single site, one call checks all restricted files. Its
                                 // result is indexed like imanFileUIDs, which is the index used by
                                 // the removal loop below.
-                                if (!TeamcenterHelper.CheckJtFileAccess(imanFileUIDs.ToArray(), userCdsid, out result, out jtfile_name))
+                                if (!TeamcenterHelper.CheckJtFileAccess(imanFileUIDs.ToArray(), userCdsid, ref result, ref jtfile_name))
                                 {
                                     result = new bool[tmpModelIds.Length];  // false by default.
                                 }
@@ -324,7 +324,7 @@ namespace DraroTra.Controllers
                 // Example: 50 rows listed, 8 of them restricted, 3 denied gives "can access 5 of
                 // the 8". Here ctr counts rows before removal.
                 string listingMessage = string.Format("{0} models listed. CDSID '{1}' can access {2} of the {3} Teamcenter models. Check time {4}.", ctr, userCdsid, models_restricted - models_removed, models_restricted, checkTime);
-                UsageLogHelper.AddUsageLogEntry("Teamcenter", "Model Listing Access Checks", success: true, usageType: 2, message: listingMessage, user: aspnetIdentityId);
+                UsageLogHelper.AddUsageLogEntry("Teamcenter", "Model Listing Access Checks", true, 2, aspnetIdentityId, listingMessage);
             }
 
             // If the context is to report the models, then no images.
@@ -372,7 +372,7 @@ namespace DraroTra.Controllers
             else
             {
                 var outputPaging = ((pgIdx != -1) && (pgItms != -1));
-                response = WebApiHelper.DataTableToXmlResponse(dt, "CADFile", useUTF8: true, outputPaging: outputPaging, totalRowCount: totalModelCount);
+                response = WebApiHelper.DataTableToXmlResponse(dt, "CADFile", true, outputPaging, totalModelCount);
             }
 
             string checksumheaderOnly_text = request.GetQueryNameValuePairs().Where(a => string.Compare(a.Key, "checksumheader") == 0).Select(a => a.Value).FirstOrDefault();

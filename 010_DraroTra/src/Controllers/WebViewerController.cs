@@ -40,8 +40,8 @@ namespace DraroTra.Controllers
 				{
 					string folderId = FolderHelper.GetItemFolderId(appDb, modelId);
 
-					FolderUserPermission permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
-					if (permission < FolderUserPermission.AccessOnly)
+					FolderHelper.FolderPermissionLevel permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
+					if (permission < FolderHelper.FolderPermissionLevel.Read)
 					{
 						return new HttpResponseMessage(HttpStatusCode.Forbidden);
 					}
@@ -123,8 +123,8 @@ namespace DraroTra.Controllers
 				{
 					string folderId = FolderHelper.GetItemFolderId(appDb, modelId);
 
-					FolderUserPermission permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
-					allowedToUseFile = permission >= FolderUserPermission.AccessOnly;
+					FolderHelper.FolderPermissionLevel permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
+					allowedToUseFile = permission >= FolderHelper.FolderPermissionLevel.Read;
 				}
 			}
 			if (!allowedToUseFile)
@@ -248,8 +248,8 @@ namespace DraroTra.Controllers
 				{
 					string folderId = FolderHelper.GetItemFolderId(appDb, modelId);
 
-					FolderUserPermission permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
-					allowedToUseFile = permission >= FolderUserPermission.AccessOnly;
+					FolderHelper.FolderPermissionLevel permission = FolderHelper.GetFolderUserPermission(appDb, folderId, userId);
+					allowedToUseFile = permission >= FolderHelper.FolderPermissionLevel.Read;
 				}
 			}
 			if (!allowedToUseFile)

@@ -17,7 +17,6 @@ using DraroTra.EFModels.FileConversion;
 using DraroTra.Logic;
 using System.IO;
 using System.IO.Compression;
-using static DraroTra.Logic.AlreTia;
 using System.Data.Entity;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -81,7 +80,7 @@ namespace DraroTra.Controllers
             {
                 bool isLimited = (offset != -1 && limit != -1);
                 datatable.TableName = "ArrayOf360ViewerFiles";
-                return WebApiHelper.DataTableToXmlResponse(datatable, "_360ViewerFiles", useCData: true, isLimited, totalMatches);
+                return WebApiHelper.DataTableToXmlResponse(datatable, "_360ViewerFiles", true, isLimited, totalMatches);
             }
         }
 
@@ -183,13 +182,13 @@ namespace DraroTra.Controllers
                 }
                 else
                 {
-                    FolderPermission perm = FolderHelper.GetFolderUserPermission(ctx, folder, User.Identity.GetUserId());
-                    haspermission = (perm >= FolderPermission.ReadWriteSubmit);
+                    FolderHelper.FolderPermissionLevel perm = FolderHelper.GetFolderUserPermission(ctx, folder, User.Identity.GetUserId());
+                    haspermission = (perm >= FolderHelper.FolderPermissionLevel.ReadWrite);
                     if (haspermission)
                     {
                         string existingFolderId = FolderHelper.GetItemFolderId(ctx, id);
-                        FolderPermission existingPerm = FolderHelper.GetFolderUserPermission(ctx, existingFolderId, User.Identity.GetUserId());
-                        haspermission = (existingPerm >= FolderPermission.ReadWriteSubmit);
+                        FolderHelper.FolderPermissionLevel existingPerm = FolderHelper.GetFolderUserPermission(ctx, existingFolderId, User.Identity.GetUserId());
+                        haspermission = (existingPerm >= FolderHelper.FolderPermissionLevel.ReadWrite);
                     }
                 }
             }
@@ -238,8 +237,8 @@ namespace DraroTra.Controllers
                 {
                     var foldername = FolderHelper.GetFolderName(ctx, folder);
                     string fileFolderId = FolderHelper.GetItemFolderId(ctx, id);
-                    if (FolderHelper.GetFolderUserPermission(ctx, fileFolderId, useridentity) >= FolderPermission.ReadWriteSubmit &&
-                        FolderHelper.GetFolderUserPermission(ctx, folder, useridentity) >= FolderPermission.ReadWriteSubmit)
+                    if (FolderHelper.GetFolderUserPermission(ctx, fileFolderId, useridentity) >= FolderHelper.FolderPermissionLevel.ReadWrite &&
+                        FolderHelper.GetFolderUserPermission(ctx, folder, useridentity) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                     {
                         FolderHelper.SetAsFolderContent(ctx, id, new string[] { folder });
                         string logdetail = $"360ViewerFile {id} moved to folder {foldername}.";
@@ -345,8 +344,8 @@ namespace DraroTra.Controllers
                 }
                 else
                 {
-                    FolderPermission perm = FolderHelper.GetFolderUserPermission(ctx, folder, User.Identity.GetUserId());
-                    haspermission = (perm >= FolderPermission.ReadWriteSubmit);
+                    FolderHelper.FolderPermissionLevel perm = FolderHelper.GetFolderUserPermission(ctx, folder, User.Identity.GetUserId());
+                    haspermission = (perm >= FolderHelper.FolderPermissionLevel.ReadWrite);
                 }
             }
             if (!haspermission)
@@ -388,7 +387,7 @@ namespace DraroTra.Controllers
 
                 ctx.SaveChanges();
                 var foldername = FolderHelper.GetFolderName(ctx, folder);
-                if (FolderHelper.GetFolderUserPermission(ctx, folder, useridentity) >= FolderPermission.ReadWriteSubmit)
+                if (FolderHelper.GetFolderUserPermission(ctx, folder, useridentity) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                 {
                     FolderHelper.SetAsFolderContent(ctx, idString, new string[] { folder });
                     FolderHelper.SetModelProjectPropertyBasedOnFolder(ctx, idString);
@@ -474,7 +473,7 @@ namespace DraroTra.Controllers
                         if (id != null)
                         {
                             string folderid = FolderHelper.GetItemFolderId(ctx, id);
-                            if (FolderHelper.GetFolderUserPermission(ctx, folderid, useridentity) < FolderPermission.ReadWriteSubmit)
+                            if (FolderHelper.GetFolderUserPermission(ctx, folderid, useridentity) < FolderHelper.FolderPermissionLevel.ReadWrite)
                             {
                                 ++permissionfailures;
                                 continue;

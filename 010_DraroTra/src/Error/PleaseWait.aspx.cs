@@ -26,7 +26,7 @@ namespace DraroTra.Error
             sb.Append("<ul>");
             foreach(Global.StartupSteps curStep in Enum.GetValues(typeof(Global.StartupSteps)).Cast<Global.StartupSteps>())
             {
-                if(curStep == Global.StartupSteps.ApplicationInit)
+                if(curStep == Global.StartupSteps.None)
                 {
                     continue;
                 }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using System.Web.UI;
-using DraroTra.Logic.Settings;
 
 namespace DraroTra.Error
 {

@@ -701,11 +701,11 @@ namespace DraroTra.Logic
             }
             if (b_uploaded)
             {
-                UsageLogHelper.AddUsageLogEntry("AzureStorage", "Upload", false, UsageLogSeverity.MEDIUM, null, string.Format("Uploaded '{0}' to Azure URI {1}", Path.GetFileName(arrLocalSourceFilePath), inputBlobUri));
+                UsageLogHelper.AddUsageLogEntry("AzureStorage", "Upload", false, (int)LogSeverity.Warning, null, string.Format("Uploaded '{0}' to Azure URI {1}", Path.GetFileName(arrLocalSourceFilePath), inputBlobUri));
             }
             else
             {
-                UsageLogHelper.AddUsageLogEntry("AzureStorage", "UploadFail", false, UsageLogSeverity.MEDIUM, null, string.Format("Failed to upload '{0}' to Azure", Path.GetFileName(arrLocalSourceFilePath)));
+                UsageLogHelper.AddUsageLogEntry("AzureStorage", "UploadFail", false, (int)LogSeverity.Warning, null, string.Format("Failed to upload '{0}' to Azure", Path.GetFileName(arrLocalSourceFilePath)));
             }
 
             // Upload the conversion settings next to the model
@@ -725,11 +725,11 @@ namespace DraroTra.Logic
                     string settingsBlobUri = null;
                     if (UploadFileToAzureStorageBlobContainer(inputContainer, settingsBlobName, settingsStream, true, ref settingsBlobUri))
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureStorage", "Upload", false, UsageLogSeverity.MEDIUM, null, string.Format("Uploaded '{0}' to Azure URI {1}", settingsFileName, settingsBlobUri));
+                        UsageLogHelper.AddUsageLogEntry("AzureStorage", "Upload", false, (int)LogSeverity.Warning, null, string.Format("Uploaded '{0}' to Azure URI {1}", settingsFileName, settingsBlobUri));
                     }
                     else
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureStorage", "UploadFail", false, UsageLogSeverity.MEDIUM, null, string.Format("Failed to upload '{0}' to Azure", settingsFileName));
+                        UsageLogHelper.AddUsageLogEntry("AzureStorage", "UploadFail", false, (int)LogSeverity.Warning, null, string.Format("Failed to upload '{0}' to Azure", settingsFileName));
                     }
                 }
             }
@@ -764,11 +764,11 @@ namespace DraroTra.Logic
                     b_started = StartConversion_20210101(accessToken, storageAccountName, inputContainerName, blobPrefix, inputAssetPath, null, storageAccountName, outputContainerName, blobPrefix, outputAssetFileName, null, ref responseJson, ref arrConversionId, ref conversionError);
                     if (b_started)
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversion", false, UsageLogSeverity.MEDIUM, null, string.Format("Started conversion on '{0}'. ConversionId {1}", inputBlobName, arrConversionId));
+                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversion", false, (int)LogSeverity.Warning, null, string.Format("Started conversion on '{0}'. ConversionId {1}", inputBlobName, arrConversionId));
                     }
                     else
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversionFail", false, UsageLogSeverity.MEDIUM, null, string.Format("Failed to start conversion on '{0}'. {1}", inputBlobName, conversionError));
+                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversionFail", false, (int)LogSeverity.Warning, null, string.Format("Failed to start conversion on '{0}'. {1}", inputBlobName, conversionError));
                     }
                 }
                 else
@@ -789,11 +789,11 @@ namespace DraroTra.Logic
                     b_started = StartConversion_20210101(accessToken, storageAccountName, inputContainerName, blobPrefix, inputAssetPath, new Uri(inputSasUrl).Query, storageAccountName, outputContainerName, blobPrefix, outputAssetFileName, new Uri(outputSasUrl).Query, ref responseJson, ref arrConversionId, ref conversionError);
                     if (b_started)
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversion", false, UsageLogSeverity.MEDIUM, null, string.Format("Started conversion (using SAS URLs) on '{0}'. ConversionId {1}", inputBlobName, arrConversionId));
+                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversion", false, (int)LogSeverity.Warning, null, string.Format("Started conversion (using SAS URLs) on '{0}'. ConversionId {1}", inputBlobName, arrConversionId));
                     }
                     else
                     {
-                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversionFail", false, UsageLogSeverity.MEDIUM, null, string.Format("Failed to start conversion (using SAS URLs) on '{0}'. {1}", inputBlobName, conversionError));
+                        UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "StartConversionFail", false, (int)LogSeverity.Warning, null, string.Format("Failed to start conversion (using SAS URLs) on '{0}'. {1}", inputBlobName, conversionError));
                     }
                 }
 
@@ -913,10 +913,10 @@ namespace DraroTra.Logic
                                 catch (Exception ex)
                                 {
                                     string s_error = ExceptionUtility.WriteExceptionToString(ex);
-                                    UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionOkUpdateFail", false, UsageLogSeverity.MEDIUM, null, string.Format("Failed to update RemoteRenderableModel info for model {0}: {1}", outputId, s_error));
+                                    UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionOkUpdateFail", false, (int)LogSeverity.Warning, null, string.Format("Failed to update RemoteRenderableModel info for model {0}: {1}", outputId, s_error));
                                 }
 
-                                UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionOk", false, UsageLogSeverity.MEDIUM, null, outputBlobName);
+                                UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionOk", false, (int)LogSeverity.Warning, null, outputBlobName);
                                 // The return skips the failure log below.
                                 return;
                             }
@@ -925,7 +925,7 @@ namespace DraroTra.Logic
                             // {...}". A null part adds nothing to the string.
                             string retryLimitMessage = (retries >= maxRetries) ? string.Format(" Retry limit of {0} reached", maxRetries) : null;
                             string responseMessage = (lastResponse != null) ? " Response: " + lastResponse.ToString() : null;
-                            UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionFail", false, UsageLogSeverity.MEDIUM, null, arrConversionId + retryLimitMessage + responseMessage);
+                            UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "ConversionFail", false, (int)LogSeverity.Warning, null, arrConversionId + retryLimitMessage + responseMessage);
                         }
                     }, TaskCreationOptions.DenyChildAttach);
                     // A cold task is created with new Task, so it must be started. Exceptions

@@ -672,7 +672,7 @@ namespace DraroTra.Logic
                 ;
                 // Failures are logged at HIGH severity under the category "ARR" and are not
                 // returned to the caller.
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
             else
             {
@@ -732,7 +732,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
             else
             {
@@ -802,7 +802,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
 
             return b_success;
@@ -857,7 +857,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
             else
             {
@@ -909,7 +909,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
             else
             {
@@ -1462,7 +1462,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" + 
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
             else
             {
@@ -1545,7 +1545,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
 
             return b_success;
@@ -1607,7 +1607,7 @@ namespace DraroTra.Logic
                 reqResult.ReasonPhrase + "\r\n" +
                 (msg_response != null ? " " + msg_response : "")
                 ;
-                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
             }
 
             return b_success;
@@ -1721,7 +1721,7 @@ namespace DraroTra.Logic
                     reqResult.ReasonPhrase + "\r\n" +
                     (msg_response != null ? " " + msg_response : "")
                     ;
-                    UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, UsageLogSeverity.HIGH, null, msg);
+                    UsageLogHelper.AddUsageLogEntry("ARR", "ErrorResponse", true, (int)LogSeverity.Error, null, msg);
                 }
             }
 

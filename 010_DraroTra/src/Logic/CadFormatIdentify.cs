@@ -61,7 +61,7 @@ namespace DraroTra.Logic
                     {
                         using (ZipArchive za = new ZipArchive(fs))
                         {
-                            TdpHelper.Manifest manifest = TdpHelper.ReadManifestFile(za);
+                            System.Xml.XmlDocument manifest = TdpHelper.ReadManifestFile(za);
                             // Manifest root files take precedence. The content-based guess is used
                             // only when the manifest yields none, and only if that guess is an
                             // exact match.

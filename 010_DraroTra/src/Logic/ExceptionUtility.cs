@@ -70,12 +70,12 @@ namespace DraroTra.Logic
                 var svex = WriteExceptionToString(ioex);
                 // The silent-fail variant is used so a second failure while reporting this one is
                 // not thrown from here.
-                UsageLogHelper.AddUsageLogEntry_AllowSilentFail("Error", "AppendLogFail",false, (int)UsageLogHelper.EnumUsageLogType.Error_Unspecified, null, svex);
+                UsageLogHelper.AddUsageLogEntry_AllowSilentFail("Error", "AppendLogFail",false, (int)LogSeverity.Error, null, svex);
             }
             catch (UnauthorizedAccessException uaex)
             {
                 var svex = WriteExceptionToString(uaex);
-                UsageLogHelper.AddUsageLogEntry_AllowSilentFail("Error", "AppendLogFail", false, (int)UsageLogHelper.EnumUsageLogType.Error_Unspecified, null, svex);
+                UsageLogHelper.AddUsageLogEntry_AllowSilentFail("Error", "AppendLogFail", false, (int)LogSeverity.Error, null, svex);
             }
             return success;
         }

@@ -83,7 +83,7 @@ namespace DraroTra.Logic
               // Only XmlException is caught and logged here. Other exceptions from Deserialize
               // propagate to the caller after the finally block runs.
               foundLayout = false;
-              UsageLogHelper.AddUsageLogEntry( "Experience", "ReadLayoutXmlFromExperienceFile", false, (int)UsageLogEntryType.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
+              UsageLogHelper.AddUsageLogEntry( "Experience", "ReadLayoutXmlFromExperienceFile", false, (int)LogSeverity.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
             }
             finally
             {
@@ -338,7 +338,7 @@ namespace DraroTra.Logic
             catch( XmlException xe )
             {
               doc = null;
-              UsageLogHelper.AddUsageLogEntry( "Experience", "ExtractXmlPopulateIds", false, (int)UsageLogEntryType.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
+              UsageLogHelper.AddUsageLogEntry( "Experience", "ExtractXmlPopulateIds", false, (int)LogSeverity.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
             }
             finally
             {
@@ -607,7 +607,7 @@ namespace DraroTra.Logic
         if( doc == null)
         {
           string errorMessage = string.Format( "Attempt to parse xml to add model ids failed for experience = {0}", expId );
-          UsageLogHelper.AddUsageLogEntry("ExportExperienceAsJt", "ParseFail", false, (int)UsageLogEntryType.Error, null, errorMessage);
+          UsageLogHelper.AddUsageLogEntry("ExportExperienceAsJt", "ParseFail", false, (int)LogSeverity.Error, null, errorMessage);
 
           return -1;
         }
@@ -668,7 +668,7 @@ namespace DraroTra.Logic
         }
       } // End 'using'
 
-      UsageLogHelper.AddUsageLogEntry( "ExportExperienceAsJt", "Parse", false, (int)UsageLogEntryType.Error, null, string.Join( ". ", debugMessages ) );
+      UsageLogHelper.AddUsageLogEntry( "ExportExperienceAsJt", "Parse", false, (int)LogSeverity.Error, null, string.Join( ". ", debugMessages ) );
 
       string outputGuid = null;
       // Use an additional db context to find an existing JT output id, or create a new one.
@@ -708,11 +708,11 @@ namespace DraroTra.Logic
       // On failure jobId stays -1. The input record and conversion log are still written below.
       if( !FileConversionHelper.SubmitFileToTpm( prodOrDestLayoutXmlFilePath, tpmProcess, tpmOptions, null, out jobId ) )
       {
-        UsageLogHelper.AddUsageLogEntry( "TpmJobSubmission", "Error", false, (int)UsageLogEntryType.Error, null, string.Format("File {0} (Id={1})", Path.GetFileName(prodOrDestLayoutXmlFilePath), tempId) );
+        UsageLogHelper.AddUsageLogEntry( "TpmJobSubmission", "Error", false, (int)LogSeverity.Error, null, string.Format("File {0} (Id={1})", Path.GetFileName(prodOrDestLayoutXmlFilePath), tempId) );
       }
       else
       {
-        UsageLogHelper.AddUsageLogEntry( "TpmJobSubmission", "Success", false, (int)UsageLogEntryType.Error, null, string.Format("File {0} (Id={1}) TPM JobId={2}, TPMProcess={3}, TPMOptions={4}", Path.GetFileName(prodOrDestLayoutXmlFilePath), tempId, jobId, tpmProcess, tpmOptions) );
+        UsageLogHelper.AddUsageLogEntry( "TpmJobSubmission", "Success", false, (int)LogSeverity.Error, null, string.Format("File {0} (Id={1}) TPM JobId={2}, TPMProcess={3}, TPMOptions={4}", Path.GetFileName(prodOrDestLayoutXmlFilePath), tempId, jobId, tpmProcess, tpmOptions) );
       }
 
       string source = null;
@@ -1269,7 +1269,7 @@ namespace DraroTra.Logic
             catch( XmlException xe )
             {
               doc = null;
-              UsageLogHelper.AddUsageLogEntry( "Experience", "ReadComponentNamesCountsFromDesignReviewFile", false, (int)UsageLogEntryType.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
+              UsageLogHelper.AddUsageLogEntry( "Experience", "ReadComponentNamesCountsFromDesignReviewFile", false, (int)LogSeverity.Error, null, string.Format("[{0}]: {1}", xe.GetType().Name, xe.Message) );
             }
             finally
             {

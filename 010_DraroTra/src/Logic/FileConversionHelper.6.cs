@@ -97,7 +97,7 @@ namespace DraroTra.Logic
             if (cookies == null || cookies.Length == 0)
             {
                 string msg = $"Failed to signin to external server \"{serverUrl}\". Model \"{Path.GetFileName(filepath)}\" ({id}){detailStr} not sent.";
-                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", false, 3, null, msg);
                 return ret;
             }
             string url = serverUrl + (!serverUrl.EndsWith("/") ? "/" : "") + "ESP/Receive";
@@ -141,13 +141,13 @@ namespace DraroTra.Logic
                 {
                     externalModelId = result;
                     string msg = $"Uploaded \"{dataType}\" file \"{Path.GetFileName(filepath)}\" from model {id}{detailStr} to external server \"{serverUrl}\" as model {externalModelId}";
-                    UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Success", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                    UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Success", false, 3, null, msg);
                     ret = true;
                 }
                 else
                 {
                     string msg = $"Failed to upload \"{dataType}\" file \"{Path.GetFileName(filepath)}\" from model ({id}){detailStr} to external server \"{serverUrl}\" as model {externalModelId} {err} ";
-                    UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                    UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", false, 3, null, msg);
                 }
             }
             else if (numChunks > 1)
@@ -188,12 +188,12 @@ namespace DraroTra.Logic
                     if (result != null && err == null)
                     {
                         string msg = $"Uploaded bytes {startByte} to {endByte} of \"{dataType}\" file \"{Path.GetFileName(filepath)}\" from model ({id}){detailStr} to external server \"{serverUrl}\" as model {externalModelId}";
-                        UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "ChunkUploadSuccess", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                        UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "ChunkUploadSuccess", false, 3, null, msg);
                     }
                     else
                     {
                         string msg = $"Failed to upload bytes {startByte} to {endByte} of \"{dataType}\" file \"{Path.GetFileName(filepath)}\" from model ({id}){detailStr} to external server \"{serverUrl}\" as model {externalModelId} {err}";
-                        UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "ChunkUploadError", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                        UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "ChunkUploadError", false, 3, null, msg);
                         if (retryCntr < numRetries)
                         {
                             retryCntr++;
@@ -292,14 +292,14 @@ namespace DraroTra.Logic
             if (!GetTesLoginFromWindowsCredentialManagement(ref userEmail, ref userPassword, extUrl))
             {
                 string msg = $"Failed to obtain credentials for external server {extUrl} from Windows Credential Manager";
-                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", false, 3, null, msg);
                 return tpmId;
             }
             bool isSignedIn = external.SignIn(userEmail, userPassword);
             if (!isSignedIn)
             {
                 string msg = $"Failed to signin to external server {extUrl}";
-                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", false, 3, null, msg);
                 return tpmId;
             }
 
@@ -317,7 +317,7 @@ namespace DraroTra.Logic
             if (isSuccess)
             {
                 string msg = $"Upload file {Path.GetFileName(filepath)} to external server {extUrl}, TPM job {tpmId}";
-                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Success", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Success", false, 3, null, msg);
 
                 string outputFilepath = null;
                 CreateFileConversionLog(DateTime.Now, fileGuid, modelId, tpmId, tpmProcessName, outputFilepath, options, "SentForExternalProcessing", serverOptions);
@@ -326,7 +326,7 @@ namespace DraroTra.Logic
             else
             {
                 string msg = $"Failed to upload file {Path.GetFileName(filepath)} external server {extUrl} {outObj}";
-                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", isAdmin: false, RequestSource: 3, UserDisplayName: null, Message: msg);
+                UsageLogHelper.AddUsageLogEntry("SubmitToExternalServer", "Error", false, 3, null, msg);
             }
 
             return tpmId;
@@ -375,7 +375,7 @@ namespace DraroTra.Logic
 
                     };
                     string msgerr = null;
-                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, isAlert: false, out msgerr);
+                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, false, out msgerr);
 
                 }
             }
@@ -419,7 +419,7 @@ namespace DraroTra.Logic
 
                     };
                     string msgerr = null;
-                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, isAlert: false, out msgerr);
+                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, false, out msgerr);
 
                 }
             }
@@ -460,7 +460,7 @@ namespace DraroTra.Logic
 
                     };
                     string msgerr = null;
-                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, isAlert: false, out msgerr);
+                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, false, out msgerr);
 
                 }
             }
@@ -502,7 +502,7 @@ namespace DraroTra.Logic
 
                     };
                     string msgerr = null;
-                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, isAlert: false, out msgerr);
+                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, false, out msgerr);
 
                 }
             }
@@ -543,7 +543,7 @@ namespace DraroTra.Logic
 
                     };
                     string msgerr = null;
-                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, isAlert: false, out msgerr);
+                    bRet = EmailHelper.SendMailRecordToEventLog(manager, message, false, out msgerr);
 
                 }
             }

@@ -237,7 +237,7 @@ namespace DraroTra.Logic
                     if (mf.Name != newModelName)
                     {
                         var m = String.Format("There is already a model in Lib_Component value '{0}' with this name, changed to '{1}'", mf.Name, newModelName);
-                        UsageLogHelper.AddUsageLogEntry("Upload", "EnsureUniqueModelNameLibComp", false, LogEntryType.Warning, null, m);
+                        UsageLogHelper.AddUsageLogEntry("Upload", "EnsureUniqueModelNameLibComp", false, (int)LogSeverity.Warning, null, m);
 
                         mf.Name = newModelName;
                     }
@@ -257,7 +257,7 @@ namespace DraroTra.Logic
 
                 // log it
                 string m1 = String.Format("Set properties for model {0}. Added = {1}, Edited = {2}, Deleted = {3}.", mf.Id, ad, up, del);
-                UsageLogHelper.AddUsageLogEntry("RendererRecommendations", "UpdateForModel", true, LogEntryType.StandardLog, userId, m1);
+                UsageLogHelper.AddUsageLogEntry("RendererRecommendations", "UpdateForModel", true, (int)LogSeverity.Info, userId, m1);
             }
             else
             {
@@ -288,7 +288,7 @@ namespace DraroTra.Logic
 
             // log it
             string m2 = String.Format("Set properties for model {0}. Added = {1}, Edited = {2}, Deleted = {3}.", mf.Id, anum, unum, dnum);
-            UsageLogHelper.AddUsageLogEntry("RendererRecommendations", "UpdateForModel", true, LogEntryType.StandardLog, userId, m2);
+            UsageLogHelper.AddUsageLogEntry("RendererRecommendations", "UpdateForModel", true, (int)LogSeverity.Info, userId, m2);
         }
 
         public static void ProcessOutputResultFileFromExternalServer(ApplicationDbContext context, string modelId, string filepath, string dataType)

@@ -12,7 +12,7 @@ namespace DraroTra.Logic {
    /// <summary>
    /// Includes methods used in file conversion for different experiences
    /// </summary>
-   public static class FileConversionHelper {
+   public static partial class FileConversionHelper {
 
       /// <summary>
       /// Submits a file to TPM
@@ -65,10 +65,10 @@ namespace DraroTra.Logic {
                      var errorMessage = $"Failed to submit Tpm job for process: {processToPerform} filename: {sourceFilePath} options: {optionsToUse}";
                      // Failures are logged with Failed set to false; the severity level carries
                      // the outcome.
-                     UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", Failed: false, Score: UsageLogEntry.SeverityLevels.ERROR, ExtraData: null, Details: errorMessage);
+                     UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", false, (int)LogSeverity.Error, null, errorMessage);
                   } else {
                      var tpmStatusMessage = $"Submited file {Path.GetFileName(sourceFilePath)} to TPM as jobId: {tpmJobId} process: {processToPerform} filename: {sourceFilePath} options: {optionsToUse}";
-                     UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitOk", Failed: false, Score: UsageLogEntry.SeverityLevels.INFO, ExtraData: null, Details: tpmStatusMessage);
+                     UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitOk", false, (int)LogSeverity.Info, null, tpmStatusMessage);
                      hasUploadFileSucceeded = true;
                   }
                }
@@ -77,16 +77,16 @@ namespace DraroTra.Logic {
                // after a passing check is logged above instead.
                if (ableToConnectToMaster && (!tpmCredentialsAreOk)) {
                   var errorMessage = $"Couldn't submit file {sourceFilePath} to TPM because user credentials are invalid.";
-                  UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", Failed: false, Score: UsageLogEntry.SeverityLevels.INFO, ExtraData: null, Details: errorMessage);
+                  UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", false, (int)LogSeverity.Info, null, errorMessage);
                } else if (!ableToConnectToMaster) {
                   var errorMessage = $"Couldn't submit file {sourceFilePath} to TPM because the master service isn't running.";
-                  UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", Failed: false, Score: UsageLogEntry.SeverityLevels.INFO, ExtraData: null, Details: errorMessage);
+                  UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", false, (int)LogSeverity.Info, null, errorMessage);
                }
             }
          } catch (Exception ex) {
             var exceptionFormatted = ExceptionUtility.WriteExceptionToString(ex);
             var errorMessage = $"Failure during connection/submit to TPM. {exceptionFormatted}";
-            UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", Failed: false, Score: UsageLogEntry.SeverityLevels.ERROR, ExtraData: null, Details: errorMessage);
+            UsageLogHelper.AddUsageLogEntry("FileUpload", "TpmSubmitFail", false, (int)LogSeverity.Error, null, errorMessage);
          }
 
          return hasUploadFileSucceeded;

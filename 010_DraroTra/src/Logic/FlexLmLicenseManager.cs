@@ -1,4 +1,4 @@
-using FlexLm1114;
+using FlexLm1117;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -236,7 +236,7 @@ namespace DraroTra.Logic
                         StringBuilder sbMessage = new StringBuilder();
                         sbMessage.AppendFormat("Exception raised during web application feature checkout. {0}", err);
                         errors = sbMessage.ToString();
-                        UsageLogHelper.AddUsageLogEntry(UsageLogEntry.UsageLogArea.ServerLicensing, UsageLogEntry.UsageLogAction.FeatureCheckoutFail, false, UsageLogEntry.UsageLogStatus.Error, null, errors);
+                        UsageLogHelper.AddUsageLogEntry("ServerLicensing", "FeatureCheckoutFail", false, (int)LogSeverity.Error, null, errors);
                     }
 
                     var dtDuration = DateTime.Now.Subtract(dtStart);
@@ -434,7 +434,7 @@ namespace DraroTra.Logic
                         StringBuilder sbMessage = new StringBuilder();
                         sbMessage.AppendFormat("Exception raised during enterprise feature checkout. {0}", err);
                         errors = sbMessage.ToString();
-                        UsageLogHelper.AddUsageLogEntry(UsageLogEntry.UsageLogArea.ServerLicensing, UsageLogEntry.UsageLogAction.FeatureCheckoutFail, false, UsageLogEntry.UsageLogStatus.Error, null, errors);
+                        UsageLogHelper.AddUsageLogEntry("ServerLicensing", "FeatureCheckoutFail", false, (int)LogSeverity.Error, null, errors);
                     }
 
                     var dtDuration = DateTime.Now.Subtract(dtStart);
@@ -1174,7 +1174,7 @@ namespace DraroTra.Logic
                     StringBuilder sbMessage = new StringBuilder();
                     sbMessage.AppendFormat("Exception raised during feature count of '{0}' v{1}. {2}", feature, version, err);
                     errors = sbMessage.ToString();
-                    UsageLogHelper.AddUsageLogEntry(UsageLogEntry.UsageLogArea.ServerLicensing, UsageLogEntry.UsageLogAction.FeatureCountFail, false, UsageLogEntry.UsageLogStatus.Error, null, errors);
+                    UsageLogHelper.AddUsageLogEntry("ServerLicensing", "FeatureCountFail", false, (int)LogSeverity.Error, null, errors);
                 }
                 _FeatureCountsForServer.Add(new FlexLmFeatureBasicInfo(feature, thisFeatureCount, expiryDate));
                 checkedFeatures++;

@@ -11,7 +11,7 @@ namespace DraroTra.Logic
     /// <summary>
     /// Each query runs against the database at once; none of these methods saves changes.
     /// </summary>
-    public static class FolderHelper
+    public static partial class FolderHelper
     {
         public static bool IsCommonFolder(ApplicationDbContext context, string folderId)
         {

@@ -82,6 +82,51 @@ namespace DraroTra.Logic
             return categories;
         }
 
+        /// <summary>
+        /// The data values enrolled for one part, each with its item name and type and the
+        /// categories of the item; null when there is no part with this id.
+        /// </summary>
+        public XmlDocument GetWebDataForPart(int partId)
+        {
+            Part part = _Context.Parts.Where(p => p.Id == partId).FirstOrDefault();
+            if (part == null)
+            {
+                return null;
+            }
+
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = doc.CreateElement("Part");
+            root.SetAttribute("id", part.Id.ToString());
+            root.SetAttribute("name", part.Name);
+            root.SetAttribute("modelId", part.ModelId);
+            doc.AppendChild(root);
+
+            var values = from pdve in _Context.PartDataValueEnrollment.Where(e => e.PartId == partId)
+                         from dv in _Context.DataValues.Where(v => v.Id == pdve.DataValueId)
+                         from ci in _Context.CategoryItems.Where(i => i.Id == dv.CategoryItemId)
+                         orderby ci.Id, dv.Id
+                         select new { ItemId = ci.Id, ItemName = ci.Name, ItemType = ci.Type, dv.Value };
+
+            foreach (var v in values.ToList())
+            {
+                XmlElement item = doc.CreateElement("Item");
+                item.SetAttribute("name", v.ItemName);
+                item.SetAttribute("type", v.ItemType);
+                item.SetAttribute("value", v.Value);
+                var categoryNames = from cie in _Context.CategoryItemEnrollments.Where(e => e.CategoryItemId == v.ItemId)
+                                    from c in _Context.Categories.Where(c => c.Id == cie.CategoryId)
+                                    select c.Name;
+                foreach (string categoryName in categoryNames.ToList())
+                {
+                    XmlElement category = doc.CreateElement("Category");
+                    category.SetAttribute("name", categoryName);
+                    item.AppendChild(category);
+                }
+                root.AppendChild(item);
+            }
+            return doc;
+        }
+
         public void Dispose()
         {
             _Context.Dispose();

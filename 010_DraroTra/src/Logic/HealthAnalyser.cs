@@ -376,7 +376,7 @@ namespace DraroTra.Logic
 
             // When files are processed on an external server, the local TPM does not matter, and
             // the count is always 0.
-            if (!Logic.Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer)
+            if (!Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer)
             {
                 // This counts from the flags, not from the stored issues. Checks that were never
                 // run still hold false and are counted as problems, and a run with several missing
@@ -516,7 +516,7 @@ namespace DraroTra.Logic
             bool socketOK, credentialsOk;
             // Goes through the global instance, not this one. If they differ, flags set inside
             // that call do not show on this object.
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc2t, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc2t, out socketOK, out credentialsOk);
 
             if (socketOK)
             {
@@ -609,7 +609,7 @@ namespace DraroTra.Logic
 
             bool socketOK, credentialsOk;
             // If the socket is down, the method does nothing and returns true.
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc2t, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc2t, out socketOK, out credentialsOk);
 
             if (socketOK)
             {
@@ -902,7 +902,7 @@ namespace DraroTra.Logic
 
             // Open checks and try to get the install dir again
             bool socketOK, credentialsOk;
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
 
             if (socketOK)
             {
@@ -932,7 +932,7 @@ namespace DraroTra.Logic
 
             // Open checks and try to get the install dir again
             bool socketOK, credentialsOk;
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
 
             if (socketOK)
             {
@@ -991,7 +991,7 @@ namespace DraroTra.Logic
             bool exists = false;
 
             bool socketOK, credentialsOk;
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
 
             if (socketOK)
                 exists = (sc.GetProcessDetails().Where(a => a.Split(';')[0] == processName).Any()); // Compare only the part before the first ';'
@@ -1010,7 +1010,7 @@ namespace DraroTra.Logic
             bool exists = false;
 
             bool socketOK, credentialsOk;
-            Logic.Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
+            Global.HealthAnalyser.EnsureTpmConnectionOk(sc, out socketOK, out credentialsOk);
 
             if (socketOK)
                 exists = (sc.ProcessesGetUserSet().Where(a => a.GlobalName == processName).Any());

@@ -86,7 +86,7 @@ namespace DraroTra.Logic
         /// Empty or null tables give "[]"; with titleAsObject and a non-blank TableName, the array
         /// is wrapped as {"TableName":[...]}.
         /// </summary>
-        public static string SerializeDataTableAsJsonString(DataTable dt, bool titleAsObject, bool returnDateTimeAsInt, bool returnDateTimeAsUnixInt, bool htmlEncodeStrings = true)
+        public static string SerializeDataTableAsJsonString(DataTable dt, bool titleAsObject = true, bool returnDateTimeAsInt = true, bool returnDateTimeAsUnixInt = false, bool htmlEncodeStrings = true)
         {
             if (dt == null)
             {

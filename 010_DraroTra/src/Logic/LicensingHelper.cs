@@ -661,7 +661,7 @@ namespace DraroTra.Logic
         /// <param name="context"></param>
         /// <param name="machineId"></param>
         /// <returns></returns>
-        public static string GetLicenseFailureMessage( ApplicationDbContext context, string machineId, string requestId, bool? trial, bool newReg )
+        public static string GetLicenseFailureMessage( ApplicationDbContext context, string machineId, string requestId, bool? trial = null, bool newReg = false )
         {
             var addMsg = "";
 

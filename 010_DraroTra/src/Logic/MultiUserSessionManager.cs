@@ -930,7 +930,7 @@ namespace DraroTra.Logic
         /// 14-digit stamp just before ".pdf". It returns null if the report directory does not
         /// exist.
         /// </summary>
-        public string GetLatestCommentReport(string sessionName, string modelId)
+        public string GetLatestCommentReport(string sessionName, string modelId = null)
         {
             string res = null;
 

@@ -53,7 +53,7 @@ namespace DraroTra.Logic
 
             try
             {
-                UsageLogHelper.AddUsageLogEntry("Web API Exception", exceptionName, false, (int)UsageLogHelper.EnumUsageLogType.Error_Web, null, logDetails);
+                UsageLogHelper.AddUsageLogEntry("Web API Exception", exceptionName, false, (int)LogSeverity.Error, null, logDetails);
             }
             catch
             {

@@ -244,7 +244,7 @@ namespace DraroTra.Logic
                     "TpmJobSubmission",
                     "Error",
                     false,
-                    (int)UsageLogType.Import,
+                    (int)LogSeverity.Info,
                     null,
                     string.Format("File {0} (Id={1})", Path.GetFileName(bellelinFilePath), fileGuid)
                 );
@@ -255,7 +255,7 @@ namespace DraroTra.Logic
                     "TpmJobSubmission",
                     "Success",
                     false,
-                    (int)UsageLogType.Import,
+                    (int)LogSeverity.Info,
                     null,
                     string.Format(
                         "File {0} (Id={1}) TPM JobId={2}, TPMProcess={3}, TPMOptions={4}",

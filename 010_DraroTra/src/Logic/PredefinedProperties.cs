@@ -282,6 +282,16 @@ namespace DraroTra.Logic
             return ids.SelectMany(rr => context.ModelRendererRecommendations.Where(a => a.RendererRecommendationId == rr.Id).Select(a => a.ModelId), (rr,mid) => new { rr = rr, mid = mid}).GroupBy(g => g.rr.Value, g=>g.mid).Select(g => new { Library = g.Key, ModelCount = g.Count() }).ToDictionary(a=> a.Library, b=> b.ModelCount);
         }
 
+        /// <summary>
+        /// The library components that the user sees (as GetLibraryComponentsFromModels picks them),
+        /// each with the number of models that use it.
+        /// </summary>
+        public static Dictionary<string, int> GetLibraryComponentsFromModelsWithCounts(ApplicationDbContext context, string userId, bool hideCommonFolderContent, bool includeAllUsers, bool includeOrphaned)
+        {
+            string[] visible = GetLibraryComponentsFromModels(context, userId, hideCommonFolderContent, includeAllUsers, includeOrphaned);
+            return GetLibraryComponentsFromModelsWithCounts(context).Where(a => visible.Contains(a.Key)).ToDictionary(a => a.Key, a => a.Value);
+        }
+
         public static string[] GetLibraryComponentsFromModels(ApplicationDbContext context)
         {
             var ids = context.RendererRecommendations.Where(a => a.Name == ":Lib_Component").Select(a => new { Id = a.Id, Value = a.Value });

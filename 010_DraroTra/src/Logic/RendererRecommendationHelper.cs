@@ -363,7 +363,7 @@ namespace DraroTra.Logic
         /// Returns every stored value of this name for the model. Defaults of the same name are
         /// used only when the model has none.
         /// </summary>
-        public static string[] GetModelRendererRecommendationValues(ApplicationDbContext context, string modelId, string name, bool includeDefaults)
+        public static string[] GetModelRendererRecommendationValues(ApplicationDbContext context, string modelId, string name, bool includeDefaults = false)
         {
             string[] returnValue = new string[0];
 
@@ -475,9 +475,44 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
+        /// Same merge rules as the model listing, for a multi-user session: the recommendations of
+        /// the session run when an instance id is given, else those kept under the session name.
+        /// </summary>
+        public static DataTable GetMultiUserSessionRendererRecommendationsDataTable(ApplicationDbContext context, string sessionName, string sessionInstanceId, bool includeDefaults)
+        {
+            DataTable rr = new DataTable("RendererRecommendation");
+            rr.Columns.Add("Id", typeof(System.String));
+            rr.Columns.Add("Name", typeof(System.String));
+            rr.Columns.Add("Value", typeof(System.String));
+
+            var query = from sr in context.MultiUserSessionRendererRecommendations
+                        where (sessionInstanceId != null && sr.SessionInstanceId == sessionInstanceId) || (sessionInstanceId == null && sr.SessionName == sessionName)
+                        from r in context.RendererRecommendations where sr.RendererRecommendationId == r.Id
+                        select r;
+            foreach (var r in query.OrderBy(r => r.Name))
+            {
+                rr.Rows.Add(r.Id, r.Name, r.Value);
+            }
+            if (includeDefaults)
+            {
+                foreach (DataRow dr2 in RendererRecommendationHelper.GetDefaultRendererRecommendationsDataTable(context).Rows)
+                {
+                    if (!rr.Rows.Cast<DataRow>().Any(a => a["Name"].ToString() == dr2["Name"].ToString()))
+                    {
+                        rr.Rows.Add(dr2.ItemArray);
+                    }
+                }
+                DataView defaultView = rr.DefaultView;
+                defaultView.Sort = "Name asc";
+                rr = defaultView.ToTable();
+            }
+            return rr;
+        }
+
+        /// <summary>
         /// Same merge rules as the model listing, for an external scene.
         /// </summary>
-        public static DataTable GetExternalSceneRendererRecommendationsDataTable(ApplicationDbContext context, string sceneId, bool includeDefaults)
+        public static DataTable GetExternalSceneRendererRecommendationsDataTable(ApplicationDbContext context, string sceneId, bool includeDefaults = false)
         {
             DataTable rr = new DataTable("RendererRecommendation");
             rr.Columns.Add("Id", typeof(System.String));
@@ -654,7 +689,7 @@ namespace DraroTra.Logic
         /// QR code properties are not filtered against defaults, so every submitted pair is stored.
         /// Names are matched per target.
         /// </summary>
-        public static void UpdateQrCodeProperties(ApplicationDbContext context, string qrcodeImageTargetId, List<KeyValuePair<string, string>> kvps, bool removeExisting)
+        public static void UpdateQrCodeProperties(ApplicationDbContext context, string qrcodeImageTargetId, List<KeyValuePair<string, string>> kvps, bool removeExisting = false)
         {
             List<string> foundRecommenderIds = new List<string>();
             if (kvps != null)

@@ -236,7 +236,7 @@ namespace DraroTra.Logic
                     if( site == null )
                     {
                         string message = string.Format( "TC API server has no existing session to TC SiteUrl {0}. TVP lacks site definition for this site URL so cannot request a session!", siteUrl );
-                        UsageLogHelper.AddUsageLogEntry( "Teamcenter", "GetOrCreateSessionForSiteOnTcApiServer", true, (int)UsageLogHelper.UsageLogPriority.Critical, null, message );
+                        UsageLogHelper.AddUsageLogEntry( "Teamcenter", "GetOrCreateSessionForSiteOnTcApiServer", true, (int)LogSeverity.Important, null, message );
                         return( null );
                     }
 

@@ -1119,5 +1119,26 @@ namespace DraroTra.Logic
             return null;
         }
         #endregion
+
+        /// <summary>
+        /// Adds the TeamcenterModels rows that are missing for models converted from a Teamcenter
+        /// download: a conversion log whose input is a download names the model as its output.
+        /// </summary>
+        public static void PopulateTeamcenterModelsTableFromConversionLogAndDownloads()
+        {
+            using (var context = new EFContext.Application.ApplicationDbContext())
+            {
+                var missing = (from d in context.TeamcenterNodeDownloads
+                               from cl in context.ConversionLogs.Where(c => c.InputFileId == d.Id)
+                               from mf in context.ModelFiles.Where(m => m.Id == cl.OutputFileId)
+                               where !context.TeamcenterModels.Any(t => t.ModelId == mf.Id)
+                               select new { ModelId = mf.Id, mf.Name, d.ImanFileUID, d.SiteUrl }).ToList();
+                foreach (var m in missing.GroupBy(a => a.ModelId).Select(g => g.First()))
+                {
+                    context.TeamcenterModels.Add(new EFModels.Teamcenter.TeamcenterModel { ModelId = m.ModelId, Name = m.Name, ImanFileUID = m.ImanFileUID, SiteUrl = m.SiteUrl });
+                }
+                context.SaveChanges();
+            }
+        }
     }
 }

@@ -281,7 +281,7 @@ namespace DraroTra.Logic
             VRData vrData = new VRData(Encoding.UTF8);
             int totalMatching = 0;
             var collapseAdvProcFileList = vrData.GetAdvProcSettingFileListDataTable(null, -1, -1, "Name", "Asc", null, null,
-                nameof(ModelCore.Model.AdvProcSettingFile.AdvProcFileType.CollapseFile), ref totalMatching);
+                "CollapseFile", ref totalMatching);
             StringBuilder collapseAdvProcFileOptionMarkupBsb = new StringBuilder();
             foreach (System.Data.DataRow row in collapseAdvProcFileList.Rows)
             {
@@ -408,7 +408,7 @@ namespace DraroTra.Logic
             //=========================================
             totalMatching = 0;
             var inclusionAdvProcFileList = vrData.GetAdvProcSettingFileListDataTable(null, -1, -1, "Name", "Asc", null, null,
-                nameof(ModelCore.Model.AdvProcSettingFile.AdvProcFileType.InclusionFile), ref totalMatching);
+                "InclusionFile", ref totalMatching);
             StringBuilder inclusionAdvProcFileOptionMarkupBsb = new StringBuilder();
             foreach (System.Data.DataRow row in inclusionAdvProcFileList.Rows)
             {
@@ -654,7 +654,7 @@ namespace DraroTra.Logic
             // Get a list of available VRED start files (to be used as the model for exported VRED files)
             totalMatching = 0;
             var vredStartFileList = vrData.GetAdvProcSettingFileListDataTable(null, -1, -1, "Name", "Asc", null, null,
-                                                                        nameof(ModelCore.Model.AdvProcSettingFile.AdvProcFileType.VredStartFile), ref totalMatching);
+                                                                        "VredStartFile", ref totalMatching);
             StringBuilder vredAdvProcFileOptionMarkupBsb = new StringBuilder();
             foreach (System.Data.DataRow row in vredStartFileList.Rows)
             {

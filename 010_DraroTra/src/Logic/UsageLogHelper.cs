@@ -31,7 +31,7 @@ namespace DraroTra.Logic
         /// failure, including a database validation error, is logged to file and gives false, so
         /// callers never see an exception from here.
         /// </summary>
-        public static bool AddUsageLogEntry(string category, string name, bool isUserAction, int importance, string userId, string suppliedData)
+        public static bool AddUsageLogEntry(string category, string name, bool isUserAction, int importance, string userId, string suppliedData = null)
         {
             bool result = false;
             try
@@ -161,7 +161,7 @@ namespace DraroTra.Logic
             return AddUsageLogEntry(@"ModelDelete", @"ModelDelete", true, 3, userId, suppliedData);
         }
 
-        public static bool RecordFileUploadEvent(string userId, string fileId, string fileName, string folder)
+        public static bool RecordFileUploadEvent(string userId, string fileId, string fileName, string folder = null)
         {
             var suppliedData = string.Format("FileName={0}\r\nFileId={1}\r\nFolder={2}", fileName, fileId, folder);
             return AddUsageLogEntry(@"FileUpload", @"FileUpload", true, 3, userId, suppliedData);

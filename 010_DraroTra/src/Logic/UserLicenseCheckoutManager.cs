@@ -85,7 +85,7 @@ namespace DraroTra.Logic
             {
                 error = string.Format("Invalid feature '{0}'.", feature);
                 var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, c.UserId, c.MachineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 return retVal;
             }
             if (lfi.ExpiryDate.HasValue)
@@ -94,7 +94,7 @@ namespace DraroTra.Logic
                 {
                     error = string.Format("Feature '{0}' has expired.", feature);
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, c.UserId, c.MachineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
                 else
@@ -123,7 +123,7 @@ namespace DraroTra.Logic
             {
                 error = string.Format("User is not permitted to use feature '{0}'.", feature);
                 var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, c.UserId, c.MachineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 return retVal;
             }
 
@@ -163,7 +163,7 @@ namespace DraroTra.Logic
                     retVal = true;
 
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", "Exising '" + feature + "' checked out already", c.UserId, c.MachineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -192,7 +192,7 @@ namespace DraroTra.Logic
                     }
                     retVal = false;
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, c.UserId, c.MachineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -205,7 +205,7 @@ namespace DraroTra.Logic
                     error = string.Format("Insufficient '{0}' features.", feature);
                     retVal = false;
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, c.UserId, c.MachineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -215,7 +215,7 @@ namespace DraroTra.Logic
                 _Checkouts.Add(c);
                 var usageLogItemBody = string.Format("Checked out feature={0} (checkoutId={1}, UserId={2}, MachineId={3})",
                     c.Feature, c.Id, c.UserId, c.MachineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
             // The heartbeat entry must exist, or RunHeatbeatChecks never frees this seat. An entry
             // is only ever created through add = true.
@@ -249,7 +249,7 @@ namespace DraroTra.Logic
             {
                 error = string.Format("Invalid feature '{0}'.", feature);
                 var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, userId, machineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 return retVal;
             }
             if (lfi.ExpiryDate.HasValue)
@@ -258,7 +258,7 @@ namespace DraroTra.Logic
                 {
                     error = string.Format("Feature '{0}' has expired.", feature);
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, userId, machineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -279,7 +279,7 @@ namespace DraroTra.Logic
             {
                 error = string.Format("User is not permitted to use feature '{0}'.", feature);
                 var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, userId, machineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 return retVal;
             }
 
@@ -296,7 +296,7 @@ namespace DraroTra.Logic
                     ulfc = existingCheckout;
 
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", "Exising '" + feature + "' checked out already", userId, machineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -318,7 +318,7 @@ namespace DraroTra.Logic
                     }
                     retVal = false;
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, userId, machineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -330,7 +330,7 @@ namespace DraroTra.Logic
                     error = string.Format("Insufficient '{0}' features.", feature);
                     retVal = false;
                     var usageLogItemBody = string.Format("{0}. (UserId={1}, MachineId={2})", error, userId, machineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     return retVal;
                 }
             }
@@ -340,7 +340,7 @@ namespace DraroTra.Logic
                 _Checkouts.Add(c);
                 var usageLogItemBody = string.Format("Checked out feature={0} (checkoutId={1}, UserId={2}, MachineId={3})",
                     feature, c.Id, userId, machineId);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckout", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
             UpdateHeartbeat(c.Id, true);
             error = null;
@@ -366,7 +366,7 @@ namespace DraroTra.Logic
                         _Checkouts.Remove(c);
                         var usageLogItemBody = string.Format("Checked in feature={0} (checkoutId={1}, UserId={2}, MachineId={3})",
                             c.Feature, c.Id, c.UserId, c.MachineId);
-                        UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckin", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                        UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckin", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                     }
                 }
             }
@@ -408,7 +408,7 @@ namespace DraroTra.Logic
                     _Checkouts.Remove(c);
                     var usageLogItemBody = string.Format("Server checked in feature={0} (checkoutId={1}, UserId={2}, MachineId={3})",
                         c.Feature, c.Id, c.UserId, c.MachineId);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckin", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckin", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 }
             }
             lock (_CheckoutHeartbeatListLock)
@@ -520,13 +520,13 @@ namespace DraroTra.Logic
             {
                 var usageLogItemBody = string.Format("Checked in {0} features due to lack of heartbeats: {1}",
                     checkinCheckoutIds.Count, string.Join(", ", checkinCheckoutIds));
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "HeartbeatCheckin", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "HeartbeatCheckin", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
             if (checkinRetainedCheckoutIds.Count > 0)
             {
                 var usageLogItemBody = string.Format("Checked in {0} features due to checkout expiry: {1}",
                     checkinRetainedCheckoutIds.Count, string.Join(", ", checkinRetainedCheckoutIds));
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "ExpiryCheckin", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "ExpiryCheckin", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
         }
 
@@ -667,12 +667,12 @@ namespace DraroTra.Logic
             if (ulfc != null)
             {
                 var usageLogItemBody = string.Format("Checkout {0} (UserId={1}, MachineId={2}, feature={3}) set to 'retained' state (expiry={4})", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature, ulfrc.Expiry.ToString("O"));
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetain", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetain", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
             else
             {
                 var usageLogItemBody = string.Format("Failed to set Checkout {0} (UserId={1}, MachineId={2}, feature={3}) to 'retained' state.{4}", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature, error != null ? " " + error + "." : null);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
 
             return ulfrc;
@@ -721,12 +721,12 @@ namespace DraroTra.Logic
             if (ulfc != null)
             {
                 var usageLogItemBody = string.Format("Checkout {0} (UserId={1}, MachineId={2}, feature={3}) returned from 'retained' state", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutReturn", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutReturn", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
             else
             {
                 var usageLogItemBody = string.Format("Failed to return Checkout {0} (UserId={1}, MachineId={2}, feature={3}) from 'retained' state.{4}", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature, error != null ? " " + error + "." : null);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutReturnFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutReturnFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
             }
 
             return ulfc;
@@ -754,7 +754,7 @@ namespace DraroTra.Logic
             if (ulfrc.Expiry >= newExpiry)
             {
                 var usageLogItemBody = string.Format("Checkout {0} (UserId={1}, MachineId={2}, feature={3}) 'retained' state was not updated by {4} days as the expiry date is ahead of that", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature, days);
-                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtendFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtendFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 return ulfrc;
             }
             else
@@ -775,12 +775,12 @@ namespace DraroTra.Logic
                 if (ulfrc2 != null)
                 {
                     var usageLogItemBody = string.Format("Checkout {0} (UserId={1}, MachineId={2}, feature={3}) had 'retained' state extended by {4} days (expiry={5})", ulfrc2.Id, ulfrc2.UserId, ulfrc2.MachineId, ulfrc2.Feature, days, ulfrc2.Expiry.ToString("O"));
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtend", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtend", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 }
                 else
                 {
                     var usageLogItemBody = string.Format("Failed to extend Checkout {0} (UserId={1}, MachineId={2}, feature={3}) 'retained' state by {4} days.{5}", ulfrc.Id, ulfrc.UserId, ulfrc.MachineId, ulfrc.Feature, days, error != null ? " " + error + "." : null);
-                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtendFail", false, (int)LOG_SEV.WARN, null, usageLogItemBody);
+                    UsageLogHelper.AddUsageLogEntry("LicenseFile", "FeatureCheckoutRetainExtendFail", false, (int)LogSeverity.Warning, null, usageLogItemBody);
                 }
             }
 

@@ -208,7 +208,7 @@ namespace DraroTra.Logic
                         targetFolderId = FolderHelper.GetUserFolderId(_context, signedInUserId);
                         // Permission is always checked on the target root folder, even when a
                         // subFolderId is given and the new folder is created under that subfolder.
-                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderUserPermission.AddChildren)
+                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                         {
                             newSubfolderId = FolderHelper.CreateSubfolder(_context, subFolderId != null ? subFolderId : targetFolderId, name, desc);
                         }
@@ -219,7 +219,7 @@ namespace DraroTra.Logic
                         targetFolderId = FolderHelper.GetUserFolderId(_context, suppliedId);
                         // The signed-in user needs AddChildren on the other user's folder. Owning
                         // the supplied user id is not required.
-                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderUserPermission.AddChildren)
+                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                         {
                             newSubfolderId = FolderHelper.CreateSubfolder(_context, subFolderId != null ? subFolderId : targetFolderId, name, desc);
                         }
@@ -228,14 +228,14 @@ namespace DraroTra.Logic
                         // For projects the supplied id is used directly as the folder id, without
                         // checking that the folder exists.
                         targetFolderId = suppliedId;
-                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderUserPermission.AddChildren)
+                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                         {
                             newSubfolderId = FolderHelper.CreateSubfolder(_context, subFolderId != null ? subFolderId : targetFolderId, name, desc);
                         }
                         break;
                     case "Common":
                         targetFolderId = FolderHelper.GetCommonFolderId(_context);
-                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderUserPermission.AddChildren)
+                        if (FolderHelper.GetFolderUserPermission(_context, targetFolderId, signedInUserId) >= FolderHelper.FolderPermissionLevel.ReadWrite)
                         {
                             newSubfolderId = FolderHelper.CreateSubfolder(_context, subFolderId != null ? subFolderId : targetFolderId, name, desc);
                         }
@@ -321,11 +321,11 @@ namespace DraroTra.Logic
         {
             // A null folder id fails without querying permissions.
             return folderId != null
-                && FolderHelper.GetFolderUserPermission(context, folderId, userId) >= FolderUserPermission.AddChildren;
+                && FolderHelper.GetFolderUserPermission(context, folderId, userId) >= FolderHelper.FolderPermissionLevel.ReadWrite;
         }
 
         // For setting up the mark-up for the additional output checkboxes
-        public static string GenerateAdditionalOutputCheckboxMarkup(string htmlInputName, bool allDisabled)
+        public static string GenerateAdditionalOutputCheckboxMarkup(string htmlInputName, bool allDisabled = false)
         {
             var sb = new StringBuilder();
 

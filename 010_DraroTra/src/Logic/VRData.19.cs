@@ -88,7 +88,7 @@ namespace DraroTra.Logic
                     // otherwise shared folders can grant Read to anonymous callers; the cast to
                     // int relies on the permission enum being ordered so that anything at or above
                     // Read allows viewing.
-                    userHasAccess = (int)FolderHelper.GetFolderUserPermission(context, folder.Id, userId, false) >= (int)FolderHelper.UserPermission.Read;
+                    userHasAccess = (int)FolderHelper.GetFolderUserPermission(context, folder.Id, userId, false) >= (int)FolderHelper.FolderPermissionLevel.Read;
                 }
                 else
                 {

@@ -438,7 +438,7 @@ namespace DraroTra.Logic
 
                         //recommended renderer settings
                         s0 = DateTime.Now;
-                        var mergedRecommendations = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, modelId, suppressTableName: true);
+                        var mergedRecommendations = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, modelId, true);
                         // The Id column is removed so recommendation rows carry only their values
                         // in the output.
                         mergedRecommendations.Columns.Remove("Id");

@@ -13,7 +13,6 @@ using DraroTra.EFModels.AppUser;
 using DraroTra.EFModels.Setting;
 using System.Security.Policy;
 #if NONX_VERSION
-using DraroTra.Azure.Helper;
 #endif
 
 

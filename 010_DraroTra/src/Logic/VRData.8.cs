@@ -7,7 +7,6 @@ using Calvinor;
 using DraroTra.EFContext.Application;
 using EFModel = DraroTra.EFModels.FileConversion;
 using DraroTra.EFModels.EsConversion;
-using static DraroTra.EFModels.FileConversion.CADFileAttributeList;
 using System.IO.Compression;
 using DraroTra.EFModels.FolderStructure;
 using Microsoft.AspNet.Identity;

@@ -23,7 +23,7 @@ namespace DraroTra.Logic
     /// <summary>
     /// Helper methods for Web API methods. Static methods only.
     /// </summary>
-    public static class WebApiHelper
+    public static partial class WebApiHelper
     {
         //These character typically appear in front of concat strings in code and are invisible, strip them off
         private static char[] charsToRemoveFromStart = new char[] { (char)0xFEFF, (char)0xFFFE };
@@ -124,7 +124,7 @@ namespace DraroTra.Logic
         /// <param name="nvc">NameValueCollection of values from, for example, request.Content.ReadAsMultipartAsync().Result.</param>
         /// <param name="key">Key to search for.</param>
         /// <returns>string[].</returns>
-        public static string[] GetValuesFromNvc (NameValueCollection nvc, string key)
+        public static string[] GetValuesFromNvc (this NameValueCollection nvc, string key)
         {
             string[] result = new string[0];
 
@@ -153,7 +153,7 @@ namespace DraroTra.Logic
         /// <param name="nvc">NameValueCollection of values from, for example, request.Content.ReadAsMultipartAsync().Result.</param>
         /// <param name="key">Key to search for.</param>
         /// <returns>string[] of Guids.</returns>
-        public static string[] GetGuidValuesFromNvc(NameValueCollection nvc, string key)
+        public static string[] GetGuidValuesFromNvc(this NameValueCollection nvc, string key)
         {
             List<string> result = new List<string>();
             Guid guid;
@@ -198,7 +198,7 @@ namespace DraroTra.Logic
         /// <param name="User">Reference to the User property of a controller.</param>
         /// <param name="roles">Roles that must be in user.IsInRole check</param>
         /// <returns>If user role check passes.</returns>
-        public static HttpResponseMessage RedirectUnlessInAnyListedRole(IPrincipal User, string[] roles)
+        public static HttpResponseMessage RedirectUnlessInAnyListedRole(IPrincipal User, params string[] roles)
         {
             HttpResponseMessage result = null;
 
@@ -286,9 +286,9 @@ namespace DraroTra.Logic
             //Make sure the permission to change the model is appropriate
 
             string itemFolderPath = FolderHelper.GetItemFolderId(context, modelId);
-            // The folder permission must be at least EditContents in the FolderPermission order.
+            // The folder permission must be at least ReadWrite in the FolderPermissionLevel order.
             // The comparison depends on that enum being ordered by strength.
-            if (FolderHelper.GetFolderUserPermission(context, itemFolderPath, userId, false) < FolderPermission.EditContents)
+            if (FolderHelper.GetFolderUserPermission(context, itemFolderPath, userId, false) < FolderHelper.FolderPermissionLevel.ReadWrite)
             {
                 result = new HttpResponseMessage(HttpStatusCode.Forbidden);
                 result.Content = new StringContent("Please log in with an account with sufficient privileges", Encoding.UTF8);
@@ -372,7 +372,7 @@ namespace DraroTra.Logic
         /// <param name="serverPaginate">True if DataTable has already been paginated on the server.</param>
         /// <param name="totalRows">Total results for the passed DataTable in case the data was already paginated, will be only the paginated result set in this case.</param>
         /// <param name="htmlEncodeStrings">DataTable values that are string values will be HTML encoded if true.</param>
-        public static HttpResponseMessage DataTableToJsonResponse(DataTable dt, bool serverPaginate, int totalRows, bool htmlEncodeStrings = true)
+        public static HttpResponseMessage DataTableToJsonResponse(DataTable dt, bool serverPaginate = false, int totalRows = 0, bool htmlEncodeStrings = true)
         {
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
             // The ETag is a hash of the values, taken before serialization. The same data with
@@ -420,7 +420,7 @@ namespace DraroTra.Logic
         /// <param name="tableValuesToAttributes">If True, DataTable column values will be added as Attributes of each xml element, otherwise they'll be added as xml node values.</param>
         /// <param name="serverPaginate">True if DataTable has already been paginated on the server.</param>
         /// <param name="totalRows">Total results for the passed DataTable in case the data was already paginated, will be only the paginated result set in this case.</param>
-        public static HttpResponseMessage DataTableToXmlResponse(DataTable dt, string xmlRowElement, bool tableValuesToAttributes, bool serverPaginate, int totalRows)
+        public static HttpResponseMessage DataTableToXmlResponse(DataTable dt, string xmlRowElement, bool tableValuesToAttributes = true, bool serverPaginate = false, int totalRows = 0)
         {
             XmlDocument xmlDoc = XmlHelper.SerializeDataTableAsXmlDocument(dt, xmlRowElement, tableValuesToAttributes);
             if (xmlDoc == null)

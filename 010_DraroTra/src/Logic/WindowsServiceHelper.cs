@@ -49,7 +49,15 @@ using System.Threading;
 
                 // Compares with ordinal, case-sensitive equality against ServiceName only, so a
                 // display name or different casing reports false.
-                return ServiceController.GetServices().Where(s => s.ServiceName == serviceName).Any();
+                try
+                {
+                    return ServiceController.GetServices().Where(s => s.ServiceName == serviceName).Any();
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono on Linux has no Windows service manager, so no such service exists.
+                    return false;
+                }
             }
             /// <summary>
             /// Reads Status once; ContinuePending and PausePending fall to the default branch as

@@ -14,7 +14,7 @@ namespace DraroTra.Logic {
   /// Builders for XmlDocument nodes and serializers from DataTable to XML.
   /// </summary>
   public static class XmlHelper{
-    public static XmlElement CreateElement(XmlDocument xmlDocument, string nodeType, string innerText) {
+    public static XmlElement CreateElement(XmlDocument xmlDocument, string nodeType, string innerText = null) {
       var elem = xmlDocument.CreateElement(nodeType);
       // A null innerText leaves the element empty instead of setting text.
       if (innerText != null) {
@@ -74,7 +74,7 @@ namespace DraroTra.Logic {
     /// Nested form: each row becomes an element whose children are non-null column values; null
     /// values produce no child element.
     /// </summary>
-    public static XmlDocument SerializeDataTableAsXmlDocument(DataTable dt, string xmlRowElemName, bool dataTableValueAsAttributes) {
+    public static XmlDocument SerializeDataTableAsXmlDocument(DataTable dt, string xmlRowElemName, bool dataTableValueAsAttributes = false) {
       string xmlDocName = dt.TableName;
       if (string.IsNullOrWhiteSpace(xmlDocName)) {
         xmlDocName = "Table";

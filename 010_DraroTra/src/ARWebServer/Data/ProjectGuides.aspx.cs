@@ -83,7 +83,7 @@ namespace DraroTra.ARWebServer.Data
                 {
                     // The flag only shows that the setting exists; the returned id itself is not
                     // used on this page.
-                    if (TesSettingsHelper.GetValueByName(db, "DefaultLayoutForGuidesModelId", out defaultModelLayoutId))
+                    if (TesSettingsHelper.GetValueByName(db, "DefaultLayoutForGuidesModelId", ref defaultModelLayoutId))
                     {
                         this.defaultGuideLayoutSet = true;
                     }

@@ -18,7 +18,7 @@ using DraroTra.EFModels.Organizations;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DraroTra.Logic;
-using static DraroTra.Logic.NvcHelper;
+using static DraroTra.Logic.WebApiHelper;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
 using DraroTra.Logic.AzureStorageFileHandling;
@@ -121,7 +121,7 @@ namespace DraroTra.ARWebServer.Data
 
             // Only the first ProjectId query value is used; if it is absent, projectId stays null,
             // no option is preselected and projectName stays null.
-            this.projectId = GetValuesFromNvc(Request.QueryString, "ProjectId").FirstOrDefault();
+            this.projectId = WebApiHelper.GetValuesFromNvc(Request.QueryString, "ProjectId").FirstOrDefault();
 
             StringBuilder foldersOptionMarkup = new StringBuilder();
             using (ApplicationDbContext Db = new ApplicationDbContext())

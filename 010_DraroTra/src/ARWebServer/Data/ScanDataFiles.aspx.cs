@@ -98,7 +98,7 @@ namespace DraroTra.ARWebServer.Data
                         string tes_setting_description = row[1];
 
                         string tesValue = null;
-                        if (TesSettingsHelper.GetValueByName(db, tes_setting_name, out tesValue))
+                        if (TesSettingsHelper.GetValueByName(db, tes_setting_name, ref tesValue))
                         {
                             // The setting holds a comma-separated list. Empty entries are dropped,
                             // so "" or ",," counts as no directories, while "a,,b" counts as two.

@@ -13,7 +13,7 @@ using DraroTra.EFModels.Organizations;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DraroTra.Logic;
-using static DraroTra.Logic.NvcHelper;
+using static DraroTra.Logic.WebApiHelper;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
 using DraroTra.Logic.AzureStorageFileHandling;

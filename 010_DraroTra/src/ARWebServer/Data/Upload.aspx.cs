@@ -226,7 +226,7 @@ namespace DraroTra.ARWebServer.Data
                 Response.Redirect("~/Error/AccessDenied", true);
             }
 
-            this.defaultTpmProcConfigForm = TpmOptionsStringHelper.GenerateDefaultProcHtmlAccordionHtmlMarkup(idPrefix: "custOptAccordion", idHtml: "CustomOptionsString");
+            this.defaultTpmProcConfigForm = TpmOptionsStringHelper.GenerateDefaultProcHtmlAccordionHtmlMarkup( "custOptAccordion", "CustomOptionsString");
             this.defaultTpmProcConfigScript = TpmOptionsStringHelper.GenerateDefaultProcHtmlAccordionHtmlScriptMarkup("CustomOptionsString");
 
             // 200 * 1024 * 1024 = 209715200 bytes.
@@ -310,7 +310,7 @@ namespace DraroTra.ARWebServer.Data
                     }
                 }
                 JavaScriptSerializer jsSerialiser = new JavaScriptSerializer();
-                DataTable dataTable_Project = FolderHelper.GetProjectFoldersTreeDataTableForUser(db, userId: currentUserID, minAccess: FolderHelper.FolderPermissionLevel.ReadWrite);
+                DataTable dataTable_Project = FolderHelper.GetProjectFoldersTreeDataTableForUser(db, currentUserID, FolderHelper.FolderPermissionLevel.ReadWrite);
                 var rows1 = new List<Dictionary<string, object>>();
                 foreach (System.Data.DataRow dr in dataTable_Project.Rows)
                 {
@@ -335,7 +335,7 @@ namespace DraroTra.ARWebServer.Data
 
                 if (active)
                 {
-                    DataTable dataTable_Common = FolderHelper.GetCommonFoldersTreeDataTableForUser(db, userId: currentUserID, minAccess: FolderHelper.FolderPermissionLevel.ReadWrite);
+                    DataTable dataTable_Common = FolderHelper.GetCommonFoldersTreeDataTableForUser(db, currentUserID, FolderHelper.FolderPermissionLevel.ReadWrite);
                     var rows2 = new List<Dictionary<string, object>>();
                     foreach (System.Data.DataRow dr in dataTable_Common.Rows)
                     {
@@ -363,7 +363,7 @@ namespace DraroTra.ARWebServer.Data
 
                     if (system)
                     {
-                        DataTable dataTable_OtherUsers = FolderHelper.GetOtherUserFoldersTreeDataTableForUser(db, userId: currentUserID, minAccess: FolderHelper.FolderPermissionLevel.ReadWrite);
+                        DataTable dataTable_OtherUsers = FolderHelper.GetOtherUserFoldersTreeDataTableForUser(db, currentUserID, FolderHelper.FolderPermissionLevel.ReadWrite);
                         var rows4 = new List<Dictionary<string, object>>();
                         foreach (System.Data.DataRow dr in dataTable_OtherUsers.Rows)
                         {
@@ -387,12 +387,12 @@ namespace DraroTra.ARWebServer.Data
             
             // then populate page with: 
             // OutputPath locations
-            this.OutputPathChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(outputPathsChoices, def: null);
+            this.OutputPathChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(outputPathsChoices, null);
 
             // LibraryComp
-            this.LibCompChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(libCompChoices, def: null);
+            this.LibCompChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(libCompChoices, null);
             // BinContent
-            this.BinChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(binChoices, def: null);
+            this.BinChoicesHtml = UserUploadHelper.MakeHtmlChoiceMarkup(binChoices, null);
 
             this.enableSubFolders = false;
             // A missing or unparsable setting leaves subfolders disabled.

@@ -186,7 +186,7 @@ namespace DraroTra.ARWebServer.Manage {
                 }
                 catch (Exception ex) {
                     var exStr = ExceptionUtility.WriteExceptionToString(ex);
-                    UsageLogHelper.AddUsageLogEntry("ImportExport", commandName + " " + zipEntryName, true, LoggedEventTypes.E_ERR, User.Identity.GetUserId(), exStr);
+                    UsageLogHelper.AddUsageLogEntry("ImportExport", commandName + " " + zipEntryName, true, (int)LogSeverity.Error, User.Identity.GetUserId(), exStr);
 
                     var alertTemplate = "<div class=\"alert alert-danger\"><strong>Exception! </strong><span>{0}</span></div>";
                     ExceptionResponseDiv.InnerHtml = string.Format(alertTemplate, exStr);
@@ -230,7 +230,7 @@ namespace DraroTra.ARWebServer.Manage {
                 using (var newModel = new ApplicationDbContext()) {
                     string messageContent = null;
                     string messageJson = null;
-                    backupSuccessful = dih.BackupMssqlDatabaseFile(newModel, utcNow, out messageContent, out messageJson);
+                    backupSuccessful = dih.BackupMssqlDatabaseFile(newModel, utcNow, ref messageContent, ref messageJson);
                     if (!backupSuccessful) {
                         var extraInformation = "";
                         if (requireMssqlBackupOk) {
@@ -239,10 +239,10 @@ namespace DraroTra.ARWebServer.Manage {
                         else {
                             extraInformation = @"Migration of SQLite database will run regardless.";
                         }
-                        UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "BackupFail", false, LoggedEventTypes.I, null, extraInformation);
+                        UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "BackupFail", false, (int)LogSeverity.Info, null, extraInformation);
                     }
                     else {
-                        UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "BackupSuccessful", false, LoggedEventTypes.I, null, messageContent);
+                        UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "BackupSuccessful", false, (int)LogSeverity.Info, null, messageContent);
                     }
                 }
             }
@@ -252,7 +252,7 @@ namespace DraroTra.ARWebServer.Manage {
             if (backupMssqlDb && requireMssqlBackupOk && !backupSuccessful) {
                 // Stop if a backup was required, but it wasn't made. This prevents importing before a backup - should something happen.
                 var resultMsg = $@"Failed to backup MSSQL database but backup was set as required. Migration not performed";
-                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "Denied", true, LoggedEventTypes.I, userId, resultMsg);
+                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "Denied", true, (int)LogSeverity.Info, userId, resultMsg);
                 return false;
             }
 
@@ -319,7 +319,7 @@ namespace DraroTra.ARWebServer.Manage {
                             var deleteTableQuery = $"DELETE FROM {migrateTable};";
                             var deleteResult = theoremDb.Database.ExecuteSqlCommand(deleteTableQuery);
                             UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ClearExistingData", true,
-                                LoggedEventTypes.I, userId, $@"Deleted {deleteResult} rows from table ""{migrateTable}""");
+                                (int)LogSeverity.Info, userId, $@"Deleted {deleteResult} rows from table ""{migrateTable}""");
                         }
 
                         // We need all the columns, except integer primary keys
@@ -532,12 +532,12 @@ namespace DraroTra.ARWebServer.Manage {
                                 // rowStep. For example, on page 2 with 40 rows inserted it shows
                                 // "201 to 240".
                                 var importSuccessString = $@"Imported {recordsInserted} rows ({1 + i * rowStep} to {i * rowStep + recordsInserted} of {rowCount}) from SQLite table ""{migrateTable}""";
-                                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ImportRowsOk", true, LoggedEventTypes.I, userId, importSuccessString);
+                                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ImportRowsOk", true, (int)LogSeverity.Info, userId, importSuccessString);
                                 importRows += recordsInserted;
                             }
                             catch (Exception e) {
                                 var importErrorString = ExceptionUtility.WriteExceptionToString(e, true);
-                                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ImportRowsError", true, LoggedEventTypes.I, userId, importErrorString);
+                                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ImportRowsError", true, (int)LogSeverity.Info, userId, importErrorString);
                                 importTasksFailed++;
                             }
                             importTasks++;
@@ -605,17 +605,17 @@ namespace DraroTra.ARWebServer.Manage {
                 try {
                     File.Delete(sqliteDbFilepath);
                     var moveString = $@"Moved SQLite database from ""{sqliteDbFilepath}"" to ""{repackageDatabaseFilepath}""";
-                    UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "MoveSqliteDb", true, LoggedEventTypes.I, userId, moveString);
+                    UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "MoveSqliteDb", true, (int)LogSeverity.Info, userId, moveString);
                 }
                 catch (Exception) {
                     var copyString = $@"Copied SQLite database from ""{sqliteDbFilepath}"" to ""{repackageDatabaseFilepath}""";
-                    UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "CopySqliteDb", true, LoggedEventTypes.I, userId, copyString);
+                    UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "CopySqliteDb", true, (int)LogSeverity.Info, userId, copyString);
                 }
             }
 
             // importChunks counts tables processed, including those with no rows.
             var resultString = $"Migrated {importRows} rows from {importChunks} tables. Ran {importTasks} import queries of which {importTasksFailed} failed.";
-            UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "Result", true, LoggedEventTypes.I, userId, resultString);
+            UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "Result", true, (int)LogSeverity.Info, userId, resultString);
 
             return true;
         }

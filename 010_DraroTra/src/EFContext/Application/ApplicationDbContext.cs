@@ -335,6 +335,10 @@ namespace DraroTra.EFContext.Application
         /// </summary>
         public DbSet<ModelMetadataEntries> ModelMetadata { get; set; }
         /// <summary>
+        /// ModelApplicationDatas data mapping.
+        /// </summary>
+        public DbSet<ModelApplicationData> ModelApplicationDatas { get; set; }
+        /// <summary>
         /// LoggedEvents data mapping.
         /// </summary>
         public DbSet<LoggedEvent> LoggedEvents { get; set; }
@@ -508,6 +512,9 @@ namespace DraroTra.EFContext.Application
                     // because Entity Framework caches the built model, so this call is not
                     // repeated per instance.
                     Database.SetInitializer(new ApplicationDbInitializerSqlite(modelBuilder));
+                    // SQLite has no datetime2 (the SQL Server type the attributes ask for): datetime holds the same values.
+                    modelBuilder.Entity<RemoteRendererConversionLog>().Property(x => x.ArrSubmitDateTime).HasColumnType("datetime");
+                    modelBuilder.Entity<RemoteRendererConversionLog>().Property(x => x.ArrCompletedDateTime).HasColumnType("datetime");
                     break;
                 case "System.Data.SqlClient":
                     Database.SetInitializer(new ApplicationDbInitializerMssql(modelBuilder));

@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using System.Text;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("WindowsService")]
 namespace DraroTra.EFModels.ScheduledReprocessing
 {
     /// <summary>

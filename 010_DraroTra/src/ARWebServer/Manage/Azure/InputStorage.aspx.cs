@@ -44,11 +44,12 @@ namespace DraroTra.ARWebServer.Manage.Azure
             string error = null;
             // The remote rendering check runs separately from the storage check, so either one can
             // fail on its own.
-            canUseArr = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(out error);
+            canUseArr = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(ref error);
             cantUseArrError = error;
 
-            // The out canCreate flag tells whether SAS URLs can be made.
-            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(out cantUseStorageError, out bool canCreate);
+            // The canCreate flag tells whether SAS URLs can be made.
+            bool canCreate = false;
+            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(ref cantUseStorageError, ref canCreate);
             if (!canUseStorage)
             {
                 // Without usable storage, no role may upload or delete blobs.

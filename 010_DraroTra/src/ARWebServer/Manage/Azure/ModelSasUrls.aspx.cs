@@ -21,7 +21,8 @@ namespace DraroTra.ARWebServer.Manage.Azure
             urlPrefix = Page.ResolveClientUrl("~").TrimEnd('/');
 
             // Both the error text and canCreate come from the same configuration check.
-            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(out cantUseStorageError, out bool canCreate);
+            bool canCreate = false;
+            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(ref cantUseStorageError, ref canCreate);
             canCreateSasUrls = canCreate;
         }//end Page_Load
     }//end class

@@ -37,7 +37,8 @@ namespace DraroTra.ARWebServer.Manage.Azure
             storageAccountName = ConfigurationManager.AppSettings["AzureStorageAccountName"];
             outputContainerName = ConfigurationManager.AppSettings["RemoteRendererOutputBlobContainerName"];
 
-            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(out cantUseStorageError, out bool canCreate);
+            bool canCreate = false;
+            canUseStorage = AzureRemoteRendererHelper.DoesWebConfigContainArrStorageDetails(ref cantUseStorageError, ref canCreate);
             
             // Without usable storage, no role may upload or delete blobs.
             if (!canUseStorage)

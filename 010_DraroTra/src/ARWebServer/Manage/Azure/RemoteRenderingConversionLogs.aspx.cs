@@ -22,7 +22,7 @@ namespace DraroTra.ARWebServer.Manage.Azure
 
             string error = null;
             // When this is false, the error text explains what is missing.
-            canUseArr = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(out error);
+            canUseArr = AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(ref error);
             cantUseArrError = error;
         }//end Page_Load
     }//end class

@@ -20,7 +20,7 @@ namespace DraroTra.ARWebServer.Manage.Azure
 
             string error = null;
             // When this is false, the error text explains what is missing.
-            canUseArr = DraroTra.Logic.AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(out error);
+            canUseArr = DraroTra.Logic.AzureRemoteRendererHelper.DoesWebConfigContainArrDetails(ref error);
             cantUseArrError = error;
 
         }//end Page_Load

@@ -1,0 +1,18 @@
+using System;
+
+namespace DraroTra.EFModels.FileConversion
+{
+    /// <summary>
+    /// A scan data file stored on disk.
+    /// </summary>
+    public class ScanDataFile
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public string Filepath { get; set; }
+        public long FileSize { get; set; }
+        public DateTime CreatedDate { get; set; }
+        public DateTime ModifiedDate { get; set; }
+    }
+}

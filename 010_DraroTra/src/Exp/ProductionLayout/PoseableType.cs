@@ -1,0 +1,9 @@
+namespace Exp.ProductionLayout
+{
+	/// <summary>
+	/// Kind of pose a poseable layout component carries.
+	/// </summary>
+	public enum PoseableType
+	{
+	}
+}

@@ -1,0 +1,77 @@
+// Test helper: the web server's own Web API configuration (SetupConfig.Register) served in memory on the
+// test SQLite database (App.config), with a signed-in Identity user of the given role. It starts behind
+// the licence check: nothing here passes or fakes it.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Claims;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Controllers;
+using DraroTra;
+using DraroTra.EFContext.Application;
+using DraroTra.Logic;
+using DraroTra.Models;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.EntityFramework;
+
+public sealed class ApiHost : IDisposable
+{
+    static readonly object DbLock = new object();
+    static bool dbReady;
+    readonly HttpServer server;
+    public readonly HttpClient Client;
+    public readonly string UserId;
+
+    /// <summary>Creates the database as the start does (initializer and seeding), once per test run.</summary>
+    public static void EnsureDatabase()
+    {
+        lock (DbLock)
+        {
+            if (dbReady) return;
+            Directory.CreateDirectory("DraroTraTestData");
+            var helper = new DatabaseConnectionHelper();
+            helper.SetDbConfiguration();
+            if (!helper.InitializeDatabase()) throw new InvalidOperationException(helper.LastConnectionError);
+            dbReady = true;
+        }
+    }
+
+    public ApiHost(string role)
+    {
+        EnsureDatabase();
+        string name = Guid.NewGuid().ToString("N").Substring(0, 12) + "@t.test";
+        ClaimsIdentity identity;
+        using (var context = new ApplicationDbContext())
+        using (var manager = new ApplicationUserManager(new UserStore<ApplicationUser>(context)))
+        {
+            var user = new ApplicationUser { UserName = name, Email = name, EmailConfirmed = true };
+            var created = manager.Create(user, "Passw0rd!x");
+            if (!created.Succeeded) throw new InvalidOperationException(string.Join("; ", created.Errors));
+            manager.AddToRole(user.Id, role);
+            identity = manager.CreateIdentity(user, DefaultAuthenticationTypes.ApplicationCookie);
+            UserId = user.Id;
+        }
+
+        var config = new HttpConfiguration();
+        SetupConfig.Register(config);
+        server = new HttpServer(config);
+        Client = new HttpClient(new SignedIn(new ClaimsPrincipal(identity), config) { InnerHandler = server }) { BaseAddress = new Uri("http://127.0.0.1/") };
+    }
+
+    public void Dispose() { Client.Dispose(); server.Dispose(); }
+
+    // Puts the signed-in user on each request, as the OWIN cookie sign-in does for the hosted site.
+    sealed class SignedIn : DelegatingHandler
+    {
+        readonly ClaimsPrincipal principal; readonly HttpConfiguration config;
+        public SignedIn(ClaimsPrincipal principal, HttpConfiguration config) { this.principal = principal; this.config = config; }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            request.SetRequestContext(new HttpRequestContext { Principal = principal, Configuration = config, IsLocal = true });
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+}
