@@ -34,6 +34,11 @@ namespace WindowsService
                 // even though a read might still succeed.
                 return false;
             }
+            // Mono has no ACLs to read (GetAccessControl throws): no rule denies the read.
+            catch (PlatformNotSupportedException)
+            {
+                return true;
+            }
 
             bool isAllow = false;
 
@@ -95,6 +100,10 @@ namespace WindowsService
             catch (UnauthorizedAccessException)
             {
                 return false;
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return true;
             }
 
             bool isAllow = false;

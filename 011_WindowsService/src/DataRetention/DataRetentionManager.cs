@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DraroTra.EFModels;
+using DraroTra.EFContext.Application;
+using DraroTra.Logic;
 using DraroTra.EFModels.FileConversion;
 
 namespace WindowsService.DataRetention

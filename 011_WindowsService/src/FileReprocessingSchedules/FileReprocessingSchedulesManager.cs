@@ -6,6 +6,7 @@ using System.ServiceProcess;
 using System.Net.Http;
 
 using DraroTra.EFModels;
+using DraroTra.EFContext.Application;
 using DraroTra.EFModels.ScheduledReprocessing;
 using Newtonsoft.Json;
 

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using DraroTra.EFModels;
+using DraroTra.EFContext.Application;
 
 namespace WindowsService.Teamcenter
 {
