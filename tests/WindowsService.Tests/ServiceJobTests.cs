@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Linq;
+using DraroTra.EFContext.Application;
+using DraroTra.EFModels;
+using DraroTra.EFModels.FileConversion;
+using DraroTra.EFModels.ScheduledReprocessing;
+using DraroTra.EFModels.Teamcenter;
+using DraroTra.EFModels.TpmFileConversion;
+using DraroTra.EFModels.UsageLogging;
+using WindowsService;
+using Xunit;
+
+// One class: the service sets EF's configuration once per process, and all jobs share the SQLite database.
+public class ServiceJobTests
+{
+    static readonly BelraNor service;
+    static readonly Site site;
+
+    static ServiceJobTests()
+    {
+        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        if (Directory.Exists("data")) Directory.Delete("data", true);
+        Directory.CreateDirectory("data");
+        service = new BelraNor();
+        site = new Site(System.Configuration.ConfigurationManager.AppSettings["TesServerUrl"]);
+    }
+
+    static DateTime now = DateTime.Now;
+    static TimeSpan slot = new TimeSpan(now.Hour, now.Minute - now.Minute % 15, 0);
+
+    static WeeklyScheduleTime DueNow(string scheduleId) =>
+        new WeeklyScheduleTime { Id = scheduleId + "-w", ScheduleId = scheduleId, Period = 1, ArrayOfDays = new[] { now.DayOfWeek }, ArrayOfTimes = new[] { slot } };
+
+    static string[] ServiceEvents(string name) { using (var db = new ApplicationDbContext()) return db.LoggedEvents.Where(e => e.Name == "[Service] " + name).Select(e => e.SuppliedData).ToArray(); }
+
+    static string Data(params string[] parts) => Path.Combine(new[] { "data" }.Concat(parts).ToArray());
+
+    [Fact]
+    public void DataDirPermissionCheckAnswersWithoutAcls()
+    {
+        // OnStart asks this of DataDir; under Mono there are no ACLs to read.
+        Assert.True(new DirectoryInfo("data").IsReadable() && new DirectoryInfo("data").IsWriteable());
+    }
+
+    [Fact]
+    public void RetentionDeletesOnlyWhatIsOlderThanItsRule()
+    {
+        using (var db = new ApplicationDbContext())
+        {
+            db.TesSettings.Add(new TesSetting { Id = "r1", Name = "DataRetention_UploadedFileOnNonProc", Value = "10" });
+            db.TesSettings.Add(new TesSetting { Id = "r2", Name = "DataRetention_EventLog", Value = "30" });
+            foreach (var (id, age) in new[] { ("up-old", 20), ("up-new", 1) })
+            {
+                db.UploadedFiles.Add(new UploadedFile { Id = id, UploadDateTime = now.AddDays(-age), FileName = "a.step" });
+                Directory.CreateDirectory(Data("InputData", id));
+            }
+            db.LoggedEvents.Add(new LoggedEvent { Name = "old", Category = "t", DateTime = now.AddDays(-40) });
+            db.LoggedEvents.Add(new LoggedEvent { Name = "new", Category = "t", DateTime = now.AddDays(-1) });
+            db.SaveChanges();
+        }
+        Directory.CreateDirectory(Data("Temp", "WebViewer", "new"));
+        Directory.CreateDirectory(Data("Temp", "WebViewer", "old"));
+        Directory.SetLastWriteTime(Data("Temp", "WebViewer", "old"), now.AddDays(-3));
+
+        service.RunDataRetentionRules(null);
+
+        Assert.False(Directory.Exists(Data("InputData", "up-old")));
+        Assert.True(Directory.Exists(Data("InputData", "up-new")));
+        Assert.False(Directory.Exists(Data("Temp", "WebViewer", "old")));
+        Assert.True(Directory.Exists(Data("Temp", "WebViewer", "new")));
+        using (var db = new ApplicationDbContext())
+            Assert.Equal(new[] { "new" }, db.LoggedEvents.Where(e => e.Category == "t").Select(e => e.Name).ToArray());
+    }
+
+    [Fact]
+    public void DueScheduleIsRunAndLogged()
+    {
+        Directory.CreateDirectory(Data("InputData", "frs-up"));
+        File.WriteAllText(Data("InputData", "frs-up", "part.step"), "ISO-10303-21;");
+        var log = new FileConversionLog { InputFileId = "frs-up", OutputFileId = "frs-model", TpmJobId = 7, TpmProcess = "Default", TpmStatus = "Ok" };
+        using (var db = new ApplicationDbContext())
+        {
+            db.UploadedFiles.Add(new UploadedFile { Id = "frs-up", UploadDateTime = now, FileName = "part.step" });
+            db.ConversionLogs.Add(log);
+            db.TpmProcesses.Add(new TpmProcess { Id = "p", Name = "Default" });
+            db.FileReprocessingSchedules.Add(new FileReprocessingSchedule { Id = "frs", UploadedFileId = "frs-up", ModelId = "frs-model", StartDate = now.AddDays(-1), Enabled = true });
+            db.FileReprocessingSchedules.Add(new FileReprocessingSchedule { Id = "frs-later", UploadedFileId = "frs-up", ModelId = "frs-model", StartDate = now.AddDays(1), Enabled = true });
+            db.WeeklyScheduledTimes.Add(DueNow("frs"));
+            db.WeeklyScheduledTimes.Add(DueNow("frs-later"));
+            db.SaveChanges();
+        }
+
+        service.RunScheduledFileReprocessing(null);
+
+        // The web server resubmitted the conversion (no TPM server here: job -1) and the service logged its summary.
+        using (var db = new ApplicationDbContext())
+            Assert.Equal(-1, db.ConversionLogs.Find(log.Id).TpmJobId);
+        Assert.Contains("Active=1, ToRun=1, SubmitOk=1, SubmitFail=0", ServiceEvents("Summary"));
+    }
+
+    [Fact]
+    public void DueSubscriptionCheckFailureIsLoggedAndNotSaved()
+    {
+        using (var db = new ApplicationDbContext())
+        {
+            db.TeamcenterNodeSubscriptions.Add(new TeamcenterNodeSubscription { Id = "tc", UID = "u", ItemUID = "u", StartDate = now.AddDays(-1), AddedDateTime = now, Enabled = true });
+            db.WeeklyScheduledTimes.Add(DueNow("tc"));
+            db.SaveChanges();
+        }
+
+        service.RunTeamcenterDataUpdates(null);
+
+        // Without a Teamcenter API configured the web server answers 404: a failure, so no result is kept.
+        Assert.Contains("Error response or timeout when asking TVP to check subscription id=tc.", ServiceEvents("Check Fail"));
+        Assert.Contains("Active=1, ActiveNotChecked=1, ChecksDue=1, CheckOk=0, CheckFail=1, CheckOkUpdate=0", ServiceEvents("SubscriptionCheckSummary"));
+        using (var db = new ApplicationDbContext())
+            Assert.Null(db.TeamcenterNodeSubscriptions.Find("tc").LatestScheduledCheck);
+    }
+}
