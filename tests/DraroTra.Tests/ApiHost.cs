@@ -24,6 +24,7 @@ public sealed class ApiHost : IDisposable
     readonly HttpServer server;
     public readonly HttpClient Client;
     public readonly string UserId;
+    public readonly ClaimsPrincipal Principal;
 
     /// <summary>Creates the database as the start does (initializer and seeding), once per test run.</summary>
     public static void EnsureDatabase()
@@ -58,7 +59,8 @@ public sealed class ApiHost : IDisposable
         var config = new HttpConfiguration();
         SetupConfig.Register(config);
         server = new HttpServer(config);
-        Client = new HttpClient(new SignedIn(new ClaimsPrincipal(identity), config) { InnerHandler = server }) { BaseAddress = new Uri("http://127.0.0.1/") };
+        Principal = new ClaimsPrincipal(identity);
+        Client = new HttpClient(new SignedIn(Principal, config) { InnerHandler = server }) { BaseAddress = new Uri("http://127.0.0.1/") };
     }
 
     public void Dispose() { Client.Dispose(); server.Dispose(); }
