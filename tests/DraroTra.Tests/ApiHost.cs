@@ -31,6 +31,8 @@ public sealed class ApiHost : IDisposable
         lock (DbLock)
         {
             if (dbReady) return;
+            // Mono's HttpUtility reads its encoder from the web configuration on first use, which swaps the test's App.config out.
+            System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
             Directory.CreateDirectory("DraroTraTestData");
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();

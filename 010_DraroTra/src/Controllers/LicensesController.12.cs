@@ -71,7 +71,7 @@ namespace DraroTra.Controllers
                 // The id is the text "AR" followed by the numeric key zero-padded to ten digits,
                 // e.g. key 42 matches "AR0000000042". The comparison is built into the query, so a
                 // value of any other shape matches nothing and the table stays empty.
-                var requests = context.RegistrationRequests.Where((rr) => "AR" + rr.Id.ToString("D10") == id)
+                var requests = context.RegistrationRequests.AsEnumerable().Where((rr) => "AR" + rr.Id.ToString("D10") == id)
                                                             .Select((rr) => rr);
                 // At most one row is returned. A missing request still answers 200 with an empty
                 // table rather than 404.

@@ -1293,7 +1293,7 @@ namespace DraroTra.Logic
 
         public static DateTime? GetLocalDateTimeFromSuppliedDateTime(DateTime dateTime, string timeZone, string calendar)
         {
-            var tz = NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(timeZone);
+            var tz = timeZone == null ? null : NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(timeZone);
             if (tz == null)
             {
                 return null;
