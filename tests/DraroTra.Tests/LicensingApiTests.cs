@@ -114,6 +114,11 @@ public class LicensingApiTests
                 Assert.False(context.CustomerMachineLicences.Single(l => l.Id == licence).Enabled);
             Assert.Equal(HttpStatusCode.Accepted, Send(host, "POST", "License/GetMachineLicenseFile", Form("MachineId=" + machine + "&LicenceType=pro&MachineType=PC")).StatusCode);
             Assert.Equal(HttpStatusCode.Accepted, Send(host, "GET", "License/GetLicenseFile/" + machine).StatusCode);
+            string moved = "m" + Id(), email;
+            using (var context = new ApplicationDbContext())
+                email = context.Customers.Single(c => c.Id == context.CustomerMachineLicences.FirstOrDefault(l => l.Id == licence).CustomerId).EmailAddress;
+            Assert.Equal("Licence updated", Text(Send(host, "POST", "License/MachineChange", Form("LicenseId=" + licence + "&EmailAddress=" + email + "&MachineId=" + machine + "&NewMachineId=" + moved))));
+            Assert.Equal(moved, (string)JArray.Parse(Text(Send(host, "GET", "License/License/" + licence)))[0]["MachineId"]);
             Assert.Equal(HttpStatusCode.OK, Send(host, "POST", "License/DeleteLicenses", Form("LicenseId=" + licence)).StatusCode);
             using (var context = new ApplicationDbContext())
                 Assert.False(context.CustomerMachineLicences.Any(l => l.Id == licence));
@@ -137,6 +142,8 @@ public class LicensingApiTests
                 + "&Description=d&LicenseFeatures=ProductionBuildExp&IssueDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&ExpiryDate=" + DateTime.Today.AddDays(30).ToString("yyyy-MM-dd")));
             Assert.Equal(HttpStatusCode.OK, accepted.StatusCode);
             Assert.Contains(JArray.Parse(Text(Send(host, "GET", "License/RequestsComp"))), r => (string)r["RequestId"] == requestId);
+            Send(host, "POST", "License/DeleteRequests", Form("RequestId=" + requestId));
+            Assert.Equal("[]", Text(Send(host, "GET", "License/Request/" + requestId)));
             Assert.Equal(HttpStatusCode.BadRequest, Send(host, "POST", "License/AcceptRequest", Form("RequestId=AR9999999999&ContactName=Bo&CompanyName=Co&EmailAddress=b@co.test&MachineId=x&IssueDate=2030-01-01&ExpiryDate=2030-02-01")).StatusCode);
         }
     }
@@ -154,6 +161,7 @@ public class LicensingApiTests
             Assert.Equal(HttpStatusCode.Accepted, feature.StatusCode);
             Assert.Contains("RegistrationRequestId", Text(feature));
             Assert.Equal(HttpStatusCode.BadRequest, Send(host, "POST", "License/GetMachineLicenseFeatureFile", Form("MachineId=m1&Feature=NoSuchFeature")).StatusCode);
+            Assert.EndsWith("DateExpired", Text(Send(host, "GET", "License/GetLicenseFailure/m1/1")));
         }
     }
 

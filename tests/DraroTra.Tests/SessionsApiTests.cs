@@ -165,6 +165,7 @@ public class SessionsApiTests
             Send(host, "DELETE", "MultiUserSessions/Templates", Form("Id=" + id));
             Assert.Equal("[]", Text(Send(host, "GET", "MultiUserSessions/TemplateInstances?SessionName=" + name)));
             Assert.DoesNotContain(JArray.Parse(Text(Send(host, "GET", "MultiUserSessions/Templates"))), t => (string)t["Id"] == id);
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, "GET", "MultiUserSessions/Templates/" + id).StatusCode);
         }
     }
 

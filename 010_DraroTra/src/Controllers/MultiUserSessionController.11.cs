@@ -97,14 +97,14 @@ namespace DraroTra.Controllers
                             dbc.TemplateFiles.Remove(f);
                             dbc.SaveChanges();
 
-                            // The file on disk is named by the template id alone, under
+                            // The template is kept in a folder named by its id, under
                             // DataDir\MultiUserSessionData\Templates.
                             string fn = Path.Combine(templateDir, id);
-                            if (File.Exists(fn))
+                            if (Directory.Exists(fn))
                             {
                                 try
                                 {
-                                    File.Delete(fn);
+                                    Directory.Delete(fn, true);
                                 }
                                 catch
                                 {
