@@ -481,6 +481,7 @@ namespace FennoRix
                     // The whole body is copied before the headers are read, so destinationStream
                     // receives the data even when no filename is found.
                     resStream.CopyTo(destinationStream);
+                    resStream.Close();
                     if (response.Headers.AllKeys.Where((a) => a == "Content-Disposition").Any())
                     {
                         var contdisp = response.Headers["Content-Disposition"];
