@@ -31,6 +31,8 @@ public sealed class ApiHost : IDisposable
         lock (DbLock)
         {
             if (dbReady) return;
+            // Mono's HttpUtility (the app's HTML encoding) would otherwise set up System.Web's config, and appSettings vanish.
+            System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
             Directory.CreateDirectory("DraroTraTestData");
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();
@@ -71,6 +73,9 @@ public sealed class ApiHost : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             request.SetRequestContext(new HttpRequestContext { Principal = principal, Configuration = config, IsLocal = true });
+            // as the hosted site has it: the OWIN request's user, and the thread's (what a controller made with new sees)
+            request.SetOwinContext(new Microsoft.Owin.OwinContext { Request = { User = principal } });
+            Thread.CurrentPrincipal = principal;
             return base.SendAsync(request, cancellationToken);
         }
     }

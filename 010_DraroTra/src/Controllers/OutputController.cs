@@ -39,7 +39,7 @@ namespace DraroTra.Controllers
 				string filename = null;
 				VRData vrd = new VRData(System.Text.Encoding.UTF8);
 				FileInfo cadFile = vrd.GetCadFileBinary(modelId);
-				String cadFileName = cadFile.Name;
+				String cadFileName = cadFile?.Name;
 				using (ApplicationDbContext context = new ApplicationDbContext())
 				{
 					cadFileName = context.ModelFiles.Where(a => a.Id == className).Select(a=>a.Name).FirstOrDefault();
@@ -48,12 +48,12 @@ namespace DraroTra.Controllers
 					{
 						// generate a filename which contains both the original source filename and the output type
 						if( type == cadFile.Name || cadFile.Name.Contains(type))
-							filename = Path.GetFileNameWithoutExtension(cadFileName) + experienceFile.Extension;
+							filename = Path.GetFileNameWithoutExtension(cadFileName) + experienceFile?.Extension;
 						else
-							filename = Path.GetFileNameWithoutExtension(cadFileName) + "_" + type + experienceFile.Extension;
+							filename = Path.GetFileNameWithoutExtension(cadFileName) + "_" + type + experienceFile?.Extension;
 					}
 					else
-						filename = experienceFile.Name;
+						filename = experienceFile?.Name;
 				}
 
 				if (experienceFile == null || !experienceFile.Exists)

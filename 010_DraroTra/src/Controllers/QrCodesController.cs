@@ -1080,5 +1080,41 @@ namespace DraroTra.Controllers
         }
 
         #endregion
+
+        /// <summary>
+        /// QR code (007 DownloadQrcodeForSliceLoad) of the app link that loads an output of a model:
+        /// the query (model, output) goes into the link; 403 unless the user may read the model.
+        /// </summary>
+        [HttpGet]
+        [Route("CreateDeeplinkUrl/{format}")]
+        [EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]
+        public HttpResponseMessage CreateDeeplinkUrl(HttpRequestMessage request, string format)
+        {
+            var query = request.GetQueryNameValuePairs().ToArray();
+            string modelId = query.Where(a => string.Compare(a.Key, "model", true) == 0).Select(a => a.Value).FirstOrDefault();
+            using (var context = new ApplicationDbContext())
+            {
+                if (modelId == null || !new VRData(Encoding.UTF8).DoesUserHaveAccessToModel(context, User.Identity.GetUserId(), modelId))
+                {
+                    return new HttpResponseMessage(HttpStatusCode.Forbidden);
+                }
+            }
+            return QrCodeImageResponse(request, format, query);
+        }
+
+        /// <summary>The QR code image of the app link with these query values, in the format named (BMP, GIF, JPEG, PNG, SVG).</summary>
+        internal static HttpResponseMessage QrCodeImageResponse(HttpRequestMessage request, string format, KeyValuePair<string, string>[] query)
+        {
+            if (!Enum.TryParse(format, true, out WebApiHelper.QrCodeImageFormat imageFormat))
+            {
+                return new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("Unknown image format", Encoding.UTF8) };
+            }
+            var image = new System.IO.MemoryStream();
+            WebApiHelper.CreateTheoermQrCodeImage(request.RequestUri.GetLeftPart(UriPartial.Authority) + "/", query, imageFormat, image);
+            var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(image.ToArray()) };
+            response.Content.Headers.ContentType = new MediaTypeHeaderValue(imageFormat == WebApiHelper.QrCodeImageFormat.SVG ? "image/svg+xml" : "image/" + imageFormat.ToString().ToLower());
+            response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = "QrCode." + imageFormat.ToString().ToLower() };
+            return response;
+        }
     }
 }

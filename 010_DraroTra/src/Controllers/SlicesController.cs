@@ -16,6 +16,20 @@ using DraroTra.Logic;
 namespace DraroTra.Controllers {
 	[RoutePrefix("Slices")]
 	public class SlicesController : ApiController {
+		/// <summary>QR code (007 DownloadQrcodeForSliceLoad) of the app link that loads this slice; 404 unless the user may read a model of it.</summary>
+		[HttpGet]
+		[Route("{sliceUid}/QrCode/{format}")]
+		[EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]
+		public HttpResponseMessage GetQrCodeForSlice(string sliceUid, string format) {
+			using (ApplicationDbContext context = new ApplicationDbContext()) {
+				var vrData = new VRData(System.Text.Encoding.UTF8);
+				if (!context.ModelSliceOutputs.Where(a => a.SliceUid == sliceUid).Select(a => a.ModelId).ToList().Any(m => vrData.DoesUserHaveAccessToModel(context, User.Identity.GetUserId(), m))) {
+					return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
+				}
+			}
+			return QrCodesController.QrCodeImageResponse(Request, format, new[] { new System.Collections.Generic.KeyValuePair<string, string>("slice", sliceUid) });
+		}
+
 		[HttpGet]
 		[Route("Outputs/{sliceUid}")]
 		[EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]

@@ -137,7 +137,7 @@ namespace DraroTra.Controllers
               if (OkToDelete)
               {
                 List<string> removedCadFileFullNames = new List<string>();
-                FolderHelper.DeleteModel(context, userId, id, deleteExp, deleteOutput, out removedCadFileFullNames);
+                if (FolderHelper.DeleteModel(context, userId, id, deleteExp, deleteOutput, out removedCadFileFullNames)) numModelsRemoved++;
               }
             }
           }
