@@ -130,4 +130,249 @@ public class ModelsApiTests
             Assert.Equal(HttpStatusCode.UnsupportedMediaType, Send(host, HttpMethod.Post, "Models/upload", Form("a", "b")).StatusCode);
         }
     }
+    // Output files by model and type and by id, slice outputs, and the QR codes of a slice and of a model's deep link.
+    [Fact]
+    public void OutputsSlicesAndQrCodes()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        {
+            string id = Model(host), slice = "S-" + id, path = Path.GetFullPath(Path.Combine("DraroTraTestData", "VRData", id, "m.glb"));
+            FileConversionHelper.SaveModelOutputFileInfo(id, "out", path, "fbx");
+            FileConversionHelper.SaveModelSliceOutputFileInfo(id, "slice", path, "glb", slice);
+            Assert.Equal(new byte[] { 1, 2, 3, (byte)'g' }, Bytes(Send(host, HttpMethod.Get, "Output/" + id + "/fbx")));
+            string outputId = JToken.Parse(Body(Send(host, HttpMethod.Get, "Slices/Outputs/" + slice)))[0]["Id"].ToString();
+            Assert.Equal(new byte[] { 1, 2, 3, (byte)'g' }, Bytes(Send(host, HttpMethod.Get, "Output/" + outputId)));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Bytes(Send(host, HttpMethod.Get, "Slices/" + slice + "/QrCode/PNG")).Take(4));
+            Assert.Contains("<svg", Body(Send(host, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/SVG?model=" + id + "&output=" + outputId)));
+            Assert.Equal(HttpStatusCode.BadRequest, Send(host, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/TIFF?model=" + id).StatusCode);
+
+            Model(other);
+            Assert.Equal("[]", Body(Send(other, HttpMethod.Get, "Slices/Outputs/" + slice)));
+            Assert.Equal(HttpStatusCode.NotFound, Send(other, HttpMethod.Get, "Slices/" + slice + "/QrCode/PNG").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/PNG?model=" + id).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Output/" + id + "/fbx").StatusCode);
+        }
+    }
+
+    // A TPM master stand-in on a local port: answers the login and reports every job processed.
+    static System.Net.Sockets.TcpListener TpmMaster()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        new System.Threading.Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var socket = listener.AcceptSocket();
+                    new System.Threading.Thread(() =>
+                    {
+                        var buffer = new byte[1024];
+                        for (int n; (n = socket.Receive(buffer)) > 0;)
+                        {
+                            string message = System.Text.Encoding.UTF8.GetString(buffer, 0, n);
+                            message = message.Substring(message.IndexOf(':') + 1);
+                            string reply = message.StartsWith("sendLogin") ? "7" : message.StartsWith("getJobDetails")
+                                ? message.Substring(13) + ";Proc;in.stp;0;1700000000;1;Completed;converted;1700000100;0" : "ok";
+                            socket.Send(System.Text.Encoding.UTF8.GetBytes("S" + reply.Length + ":" + reply));
+                        }
+                    }) { IsBackground = true }.Start();
+                }
+            }
+            catch (System.Net.Sockets.SocketException) { }
+        }) { IsBackground = true }.Start();
+        return listener;
+    }
+
+    // TPM job status: from the conversion log (001), from TPM (007), and all open logs brought up to date for the
+    // service's timer (011); 503 while TPM does not answer; 404 for an unknown job.
+    [Fact]
+    public void JobStatusFromConversionLogAndTpm()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string id = Model(host);
+            int job = new Random().Next(1000, int.MaxValue);
+            FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, job, "Proc", "", "", null, "");
+            Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + job)))[0]["Completed"].Type == JTokenType.Null);
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + (job - 1)).StatusCode);
+            Environment.SetEnvironmentVariable("TPM_PORT_SERVER", "1@127.0.0.1");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs").StatusCode);
+            var tpm = TpmMaster();
+            try
+            {
+                Environment.SetEnvironmentVariable("TPM_PORT_SERVER", ((IPEndPoint)tpm.LocalEndpoint).Port + "@127.0.0.1");
+                Assert.Equal("Completed", JToken.Parse(Body(Send(host, HttpMethod.Get, "Tpm/JobStatus/" + job + "/" + id)))[0]["Status"].ToString());
+                FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, job + 1, "Proc", "", "", null, "");
+                Assert.StartsWith("Updated", Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs")));
+                Assert.Equal("converted", JToken.Parse(Body(Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + (job + 1))))[0]["Error"].ToString());
+            }
+            finally { tpm.Stop(); Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
+        }
+    }
+    static MultipartFormDataContent Upload(string name, string text, params string[] kv)
+    {
+        var form = new MultipartFormDataContent();
+        for (int i = 0; i < kv.Length; i += 2) form.Add(new StringContent(kv[i + 1]), kv[i]);
+        var file = new StringContent(text);
+        file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"files[]\"", FileName = "\"" + name + "\"" };
+        form.Add(file);
+        return form;
+    }
+
+    // Metadata uploaded as CSV (Models/UploadData) for a user with both upload roles, refused with only one.
+    [Fact]
+    public void MetadataUploadNeedsBothUploaderRoles()
+    {
+        using (var host = new ApiHost("Admin"))
+        using (var cad = new ApiHost("CadFileUploader"))
+        {
+            string id = Model(host), csv = "PartId,PartInstanceId,CategoryName,ItemName,ItemValue\nbolt,bolt1,Physical,Length,12\n";
+            Assert.Equal(HttpStatusCode.Forbidden, Send(cad, HttpMethod.Post, "Models/UploadData/" + id, Upload("m.csv", csv, "ExistingDataRadio", "removeexisting")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "Models/UploadData/" + id, Upload("m.csv", csv, "ExistingDataRadio", "removeexisting")).StatusCode);
+            Assert.Equal("Length", JToken.Parse(Body(Send(host, HttpMethod.Get, "Metadata/" + id))).SelectToken("$..Name").ToString());
+            Assert.Contains("Length", Body(Send(host, HttpMethod.Get, "Models/" + id + "/bolt1")));
+            Assert.Contains("Length", Body(Send(host, HttpMethod.Get, "BinaryModels/" + id + "/partinstance/bolt1")));
+        }
+    }
+
+    // Non-processed files: upload, list, download, edit, link to a model (both directions) and delete.
+    [Fact]
+    public void NonProcFileLifecycle()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string model = Model(host);
+            string id = JToken.Parse(Body(Send(host, HttpMethod.Post, "NonProc/upload", Upload("notes.txt", "hello", "UploadFolder", "Self")))).SelectToken("$..fileId").ToString();
+            Assert.Contains(id, Body(Send(host, HttpMethod.Get, "NonProc")));
+            Assert.Equal("hello", Body(Send(host, HttpMethod.Get, "NonProc/" + id)));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Put, "NonProc/" + id, Form("Name", "renamed.txt", "Model", model)).StatusCode);
+            Assert.Contains(model, Body(Send(host, HttpMethod.Get, "NonProc/" + id + "/AssociatedModels")));
+            Assert.Contains("renamed.txt", Body(Send(host, HttpMethod.Get, "Models/" + model + "/AssociatedNonProcFiles")));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Delete, "NonProc", Form("Id", id)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "NonProc/" + id).StatusCode);
+        }
+    }
+
+    // Client app preferences: an Admin adds, reads by client type, edits and deletes them; a duplicate is 409; other roles are refused.
+    [Fact]
+    public void ClientAppPreferencesForAdminsOnly()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            string type = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "ClientApp/Preferences/Add", Form("ClientType", type, "Name", "Units", "Value", "mm")).StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, Send(admin, HttpMethod.Post, "ClientApp/Preferences/Add", Form("ClientType", type, "Name", "Units", "Value", "in")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(user, HttpMethod.Post, "ClientApp/Preferences/Add", Form("ClientType", type, "Name", "X", "Value", "1")).StatusCode);
+            string id = JToken.Parse(Body(Send(user, HttpMethod.Get, "ClientApp/" + type + "/Preferences")))[0]["Id"].ToString();
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "ClientApp/Preferences/Edit", Form("Id", id, "ClientType", type, "Name", "Units", "Value", "cm")).StatusCode);
+            Assert.Contains("cm", Body(Send(user, HttpMethod.Get, "ClientApp/" + type + "/Preferences")));
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "ClientApp/Preferences/Delete", Form("Id", id)).StatusCode);
+            Assert.Equal("[]", Body(Send(user, HttpMethod.Get, "ClientApp/" + type + "/Preferences")));
+        }
+    }
+
+    // Input files are downloadable by Admins only (AllowDownloadInputData).
+    [Fact]
+    public void InputFileForAdminsOnly()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            string model = JToken.Parse(Body(Send(user, HttpMethod.Post, "Models/upload", Upload("in.stp", "solid")))).SelectToken("$..id").ToString();
+            string input;
+            using (var db = new ApplicationDbContext()) input = db.ConversionLogs.Single(a => a.OutputFileId == model).InputFileId;
+            Assert.Equal("solid", Body(Send(admin, HttpMethod.Get, "InputFiles/" + input)));
+            Assert.Equal(HttpStatusCode.NotFound, Send(user, HttpMethod.Get, "InputFiles/" + input).StatusCode);
+        }
+    }
+
+    // Web viewer: optimised glTF and output results of a viewer connection, and the TPM job notices pushed to that
+    // connection through the hub.
+    [Fact]
+    public void WebViewerResultsAndJobNotices()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string model = Model(host);
+            var calls = new List<string>();
+            var hub = Microsoft.AspNet.SignalR.LocalHubConnection.Connect("webViewerHub", new Microsoft.AspNet.SignalR.ServerRequest(new Uri("http://127.0.0.1/signalr"),
+                new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("viewer"), new string[0])), (method, args) => calls.Add(method)).Result;
+            string conn = hub.ConnectionId, temp = Path.Combine("DraroTraTestData", "Temp", "WebViewer", conn);
+            Directory.CreateDirectory(Path.Combine(temp, "Output", "STEP"));
+            File.WriteAllText(Path.Combine(temp, "opt.glb"), "glb");
+            File.WriteAllText(Path.Combine(temp, "Output", "STEP", "r.stp"), "step");
+            Assert.Equal("glb", Body(Send(host, HttpMethod.Get, "WebViewer/OptimizedGltf/" + model + "/" + conn)));
+            Assert.Equal("step", Body(Send(host, HttpMethod.Get, "WebViewer/Results/" + model + "/" + conn + "/STEP")));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "WebViewer/OptimizationJobCompleted", Form("JobId", "5", "OutputId", conn, "Status", "Ok")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "WebViewer/OutputJobCompleted/STEP", Form("JobId", "6", "OutputId", conn, "OutputFormat", "STEP")).StatusCode);
+            Assert.Contains("loadOptGltf", calls);
+            Assert.Contains("downloadResults", calls);
+        }
+    }
+
+    // QR code image targets: created in the user's folder for a model, read back with their renderer
+    // recommendations, edited and deleted; a missing name is refused.
+    [Fact]
+    public void QrCodeImageTargetLifecycle()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string model = Model(host), folder;
+            using (var db = new ApplicationDbContext()) folder = FolderHelper.GetUserFolderId(db, host.UserId);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(host, HttpMethod.Post, "QrCodes/ImageTargets", Form("Folder", folder, "Model", model)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "QrCodes/ImageTargets", Form("Name", "door", "Folder", folder, "Model", model, "Offset", "1,2,3",
+                "RendererRecommendation_Name_0", "Scale", "RendererRecommendation_Value_0", "2")).StatusCode);
+            string id = JToken.Parse(Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets"))).SelectTokens("$..Id").Select(t => t.ToString())
+                .Single(t => Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + t)).Contains("door"));
+            Assert.Contains("Scale", Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id + "/RendererRecommendations")));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Put, "QrCodes/ImageTargets/" + id, Form("Name", "gate", "Folder", folder)).StatusCode);
+            Assert.Contains("gate", Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id)));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Delete, "QrCodes/ImageTargets", Form("Id", id)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id).StatusCode);
+        }
+    }
+}
+
+// Sign-in reads System.Web's HttpContext, whose set-up under Mono hides the test's appSettings: it runs in its own AppDomain.
+public class SignInApiTests : MarshalByRefObject
+{
+    // POST SignIn with the right password signs the user in through the app's OWIN sign-in manager (ConfigureAuth),
+    // a wrong one does not; SignOut signs out; OidcSignIn without tokens is refused.
+    [Fact]
+    public void SignInAndOut()
+    {
+        var domain = AppDomain.CreateDomain("SignIn", null, AppDomain.CurrentDomain.SetupInformation);
+        Assert.Null(((SignInApiTests)domain.CreateInstanceAndUnwrap(GetType().Assembly.FullName, GetType().FullName)).Run());
+    }
+
+    public string Run()
+    {
+        try
+        {
+            var host = new ApiHost("CadFileUploader");
+            string email;
+            using (var db = new ApplicationDbContext()) { var user = db.Users.Find(host.UserId); email = user.Email; user.Enabled = true; db.SaveChanges(); }
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/SignIn", ""), new System.Web.HttpResponse(new StringWriter()));
+            var app = new Microsoft.Owin.Builder.AppBuilder();
+            new DraroTra.Startup().ConfigureAuth(app);
+            var owin = System.Web.HttpContextExtensions.GetOwinContext(System.Web.HttpContext.Current);
+            app.Build()(owin).Wait();
+            Func<string, string> signIn = password => host.Client.PostAsync("SignIn", new FormUrlEncodedContent(new Dictionary<string, string> { { "Email", email }, { "Password", password } })).Result.Content.ReadAsStringAsync().Result;
+            Assert.Equal("Invalid user/password", signIn("wrong-password"));
+            Assert.Null(owin.Authentication.AuthenticationResponseGrant);
+            Assert.Equal("Login successful", signIn("Passw0rd!x"));
+            Assert.Equal(email, owin.Authentication.AuthenticationResponseGrant.Identity.Name);
+            Assert.Equal("Logout successful", host.Client.GetAsync("SignOut").Result.Content.ReadAsStringAsync().Result);
+            Assert.NotNull(owin.Authentication.AuthenticationResponseRevoke);
+            Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("OidcSignIn", new StringContent("")).Result.StatusCode);
+            return null;
+        }
+        catch (Exception ex) { return ex.ToString(); }
+    }
 }
