@@ -16,6 +16,14 @@ using Xunit;
 // /Slices, /QrCodes, /WebViewer, /NonProc, /ClientApp, sign-in, TPM job status, through ApiHost.
 public class ModelsApiTests
 {
+    // A signed-in user with the own folder the app gives every user (DatabaseIntegrityHelper, UserProfileHelper).
+    static ApiHost Host(string role)
+    {
+        var host = new ApiHost(role);
+        using (var db = new ApplicationDbContext()) FolderHelper.EnsureFolderForUser(db, host.UserId);
+        return host;
+    }
+
     // A converted model as the TPM callback leaves it: .bin, thumbnail and glTF under DataDir\VRData\{id}, in the user's folder.
     static string Model(ApiHost host)
     {
@@ -27,7 +35,6 @@ public class ModelsApiTests
             db.ModelFiles.Add(new ModelFile { Id = id, Name = "m", FileSize = 4, CreatedDate = DateTime.Now, ModifiedDate = DateTime.Now });
             db.ModelMetadata.Add(new ModelMetadataEntries { ModelId = id, Part = "p", PartInstance = "p1", Category = "c", Name = "Mass", Value = "3" });
             db.SaveChanges();
-            FolderHelper.EnsureFolderForUser(db, host.UserId);
             FolderHelper.SetAsFolderContent(db, id, new[] { FolderHelper.GetUserFolderId(db, host.UserId) });
         }
         return id;
@@ -59,7 +66,7 @@ public class ModelsApiTests
     [Fact]
     public void OwnerReadsAndEditsModel()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string id = Model(host);
             Assert.Equal(new byte[] { 1, 2, 3, (byte)'b' }, Bytes(Send(host, HttpMethod.Get, "Models/" + id)));
@@ -83,11 +90,10 @@ public class ModelsApiTests
     [Fact]
     public void ModelsOfOtherUsersAndMissingIdsAreRefused()
     {
-        using (var owner = new ApiHost("CadFileUploader"))
-        using (var other = new ApiHost("CadFileUploader"))
+        using (var owner = Host("CadFileUploader"))
+        using (var other = Host("CadFileUploader"))
         {
             string id = Model(owner);
-            Model(other);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id + "/info").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Metadata/" + id).StatusCode);
@@ -103,7 +109,7 @@ public class ModelsApiTests
     [Fact]
     public void OwnerDeletesModel()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string id = Model(host);
             Assert.StartsWith("Deleted 1 Models", Body(Send(host, HttpMethod.Delete, "Models", Form("Id", id))));
@@ -117,7 +123,7 @@ public class ModelsApiTests
     [Fact]
     public void ChunkedUploadAssemblesFile()
     {
-        using (var host = new ApiHost("Admin"))
+        using (var host = Host("Admin"))
         {
             string start = Guid.NewGuid().ToString();
             string[] options = { "UseCustomOptions", "true", "Options", "-quality high" };
@@ -134,8 +140,8 @@ public class ModelsApiTests
     [Fact]
     public void OutputsSlicesAndQrCodes()
     {
-        using (var host = new ApiHost("CadFileUploader"))
-        using (var other = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
+        using (var other = Host("CadFileUploader"))
         {
             string id = Model(host), slice = "S-" + id, path = Path.GetFullPath(Path.Combine("DraroTraTestData", "VRData", id, "m.glb"));
             FileConversionHelper.SaveModelOutputFileInfo(id, "out", path, "fbx");
@@ -147,7 +153,6 @@ public class ModelsApiTests
             Assert.Contains("<svg", Body(Send(host, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/SVG?model=" + id + "&output=" + outputId)));
             Assert.Equal(HttpStatusCode.BadRequest, Send(host, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/TIFF?model=" + id).StatusCode);
 
-            Model(other);
             Assert.Equal("[]", Body(Send(other, HttpMethod.Get, "Slices/Outputs/" + slice)));
             Assert.Equal(HttpStatusCode.NotFound, Send(other, HttpMethod.Get, "Slices/" + slice + "/QrCode/PNG").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "QrCodes/CreateDeeplinkUrl/PNG?model=" + id).StatusCode);
@@ -191,7 +196,7 @@ public class ModelsApiTests
     [Fact]
     public void JobStatusFromConversionLogAndTpm()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string id = Model(host);
             int job = new Random().Next(1000, int.MaxValue);
@@ -226,8 +231,8 @@ public class ModelsApiTests
     [Fact]
     public void MetadataUploadNeedsBothUploaderRoles()
     {
-        using (var host = new ApiHost("Admin"))
-        using (var cad = new ApiHost("CadFileUploader"))
+        using (var host = Host("Admin"))
+        using (var cad = Host("CadFileUploader"))
         {
             string id = Model(host), csv = "PartId,PartInstanceId,CategoryName,ItemName,ItemValue\nbolt,bolt1,Physical,Length,12\n";
             Assert.Equal(HttpStatusCode.Forbidden, Send(cad, HttpMethod.Post, "Models/UploadData/" + id, Upload("m.csv", csv, "ExistingDataRadio", "removeexisting")).StatusCode);
@@ -242,7 +247,7 @@ public class ModelsApiTests
     [Fact]
     public void NonProcFileLifecycle()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string model = Model(host);
             string id = JToken.Parse(Body(Send(host, HttpMethod.Post, "NonProc/upload", Upload("notes.txt", "hello", "UploadFolder", "Self")))).SelectToken("$..fileId").ToString();
@@ -256,12 +261,58 @@ public class ModelsApiTests
         }
     }
 
+    // External directories of non-processed files (Admins): saved, listed, rescanned into the Common folder with a
+    // count per data type; other roles are refused.
+    [Fact]
+    public void NonProcExternalDirectoriesRescan()
+    {
+        using (var admin = Host("Admin"))
+        using (var user = Host("CadFileUploader"))
+        {
+            string name = Guid.NewGuid().ToString("N"), dir = Path.GetFullPath(Path.Combine("DraroTraTestData", name));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, name + ".pdf"), "pdf");
+            Assert.Equal(HttpStatusCode.Forbidden, Send(user, HttpMethod.Post, "NonProc/ExternalDirectories", Form("ExternalDirectory_DataType_0", "Document", "ExternalDirectory_Path_0", dir)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "NonProc/ExternalDirectories", Form("ExternalDirectory_DataType_0", "Document", "ExternalDirectory_Path_0", dir)).StatusCode);
+            Assert.Equal(1, (int)JToken.Parse(Body(Send(admin, HttpMethod.Get, "NonProc/ExternalDirectories"))).Single(d => d["Path"].ToString() == dir)["FileCount"]);
+            string summary = Body(Send(admin, HttpMethod.Post, "NonProc/RescanExternalDirectories", Form("RemoveNotFound", "false")));
+            Assert.Contains("Added 1 new Document entries", summary);
+            Assert.Contains("Added 0 new ScanData entries", summary);
+            var file = JToken.Parse(Body(Send(admin, HttpMethod.Get, "NonProc"))).Single(f => f["Name"].ToString() == name + ".pdf");
+            Assert.Equal("Common", file["Folder"].ToString());
+            Assert.Equal("pdf", Body(Send(user, HttpMethod.Get, "NonProc/" + file["Id"])));
+        }
+    }
+
+    // The model list checksum changes with the list; default renderer recommendations are added, edited and deleted by Admins;
+    // BinaryModels' upload and delete hand on to /Models.
+    [Fact]
+    public void ChecksumDefaultsAndBinaryModelsUploadDelete()
+    {
+        using (var host = Host("Admin"))
+        {
+            string before = Body(Send(host, HttpMethod.Get, "Models/Checksum")), name = "N" + Guid.NewGuid().ToString("N");
+            string id = Model(host);
+            Assert.NotEqual(before, Body(Send(host, HttpMethod.Get, "Models/Checksum")));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "Models/DefaultRendererRecommendation", Form("Name", name, "Value", "On")).StatusCode);
+            string rr = JToken.Parse(Body(Send(host, HttpMethod.Get, "Models/DefaultRendererRecommendations"))).Single(r => r["Name"].ToString() == name)["Id"].ToString();
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "Models/EditDefaultRendererRecommendation", Form("Id", rr, "Name", name, "Value", "Off")).StatusCode);
+            Assert.Contains("Off", Body(Send(host, HttpMethod.Get, "Models/DefaultRendererRecommendations")));
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "Models/DeleteDefaultRendererRecommendation", Form("Id", rr)).StatusCode);
+            Assert.DoesNotContain(name, Body(Send(host, HttpMethod.Get, "Models/DefaultRendererRecommendations")));
+
+            Assert.Contains("\"jobId\":-1", Body(Send(host, HttpMethod.Post, "BinaryModels/Upload", Upload("b.stp", "abc"))).Replace(" ", ""));
+            Assert.StartsWith("Deleted 1 Models", Body(Send(host, HttpMethod.Post, "BinaryModels/DeleteModel", Form("Id", id))));
+            Assert.False(Directory.Exists(Path.Combine("DraroTraTestData", "VRData", id)));
+        }
+    }
+
     // Client app preferences: an Admin adds, reads by client type, edits and deletes them; a duplicate is 409; other roles are refused.
     [Fact]
     public void ClientAppPreferencesForAdminsOnly()
     {
-        using (var admin = new ApiHost("Admin"))
-        using (var user = new ApiHost("CadFileUploader"))
+        using (var admin = Host("Admin"))
+        using (var user = Host("CadFileUploader"))
         {
             string type = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "ClientApp/Preferences/Add", Form("ClientType", type, "Name", "Units", "Value", "mm")).StatusCode);
@@ -279,8 +330,8 @@ public class ModelsApiTests
     [Fact]
     public void InputFileForAdminsOnly()
     {
-        using (var admin = new ApiHost("Admin"))
-        using (var user = new ApiHost("CadFileUploader"))
+        using (var admin = Host("Admin"))
+        using (var user = Host("CadFileUploader"))
         {
             string model = JToken.Parse(Body(Send(user, HttpMethod.Post, "Models/upload", Upload("in.stp", "solid")))).SelectToken("$..id").ToString();
             string input;
@@ -295,7 +346,7 @@ public class ModelsApiTests
     [Fact]
     public void WebViewerResultsAndJobNotices()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string model = Model(host);
             var calls = new List<string>();
@@ -319,7 +370,7 @@ public class ModelsApiTests
     [Fact]
     public void QrCodeImageTargetLifecycle()
     {
-        using (var host = new ApiHost("CadFileUploader"))
+        using (var host = Host("CadFileUploader"))
         {
             string model = Model(host), folder;
             using (var db = new ApplicationDbContext()) folder = FolderHelper.GetUserFolderId(db, host.UserId);

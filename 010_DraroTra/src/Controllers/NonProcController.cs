@@ -2038,6 +2038,7 @@ namespace DraroTra.Controllers
                         string dt = rescanType[1];
 
                         string cfgVal = null;
+                        addedCount = updatedCount = inaccessibleCnt = 0;
                         if (TesSettingsHelper.GetValueByName(ctx, cfgKey, ref cfgVal))
                         {
                             string[] paths = (cfgVal ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
