@@ -105,6 +105,21 @@ public class ModelsApiTests
         }
     }
 
+    // PUT /Models (edit many) by an Admin moves a model into the Common folder, where other users may read it.
+    [Fact]
+    public void ModelMovedToCommonFolderIsReadableByOthers()
+    {
+        using (var admin = Host("Admin"))
+        using (var other = Host("CadFileUploader"))
+        {
+            string id = Model(admin), common;
+            using (var db = new ApplicationDbContext()) common = FolderHelper.GetCommonFolderId(db);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Put, "Models", Form("Id", id, "Folders", common, "ChangeFolder", "true")).StatusCode);
+            Assert.Equal(new byte[] { 1, 2, 3, (byte)'b' }, Bytes(Send(other, HttpMethod.Get, "Models/" + id)));
+        }
+    }
+
     // DELETE /Models by its owner removes the model and its folder entry.
     [Fact]
     public void OwnerDeletesModel()
