@@ -75,6 +75,9 @@ public sealed class ApiHost : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             request.SetRequestContext(new HttpRequestContext { Principal = principal, Configuration = config, IsLocal = true });
+            // as the hosted site has it: the OWIN request's user, and the thread's (what a controller made with new sees)
+            request.SetOwinContext(new Microsoft.Owin.OwinContext { Request = { User = principal } });
+            Thread.CurrentPrincipal = principal;
             return base.SendAsync(request, cancellationToken);
         }
     }
