@@ -807,6 +807,7 @@ namespace DraroTra.Controllers
 
             string msg = string.Format("{0} MsgDetails = JobId: {1}, OutputFileId: {2}, status: {3}, ExpFileCount:{4}, ExpFileTypes:{5} OutputFileCount:{6}, OutputFileTypes:{7} Error: {8}", resultMessage, jobId, outputId, status, experienceFileCount, string.Join(",", expFileTypes), outputFileCount, string.Join(",", outputFileTypes), error);
             UsageLogHelper.AddUsageLogEntry("TpmNotification", "JobCompleted", false, 1, null, msg);
+            returnValue = true;
 
             return returnValue;
         }

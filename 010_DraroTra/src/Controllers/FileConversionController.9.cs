@@ -406,7 +406,7 @@ namespace DraroTra.Controllers {
                             string output = pair[1];
 
                             TpmProcessRequiredConversion upsert = db.TpmProcessRequiredConversions
-                                .Where(a => a.Input == input && a.Output == output)
+                                .Where(a => a.TpmProcessId == process.Id && a.Input == input && a.Output == output)
                                 .Select(a => a).FirstOrDefault();
                             // A new row is added only when no row with the same Input and Output
                             // exists, so an existing pair is not inserted again.
@@ -421,7 +421,7 @@ namespace DraroTra.Controllers {
                             }
                         }
                     }
-                    foreach (var required in db.TpmProcessRequiredConversions) {
+                    foreach (var required in db.TpmProcessRequiredConversions.Where(a => a.TpmProcessId == process.Id).ToList()) {
                         string thisPair = string.Format("{0}_{1}", required.Input, required.Output);
                         // Existing rows are compared with the posted list by their "Input_Output"
                         // text, using an exact, case-sensitive match.

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using DraroTra.EFContext.Application;
+using DraroTra.EFModels.FileConversion;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// File conversion and processing through the app's own Web API routes (ApiHost), on the test SQLite database.
+public class ConversionApiTests
+{
+    internal static HttpResponseMessage Send(ApiHost host, string method, string path, params string[] form)
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), path);
+        if (form.Length > 0)
+            request.Content = new FormUrlEncodedContent(Enumerable.Range(0, form.Length / 2).Select(i => new KeyValuePair<string, string>(form[2 * i], form[2 * i + 1])));
+        return host.Client.SendAsync(request).Result;
+    }
+
+    internal static string Body(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        string body = response.Content == null ? "" : response.Content.ReadAsStringAsync().Result;
+        Assert.True(response.StatusCode == expected, response.StatusCode + " " + body);
+        return body;
+    }
+
+    // Answers are read as XML: JSON tables HTML-encode through System.Web, which under Mono makes ConfigurationManager
+// read the absent web.config and hides the test settings from later tests.
+
+// Admin defines a conversion and a CD providing it, sets it as preferred, finds it by conversion, then deletes both;
+    // only Admin may, and a CD naming an unknown conversion is refused.
+    [Fact]
+    public void CdsAndConversionsAreManagedByAdminOnly()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            Body(Send(uploader, "POST", "FileConversion/Cds/New", "InstallationPath", "/cds/R1", "ReleaseDate", "2020-01-02"), HttpStatusCode.Forbidden);
+            Body(Send(admin, "POST", "FileConversion/Conversions/New", "Input", "STEP", "Output", "JTX"));
+            string convId;
+            using (var context = new ApplicationDbContext())
+                convId = context.TheoremConversions.Single(c => c.Input == "STEP" && c.Output == "JTX").Id;
+            Body(Send(admin, "POST", "FileConversion/Cds/New", "InstallationPath", "/cds/R9", "ReleaseDate", "2020-01-02", "ProvidesConversions", "nope"), HttpStatusCode.BadRequest);
+            Body(Send(admin, "POST", "FileConversion/Cds/New", "InstallationPath", "\"/cds/R21\"", "ReleaseDate", "2020-01-02", "ProvidesConversions", convId));
+            Assert.Contains("<Name>R21</Name>", Body(Send(admin, "GET", "FileConversion/Cds/ProvideConv/" + convId)));
+            string cdId;
+            using (var context = new ApplicationDbContext())
+                cdId = context.TheoremCds.Single(c => c.Name == "R21").Id;
+            Assert.Equal("CD preference successfully updated", Body(Send(admin, "POST", "FileConversion/Conversions/SetPrefCd", "Id", convId, "PreferedCD", cdId)));
+            Body(Send(admin, "POST", "FileConversion/Cds/Delete", "Id", cdId));
+            Body(Send(admin, "POST", "FileConversion/Conversions/Delete", "Id", convId));
+            using (var context = new ApplicationDbContext())
+                Assert.False(context.TheoremCds.Any(c => c.Id == cdId) || context.TheoremConversions.Any(c => c.Id == convId));
+        }
+    }
+
+    // A TPM process with a required conversion and a configuration of it: listed for uploaders, edited and deleted by Admin.
+    [Fact]
+    public void TpmProcessesAndConfigurations()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            Body(Send(uploader, "POST", "FileConversion/TpmProcesses", "Name", "P"), HttpStatusCode.Forbidden);
+            Body(Send(admin, "POST", "FileConversion/TpmProcesses", "Name", "TestProc", "Description", "d", "RequiresConversions", "IGES_STEP"));
+            Body(Send(admin, "POST", "FileConversion/TpmProcesses", "Name", "OtherProc", "RequiresConversions", "STL_JT"));
+            string procId;
+            using (var context = new ApplicationDbContext())
+            {
+                procId = context.TpmProcesses.Single(p => p.Name == "TestProc").Id;
+                Assert.Equal("IGES", context.TpmProcessRequiredConversions.Single(r => r.TpmProcessId == procId).Input);
+            }
+            Assert.Contains("IGES", Body(Send(uploader, "GET", "FileConversion/TpmProcesses")));
+            Body(Send(admin, "POST", "FileConversion/TpmProcessConfigs", "Name", "Fine", "OptionsString", "tol 0.1", "ProcessId", procId));
+            Assert.Contains("<OptionsString>tol 0.1</OptionsString>", Body(Send(uploader, "GET", "FileConversion/TpmProcess/" + procId + "/Configs")));
+            string configId;
+            using (var context = new ApplicationDbContext())
+                configId = context.TpmProcessConfigurations.Single(c => c.TpmProcessId == procId).Id;
+            Body(Send(admin, "DELETE", "FileConversion/TpmProcessConfigs", "Id", configId));
+            Body(Send(admin, "DELETE", "FileConversion/TpmProcesses", "Id", procId));
+            using (var context = new ApplicationDbContext())
+                Assert.False(context.TpmProcesses.Any(p => p.Id == procId) || context.TpmProcessConfigurations.Any(c => c.Id == configId));
+        }
+    }
+
+    // TPM's callbacks (no sign-in role needed): the results of a job recorded in its conversion log, a restart marks it
+    // in progress, an unknown job is 404; the report lists it for Admin/SubAdmin, and the saved run log is served.
+    [Fact]
+    public void TpmCallbacksUpdateConversionLogShownInReportAndLogView()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            string outputId = Guid.NewGuid().ToString(), inputId = Guid.NewGuid().ToString();
+            using (var context = new ApplicationDbContext())
+            {
+                context.TpmInputInfo.Add(new TpmInputInfo { Id = inputId, FileName = "comments.xml", RequestedBy = "u" });
+                context.ConversionLogs.Add(new FileConversionLog { InputFileId = inputId, OutputFileId = outputId, TpmJobId = 4711, TpmProcess = "SessionCommentsPdf" });
+                context.SaveChanges();
+            }
+            Body(Send(uploader, "POST", "FileConversion/ResultLocation", "JobId", "4711", "OutputId", outputId, "Status", "Fail", "Error", "bad geometry"));
+            using (var context = new ApplicationDbContext())
+                Assert.Equal("Fail", context.ConversionLogs.Single(l => l.OutputFileId == outputId && l.TpmJobId == 4711).TpmStatus);
+            Body(Send(uploader, "POST", "FileConversion/Started", "JobId", "4712", "OutputId", outputId));
+            Body(Send(uploader, "POST", "FileConversion/Started", "JobId", "1", "OutputId", "none"), HttpStatusCode.NotFound);
+            using (var context = new ApplicationDbContext())
+                Assert.Equal("In Progress", context.ConversionLogs.Single(l => l.OutputFileId == outputId).TpmStatus);
+
+            Assert.Contains(outputId, Body(Send(admin, "GET", "FileConversion/Report/xml")));
+            Body(Send(uploader, "GET", "FileConversion/Report/xml"), HttpStatusCode.Forbidden);
+
+            string logDir = Path.Combine("DraroTraTestData", "Logs", "FileConversion", outputId);
+            Directory.CreateDirectory(logDir);
+            File.WriteAllText(Path.Combine(logDir, "tpmrun.txt"), "run log");
+            Assert.Equal("run log", Body(Send(admin, "GET", "FileConversion/ViewConversionLog/" + outputId + "/diag")));
+            Body(Send(admin, "GET", "FileConversion/ViewConversionLog/" + Guid.NewGuid() + "/diag"), HttpStatusCode.NotFound);
+        }
+    }
+}
