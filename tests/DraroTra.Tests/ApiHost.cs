@@ -31,6 +31,9 @@ public sealed class ApiHost : IDisposable
         lock (DbLock)
         {
             if (dbReady) return;
+            // HTML encoding (JSON tables, uploads) would otherwise look up the encoder in the web config, which under Mono
+            // swaps ConfigurationManager over to the absent web.config and hides the test settings from later tests.
+            System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
             Directory.CreateDirectory("DraroTraTestData");
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();

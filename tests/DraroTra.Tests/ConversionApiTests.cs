@@ -28,6 +28,17 @@ public class ConversionApiTests
         return body;
     }
 
+    // Uploads a model file as POST /Models/upload does for the web page; answers the new model's id.
+    internal static string Upload(ApiHost host, string fileName)
+    {
+        var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(new byte[] { 1, 2, 3 });
+        file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"files[]\"", FileName = "\"" + fileName + "\"" };
+        form.Add(file);
+        string body = Body(host.Client.PostAsync("Models/upload", form).Result);
+        return System.Text.RegularExpressions.Regex.Match(body, "\"id\":\\s*\"([^\"]+)\"").Groups[1].Value;
+    }
+
     // Answers are read as XML: JSON tables HTML-encode through System.Web, which under Mono makes ConfigurationManager
 // read the absent web.config and hides the test settings from later tests.
 
@@ -118,6 +129,34 @@ public class ConversionApiTests
             File.WriteAllText(Path.Combine(logDir, "tpmrun.txt"), "run log");
             Assert.Equal("run log", Body(Send(admin, "GET", "FileConversion/ViewConversionLog/" + outputId + "/diag")));
             Body(Send(admin, "GET", "FileConversion/ViewConversionLog/" + Guid.NewGuid() + "/diag"), HttpStatusCode.NotFound);
+        }
+    }
+
+    // A weekly reprocessing schedule of an uploaded model: created by its uploader (refused to a user without access
+    // to the model), edited, run (011's timer) up to the TPM submission, which fails with no TPM server, then deleted.
+    [Fact]
+    public void FileReprocessingScheduleCreateEditRunDelete()
+    {
+        using (var owner = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        {
+            string modelId = Upload(owner, "sched.stp");
+            string inputId;
+            using (var context = new ApplicationDbContext())
+                inputId = context.ConversionLogs.Single(l => l.OutputFileId == modelId).InputFileId;
+            string[] form = { "InputFileId", inputId, "ModelId", modelId, "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC", "Enabled", "on",
+                "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "1,3", "WeeklySchedule_Times_0", "02:00" };
+            Body(Send(other, "POST", "FileReprocessingSchedules", form), HttpStatusCode.Forbidden);
+            Body(Send(owner, "POST", "FileReprocessingSchedules", form));
+            string id;
+            using (var context = new ApplicationDbContext())
+                id = context.FileReprocessingSchedules.Single(f => f.ModelId == modelId).Id;
+            form[form.Length - 1] = "04:15";
+            Assert.Contains("deleted 1 schedule times", Body(Send(owner, "PUT", "FileReprocessingSchedules/Edit/" + id, form)));
+            Assert.Contains("not due", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "x", "y"), HttpStatusCode.BadRequest).Replace("isn't due", "not due"));
+            Assert.Contains("Failed to submit to TPM", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
+            Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.BadRequest);
+            Assert.Contains("Deleted 1", Body(Send(owner, "POST", "FileReprocessingSchedules/Delete", "Id", id)));
         }
     }
 }
