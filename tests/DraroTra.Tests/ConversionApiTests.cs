@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using DraroTra.EFContext.Application;
 using DraroTra.EFModels.FileConversion;
+using DraroTra.EFModels.TpmFileConversion;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -157,6 +158,53 @@ public class ConversionApiTests
             Assert.Contains("Failed to submit to TPM", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
             Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.BadRequest);
             Assert.Contains("Deleted 1", Body(Send(owner, "POST", "FileReprocessingSchedules/Delete", "Id", id)));
+        }
+    }
+
+    // Resubmitting an upload with another configuration and output: the options are kept in its conversion log and
+    // answered back; the TPM submission fails with no TPM server. Another uploader may not read them; unknown model: 404.
+    [Fact]
+    public void ResubmitTpmJobKeepsOptionsShownInConversionInfo()
+    {
+        // Application_Start sets this from the ServerUrlForTpm setting (else from the hosting virtual path).
+        typeof(DraroTra.Global).GetField("_ServerUrlForTpm", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, "http://127.0.0.1/");
+        using (var owner = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        {
+            string modelId = Upload(owner, "again.stp");
+            string inputId;
+            using (var context = new ApplicationDbContext())
+                inputId = context.ConversionLogs.Single(l => l.OutputFileId == modelId).InputFileId;
+            Assert.Contains("Failed to submit to TPM", Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", inputId, "ModelId", modelId,
+                "ResubmitChoice", "NewSettings", "Config", "Default", "AdditionalOutput", "GLTF")));
+            Assert.StartsWith("tol 0.7", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions")));
+            Assert.Equal("GLTF", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/requestedoutputs")).Trim());
+            Body(Send(other, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions"), HttpStatusCode.Forbidden);
+            Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", Guid.NewGuid().ToString(), "ModelId", modelId), HttpStatusCode.NotFound);
+        }
+    }
+
+    // The CAD applications and requireable conversions are for Admin; the supported formats for uploaders too, and
+    // empty while the licence is refused (only licensed formats are offered).
+    [Fact]
+    public void CadAppsAndFormatListsFollowRoles()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        using (var tagUser = new ApiHost("TagUser"))
+        {
+            using (var context = new ApplicationDbContext())
+            {
+                context.CadApplications.Add(new CadApplication { Id = Guid.NewGuid().ToString(), Name = "NX12", DisplayName = "NX 12", ReleaseDate = DateTime.Today });
+                context.SaveChanges();
+            }
+            Assert.Contains("<DisplayName>NX 12</DisplayName>", Body(Send(admin, "GET", "FileConversion/CadApps")));
+            Body(Send(uploader, "GET", "FileConversion/CadApps"), HttpStatusCode.Forbidden);
+            Body(Send(admin, "GET", "FileConversion/TpmProcReqConv"));
+            Body(Send(uploader, "GET", "FileConversion/TpmProcReqConv"), HttpStatusCode.Forbidden);
+            Assert.DoesNotContain("<Format>", Body(Send(uploader, "GET", "FileConversion/InputFormats")));
+            Body(Send(uploader, "GET", "FileConversion/OutputFormats"));
+            Body(Send(tagUser, "GET", "FileConversion/InputFormats"), HttpStatusCode.Forbidden);
         }
     }
 }
