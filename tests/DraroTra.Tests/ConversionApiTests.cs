@@ -67,6 +67,13 @@ public class ConversionApiTests
             Body(Send(admin, "POST", "FileConversion/Conversions/Delete", "Id", convId));
             using (var context = new ApplicationDbContext())
                 Assert.False(context.TheoremCds.Any(c => c.Id == cdId) || context.TheoremConversions.Any(c => c.Id == convId));
+
+            // CD definitions imported from an XML file, as the CD settings page exports them.
+            var form = new MultipartFormDataContent();
+            form.Add(new StringContent("<ArrayOfCD><CD><Name>R30</Name><InstallationPath>/cds/R30</InstallationPath><ReleaseDate>2021-01-01</ReleaseDate>"
+                + "<ProvidesConversions><Conversion Input=\"IFC\" Output=\"JT\" /></ProvidesConversions></CD></ArrayOfCD>"), "file", "cds.xml");
+            Body(admin.Client.PostAsync("FileConversion/Cds/Import", form).Result);
+            Assert.Contains("<Name>R30</Name>", Body(Send(admin, "GET", "FileConversion/Cds")));
         }
     }
 
@@ -205,6 +212,36 @@ public class ConversionApiTests
             Assert.DoesNotContain("<Format>", Body(Send(uploader, "GET", "FileConversion/InputFormats")));
             Body(Send(uploader, "GET", "FileConversion/OutputFormats"));
             Body(Send(tagUser, "GET", "FileConversion/InputFormats"), HttpStatusCode.Forbidden);
+        }
+    }
+
+    static HttpResponseMessage PostFile(ApiHost host, string path, string fileName, params string[] form)
+    {
+        var content = new MultipartFormDataContent();
+        for (int i = 0; i < form.Length; i += 2) content.Add(new StringContent(form[i + 1]), form[i]);
+        content.Add(new ByteArrayContent(new byte[] { 7, 7 }), "file", fileName);
+        return host.Client.PostAsync(path, content).Result;
+    }
+
+    // External-server processing: SubAdmin keeps the list of external servers (no stored credential here), and a
+    // processing server sends back a converted model, then an experience for it; an experience needs a model id.
+    [Fact]
+    public void ExternalServerListAndResultsReceived()
+    {
+        DraroTra.Global.ExternalFileProcessingHelper = new DraroTra.Logic.ExternalFileProcessingHelper(); // as the start-up steps do
+        using (var subAdmin = new ApiHost("SubAdmin"))
+        using (var processor = new ApiHost("ExternalProcessing"))
+        {
+            Body(Send(processor, "POST", "ESP/ExternalServers", "ExternalServer_Type_0", "BackEnd", "ExternalServer_URL_0", "http://127.0.0.1:9/"), HttpStatusCode.Forbidden);
+            Body(Send(subAdmin, "POST", "ESP/ExternalServers", "ExternalServer_Type_0", "BackEnd", "ExternalServer_URL_0", "http://127.0.0.1:9/"));
+            Assert.Contains("<URL>http://127.0.0.1:9/</URL>", Body(Send(subAdmin, "GET", "ESP/ExternalServers")));
+
+            string modelId = Body(PostFile(processor, "ESP/Receive", "part.bin", "DataType", "BIN"));
+            Assert.True(File.Exists(Path.Combine("DraroTraTestData", "VRData", modelId, "part.bin")));
+            Body(PostFile(processor, "ESP/Receive/" + modelId, "walk.exp", "DataType", "Experience", "Experience_Name", "Walk", "Experience_Type", "DesignReview", "Experience_Desc", "d"));
+            using (var context = new ApplicationDbContext())
+                Assert.Equal("Walk", context.ModelExperiences.Where(m => m.ModelId == modelId).Join(context.ExperienceFiles, m => m.ExperienceId, e => e.Id, (m, e) => e.Name).Single());
+            Body(PostFile(processor, "ESP/Receive", "walk.exp", "DataType", "Experience"), HttpStatusCode.BadRequest);
         }
     }
 }
