@@ -173,8 +173,7 @@ public class ConversionApiTests
     [Fact]
     public void ResubmitTpmJobKeepsOptionsShownInConversionInfo()
     {
-        // Application_Start sets this from the ServerUrlForTpm setting (else from the hosting virtual path).
-        typeof(DraroTra.Global).GetField("_ServerUrlForTpm", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, "http://127.0.0.1/");
+        SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
         using (var owner = new ApiHost("CadFileUploader"))
         using (var other = new ApiHost("CadFileUploader"))
         {
@@ -242,6 +241,51 @@ public class ConversionApiTests
             using (var context = new ApplicationDbContext())
                 Assert.Equal("Walk", context.ModelExperiences.Where(m => m.ModelId == modelId).Join(context.ExperienceFiles, m => m.ExperienceId, e => e.Id, (m, e) => e.Name).Single());
             Body(PostFile(processor, "ESP/Receive", "walk.exp", "DataType", "Experience"), HttpStatusCode.BadRequest);
+        }
+    }
+
+    // Application_Start sets these from its settings (Ford_TeamcenterApiAvailable with a TC API server URL, ServerUrlForTpm).
+    internal static void SetStarted(string field, object value)
+    {
+        typeof(DraroTra.Global).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, value);
+    }
+
+    // Teamcenter site definitions and their root nodes, kept by a Teamcenter admin who has a Teamcenter user id;
+    // 404 while no Teamcenter API is configured, 403 for other roles or without a Teamcenter user id.
+    [Fact]
+    public void TeamcenterServersAndRootNodes()
+    {
+        using (var tcAdmin = new ApiHost("TeamcenterAdmin"))
+        using (var noId = new ApiHost("TeamcenterAdmin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            SetStarted("_TeamcenterApiAvailable", false);
+            Body(Send(tcAdmin, "GET", "Teamcenter/Servers"), HttpStatusCode.NotFound);
+            SetStarted("_TeamcenterApiAvailable", true);
+            using (var context = new ApplicationDbContext())
+            {
+                context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = tcAdmin.UserId, TcUserId = "tcadm" });
+                context.SaveChanges();
+            }
+            string site = "http://127.0.0.1:7001/tc" + Guid.NewGuid().ToString("N");
+            Body(Send(uploader, "POST", "Teamcenter/Servers", "Name", "S", "SiteUrl", site), HttpStatusCode.Forbidden);
+            Assert.Contains("No CDSID", Body(Send(noId, "POST", "Teamcenter/Servers", "Name", "S", "SiteUrl", site), HttpStatusCode.Forbidden));
+            Body(Send(tcAdmin, "POST", "Teamcenter/Servers", "Name", site, "SiteUrl", site));
+            Body(Send(tcAdmin, "POST", "Teamcenter/Servers", "Name", site, "SiteUrl", site), HttpStatusCode.Conflict);
+            string serverId;
+            using (var context = new ApplicationDbContext())
+                serverId = context.TeamcenterServerDefinitions.Single(d => d.SiteUrl == site).Id.ToString();
+            Assert.Contains(site, Body(Send(tcAdmin, "GET", "Teamcenter/Servers")));
+            Body(Send(tcAdmin, "PUT", "Teamcenter/Servers/" + serverId, "Name", site, "Description", "edited", "SiteUrl", site));
+            Body(Send(tcAdmin, "POST", "Teamcenter/Servers/" + serverId + "/RootNodes", "Name", "Root", "Uid", "uidA"));
+            Assert.Contains("uidA", Body(Send(tcAdmin, "GET", "Teamcenter/Servers/" + serverId + "/RootNodes")));
+            string rootId;
+            using (var context = new ApplicationDbContext())
+                rootId = context.TeamcenterServerRootUids.Single(r => r.Uid == "uidA").Id.ToString();
+            Body(Send(tcAdmin, "PUT", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId, "Name", "Root2", "Uid", "uidB"));
+            Body(Send(tcAdmin, "DELETE", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId));
+            Body(Send(tcAdmin, "DELETE", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId), HttpStatusCode.NotFound);
+            Assert.Contains("Deleted 1 of 1", Body(Send(tcAdmin, "POST", "Teamcenter/DeleteServers", "Id", serverId)));
         }
     }
 }
