@@ -288,4 +288,28 @@ public class ConversionApiTests
             Assert.Contains("Deleted 1 of 1", Body(Send(tcAdmin, "POST", "Teamcenter/DeleteServers", "Id", serverId)));
         }
     }
+
+    // Advanced processing setting files: uploaded by Admin/SubAdmin, listed and downloaded by uploaders too, renamed and
+    // deleted by Admin/SubAdmin; an unknown id is 404.
+    [Fact]
+    public void AdvProcSettingFilesUploadDownloadEditDelete()
+    {
+        using (var subAdmin = new ApiHost("SubAdmin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            Body(PostFile(uploader, "AdvProcSetting/upload", "mat.xml", "DataType", "MaterialMapping"), HttpStatusCode.Forbidden);
+            Body(PostFile(subAdmin, "AdvProcSetting/upload", "mat.xml", "DataType", "MaterialMapping"));
+            string id;
+            using (var context = new ApplicationDbContext())
+                id = context.AdvProcSettingFiles.Where(f => f.Name == "mat.xml").OrderByDescending(f => f.CreatedDate).First().Id;
+            Assert.Contains(id, Body(Send(uploader, "GET", "AdvProcSetting")));
+            Assert.Equal(new byte[] { 7, 7 }, uploader.Client.GetByteArrayAsync("AdvProcSetting/" + id).Result);
+            Body(Send(uploader, "GET", "AdvProcSetting/" + Guid.NewGuid()), HttpStatusCode.NotFound);
+            Body(Send(uploader, "PUT", "AdvProcSetting/" + id, "Name", "x.xml"), HttpStatusCode.Forbidden);
+            Body(Send(subAdmin, "PUT", "AdvProcSetting/" + id, "Name", "mat2.xml", "Type", "MaterialMapping"));
+            Body(Send(subAdmin, "DELETE", "AdvProcSetting", "Id", id));
+            using (var context = new ApplicationDbContext())
+                Assert.False(context.AdvProcSettingFiles.Any(f => f.Id == id));
+        }
+    }
 }
