@@ -312,4 +312,31 @@ public class ConversionApiTests
                 Assert.False(context.AdvProcSettingFiles.Any(f => f.Id == id));
         }
     }
+
+    // Command files: the commands offered are read from the TPM's option definitions (COLLAPSE left out), and a model's
+    // product structure is answered as a jsTree (parts with geometry, assemblies); a model without one is 404.
+    [Fact]
+    public void CommandFileCommandsAndProductStructure()
+    {
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            string dr = Path.Combine("DraroTraTestInst", "TPM", "Utilities", "DR");
+            Directory.CreateDirectory(dr);
+            File.WriteAllText(Path.Combine(dr, "all_command_file_options.xml"),
+                "<options><option name=\"HIDE\" category=\"View\" targetType=\"2\" /><option name=\"COLLAPSE\" /></options>");
+            var commands = JArray.Parse(Body(Send(uploader, "GET", "CommandFile/AvailableCommands")));
+            Assert.Equal("HIDE", (string)commands.Single()["Name"]);
+            Assert.Equal("Part", (string)commands.Single()["TargetTypes"][0]);
+
+            string modelId = Guid.NewGuid().ToString();
+            Body(Send(uploader, "GET", "CommandFile/" + modelId), HttpStatusCode.NotFound);
+            Directory.CreateDirectory(Path.Combine("DraroTraTestData", "VRData", modelId));
+            File.WriteAllText(Path.Combine("DraroTraTestData", "VRData", modelId, "ProductStructure.xml"),
+                "<Root><Part tag=\"Car\" id=\"1\"><Part tag=\"Wheel\" id=\"2\" has_geom=\"1\" /></Part></Root>");
+            var tree = JArray.Parse(Body(Send(uploader, "GET", "CommandFile/" + modelId)));
+            Assert.Equal("Assy", (string)tree[0]["type"]);
+            Assert.Equal("Wheel", (string)tree[0]["children"][0]["text"]);
+            Assert.Equal("Part", (string)tree[0]["children"][0]["type"]);
+        }
+    }
 }
