@@ -339,4 +339,27 @@ public class ConversionApiTests
             Assert.Equal("Part", (string)tree[0]["children"][0]["type"]);
         }
     }
+
+    // Azure: the remote-rendering conversion log is listed for Admin/SubAdmin from the database; the actions that talk to
+    // Azure answer 501 while no Azure account is configured (the test settings name none).
+    [Fact]
+    public void AzureConversionLogListedAndAzureCallsNotImplementedWithoutAccount()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            using (var context = new ApplicationDbContext())
+            {
+                foreach (var blob in new[] { "car.fbx", "van.fbx" })
+                    context.RemoteRendererConversionLogs.Add(new DraroTra.EFModels.Azure.RemoteRendererConversionLog { ModelId = "m1", BlobName = blob, ArrSubmitDateTime = DateTime.Now });
+                context.SaveChanges();
+            }
+            Assert.Contains("<BlobName>car.fbx</BlobName>", Body(Send(admin, "GET", "AzureRemoteRendering/ConversionLogs")));
+            string page = Body(Send(admin, "GET", "AzureRemoteRendering/ConversionLogs?offset=0&limit=2"));
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(page, "<ArrConversionLog>").Count);
+            Body(Send(uploader, "GET", "AzureRemoteRendering/ConversionLogs"), HttpStatusCode.Forbidden);
+            Body(Send(admin, "GET", "AzureRemoteRendering/Sessions"), HttpStatusCode.NotImplemented);
+            Body(Send(admin, "GET", "AzureSpatialAnchors/AsaAccessToken"), HttpStatusCode.NotImplemented);
+        }
+    }
 }

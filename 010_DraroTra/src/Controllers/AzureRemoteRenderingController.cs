@@ -1236,13 +1236,13 @@ namespace DraroTra.Controllers
                             break;
                     }
                 }
-                if (limit != -1)
-                {
-                    query = query.Skip(limit);
-                }
                 if (offset != -1)
                 {
-                    query = query.Take(offset);
+                    query = query.Skip(offset);
+                }
+                if (limit != -1)
+                {
+                    query = query.Take(limit);
                 }
 
                 foreach (var log in query)
@@ -1250,6 +1250,7 @@ namespace DraroTra.Controllers
                     DataRow dr = dt.Rows.Add();
                     dr["Id"] = log.Id;
                     dr["ModelId"] = log.ModelId;
+                    dr["BlobName"] = log.BlobName;
                     dr["ArrConversionId"] = log.ArrConversionId;
                     if (log.ArrSubmitDateTime.HasValue)
                         dr["ArrSubmitDateTime"] = log.ArrSubmitDateTime;
@@ -1391,13 +1392,13 @@ namespace DraroTra.Controllers
                             break;
                     }
                 }
-                if (limit != -1)
-                {
-                    query = query.Skip(limit);
-                }
                 if (offset != -1)
                 {
-                    query = query.Take(offset);
+                    query = query.Skip(offset);
+                }
+                if (limit != -1)
+                {
+                    query = query.Take(limit);
                 }
 
                 foreach (var model in query)
