@@ -38,6 +38,8 @@ public sealed class ApiHost : IDisposable
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();
             if (!helper.InitializeDatabase()) throw new InvalidOperationException(helper.LastConnectionError);
+            using (var context = new ApplicationDbContext()) // the start-up's required data step adds the other roles
+                new DatabaseSeedHelper().SeedAspNetRoles(context, new System.Collections.Generic.List<string>());
             dbReady = true;
         }
     }

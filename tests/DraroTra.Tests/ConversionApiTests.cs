@@ -362,4 +362,43 @@ public class ConversionApiTests
             Body(Send(admin, "GET", "AzureSpatialAnchors/AsaAccessToken"), HttpStatusCode.NotImplemented);
         }
     }
+
+    // A Teamcenter item subscribed to by an uploader with a Teamcenter user id (node read from the Teamcenter API stand-in),
+    // its node answered through the API, then checked for updates as 011's timer does: the new file is downloaded and
+    // sent on for processing (which fails with no TPM server); then unsubscribed. An unknown subscription is 404.
+    [Fact]
+    public void TeamcenterSubscribeCheckForUpdatesUnsubscribe()
+    {
+        SetStarted("_TeamcenterApiAvailable", true);
+        SetStarted("_httpClient", new HttpClient());
+        SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
+        string store = Path.GetFullPath("TcStore"), fileUid = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(store, "nodes"));
+        Directory.CreateDirectory(Path.Combine(store, "files", fileUid));
+        File.WriteAllText(Path.Combine(store, "nodes", "item1.json"), "{\"itemId\":\"P-1\",\"itemName\":\"Bracket\",\"itemRevUid\":\"rev1\",\"itemRevId\":\"A\",\"fileUid\":\"" + fileUid + "\"}");
+        File.WriteAllBytes(Path.Combine(store, "files", fileUid, "bracket.jt"), new byte[] { 1, 2, 3 });
+        using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        {
+            using (var context = new ApplicationDbContext())
+            {
+                context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = uploader.UserId, TcUserId = "tcu" });
+                context.SaveChanges();
+            }
+            Assert.Contains("Bracket", Body(Send(uploader, "GET", "Teamcenter/Api/ptme/item1")));
+            Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self",
+                "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
+                "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00"));
+            string id;
+            using (var context = new ApplicationDbContext())
+                id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
+            string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"), HttpStatusCode.BadRequest);
+            Assert.Contains("Downloaded file 'bracket.jt'", actions);
+            Assert.Contains("TPM submission failed", actions);
+            Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
+            Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
+            using (var context = new ApplicationDbContext())
+                Assert.False(context.TeamcenterNodeSubscriptions.Any(s => s.Id == id));
+        }
+    }
 }
