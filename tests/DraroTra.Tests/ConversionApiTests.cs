@@ -141,10 +141,12 @@ public class ConversionApiTests
     }
 
     // A weekly reprocessing schedule of an uploaded model: created by its uploader (refused to a user without access
-    // to the model), edited, run (011's timer) up to the TPM submission, which fails with no TPM server, then deleted.
+    // to the model), edited, run (011's timer) when due or told to skip the checks: resubmitted to the TPM master, then deleted.
     [Fact]
     public void FileReprocessingScheduleCreateEditRunDelete()
     {
+        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser(); // as the start-up steps do
+        using (var tpm = new TpmMaster.TpmMasterServer(17007, "TpmJobs"))
         using (var owner = new ApiHost("CadFileUploader"))
         using (var other = new ApiHost("CadFileUploader"))
         {
@@ -162,18 +164,20 @@ public class ConversionApiTests
             form[form.Length - 1] = "04:15";
             Assert.Contains("deleted 1 schedule times", Body(Send(owner, "PUT", "FileReprocessingSchedules/Edit/" + id, form)));
             Assert.Contains("not due", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "x", "y"), HttpStatusCode.BadRequest).Replace("isn't due", "not due"));
-            Assert.Contains("Failed to submit to TPM", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
+            Assert.Contains("Tpm Job 1 resubmitted as job 2", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
             Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.BadRequest);
             Assert.Contains("Deleted 1", Body(Send(owner, "POST", "FileReprocessingSchedules/Delete", "Id", id)));
         }
     }
 
-    // Resubmitting an upload with another configuration and output: the options are kept in its conversion log and
-    // answered back; the TPM submission fails with no TPM server. Another uploader may not read them; unknown model: 404.
+    // An upload is submitted to the TPM master (stand-in) as job 1; resubmitted with another configuration and output as job 2,
+    // the options kept in its conversion log and answered back. Another uploader may not read them; unknown input: 404.
     [Fact]
     public void ResubmitTpmJobKeepsOptionsShownInConversionInfo()
     {
         SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
+        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser(); // as the start-up steps do
+        using (var tpm = new TpmMaster.TpmMasterServer(17007, "TpmJobs"))
         using (var owner = new ApiHost("CadFileUploader"))
         using (var other = new ApiHost("CadFileUploader"))
         {
@@ -181,8 +185,10 @@ public class ConversionApiTests
             string inputId;
             using (var context = new ApplicationDbContext())
                 inputId = context.ConversionLogs.Single(l => l.OutputFileId == modelId).InputFileId;
-            Assert.Contains("Failed to submit to TPM", Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", inputId, "ModelId", modelId,
+            Assert.Contains("Tpm Job 1 resubmitted as job 2 ", Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", inputId, "ModelId", modelId,
                 "ResubmitChoice", "NewSettings", "Config", "Default", "AdditionalOutput", "GLTF")));
+            Assert.Equal("DefaultExperience", tpm.Jobs[1][0]);
+            Assert.EndsWith("again.stp", tpm.Jobs[1][5]);
             Assert.StartsWith("tol 0.7", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions")));
             Assert.Equal("GLTF", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/requestedoutputs")).Trim());
             Body(Send(other, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions"), HttpStatusCode.Forbidden);
@@ -365,7 +371,7 @@ public class ConversionApiTests
 
     // A Teamcenter item subscribed to by an uploader with a Teamcenter user id (node read from the Teamcenter API stand-in),
     // its node answered through the API, then checked for updates as 011's timer does: the new file is downloaded and
-    // sent on for processing (which fails with no TPM server); then unsubscribed. An unknown subscription is 404.
+    // submitted to the TPM master (stand-in); then unsubscribed. An unknown subscription is 404.
     [Fact]
     public void TeamcenterSubscribeCheckForUpdatesUnsubscribe()
     {
@@ -377,6 +383,8 @@ public class ConversionApiTests
         Directory.CreateDirectory(Path.Combine(store, "files", fileUid));
         File.WriteAllText(Path.Combine(store, "nodes", "item1.json"), "{\"itemId\":\"P-1\",\"itemName\":\"Bracket\",\"itemRevUid\":\"rev1\",\"itemRevId\":\"A\",\"fileUid\":\"" + fileUid + "\"}");
         File.WriteAllBytes(Path.Combine(store, "files", fileUid, "bracket.jt"), new byte[] { 1, 2, 3 });
+        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser();
+        using (var tpm = new TpmMaster.TpmMasterServer(17007, "TpmJobs"))
         using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
         using (var uploader = new ApiHost("CadFileUploader"))
         {
@@ -392,9 +400,9 @@ public class ConversionApiTests
             string id;
             using (var context = new ApplicationDbContext())
                 id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
-            string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"), HttpStatusCode.BadRequest);
+            string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
             Assert.Contains("Downloaded file 'bracket.jt'", actions);
-            Assert.Contains("TPM submission failed", actions);
+            Assert.EndsWith("bracket.jt", tpm.Jobs.Single()[5]);
             Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
             Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
             using (var context = new ApplicationDbContext())
