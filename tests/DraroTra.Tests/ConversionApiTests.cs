@@ -370,7 +370,7 @@ public class ConversionApiTests
     }
 
     // A Teamcenter item subscribed to by an uploader with a Teamcenter user id (node read from the Teamcenter API stand-in),
-    // its node answered through the API, then checked for updates as 011's timer does: the new file is downloaded and
+    // its node answered through the API, its schedule edited (not by another uploader), then checked for updates as 011's timer does: the new file is downloaded and
     // submitted to the TPM master (stand-in); then unsubscribed. An unknown subscription is 404.
     [Fact]
     public void TeamcenterSubscribeCheckForUpdatesUnsubscribe()
@@ -387,6 +387,7 @@ public class ConversionApiTests
         using (var tpm = new TpmMaster.TpmMasterServer(17007, "TpmJobs"))
         using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
         using (var uploader = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
         {
             using (var context = new ApplicationDbContext())
             {
@@ -394,12 +395,14 @@ public class ConversionApiTests
                 context.SaveChanges();
             }
             Assert.Contains("Bracket", Body(Send(uploader, "GET", "Teamcenter/Api/ptme/item1")));
-            Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self",
-                "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
-                "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00"));
+            string[] schedule = { "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
+                "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00" };
+            Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", new[] { "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self" }.Concat(schedule).ToArray()));
             string id;
             using (var context = new ApplicationDbContext())
                 id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
+            Body(Send(other, "PUT", "Teamcenter/EditSubscription/" + id, schedule), HttpStatusCode.NotFound);
+            Assert.Contains("Edited subscription", Body(Send(uploader, "PUT", "Teamcenter/EditSubscription/" + id, schedule)));
             string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
             Assert.Contains("Downloaded file 'bracket.jt'", actions);
             Assert.EndsWith("bracket.jt", tpm.Jobs.Single()[5]);
