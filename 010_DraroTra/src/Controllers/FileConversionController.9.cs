@@ -408,7 +408,7 @@ namespace DraroTra.Controllers {
                             TpmProcessRequiredConversion upsert = db.TpmProcessRequiredConversions
                                 .Where(a => a.TpmProcessId == process.Id && a.Input == input && a.Output == output)
                                 .Select(a => a).FirstOrDefault();
-                            // A new row is added only when no row with the same Input and Output
+                            // A new row is added only when this process has no row with the same Input and Output
                             // exists, so an existing pair is not inserted again.
                             if (upsert == null) {
                                 upsert = new TpmProcessRequiredConversion() {
