@@ -40,11 +40,8 @@ public class ConversionApiTests
         return System.Text.RegularExpressions.Regex.Match(body, "\"id\":\\s*\"([^\"]+)\"").Groups[1].Value;
     }
 
-    // Answers are read as XML: JSON tables HTML-encode through System.Web, which under Mono makes ConfigurationManager
-// read the absent web.config and hides the test settings from later tests.
-
-// Admin defines a conversion and a CD providing it, sets it as preferred, finds it by conversion, then deletes both;
-    // only Admin may, and a CD naming an unknown conversion is refused.
+    // Admin defines a conversion and a CD providing it, edits both, sets the CD as preferred, finds it by conversion, then
+    // deletes both, and imports CDs from XML; only Admin may, and a CD naming an unknown conversion is refused.
     [Fact]
     public void CdsAndConversionsAreManagedByAdminOnly()
     {
@@ -62,6 +59,11 @@ public class ConversionApiTests
             string cdId;
             using (var context = new ApplicationDbContext())
                 cdId = context.TheoremCds.Single(c => c.Name == "R21").Id;
+            Body(Send(admin, "POST", "FileConversion/Cds/Edit", "Id", cdId, "InstallationPath", "/cds/R22", "ReleaseDate", "2021-02-03", "ProvidesConversions", convId));
+            Body(Send(admin, "POST", "FileConversion/Conversions/Edit", "Id", convId, "Input", "STEP", "Output", "JTY", "ProvidedByCDs", cdId));
+            Assert.Contains("<Name>R22</Name>", Body(Send(admin, "GET", "FileConversion/Cds/ProvideConv/" + convId)));
+            using (var context = new ApplicationDbContext())
+                Assert.Equal("STEP_JTY", context.TheoremConversions.Single(c => c.Id == convId).Name);
             Assert.Equal("CD preference successfully updated", Body(Send(admin, "POST", "FileConversion/Conversions/SetPrefCd", "Id", convId, "PreferedCD", cdId)));
             Body(Send(admin, "POST", "FileConversion/Cds/Delete", "Id", cdId));
             Body(Send(admin, "POST", "FileConversion/Conversions/Delete", "Id", convId));
@@ -247,6 +249,7 @@ public class ConversionApiTests
             using (var context = new ApplicationDbContext())
                 Assert.Equal("Walk", context.ModelExperiences.Where(m => m.ModelId == modelId).Join(context.ExperienceFiles, m => m.ExperienceId, e => e.Id, (m, e) => e.Name).Single());
             Body(PostFile(processor, "ESP/Receive", "walk.exp", "DataType", "Experience"), HttpStatusCode.BadRequest);
+            Body(Send(subAdmin, "POST", "ESP/Send/not-a-model", "DataType", "BIN"), HttpStatusCode.NotFound);
         }
     }
 
