@@ -165,7 +165,7 @@ public class ConversionApiTests
                 id = context.FileReprocessingSchedules.Single(f => f.ModelId == modelId).Id;
             form[form.Length - 1] = "04:15";
             Assert.Contains("deleted 1 schedule times", Body(Send(owner, "PUT", "FileReprocessingSchedules/Edit/" + id, form)));
-            Assert.Contains("not due", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "x", "y"), HttpStatusCode.BadRequest).Replace("isn't due", "not due"));
+            Assert.Contains("isn't due to run now", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "x", "y"), HttpStatusCode.BadRequest));
             Assert.Contains("Tpm Job 1 resubmitted as job 2", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
             Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.BadRequest);
             Assert.Contains("Deleted 1", Body(Send(owner, "POST", "FileReprocessingSchedules/Delete", "Id", id)));
@@ -283,14 +283,14 @@ public class ConversionApiTests
             Body(Send(tcAdmin, "POST", "Teamcenter/Servers", "Name", site, "SiteUrl", site), HttpStatusCode.Conflict);
             string serverId;
             using (var context = new ApplicationDbContext())
-                serverId = context.TeamcenterServerDefinitions.Single(d => d.SiteUrl == site).Id.ToString();
+                serverId = context.TeamcenterServerDefinitions.Single(d => d.SiteUrl == site).Id;
             Assert.Contains(site, Body(Send(tcAdmin, "GET", "Teamcenter/Servers")));
             Body(Send(tcAdmin, "PUT", "Teamcenter/Servers/" + serverId, "Name", site, "Description", "edited", "SiteUrl", site));
             Body(Send(tcAdmin, "POST", "Teamcenter/Servers/" + serverId + "/RootNodes", "Name", "Root", "Uid", "uidA"));
             Assert.Contains("uidA", Body(Send(tcAdmin, "GET", "Teamcenter/Servers/" + serverId + "/RootNodes")));
             string rootId;
             using (var context = new ApplicationDbContext())
-                rootId = context.TeamcenterServerRootUids.Single(r => r.Uid == "uidA").Id.ToString();
+                rootId = context.TeamcenterServerRootUids.Single(r => r.Uid == "uidA").Id;
             Body(Send(tcAdmin, "PUT", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId, "Name", "Root2", "Uid", "uidB"));
             Body(Send(tcAdmin, "DELETE", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId));
             Body(Send(tcAdmin, "DELETE", "Teamcenter/Servers/" + serverId + "/RootNodes/" + rootId), HttpStatusCode.NotFound);
@@ -373,8 +373,8 @@ public class ConversionApiTests
     }
 
     // A Teamcenter item subscribed to by an uploader with a Teamcenter user id (node read from the Teamcenter API stand-in),
-    // its node answered through the API, its schedule edited (not by another uploader), then checked for updates as 011's timer does: the new file is downloaded and
-    // submitted to the TPM master (stand-in); then unsubscribed. An unknown subscription is 404.
+    // its node answered through the API, its schedule edited (not by another uploader), then checked for updates as 011's
+    // timer does: the new file is downloaded and submitted to the TPM master (stand-in); then unsubscribed. Unknown id: 404.
     [Fact]
     public void TeamcenterSubscribeCheckForUpdatesUnsubscribe()
     {
