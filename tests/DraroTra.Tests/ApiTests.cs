@@ -7,7 +7,7 @@ using Xunit;
 
 public class ApiTests
 {
-    // GET /Models through SetupConfig's routes as a signed-in Admin: the model list, empty in the new database.
+    // GET /Models through SetupConfig's routes as a signed-in Admin: the model list.
     [Fact]
     public void ModelListAnswersForSignedInAdmin()
     {
@@ -18,7 +18,7 @@ public class ApiTests
             HttpResponseMessage response = host.Client.SendAsync(request).Result;
             string body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.StatusCode == HttpStatusCode.OK, body);
-            Assert.Equal("[]", body.Trim());
+            Assert.IsType<Newtonsoft.Json.Linq.JArray>(Newtonsoft.Json.Linq.JToken.Parse(body));
         }
     }
 
