@@ -16,6 +16,7 @@ using DraroTra.Logic;
 using DraroTra.Models;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
+using Microsoft.AspNet.Identity.Owin;
 
 public sealed class ApiHost : IDisposable
 {
@@ -32,9 +33,18 @@ public sealed class ApiHost : IDisposable
         {
             if (dbReady) return;
             Directory.CreateDirectory("DraroTraTestData");
+            // Mono's HttpEncoder reads web.config at first use, which switches ConfigurationManager away from App.config.
+            System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();
             if (!helper.InitializeDatabase()) throw new InvalidOperationException(helper.LastConnectionError);
+            // The licence manager as Application_Start makes it: check-out refused by the FlexLM stand-in, features read.
+            var licences = new FlexLmLicenseManager(System.Configuration.ConfigurationManager.AppSettings["DataDir"]);
+            typeof(Global).GetField("_FlexLicManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, licences);
+            licences.CheckoutWebApplicationLicense();
+            int count = 0;
+            licences.CheckFeatureCounts(ref count);
+            licences.GetLicensableFeatures();
             dbReady = true;
         }
     }
@@ -51,6 +61,7 @@ public sealed class ApiHost : IDisposable
             var created = manager.Create(user, "Passw0rd!x");
             if (!created.Succeeded) throw new InvalidOperationException(string.Join("; ", created.Errors));
             manager.AddToRole(user.Id, role);
+            UserProfileHelper.SetupNewUser(user, "", ""); // folder, customer and profile, as registration makes them
             identity = manager.CreateIdentity(user, DefaultAuthenticationTypes.ApplicationCookie);
             UserId = user.Id;
         }
@@ -71,6 +82,14 @@ public sealed class ApiHost : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             request.SetRequestContext(new HttpRequestContext { Principal = principal, Configuration = config, IsLocal = true });
+            if (request.Content == null) request.Content = new ByteArrayContent(new byte[0]); // as the web host gives every request, a GET too
+            // Startup's per-request OWIN objects (database context, user manager), on the request (no System.Web context: under Mono, HttpContext.Current switches ConfigurationManager to web.config).
+            var owin = new Microsoft.Owin.OwinContext();
+            owin.Authentication.User = principal;
+            owin.Set(new ApplicationDbContext());
+            owin.Set(ApplicationUserManager.Create(new IdentityFactoryOptions<ApplicationUserManager>(), owin));
+            request.SetOwinContext(owin);
+            Thread.CurrentPrincipal = principal; // as System.Web keeps it in step with the request's user
             return base.SendAsync(request, cancellationToken);
         }
     }

@@ -674,7 +674,7 @@ namespace DraroTra.Logic
         // a combo select for editing the file properties
         public static string[] ReadChoicesFile(string type)
         {
-            string[] choices = null;
+            string[] choices = new string[0];
             // This depends on the DataDir app setting. The file path is
             // <DataDir>\Properties\Upload\<type>.txt.
             string choicesDir = Path.Combine(ConfigurationManager.AppSettings["DataDir"], "Properties", "Upload");

@@ -1,0 +1,123 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using DraroTra.EFContext.Application;
+using DraroTra.Logic;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// Sends a request through ApiHost: form fields as name, value pairs; JSON is asked for.
+static class Call
+{
+    public static HttpResponseMessage Send(this ApiHost host, string method, string path, params string[] form)
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), path);
+        request.Headers.Accept.ParseAdd("application/json");
+        if (form.Length > 0) request.Content = new FormUrlEncodedContent(Enumerable.Range(0, form.Length / 2).ToDictionary(i => form[2 * i], i => form[2 * i + 1]));
+        return host.Client.SendAsync(request).Result;
+    }
+    public static string Body(this HttpResponseMessage response) { return response.Content.ReadAsStringAsync().Result; }
+    public static JToken Json(this HttpResponseMessage response) { return JToken.Parse(response.Body()); }
+    public static string FolderOf(ApiHost host) { using (var db = new ApplicationDbContext()) return FolderHelper.GetUserFolderId(db, host.UserId); }
+}
+
+public class UsersApiTests
+{
+    // GET UserData/Folders: the user's own folder (Type Self) and the Common folder.
+    [Fact]
+    public void FolderListHasOwnAndCommonFolder()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            JToken folders = host.Send("GET", "UserData/Folders?IncludeReadOnly=true").Json();
+            Assert.Equal(Call.FolderOf(host), folders.Single(f => (string)f["Type"] == "Self")["Id"]);
+            Assert.Contains(folders, f => (string)f["Type"] == "Common");
+        }
+    }
+
+    // Subfolders: the owner with an upload role creates, renames and deletes; GetFolderUserPermission's rules refuse
+    // another user's folder, an owner whose role only reads, and the read-only Common folder (but not Admin).
+    [Fact]
+    public void SubfoldersFollowFolderPermissions()
+    {
+        using (var owner = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        using (var reader = new ApiHost("RemoteExpert"))
+        using (var admin = new ApiHost("Admin"))
+        {
+            string own = Call.FolderOf(owner), common;
+            using (var db = new ApplicationDbContext()) common = FolderHelper.GetCommonFolderId(db);
+            var created = owner.Send("POST", $"UserData/Folders/{own}/Subfolders", "Name", "Parts");
+            Assert.True(created.IsSuccessStatusCode, created.Body());
+            string sub = (string)created.Json()["id"];
+            Assert.Contains("Parts", owner.Send("GET", $"UserData/Folders/{own}/Subfolders").Body());
+            Assert.Equal(HttpStatusCode.OK, owner.Send("PUT", $"UserData/Folders/{own}/Subfolders/{sub}", "Name", "Bolts").StatusCode);
+            using (var db = new ApplicationDbContext()) Assert.Equal("Bolts", db.Folders.Find(sub).Name);
+
+            Assert.Contains("Insufficient permissions", other.Send("POST", $"UserData/Folders/{own}/Subfolders", "Name", "X").Body());
+            Assert.Equal(HttpStatusCode.Conflict, other.Send("DELETE", $"UserData/Folders/{own}/Subfolders/{sub}").StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, reader.Send("POST", $"UserData/Folders/{Call.FolderOf(reader)}/Subfolders", "Name", "X").StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, other.Send("POST", $"UserData/Folders/{common}/Subfolders", "Name", "X").StatusCode);
+            Assert.Equal(HttpStatusCode.OK, admin.Send("POST", $"UserData/Folders/{common}/Subfolders", "Name", "Shared" + owner.UserId).StatusCode);
+
+            Assert.Equal(HttpStatusCode.OK, owner.Send("DELETE", $"UserData/Folders/{own}/Subfolders/{sub}").StatusCode);
+            using (var db = new ApplicationDbContext()) Assert.Null(db.Folders.Find(sub));
+        }
+    }
+
+    // Projects: the level is read from the project's grants and capped by role (a reading role gets Read);
+    // no grant gives None and no listing; Admin manages; a missing project is 404.
+    [Fact]
+    public void ProjectPermissionFollowsGrantsAndRoles()
+    {
+        using (var uploader = new ApiHost("CadFileUploader"))
+        using (var reader = new ApiHost("RemoteExpert"))
+        using (var stranger = new ApiHost("CadFileUploader"))
+        using (var admin = new ApiHost("Admin"))
+        {
+            string project = FolderHelper.CreateFolderForProject("P" + uploader.UserId, "d");
+            FolderHelper.SetFolderUserPermission(project, uploader.UserId, FolderHelper.FolderPermissionLevel.ReadWrite);
+            FolderHelper.SetFolderUserPermission(project, reader.UserId, FolderHelper.FolderPermissionLevel.ReadWrite);
+            string path = $"Projects/{project}/PermissionLevel";
+            Assert.Equal("ReadWrite", uploader.Send("GET", path).Body());
+            Assert.Equal("Read", reader.Send("GET", path).Body());
+            Assert.Equal("None", stranger.Send("GET", path).Body());
+            Assert.Equal("ReadWriteManage", admin.Send("GET", path).Body());
+            Assert.Equal(HttpStatusCode.NotFound, admin.Send("GET", "Projects/nothing/PermissionLevel").StatusCode);
+            Assert.Contains(project, uploader.Send("GET", "Projects").Body());
+            Assert.DoesNotContain(project, stranger.Send("GET", "Projects").Body());
+        }
+    }
+
+    // Users: Admin lists every user with roles and adds roles to users (EditMany); other roles are refused;
+    // each user reads their own roles.
+    [Fact]
+    public void UsersAreListedAndEditedByAdminOnly()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            Assert.Contains(user.UserId, admin.Send("GET", "UserData/All").Body());
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("GET", "UserData/All").StatusCode);
+            string tagUser;
+            using (var db = new ApplicationDbContext()) tagUser = db.Roles.Single(r => r.Name == "TagUser").Id;
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "UserData/EditMany", "UserId", user.UserId, "Roles", tagUser).StatusCode);
+            var edited = admin.Send("POST", "UserData/EditMany", "UserId", user.UserId, "Roles", tagUser);
+            Assert.True(edited.IsSuccessStatusCode, edited.Body());
+            Assert.Contains("TagUser", user.Send("GET", "UserData/MyRoles").Body());
+        }
+    }
+
+    // POST UserData/DeleteUser: Admin removes the user and their folder.
+    [Fact]
+    public void AdminDeletesUser()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            var deleted = admin.Send("POST", "UserData/DeleteUser", "UserId", user.UserId);
+            Assert.True(deleted.IsSuccessStatusCode, deleted.Body());
+            using (var db = new ApplicationDbContext()) Assert.False(db.Users.Any(u => u.Id == user.UserId));
+        }
+    }
+}
