@@ -16,6 +16,18 @@ static class Call
         if (form.Length > 0) request.Content = new FormUrlEncodedContent(Enumerable.Range(0, form.Length / 2).ToDictionary(i => form[2 * i], i => form[2 * i + 1]));
         return host.Client.SendAsync(request).Result;
     }
+    // POST of a multipart form with one file under "files[]".
+    public static HttpResponseMessage Upload(this ApiHost host, string path, string fileName, byte[] data, params string[] form)
+    {
+        var content = new MultipartFormDataContent();
+        for (int i = 0; i < form.Length; i += 2) content.Add(new StringContent(form[i + 1]), form[i]);
+        var file = new ByteArrayContent(data);
+        file.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "\"files[]\"", FileName = "\"" + fileName + "\"" };
+        content.Add(file);
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = content };
+        request.Headers.Accept.ParseAdd("application/json");
+        return host.Client.SendAsync(request).Result;
+    }
     public static string Body(this HttpResponseMessage response) { return response.Content.ReadAsStringAsync().Result; }
     public static JToken Json(this HttpResponseMessage response) { return JToken.Parse(response.Body()); }
     public static string FolderOf(ApiHost host) { using (var db = new ApplicationDbContext()) return FolderHelper.GetUserFolderId(db, host.UserId); }

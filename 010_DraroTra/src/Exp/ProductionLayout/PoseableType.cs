@@ -5,5 +5,7 @@ namespace Exp.ProductionLayout
 	/// </summary>
 	public enum PoseableType
 	{
+		// The kinds are named nowhere in the code; XmlSerializer cannot read the layout while the enum is empty.
+		None
 	}
 }
