@@ -97,13 +97,115 @@ public class ContentApiTests
     {
         using (var host = new ApiHost("CadFileUploader"))
         {
+            string guid = System.Guid.NewGuid().ToString();
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("ProductionLayout.xml").Open()))
-                writer.Write("<layout><Component><Name>Press</Name><GUID>0f8fad5b-d9cb-469f-a165-70867728950e</GUID></Component><Component><Name>Press</Name><GUID>0f8fad5b-d9cb-469f-a165-70867728950e</GUID></Component></layout>");
+                writer.Write($"<layout><Component><Name>Press</Name><GUID>{guid}</GUID></Component><Component><Name>Press</Name><GUID>{guid}</GUID></Component></layout>");
             Ok(host.Upload("Experiences", "line.exp", zip.ToArray(), "Name", "Line", "Type", "ProductionLayout"));
-            var press = host.Send("GET", "ExperienceData/ProductionLayout/Component").Json().First(c => (string)c["Name"] == "Press");
+            var press = host.Send("GET", "ExperienceData/ProductionLayout/Component").Json().Single(c => (string)c["Guid"] == guid);
             Assert.Equal(2, (int)press["Sum"]);
+        }
+    }
+
+    // External scenes: an upload is kept in the uploader's folder and listed; only Admin or SubAdmin delete.
+    [Fact]
+    public void ExternalSceneUploadListDelete()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        using (var admin = new ApiHost("Admin"))
+        {
+            Ok(host.Upload("ExternalScenes", "hall.e57", new byte[] { 1, 2 }, "Name", "Hall", "Folders", Call.FolderOf(host)));
+            string id = (string)host.Send("GET", "ExternalScenes").Json().Single(e => (string)e["Name"] == "Hall")["Id"];
+            Assert.Equal(HttpStatusCode.Forbidden, host.Send("DELETE", "ExternalScenes", "Id", id).StatusCode);
+            Ok(admin.Send("DELETE", "ExternalScenes", "Id", id));
+            Assert.Empty(host.Send("GET", "ExternalScenes").Json());
+        }
+    }
+
+    // Guides: a new guide with a new layout lands in the given folder and is listed with its info; a guide needs a folder.
+    [Fact]
+    public void NewGuideIsListed()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new").StatusCode);
+            Ok(host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new", "Folder", Call.FolderOf(host)));
+            string id = (string)host.Send("GET", "Guides").Json().Single()["Id"];
+            Assert.Contains("Fit", host.Send("GET", $"Guides/{id}/info").Body());
+        }
+    }
+
+    // Scan data (the non-processed files of type ScanData): upload, list, delete.
+    [Fact]
+    public void ScanDataUploadListDelete()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            Ok(host.Upload("ScanData", "room.pts", new byte[] { 7 }, "DataType", "ScanData", "UploadFolder", "Self"));
+            string id = (string)host.Send("GET", "ScanData").Json().Single()["Id"];
+            Ok(host.Send("DELETE", "ScanData", "Id", id));
+            Assert.Empty(host.Send("GET", "ScanData").Json());
+        }
+    }
+
+    // 360 viewer: a package made from an uploaded image in the user's folder; writing to the read-only Common folder is refused.
+    [Fact]
+    public void Viewer360PackageFromImage()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            var uploaded = host.Upload("NonProc", "site.jpg", new byte[] { 0xFF, 0xD8 }, "UploadFolder", "Self");
+            Ok(uploaded);
+            string image = uploaded.Json().SelectToken("$..fileId").ToString();
+            string[] form = { "Name", "Site", "Image", image, "site-" + image, "A", "name-" + image, "N", "x-" + image, "1", "y-" + image, "2", "altitude-" + image, "0", "rotationx-" + image, "0", "rotationy-" + image, "0", "rotationz-" + image, "0" };
+            string common;
+            using (var db = new ApplicationDbContext()) common = DraroTra.Logic.FolderHelper.GetCommonFolderId(db);
+            Assert.Equal(HttpStatusCode.Forbidden, host.Send("POST", "360Viewer/New", form.Concat(new[] { "Folder", common }).ToArray()).StatusCode);
+            Ok(host.Send("POST", "360Viewer/New", form.Concat(new[] { "Folder", Call.FolderOf(host) }).ToArray()));
+            Assert.Equal("Site", (string)host.Send("GET", "360Viewer").Json().Single()["Name"]);
+        }
+    }
+
+    // Library component categories include the choices file's entries.
+    [Fact]
+    public void LibraryCategoriesIncludeChoices()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            Directory.CreateDirectory(Path.Combine("DraroTraTestData", "Properties", "Upload"));
+            File.WriteAllText(Path.Combine("DraroTraTestData", "Properties", "Upload", "LibraryComponent.txt"), "Clamp\n\n");
+            Assert.Contains("Clamp", host.Send("GET", "LibraryComponents/Categories").Body());
+        }
+    }
+
+    // Material definitions: made, listed in the XML database, renamed and deleted by Admin; other roles are refused.
+    [Fact]
+    public void MaterialDefinitionLifecycle()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "MaterialDefinitions", "Name", "Steel").StatusCode);
+            Ok(admin.Send("POST", "MaterialDefinitions", "Name", "Steel" + admin.UserId.Substring(0, 8), "Refs", "st"));
+            string id = (string)admin.Send("GET", "MaterialDefinitions").Json().Single(m => (string)m["Name"] == "Steel" + admin.UserId.Substring(0, 8))["Id"];
+            Ok(admin.Send("PUT", $"MaterialDefinitions/{id}", "Name", "Iron" + admin.UserId.Substring(0, 8), "Refs", "st", "MAP_GLTF", "true"));
+            Assert.Contains("Iron" + admin.UserId.Substring(0, 8), admin.Send("GET", "MaterialDefinitions/MaterialDbXml").Body());
+            Ok(admin.Send("DELETE", "MaterialDefinitions", "Id", id));
+            Assert.DoesNotContain(id, admin.Send("GET", "MaterialDefinitions").Body());
+        }
+    }
+
+    // ErrorTest: answers the status asked for (a redirect with Location); Internal throws, answered 500 and logged.
+    [Fact]
+    public void ErrorTestAnswersAskedStatus()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            Assert.Equal((HttpStatusCode)418, host.Send("GET", "ErrorTest/418").StatusCode);
+            Assert.Equal("/models", host.Send("GET", "ErrorTest/302").Headers.Location.ToString());
+            Assert.Equal(HttpStatusCode.InternalServerError, host.Send("GET", "ErrorTest/Internal").StatusCode);
+            using (var db = new ApplicationDbContext()) Assert.Contains("ErrorTest/Internal", db.LoggedEvents.OrderByDescending(e => e.Id).First().SuppliedData);
         }
     }
 }

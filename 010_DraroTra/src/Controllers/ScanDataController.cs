@@ -96,7 +96,7 @@ namespace DraroTra.Controllers
         [EnableCors("*", "*", "*", "ETag")]
         public async Task<HttpResponseMessage> ReceiveScanDataFile(System.Net.Http.HttpRequestMessage request)
         {
-            var p = new NonProcController();
+            var p = new NonProcController { ControllerContext = ControllerContext }; // the upload reads the controller's Request
             var nonprocpath = "/NonProc" + string.Join("", request.RequestUri.Segments.Skip(2));
             // The query is passed on unchanged. Only the listing actions force DataType.
             var query = request.RequestUri.Query;

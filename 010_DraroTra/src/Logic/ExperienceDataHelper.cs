@@ -883,7 +883,7 @@ namespace DraroTra.Logic
         context.SaveChanges();
 
         // Unknown model ids are skipped without error. A null modelIds throws here.
-        foreach( var modelId in modelIds )
+        foreach( var modelId in modelIds ?? new string[0] ) // the guide actions make a layout with no models (null)
         {
           // Make sure the model id exists.
           if( context.ModelFiles.Any( a => a.Id == modelId ) )
