@@ -167,15 +167,28 @@ public class ContentApiTests
         }
     }
 
-    // Library component categories include the choices file's entries.
+    // Library components: the category of an uploaded model (its ":Lib_Component" property) lists the model;
+    // the categories include the choices file's entries.
     [Fact]
-    public void LibraryCategoriesIncludeChoices()
+    public void LibraryComponentsByCategory()
     {
         using (var host = new ApiHost("CadFileUploader"))
         {
+            string category = "Clamp" + host.UserId.Substring(0, 8);
+            var uploaded = host.Upload("Models/upload", "clamp.stp", new byte[] { 1 }, "UploadFolder", "Self", "RendererRecommendation_Name_0", ":Lib_Component", "RendererRecommendation_Value_0", category);
+            Ok(uploaded);
+            string model = uploaded.Json().SelectToken("$..id").ToString();
+            using (var db = new ApplicationDbContext()) // the model as its finished conversion records it (no TPM server here)
+            {
+                db.ModelFiles.Add(new DraroTra.EFModels.FileConversion.ModelFile { Id = model, Name = "clamp", CreatedDate = System.DateTime.Now, ModifiedDate = System.DateTime.Now });
+                db.SaveChanges();
+            }
+            Assert.Contains(model, host.Send("GET", $"LibraryComponents/Categories/{category}/models").Body());
             Directory.CreateDirectory(Path.Combine("DraroTraTestData", "Properties", "Upload"));
-            File.WriteAllText(Path.Combine("DraroTraTestData", "Properties", "Upload", "LibraryComponent.txt"), "Clamp\n\n");
-            Assert.Contains("Clamp", host.Send("GET", "LibraryComponents/Categories").Body());
+            File.WriteAllText(Path.Combine("DraroTraTestData", "Properties", "Upload", "LibraryComponent.txt"), "Vice\n\n");
+            string categories = host.Send("GET", "LibraryComponents/Categories").Body();
+            Assert.Contains(category, categories);
+            Assert.Contains("Vice", categories);
         }
     }
 

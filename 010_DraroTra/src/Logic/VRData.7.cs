@@ -35,10 +35,10 @@ namespace DraroTra.Logic
             dataTable.Columns.Add("Folder", System.Type.GetType("System.String"));
             dataTable.Columns.Add("FolderId", System.Type.GetType("System.String"));
             dataTable.Columns.Add("Permission", System.Type.GetType("System.String"));
-            dataTable.Columns.Add("ArrayOfExperience", System.Type.GetType("System.Data.DataTable"));
-            dataTable.Columns.Add("ArrayOfOutput", System.Type.GetType("System.Data.DataTable"));
-            dataTable.Columns.Add("ArrayOfAssociatedNonProcFile", System.Type.GetType("System.Data.DataTable"));
-            dataTable.Columns.Add("ArrayOfRendererRecommendation", System.Type.GetType("System.Data.DataTable"));
+            dataTable.Columns.Add("ArrayOfExperience", typeof(DataTable));
+            dataTable.Columns.Add("ArrayOfOutput", typeof(DataTable));
+            dataTable.Columns.Add("ArrayOfAssociatedNonProcFile", typeof(DataTable));
+            dataTable.Columns.Add("ArrayOfRendererRecommendation", typeof(DataTable));
             dataTable.Columns.Add("Version", System.Type.GetType("System.Int32"));
             // Placeholder is never filled here.
             dataTable.Columns.Add("Placeholder", System.Type.GetType("System.String")); // needed for filter search
