@@ -28,7 +28,7 @@ static class Call
         request.Headers.Accept.ParseAdd("application/json");
         return host.Client.SendAsync(request).Result;
     }
-    public static string Body(this HttpResponseMessage response) { return response.Content.ReadAsStringAsync().Result; }
+    public static string Body(this HttpResponseMessage response) { return response.Content?.ReadAsStringAsync().Result; }
     public static JToken Json(this HttpResponseMessage response) { return JToken.Parse(response.Body()); }
     public static string FolderOf(ApiHost host) { using (var db = new ApplicationDbContext()) return FolderHelper.GetUserFolderId(db, host.UserId); }
 }
@@ -132,4 +132,44 @@ public class UsersApiTests
             using (var db = new ApplicationDbContext()) Assert.False(db.Users.Any(u => u.Id == user.UserId));
         }
     }
+
+    // Profiles: a user edits their own profile and 3D avatar; another non-admin user may not.
+    [Fact]
+    public void ProfileAndAvatarAreEditedByTheirOwner()
+    {
+        using (var user = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        {
+            Ok(user.Send("POST", $"UserData/{user.UserId}/EditUserProfile", "ContactName", "Bob", "CompanyName", "Acme"));
+            using (var db = new ApplicationDbContext()) Assert.Equal("Bob", db.UserProfiles.Find(user.UserId).ContactName);
+            Ok(user.Send("POST", $"UserData/{user.UserId}/3davatar", "Avatar3D_Gender", "Male"));
+            Assert.StartsWith("Gender=Male", user.Send("GET", $"UserData/{user.UserId}/3davatar").Body());
+            Assert.Equal(HttpStatusCode.Forbidden, other.Send("POST", $"UserData/{user.UserId}/3davatar", "Avatar3D_Gender", "Female").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, other.Send("POST", $"UserData/{user.UserId}/EditUserProfile", "ContactName", "X").StatusCode);
+        }
+    }
+
+    // Server files: Admin sets, reads and deletes the company logo (then 404); the ICEM material database likewise,
+    // with its info; other roles may not set them.
+    [Fact]
+    public void CompanyLogoAndMaterialDatabaseAreSetByAdmin()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, user.Upload("UserData/CompanyLogo", "logo.png", new byte[] { 1 }).StatusCode);
+            Ok(admin.Upload("UserData/CompanyLogo", "logo.png", new byte[] { 1, 2, 3 }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, user.Client.GetByteArrayAsync("UserData/CompanyLogo").Result);
+            Ok(admin.Send("DELETE", "UserData/CompanyLogo"));
+            Assert.Equal(HttpStatusCode.NotFound, user.Send("GET", "UserData/CompanyLogo").StatusCode);
+
+            Assert.Equal(HttpStatusCode.Forbidden, user.Upload("UserData/databaseicem", "database.icem", new byte[] { 1 }).StatusCode);
+            Ok(admin.Upload("UserData/databaseicem", "database.icem", new byte[] { 4, 5 }));
+            Assert.Equal(2, (int)user.Send("GET", "UserData/databaseinfo").Json()[0]["Size"]);
+            Ok(admin.Send("DELETE", "UserData/databaseicem"));
+            Assert.Equal(HttpStatusCode.NotFound, user.Send("GET", "UserData/databaseinfo").StatusCode);
+        }
+    }
+
+    static void Ok(HttpResponseMessage response) { Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + response.Body()); }
 }
