@@ -101,6 +101,26 @@ public class UsersApiTests
         }
     }
 
+    // Projects: a user hides a project from their own list and shows it again; only Admin deletes one.
+    [Fact]
+    public void ProjectsAreHiddenPerUserAndDeletedByAdmin()
+    {
+        using (var user = new ApiHost("CadFileUploader"))
+        using (var admin = new ApiHost("Admin"))
+        {
+            string project = FolderHelper.CreateFolderForProject("H" + user.UserId, "d");
+            FolderHelper.SetFolderUserPermission(project, user.UserId, FolderHelper.FolderPermissionLevel.Read);
+            Ok(user.Send("POST", "Projects/HideProjects", "HiddenProjects", project));
+            Assert.DoesNotContain(project, user.Send("GET", "Projects").Body());
+            Assert.Contains(project, user.Send("GET", "Projects/HiddenProjects").Body());
+            Ok(user.Send("POST", "Projects/UnhideProjects", "HiddenProjects", project));
+            Assert.Contains(project, user.Send("GET", "Projects").Body());
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("DELETE", "Projects", "Id", project).StatusCode);
+            Ok(admin.Send("DELETE", "Projects", "Id", project));
+            Assert.Equal(HttpStatusCode.NotFound, admin.Send("GET", $"Projects/{project}/PermissionLevel").StatusCode);
+        }
+    }
+
     // Users: Admin lists every user with roles and adds roles to users (EditMany); other roles are refused;
     // each user reads their own roles.
     [Fact]
