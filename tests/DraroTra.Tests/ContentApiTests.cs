@@ -86,8 +86,27 @@ public class ContentApiTests
             Ok(host.Send("POST", "Experiences/DesignReview", "Name", "Review" + host.UserId, "Description", "d"));
             string id = (string)host.Send("GET", "Experiences").Json().Single(e => ((string)e["Name"]).EndsWith(host.UserId))["Id"];
             Assert.True(host.Client.GetByteArrayAsync($"Experiences/{id}").Result.Length > 0);
+            Ok(host.Send("PUT", $"Experiences/{id}", "Id", id, "Type", "DesignReview", "Name", "Renamed" + host.UserId));
+            Ok(host.Send("POST", $"Experiences/{id}/RendererRecommendations", "RendererRecommendation_Name_0", "Quality", "RendererRecommendation_Value_0", "High"));
+            Assert.Contains("High", host.Send("GET", $"Experiences/{id}/RendererRecommendations").Body());
+            Assert.Contains("Renamed", host.Send("GET", "Experiences").Body());
             Ok(host.Send("DELETE", "Experiences", "Id", id));
             Assert.Equal(HttpStatusCode.NotFound, host.Send("GET", $"Experiences/{id}").StatusCode);
+        }
+    }
+
+    // The TPM's JT-result call for a layout experience records the output file; a bad job id is refused.
+    [Fact]
+    public void LayoutJtResultRecordsOutput()
+    {
+        using (var host = new ApiHost("Admin"))
+        {
+            string output = System.Guid.NewGuid().ToString(), jt = Path.GetFullPath(Path.Combine("DraroTraTestData", output + ".jt"));
+            File.WriteAllBytes(jt, new byte[] { 1, 2, 3, 4 });
+            Assert.Equal(HttpStatusCode.BadRequest, host.Send("POST", "Experiences/e1/ProductionLayout/JtResult", "JobId", "x").StatusCode);
+            Ok(host.Send("POST", "Experiences/e1/ProductionLayout/JtResult", "JobId", "7", "OutputId", output, "Status", "Success",
+                "AdditionalOutputFile_Name_0", "line.jt", "AdditionalOutputFile_Type_0", "JT", "AdditionalOutputFile_Path_0", jt));
+            using (var db = new ApplicationDbContext()) Assert.Equal(4, db.OutputFiles.Find(output).FileSize);
         }
     }
 
