@@ -127,7 +127,7 @@ public class ContentApiTests
         }
     }
 
-    // External scenes: an upload is kept in the uploader's folder and listed; only Admin or SubAdmin delete.
+    // External scenes: an upload is kept in the uploader's folder, listed and downloaded; only Admin or SubAdmin edit and delete.
     [Fact]
     public void ExternalSceneUploadListDelete()
     {
@@ -137,12 +137,15 @@ public class ContentApiTests
             Ok(host.Upload("ExternalScenes", "hall.e57", new byte[] { 1, 2 }, "Name", "Hall", "Folders", Call.FolderOf(host)));
             string id = (string)host.Send("GET", "ExternalScenes").Json().Single(e => (string)e["Name"] == "Hall")["Id"];
             Assert.Equal(HttpStatusCode.Forbidden, host.Send("DELETE", "ExternalScenes", "Id", id).StatusCode);
+            Ok(admin.Send("PUT", $"ExternalScenes/{id}", "Name", "Hall 2", "Folders", Call.FolderOf(host)));
+            Assert.Equal(new byte[] { 1, 2 }, host.Client.GetByteArrayAsync($"ExternalScenes/{id}").Result);
+            Assert.Contains("Hall 2", host.Send("GET", "ExternalScenes").Body());
             Ok(admin.Send("DELETE", "ExternalScenes", "Id", id));
             Assert.Empty(host.Send("GET", "ExternalScenes").Json());
         }
     }
 
-    // Guides: a new guide with a new layout lands in the given folder and is listed with its info; a guide needs a folder.
+    // Guides: a new guide with a new layout lands in the given folder, is listed, renamed and deleted; a guide needs a folder.
     [Fact]
     public void NewGuideIsListed()
     {
@@ -151,11 +154,14 @@ public class ContentApiTests
             Assert.Equal(HttpStatusCode.BadRequest, host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new").StatusCode);
             Ok(host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new", "Folder", Call.FolderOf(host)));
             string id = (string)host.Send("GET", "Guides").Json().Single()["Id"];
-            Assert.Contains("Fit", host.Send("GET", $"Guides/{id}/info").Body());
+            Ok(host.Send("PUT", $"Guides/{id}", "Name", "Fit 2", "Folder", Call.FolderOf(host)));
+            Assert.Contains("Fit 2", host.Send("GET", $"Guides/{id}/info").Body());
+            Ok(host.Send("DELETE", "Guides", "Id", id));
+            Assert.Empty(host.Send("GET", "Guides").Json());
         }
     }
 
-    // Scan data (the non-processed files of type ScanData): upload, list, delete.
+    // Scan data (the non-processed files of type ScanData): upload, list, rename, download, delete.
     [Fact]
     public void ScanDataUploadListDelete()
     {
@@ -163,12 +169,14 @@ public class ContentApiTests
         {
             Ok(host.Upload("ScanData", "room.pts", new byte[] { 7 }, "DataType", "ScanData", "UploadFolder", "Self"));
             string id = (string)host.Send("GET", "ScanData").Json().Single()["Id"];
+            Ok(host.Send("PUT", $"ScanData/{id}", "Name", "room2.pts"));
+            Assert.Equal(new byte[] { 7 }, host.Client.GetByteArrayAsync($"ScanData/{id}").Result);
             Ok(host.Send("DELETE", "ScanData", "Id", id));
             Assert.Empty(host.Send("GET", "ScanData").Json());
         }
     }
 
-    // 360 viewer: a package made from an uploaded image in the user's folder; writing to the read-only Common folder is refused.
+    // 360 viewer: a package made from an uploaded image in the user's folder, downloaded and deleted; writing to the read-only Common folder is refused.
     [Fact]
     public void Viewer360PackageFromImage()
     {
@@ -182,7 +190,10 @@ public class ContentApiTests
             using (var db = new ApplicationDbContext()) common = DraroTra.Logic.FolderHelper.GetCommonFolderId(db);
             Assert.Equal(HttpStatusCode.Forbidden, host.Send("POST", "360Viewer/New", form.Concat(new[] { "Folder", common }).ToArray()).StatusCode);
             Ok(host.Send("POST", "360Viewer/New", form.Concat(new[] { "Folder", Call.FolderOf(host) }).ToArray()));
-            Assert.Equal("Site", (string)host.Send("GET", "360Viewer").Json().Single()["Name"]);
+            string id = (string)host.Send("GET", "360Viewer").Json().Single(v => (string)v["Name"] == "Site")["Id"];
+            Assert.True(host.Client.GetByteArrayAsync($"360Viewer/{id}").Result.Length > 0);
+            Ok(host.Send("DELETE", "360Viewer", "Id", id));
+            Assert.Empty(host.Send("GET", "360Viewer").Json());
         }
     }
 
