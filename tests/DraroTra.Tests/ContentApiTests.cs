@@ -145,6 +145,32 @@ public class ContentApiTests
         }
     }
 
+    // A chunked external scene upload is put together once its chunks cover the file; a chunk shorter than its range is not used.
+    [Fact]
+    public void ExternalSceneChunksAreReassembled()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string start = System.Guid.NewGuid().ToString();
+            System.Func<byte[], long, HttpResponseMessage> chunk = (bytes, from) =>
+            {
+                var content = new MultipartFormDataContent { { new StringContent("Site"), "Name" }, { new StringContent(Call.FolderOf(host)), "Folders" }, { new StringContent(start), "StartTime" } };
+                var file = new ByteArrayContent(bytes);
+                file.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "\"files[]\"", FileName = "\"site.e57\"" };
+                content.Add(file);
+                content.Headers.ContentRange = new System.Net.Http.Headers.ContentRangeHeaderValue(from, from + 1, 4);
+                content.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment") { FileName = "\"site.e57\"" };
+                return host.Client.PostAsync("ExternalScenes", content).Result;
+            };
+            Ok(chunk(new byte[] { 1, 2 }, 0));
+            Ok(chunk(new byte[] { 9 }, 2));
+            Assert.Empty(host.Send("GET", "ExternalScenes").Json());
+            Ok(chunk(new byte[] { 3, 4 }, 2));
+            string id = (string)host.Send("GET", "ExternalScenes").Json().Single()["Id"];
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, host.Client.GetByteArrayAsync($"ExternalScenes/{id}").Result);
+        }
+    }
+
     // Guides: a new guide with a new layout lands in the given folder, is listed, renamed and deleted; a guide needs a folder.
     [Fact]
     public void NewGuideIsListed()
