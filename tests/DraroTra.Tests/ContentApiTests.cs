@@ -77,6 +77,26 @@ public class ContentApiTests
         }
     }
 
+    // Tags import: a JSON export file adds its keys with their values; a body that is not JSON is refused.
+    [Fact]
+    public void TagsAreImportedFromJson()
+    {
+        using (var admin = new ApiHost("TagAdmin"))
+        {
+            string key = "Size" + admin.UserId.Substring(0, 8);
+            System.Func<string, HttpResponseMessage> import = json =>
+            {
+                var file = new StringContent(json, Encoding.UTF8, "application/json");
+                file.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "\"file\"", FileName = "\"tags.json\"" };
+                return admin.Client.PostAsync("Tags/Import", new MultipartFormDataContent { file }).Result;
+            };
+            Assert.Equal(HttpStatusCode.BadRequest, import("not json").StatusCode);
+            Ok(import($"[{{\"Name\":\"{key}\",\"Description\":\"s\",\"TagValues\":[{{\"Name\":\"Large\",\"Description\":\"l\"}}]}}]"));
+            var imported = admin.Send("GET", "Tags/Export/json").Json().Single(k => (string)k["Name"] == key);
+            Assert.Equal("Large", (string)imported["TagValues"][0]["Name"]);
+        }
+    }
+
     // Experiences: a design review is made, listed, downloaded and deleted; a missing id is 404.
     [Fact]
     public void DesignReviewExperienceLifecycle()
