@@ -192,4 +192,53 @@ public class UsersApiTests
     }
 
     static void Ok(HttpResponseMessage response) { Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + response.Body()); }
+
+    // NewUser and EditUser: Admin makes an enabled user with a role and folder, then disables it; another role may not.
+    // Both build the site's address with VirtualPathUtility, which needs System.Web's hosting: under Mono, touching
+    // it hides App.config's settings from the rest of the process, so this runs in its own AppDomain.
+    [Fact]
+    public void AdminCreatesAndEditsUser()
+    {
+        var setup = new System.AppDomainSetup { ApplicationBase = System.AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = System.AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+        var domain = System.AppDomain.CreateDomain("UserData", null, setup);
+        try { string failure = ((NewUserRun)domain.CreateInstanceAndUnwrap(typeof(NewUserRun).Assembly.FullName, typeof(NewUserRun).FullName)).Run(); Assert.True(failure == null, failure); }
+        finally { System.AppDomain.Unload(domain); }
+    }
+}
+
+public class NewUserRun : System.MarshalByRefObject
+{
+    public string Run()
+    {
+        try
+        {
+            using (var admin = new ApiHost("Admin"))
+            using (var user = new ApiHost("CadFileUploader"))
+            {
+                System.AppDomain.CurrentDomain.SetData(".appVPath", "/"); // the site's virtual root
+                string email = "n" + admin.UserId.Substring(0, 8) + "@t.test";
+                string[] form = { "Email", email, "Password", "Passw0rd!x", "ConfirmPassword", "Passw0rd!x", "Roles", "CadFileUploader", "ContactName", "Nia" };
+                Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "UserData/NewUser", form).StatusCode);
+                var created = admin.Send("POST", "UserData/NewUser", form);
+                Assert.True(created.IsSuccessStatusCode, created.Body());
+                string id;
+                using (var db = new ApplicationDbContext())
+                {
+                    var made = db.Users.Single(u => u.Email == email);
+                    id = made.Id;
+                    Assert.True(made.Enabled);
+                    Assert.NotNull(FolderHelper.GetUserFolderId(db, id));
+                }
+                var edited = admin.Send("POST", "UserData/EditUser", "UserId", id, "Enabled", "false", "ContactName", "Nia B", "CompanyName", "Acme");
+                Assert.True(edited.IsSuccessStatusCode, edited.Body());
+                using (var db = new ApplicationDbContext())
+                {
+                    Assert.False(db.Users.Single(u => u.Id == id).Enabled);
+                    Assert.Equal("Nia B", db.UserProfiles.Find(id).ContactName);
+                }
+            }
+            return null;
+        }
+        catch (System.Exception ex) { return ex.ToString(); }
+    }
 }
