@@ -11,12 +11,17 @@ public class ContentApiTests
 {
     static void Ok(HttpResponseMessage response) { Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + response.Body()); }
 
-    // Statistics: upload size bands as JSON; a download of the login timeline needs Detail=events (400).
+    // Statistics: a user's upload is in the upload timeline (Admin or SubAdmin only); size bands as JSON;
+    // a download of the login timeline needs Detail=events (400).
     [Fact]
     public void GraphDataAnswersStatistics()
     {
         using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
         {
+            Ok(user.Upload("Models/upload", "gear.stp", new byte[] { 1, 2 }, "UploadFolder", "Self"));
+            Assert.Equal("gear.stp", (string)admin.Send("GET", $"GraphData/UploadTimeline/json?UserId={user.UserId}").Json().Single()["filename"]);
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("GET", "GraphData/UploadTimeline/json").StatusCode);
             Assert.Equal(7, admin.Send("GET", "GraphData/InputFileSizeBands/json").Json().Count());
             Assert.Equal(HttpStatusCode.BadRequest, admin.Send("GET", "GraphData/LoginTimeline/csv").StatusCode);
         }
