@@ -191,6 +191,24 @@ public class UsersApiTests
         }
     }
 
+    // A model's saved conversion logs (progress, diagnostics) are shown to Admin; an unknown kind is 404; other roles are refused.
+    [Fact]
+    public void ConversionLogsAreShownToAdmin()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            string model = System.Guid.NewGuid().ToString(), dir = System.IO.Path.Combine("DraroTraTestData", "Logs", "FileConversion", model);
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "job_p1.prog"), "50%");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "tpmrun.txt"), "ran");
+            Assert.Equal("50%", admin.Send("GET", $"UserData/ViewConversionLog/{model}/prog").Body());
+            Assert.Equal("ran", admin.Send("GET", $"UserData/ViewConversionLog/{model}/diag").Body());
+            Assert.Equal(HttpStatusCode.NotFound, admin.Send("GET", $"UserData/ViewConversionLog/{model}/other").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("GET", $"UserData/ViewConversionLog/{model}/diag").StatusCode);
+        }
+    }
+
     static void Ok(HttpResponseMessage response) { Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + response.Body()); }
 
     // NewUser and EditUser: Admin makes an enabled user with a role and folder, then disables it; another role may not.
