@@ -209,6 +209,21 @@ public class UsersApiTests
         }
     }
 
+    // The server's default layout is set by Admin and read by everyone; other roles may not set it.
+    [Fact]
+    public void DefaultLayoutIsSetByAdmin()
+    {
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "UserData/DefaultLayout", "ModelId", "m0").StatusCode);
+            Ok(admin.Send("POST", "UserData/DefaultLayout", "ModelId", "m1", "ExperienceName", "Cell"));
+            string layout = user.Send("GET", "UserData/DefaultLayout").Body();
+            Assert.Contains("DefaultLayoutModelId=m1", layout);
+            Assert.Contains("DefaultLayoutExperienceName=Cell", layout);
+        }
+    }
+
     static void Ok(HttpResponseMessage response) { Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + response.Body()); }
 
     // NewUser and EditUser: Admin makes an enabled user with a role and folder, then disables it; another role may not.
