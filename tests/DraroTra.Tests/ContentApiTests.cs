@@ -41,12 +41,14 @@ public class ContentApiTests
         }
     }
 
-    // E-mail templates: Admin replaces one with HTML and reads it back; an unknown name is refused.
+    // E-mail templates: Admin replaces one with HTML and reads it back; an unknown name is refused, as are other roles.
     [Fact]
     public void EmailTemplateIsEditedByAdmin()
     {
         using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("SubAdmin"))
         {
+            Assert.Equal(HttpStatusCode.Forbidden, user.Client.PutAsync("api/Settings/EmailTemplates/OnUserEnabled_PasswordLoginOnly", new StringContent("x", Encoding.UTF8, "text/html")).Result.StatusCode);
             var html = new StringContent("<p>Welcome [UserEmail]</p>", Encoding.UTF8, "text/html");
             Ok(admin.Client.PutAsync("api/Settings/EmailTemplates/OnUserEnabled_PasswordLoginOnly", html).Result);
             Assert.Contains("Welcome [UserEmail]", admin.Send("GET", "api/Settings/EmailTemplates").Body());
@@ -135,7 +137,8 @@ public class ContentApiTests
         }
     }
 
-    // An uploaded layout experience (.exp zip with ProductionLayout.xml) has its components counted (ExperienceData).
+    // An uploaded layout experience (.exp zip with ProductionLayout.xml) has its components counted, and a component
+    // lists the layouts that use it (ExperienceData).
     [Fact]
     public void LayoutExperienceComponentsAreCounted()
     {
@@ -149,6 +152,7 @@ public class ContentApiTests
             Ok(host.Upload("Experiences", "line.exp", zip.ToArray(), "Name", "Line", "Type", "ProductionLayout"));
             var press = host.Send("GET", "ExperienceData/ProductionLayout/Component").Json().Single(c => (string)c["Guid"] == guid);
             Assert.Equal(2, (int)press["Sum"]);
+            Assert.Contains("Line", host.Send("GET", "ExperienceData/ProductionLayout/Component/Press").Body());
         }
     }
 
