@@ -882,8 +882,8 @@ namespace DraroTra.Logic
         context.ExperienceFiles.Add( ef );
         context.SaveChanges();
 
-        // Unknown model ids are skipped without error. A null modelIds throws here.
-        foreach( var modelId in modelIds ?? new string[0] ) // the guide actions make a layout with no models (null)
+        // Unknown model ids are skipped without error; a null modelIds (the guide actions) links none.
+        foreach( var modelId in modelIds ?? new string[0] )
         {
           // Make sure the model id exists.
           if( context.ModelFiles.Any( a => a.Id == modelId ) )
