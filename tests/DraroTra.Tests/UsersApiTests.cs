@@ -78,7 +78,7 @@ public class UsersApiTests
     }
 
     // Projects: the level is read from the project's grants and capped by role (a reading role gets Read);
-    // no grant gives None and no listing; Admin manages; a missing project is 404.
+    // no grant gives None, no listing and no content; Admin manages; a missing project is 404.
     [Fact]
     public void ProjectPermissionFollowsGrantsAndRoles()
     {
@@ -98,6 +98,8 @@ public class UsersApiTests
             Assert.Equal(HttpStatusCode.NotFound, admin.Send("GET", "Projects/nothing/PermissionLevel").StatusCode);
             Assert.Contains(project, uploader.Send("GET", "Projects").Body());
             Assert.DoesNotContain(project, stranger.Send("GET", "Projects").Body());
+            Assert.Equal(HttpStatusCode.OK, uploader.Send("GET", $"Projects/{project}/tree").StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, stranger.Send("GET", $"Projects/{project}/models").StatusCode);
         }
     }
 
@@ -130,6 +132,7 @@ public class UsersApiTests
         using (var user = new ApiHost("CadFileUploader"))
         {
             Assert.Contains(user.UserId, admin.Send("GET", "UserData/All").Body());
+            Assert.Contains("CadFileUploader", admin.Send("GET", $"UserData/{user.UserId}/Roles").Body());
             Assert.Equal(HttpStatusCode.Forbidden, user.Send("GET", "UserData/All").StatusCode);
             string tagUser;
             using (var db = new ApplicationDbContext()) tagUser = db.Roles.Single(r => r.Name == "TagUser").Id;
