@@ -24,11 +24,8 @@ public class LicensingApiTests
     {
         lock (StartLock)
         {
-            if (Global.FlexLicManager != null) return;
-            ApiHost.EnsureDatabase();
-            var flex = new FlexLmLicenseManager(ConfigurationManager.AppSettings["DataDir"]);
-            flex.CheckoutWebApplicationLicense();
-            typeof(Global).GetField("_FlexLicManager", Hidden).SetValue(null, flex);
+            if (Global.MultiUserSessionManager != null) return;
+            ApiHost.EnsureDatabase(); // sets the licence manager as Application_Start does
             Global.MultiUserSessionManager = new MultiUserSessionManager();
             if (new Global().CheckFlexLmLicenseFeatures())
                 typeof(Global).GetMethod("SetCompletedStep", Hidden).Invoke(null, new object[] { Global.StartupSteps.CheckFlexLmLicenses });
