@@ -189,8 +189,8 @@ public class ConversionApiTests
                 inputId = context.ConversionLogs.Single(l => l.OutputFileId == modelId).InputFileId;
             Assert.Contains("Tpm Job 1 resubmitted as job 2 ", Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", inputId, "ModelId", modelId,
                 "ResubmitChoice", "NewSettings", "Config", "Default", "AdditionalOutput", "GLTF")));
-            Assert.Equal("DefaultExperience", tpm.Jobs[1][0]);
-            Assert.EndsWith("again.stp", tpm.Jobs[1][5]);
+            Assert.Equal("DefaultExperience", tpm.Jobs[1].Process);
+            Assert.EndsWith("again.stp", tpm.Jobs[1].FileName);
             Assert.StartsWith("tol 0.7", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions")));
             Assert.Equal("GLTF", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/requestedoutputs")).Trim());
             Body(Send(other, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions"), HttpStatusCode.Forbidden);
@@ -415,7 +415,7 @@ public class ConversionApiTests
             Assert.Contains("Edited subscription", Body(Send(uploader, "PUT", "Teamcenter/EditSubscription/" + id, schedule)));
             string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
             Assert.Contains("Downloaded file 'bracket.jt'", actions);
-            Assert.EndsWith("bracket.jt", tpm.Jobs.Single()[5]);
+            Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
             Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
             Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
             using (var context = new ApplicationDbContext())

@@ -175,61 +175,36 @@ public class ModelsApiTests
         }
     }
 
-    // A TPM master stand-in on a local port: answers the login and reports every job processed.
-    static System.Net.Sockets.TcpListener TpmMaster()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        new System.Threading.Thread(() =>
-        {
-            try
-            {
-                while (true)
-                {
-                    var socket = listener.AcceptSocket();
-                    new System.Threading.Thread(() =>
-                    {
-                        var buffer = new byte[1024];
-                        for (int n; (n = socket.Receive(buffer)) > 0;)
-                        {
-                            string message = System.Text.Encoding.UTF8.GetString(buffer, 0, n);
-                            message = message.Substring(message.IndexOf(':') + 1);
-                            string reply = message.StartsWith("sendLogin") ? "7" : message.StartsWith("getJobDetails")
-                                ? message.Substring(13) + ";Proc;in.stp;0;1700000000;1;Completed;converted;1700000100;0" : "ok";
-                            socket.Send(System.Text.Encoding.UTF8.GetBytes("S" + reply.Length + ":" + reply));
-                        }
-                    }) { IsBackground = true }.Start();
-                }
-            }
-            catch (System.Net.Sockets.SocketException) { }
-        }) { IsBackground = true }.Start();
-        return listener;
-    }
-
     // TPM job status: from the conversion log (001), from TPM (007), and all open logs brought up to date for the
-    // service's timer (011); 503 while TPM does not answer; 404 for an unknown job.
+    // service's timer (011), a job TPM has not reported processed left open; 503 while TPM does not answer; 404 for an unknown job.
     [Fact]
     public void JobStatusFromConversionLogAndTpm()
     {
         using (var host = Host("CadFileUploader"))
         {
-            string id = Model(host);
-            int job = new Random().Next(1000, int.MaxValue);
-            FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, job, "Proc", "", "", null, "");
-            Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + job)))[0]["Completed"].Type == JTokenType.Null);
-            Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + (job - 1)).StatusCode);
+            string id = Model(host), log = "FileConversion/JobStatusFromConversionLog/";
             Environment.SetEnvironmentVariable("TPM_PORT_SERVER", "1@127.0.0.1");
             Assert.Equal(HttpStatusCode.ServiceUnavailable, Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs").StatusCode);
-            var tpm = TpmMaster();
+            using (var tpm = new TpmMaster.TpmMasterServer(0, "TpmJobs"))
             try
             {
-                Environment.SetEnvironmentVariable("TPM_PORT_SERVER", ((IPEndPoint)tpm.LocalEndpoint).Port + "@127.0.0.1");
+                Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
+                int job, next;
+                using (var socket = new DraroTra.Logic.TpmSocket.SocketConnectionToTpm())
+                    (job, next) = (socket.SubmitJobDirect("Proc", "in.stp", "", null), socket.SubmitJobDirect("Proc", "in.stp", "", null));
+                FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, job, "Proc", "", "", null, "");
+                Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, log + job)))[0]["Completed"].Type == JTokenType.Null);
+                Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, log + int.MaxValue).StatusCode);
+                tpm.Finish(job, "Completed", "converted");
                 Assert.Equal("Completed", JToken.Parse(Body(Send(host, HttpMethod.Get, "Tpm/JobStatus/" + job + "/" + id)))[0]["Status"].ToString());
-                FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, job + 1, "Proc", "", "", null, "");
+                FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, next, "Proc", "", "", null, "");
                 Assert.StartsWith("Updated", Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs")));
-                Assert.Equal("converted", JToken.Parse(Body(Send(host, HttpMethod.Get, "FileConversion/JobStatusFromConversionLog/" + (job + 1))))[0]["Error"].ToString());
+                Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, log + next)))[0]["Completed"].Type == JTokenType.Null);
+                tpm.Finish(next, "Failed", "no licence");
+                Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs"));
+                Assert.Equal("no licence", JToken.Parse(Body(Send(host, HttpMethod.Get, log + next)))[0]["Error"].ToString());
             }
-            finally { tpm.Stop(); Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
+            finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
         }
     }
     static MultipartFormDataContent Upload(string name, string text, params string[] kv)

@@ -35,7 +35,7 @@ public class WebViewerHubTests
 
 public class HubRun : MarshalByRefObject
 {
-    TpmMasterStandIn tpm;
+    TpmMasterServer tpm;
 
     public string Run(string test)
     {
@@ -48,7 +48,7 @@ public class HubRun : MarshalByRefObject
             GlobalHost.HubPipeline.AddModule(new ErrorHandlingPipelineModule());
             typeof(Global).GetField("_ServerUrlForTpm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "http://127.0.0.1/");
             Global.HealthAnalyser = new HealthAnalyser();
-            using (tpm = new TpmMasterStandIn(0))
+            using (tpm = new TpmMasterServer(0, "TpmJobs"))
             {
                 Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
                 GetType().GetMethod(test).Invoke(this, null);
@@ -112,7 +112,7 @@ public class HubRun : MarshalByRefObject
 
             var sent = Call(a, "receiveCommandFileString", modelId, "hide all");
             Assert.True(sent.Ok, sent.Message);
-            TpmMasterStandIn.Job job = tpm.Jobs.Last();
+            TpmMasterServer.Job job = tpm.Jobs.Last();
             Assert.Equal("WebViewerOptimizationBackend", job.Process);
             Assert.Equal("hide all", File.ReadAllText(job.FileName));
             Assert.Contains($"ModelId {modelId} OutputId {a.Hub.ConnectionId}", job.Options);

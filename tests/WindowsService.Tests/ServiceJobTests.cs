@@ -117,4 +117,30 @@ public class ServiceJobTests
         using (var db = new ApplicationDbContext())
             Assert.Null(db.TeamcenterNodeSubscriptions.Find("tc").LatestScheduledCheck);
     }
+
+    [Fact]
+    public void TpmJobStatusRecordsFinishedJobsAndLogsAnUnreachableMaster()
+    {
+        // No TPM master answering: the web server answers 503 and the service logs it.
+        Environment.SetEnvironmentVariable("TPM_PORT_SERVER", "1@127.0.0.1");
+        service.RunTpmJobStatusToTvpDatabaseUpdates(null);
+        Assert.Contains(ServiceEvents("Check Fail"), e => e.EndsWith("The TPM master service is not reachable."));
+
+        using (var tpm = new TpmMaster.TpmMasterServer(0, "TpmJobs"))
+        try
+        {
+            Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
+            var log = new FileConversionLog { InputFileId = "tpm-up", OutputFileId = "tpm-model", TpmProcess = "Default" };
+            using (var socket = new DraroTra.Logic.TpmSocket.SocketConnectionToTpm())
+                log.TpmJobId = socket.SubmitJobDirect("Default", "part.step", "", null);
+            using (var db = new ApplicationDbContext()) { db.ConversionLogs.Add(log); db.SaveChanges(); }
+            tpm.Finish(log.TpmJobId, "Completed", "converted");
+
+            service.RunTpmJobStatusToTvpDatabaseUpdates(null);
+
+            using (var db = new ApplicationDbContext())
+                Assert.Equal("Completed", db.ConversionLogs.Find(log.Id).TpmStatus);
+        }
+        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
+    }
 }
