@@ -2,11 +2,12 @@
 # Builds 010_DraroTra and serves it on 127.0.0.1 with Debian's mono-fastcgi-server4 behind nginx-light.
 # Usage: 010_DraroTra/run-site.sh [start|stop]
 #   PORT (8080) is nginx's port, FCGI_PORT (9000) the FastCGI server's; RUN (/var/tmp/drarotra) holds
-#   DataDir, InstDir (the folders Web.config names), the logs and the pid files.
+#   DataDir, InstDir, the logs, the pid files and the served site: a linked copy of SITE whose Web.config
+#   names RUN's folders instead of /var/tmp/drarotra, so runs with their own RUN and ports don't clash.
 #   SITE (010_DraroTra/src) and NOBUILD=1 serve another, already built site.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
-SITE=${SITE:-$HERE/src}
+SITE=$(cd "${SITE:-$HERE/src}" && pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
 RUN=${RUN:-/var/tmp/drarotra}
@@ -14,7 +15,10 @@ RUN=${RUN:-/var/tmp/drarotra}
 stop() {
     for name in nginx fastcgi; do
         if [ -f "$RUN/$name.pid" ]; then
-            kill "$(cat "$RUN/$name.pid")" 2>/dev/null || true
+            pid=$(cat "$RUN/$name.pid")
+            kill "$pid" 2>/dev/null || true
+            # wait until its port is free for the next start
+            i=0; while kill -0 "$pid" 2>/dev/null && [ $i -lt 50 ]; do sleep 0.2; i=$((i + 1)); done
             rm -f "$RUN/$name.pid"
         fi
     done
@@ -30,6 +34,11 @@ if [ -z "$NOBUILD" ]; then
 fi
 stop
 mkdir -p "$RUN/DataDir" "$RUN/InstDir" "$RUN/nginx"
+RUN=$(cd "$RUN" && pwd)
+rm -rf "$RUN/site"
+cp -rs "$SITE" "$RUN/site"
+rm "$RUN/site/Web.config"
+sed "s#/var/tmp/drarotra/#$RUN/#g" "$SITE/Web.config" > "$RUN/site/Web.config"
 
 cat > "$RUN/nginx.conf" <<CONF
 pid $RUN/nginx.pid;
@@ -44,7 +53,7 @@ http {
     scgi_temp_path $RUN/nginx/scgi;
     server {
         listen 127.0.0.1:$PORT;
-        root $SITE;
+        root $RUN/site;
         client_max_body_size 0;
         location / {
             include /etc/nginx/fastcgi_params;
@@ -57,7 +66,7 @@ http {
 CONF
 
 cd "$RUN"
-fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$RUN/site" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 
@@ -71,4 +80,4 @@ while code=$(curl -s -o /dev/null -w "%{http_code}" "http://127.0.0.1:$PORT/"); 
     fi
     sleep 1
 done
-echo "serving $SITE on http://127.0.0.1:$PORT/ (logs in $RUN)"
+echo "serving $SITE (as $RUN/site) on http://127.0.0.1:$PORT/ (logs in $RUN)"

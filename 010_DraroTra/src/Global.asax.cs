@@ -725,7 +725,7 @@ namespace DraroTra
                         UsageLogHelper.AddUsageLogEntry_AllowSilentFail("NoServerLicense", "PageRedirect", false, 0, null, logdetails2);
 
                         redirectUrl = "~/Error/Unlicensed.aspx";
-                        Server.TransferRequest(VirtualPathUtility.ToAbsolute(redirectUrl), false);
+                        TransferRequest(redirectUrl);
                     }
                 }
             }
@@ -756,7 +756,7 @@ namespace DraroTra
                         UsageLogHelper.AddUsageLogEntry_AllowSilentFail("StartupError", "PageRedirect", false, 0, null, logdetails2);
 
                         redirectUrl = "~/Error/StartupError.aspx";
-                        Server.TransferRequest(VirtualPathUtility.ToAbsolute(redirectUrl), false);
+                        TransferRequest(redirectUrl);
                     }
                 }
             }
@@ -801,7 +801,7 @@ namespace DraroTra
                         string queryStr = "?ReturnUrl=" + HttpUtility.UrlEncode(this.Request.RawUrl);
                         var redirectUrl = "~/Error/PleaseWait" + queryStr;
                         redirectUrl = "~/Error/PleaseWait.aspx" + queryStr;
-                        Server.TransferRequest(VirtualPathUtility.ToAbsolute(redirectUrl), false);
+                        TransferRequest(redirectUrl);
                     }
                 }
             }
@@ -903,6 +903,19 @@ namespace DraroTra
                     }
                 }
 
+            }
+        }
+        // Server.TransferRequest needs IIS's integrated pipeline (Mono's System.Web throws
+        // PlatformNotSupportedException): there the browser is redirected to the same page.
+        void TransferRequest(string redirectUrl)
+        {
+            try
+            {
+                Server.TransferRequest(VirtualPathUtility.ToAbsolute(redirectUrl), false);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                Response.Redirect(redirectUrl, false);
             }
         }
         /// <summary>

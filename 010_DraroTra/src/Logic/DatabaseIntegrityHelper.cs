@@ -3056,8 +3056,8 @@ namespace DraroTra.Logic
                         "CREATE INDEX IF NOT EXISTS IX_FolderContents_FolderId ON FolderContents (FolderId);",
 
                         // UploadedFiles
-                        "CREATE INDEX IF NOT EXISTS IX_UploadedFiles_UploadDateTime ON UploadedFiles (UploadDateTime);",
-                        "CREATE INDEX IF NOT EXISTS IX_UploadedFiles_CadFormatChecked_CadFormat ON UploadedFiles (CadFormatChecked, CadFormat);",
+                        "CREATE INDEX IF NOT EXISTS IX_UploadedFiles_UploadDateTime ON UploadedFile (UploadDateTime);",
+                        "CREATE INDEX IF NOT EXISTS IX_UploadedFiles_CadFormatChecked_CadFormat ON UploadedFile (CadFormatChecked, CadFormat);",
 
                         // ModelOutputs
                         "CREATE INDEX IF NOT EXISTS IX_ModelOutput_OutputId ON ModelOutputs (OutputId);",
@@ -3071,7 +3071,7 @@ namespace DraroTra.Logic
                         "CREATE INDEX IF NOT EXISTS IX_MRR_ModelId ON ModelRendererRecommendations (ModelId);",
 
                         // RendererRecommendations
-                        "CREATE INDEX IF NOT EXISTS IX_RendererRecommendations_Name ON RendererRecommendations (Name);",
+                        "CREATE INDEX IF NOT EXISTS IX_RendererRecommendations_Name ON RendererRecommendation (Name);",
 
                         // RemoteRenderableModels
                         "CREATE INDEX IF NOT EXISTS IX_RemoteRenderableModels_ModelId ON RemoteRenderableModels (ModelId);",

@@ -277,7 +277,7 @@ namespace DraroTra.Logic
                         // Turns the full path into a root-relative one. Example: with root
                         // "C:\site\" and file "C:\site\Admin\Users.aspx", this gives
                         // "\Admin\Users.aspx".
-                        var p = (HttpRuntime.AppDomainAppPath.EndsWith("\\") ? "\\" : "") + path.Replace(HttpRuntime.AppDomainAppPath, "");
+                        var p = (HttpRuntime.AppDomainAppPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? Path.DirectorySeparatorChar.ToString() : "") + path.Replace(HttpRuntime.AppDomainAppPath, "");
                         // Drops the extension and uses forward slashes. The example becomes
                         // "/Admin/Users", so links are extensionless.
                         var dir = Path.Combine(Path.GetDirectoryName(p), Path.GetFileNameWithoutExtension(p)).Replace("\\", "/");
