@@ -165,6 +165,16 @@ namespace Microsoft.Owin
 
         public void Append(string key, string value, CookieOptions options)
         {
+            // Under System.Web the cookie goes in Response.Cookies, which a later Response.Redirect keeps (it clears
+            // the headers; Katana writes its cookies when the headers are sent). Mono's HttpCookie has no SameSite.
+            if (_response.Environment.TryGetValue(OwinContext.HttpContextKey, out object h) && h is HttpContextBase http)
+            {
+                var cookie = new HttpCookie(Uri.EscapeDataString(key), Uri.EscapeDataString(value ?? "")) { Path = options.Path, Secure = options.Secure, HttpOnly = options.HttpOnly };
+                if (!string.IsNullOrEmpty(options.Domain)) cookie.Domain = options.Domain;
+                if (options.Expires.HasValue) cookie.Expires = options.Expires.Value;
+                http.Response.Cookies.Add(cookie);
+                return;
+            }
             var sb = new StringBuilder(Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value ?? ""));
             if (!string.IsNullOrEmpty(options.Domain)) sb.Append("; domain=" + options.Domain);
             if (!string.IsNullOrEmpty(options.Path)) sb.Append("; path=" + options.Path);

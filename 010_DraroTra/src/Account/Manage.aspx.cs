@@ -449,7 +449,7 @@ namespace DraroTra.Account
         {
             foreach (var error in result.Errors)
             {
-                ModelState.AddModelError("", error);
+                ModelStateCompat.AddModelError(this, error);
             }
         }
     }

@@ -113,7 +113,7 @@ namespace DraroTra.Account
                         var user = manager.FindById(userId);
 
                         string errorDesc = $"New password must be distinct from the previous {enforcePasswordReuseLimit} passwords used.";
-                        ModelState.AddModelError("", errorDesc);
+                        ModelStateCompat.AddModelError(this, errorDesc);
 
                         string msg = string.Format("User={0} change password failed. {1}", user.Email, errorDesc);
                         UsageLogHelper.AddUsageLogEntry("UserAccount", "ChangePassword", false, (int)LogSeverity.Info, null, msg);
@@ -219,7 +219,7 @@ namespace DraroTra.Account
         {
             foreach (var error in result.Errors)
             {
-                ModelState.AddModelError("", error);
+                ModelStateCompat.AddModelError(this, error);
             }
         }
     }

@@ -360,7 +360,7 @@ namespace DraroTra.Account
         {
             foreach (string error in result.Errors)
             {
-                ModelState.AddModelError("", error);
+                ModelStateCompat.AddModelError(this, error);
             }
         }
 

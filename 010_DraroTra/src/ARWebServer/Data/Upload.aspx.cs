@@ -290,9 +290,9 @@ namespace DraroTra.ARWebServer.Data
                 }
             }
             
-            string[] outputPathsChoices = UserUploadHelper.ReadChoicesFile("OutputPaths").ToArray();
-            string[] libCompChoices = UserUploadHelper.ReadChoicesFile("LibraryComponent").ToArray();
-            string[] binChoices = UserUploadHelper.ReadChoicesFile("BinContent").ToArray();
+            string[] outputPathsChoices = PredefinedProperties.ReadChoicesFile("OutputPaths").ToArray();
+            string[] libCompChoices = PredefinedProperties.ReadChoicesFile("LibraryComponent").ToArray();
+            string[] binChoices = PredefinedProperties.ReadChoicesFile("BinContent").ToArray();
             
             string currentUserID = User.Identity.GetUserId();
             using (ApplicationDbContext db = new ApplicationDbContext())
