@@ -1,8 +1,8 @@
 // Test helper: the site (010_DraroTra/src's markup and Web.config, the built assemblies in bin/) in an ASP.NET
 // application domain made by System.Web.Hosting.ApplicationHost, on its own SQLite database. Requests run through
 // HttpRuntime's pipeline (Web.config's modules: the OWIN start-up, cookie sign-in) and the runtime's own page
-// building. Global.asax is not copied: Application_Start and its licence gate don't run, and nothing passes or
-// fakes the licence check (Global.WebAppLicensed stays false), as ApiHost serves the API without Global.
+// building. For the pages Global.asax is left out: Application_Start runs and refuses the licence, but Global's
+// request gate is not wired, as ApiHost serves the API without it. Nothing passes or fakes the licence check.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +23,7 @@ using Microsoft.AspNet.Identity.EntityFramework;
 
 public sealed class PageHost : MarshalByRefObject
 {
-    static PageHost started;
+    static readonly Dictionary<bool, PageHost> started = new Dictionary<bool, PageHost>();
     readonly Dictionary<string, string> cookies = new Dictionary<string, string>();
 
     [Serializable]
@@ -32,19 +32,21 @@ public sealed class PageHost : MarshalByRefObject
         public int Status; public string Location, Body;
     }
 
-    /// <summary>Copies the site beside the test output, once per run, and starts its application domain.</summary>
-    public static PageHost Start()
+    /// <summary>Copies the site beside the test output, once per run, and starts its application domain; withGlobal
+    /// keeps Global.asax, so that the application (Application_Start, the request gate) runs as on the site.</summary>
+    public static PageHost Start(bool withGlobal = false)
     {
-        if (started != null) return started;
+        PageHost host;
+        if (started.TryGetValue(withGlobal, out host)) return host;
         string outDir = AppDomain.CurrentDomain.BaseDirectory, src = outDir;
         while (!Directory.Exists(Path.Combine(src, "010_DraroTra", "src"))) src = Path.GetDirectoryName(src.TrimEnd('/'));
         src = Path.Combine(src, "010_DraroTra", "src");
-        string site = Path.Combine(outDir, "PagesSite"), data = Path.Combine(outDir, "PagesData");
+        string site = Path.Combine(outDir, withGlobal ? "GateSite" : "PagesSite"), data = site + "Data";
         foreach (var dir in new[] { site, data }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
         foreach (var file in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
         {
             string rel = file.Substring(src.Length + 1);
-            if (rel.EndsWith(".cs") || rel.StartsWith("obj/") || rel == "Global.asax" || rel.EndsWith("SQLite.Interop.dll")) continue;
+            if (rel.EndsWith(".cs") || rel.StartsWith("obj/") || rel == "Global.asax" && !withGlobal || rel.EndsWith("SQLite.Interop.dll")) continue;
             Copy(file, Path.Combine(site, rel));
         }
         foreach (var file in Directory.GetFiles(outDir).Where(f => !f.EndsWith("SQLite.Interop.dll"))) Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
@@ -53,9 +55,9 @@ public sealed class PageHost : MarshalByRefObject
         File.WriteAllText(Path.Combine(site, "Web.config"), File.ReadAllText(Path.Combine(src, "Web.config")).Replace("/var/tmp/drarotra/", data + "/")
             .Replace("\"UserBasedLicensing\" value=\"false\"", "\"UserBasedLicensing\" value=\"true\"").Replace("<appSettings>", "<appSettings><add key='EnableTags' value='true'/><add key='EnableSubFolders' value='true'/><add key='AllowManageDatabase' value='true'/>"));
         Directory.CreateDirectory(Path.Combine(data, "DataDir"));
-        started = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", site);
-        started.RunApplicationStart();
-        return started;
+        host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", site);
+        host.RunApplicationStart(withGlobal);
+        return started[withGlobal] = host;
     }
 
     [DllImport("libc")] static extern int symlink(string target, string link);
@@ -68,11 +70,12 @@ public sealed class PageHost : MarshalByRefObject
 
     public override object InitializeLifetimeService() { return null; }
 
-    // Application_Start as the host calls it (the licence refused, the database made and seeded, the routes),
-    // waiting for its start-up steps; the gate of Global's request events is not wired here.
-    void RunApplicationStart()
+    // Application_Start (the licence refused, the database made and seeded, the routes), run by the first request
+    // or, without Global.asax, called as the host calls it; then its start-up steps are awaited.
+    void RunApplicationStart(bool withGlobal)
     {
-        typeof(Global).GetMethod("Application_Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Global(), new object[] { null, EventArgs.Empty });
+        if (withGlobal) Get("Error/Unlicensed.aspx");
+        else typeof(Global).GetMethod("Application_Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Global(), new object[] { null, EventArgs.Empty });
         for (int i = 0; i < 600 && !Global.ApplicationReady; i++) Thread.Sleep(100);
         if (!Global.ApplicationReady) throw new InvalidOperationException("start-up steps not completed: " + Global.ApplicationNotReadyText);
     }

@@ -59,6 +59,18 @@ public class PagesTests
         Assert.Contains("<li><a href='/ARWebServer/Manage/Users'>Manage Users</a></li>", answer.Body);
     }
 
+    // With Global.asax, as on the site: the refused licence sends pages to Error/Unlicensed (a redirect where
+    // Server.TransferRequest is unsupported, as under Mono) and answers API routes with 403 Unlicensed.
+    [Fact]
+    public void UnlicensedGateSendsPagesToUnlicensedAndRefusesApi()
+    {
+        var host = PageHost.Start(withGlobal: true);
+        foreach (var answer in new[] { "Default.aspx", "Account/Login.aspx", "ARWebServer/Data/Models.aspx" }.Select(host.Get))
+            Assert.Equal("302 /Error/Unlicensed.aspx", answer.Status + " " + answer.Location);
+        Assert.Contains("Cannot connect to license server", host.Get("Error/Unlicensed.aspx").Body);
+        Assert.Equal(403, host.Get("License/Features").Status);
+    }
+
     // Register (the account starts disabled), log in while disabled, then with a wrong and the right password,
     // change the password (a wrong current one is refused), and log in with the new one: all through the pages' own handlers.
     [Fact]

@@ -297,15 +297,13 @@ namespace ExperienceServer.ARWebServer.Manage
         // If button name starts with "TesService", it is for starting/stopping/pausing/killing the TES windows service
         protected void WinService_Command(object sender, CommandEventArgs e)
         {
-            // The command name is lower-cased before the comparison against "TesService", so the
-            // comparison at the next check only matches if the name were already entirely lower
-            // case.
+            // The command name and argument are lower-cased, so they match whatever their case.
             string cn = e.CommandName.ToLower();
             string ca = e.CommandArgument != null ? e.CommandArgument.ToString().ToLower() : "";
 
             if (!string.IsNullOrEmpty(ca))
             {
-                if (string.Compare(cn, "TesService") == 0)
+                if (string.Compare(cn, "tesservice") == 0)
                 {
                     // tvpServiceString is assigned in Page_Load, which runs before control events
                     // on a postback.
@@ -338,7 +336,7 @@ namespace ExperienceServer.ARWebServer.Manage
                         }
                         catch (Exception ex)
                         {
-                            if (string.Compare(cn, "TesService") == 0)
+                            if (string.Compare(cn, "tesservice") == 0)
                             {
                                 var errStr = ExceptionUtility.WriteExceptionToString(ex);
                                 // The exception text is shown on the page instead of a reload.
