@@ -56,7 +56,10 @@ namespace TeamcenterApi
             }
             else if (context.Request.HttpMethod == "POST" && path.EndsWith("/api/tc/ptme/files"))
             {
-                var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
+                // Parsed here: under Mono, HttpUtility.ParseQueryString switches the hosting process to the web configuration.
+                var form = new System.Collections.Specialized.NameValueCollection();
+                foreach (var pair in new StreamReader(context.Request.InputStream).ReadToEnd().Split('&').Select(p => p.Split(new[] { '=' }, 2)))
+                    form.Add(Uri.UnescapeDataString(pair[0].Replace('+', ' ')), pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
                 string source = Path.Combine(store, "files", Path.GetFileName(form["FileUid"] ?? ""));
                 if (Directory.Exists(source) && !string.IsNullOrEmpty(form["Id"]))
                 {

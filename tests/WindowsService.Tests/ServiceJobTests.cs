@@ -99,23 +99,48 @@ public class ServiceJobTests
         Assert.Contains("Active=1, ToRun=1, SubmitOk=1, SubmitFail=0", ServiceEvents("Summary"));
     }
 
+    // As Application_Start sets them with Ford_TeamcenterApiAvailable and a Teamcenter API URL (SelmeNiaApiServerUrl in App.config).
+    static void SetStarted(string field, object value) =>
+        typeof(DraroTra.Global).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, value);
+
     [Fact]
-    public void DueSubscriptionCheckFailureIsLoggedAndNotSaved()
+    public void DueSubscriptionsCheckedResultSavedOrFailureLogged()
     {
+        // "item1" is served by the Teamcenter API stand-in with a new file; "gone" is unknown there (010 answers 500).
+        Directory.CreateDirectory(Data("tc", "files", "f1"));
+        Directory.CreateDirectory(Data("tc", "nodes"));
+        File.WriteAllText(Data("tc", "nodes", "item1.json"), "{\"itemId\":\"P-1\",\"itemName\":\"Bracket\",\"itemRevUid\":\"rev1\",\"itemRevId\":\"A\",\"fileUid\":\"f1\"}");
+        File.WriteAllBytes(Data("tc", "files", "f1", "bracket.jt"), new byte[] { 1, 2, 3 });
         using (var db = new ApplicationDbContext())
         {
-            db.TeamcenterNodeSubscriptions.Add(new TeamcenterNodeSubscription { Id = "tc", UID = "u", ItemUID = "u", StartDate = now.AddDays(-1), AddedDateTime = now, Enabled = true });
-            db.WeeklyScheduledTimes.Add(DueNow("tc"));
+            foreach (var (id, uid) in new[] { ("tc", "item1"), ("tc-gone", "gone") })
+            {
+                db.TeamcenterNodeSubscriptions.Add(new TeamcenterNodeSubscription { Id = id, UID = uid, ItemUID = uid, TcUserId = "tcu", ModelId = id + "-model", StartDate = now.AddDays(-1), AddedDateTime = now, Enabled = true });
+                db.WeeklyScheduledTimes.Add(DueNow(id));
+                db.TeamcenterNodeSubscriptionFileProcessingSettings.Add(new TeamcenterNodeSubscriptionFileProcessingSettings { Id = id + "-p", SubscriptionId = id, TpmProcess = "Default" });
+            }
             db.SaveChanges();
         }
+        SetStarted("_TeamcenterApiAvailable", true);
+        SetStarted("_httpClient", new System.Net.Http.HttpClient());
+        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser(); // as the start-up steps do
+        using (var tpm = new TpmMaster.TpmMasterServer(0, "TpmJobs"))
+        using (new TeamcenterApi.TeamcenterApiServer(System.Configuration.ConfigurationManager.AppSettings["SelmeNiaApiServerUrl"] + "/", Data("tc")))
+        try
+        {
+            Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
+            service.RunTeamcenterDataUpdates(null);
+            Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
+        }
+        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); DraroTra.Global.HealthAnalyser = null; }
 
-        service.RunTeamcenterDataUpdates(null);
-
-        // Without a Teamcenter API configured the web server answers 404: a failure, so no result is kept.
-        Assert.Contains("Error response or timeout when asking TVP to check subscription id=tc.", ServiceEvents("Check Fail"));
-        Assert.Contains("Active=1, ActiveNotChecked=1, ChecksDue=1, CheckOk=0, CheckFail=1, CheckOkUpdate=0", ServiceEvents("SubscriptionCheckSummary"));
         using (var db = new ApplicationDbContext())
-            Assert.Null(db.TeamcenterNodeSubscriptions.Find("tc").LatestScheduledCheck);
+        {
+            Assert.Contains("\"Resubmitted\":true", db.TeamcenterNodeSubscriptions.Find("tc").LatestScheduledCheckResult);
+            Assert.Null(db.TeamcenterNodeSubscriptions.Find("tc-gone").LatestScheduledCheck);
+        }
+        Assert.Contains("Error response or timeout when asking TVP to check subscription id=tc-gone.", ServiceEvents("Check Fail"));
+        Assert.Contains("Active=2, ActiveNotChecked=2, ChecksDue=2, CheckOk=1, CheckFail=1, CheckOkUpdate=1", ServiceEvents("SubscriptionCheckSummary"));
     }
 
     [Fact]
