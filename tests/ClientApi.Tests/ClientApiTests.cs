@@ -1,20 +1,30 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security;
+using DraroTra;
 using DraroTra.EFContext.Application;
 using DraroTra.Logic;
-using DraroTra;
 using DraroTra.Models;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
+using TDPManager.Experience;
+using TpmMaster;
 using Xunit;
 using F = FennoRix.ExternalServer;
 using N = TvpClientApi_NetStandard2.ExternalServer;
 
+// The client libraries (001, 007) and 006's ExperienceServerModel against the web server's own code (tests/Shared/Site.cs),
+// signed in through its /SignIn, on data each test makes through the same API. One class: the jobs share the site,
+// its database and the TPM setting.
 public class ClientApiTests
 {
     static readonly Site site;
+    static readonly TpmMasterStandIn tpm = new TpmMasterStandIn(0);
     const string Email = "admin@client.test", Pw = "Passw0rd!x";
+    static readonly byte[] Data = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
 
     static ClientApiTests()
     {
@@ -32,18 +42,121 @@ public class ClientApiTests
             manager.Create(user, Pw);
             manager.AddToRole(user.Id, "Admin");
         }
+        // What the start's CreateManagers step makes: the health analyser through which uploads reach TPM (its stand-in).
+        Global.HealthAnalyser = new HealthAnalyser();
+        Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
         site = new Site();
     }
 
+    static (N, F) SignedIn(int chunk = 200 * 1024 * 1024)
+    {
+        var n = new N(site.Url) { ChunkSizeBytes = chunk };
+        var f = new F(site.Url) { ChunkSizeBytes = chunk };
+        Assert.True(n.SignIn(Email, Pw) & f.SignIn(Email, Pw));
+        return (n, f);
+    }
+
+    static byte[] Download(Func<Stream, bool> call)
+    {
+        var m = new MemoryStream();
+        Assert.True(call(m));
+        return m.ToArray();
+    }
+
+    static System.Collections.Generic.KeyValuePair<string, string> Pair(string k, string v) => new System.Collections.Generic.KeyValuePair<string, string>(k, v);
+
+    // A project made through POST /Projects, as the signed-in user.
+    static string Project(F f, string name)
+    {
+        var jar = new CookieContainer();
+        foreach (var c in f.GetAuthCookies()) jar.Add(new Uri(site.Url), c);
+        using (var http = new HttpClient(new HttpClientHandler { CookieContainer = jar }))
+            Assert.Equal(HttpStatusCode.OK, http.PostAsync(site.Url + "Projects", new FormUrlEncodedContent(new[] { Pair("Name", name), Pair("Description", "d") })).Result.StatusCode);
+        string e = null;
+        return f.GetProjectList(ref e).Single(p => p.Name == name).Id;
+    }
+
     [Fact]
-    public void Smoke()
+    public void IsReady_SignIn_SignOut()
+    {
+        string e = null, j = null;
+        var n = new N(site.Url); var f = new F(site.Url);
+        for (int i = 0; i < 3; i++) Assert.True(n.IsReady() & f.IsReady());
+        Assert.False(new F(site.Url + "none").IsReady());
+        Assert.False(n.SignIn(Email, "wrong") | f.SignIn(Email, "wrong"));
+        // An id token alone: /OidcSignIn asks for the provider's access token too (400), and 007 throws on it.
+        Assert.Throws<WebException>(() => f.SignIn("id-token"));
+        for (int i = 0; i < 2; i++)
+        {
+            e = null;
+            Assert.True(n.SignIn(Email, Pw) & f.SignIn(Email, Pw));
+            Assert.NotNull(n.GetProjectList(ref e));
+            Assert.Equal("Admin", f.GetRoles(ref e).First().Name);
+            Assert.Null(e);
+            Assert.True(n.Signout() & f.SignOut());
+            Assert.False(n.UploadFile(N.UploadFolder.Self, null, "a.bin", new MemoryStream(Data), ref e, ref j));
+            Assert.Null(f.GetRoles(ref e));
+        }
+    }
+
+
+    // What the converter leaves for a model that TPM was given (the stand-in converts nothing): the .bin, its thumbnail, an
+    // FBX output and a slice of it.
+    static void Convert(string modelId)
+    {
+        string dir = Path.Combine("SiteData", "VRData", modelId), output = Path.GetFullPath(Path.Combine(dir, "part.fbx"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, "part.bin"), Data);
+        File.WriteAllBytes(Path.Combine(dir, "part.png"), new byte[] { 1 });
+        File.WriteAllBytes(output, new byte[] { 2 });
+        using (var db = new ApplicationDbContext())
+        {
+            db.ModelFiles.Add(new DraroTra.EFModels.FileConversion.ModelFile { Id = modelId, Name = "part", FileSize = Data.Length, CreatedDate = DateTime.Now, ModifiedDate = DateTime.Now });
+            db.SaveChanges();
+        }
+        FileConversionHelper.SaveModelOutputFileInfo(modelId, "part", output, "FBX");
+        FileConversionHelper.SaveModelSliceOutputFileInfo(modelId, "part", output, "FBX", "S-" + modelId);
+    }
+
+    static string ModelOfJob(N n, string job)
     {
         string e = null;
-        var n = new N(site.Url); var f = new F(site.Url);
-        Assert.True(n.IsReady() && f.IsReady());
-        Assert.True(n.SignIn(Email, Pw), "n");
-        Assert.True(f.SignIn(Email, Pw), "f");
-        var p = f.GetProjectList(ref e);
+        return System.Xml.Linq.XDocument.Parse(n.GetJobStatus(job, ref e)).Descendants("ModelId").Single().Value;
+    }
+
+    // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status, and the converted model listed, in
+    // the user's folder or the project, and downloaded with its outputs, thumbnail and QR codes.
+    [Fact]
+    public void ModelUpload_JobStatus_List_Downloads()
+    {
+        string e = null, j = null, fn = null;
+        var (n, f) = SignedIn(1000);
+        string project = Project(f, "P1");
+        Assert.True(n.UploadFile(N.UploadFolder.Self, null, "self.stp", new MemoryStream(Data), ref e, ref j));
+        Assert.True(f.UploadFile(F.UploadFolder.Project, project, "proj.stp", new MemoryStream(Data), new[] { "FBX" }, ref e));
+        Assert.Null(e);
+        var job = tpm.Jobs.Last();
+        Assert.Equal("proj.stp", Path.GetFileName(job.FileName));
+        Assert.Equal(Data, File.ReadAllBytes(job.FileName));
+        string self = ModelOfJob(n, j), proj = ModelOfJob(n, job.Id.ToString());
+        Assert.Empty(n.GetModelList(null, ref e));
+        Convert(self);
+        Convert(proj);
+        Assert.Equal(self, n.GetModelList(null, ref e).Single(m => m.Id != proj).Id);
+        Assert.Equal(N.PermissionLevel.ReadWrite, n.GetModelList(project, ref e).Single().Permission);
+        Assert.Equal(proj, f.GetModelList(ref e, project).Single().Id);
+        Assert.Empty(new F(site.Url).GetModelList(ref e));
+        Assert.Equal(Data, Download(m => n.DownloadModel(m, self, ref fn, ref e)));
+        Assert.Equal(Data, Download(m => f.DownloadModel(m, proj, ref fn, ref e)));
+        Assert.Equal(new byte[] { 1 }, Download(m => f.DownloadThumbnail(m, proj, ref fn, ref e)));
+        Assert.Equal(new byte[] { 2 }, Download(m => n.DownloadOutput(m, self, "FBX", ref fn, ref e)));
+        Assert.Equal(new byte[] { 2 }, Download(m => f.DownloadOutput(m, proj, "FBX", ref fn, ref e)));
+        string output = f.GetOutputsBySliceUid("S-" + proj, ref e).Single().Id;
+        Assert.Equal(new byte[] { 2 }, Download(m => f.DownloadOutput(m, output, ref fn, ref e)));
+        var png = F.QrCodeImageFormat.PNG;
+        foreach (var qr in new Func<Stream, bool>[] { m => f.DownloadQrcodeForSliceLoad(m, proj, output, png, ref fn, ref e), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e),
+            m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, DateTime.UtcNow), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, "t1") })
+            Assert.Equal(0x89, Download(qr)[0]);
         Assert.Null(e);
     }
 }

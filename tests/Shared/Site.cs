@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,8 +33,13 @@ sealed class Site : IDisposable
         System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
         // The application's virtual path, as ASP.NET's host gives it (the start-up's cookie paths are made from it).
         AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        // Mono's VirtualPathUtility sets up System.Web's configuration, and the test's App.config would vanish: it is kept,
+        // as the site keeps its Web.config.
+        var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+        object appConfig = configSystem.GetValue(null);
         var app = new AppBuilder();
         new DraroTra.Startup().Configuration(app);
+        configSystem.SetValue(null, appConfig);
         owin = app.Build();
         DraroTra.SetupConfig.Register(config);
         api = new HttpMessageInvoker(new HttpServer(config));
