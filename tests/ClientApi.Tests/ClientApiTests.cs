@@ -96,6 +96,8 @@ public class ClientApiTests
             Assert.True(n.Signout() & f.SignOut());
             Assert.False(n.UploadFile(N.UploadFolder.Self, null, "a.bin", new MemoryStream(Data), ref e, ref j));
             Assert.Null(f.GetRoles(ref e));
+            Assert.Null(f.GetJobStatus("1", ref e));
+            Assert.Equal("Only signed in users can get file upload status", e);
         }
     }
 
@@ -135,10 +137,10 @@ public class ClientApiTests
         Assert.True(n.UploadFile(N.UploadFolder.Self, null, "self.stp", new MemoryStream(Data), ref e, ref j));
         Assert.True(f.UploadFile(F.UploadFolder.Project, project, "proj.stp", new MemoryStream(Data), new[] { "FBX" }, ref e));
         Assert.Null(e);
-        var job = tpm.Jobs.Last();
-        Assert.Equal("proj.stp", Path.GetFileName(job.FileName));
-        Assert.Equal(Data, File.ReadAllBytes(job.FileName));
-        string self = ModelOfJob(n, j), proj = ModelOfJob(n, job.Id.ToString());
+        var jobs = tpm.Jobs.Reverse().Take(2).ToArray();
+        Assert.Equal(new[] { "proj.stp", "self.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
+        Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
+        string self = ModelOfJob(n, j), proj = ModelOfJob(n, jobs[0].Id.ToString());
         Assert.Empty(n.GetModelList(null, ref e));
         Convert(self);
         Convert(proj);
@@ -158,5 +160,80 @@ public class ClientApiTests
             m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, DateTime.UtcNow), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, "t1") })
             Assert.Equal(0x89, Download(qr)[0]);
         Assert.Null(e);
+    }
+
+    // Documents (non-processed files), chunked and whole, to the common folder and a project: listed and downloaded.
+    [Fact]
+    public void NonProcUpload_List_Download()
+    {
+        string e = null, fn = null;
+        var (n, f) = SignedIn(1000);
+        string project = Project(f, "P2");
+        Assert.True(n.UploadNonProcFile(N.UploadFolder.Common, null, "common.pdf", new MemoryStream(Data), ref e, "pdf"));
+        f.ChunkSizeBytes = 1 << 20;
+        Assert.True(f.UploadNonProcFile(F.UploadFolder.Project, project, "proj.pdf", new MemoryStream(Data), ref e, "pdf"));
+        Assert.Null(e);
+        var common = n.GetNonProcList(null, ref e).Single(d => d.Folder == "Common");
+        // Neither client sends the projectId of its non-proc list: all the user's documents come back.
+        var proj = f.GetNonProcList(project, ref e).Single(d => d.Folder == "P2");
+        Assert.Equal(("proj.pdf", Data.Length), (proj.Name, proj.FileSize));
+        Assert.Equal(Data, Download(m => n.DownloadNonProc(m, proj.Id, ref fn, ref e)));
+        Assert.Equal(Data, Download(m => f.DownloadNonProc(m, common.Id, ref fn, ref e)));
+        Assert.Null(e);
+    }
+
+    // Processing configurations, projects and formats: the formats are those the licence allows, none while unlicensed.
+    [Fact]
+    public void Lists()
+    {
+        string e = null;
+        var (n, f) = SignedIn();
+        string project = Project(f, "P3");
+        Assert.Contains("Default", n.GetConfigList(ref e).Select(c => c.Name));
+        Assert.Equal(n.GetConfigList(ref e).Select(c => c.OptionsString), f.GetConfigList(ref e).Select(c => c.OptionsString));
+        Assert.Contains(project, n.GetProjectList(ref e).Select(p => p.Id));
+        Assert.Empty(f.GetInputFormatList(ref e));
+        Assert.Empty(f.GetOutputFormatList(ref e));
+        Assert.Null(e);
+    }
+
+    // Roles, and new users made with them: with a password (who can then sign in) or with a generated one.
+    [Fact]
+    public void Roles_NewUsers()
+    {
+        string e = null;
+        var (_, f) = SignedIn();
+        var roles = f.GetRoles(ref e).Where(r => r.Name == "CadFileUploader").ToArray();
+        string role = roles[0].Id;
+        Assert.True(f.CreateNewUser("C", "Co", "new@client.test", "Passw0rd!y", true, roles, ref e));
+        Assert.True(new N(site.Url).SignIn("new@client.test", "Passw0rd!y"));
+        Assert.True(f.CreateNewUser("D", "Co", "gen@client.test", true, roles, ref e));
+        using (var db = new ApplicationDbContext())
+            Assert.Equal(2, db.Users.Count(u => (u.Email == "new@client.test" || u.Email == "gen@client.test") && u.Roles.Any(r => r.RoleId == role)));
+        Assert.Null(e);
+    }
+
+    // 006's sign-in, package upload and sign-out (its URL from TDP_EXPERIENCE_URL).
+    [Fact]
+    public void ExperienceServerModel_SignIn_Upload_SignOut()
+    {
+        Environment.SetEnvironmentVariable("TDP_EXPERIENCE_URL", site.Url.TrimEnd('/'));
+        var server = ExperienceServerModel.Instance;
+        var pw = new SecureString();
+        foreach (char c in Pw) pw.AppendChar(c);
+        Assert.True(server.SignIn(Email, pw, out string reply));
+        Assert.Equal("Login successful", reply);
+        string file = Path.Combine("SiteData", "pack.tdp");
+        using (var zip = new System.IO.Compression.ZipArchive(File.Create(file), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("manifest.xml").Open())) w.Write("<TDP_Contents><FileEntry Name=\"part.stp\" RootFlag=\"true\" AttachFlag=\"false\" /></TDP_Contents>");
+            using (var w = zip.CreateEntry("part.stp").Open()) w.Write(Data, 0, Data.Length);
+        }
+        Assert.True(server.Upload(file, out string result), result);
+        Assert.Contains("\"pack.tdp\"", result);
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(tpm.Jobs.Last().FileName));
+        // Its bodiless POST /SignOut goes without Content-Length under Mono (.NET sends 0), and the listener answers 411 as IIS
+        // does; SignOut ignores the answer.
+        server.SignOut();
     }
 }

@@ -62,8 +62,11 @@ sealed class Site : IDisposable
         {
             HttpListenerContext c;
             try { c = listener.GetContext(); } catch (Exception) { return; }
-            try { Answer(c.Request, c.Response); } catch (Exception e) { c.Response.StatusCode = 500; Console.Error.WriteLine(e); }
-            c.Response.Close();
+            new Thread(() =>
+            {
+                try { Answer(c.Request, c.Response); } catch (Exception e) { c.Response.StatusCode = 500; Console.Error.WriteLine(e); }
+                c.Response.Close();
+            }) { IsBackground = true }.Start();
         }
     }
 
@@ -100,6 +103,7 @@ sealed class Site : IDisposable
         foreach (var h in headers)
             if (h.Key == "Content-Type") to.ContentType = string.Join(",", h.Value);
             else if (h.Key != "Content-Length") foreach (string v in h.Value) to.AddHeader(h.Key, v);
+        if (res.Content?.Headers.ContentLength is long length) to.ContentLength64 = length;
         if (res.Content != null) res.Content.CopyToAsync(to.OutputStream).Wait();
         HttpContext.Current = null;
     }
