@@ -1,160 +1,239 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security;
+using DraroTra;
+using DraroTra.EFContext.Application;
+using DraroTra.Logic;
+using DraroTra.Models;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.EntityFramework;
+using TDPManager.Experience;
+using TpmMaster;
 using Xunit;
 using F = FennoRix.ExternalServer;
 using N = TvpClientApi_NetStandard2.ExternalServer;
 
+// The client libraries (001, 007) and 006's ExperienceServerModel against the web server's own code (tests/Shared/Site.cs),
+// signed in through its /SignIn, on data each test makes through the same API. One class: the jobs share the site,
+// its database and the TPM setting.
 public class ClientApiTests
 {
+    static readonly Site site;
+    static readonly TpmMasterStandIn tpm = new TpmMasterStandIn(0);
+    const string Email = "admin@client.test", Pw = "Passw0rd!x";
     static readonly byte[] Data = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
 
-    class OneWay : MemoryStream { public OneWay() : base(Data) { } public override bool CanSeek => false; }
-
-    static (N, F) SignedIn(Site s, int chunk = 200 * 1024 * 1024)
+    static ClientApiTests()
     {
-        var n = new N(s.Url) { ChunkSizeBytes = chunk };
-        var f = new F(s.Url) { ChunkSizeBytes = chunk };
-        Assert.True(n.SignIn("a@b.c", "pw") & f.SignIn("a@b.c", "pw"));
+        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        if (Directory.Exists("SiteData")) Directory.Delete("SiteData", true);
+        Directory.CreateDirectory("SiteData");
+        System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
+        var helper = new DatabaseConnectionHelper();
+        helper.SetDbConfiguration();
+        if (!helper.InitializeDatabase()) throw new InvalidOperationException(helper.LastConnectionError);
+        using (var context = new ApplicationDbContext())
+        using (var manager = new ApplicationUserManager(new UserStore<ApplicationUser>(context)))
+        {
+            var user = new ApplicationUser { UserName = Email, Email = Email, EmailConfirmed = true, Enabled = true };
+            manager.Create(user, Pw);
+            manager.AddToRole(user.Id, "Admin");
+        }
+        // What the start's CreateManagers step makes: the health analyser through which uploads reach TPM (its stand-in).
+        Global.HealthAnalyser = new HealthAnalyser();
+        Environment.SetEnvironmentVariable("TPM_PORT_SERVER", tpm.Port + "@127.0.0.1");
+        site = new Site();
+    }
+
+    static (N, F) SignedIn(int chunk = 200 * 1024 * 1024)
+    {
+        var n = new N(site.Url) { ChunkSizeBytes = chunk };
+        var f = new F(site.Url) { ChunkSizeBytes = chunk };
+        Assert.True(n.SignIn(Email, Pw) & f.SignIn(Email, Pw));
         return (n, f);
     }
 
-    // The file bytes of each multipart upload posted to path, joined.
-    static string Sent(Site s, string path) => string.Concat(s.Seen.Where(h => h.R.Url.AbsolutePath == path)
-        .Select(h => { int i = h.Body.IndexOf("octet-stream\r\n\r\n") + 16; return h.Body.Substring(i, h.Body.LastIndexOf("\r\n--") - i); }));
-
-    static string[] Ranges(Site s, string path) => s.Seen.Where(h => h.R.Url.AbsolutePath == path).Select(h => h.R.Headers["Content-Range"]).ToArray();
-
-    [Fact]
-    public void IsReady_TrueWhenServed_FalseOnAnErrorPage_AndNeverHangs()
+    static byte[] Download(Func<Stream, bool> call)
     {
-        using var s = new Site();
-        var n = new N(s.Url); var f = new F(s.Url);
-        for (int i = 0; i < 3; i++) Assert.True(n.IsReady() & f.IsReady());
-        Assert.False(new N(s.Url + "unlicensed").IsReady() | new F(s.Url + "unlicensed").IsReady());
+        var m = new MemoryStream();
+        Assert.True(call(m));
+        return m.ToArray();
+    }
+
+    static System.Collections.Generic.KeyValuePair<string, string> Pair(string k, string v) => new System.Collections.Generic.KeyValuePair<string, string>(k, v);
+
+    // A project made through POST /Projects, as the signed-in user.
+    static string Project(F f, string name)
+    {
+        var jar = new CookieContainer();
+        foreach (var c in f.GetAuthCookies()) jar.Add(new Uri(site.Url), c);
+        using (var http = new HttpClient(new HttpClientHandler { CookieContainer = jar }))
+            Assert.Equal(HttpStatusCode.OK, http.PostAsync(site.Url + "Projects", new FormUrlEncodedContent(new[] { Pair("Name", name), Pair("Description", "d") })).Result.StatusCode);
+        string e = null;
+        return f.GetProjectList(ref e).Single(p => p.Name == name).Id;
     }
 
     [Fact]
-    public void SignIn_KeepsTheCookie_SignOutDropsIt()
+    public void IsReady_SignIn_SignOut()
     {
-        using var s = new Site();
         string e = null, j = null;
-        var n = new N(s.Url); var f = new F(s.Url);
-        Assert.False(n.SignIn("a@b.c", "bad") | f.SignIn("a@b.c", "bad"));
-        Assert.True(n.SignIn("a@b.c", "pw") & f.SignIn("a@b.c", "pw"));
-        n.GetProjectList(ref e); f.GetProjectList(ref e);
-        Assert.Equal(new[] { ".AspNet.ApplicationCookie=c1", ".AspNet.ApplicationCookie=c1" }, s.Seen.Where(h => h.R.Url.AbsolutePath == "/projects").Select(h => h.R.Headers["Cookie"]));
+        var n = new N(site.Url); var f = new F(site.Url);
+        for (int i = 0; i < 3; i++) Assert.True(n.IsReady() & f.IsReady());
+        Assert.False(new F(site.Url + "none").IsReady());
+        Assert.False(n.SignIn(Email, "wrong") | f.SignIn(Email, "wrong"));
+        // An id token alone: /OidcSignIn asks for the provider's access token too (400), and 007 throws on it.
+        Assert.Throws<WebException>(() => f.SignIn("id-token"));
         for (int i = 0; i < 2; i++)
         {
-            Assert.True(n.Signout() & f.SignOut());
-            Assert.False(n.UploadFile(N.UploadFolder.Self, null, "a.stp", new MemoryStream(Data), ref e, ref j));
-            Assert.Equal("Only signed in users can upload files", e);
-            Assert.Null(f.GetRoles(ref e));
             e = null;
-            Assert.True(n.SignIn("a@b.c", "pw") & f.SignIn("token"));
-            Assert.Equal("Admin", f.GetRoles(ref e).Single().Name);
+            Assert.True(n.SignIn(Email, Pw) & f.SignIn(Email, Pw));
+            Assert.NotNull(n.GetProjectList(ref e));
+            Assert.Equal("Admin", f.GetRoles(ref e).First().Name);
+            Assert.Null(e);
+            Assert.True(n.Signout() & f.SignOut());
+            Assert.False(n.UploadFile(N.UploadFolder.Self, null, "a.bin", new MemoryStream(Data), ref e, ref j));
+            Assert.Null(f.GetRoles(ref e));
+            Assert.Null(f.GetJobStatus("1", ref e));
+            Assert.Equal("Only signed in users can get file upload status", e);
         }
-        Assert.Equal("id_token=token", s.Seen.Last(h => h.R.Url.AbsolutePath == "/oidcsignin").Body);
     }
 
-    [Fact]
-    public void UploadFile_SendsContentRangeChunksAboveChunkSize_AndReadsTheJobId()
+
+    // What the converter leaves for a model that TPM was given (the stand-in converts nothing): the .bin, its thumbnail, an
+    // FBX output and a slice of it.
+    static void Convert(string modelId)
     {
-        using var s = new Site();
-        string e = null, j = null;
-        var (n, f) = SignedIn(s, 1000);
-        Assert.True(n.UploadFile(N.UploadFolder.Project, "p1", "a.stp", new MemoryStream(Data), ref e, ref j));
-        Assert.Equal("7", j);
-        Assert.True(f.UploadFile(F.UploadFolder.Project, "p1", "a.stp", new MemoryStream(Data), new[] { "FBX" }, ref e));
-        Assert.True(f.UploadFile(F.UploadFolder.Self, null, "a.stp", new OneWay(), null, ref e));
-        Assert.Null(e);
-        var whole = new[] { "bytes 0-999/2500", "bytes 1000-1999/2500", "bytes 2000-2499/2500" };
-        Assert.Equal(whole.Concat(whole).Concat(new[] { "bytes 0-1000/*", "bytes 1000-2000/*", "bytes 2000-2500/2500" }), Ranges(s, "/models/upload"));
-        Assert.Equal(string.Concat(Enumerable.Repeat(Site.L1.GetString(Data), 3)), Sent(s, "/models/upload"));
-        Assert.Contains("name=\"UploadToProject\"\r\n\r\np1", s.Seen.Last(h => h.Body.Contains("FBX")).Body);
+        string dir = Path.Combine("SiteData", "VRData", modelId), output = Path.GetFullPath(Path.Combine(dir, "part.fbx"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, "part.bin"), Data);
+        File.WriteAllBytes(Path.Combine(dir, "part.png"), new byte[] { 1 });
+        File.WriteAllBytes(output, new byte[] { 2 });
+        using (var db = new ApplicationDbContext())
+        {
+            db.ModelFiles.Add(new DraroTra.EFModels.FileConversion.ModelFile { Id = modelId, Name = "part", FileSize = Data.Length, CreatedDate = DateTime.Now, ModifiedDate = DateTime.Now });
+            db.SaveChanges();
+        }
+        FileConversionHelper.SaveModelOutputFileInfo(modelId, "part", output, "FBX");
+        FileConversionHelper.SaveModelSliceOutputFileInfo(modelId, "part", output, "FBX", "S-" + modelId);
     }
 
-    [Fact]
-    public void UploadNonProcFile_PostsTheDocument()
+    static string ModelOfJob(N n, string job)
     {
-        using var s = new Site();
         string e = null;
-        var (n, f) = SignedIn(s);
-        Assert.True(n.UploadNonProcFile(N.UploadFolder.Common, null, "a.pdf", new MemoryStream(Data), ref e, "pdf"));
-        Assert.True(f.UploadNonProcFile(F.UploadFolder.Project, "p1", "a.pdf", new MemoryStream(Data), ref e));
-        Assert.True(f.UploadNonProcFile(F.UploadFolder.Common, null, "a.pdf", new MemoryStream(Data), ref e, "pdf"));
-        f.ChunkSizeBytes = 1000;
-        Assert.True(f.UploadNonProcFile(F.UploadFolder.Common, null, "a.pdf", new MemoryStream(Data), ref e, "pdf"));
-        Assert.True(f.UploadNonProcFile(F.UploadFolder.Common, null, "a.pdf", new OneWay(), ref e, "pdf"));
-        Assert.Null(e);
-        Assert.Equal(new[] { null, null, null, "bytes 0-999/2500", "bytes 1000-1999/2500", "bytes 2000-2499/2500", "bytes 0-1000/*", "bytes 1000-2000/*", "bytes 2000-2500/2500" }, Ranges(s, "/nonproc/upload"));
-        Assert.Equal(string.Concat(Enumerable.Repeat(Site.L1.GetString(Data), 5)), Sent(s, "/nonproc/upload"));
-        Assert.Contains("name=\"UploadToProject\"\r\n\r\np1\r\n--", s.Seen[3].Body);
-        Assert.All(s.Seen.Skip(4), h => Assert.Contains("name=\"UploadFolder\"\r\n\r\nCommon\r\n--", h.Body));
+        return System.Xml.Linq.XDocument.Parse(n.GetJobStatus(job, ref e)).Descendants("ModelId").Single().Value;
     }
 
+    // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status, and the converted model listed, in
+    // the user's folder or the project, and downloaded with its outputs, thumbnail and QR codes.
     [Fact]
-    public void Lists_AreReadFromTheServersXml()
+    public void ModelUpload_JobStatus_List_Downloads()
     {
-        using var s = new Site();
-        string e = null;
-        var (n, f) = SignedIn(s);
-        Assert.Equal(new[] { "m1", "p1", "n1", "-x" }, new[] { n.GetModelList("p1", ref e).Single().Id, n.GetProjectList(ref e).Single().Id, n.GetNonProcList(null, ref e).Single().Id, n.GetConfigList(ref e).Single().OptionsString });
-        Assert.Equal(new[] { "m1", "p1", "n1", "-x", "STEP", "FBX", "m1" }, new[] { f.GetModelList(ref e, "p1").Single().Id, f.GetProjectList(ref e).Single().Id, f.GetNonProcList(null, ref e).Single().Id,
-            f.GetConfigList(ref e).Single().OptionsString, f.GetInputFormatList(ref e).Single().Name, f.GetOutputFormatList(ref e).Single().Name, f.GetOutputsBySliceUid("s1", ref e).Single().ModelId });
+        string e = null, j = null, fn = null;
+        var (n, f) = SignedIn(1000);
+        string project = Project(f, "P1");
+        Assert.True(n.UploadFile(N.UploadFolder.Self, null, "self.stp", new MemoryStream(Data), ref e, ref j));
+        Assert.True(f.UploadFile(F.UploadFolder.Project, project, "proj.stp", new MemoryStream(Data), new[] { "FBX" }, ref e));
         Assert.Null(e);
-        Assert.Equal(N.PermissionLevel.ReadWrite, n.GetModelList(null, ref e)[0].Permission);
-        Assert.Equal(F.PermissionLevel.Read, f.GetProjectList(ref e)[0].Permission);
-        Assert.Contains(s.Seen, h => h.R.RawUrl == "/models?Images=false&projectId=p1&sort=ModifiedDate&order=desc");
-    }
-
-    [Fact]
-    public void Downloads_WriteTheBodyAndTakeTheFileName()
-    {
-        using var s = new Site();
-        string e = null, fn = null;
-        var m = new MemoryStream();
-        var (n, f) = SignedIn(s);
+        var jobs = tpm.Jobs.Reverse().Take(2).ToArray();
+        Assert.Equal(new[] { "proj.stp", "self.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
+        Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
+        string self = ModelOfJob(n, j), proj = ModelOfJob(n, jobs[0].Id.ToString());
+        Assert.Empty(n.GetModelList(null, ref e));
+        Convert(self);
+        Convert(proj);
+        Assert.Equal(self, n.GetModelList(null, ref e).Single(m => m.Id != proj).Id);
+        Assert.Equal(N.PermissionLevel.ReadWrite, n.GetModelList(project, ref e).Single().Permission);
+        Assert.Equal(proj, f.GetModelList(ref e, project).Single().Id);
+        Assert.Empty(new F(site.Url).GetModelList(ref e));
+        Assert.Equal(Data, Download(m => n.DownloadModel(m, self, ref fn, ref e)));
+        Assert.Equal(Data, Download(m => f.DownloadModel(m, proj, ref fn, ref e)));
+        Assert.Equal(new byte[] { 1 }, Download(m => f.DownloadThumbnail(m, proj, ref fn, ref e)));
+        Assert.Equal(new byte[] { 2 }, Download(m => n.DownloadOutput(m, self, "FBX", ref fn, ref e)));
+        Assert.Equal(new byte[] { 2 }, Download(m => f.DownloadOutput(m, proj, "FBX", ref fn, ref e)));
+        string output = f.GetOutputsBySliceUid("S-" + proj, ref e).Single().Id;
+        Assert.Equal(new byte[] { 2 }, Download(m => f.DownloadOutput(m, output, ref fn, ref e)));
         var png = F.QrCodeImageFormat.PNG;
-        Assert.True(n.DownloadModel(m, "m1", ref fn, ref e) & n.DownloadOutput(m, "m1", "FBX", ref fn, ref e) & n.DownloadNonProc(m, "n1", ref fn, ref e)
-            & f.DownloadModel(m, "m1", ref fn, ref e) & f.DownloadOutput(m, "m1", "FBX", ref fn, ref e) & f.DownloadOutput(m, "o1", ref fn, ref e)
-            & f.DownloadThumbnail(m, "m1", ref fn, ref e) & f.DownloadNonProc(m, "n1", ref fn, ref e) & f.DownloadQrcodeForSliceLoad(m, "m1", "o1", png, ref fn, ref e)
-            & f.DownloadQrcodeForSliceLoad(m, "s1", png, ref fn, ref e) & f.DownloadQrcodeForSliceLoad(m, "s1", png, ref fn, ref e, DateTime.UtcNow) & f.DownloadQrcodeForSliceLoad(m, "s1", png, ref fn, ref e, "t1"));
-        Assert.Null(e);
-        Assert.Equal("file.bin", fn);
-        Assert.Equal("/Models/m1/Output/m1/FBX/NonProc/n1/Models/m1/Output/m1/FBX/Output/o1/Models/m1/Thumbnail/NonProc/n1/QrCodes/CreateDeeplinkUrl/PNG?model=m1&output=o1"
-            + "/Slices/s1/QrCode/PNG/Slices/s1/QrCode/PNG/Slices/s1/QrCode/PNG", Site.L1.GetString(m.ToArray()));
-        Assert.Equal("\"t1\"", s.Seen.Last().R.Headers["If-None-Match"]);
-    }
-
-    [Fact]
-    public void GetJobStatus_ReturnsTheServersText()
-    {
-        using var s = new Site();
-        string e = null;
-        Assert.Null(new N(s.Url).GetJobStatus("42", ref e));
-        Assert.Equal("Only signed in users can get file upload status", e);
-        e = null;
-        var (n, f) = SignedIn(s);
-        Assert.Equal("/FileConversion/JobStatusFromConversionLog/42", n.GetJobStatus("42", ref e));
-        Assert.StartsWith("/Tpm/JobStatus/", f.GetJobStatus("42", ref e));
+        foreach (var qr in new Func<Stream, bool>[] { m => f.DownloadQrcodeForSliceLoad(m, proj, output, png, ref fn, ref e), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e),
+            m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, DateTime.UtcNow), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, "t1") })
+            Assert.Equal(0x89, Download(qr)[0]);
         Assert.Null(e);
     }
 
+    // Documents (non-processed files), chunked and whole, to the common folder and a project: listed and downloaded.
     [Fact]
-    public void Roles_AndNewUsers()
+    public void NonProcUpload_List_Download()
     {
-        using var s = new Site();
-        string e = null;
-        var (_, f) = SignedIn(s);
-        var roles = f.GetRoles(ref e);
-        Assert.Equal("Admin", roles.Single().Name);
-        for (int i = 0; i < 2; i++)
-            Assert.True(f.CreateNewUser("C", "Co", "x@y.z", "pw2", true, roles, ref e) & f.CreateNewUser("D", "Co", "d@y.z", false, roles, ref e));
-        Assert.True(f.IsReady());
+        string e = null, fn = null;
+        var (n, f) = SignedIn(1000);
+        string project = Project(f, "P2");
+        Assert.True(n.UploadNonProcFile(N.UploadFolder.Common, null, "common.pdf", new MemoryStream(Data), ref e, "pdf"));
+        f.ChunkSizeBytes = 1 << 20;
+        Assert.True(f.UploadNonProcFile(F.UploadFolder.Project, project, "proj.pdf", new MemoryStream(Data), ref e, "pdf"));
         Assert.Null(e);
-        Assert.Equal(new[] { "ContactName=C&CompanyName=Co&Email=x@y.z&Password=pw2&ConfirmPassword=pw2&EmailConfirmed=True&PasswordExpired=true&Roles=r1",
-            "ContactName=D&CompanyName=Co&Email=d@y.z&EmailConfirmed=False&GenerateRandomPassword=true&PasswordExpired=true&Roles=r1" },
-            s.Seen.Where(h => h.R.Url.AbsolutePath == "/UserData/NewUser").Select(h => h.Body).Distinct());
+        var common = n.GetNonProcList(null, ref e).Single(d => d.Folder == "Common");
+        // Neither client sends the projectId of its non-proc list: all the user's documents come back.
+        var proj = f.GetNonProcList(project, ref e).Single(d => d.Folder == "P2");
+        Assert.Equal(("proj.pdf", Data.Length), (proj.Name, proj.FileSize));
+        Assert.Equal(Data, Download(m => n.DownloadNonProc(m, proj.Id, ref fn, ref e)));
+        Assert.Equal(Data, Download(m => f.DownloadNonProc(m, common.Id, ref fn, ref e)));
+        Assert.Null(e);
+    }
+
+    // Processing configurations, projects and formats: the formats are those the licence allows, none while unlicensed.
+    [Fact]
+    public void Lists()
+    {
+        string e = null;
+        var (n, f) = SignedIn();
+        string project = Project(f, "P3");
+        Assert.Contains("Default", n.GetConfigList(ref e).Select(c => c.Name));
+        Assert.Equal(n.GetConfigList(ref e).Select(c => c.OptionsString), f.GetConfigList(ref e).Select(c => c.OptionsString));
+        Assert.Contains(project, n.GetProjectList(ref e).Select(p => p.Id));
+        Assert.Empty(f.GetInputFormatList(ref e));
+        Assert.Empty(f.GetOutputFormatList(ref e));
+        Assert.Null(e);
+    }
+
+    // Roles, and new users made with them: with a password (who can then sign in) or with a generated one.
+    [Fact]
+    public void Roles_NewUsers()
+    {
+        string e = null;
+        var (_, f) = SignedIn();
+        var roles = f.GetRoles(ref e).Where(r => r.Name == "CadFileUploader").ToArray();
+        string role = roles[0].Id;
+        Assert.True(f.CreateNewUser("C", "Co", "new@client.test", "Passw0rd!y", true, roles, ref e));
+        Assert.True(new N(site.Url).SignIn("new@client.test", "Passw0rd!y"));
+        Assert.True(f.CreateNewUser("D", "Co", "gen@client.test", true, roles, ref e));
+        using (var db = new ApplicationDbContext())
+            Assert.Equal(2, db.Users.Count(u => (u.Email == "new@client.test" || u.Email == "gen@client.test") && u.Roles.Any(r => r.RoleId == role)));
+        Assert.Null(e);
+    }
+
+    // 006's sign-in, package upload and sign-out (its URL from TDP_EXPERIENCE_URL).
+    [Fact]
+    public void ExperienceServerModel_SignIn_Upload_SignOut()
+    {
+        Environment.SetEnvironmentVariable("TDP_EXPERIENCE_URL", site.Url.TrimEnd('/'));
+        var server = ExperienceServerModel.Instance;
+        var pw = new SecureString();
+        foreach (char c in Pw) pw.AppendChar(c);
+        Assert.True(server.SignIn(Email, pw, out string reply));
+        Assert.Equal("Login successful", reply);
+        string file = Path.Combine("SiteData", "pack.tdp");
+        using (var zip = new System.IO.Compression.ZipArchive(File.Create(file), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("manifest.xml").Open())) w.Write("<TDP_Contents><FileEntry Name=\"part.stp\" RootFlag=\"true\" AttachFlag=\"false\" /></TDP_Contents>");
+            using (var w = zip.CreateEntry("part.stp").Open()) w.Write(Data, 0, Data.Length);
+        }
+        Assert.True(server.Upload(file, out string result), result);
+        Assert.Contains("\"pack.tdp\"", result);
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(tpm.Jobs.Last().FileName));
+        // Its bodiless POST /SignOut goes without Content-Length under Mono (.NET sends 0), and the listener answers 411 as IIS
+        // does; SignOut ignores the answer.
+        server.SignOut();
     }
 }
