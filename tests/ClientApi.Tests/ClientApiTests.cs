@@ -22,7 +22,7 @@ using N = TvpClientApi_NetStandard2.ExternalServer;
 public class ClientApiTests
 {
     static readonly Site site;
-    static readonly TpmMasterStandIn tpm = new TpmMasterStandIn(0);
+    static readonly TpmMasterServer tpm = new TpmMasterServer(0, "TpmJobs");
     const string Email = "admin@client.test", Pw = "Passw0rd!x";
     static readonly byte[] Data = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
 
@@ -137,7 +137,7 @@ public class ClientApiTests
         Assert.True(n.UploadFile(N.UploadFolder.Self, null, "self.stp", new MemoryStream(Data), ref e, ref j));
         Assert.True(f.UploadFile(F.UploadFolder.Project, project, "proj.stp", new MemoryStream(Data), new[] { "FBX" }, ref e));
         Assert.Null(e);
-        var jobs = tpm.Jobs.Reverse().Take(2).ToArray();
+        var jobs = Enumerable.Reverse(tpm.Jobs).Take(2).ToArray();
         Assert.Equal(new[] { "proj.stp", "self.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
         Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
         string self = ModelOfJob(n, j), proj = ModelOfJob(n, jobs[0].Id.ToString());
