@@ -33,7 +33,7 @@ namespace XRServerHost
             for (int i = 0; i < 60; i++)
                 actions.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.TransformComponent, i, new[] { Vector3.one * i, Vector3.zero, Vector3.one });
             actions.IntIntActionServerRpc((int)NetworkedActionType.Animation, 3, 0, 1, 2);
-            actions.IntActionServerRpc((int)NetworkedActionType.HideShow, 0, 0, 5);
+            actions.BoolStringActionServerRpc((int)NetworkedActionType.HideShow, 0, 0, false, "Wheel");
             User(network, first).SetHostServerRpc(second);
             PrintHost(network);
 

@@ -8,10 +8,7 @@ namespace System
 
         public Index(int value, bool fromEnd = false) { _value = fromEnd ? ~value : value; }
 
-        public int Value => _value < 0 ? ~_value : _value;
-        public bool IsFromEnd => _value < 0;
-        public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
-        public static implicit operator Index(int value) => new Index(value);
+        public int GetOffset(int length) => _value < 0 ? length - ~_value : _value;
     }
 }
 

@@ -8,7 +8,9 @@ namespace UnityEngine
     public partial class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
+        Vector3[] _normals = new Vector3[0];
+        // Like the engine, a mesh without normals gives an empty array.
+        public Vector3[] normals { get => _normals; set => _normals = value ?? new Vector3[0]; }
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
 
