@@ -1,4 +1,4 @@
-// Stand-in for Unity Netcode for GameObjects: an in-process server; clients are joined by the host, and ClientRpcs called on the server are recorded as sent.
+// Stand-in for Unity Netcode for GameObjects: an in-process server; clients are joined by the host, and ClientRpcs called on the server are reported as sent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +43,6 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public bool IsClient => false;
         public bool IsHost => IsServer && IsClient;
-        public bool IsListening => IsServer;
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId => ServerClientId;
         public const ulong ServerClientId = 0;
@@ -59,8 +58,7 @@ namespace Unity.Netcode
         public event Action<ulong> OnClientDisconnectCallback;
         public event Action OnTransportFailure;
 
-        /// <summary>Every ClientRpc the server has sent, in order (stand-in: what reached the clients).</summary>
-        public readonly List<ClientRpcMessage> SentClientRpcs = new List<ClientRpcMessage>();
+        /// <summary>Raised for each ClientRpc the server sends (stand-in: what reached the clients).</summary>
         public event Action<ClientRpcMessage> ClientRpcSent;
 
         void Awake() => Singleton = this;
@@ -130,9 +128,7 @@ namespace Unity.Netcode
             foreach (var id in targets.ToArray())
             {
                 if (!_clients.ContainsKey(id)) continue;
-                var message = new ClientRpcMessage { TargetClientId = id, Sender = sender, Method = method.Name, Args = sent };
-                SentClientRpcs.Add(message);
-                ClientRpcSent?.Invoke(message);
+                ClientRpcSent?.Invoke(new ClientRpcMessage { TargetClientId = id, Sender = sender, Method = method.Name, Args = sent });
             }
         }
     }
@@ -173,14 +169,10 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public bool IsPlayerObject { get; private set; }
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-
-        public void Spawn(bool destroyWithScene = false) => SpawnWithOwnership(NetworkManager.ServerClientId);
 
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
         {
-            IsPlayerObject = true;
             ((NetworkClient)NetworkManager.Singleton.ConnectedClients[clientId]).PlayerObject = this;
             SpawnWithOwnership(clientId);
         }
@@ -231,7 +223,6 @@ namespace Unity.Netcode
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public ushort NetworkBehaviourId { get; internal set; }
@@ -241,7 +232,7 @@ namespace Unity.Netcode
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute { public bool RequireOwnership = true; }
+    public class ServerRpcAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ClientRpcAttribute : Attribute { }
@@ -278,19 +269,17 @@ namespace Unity.Netcode
         }
     }
 
-    public enum NetworkVariableReadPermission { Everyone, Owner }
-    public enum NetworkVariableWritePermission { Server, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
+    public enum NetworkVariableWritePermission { Server }
 
     public class NetworkList<T> : IEnumerable<T>
     {
         readonly List<T> _list = new List<T>();
 
         public int Count => _list.Count;
-        public T this[int index] { get => _list[index]; set => _list[index] = value; }
+        public T this[int index] => _list[index];
         public void Add(T item) => _list.Add(item);
         public void Clear() => _list.Clear();
-        public bool Contains(T item) => _list.Contains(item);
-        public bool Remove(T item) => _list.Remove(item);
         public IEnumerator<T> GetEnumerator() => _list.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _list.GetEnumerator();
     }

@@ -13,7 +13,6 @@ namespace Unity.Netcode
 
     public interface IReaderWriter
     {
-        bool IsReader { get; }
         bool IsWriter { get; }
         FastBufferWriter GetFastBufferWriter();
         FastBufferReader GetFastBufferReader();
@@ -22,19 +21,16 @@ namespace Unity.Netcode
     public sealed class FastBufferWriter : IReaderWriter
     {
         internal readonly BinaryWriter writer = new BinaryWriter(new MemoryStream(), Encoding.UTF8);
-        public bool IsReader => false;
         public bool IsWriter => true;
         public FastBufferWriter GetFastBufferWriter() => this;
         public FastBufferReader GetFastBufferReader() => throw new InvalidOperationException("Writing");
         public void WriteValueSafe(string s, bool oneByteChars = false) => writer.Write(s ?? "");
-        public byte[] ToArray() => ((MemoryStream)writer.BaseStream).ToArray();
     }
 
     public sealed class FastBufferReader : IReaderWriter
     {
         internal readonly BinaryReader reader;
         public FastBufferReader(byte[] data) { reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8); }
-        public bool IsReader => true;
         public bool IsWriter => false;
         public FastBufferWriter GetFastBufferWriter() => throw new InvalidOperationException("Reading");
         public FastBufferReader GetFastBufferReader() => this;
@@ -46,7 +42,6 @@ namespace Unity.Netcode
         readonly TReaderWriter _impl;
         public BufferSerializer(TReaderWriter impl) { _impl = impl; }
 
-        public bool IsReader => _impl.IsReader;
         public bool IsWriter => _impl.IsWriter;
         public FastBufferWriter GetFastBufferWriter() => _impl.GetFastBufferWriter();
         public FastBufferReader GetFastBufferReader() => _impl.GetFastBufferReader();

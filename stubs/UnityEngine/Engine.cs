@@ -93,7 +93,7 @@ namespace UnityEngine
             foreach (var i in invokes.ToArray())
             {
                 if (i.due > Time.time || !invokes.Contains(i)) continue;
-                if (i.repeat < 0) invokes.Remove(i); else i.due += Math.Max(i.repeat, seconds);
+                i.due += Math.Max(i.repeat, seconds);
                 if (!i.owner.destroyed) Call(i.owner, i.method);
             }
             foreach (var c in coroutines.ToArray())
@@ -115,7 +115,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
         internal readonly IEnumerator routine;
@@ -124,9 +124,7 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour o, IEnumerator r) { owner = o; routine = r; }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         internal float until;
@@ -149,15 +147,9 @@ namespace UnityEngine
     {
         /// <summary>Where the engine keeps StreamingAssets; the host may point it elsewhere.</summary>
         public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets");
-        public static string persistentDataPath => streamingAssetsPath;
-        public static event Action quitting;
 
         // Like the engine, the frame goes on; the host stops playing frames.
-        public static void Quit()
-        {
-            if (!Engine.QuitRequested) quitting?.Invoke();
-            Engine.QuitRequested = true;
-        }
+        public static void Quit() => Engine.QuitRequested = true;
     }
 
     public static class Debug
@@ -173,5 +165,5 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { }
 }

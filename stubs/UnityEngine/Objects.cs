@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public string name { get; set; }
 
-        public int GetInstanceID() => _id;
-
         // Like the engine, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
         {
@@ -24,7 +22,6 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => _id;
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -67,8 +64,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         public static T FindObjectOfType<T>() where T : Object =>
             Engine.objects.SelectMany(g => g.components).OfType<T>().FirstOrDefault();
     }
@@ -77,8 +72,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, false) { }
 
@@ -94,10 +87,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => !isAsset && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag { get; set; } = "Untagged";
 
         public void SetActive(bool value)
         {
@@ -118,8 +108,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => transform.Descendants().SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
         public T GetComponentInParent<T>()
         {
@@ -133,7 +121,7 @@ namespace UnityEngine
 
         internal GameObject Clone(Transform parent)
         {
-            var clone = new GameObject(name + "(Clone)") { _active = _active, tag = tag };
+            var clone = new GameObject(name + "(Clone)") { _active = _active };
             clone.transform.localPosition = transform.localPosition;
             clone.transform.localRotation = transform.localRotation;
             clone.transform.localScale = transform.localScale;
@@ -176,11 +164,8 @@ namespace UnityEngine
 
         public GameObject gameObject { get => _gameObject; internal set { _gameObject = value; name = value.name; } }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
@@ -188,19 +173,14 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.coroutines.Remove(routine);
-        public void StopAllCoroutines() => Engine.coroutines.RemoveAll(c => c.owner == this);
 
-        public void Invoke(string methodName, float time) => Engine.invokes.Add(new Engine.Invocation(this, methodName, Time.time + time, -1));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.invokes.Add(new Engine.Invocation(this, methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => Engine.invokes.RemoveAll(i => i.owner == this);
-        public bool IsInvoking(string methodName) => Engine.invokes.Exists(i => i.owner == this && i.method == methodName);
     }
 
     public class Transform : Component, IEnumerable
@@ -212,10 +192,9 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public Transform root => _parent == null ? this : _parent.root;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -242,11 +221,9 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -254,10 +231,7 @@ namespace UnityEngine
             Vector3 s = lossyScale, d = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(d.x / s.x, d.y / s.y, d.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
-        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
 
         internal IEnumerable<Transform> Descendants() => new[] { this }.Concat(children.SelectMany(c => c.Descendants()));
 

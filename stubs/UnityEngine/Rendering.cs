@@ -44,7 +44,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -56,7 +55,6 @@ namespace UnityEngine
         public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public Material[] materials { get; set; } = new Material[0];
         public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
-        public Material sharedMaterial { get => material; set => material = value; }
 
         // The mesh's box carried into world space.
         public Bounds bounds
@@ -82,14 +80,12 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
     }
 
     public struct RaycastHit
     {
-        public Collider collider { get; set; }
-        public Vector3 point { get; set; }
-        public float distance { get; set; }
+        public Collider collider { get; }
     }
 
     public struct LayerMask
@@ -119,13 +115,12 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public float width;
     }
 
     public partial class RectTransform
     {
-        public Rect rect { get; set; } = new Rect(0, 0, 100, 100);
+        public Rect rect { get; } = new Rect { width = 100 };
         public Vector2 anchoredPosition { get; set; }
     }
 
@@ -153,7 +148,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off }
+    public enum LightProbeUsage { Off }
+    public enum ReflectionProbeUsage { Off }
 }

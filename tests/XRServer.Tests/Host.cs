@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Unity.Netcode;
@@ -11,6 +12,9 @@ using XRServerHost;
 // Each test is a fresh run of the engine: a new scene, and the scripts' singletons as a new process has them.
 static class Host
 {
+    // What the server sent to clients since the server was built.
+    static readonly List<ClientRpcMessage> sent = new List<ClientRpcMessage>();
+
     public static void Fresh()
     {
         Engine.Reset();
@@ -24,6 +28,8 @@ static class Host
     {
         Fresh();
         var main = Scene.BuildSessionServer();
+        sent.Clear();
+        NetworkManager.Singleton.ClientRpcSent += sent.Add;
         typeof(MainNS).GetProperty("Port").SetValue(main, (ushort)7777);
         Engine.Step();
         for (int i = 0; i < users; i++) NetworkManager.Singleton.ConnectClient();
@@ -36,7 +42,7 @@ static class Host
     public static ulong[] Hosts(this NetworkManager n) => n.ConnectedClientsIds.Where(id => n.User(id).IsActiveHost).ToArray();
 
     public static ClientRpcMessage[] Sent(this NetworkManager n, string method, ulong? to = null) =>
-        n.SentClientRpcs.Where(m => m.Method == method && (to == null || m.TargetClientId == to)).ToArray();
+        sent.Where(m => m.Method == method && (to == null || m.TargetClientId == to)).ToArray();
 
     public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
