@@ -19,7 +19,7 @@ using N = TvpClientApi_NetStandard2.ExternalServer;
 // The client libraries (001, 007) and 006's ExperienceServerModel against the web server's own code (tests/Shared/Site.cs),
 // signed in through its /SignIn, on data each test makes through the same API. One class: the jobs share the site,
 // its database and the TPM setting.
-public class ClientApiTests
+public partial class ClientApiTests
 {
     static readonly Site site;
     static readonly TpmMasterServer tpm = new TpmMasterServer(0, "TpmJobs");

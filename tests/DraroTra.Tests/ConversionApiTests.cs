@@ -422,4 +422,70 @@ public class ConversionApiTests
                 Assert.False(context.TeamcenterNodeSubscriptions.Any(s => s.Id == id));
         }
     }
+
+    // A Teamcenter item imported by an uploader with a Teamcenter user id, through the Teamcenter API stand-in on one site or, in
+    // multi-site mode, on a defined site through a session; its model is listed and downloaded while the stand-in grants the
+    // user read access to its file, hidden and refused once it does not. Unknown item: 500 with the API's answer.
+    [Theory, InlineData(false), InlineData(true)]
+    public void TeamcenterImportIsCheckedForAccess(bool multiSite)
+    {
+        SetStarted("_TeamcenterApiAvailable", true);
+        SetStarted("_httpClient", new HttpClient());
+        SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
+        string store = Path.GetFullPath(Path.Combine("DraroTraTestData", "Tc")), fileUid = Guid.NewGuid().ToString("N"), site = "http://tc.test/" + fileUid;
+        Directory.CreateDirectory(Path.Combine(store, "files", fileUid));
+        Directory.CreateDirectory(Path.Combine(store, "nodes"));
+        Directory.CreateDirectory(Path.Combine(store, "access"));
+        File.WriteAllText(Path.Combine(store, "nodes", "item" + fileUid + ".json"), "{\"itemId\":\"P-2\",\"itemName\":\"Wheel\",\"itemRevUid\":\"rev2\",\"itemRevId\":\"B\",\"fileUid\":\"" + fileUid + "\"}");
+        File.WriteAllBytes(Path.Combine(store, "files", fileUid, "wheel.jt"), new byte[] { 4, 5 });
+        File.WriteAllText(Path.Combine(store, "access", "tcr.txt"), fileUid);
+        foreach (string key in new[] { "Lanromex_TeamcenterAccessCheckBeforeDownload", "Lanromex_TeamcenterAccessCheckBeforeListing" })
+            Setting(key, "true");
+        Setting("Lanromex_TeamcenterApiSupportsMultiTcSites", multiSite.ToString());
+        Setting("Lanromex_TeamcenterApiServerUrl", "http://127.0.0.1:18761");
+        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser();
+        using (var tpm = Tpm())
+        using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
+        using (var uploader = new ApiHost("CadFileUploader"))
+        try
+        {
+            using (var context = new ApplicationDbContext())
+            {
+                context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = uploader.UserId, TcUserId = "tcr" });
+                context.TeamcenterServerDefinitions.Add(new DraroTra.EFModels.Teamcenter.TeamcenterServerDefinition { Id = fileUid, Name = "Site", SiteUrl = site });
+                context.SaveChanges();
+            }
+            Assert.Contains("Downloaded file 'wheel.jt'", Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", "SubmitAction", "Import", "Uid", "item" + fileUid, "Type", "Item", "SiteUrl", site, "UploadFolder", "Self")));
+            Assert.EndsWith("wheel.jt", tpm.Jobs.Single().FileName);
+            string modelId;
+            using (var context = new ApplicationDbContext())
+            {
+                modelId = context.TeamcenterModels.Single(m => m.ImanFileUID == fileUid).ModelId;
+                context.ModelFiles.Add(new ModelFile { Id = modelId, Name = "wheel", FileSize = 2, CreatedDate = DateTime.Now, ModifiedDate = DateTime.Now });
+                context.SaveChanges();
+            }
+            Directory.CreateDirectory(Path.Combine("DraroTraTestData", "VRData", modelId));
+            File.WriteAllBytes(Path.Combine("DraroTraTestData", "VRData", modelId, "wheel.bin"), new byte[] { 6 });
+            Assert.Contains(modelId, Body(Send(uploader, "GET", "Models")));
+            Body(Send(uploader, "GET", "Models/" + modelId));
+            File.WriteAllText(Path.Combine(store, "access", "tcr.txt"), "");
+            Assert.DoesNotContain(modelId, Body(Send(uploader, "GET", "Models")));
+            Body(Send(uploader, "GET", "Models/" + modelId), HttpStatusCode.Forbidden);
+            Assert.Contains("Not Found", Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", "SubmitAction", "Import", "Uid", "none", "Type", "Item", "SiteUrl", site), HttpStatusCode.InternalServerError));
+        }
+        finally
+        {
+            foreach (string key in new[] { "Lanromex_TeamcenterAccessCheckBeforeDownload", "Lanromex_TeamcenterAccessCheckBeforeListing", "Lanromex_TeamcenterApiSupportsMultiTcSites" })
+                Setting(key, "false");
+        }
+    }
+
+    // An appSettings value of this process, as the site's Web.config gives it (Mono's configuration system keeps it).
+    static void Setting(string key, string value)
+    {
+        var system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        var settings = ((System.Configuration.Configuration)system.GetType().GetProperty("Configuration", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(system)).AppSettings.Settings;
+        settings.Remove(key);
+        settings.Add(key, value);
+    }
 }
