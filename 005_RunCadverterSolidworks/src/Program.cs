@@ -134,7 +134,7 @@ namespace RunCadverterSolidworks
                 Thread.Sleep(1000);
 
                 //add the file to the queue
-                AddFile(cpm, e.FullPath);
+                AddFile(cpm, Path.Combine(watchDir, Path.GetFileName(e.Name)));
             };
 
             //need to get all existing files in there, can't wait for someone to create a new file in the watched dir

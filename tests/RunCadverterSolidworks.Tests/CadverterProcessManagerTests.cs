@@ -19,7 +19,7 @@ namespace RunCadverterSolidworks.Tests
             return path;
         }
 
-        static string Stub()
+        internal static string Stub()
         {
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); ; d = d.Parent)
             {
