@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -117,6 +118,32 @@ map_Kd tex.png
         Call(VelteProgram, "GetDrFileStats", bin, vleaf, vsub);
         Assert.Equal(File.ReadAllLines(leaf), File.ReadAllLines(vleaf));
         Assert.Equal(File.ReadAllLines(sub), File.ReadAllLines(vsub));
+    }
+
+    // make_ungroup_exp, all in one folder: the referenced XML is converted on its own and zipped with ungroup.xml into Ungroup.exp.
+    [Fact]
+    public void UngroupExpHoldsEachReferencedFileConverted()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "main.xml"), bin = Path.Combine(dir, "main.bin"), refBin = Path.Combine(dir, "ref.bin");
+        File.WriteAllText(Path.Combine(dir, "ref.xml"), Model);
+        File.WriteAllText(xml, "<psobject_obj units='1'><obj_counts pdn_instance_count='1' pdn_object_count='2'><obj_block_count details='0'/></obj_counts>"
+            + "<pdn_object name='NULL'><children><child id='r1'/></children></pdn_object><pdn_object name='part'><documents><doc>\n"
+            + $"<path>{dir}</path>\n<name>ref.xml</name>\n<type>GCO</type>\n</doc></documents></pdn_object><pdn_instance name='r1' child='part'/></psobject_obj>");
+        Parse(xml, bin, "make_ungroup_exp");
+        var refs = new Dictionary<string, string>();
+        var instances = new NameValueCollection();
+        Assert.True((bool)Call(Program, "ConvertGcoToDrBinary", refs, instances));
+        Call(Program, "MakeUngroupExp", refs, instances);
+
+        using (var zip = new ZipArchive(File.OpenRead(Path.Combine(dir, "Ungroup.exp"))))
+        {
+            Assert.Equal(new[] { "ungroup.xml", "ref.bin" }, zip.Entries.Select(e => e.FullName));
+            Assert.Contains("r1", new StreamReader(zip.Entries[0].Open()).ReadToEnd());
+            using (var file = File.Create(refBin)) zip.Entries[1].Open().CopyTo(file);
+        }
+        using (var reader = new DrBinaryReader(refBin))
+            Assert.Equal(new[] { "ref", "asm", "box", "tri" }, reader.Assy.Objects.Keys);
+        Assert.Equal(bin, Field("m_binFilePath"));
     }
 
     [Fact]

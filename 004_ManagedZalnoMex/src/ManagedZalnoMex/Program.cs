@@ -643,14 +643,18 @@ namespace ManagedZalnoMex {
 				Console.WriteLine ();
 				Console.WriteLine ("#######################");
 				Console.WriteLine ("Converting '{0}' to BINARY", Path.GetFileName (gcoPath));
-				if ( ConvertGcoToDrBinary (null, null) ) {
+				string inPath = m_bellelinFilePath, outPath = m_binFilePath;
+				m_bellelinFilePath = gcoPath; m_binFilePath = binPath;
+				bool converted = ConvertGcoToDrBinary (null, null);
+				m_bellelinFilePath = inPath; m_binFilePath = outPath;
+				if ( converted ) {
 					GetDrFileStats (binPath, null, null);
 				}
 				if ( m_keepXmlFile ) {
 					var xmlPath = Path.Combine (unGroupExpTempDir, Path.GetFileNameWithoutExtension (gcoPath) + ".xml");
 					if ( File.Exists (xmlPath) ) {
 						var realXmlPath = Path.Combine (Path.GetDirectoryName (ungroupExpFilepath), Path.GetFileNameWithoutExtension (gcoPath) + ".xml");
-						File.Copy (xmlPath, realXmlPath);
+						File.Copy (xmlPath, realXmlPath, true);
 					}
 				}
 
