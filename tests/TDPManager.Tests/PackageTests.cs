@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -15,6 +17,35 @@ using Xunit;
 public class PackageTests : IDisposable
 {
     class Now : IDispatcherService { public void BeginInvoke(Action m, params object[] a) => m(); }
+
+    // Queues work as WPF's dispatcher does for a worker thread; Run plays the UI thread getting to it.
+    class Queued : IDispatcherService
+    {
+        readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
+        public void BeginInvoke(Action m, params object[] a) => queue.Enqueue(m);
+        public void Run() { while (queue.TryDequeue(out var m)) m(); }
+    }
+
+    // The dialog service as the window's: the progress dialog's view model on the job's worker; its Cancel button,
+    // pressed at once, runs only when the command allows it (as WPF's Button does); messages are kept.
+    class Dialogs : IDialogService
+    {
+        public string Shown;
+        public void ShowErrorMessage(string message, string title) => Shown = message;
+        public void ShowMessage(string message, string title) => Shown = message;
+        public bool? ShowDialog(object viewModel, object ownerViewModel = null, bool isDialog = true) => null;
+        public bool? ShowProgressDialog(object viewModel, string message, BackgroundWorker worker)
+        {
+            var dialog = new ProgressDialogViewModel(message, worker);
+            if (dialog.CancelCommand.CanExecute(null)) dialog.CancelCommand.Execute(null);
+            SpinWait.SpinUntil(() => dialog.DialogResult != null, 5000);
+            return dialog.DialogResult;
+        }
+        public bool? ShowOpenFileDialog(string title, string filter, ref string fileName) => null;
+        public bool? ShowOpenFilesDialog(string title, string filter, ref string[] fileNames) => null;
+        public bool? ShowBrowsePathDialog(string title, ref string pathName) => null;
+        public bool? ShowSaveFileDialog(string title, ref string fileName, string filter = null) => null;
+    }
 
     static PackageTests()
     {
@@ -36,11 +67,11 @@ public class PackageTests : IDisposable
 
     static string[] Names(PackageModel p) => p.Contents.Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
 
-    static MainWindowViewModel NewVm(out TDPModel model)
+    static MainWindowViewModel NewVm(out TDPModel model, IDispatcherService dispatcher = null, IDialogService dialogs = null)
     {
-        var now = new Now();
-        model = new TDPModel(now);
-        return new MainWindowViewModel(null, now, model, ExperienceServerModel.Instance);
+        dispatcher = dispatcher ?? new Now();
+        model = new TDPModel(dispatcher);
+        return new MainWindowViewModel(dialogs, dispatcher, model, ExperienceServerModel.Instance);
     }
 
     static void Save(MainWindowViewModel vm)
@@ -122,15 +153,18 @@ public class PackageTests : IDisposable
         Environment.SetEnvironmentVariable("TDP_PUBLISH_PATH", publish);
         try
         {
-            var vm = NewVm(out var model);
+            var queued = new Queued();
+            var vm = NewVm(out var model, queued);
             Assert.True(vm.IsPublishMode);
             model.AddFilesToContents(new[] { P("Part.plmxml"), P("notes.txt") });
+            queued.Run();
             model.ActivePackage.FileName = Path.Combine(dir, "..", "Pub.tdp");
             Save(vm);
 
             vm.SelectedEntry = vm.PackageContents[0];
             vm.DeleteEntryCommand.Execute(null);
             Assert.True(SpinWait.SpinUntil(() => vm.IsReady, 5000));
+            queued.Run();
             Assert.Equal("notes.txt", vm.PackageContents.Single().Name);
             Assert.True(vm.PackageContents[0].IsRoot);
 
@@ -144,6 +178,16 @@ public class PackageTests : IDisposable
             Assert.NotEqual("", model.PublishContents()); // no overwrite
         }
         finally { Environment.SetEnvironmentVariable("TDP_PUBLISH_PATH", null); }
+    }
+
+    [Fact]
+    public void Upload_CancelInTheProgressDialogRaisesNothing()
+    {
+        var dialogs = new Dialogs();
+        var vm = NewVm(out var model, dialogs: dialogs);
+        model.AddFilesToContents(new[] { P("Part.plmxml") });
+        vm.UploadCommand.Execute(null);
+        Assert.Equal("Failed to upload file.\nNo authenticated user", dialogs.Shown);
     }
 
     [Fact]

@@ -429,12 +429,13 @@ namespace TDPManager.ViewModels
                 {
                     // Root state is read before the entry is deleted. In publish mode, removing
                     // the root promotes the first remaining entry so that a root still exists. An
-                    // emptied package keeps no root.
+                    // emptied package keeps no root. The promotion is queued on the dispatcher
+                    // after the deletion, which reaches ActiveContents through it.
                     bool publishRootRemoved = IsPublishMode && entry.IsRoot;
                     _model.DeleteEntry(entry);
-                    if (publishRootRemoved && _model.ActiveContents.Count > 0)
+                    if (publishRootRemoved)
                     {
-                        _model.ActiveContents[0].IsRoot = true;
+                        _dispatcherService.BeginInvoke(new Action(() => { if (_model.ActiveContents.Count > 0) _model.ActiveContents[0].IsRoot = true; }));
                     }
                 }
                 finally

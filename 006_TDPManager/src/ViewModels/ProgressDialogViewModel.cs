@@ -109,8 +109,9 @@ namespace TDPManager.ViewModels
                 if (_cancelCommand == null)
                 {
                     // CancelAsync only requests cancellation, and DoWork has to check
-                    // CancellationPending. The button disables once a request is pending.
-                    _cancelCommand = new RelayCommand(param => _worker.CancelAsync(), param => !_worker.CancellationPending);
+                    // CancellationPending. The button is disabled for a worker that does not support
+                    // cancellation (CancelAsync would throw) and once a request is pending.
+                    _cancelCommand = new RelayCommand(param => _worker.CancelAsync(), param => CanCancel && !_worker.CancellationPending);
                 }
                 return _cancelCommand;
             }
