@@ -12,7 +12,6 @@ typedef int (*flc_callback)(void *job, const char *feature, int pass, int total_
 
 typedef struct flc_job {
     char path[4096];          /* licence path searched, entries separated by ':' */
-    int err, minor;
     char errbuf[8192];
     flc_callback on_attempt, on_done;
     void *vendor_data;
@@ -87,8 +86,6 @@ static const char *describe(int err)
 
 static int fail(flc_job *job, int err, int minor, const char *feature)
 {
-    job->err = err;
-    job->minor = minor;
     int n = snprintf(job->errbuf, sizeof job->errbuf, "%s\n", describe(err));
     if (feature && n < (int)sizeof job->errbuf)
         n += snprintf(job->errbuf + n, sizeof job->errbuf - n, "Feature:       %s\n", feature);
@@ -184,7 +181,6 @@ void flc_free_list(char **list)
 }
 
 const char *flc_errstring(flc_job *job) { return job->errbuf; }
-int flc_errno(flc_job *job) { return job->err; }
 const char *flc_client_version(void) { return CLIENT_VERSION; }
 
 int flc_server_version(flc_job *job, char **version)

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
-using System.Data.Common;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure.Annotations;
 using System.Linq;
@@ -35,7 +34,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
     public class IdentityUser : IUser
     {
         public IdentityUser() { Id = Guid.NewGuid().ToString(); }
-        public IdentityUser(string userName) : this() { UserName = userName; }
 
         public virtual string Id { get; set; }
         public virtual string UserName { get; set; }
@@ -67,10 +65,7 @@ namespace Microsoft.AspNet.Identity.EntityFramework
     /// <summary>The EF context holding the Identity tables (AspNetUsers, AspNetRoles, AspNetUserRoles, AspNetUserClaims, AspNetUserLogins).</summary>
     public class IdentityDbContext<TUser> : DbContext where TUser : IdentityUser
     {
-        public IdentityDbContext() : this("DefaultConnection") { }
-        public IdentityDbContext(string nameOrConnectionString) : base(nameOrConnectionString) { }
         public IdentityDbContext(string nameOrConnectionString, bool throwIfV1Schema) : base(nameOrConnectionString) { }
-        public IdentityDbContext(DbConnection existingConnection, bool contextOwnsConnection) : base(existingConnection, contextOwnsConnection) { }
 
         public virtual IDbSet<TUser> Users { get; set; }
         public virtual IDbSet<IdentityRole> Roles { get; set; }
@@ -100,12 +95,10 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         IUserPhoneNumberStore<TUser, string>, IUserTwoFactorStore<TUser, string>, IUserLockoutStore<TUser, string>
         where TUser : IdentityUser
     {
-        public UserStore() : this(new IdentityDbContext<TUser>()) { DisposeContext = true; }
         public UserStore(DbContext context) { Context = context ?? throw new ArgumentNullException(nameof(context)); AutoSaveChanges = true; }
 
         public DbContext Context { get; }
         public bool AutoSaveChanges { get; set; }
-        public bool DisposeContext { get; set; }
         public IQueryable<TUser> Users => Context.Set<TUser>();
 
         private DbSet<IdentityRole> RoleSet => Context.Set<IdentityRole>();
@@ -213,7 +206,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             return entry == null ? Task.FromResult<TUser>(null) : FindByIdAsync(entry.UserId);
         }
 
-        public Task SetEmailAsync(TUser user, string email) { user.Email = email; return Done(); }
         public Task<string> GetEmailAsync(TUser user) { return Task.FromResult(user.Email); }
         public Task<bool> GetEmailConfirmedAsync(TUser user) { return Task.FromResult(user.EmailConfirmed); }
         public Task SetEmailConfirmedAsync(TUser user, bool confirmed) { user.EmailConfirmed = confirmed; return Done(); }
@@ -245,16 +237,15 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         public Task<bool> GetLockoutEnabledAsync(TUser user) { return Task.FromResult(user.LockoutEnabled); }
         public Task SetLockoutEnabledAsync(TUser user, bool enabled) { user.LockoutEnabled = enabled; return Done(); }
 
-        public void Dispose() { if (DisposeContext) Context.Dispose(); }
+        /// <summary>The context belongs to the caller, which disposes it.</summary>
+        public void Dispose() { }
     }
 
     public class RoleStore<TRole> : IRoleStore<TRole, string> where TRole : IdentityRole, new()
     {
-        public RoleStore() : this(new IdentityDbContext<IdentityUser>()) { DisposeContext = true; }
         public RoleStore(DbContext context) { Context = context ?? throw new ArgumentNullException(nameof(context)); }
 
         public DbContext Context { get; }
-        public bool DisposeContext { get; set; }
         private IQueryable<TRole> Roles => Context.Set<TRole>();
 
         public Task CreateAsync(TRole role) { Context.Set<TRole>().Add(role); Context.SaveChanges(); return Task.FromResult(0); }
@@ -263,6 +254,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             string upper = (roleName ?? "").ToUpper();
             return Task.FromResult(Roles.FirstOrDefault(r => r.Name.ToUpper() == upper));
         }
-        public void Dispose() { if (DisposeContext) Context.Dispose(); }
+        public void Dispose() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.AspNet.Identity.Core: the store interfaces, UserManager and RoleManager, and their synchronous extension methods.
+// Stand-in for Microsoft.AspNet.Identity.Core: the store interfaces, UserManager and RoleManager, and the synchronous extension methods that do their work.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +9,7 @@ namespace Microsoft.AspNet.Identity
 {
     public interface IUser<out TKey> { TKey Id { get; } string UserName { get; set; } }
     public interface IUser : IUser<string> { }
-    public interface IRole<out TKey> { TKey Id { get; } string Name { get; set; } }
+    public interface IRole<out TKey> { string Name { get; set; } }
     public interface IRole : IRole<string> { }
 
     public interface IUserStore<TUser, in TKey> : IDisposable where TUser : class, IUser<TKey>
@@ -56,7 +56,6 @@ namespace Microsoft.AspNet.Identity
     }
     public interface IUserEmailStore<TUser, in TKey> : IUserStore<TUser, TKey> where TUser : class, IUser<TKey>
     {
-        Task SetEmailAsync(TUser user, string email);
         Task<string> GetEmailAsync(TUser user);
         Task<bool> GetEmailConfirmedAsync(TUser user);
         Task SetEmailConfirmedAsync(TUser user, bool confirmed);
@@ -100,7 +99,6 @@ namespace Microsoft.AspNet.Identity
             Store = store ?? throw new ArgumentNullException(nameof(store));
             UserValidator = new UserValidator<TUser, TKey>(this);
             PasswordHasher = new PasswordHasher();
-            ClaimsIdentityFactory = new ClaimsIdentityFactory<TUser, TKey>();
             DefaultAccountLockoutTimeSpan = TimeSpan.Zero;
         }
 
@@ -108,14 +106,12 @@ namespace Microsoft.AspNet.Identity
         public IPasswordHasher PasswordHasher { get; set; }
         public IIdentityValidator<TUser> UserValidator { get; set; }
         public IIdentityValidator<string> PasswordValidator { get; set; }
-        public ClaimsIdentityFactory<TUser, TKey> ClaimsIdentityFactory { get; set; }
         public IIdentityMessageService EmailService { get; set; }
         public IIdentityMessageService SmsService { get; set; }
         public IUserTokenProvider<TUser, TKey> UserTokenProvider { get; set; }
         public bool UserLockoutEnabledByDefault { get; set; }
         public int MaxFailedAccessAttemptsBeforeLockout { get; set; }
         public TimeSpan DefaultAccountLockoutTimeSpan { get; set; }
-        public IDictionary<string, IUserTokenProvider<TUser, TKey>> TwoFactorProviders => _factors;
 
         public virtual bool SupportsUserSecurityStamp => Store is IUserSecurityStampStore<TUser, TKey>;
         public virtual bool SupportsUserRole => Store is IUserRoleStore<TUser, TKey>;
@@ -123,295 +119,98 @@ namespace Microsoft.AspNet.Identity
         public virtual bool SupportsUserLockout => Store is IUserLockoutStore<TUser, TKey>;
         public virtual IQueryable<TUser> Users => Of<IQueryableUserStore<TUser, TKey>>().Users;
 
-        private T Of<T>() where T : class
+        internal T Of<T>() where T : class
         {
             return Store as T ?? throw new NotSupportedException("Store does not implement " + typeof(T).Name + ".");
         }
         internal IUserEmailStore<TUser, TKey> GetEmailStore() { return Of<IUserEmailStore<TUser, TKey>>(); }
+        internal IUserPasswordStore<TUser, TKey> PasswordStore => Of<IUserPasswordStore<TUser, TKey>>();
+        internal IUserPhoneNumberStore<TUser, TKey> PhoneStore => Of<IUserPhoneNumberStore<TUser, TKey>>();
+        internal IUserTwoFactorStore<TUser, TKey> TwoFactorStore => Of<IUserTwoFactorStore<TUser, TKey>>();
+        internal IUserLoginStore<TUser, TKey> LoginStore => Of<IUserLoginStore<TUser, TKey>>();
+        internal IUserClaimStore<TUser, TKey> ClaimStore => Of<IUserClaimStore<TUser, TKey>>();
+        internal IUserRoleStore<TUser, TKey> RoleStore => Of<IUserRoleStore<TUser, TKey>>();
+        private IUserLockoutStore<TUser, TKey> LockoutStore => Of<IUserLockoutStore<TUser, TKey>>();
 
-        private async Task<TUser> Require(TKey userId)
+        internal TUser Require(TKey userId)
         {
-            return await FindByIdAsync(userId) ?? throw new InvalidOperationException($"UserId not found.");
+            return this.FindById(userId) ?? throw new InvalidOperationException($"UserId not found.");
         }
 
         private static string NewStamp() { return Guid.NewGuid().ToString(); }
 
-        private async Task UpdateStampInternal(TUser user)
+        internal void UpdateStampInternal(TUser user)
         {
-            if (SupportsUserSecurityStamp) await Of<IUserSecurityStampStore<TUser, TKey>>().SetSecurityStampAsync(user, NewStamp());
+            if (SupportsUserSecurityStamp) Of<IUserSecurityStampStore<TUser, TKey>>().SetSecurityStampAsync(user, NewStamp()).Sync();
         }
 
-        public virtual Task<ClaimsIdentity> CreateIdentityAsync(TUser user, string authenticationType) { return ClaimsIdentityFactory.CreateAsync(this, user, authenticationType); }
-
-        public virtual async Task<IdentityResult> CreateAsync(TUser user)
-        {
-            await UpdateStampInternal(user);
-            var result = await UserValidator.ValidateAsync(user);
-            if (!result.Succeeded) return result;
-            if (UserLockoutEnabledByDefault && SupportsUserLockout) await Of<IUserLockoutStore<TUser, TKey>>().SetLockoutEnabledAsync(user, true);
-            await Store.CreateAsync(user);
-            return IdentityResult.Success;
-        }
-
-        public virtual async Task<IdentityResult> CreateAsync(TUser user, string password)
-        {
-            var result = await UpdatePasswordInternal(user, password);
-            return result.Succeeded ? await CreateAsync(user) : result;
-        }
-
-        public virtual async Task<IdentityResult> UpdateAsync(TUser user)
-        {
-            var result = await UserValidator.ValidateAsync(user);
-            if (!result.Succeeded) return result;
-            await Store.UpdateAsync(user);
-            return IdentityResult.Success;
-        }
-
-        public virtual async Task<IdentityResult> DeleteAsync(TUser user) { await Store.DeleteAsync(user); return IdentityResult.Success; }
-        public virtual Task<TUser> FindByIdAsync(TKey userId) { return Store.FindByIdAsync(userId); }
-        public virtual Task<TUser> FindByNameAsync(string userName) { return Store.FindByNameAsync(userName); }
-        public virtual Task<TUser> FindByEmailAsync(string email) { return GetEmailStore().FindByEmailAsync(email); }
-        public virtual Task<TUser> FindAsync(UserLoginInfo login) { return Of<IUserLoginStore<TUser, TKey>>().FindAsync(login); }
-
-        public virtual async Task<TUser> FindAsync(string userName, string password)
-        {
-            var user = await FindByNameAsync(userName);
-            return user != null && await CheckPasswordAsync(user, password) ? user : null;
-        }
-
-        // passwords
-        private async Task<IdentityResult> UpdatePasswordInternal(TUser user, string newPassword)
+        internal IdentityResult UpdatePasswordInternal(TUser user, string newPassword)
         {
             if (PasswordValidator != null)
             {
-                var result = await PasswordValidator.ValidateAsync(newPassword);
+                var result = PasswordValidator.ValidateAsync(newPassword).Sync();
                 if (!result.Succeeded) return result;
             }
-            await Of<IUserPasswordStore<TUser, TKey>>().SetPasswordHashAsync(user, PasswordHasher.HashPassword(newPassword));
-            await UpdateStampInternal(user);
+            PasswordStore.SetPasswordHashAsync(user, PasswordHasher.HashPassword(newPassword)).Sync();
+            UpdateStampInternal(user);
             return IdentityResult.Success;
         }
 
-        public virtual async Task<bool> CheckPasswordAsync(TUser user, string password)
-        {
-            if (user == null) return false;
-            string hash = await Of<IUserPasswordStore<TUser, TKey>>().GetPasswordHashAsync(user);
-            var result = PasswordHasher.VerifyHashedPassword(hash, password);
-            if (result == PasswordVerificationResult.SuccessRehashNeeded)
-            {
-                await Of<IUserPasswordStore<TUser, TKey>>().SetPasswordHashAsync(user, PasswordHasher.HashPassword(password));
-                await Store.UpdateAsync(user);
-            }
-            return result != PasswordVerificationResult.Failed;
-        }
-
-        public virtual async Task<bool> HasPasswordAsync(TKey userId) { return await Of<IUserPasswordStore<TUser, TKey>>().HasPasswordAsync(await Require(userId)); }
-
-        public virtual async Task<IdentityResult> AddPasswordAsync(TKey userId, string password)
-        {
-            var user = await Require(userId);
-            if (await Of<IUserPasswordStore<TUser, TKey>>().GetPasswordHashAsync(user) != null) return IdentityResult.Failed("User already has a password set.");
-            var result = await UpdatePasswordInternal(user, password);
-            return result.Succeeded ? await UpdateAsync(user) : result;
-        }
-
-        public virtual async Task<IdentityResult> ChangePasswordAsync(TKey userId, string currentPassword, string newPassword)
-        {
-            var user = await Require(userId);
-            if (!await CheckPasswordAsync(user, currentPassword)) return IdentityResult.Failed("Incorrect password.");
-            var result = await UpdatePasswordInternal(user, newPassword);
-            return result.Succeeded ? await UpdateAsync(user) : result;
-        }
-
-        public virtual async Task<IdentityResult> ResetPasswordAsync(TKey userId, string token, string newPassword)
-        {
-            var user = await Require(userId);
-            if (!await VerifyUserTokenAsync(userId, "ResetPassword", token)) return IdentityResult.Failed("Invalid token.");
-            var result = await UpdatePasswordInternal(user, newPassword);
-            return result.Succeeded ? await UpdateAsync(user) : result;
-        }
-
-        // security stamp
-        public virtual async Task<string> GetSecurityStampAsync(TKey userId) { return await Of<IUserSecurityStampStore<TUser, TKey>>().GetSecurityStampAsync(await Require(userId)); }
+        internal string GetSecurityStamp(TKey userId) { return Of<IUserSecurityStampStore<TUser, TKey>>().GetSecurityStampAsync(Require(userId)).Sync(); }
+        internal string GetEmail(TKey userId) { return GetEmailStore().GetEmailAsync(Require(userId)).Sync(); }
+        internal bool IsPhoneNumberConfirmed(TKey userId) { return PhoneStore.GetPhoneNumberConfirmedAsync(Require(userId)).Sync(); }
 
         // tokens
-        public virtual async Task<string> GenerateUserTokenAsync(string purpose, TKey userId)
+        internal string GenerateUserToken(string purpose, TKey userId)
         {
             if (UserTokenProvider == null) throw new NotSupportedException("No IUserTokenProvider is registered.");
-            return await UserTokenProvider.GenerateAsync(purpose, this, await Require(userId));
+            var user = Require(userId);
+            return AsyncHelper.RunSync(() => UserTokenProvider.GenerateAsync(purpose, this, user));
         }
 
-        public virtual async Task<bool> VerifyUserTokenAsync(TKey userId, string purpose, string token)
+        internal bool VerifyUserToken(TKey userId, string purpose, string token)
         {
             if (UserTokenProvider == null) throw new NotSupportedException("No IUserTokenProvider is registered.");
-            var user = await FindByIdAsync(userId);
-            return user != null && await UserTokenProvider.ValidateAsync(purpose, token, this, user);
-        }
-
-        public virtual Task<string> GeneratePasswordResetTokenAsync(TKey userId) { return GenerateUserTokenAsync("ResetPassword", userId); }
-        public virtual Task<string> GenerateEmailConfirmationTokenAsync(TKey userId) { return GenerateUserTokenAsync("Confirmation", userId); }
-
-        public virtual async Task<IdentityResult> ConfirmEmailAsync(TKey userId, string token)
-        {
-            var user = await Require(userId);
-            if (!await VerifyUserTokenAsync(userId, "Confirmation", token)) return IdentityResult.Failed("Invalid token.");
-            await GetEmailStore().SetEmailConfirmedAsync(user, true);
-            return await UpdateAsync(user);
-        }
-
-        // email
-        public virtual async Task<string> GetEmailAsync(TKey userId) { return await GetEmailStore().GetEmailAsync(await Require(userId)); }
-        public virtual async Task<bool> IsEmailConfirmedAsync(TKey userId) { return await GetEmailStore().GetEmailConfirmedAsync(await Require(userId)); }
-
-        // phone
-        private IUserPhoneNumberStore<TUser, TKey> PhoneStore => Of<IUserPhoneNumberStore<TUser, TKey>>();
-        public virtual async Task<string> GetPhoneNumberAsync(TKey userId) { return await PhoneStore.GetPhoneNumberAsync(await Require(userId)); }
-        public virtual async Task<bool> IsPhoneNumberConfirmedAsync(TKey userId) { return await PhoneStore.GetPhoneNumberConfirmedAsync(await Require(userId)); }
-
-        public virtual async Task<IdentityResult> SetPhoneNumberAsync(TKey userId, string phoneNumber)
-        {
-            var user = await Require(userId);
-            await PhoneStore.SetPhoneNumberAsync(user, phoneNumber);
-            await PhoneStore.SetPhoneNumberConfirmedAsync(user, false);
-            await UpdateStampInternal(user);
-            return await UpdateAsync(user);
-        }
-
-        public virtual async Task<string> GenerateChangePhoneNumberTokenAsync(TKey userId, string phoneNumber)
-        {
-            var user = await Require(userId);
-            return await new TotpSecurityStampBasedTokenProvider<TUser, TKey>().GenerateAsync("PhoneNumber:" + phoneNumber, this, user);
+            var user = this.FindById(userId);
+            return user != null && AsyncHelper.RunSync(() => UserTokenProvider.ValidateAsync(purpose, token, this, user));
         }
 
         // two factor
         public virtual void RegisterTwoFactorProvider(string twoFactorProvider, IUserTokenProvider<TUser, TKey> provider) { _factors[twoFactorProvider] = provider; }
 
-        public virtual async Task<IList<string>> GetValidTwoFactorProvidersAsync(TKey userId)
+        internal IList<string> GetValidTwoFactorProviders(TKey userId)
         {
-            var user = await Require(userId);
-            var list = new List<string>();
-            foreach (var f in _factors) if (await f.Value.IsValidProviderForUserAsync(this, user)) list.Add(f.Key);
-            return list;
-        }
-
-        public virtual async Task<bool> GetTwoFactorEnabledAsync(TKey userId) { return await Of<IUserTwoFactorStore<TUser, TKey>>().GetTwoFactorEnabledAsync(await Require(userId)); }
-
-        public virtual async Task<IdentityResult> SetTwoFactorEnabledAsync(TKey userId, bool enabled)
-        {
-            var user = await Require(userId);
-            await Of<IUserTwoFactorStore<TUser, TKey>>().SetTwoFactorEnabledAsync(user, enabled);
-            await UpdateStampInternal(user);
-            return await UpdateAsync(user);
-        }
-
-        // messages
-        public virtual async Task SendEmailAsync(TKey userId, string subject, string body)
-        {
-            if (EmailService != null) await EmailService.SendAsync(new IdentityMessage { Destination = await GetEmailAsync(userId), Subject = subject, Body = body });
-        }
-
-        public virtual async Task SendSmsAsync(TKey userId, string message)
-        {
-            if (SmsService != null) await SmsService.SendAsync(new IdentityMessage { Destination = await GetPhoneNumberAsync(userId), Body = message });
-        }
-
-        // logins
-        private IUserLoginStore<TUser, TKey> LoginStore => Of<IUserLoginStore<TUser, TKey>>();
-        public virtual async Task<IList<UserLoginInfo>> GetLoginsAsync(TKey userId) { return await LoginStore.GetLoginsAsync(await Require(userId)); }
-
-        public virtual async Task<IdentityResult> AddLoginAsync(TKey userId, UserLoginInfo login)
-        {
-            var user = await Require(userId);
-            if (await LoginStore.FindAsync(login) != null) return IdentityResult.Failed("A user with that external login already exists.");
-            await LoginStore.AddLoginAsync(user, login);
-            return await UpdateAsync(user);
-        }
-
-        public virtual async Task<IdentityResult> RemoveLoginAsync(TKey userId, UserLoginInfo login)
-        {
-            var user = await Require(userId);
-            await LoginStore.RemoveLoginAsync(user, login);
-            await UpdateStampInternal(user);
-            return await UpdateAsync(user);
-        }
-
-        // claims
-        private IUserClaimStore<TUser, TKey> ClaimStore => Of<IUserClaimStore<TUser, TKey>>();
-        public virtual async Task<IList<Claim>> GetClaimsAsync(TKey userId) { return await ClaimStore.GetClaimsAsync(await Require(userId)); }
-
-        public virtual async Task<IdentityResult> AddClaimAsync(TKey userId, Claim claim)
-        {
-            var user = await Require(userId);
-            await ClaimStore.AddClaimAsync(user, claim);
-            return await UpdateAsync(user);
-        }
-
-        public virtual async Task<IdentityResult> RemoveClaimAsync(TKey userId, Claim claim)
-        {
-            var user = await Require(userId);
-            await ClaimStore.RemoveClaimAsync(user, claim);
-            return await UpdateAsync(user);
-        }
-
-        // roles
-        private IUserRoleStore<TUser, TKey> RoleStore => Of<IUserRoleStore<TUser, TKey>>();
-        public virtual async Task<IList<string>> GetRolesAsync(TKey userId) { return await RoleStore.GetRolesAsync(await Require(userId)); }
-        public virtual async Task<bool> IsInRoleAsync(TKey userId, string role) { return await RoleStore.IsInRoleAsync(await Require(userId), role); }
-
-        public virtual async Task<IdentityResult> AddToRoleAsync(TKey userId, string role) { return await AddToRolesAsync(userId, role); }
-
-        public virtual async Task<IdentityResult> AddToRolesAsync(TKey userId, params string[] roles)
-        {
-            var user = await Require(userId);
-            var current = await RoleStore.GetRolesAsync(user);
-            foreach (string role in roles)
-            {
-                if (current.Contains(role, StringComparer.OrdinalIgnoreCase)) return IdentityResult.Failed("User already in role.");
-                await RoleStore.AddToRoleAsync(user, role);
-            }
-            return await UpdateAsync(user);
-        }
-
-        public virtual async Task<IdentityResult> RemoveFromRoleAsync(TKey userId, string role)
-        {
-            var user = await Require(userId);
-            if (!await RoleStore.IsInRoleAsync(user, role)) return IdentityResult.Failed("User is not in role.");
-            await RoleStore.RemoveFromRoleAsync(user, role);
-            return await UpdateAsync(user);
+            var user = Require(userId);
+            return _factors.Where(f => AsyncHelper.RunSync(() => f.Value.IsValidProviderForUserAsync(this, user))).Select(f => f.Key).ToList();
         }
 
         // lockout
-        private IUserLockoutStore<TUser, TKey> LockoutStore => Of<IUserLockoutStore<TUser, TKey>>();
-
-        public virtual async Task<bool> IsLockedOutAsync(TKey userId)
+        internal bool IsLockedOut(TKey userId)
         {
-            var user = await Require(userId);
-            return await LockoutStore.GetLockoutEnabledAsync(user) && await LockoutStore.GetLockoutEndDateAsync(user) >= DateTimeOffset.UtcNow;
+            var user = Require(userId);
+            return LockoutStore.GetLockoutEnabledAsync(user).Sync() && LockoutStore.GetLockoutEndDateAsync(user).Sync() >= DateTimeOffset.UtcNow;
         }
-
-
 
         /// <summary>Counts a failed attempt; at the limit the account is locked for DefaultAccountLockoutTimeSpan and the count starts again.</summary>
-        public virtual async Task<IdentityResult> AccessFailedAsync(TKey userId)
+        internal IdentityResult AccessFailed(TKey userId)
         {
-            var user = await Require(userId);
-            int count = await LockoutStore.IncrementAccessFailedCountAsync(user);
+            var user = Require(userId);
+            int count = LockoutStore.IncrementAccessFailedCountAsync(user).Sync();
             if (count >= MaxFailedAccessAttemptsBeforeLockout)
             {
-                await LockoutStore.SetLockoutEndDateAsync(user, DateTimeOffset.UtcNow.Add(DefaultAccountLockoutTimeSpan));
-                await LockoutStore.ResetAccessFailedCountAsync(user);
+                LockoutStore.SetLockoutEndDateAsync(user, DateTimeOffset.UtcNow.Add(DefaultAccountLockoutTimeSpan)).Sync();
+                LockoutStore.ResetAccessFailedCountAsync(user).Sync();
             }
-            return await UpdateAsync(user);
+            return this.Update(user);
         }
 
-        public virtual async Task<IdentityResult> ResetAccessFailedCountAsync(TKey userId)
+        internal IdentityResult ResetAccessFailedCount(TKey userId)
         {
-            var user = await Require(userId);
-            if (await LockoutStore.GetAccessFailedCountAsync(user) == 0) return IdentityResult.Success;
-            await LockoutStore.ResetAccessFailedCountAsync(user);
-            return await UpdateAsync(user);
+            var user = Require(userId);
+            if (LockoutStore.GetAccessFailedCountAsync(user).Sync() == 0) return IdentityResult.Success;
+            LockoutStore.ResetAccessFailedCountAsync(user).Sync();
+            return this.Update(user);
         }
-
 
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { if (disposing) Store?.Dispose(); }
@@ -425,18 +224,7 @@ namespace Microsoft.AspNet.Identity
     public class RoleManager<TRole, TKey> : IDisposable where TRole : class, IRole<TKey> where TKey : IEquatable<TKey>
     {
         public RoleManager(IRoleStore<TRole, TKey> store) { Store = store; }
-        protected IRoleStore<TRole, TKey> Store { get; }
-
-        public virtual async Task<IdentityResult> CreateAsync(TRole role)
-        {
-            if (string.IsNullOrWhiteSpace(role.Name)) return IdentityResult.Failed("Name cannot be null or empty.");
-            if (await RoleExistsAsync(role.Name)) return IdentityResult.Failed($"Name {role.Name} is already taken.");
-            await Store.CreateAsync(role);
-            return IdentityResult.Success;
-        }
-
-        public virtual Task<TRole> FindByNameAsync(string roleName) { return Store.FindByNameAsync(roleName); }
-        public virtual async Task<bool> RoleExistsAsync(string roleName) { return await FindByNameAsync(roleName) != null; }
+        protected internal IRoleStore<TRole, TKey> Store { get; }
         public void Dispose() { Store.Dispose(); }
     }
 
@@ -445,49 +233,210 @@ namespace Microsoft.AspNet.Identity
         public RoleManager(IRoleStore<TRole, string> store) : base(store) { }
     }
 
+    /// <summary>The user manager's work, done synchronously against its store.</summary>
     public static class UserManagerExtensions
     {
-        public static ClaimsIdentity CreateIdentity<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string authenticationType) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.CreateIdentityAsync(user, authenticationType)); }
-        public static TUser FindById<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindByIdAsync(userId)); }
-        public static TUser FindByName<TUser, TKey>(this UserManager<TUser, TKey> m, string userName) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindByNameAsync(userName)); }
-        public static TUser FindByEmail<TUser, TKey>(this UserManager<TUser, TKey> m, string email) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindByEmailAsync(email)); }
-        public static TUser Find<TUser, TKey>(this UserManager<TUser, TKey> m, string userName, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindAsync(userName, password)); }
-        public static TUser Find<TUser, TKey>(this UserManager<TUser, TKey> m, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindAsync(login)); }
-        public static IdentityResult Create<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.CreateAsync(user)); }
-        public static IdentityResult Create<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.CreateAsync(user, password)); }
-        public static IdentityResult Update<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.UpdateAsync(user)); }
-        public static IdentityResult Delete<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.DeleteAsync(user)); }
-        public static bool CheckPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.CheckPasswordAsync(user, password)); }
-        public static bool HasPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.HasPasswordAsync(userId)); }
-        public static IdentityResult AddPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.AddPasswordAsync(userId, password)); }
-        public static IdentityResult ChangePassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string currentPassword, string newPassword) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.ChangePasswordAsync(userId, currentPassword, newPassword)); }
-        public static IdentityResult ResetPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string token, string newPassword) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.ResetPasswordAsync(userId, token, newPassword)); }
-        public static string GeneratePasswordResetToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GeneratePasswordResetTokenAsync(userId)); }
-        public static string GenerateEmailConfirmationToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GenerateEmailConfirmationTokenAsync(userId)); }
-        public static IdentityResult ConfirmEmail<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string token) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.ConfirmEmailAsync(userId, token)); }
-        public static bool IsEmailConfirmed<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.IsEmailConfirmedAsync(userId)); }
-        public static string GetPhoneNumber<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GetPhoneNumberAsync(userId)); }
-        public static IdentityResult SetPhoneNumber<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string phoneNumber) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.SetPhoneNumberAsync(userId, phoneNumber)); }
-        public static string GenerateChangePhoneNumberToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string phoneNumber) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GenerateChangePhoneNumberTokenAsync(userId, phoneNumber)); }
-        public static bool GetTwoFactorEnabled<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GetTwoFactorEnabledAsync(userId)); }
-        public static IdentityResult SetTwoFactorEnabled<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, bool enabled) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.SetTwoFactorEnabledAsync(userId, enabled)); }
-        public static IList<UserLoginInfo> GetLogins<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GetLoginsAsync(userId)); }
-        public static IdentityResult AddLogin<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.AddLoginAsync(userId, login)); }
-        public static IdentityResult RemoveLogin<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.RemoveLoginAsync(userId, login)); }
-        public static IList<Claim> GetClaims<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GetClaimsAsync(userId)); }
-        public static IdentityResult AddClaim<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, Claim claim) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.AddClaimAsync(userId, claim)); }
-        public static IdentityResult RemoveClaim<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, Claim claim) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.RemoveClaimAsync(userId, claim)); }
-        public static IList<string> GetRoles<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.GetRolesAsync(userId)); }
-        public static bool IsInRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.IsInRoleAsync(userId, role)); }
-        public static IdentityResult AddToRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.AddToRoleAsync(userId, role)); }
-        public static IdentityResult AddToRoles<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, params string[] roles) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.AddToRolesAsync(userId, roles)); }
-        public static IdentityResult RemoveFromRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.RemoveFromRoleAsync(userId, role)); }
+        internal const string IdentityProviderClaimType = "http://schemas.microsoft.com/accesscontrolservice/2010/07/claims/identityprovider";
+        internal const string DefaultIdentityProviderClaimValue = "ASP.NET Identity";
+        internal const string SecurityStampClaimType = "AspNet.Identity.SecurityStamp";
+
+        public static ClaimsIdentity CreateIdentity<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string authenticationType) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var id = new ClaimsIdentity(authenticationType, ClaimTypes.Name, ClaimTypes.Role);
+            id.AddClaim(new Claim(ClaimTypes.NameIdentifier, user.Id.ToString(), ClaimValueTypes.String));
+            id.AddClaim(new Claim(ClaimTypes.Name, user.UserName, ClaimValueTypes.String));
+            id.AddClaim(new Claim(IdentityProviderClaimType, DefaultIdentityProviderClaimValue, ClaimValueTypes.String));
+            if (m.SupportsUserSecurityStamp) id.AddClaim(new Claim(SecurityStampClaimType, m.GetSecurityStamp(user.Id) ?? ""));
+            if (m.SupportsUserRole)
+            {
+                foreach (string role in m.GetRoles(user.Id)) id.AddClaim(new Claim(ClaimTypes.Role, role, ClaimValueTypes.String));
+            }
+            if (m.SupportsUserClaim) id.AddClaims(m.GetClaims(user.Id));
+            return id;
+        }
+
+        public static TUser FindById<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.Store.FindByIdAsync(userId).Sync(); }
+        public static TUser FindByName<TUser, TKey>(this UserManager<TUser, TKey> m, string userName) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.Store.FindByNameAsync(userName).Sync(); }
+        public static TUser FindByEmail<TUser, TKey>(this UserManager<TUser, TKey> m, string email) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.GetEmailStore().FindByEmailAsync(email).Sync(); }
+        public static TUser Find<TUser, TKey>(this UserManager<TUser, TKey> m, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.LoginStore.FindAsync(login).Sync(); }
+
+        public static IdentityResult Create<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            m.UpdateStampInternal(user);
+            var result = m.UserValidator.ValidateAsync(user).Sync();
+            if (!result.Succeeded) return result;
+            if (m.UserLockoutEnabledByDefault && m.SupportsUserLockout) m.Of<IUserLockoutStore<TUser, TKey>>().SetLockoutEnabledAsync(user, true).Sync();
+            m.Store.CreateAsync(user).Sync();
+            return IdentityResult.Success;
+        }
+
+        public static IdentityResult Create<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var result = m.UpdatePasswordInternal(user, password);
+            return result.Succeeded ? m.Create(user) : result;
+        }
+
+        public static IdentityResult Update<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var result = m.UserValidator.ValidateAsync(user).Sync();
+            if (!result.Succeeded) return result;
+            m.Store.UpdateAsync(user).Sync();
+            return IdentityResult.Success;
+        }
+
+        public static IdentityResult Delete<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { m.Store.DeleteAsync(user).Sync(); return IdentityResult.Success; }
+
+        // passwords
+        public static bool CheckPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TUser user, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            if (user == null) return false;
+            string hash = m.PasswordStore.GetPasswordHashAsync(user).Sync();
+            return m.PasswordHasher.VerifyHashedPassword(hash, password) != PasswordVerificationResult.Failed;
+        }
+
+        public static bool HasPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.PasswordStore.HasPasswordAsync(m.Require(userId)).Sync(); }
+
+        public static IdentityResult AddPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string password) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (m.PasswordStore.GetPasswordHashAsync(user).Sync() != null) return IdentityResult.Failed("User already has a password set.");
+            var result = m.UpdatePasswordInternal(user, password);
+            return result.Succeeded ? m.Update(user) : result;
+        }
+
+        public static IdentityResult ChangePassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string currentPassword, string newPassword) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (!m.CheckPassword(user, currentPassword)) return IdentityResult.Failed("Incorrect password.");
+            var result = m.UpdatePasswordInternal(user, newPassword);
+            return result.Succeeded ? m.Update(user) : result;
+        }
+
+        public static IdentityResult ResetPassword<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string token, string newPassword) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (!m.VerifyUserToken(userId, "ResetPassword", token)) return IdentityResult.Failed("Invalid token.");
+            var result = m.UpdatePasswordInternal(user, newPassword);
+            return result.Succeeded ? m.Update(user) : result;
+        }
+
+        // tokens and email
+        public static string GeneratePasswordResetToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.GenerateUserToken("ResetPassword", userId); }
+        public static string GenerateEmailConfirmationToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.GenerateUserToken("Confirmation", userId); }
+
+        public static IdentityResult ConfirmEmail<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string token) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (!m.VerifyUserToken(userId, "Confirmation", token)) return IdentityResult.Failed("Invalid token.");
+            m.GetEmailStore().SetEmailConfirmedAsync(user, true).Sync();
+            return m.Update(user);
+        }
+
+        public static bool IsEmailConfirmed<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.GetEmailStore().GetEmailConfirmedAsync(m.Require(userId)).Sync(); }
+
+        // phone
+        public static string GetPhoneNumber<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.PhoneStore.GetPhoneNumberAsync(m.Require(userId)).Sync(); }
+
+        public static IdentityResult SetPhoneNumber<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string phoneNumber) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            m.PhoneStore.SetPhoneNumberAsync(user, phoneNumber).Sync();
+            m.PhoneStore.SetPhoneNumberConfirmedAsync(user, false).Sync();
+            m.UpdateStampInternal(user);
+            return m.Update(user);
+        }
+
+        public static string GenerateChangePhoneNumberToken<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string phoneNumber) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            return new TotpSecurityStampBasedTokenProvider<TUser, TKey>().GenerateAsync("PhoneNumber:" + phoneNumber, m, user).Sync();
+        }
+
+        // two factor
+        public static bool GetTwoFactorEnabled<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.TwoFactorStore.GetTwoFactorEnabledAsync(m.Require(userId)).Sync(); }
+
+        public static IdentityResult SetTwoFactorEnabled<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, bool enabled) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            m.TwoFactorStore.SetTwoFactorEnabledAsync(user, enabled).Sync();
+            m.UpdateStampInternal(user);
+            return m.Update(user);
+        }
+
+        // logins
+        public static IList<UserLoginInfo> GetLogins<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.LoginStore.GetLoginsAsync(m.Require(userId)).Sync(); }
+
+        public static IdentityResult AddLogin<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (m.LoginStore.FindAsync(login).Sync() != null) return IdentityResult.Failed("A user with that external login already exists.");
+            m.LoginStore.AddLoginAsync(user, login).Sync();
+            return m.Update(user);
+        }
+
+        public static IdentityResult RemoveLogin<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, UserLoginInfo login) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            m.LoginStore.RemoveLoginAsync(user, login).Sync();
+            m.UpdateStampInternal(user);
+            return m.Update(user);
+        }
+
+        // claims
+        public static IList<Claim> GetClaims<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.ClaimStore.GetClaimsAsync(m.Require(userId)).Sync(); }
+
+        public static IdentityResult AddClaim<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, Claim claim) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            m.ClaimStore.AddClaimAsync(user, claim).Sync();
+            return m.Update(user);
+        }
+
+        public static IdentityResult RemoveClaim<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, Claim claim) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            m.ClaimStore.RemoveClaimAsync(user, claim).Sync();
+            return m.Update(user);
+        }
+
+        // roles
+        public static IList<string> GetRoles<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.RoleStore.GetRolesAsync(m.Require(userId)).Sync(); }
+        public static bool IsInRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.RoleStore.IsInRoleAsync(m.Require(userId), role).Sync(); }
+        public static IdentityResult AddToRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return m.AddToRoles(userId, role); }
+
+        public static IdentityResult AddToRoles<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, params string[] roles) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            var current = m.RoleStore.GetRolesAsync(user).Sync();
+            foreach (string role in roles)
+            {
+                if (current.Contains(role, StringComparer.OrdinalIgnoreCase)) return IdentityResult.Failed("User already in role.");
+                m.RoleStore.AddToRoleAsync(user, role).Sync();
+            }
+            return m.Update(user);
+        }
+
+        public static IdentityResult RemoveFromRole<TUser, TKey>(this UserManager<TUser, TKey> m, TKey userId, string role) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var user = m.Require(userId);
+            if (!m.RoleStore.IsInRoleAsync(user, role).Sync()) return IdentityResult.Failed("User is not in role.");
+            m.RoleStore.RemoveFromRoleAsync(user, role).Sync();
+            return m.Update(user);
+        }
     }
 
+    /// <summary>The role manager's work, done synchronously against its store.</summary>
     public static class RoleManagerExtensions
     {
-        public static IdentityResult Create<TRole, TKey>(this RoleManager<TRole, TKey> m, TRole role) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.CreateAsync(role)); }
-        public static TRole FindByName<TRole, TKey>(this RoleManager<TRole, TKey> m, string roleName) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.FindByNameAsync(roleName)); }
-        public static bool RoleExists<TRole, TKey>(this RoleManager<TRole, TKey> m, string roleName) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.RoleExistsAsync(roleName)); }
+        public static IdentityResult Create<TRole, TKey>(this RoleManager<TRole, TKey> m, TRole role) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey>
+        {
+            if (string.IsNullOrWhiteSpace(role.Name)) return IdentityResult.Failed("Name cannot be null or empty.");
+            if (m.RoleExists(role.Name)) return IdentityResult.Failed($"Name {role.Name} is already taken.");
+            m.Store.CreateAsync(role).Sync();
+            return IdentityResult.Success;
+        }
+
+        public static TRole FindByName<TRole, TKey>(this RoleManager<TRole, TKey> m, string roleName) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey> { return m.Store.FindByNameAsync(roleName).Sync(); }
+        public static bool RoleExists<TRole, TKey>(this RoleManager<TRole, TKey> m, string roleName) where TRole : class, IRole<TKey> where TKey : IEquatable<TKey> { return m.FindByName(roleName) != null; }
     }
 }

@@ -50,7 +50,6 @@ namespace Microsoft.AspNet.Identity.Owin
     public class ExternalLoginInfo
     {
         public UserLoginInfo Login { get; set; }
-        public string DefaultUserName { get; set; }
         public string Email { get; set; }
         public ClaimsIdentity ExternalIdentity { get; set; }
     }
@@ -62,64 +61,62 @@ namespace Microsoft.AspNet.Identity.Owin
             UserManager = userManager; AuthenticationManager = authenticationManager;
         }
 
-        public string AuthenticationType { get; set; } = DefaultAuthenticationTypes.ApplicationCookie;
         public UserManager<TUser, TKey> UserManager { get; set; }
         public IAuthenticationManager AuthenticationManager { get; set; }
 
-        public virtual Task<ClaimsIdentity> CreateUserIdentityAsync(TUser user) { return UserManager.CreateIdentityAsync(user, AuthenticationType); }
+        public virtual Task<ClaimsIdentity> CreateUserIdentityAsync(TUser user) { return Task.FromResult(UserManager.CreateIdentity(user, DefaultAuthenticationTypes.ApplicationCookie)); }
         public virtual string ConvertIdToString(TKey id) { return Convert.ToString(id, System.Globalization.CultureInfo.InvariantCulture); }
-
-        public virtual async Task SignInAsync(TUser user, bool isPersistent, bool rememberBrowser)
-        {
-            var identity = await CreateUserIdentityAsync(user);
-            AuthenticationManager.SignOut(DefaultAuthenticationTypes.ExternalCookie, DefaultAuthenticationTypes.TwoFactorCookie);
-            var props = new AuthenticationProperties { IsPersistent = isPersistent };
-            if (rememberBrowser) AuthenticationManager.SignIn(props, identity, AuthenticationManager.CreateTwoFactorRememberBrowserIdentity(ConvertIdToString(user.Id)));
-            else AuthenticationManager.SignIn(props, identity);
-        }
-
-        private async Task<SignInStatus> SignInOrTwoFactor(TUser user, bool isPersistent)
-        {
-            string id = ConvertIdToString(user.Id);
-            if (await UserManager.GetTwoFactorEnabledAsync(user.Id) && (await UserManager.GetValidTwoFactorProvidersAsync(user.Id)).Count > 0
-                && !await AuthenticationManager.TwoFactorBrowserRememberedAsync(id))
-            {
-                var identity = new ClaimsIdentity(DefaultAuthenticationTypes.TwoFactorCookie);
-                identity.AddClaim(new Claim(ClaimTypes.NameIdentifier, id));
-                AuthenticationManager.SignIn(identity);
-                return SignInStatus.RequiresVerification;
-            }
-            await SignInAsync(user, isPersistent, false);
-            return SignInStatus.Success;
-        }
-
-        /// <summary>Checks the password; a wrong one counts towards lockout when shouldLockout is set.</summary>
-        public virtual async Task<SignInStatus> PasswordSignInAsync(string userName, string password, bool isPersistent, bool shouldLockout)
-        {
-            var user = await UserManager.FindByNameAsync(userName);
-            if (user == null) return SignInStatus.Failure;
-            if (await UserManager.IsLockedOutAsync(user.Id)) return SignInStatus.LockedOut;
-            if (await UserManager.CheckPasswordAsync(user, password))
-            {
-                await UserManager.ResetAccessFailedCountAsync(user.Id);
-                return await SignInOrTwoFactor(user, isPersistent);
-            }
-            if (shouldLockout)
-            {
-                await UserManager.AccessFailedAsync(user.Id);
-                if (await UserManager.IsLockedOutAsync(user.Id)) return SignInStatus.LockedOut;
-            }
-            return SignInStatus.Failure;
-        }
-
 
         public void Dispose() { }
     }
 
+    /// <summary>The sign-in manager's work, done synchronously.</summary>
     public static class SignInManagerExtensions
     {
-        public static void SignIn<TUser, TKey>(this SignInManager<TUser, TKey> m, TUser user, bool isPersistent, bool rememberBrowser) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { AsyncHelper.RunSync(() => m.SignInAsync(user, isPersistent, rememberBrowser)); }
-        public static SignInStatus PasswordSignIn<TUser, TKey>(this SignInManager<TUser, TKey> m, string userName, string password, bool isPersistent, bool shouldLockout) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey> { return AsyncHelper.RunSync(() => m.PasswordSignInAsync(userName, password, isPersistent, shouldLockout)); }
+        public static void SignIn<TUser, TKey>(this SignInManager<TUser, TKey> m, TUser user, bool isPersistent, bool rememberBrowser) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var identity = AsyncHelper.RunSync(() => m.CreateUserIdentityAsync(user));
+            var authentication = m.AuthenticationManager;
+            authentication.SignOut(DefaultAuthenticationTypes.ExternalCookie, DefaultAuthenticationTypes.TwoFactorCookie);
+            var props = new AuthenticationProperties { IsPersistent = isPersistent };
+            if (rememberBrowser) authentication.SignIn(props, identity, authentication.CreateTwoFactorRememberBrowserIdentity(m.ConvertIdToString(user.Id)));
+            else authentication.SignIn(props, identity);
+        }
+
+        private static SignInStatus SignInOrTwoFactor<TUser, TKey>(SignInManager<TUser, TKey> m, TUser user, bool isPersistent) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            string id = m.ConvertIdToString(user.Id);
+            if (m.UserManager.GetTwoFactorEnabled(user.Id) && m.UserManager.GetValidTwoFactorProviders(user.Id).Count > 0
+                && !m.AuthenticationManager.TwoFactorBrowserRemembered(id))
+            {
+                var identity = new ClaimsIdentity(DefaultAuthenticationTypes.TwoFactorCookie);
+                identity.AddClaim(new Claim(ClaimTypes.NameIdentifier, id));
+                m.AuthenticationManager.SignIn(identity);
+                return SignInStatus.RequiresVerification;
+            }
+            m.SignIn(user, isPersistent, false);
+            return SignInStatus.Success;
+        }
+
+        /// <summary>Checks the password; a wrong one counts towards lockout when shouldLockout is set.</summary>
+        public static SignInStatus PasswordSignIn<TUser, TKey>(this SignInManager<TUser, TKey> m, string userName, string password, bool isPersistent, bool shouldLockout) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            var users = m.UserManager;
+            var user = users.FindByName(userName);
+            if (user == null) return SignInStatus.Failure;
+            if (users.IsLockedOut(user.Id)) return SignInStatus.LockedOut;
+            if (users.CheckPassword(user, password))
+            {
+                users.ResetAccessFailedCount(user.Id);
+                return SignInOrTwoFactor(m, user, isPersistent);
+            }
+            if (shouldLockout)
+            {
+                users.AccessFailed(user.Id);
+                if (users.IsLockedOut(user.Id)) return SignInStatus.LockedOut;
+            }
+            return SignInStatus.Failure;
+        }
     }
 
     public static class AuthenticationManagerExtensions
@@ -131,42 +128,36 @@ namespace Microsoft.AspNet.Identity.Owin
             return identity;
         }
 
-        public static async Task<bool> TwoFactorBrowserRememberedAsync(this IAuthenticationManager manager, string userId)
+        internal static bool TwoFactorBrowserRemembered(this IAuthenticationManager manager, string userId)
         {
-            var result = await manager.AuthenticateAsync(DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie);
+            var result = AsyncHelper.RunSync(() => manager.AuthenticateAsync(DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie));
             return result?.Identity != null && result.Identity.GetUserName() == userId;
         }
-
 
         private static ExternalLoginInfo ToLoginInfo(AuthenticateResult result)
         {
             var idClaim = result?.Identity?.FindFirst(ClaimTypes.NameIdentifier);
             if (idClaim == null) return null;
-            string name = result.Identity.Name;
             return new ExternalLoginInfo
             {
                 ExternalIdentity = result.Identity,
                 Login = new UserLoginInfo(idClaim.Issuer, idClaim.Value),
-                DefaultUserName = name?.Replace(" ", ""),
                 Email = result.Identity.FindFirstValue(ClaimTypes.Email),
             };
         }
 
-        public static async Task<ExternalLoginInfo> GetExternalLoginInfoAsync(this IAuthenticationManager manager)
+        public static ExternalLoginInfo GetExternalLoginInfo(this IAuthenticationManager manager)
         {
-            return ToLoginInfo(await manager.AuthenticateAsync(DefaultAuthenticationTypes.ExternalCookie));
+            return ToLoginInfo(AsyncHelper.RunSync(() => manager.AuthenticateAsync(DefaultAuthenticationTypes.ExternalCookie)));
         }
 
         /// <summary>The external login, only when its properties carry xsrfKey with the expected value.</summary>
-        public static async Task<ExternalLoginInfo> GetExternalLoginInfoAsync(this IAuthenticationManager manager, string xsrfKey, string expectedValue)
+        public static ExternalLoginInfo GetExternalLoginInfo(this IAuthenticationManager manager, string xsrfKey, string expectedValue)
         {
-            var result = await manager.AuthenticateAsync(DefaultAuthenticationTypes.ExternalCookie);
+            var result = AsyncHelper.RunSync(() => manager.AuthenticateAsync(DefaultAuthenticationTypes.ExternalCookie));
             if (result?.Properties?.Dictionary == null || !result.Properties.Dictionary.TryGetValue(xsrfKey, out string value) || value != expectedValue) return null;
             return ToLoginInfo(result);
         }
-
-        public static ExternalLoginInfo GetExternalLoginInfo(this IAuthenticationManager manager) { return AsyncHelper.RunSync(() => manager.GetExternalLoginInfoAsync()); }
-        public static ExternalLoginInfo GetExternalLoginInfo(this IAuthenticationManager manager, string xsrfKey, string expectedValue) { return AsyncHelper.RunSync(() => manager.GetExternalLoginInfoAsync(xsrfKey, expectedValue)); }
     }
 
     public static class SecurityStampValidator
@@ -183,12 +174,12 @@ namespace Microsoft.AspNet.Identity.Owin
                 var manager = context.OwinContext.GetUserManager<TManager>();
                 string userId = context.Identity.GetUserId();
                 if (manager == null || userId == null) return;
-                var user = await manager.FindByIdAsync(userId);
+                var user = manager.FindById(userId);
                 bool reject = true;
                 if (user != null && manager.SupportsUserSecurityStamp)
                 {
-                    string stamp = context.Identity.FindFirstValue(ClaimsIdentityFactory<TUser>.SecurityStampClaimType);
-                    if (stamp == await manager.GetSecurityStampAsync(userId))
+                    string stamp = context.Identity.FindFirstValue(UserManagerExtensions.SecurityStampClaimType);
+                    if (stamp == manager.GetSecurityStamp(userId))
                     {
                         reject = false;
                         if (regenerateIdentity != null)
@@ -219,14 +210,19 @@ namespace Microsoft.AspNet.Identity.Owin
         public IDataProtector Protector { get; }
         public TimeSpan TokenLifespan { get; set; }
 
-        public async Task<string> GenerateAsync(string purpose, UserManager<TUser, TKey> manager, TUser user)
+        public Task<string> GenerateAsync(string purpose, UserManager<TUser, TKey> manager, TUser user)
         {
-            string stamp = manager.SupportsUserSecurityStamp ? await manager.GetSecurityStampAsync(user.Id) : "";
+            string stamp = manager.SupportsUserSecurityStamp ? manager.GetSecurityStamp(user.Id) : "";
             string text = string.Join("\n", DateTimeOffset.UtcNow.UtcTicks, Convert.ToString(user.Id, System.Globalization.CultureInfo.InvariantCulture), purpose ?? "", stamp ?? "");
-            return Convert.ToBase64String(Protector.Protect(System.Text.Encoding.UTF8.GetBytes(text)));
+            return Task.FromResult(Convert.ToBase64String(Protector.Protect(System.Text.Encoding.UTF8.GetBytes(text))));
         }
 
-        public async Task<bool> ValidateAsync(string purpose, string token, UserManager<TUser, TKey> manager, TUser user)
+        public Task<bool> ValidateAsync(string purpose, string token, UserManager<TUser, TKey> manager, TUser user)
+        {
+            return Task.FromResult(Validate(purpose, token, manager, user));
+        }
+
+        private bool Validate(string purpose, string token, UserManager<TUser, TKey> manager, TUser user)
         {
             try
             {
@@ -234,7 +230,7 @@ namespace Microsoft.AspNet.Identity.Owin
                 if (parts.Length != 4) return false;
                 if (new DateTimeOffset(long.Parse(parts[0]), TimeSpan.Zero) + TokenLifespan < DateTimeOffset.UtcNow) return false;
                 if (parts[1] != Convert.ToString(user.Id, System.Globalization.CultureInfo.InvariantCulture) || parts[2] != (purpose ?? "")) return false;
-                string stamp = manager.SupportsUserSecurityStamp ? await manager.GetSecurityStampAsync(user.Id) : "";
+                string stamp = manager.SupportsUserSecurityStamp ? manager.GetSecurityStamp(user.Id) : "";
                 return parts[3] == (stamp ?? "");
             }
             catch (Exception e) when (!(e is OutOfMemoryException))
@@ -243,7 +239,6 @@ namespace Microsoft.AspNet.Identity.Owin
             }
         }
 
-        public Task NotifyAsync(string token, UserManager<TUser, TKey> manager, TUser user) { return Task.FromResult(0); }
         public Task<bool> IsValidProviderForUserAsync(UserManager<TUser, TKey> manager, TUser user) { return Task.FromResult(true); }
     }
 

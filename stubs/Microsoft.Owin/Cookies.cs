@@ -54,10 +54,8 @@ namespace Microsoft.Owin.Security.Cookies
         }
 
         public string CookieName { get; set; }
-        public string CookieDomain { get; set; }
         public string CookiePath { get; set; }
         public bool CookieHttpOnly { get; set; }
-        public SameSiteMode? CookieSameSite { get; set; }
         public TimeSpan ExpireTimeSpan { get; set; }
         public bool SlidingExpiration { get; set; }
         public PathString LoginPath { get; set; }
@@ -73,8 +71,6 @@ namespace Microsoft.Owin.Security.Cookies
         protected BaseContext(IOwinContext context, TOptions options) { OwinContext = context; Options = options; }
         public IOwinContext OwinContext { get; }
         public TOptions Options { get; }
-        public IOwinRequest Request => OwinContext.Request;
-        public IOwinResponse Response => OwinContext.Response;
     }
 
     public class CookieValidateIdentityContext : BaseContext<CookieAuthenticationOptions>
@@ -91,31 +87,21 @@ namespace Microsoft.Owin.Security.Cookies
 
     public class CookieResponseSignInContext : BaseContext<CookieAuthenticationOptions>
     {
-        public CookieResponseSignInContext(IOwinContext context, CookieAuthenticationOptions options, string authenticationType, ClaimsIdentity identity, AuthenticationProperties properties, CookieOptions cookieOptions) : base(context, options)
+        public CookieResponseSignInContext(IOwinContext context, CookieAuthenticationOptions options, ClaimsIdentity identity, AuthenticationProperties properties, CookieOptions cookieOptions) : base(context, options)
         {
-            AuthenticationType = authenticationType; Identity = identity; Properties = properties; CookieOptions = cookieOptions;
+            Identity = identity; Properties = properties; CookieOptions = cookieOptions;
         }
-        public string AuthenticationType { get; }
         public ClaimsIdentity Identity { get; set; }
         public AuthenticationProperties Properties { get; set; }
         public CookieOptions CookieOptions { get; set; }
     }
 
-    public class CookieResponseSignOutContext : BaseContext<CookieAuthenticationOptions>
-    {
-        public CookieResponseSignOutContext(IOwinContext context, CookieAuthenticationOptions options, CookieOptions cookieOptions) : base(context, options) { CookieOptions = cookieOptions; }
-        public CookieOptions CookieOptions { get; set; }
-    }
-
-    public enum CookieExceptionLocation { AuthenticateAsync, ResponseSignIn, ResponseSignOut }
-
     public class CookieExceptionContext : BaseContext<CookieAuthenticationOptions>
     {
-        public CookieExceptionContext(IOwinContext context, CookieAuthenticationOptions options, CookieExceptionLocation location, Exception exception, AuthenticationTicket ticket) : base(context, options)
+        public CookieExceptionContext(IOwinContext context, CookieAuthenticationOptions options, Exception exception, AuthenticationTicket ticket) : base(context, options)
         {
-            Location = location; Exception = exception; Ticket = ticket; Rethrow = true;
+            Exception = exception; Ticket = ticket; Rethrow = true;
         }
-        public CookieExceptionLocation Location { get; }
         public Exception Exception { get; }
         public bool Rethrow { get; set; }
         public AuthenticationTicket Ticket { get; set; }
@@ -125,7 +111,6 @@ namespace Microsoft.Owin.Security.Cookies
     {
         Task ValidateIdentity(CookieValidateIdentityContext context);
         void ResponseSignIn(CookieResponseSignInContext context);
-        void ResponseSignOut(CookieResponseSignOutContext context);
         void Exception(CookieExceptionContext context);
     }
 
@@ -133,12 +118,10 @@ namespace Microsoft.Owin.Security.Cookies
     {
         public Func<CookieValidateIdentityContext, Task> OnValidateIdentity { get; set; } = c => Task.FromResult(0);
         public Action<CookieResponseSignInContext> OnResponseSignIn { get; set; } = c => { };
-        public Action<CookieResponseSignOutContext> OnResponseSignOut { get; set; } = c => { };
         public Action<CookieExceptionContext> OnException { get; set; } = c => { };
 
         public virtual Task ValidateIdentity(CookieValidateIdentityContext context) { return OnValidateIdentity(context); }
         public virtual void ResponseSignIn(CookieResponseSignInContext context) { OnResponseSignIn(context); }
-        public virtual void ResponseSignOut(CookieResponseSignOutContext context) { OnResponseSignOut(context); }
         public virtual void Exception(CookieExceptionContext context) { OnException(context); }
     }
 
@@ -174,7 +157,7 @@ namespace Microsoft.Owin.Security.Cookies
 
         private CookieOptions NewCookieOptions()
         {
-            return new CookieOptions { Domain = _options.CookieDomain, Path = _options.CookiePath ?? "/", HttpOnly = _options.CookieHttpOnly, SameSite = _options.CookieSameSite, Secure = Context.Request.IsSecure };
+            return new CookieOptions { Path = _options.CookiePath ?? "/", HttpOnly = _options.CookieHttpOnly, Secure = Context.Request.IsSecure };
         }
 
         public override async Task<AuthenticationTicket> AuthenticateAsync()
@@ -198,8 +181,7 @@ namespace Microsoft.Owin.Security.Cookies
 
                 // sliding expiration: past half of its time, the cookie is issued again
                 var issued = _ticket.Properties.IssuedUtc; var expires = _ticket.Properties.ExpiresUtc;
-                if (_options.SlidingExpiration && issued.HasValue && expires.HasValue && _ticket.Properties.AllowRefresh != false
-                    && now - issued.Value > expires.Value - now)
+                if (_options.SlidingExpiration && issued.HasValue && expires.HasValue && now - issued.Value > expires.Value - now)
                 {
                     WriteCookie(_ticket.Identity, _ticket.Properties, renew: true);
                 }
@@ -207,7 +189,7 @@ namespace Microsoft.Owin.Security.Cookies
             }
             catch (Exception e)
             {
-                var ctx = new CookieExceptionContext(Context, _options, CookieExceptionLocation.AuthenticateAsync, e, ticket);
+                var ctx = new CookieExceptionContext(Context, _options, e, ticket);
                 _options.Provider.Exception(ctx);
                 if (ctx.Rethrow) throw;
                 return ctx.Ticket == null ? null : (_ticket = ctx.Ticket);
@@ -222,7 +204,7 @@ namespace Microsoft.Owin.Security.Cookies
             }
             catch (Exception e)
             {
-                var ctx = new CookieExceptionContext(Context, _options, CookieExceptionLocation.ResponseSignIn, e, null);
+                var ctx = new CookieExceptionContext(Context, _options, e, null);
                 _options.Provider.Exception(ctx);
                 if (ctx.Rethrow) throw;
             }
@@ -237,7 +219,7 @@ namespace Microsoft.Owin.Security.Cookies
             var cookieOptions = NewCookieOptions();
             if (!renew)
             {
-                var signIn = new CookieResponseSignInContext(Context, _options, _options.AuthenticationType, identity, props, cookieOptions);
+                var signIn = new CookieResponseSignInContext(Context, _options, identity, props, cookieOptions);
                 _options.Provider.ResponseSignIn(signIn);
                 identity = signIn.Identity; props = signIn.Properties; cookieOptions = signIn.CookieOptions;
             }
@@ -253,10 +235,7 @@ namespace Microsoft.Owin.Security.Cookies
 
         public override void SignOut(AuthenticationProperties properties)
         {
-            var cookieOptions = NewCookieOptions();
-            var ctx = new CookieResponseSignOutContext(Context, _options, cookieOptions);
-            _options.Provider.ResponseSignOut(ctx);
-            _options.CookieManager.DeleteCookie(Context, _options.CookieName, ctx.CookieOptions);
+            _options.CookieManager.DeleteCookie(Context, _options.CookieName, NewCookieOptions());
             _ticket = null; _authenticated = true;
         }
 

@@ -1,12 +1,10 @@
 // Stand-in for Microsoft.Owin.Security.OpenIdConnect, .Notifications, .OAuth and .Jwt: OIDC identity providers are sign-in services, so these are plain stand-ins (options and contexts; the provider is listed but never reached).
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
-using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.Notifications;
@@ -21,10 +19,6 @@ namespace Microsoft.Owin.Security.Notifications
         public TOptions Options { get; }
         public IOwinRequest Request => OwinContext.Request;
         public IOwinResponse Response => OwinContext.Response;
-        public bool Skipped { get; private set; }
-        public bool Handled { get; private set; }
-        public void SkipToNextMiddleware() { Skipped = true; }
-        public void HandleResponse() { Handled = true; }
     }
 
     public class AuthenticationFailedNotification<TMessage, TOptions> : BaseNotification<TOptions>
@@ -52,10 +46,8 @@ namespace Microsoft.Owin.Security.Notifications
         public AuthorizationCodeReceivedNotification(IOwinContext context, OpenIdConnectAuthenticationOptions options) : base(context, options) { }
         public string Code { get; set; }
         public OpenIdConnectMessage ProtocolMessage { get; set; }
-        public AuthenticationTicket AuthenticationTicket { get; set; }
-        public OpenIdConnectMessage TokenEndpointResponse { get; set; }
         public void HandleCodeRedemption() { }
-        public void HandleCodeRedemption(OpenIdConnectMessage tokenEndpointResponse) { TokenEndpointResponse = tokenEndpointResponse; }
+        public void HandleCodeRedemption(OpenIdConnectMessage tokenEndpointResponse) { }
     }
 }
 
@@ -85,7 +77,6 @@ namespace Microsoft.Owin.Security.OpenIdConnect
         public string Caption { get => Description.Caption; set => Description.Caption = value; }
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
-        public string Authority { get; set; }
         public string MetadataAddress { get; set; }
         public IConfigurationManager<OpenIdConnectConfiguration> ConfigurationManager { get; set; }
         public string RedirectUri { get; set; }
@@ -98,7 +89,6 @@ namespace Microsoft.Owin.Security.OpenIdConnect
         public bool RedeemCode { get; set; }
         public HttpClient Backchannel { get; set; }
         public ISecureDataFormat<AuthenticationProperties> StateDataFormat { get; set; }
-        public TokenValidationParameters TokenValidationParameters { get; set; } = new TokenValidationParameters();
         public OpenIdConnectAuthenticationNotifications Notifications { get; set; }
     }
 
@@ -126,25 +116,22 @@ namespace Microsoft.Owin.Security.OAuth
 {
     public class OAuthChallengeContext : Microsoft.Owin.Security.Cookies.BaseContext<OAuthBearerAuthenticationOptions>
     {
-        public OAuthChallengeContext(IOwinContext context, string challenge) : base(context, null) { Challenge = challenge; }
-        public string Challenge { get; }
+        public OAuthChallengeContext(IOwinContext context) : base(context, null) { }
     }
 
     public class OAuthRequestTokenContext : Microsoft.Owin.Security.Cookies.BaseContext<OAuthBearerAuthenticationOptions>
     {
-        public OAuthRequestTokenContext(IOwinContext context, string token) : base(context, null) { Token = token; }
-        public string Token { get; set; }
+        public OAuthRequestTokenContext(IOwinContext context) : base(context, null) { }
     }
 
     public class OAuthValidateIdentityContext : Microsoft.Owin.Security.Cookies.BaseContext<OAuthBearerAuthenticationOptions>
     {
         public OAuthValidateIdentityContext(IOwinContext context, OAuthBearerAuthenticationOptions options, AuthenticationTicket ticket) : base(context, options) { Ticket = ticket; }
         public AuthenticationTicket Ticket { get; private set; }
-        public bool IsValidated { get; private set; }
         public bool Validated(ClaimsIdentity identity)
         {
             Ticket = new AuthenticationTicket(identity, Ticket?.Properties ?? new AuthenticationProperties());
-            return IsValidated = true;
+            return true;
         }
     }
 
@@ -158,17 +145,12 @@ namespace Microsoft.Owin.Security.OAuth
     public class OAuthBearerAuthenticationOptions : AuthenticationOptions
     {
         public OAuthBearerAuthenticationOptions() : base("Bearer") { }
-        public IOAuthBearerAuthenticationProvider Provider { get; set; }
     }
 }
 
 namespace Microsoft.Owin.Security.Jwt
 {
-    public interface IIssuerSecurityKeyProvider
-    {
-        string Issuer { get; }
-        IEnumerable<SecurityKey> SecurityKeys { get; }
-    }
+    public interface IIssuerSecurityKeyProvider { }
 }
 
 namespace Owin

@@ -20,13 +20,6 @@ namespace Microsoft.Owin
         public abstract Task Invoke(IOwinContext context);
     }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class OwinStartupAttribute : Attribute
-    {
-        public OwinStartupAttribute(Type startupType) { StartupType = startupType; }
-        public Type StartupType { get; }
-    }
-
     public interface IOwinContext
     {
         IOwinRequest Request { get; }
@@ -72,7 +65,6 @@ namespace Microsoft.Owin
     public interface IHeaderDictionary : IDictionary<string, string[]>
     {
         string Get(string key);
-        IList<string> GetValues(string key);
         void Set(string key, string value);
         void Append(string key, string value);
     }
@@ -81,17 +73,11 @@ namespace Microsoft.Owin
     {
         public HeaderDictionary() : base(StringComparer.OrdinalIgnoreCase) { }
         public string Get(string key) { return TryGetValue(key, out string[] v) && v != null ? string.Join(",", v) : null; }
-        public IList<string> GetValues(string key) { return TryGetValue(key, out string[] v) ? v : null; }
         public void Set(string key, string value) { this[key] = new[] { value }; }
         public void Append(string key, string value) { this[key] = TryGetValue(key, out string[] v) && v != null ? v.Concat(new[] { value }).ToArray() : new[] { value }; }
     }
 
-    public interface IReadableStringCollection : IEnumerable<KeyValuePair<string, string[]>>
-    {
-        string this[string key] { get; }
-        string Get(string key);
-        IList<string> GetValues(string key);
-    }
+    public interface IReadableStringCollection : IEnumerable<KeyValuePair<string, string[]>> { }
 
     public interface IFormCollection : IReadableStringCollection { }
 
@@ -99,9 +85,6 @@ namespace Microsoft.Owin
     {
         private readonly IDictionary<string, string[]> _store;
         public ReadableStringCollection(IDictionary<string, string[]> store) { _store = store; }
-        public string this[string key] => Get(key);
-        public string Get(string key) { return _store.TryGetValue(key, out string[] v) ? string.Join(",", v) : null; }
-        public IList<string> GetValues(string key) { return _store.TryGetValue(key, out string[] v) ? v : null; }
         public IEnumerator<KeyValuePair<string, string[]>> GetEnumerator() { return _store.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
@@ -124,21 +107,18 @@ namespace Microsoft.Owin
         public PathString(string value) { Value = value; }
         public string Value { get; }
         public bool HasValue => !string.IsNullOrEmpty(Value);
-        public override string ToString() { return Value ?? string.Empty; }
     }
 
     public struct HostString
     {
         public HostString(string value) { Value = value; }
         public string Value { get; }
-        public override string ToString() { return Value ?? string.Empty; }
     }
 
-    public enum SameSiteMode { None, Lax, Strict }
+    public enum SameSiteMode { Lax }
 
     public class CookieOptions
     {
-        public string Domain { get; set; }
         public string Path { get; set; } = "/";
         public DateTime? Expires { get; set; }
         public bool Secure { get; set; }
@@ -146,13 +126,11 @@ namespace Microsoft.Owin
         public SameSiteMode? SameSite { get; set; }
     }
 
-    public class RequestCookieCollection : IEnumerable<KeyValuePair<string, string>>
+    public class RequestCookieCollection
     {
         private readonly IDictionary<string, string> _store;
         public RequestCookieCollection(IDictionary<string, string> store) { _store = store; }
         public string this[string key] => _store.TryGetValue(key, out string v) ? v : null;
-        public IEnumerator<KeyValuePair<string, string>> GetEnumerator() { return _store.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>Writes Set-Cookie headers on the response.</summary>
@@ -161,8 +139,6 @@ namespace Microsoft.Owin
         private readonly IOwinResponse _response;
         public ResponseCookieCollection(IOwinResponse response) { _response = response; }
 
-        public void Append(string key, string value) { Append(key, value, new CookieOptions()); }
-
         public void Append(string key, string value, CookieOptions options)
         {
             // Under System.Web the cookie goes in Response.Cookies, which a later Response.Redirect keeps (it clears
@@ -170,13 +146,11 @@ namespace Microsoft.Owin
             if (_response.Environment.TryGetValue(OwinContext.HttpContextKey, out object h) && h is HttpContextBase http)
             {
                 var cookie = new HttpCookie(Uri.EscapeDataString(key), Uri.EscapeDataString(value ?? "")) { Path = options.Path, Secure = options.Secure, HttpOnly = options.HttpOnly };
-                if (!string.IsNullOrEmpty(options.Domain)) cookie.Domain = options.Domain;
                 if (options.Expires.HasValue) cookie.Expires = options.Expires.Value;
                 http.Response.Cookies.Add(cookie);
                 return;
             }
             var sb = new StringBuilder(Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value ?? ""));
-            if (!string.IsNullOrEmpty(options.Domain)) sb.Append("; domain=" + options.Domain);
             if (!string.IsNullOrEmpty(options.Path)) sb.Append("; path=" + options.Path);
             if (options.Expires.HasValue) sb.Append("; expires=" + options.Expires.Value.ToUniversalTime().ToString("ddd, dd-MMM-yyyy HH:mm:ss \\G\\M\\T", System.Globalization.CultureInfo.InvariantCulture));
             if (options.Secure) sb.Append("; secure");
@@ -185,18 +159,14 @@ namespace Microsoft.Owin
             _response.Headers.Append("Set-Cookie", sb.ToString());
         }
 
-        public void Delete(string key) { Delete(key, new CookieOptions()); }
-
         public void Delete(string key, CookieOptions options)
         {
-            Append(key, "", new CookieOptions { Domain = options.Domain, Path = options.Path, Expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc), Secure = options.Secure, HttpOnly = options.HttpOnly, SameSite = options.SameSite });
+            Append(key, "", new CookieOptions { Path = options.Path, Expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc), Secure = options.Secure, HttpOnly = options.HttpOnly, SameSite = options.SameSite });
         }
     }
 
     public interface IOwinRequest
     {
-        IDictionary<string, object> Environment { get; }
-        IOwinContext Context { get; }
         string Method { get; set; }
         string Scheme { get; set; }
         bool IsSecure { get; }
@@ -208,17 +178,13 @@ namespace Microsoft.Owin
         int? LocalPort { get; set; }
         IHeaderDictionary Headers { get; }
         RequestCookieCollection Cookies { get; }
-        Stream Body { get; set; }
         IPrincipal User { get; set; }
         Task<IFormCollection> ReadFormAsync();
-        T Get<T>(string key);
-        IOwinRequest Set<T>(string key, T value);
     }
 
     public interface IOwinResponse
     {
         IDictionary<string, object> Environment { get; }
-        IOwinContext Context { get; }
         int StatusCode { get; set; }
         IHeaderDictionary Headers { get; }
         ResponseCookieCollection Cookies { get; }
@@ -228,11 +194,9 @@ namespace Microsoft.Owin
     /// <summary>The request, read from the OWIN environment; the System.Web host fills the environment from HttpContext.</summary>
     public class OwinRequest : IOwinRequest
     {
-        public OwinRequest() : this(new Dictionary<string, object>(StringComparer.Ordinal)) { }
         public OwinRequest(IDictionary<string, object> environment) { Environment = environment; }
 
         public IDictionary<string, object> Environment { get; }
-        public IOwinContext Context => new OwinContext(Environment);
         private HttpContextBase Http => Get<HttpContextBase>(OwinContext.HttpContextKey);
 
         public T Get<T>(string key) { return Environment.TryGetValue(key, out object v) && v is T t ? t : default(T); }
@@ -331,11 +295,9 @@ namespace Microsoft.Owin
     /// <summary>The response; under the System.Web host, headers, status and body go straight to HttpResponse.</summary>
     public class OwinResponse : IOwinResponse
     {
-        public OwinResponse() : this(new Dictionary<string, object>(StringComparer.Ordinal)) { }
         public OwinResponse(IDictionary<string, object> environment) { Environment = environment; }
 
         public IDictionary<string, object> Environment { get; }
-        public IOwinContext Context => new OwinContext(Environment);
         private HttpContextBase Http => Environment.TryGetValue(OwinContext.HttpContextKey, out object v) ? v as HttpContextBase : null;
         private T Get<T>(string key) { return Environment.TryGetValue(key, out object v) && v is T t ? t : default(T); }
 

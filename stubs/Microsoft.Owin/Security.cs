@@ -30,7 +30,6 @@ namespace Microsoft.Owin.Security
         public bool IsPersistent { get => Dictionary.ContainsKey(".persistent"); set { if (value) Dictionary[".persistent"] = ""; else Dictionary.Remove(".persistent"); } }
         public DateTimeOffset? IssuedUtc { get => ReadDate(".issued"); set => Write(".issued", value?.ToString("r")); }
         public DateTimeOffset? ExpiresUtc { get => ReadDate(".expires"); set => Write(".expires", value?.ToString("r")); }
-        public bool? AllowRefresh { get => bool.TryParse(Read(".refresh"), out bool b) ? b : (bool?)null; set => Write(".refresh", value?.ToString()); }
 
         private string Read(string key) { return Dictionary.TryGetValue(key, out string v) ? v : null; }
         private void Write(string key, string value) { if (value == null) Dictionary.Remove(key); else Dictionary[key] = value; }
@@ -52,61 +51,38 @@ namespace Microsoft.Owin.Security
 
     public class AuthenticationDescription
     {
-        public AuthenticationDescription() : this(null) { }
-        public AuthenticationDescription(IDictionary<string, object> properties)
-        {
-            Properties = properties ?? new Dictionary<string, object>(StringComparer.Ordinal);
-        }
-        public IDictionary<string, object> Properties { get; }
+        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>(StringComparer.Ordinal);
         public string AuthenticationType { get => Properties.TryGetValue("AuthenticationType", out object v) ? v as string : null; set => Properties["AuthenticationType"] = value; }
         public string Caption { get => Properties.TryGetValue("Caption", out object v) ? v as string : null; set => Properties["Caption"] = value; }
     }
 
     public class AuthenticateResult
     {
-        public AuthenticateResult(System.Security.Principal.IIdentity identity, AuthenticationProperties properties, AuthenticationDescription description)
+        public AuthenticateResult(System.Security.Principal.IIdentity identity, AuthenticationProperties properties)
         {
             Identity = identity as ClaimsIdentity ?? (identity == null ? null : new ClaimsIdentity(identity));
-            Properties = properties; Description = description;
+            Properties = properties;
         }
         public ClaimsIdentity Identity { get; }
         public AuthenticationProperties Properties { get; }
-        public AuthenticationDescription Description { get; }
     }
 
     public class AuthenticationResponseGrant
     {
-        public AuthenticationResponseGrant(ClaimsIdentity identity, AuthenticationProperties properties)
-        {
-            Principal = new ClaimsPrincipal(identity); Properties = properties;
-        }
-        public AuthenticationResponseGrant(ClaimsPrincipal principal, AuthenticationProperties properties)
-        {
-            Principal = principal; Properties = properties;
-        }
+        public AuthenticationResponseGrant(ClaimsPrincipal principal) { Principal = principal; }
         public ClaimsPrincipal Principal { get; }
         public ClaimsIdentity Identity => Principal.Identities.FirstOrDefault();
-        public AuthenticationProperties Properties { get; }
     }
 
     public class AuthenticationResponseChallenge
     {
-        public AuthenticationResponseChallenge(string[] authenticationTypes, AuthenticationProperties properties)
-        {
-            AuthenticationTypes = authenticationTypes; Properties = properties;
-        }
-        public string[] AuthenticationTypes { get; }
+        public AuthenticationResponseChallenge(AuthenticationProperties properties) { Properties = properties; }
         public AuthenticationProperties Properties { get; }
     }
 
     public class AuthenticationResponseRevoke
     {
-        public AuthenticationResponseRevoke(string[] authenticationTypes) : this(authenticationTypes, new AuthenticationProperties()) { }
-        public AuthenticationResponseRevoke(string[] authenticationTypes, AuthenticationProperties properties)
-        {
-            AuthenticationTypes = authenticationTypes; Properties = properties;
-        }
-        public string[] AuthenticationTypes { get; }
+        public AuthenticationResponseRevoke(AuthenticationProperties properties) { Properties = properties; }
         public AuthenticationProperties Properties { get; }
     }
 
@@ -170,16 +146,13 @@ namespace Microsoft.Owin.Security
     {
         ClaimsPrincipal User { get; set; }
         AuthenticationResponseGrant AuthenticationResponseGrant { get; set; }
-        AuthenticationResponseChallenge AuthenticationResponseChallenge { get; set; }
         AuthenticationResponseRevoke AuthenticationResponseRevoke { get; set; }
         IEnumerable<AuthenticationDescription> GetAuthenticationTypes();
         IEnumerable<AuthenticationDescription> GetAuthenticationTypes(Func<AuthenticationDescription, bool> predicate);
         Task<AuthenticateResult> AuthenticateAsync(string authenticationType);
-        Task<IEnumerable<AuthenticateResult>> AuthenticateAsync(string[] authenticationTypes);
         void Challenge(AuthenticationProperties properties, params string[] authenticationTypes);
         void SignIn(AuthenticationProperties properties, params ClaimsIdentity[] identities);
         void SignIn(params ClaimsIdentity[] identities);
-        void SignOut(AuthenticationProperties properties, params string[] authenticationTypes);
         void SignOut(params string[] authenticationTypes);
     }
 
@@ -220,7 +193,7 @@ namespace Microsoft.Owin.Security
             foreach (var handler in HandlersOf(authenticationTypes))
             {
                 AuthenticationTicket ticket = await handler.AuthenticateAsync();
-                if (ticket?.Identity != null) results.Add(new AuthenticateResult(ticket.Identity, ticket.Properties, handler.BaseOptions.Description));
+                if (ticket?.Identity != null) results.Add(new AuthenticateResult(ticket.Identity, ticket.Properties));
             }
             return results;
         }
@@ -228,7 +201,7 @@ namespace Microsoft.Owin.Security
         public void Challenge(AuthenticationProperties properties, params string[] authenticationTypes)
         {
             _context.Response.StatusCode = 401;
-            AuthenticationResponseChallenge = new AuthenticationResponseChallenge(authenticationTypes, properties ?? new AuthenticationProperties());
+            AuthenticationResponseChallenge = new AuthenticationResponseChallenge(properties ?? new AuthenticationProperties());
             foreach (var handler in HandlersOf(authenticationTypes)) handler.Challenge(AuthenticationResponseChallenge.Properties);
         }
 
@@ -236,7 +209,7 @@ namespace Microsoft.Owin.Security
         public void SignIn(AuthenticationProperties properties, params ClaimsIdentity[] identities)
         {
             properties = properties ?? new AuthenticationProperties();
-            AuthenticationResponseGrant = new AuthenticationResponseGrant(new ClaimsPrincipal(identities), properties);
+            AuthenticationResponseGrant = new AuthenticationResponseGrant(new ClaimsPrincipal(identities));
             foreach (var identity in identities)
             {
                 foreach (var handler in HandlersOf(new[] { identity.AuthenticationType })) handler.SignIn(identity, properties);
@@ -247,7 +220,7 @@ namespace Microsoft.Owin.Security
 
         public void SignOut(AuthenticationProperties properties, params string[] authenticationTypes)
         {
-            AuthenticationResponseRevoke = new AuthenticationResponseRevoke(authenticationTypes, properties ?? new AuthenticationProperties());
+            AuthenticationResponseRevoke = new AuthenticationResponseRevoke(properties ?? new AuthenticationProperties());
             foreach (var handler in HandlersOf(authenticationTypes)) handler.SignOut(AuthenticationResponseRevoke.Properties);
         }
 
@@ -428,11 +401,6 @@ namespace Owin
                 app.Properties[Key] = p = new MachineKeyDataProtectionProvider();
             }
             return (IDataProtectionProvider)p;
-        }
-
-        public static void SetDataProtectionProvider(this IAppBuilder app, IDataProtectionProvider dataProtectionProvider)
-        {
-            app.Properties[Key] = dataProtectionProvider;
         }
 
         public static IDataProtector CreateDataProtector(this IAppBuilder app, params string[] purposes)

@@ -16,7 +16,7 @@ namespace Microsoft.Owin.Host.SystemWeb
 {
     /// <summary>
     /// Registered in Web.config (system.web/httpModules, system.webServer/modules). At the first request it finds the start-up class
-    /// (appSetting owin:appStartup, else [assembly: OwinStartup], else the class Startup in the namespace named as its assembly),
+    /// (appSetting owin:appStartup, else the class Startup in the namespace named as its assembly),
     /// calls its Configuration(IAppBuilder), and then runs the pipeline at each request's AuthenticateRequest.
     /// </summary>
     public sealed class OwinHttpModule : IHttpModule
@@ -75,8 +75,6 @@ namespace Microsoft.Owin.Host.SystemWeb
             {
                 return Type.GetType(named) ?? assemblies.Select(a => a.GetType(named)).FirstOrDefault(t => t != null);
             }
-            var attribute = assemblies.SelectMany(a => a.GetCustomAttributes<OwinStartupAttribute>()).FirstOrDefault();
-            if (attribute != null) return attribute.StartupType;
             return assemblies.Select(a => a.GetType(a.GetName().Name + ".Startup")).FirstOrDefault(t => t != null && t.GetMethod("Configuration", new[] { typeof(global::Owin.IAppBuilder) }) != null);
         }
     }
@@ -116,7 +114,6 @@ namespace System.Web
         public static IOwinContext GetOwinContext(this HttpContext context) { return new HttpContextWrapper(context).GetOwinContext(); }
         public static IOwinContext GetOwinContext(this HttpContextBase context) { return new OwinContext(OwinEnvironment.For(context)); }
         public static IOwinContext GetOwinContext(this HttpRequest request) { return request.RequestContext.HttpContext.GetOwinContext(); }
-        public static IOwinContext GetOwinContext(this HttpRequestBase request) { return request.RequestContext.HttpContext.GetOwinContext(); }
     }
 }
 
