@@ -1547,7 +1547,7 @@ namespace FennoRix
                                                  };
 
             // The job id goes at the end of the path exactly as given, with no encoding.
-            var uploadUri = this._serverUrl + (!this._serverUrl.EndsWith("/") ? "/" : "") + "Tpm/JobStatus/{tpmJobId}/" + jobId;
+            var uploadUri = this._serverUrl + (!this._serverUrl.EndsWith("/") ? "/" : "") + "Tpm/JobStatus/" + jobId;
 
             var response = HttpMessaging.SendGetRequest(uploadUri, _authCookies, headers, ref error);
 

@@ -120,14 +120,13 @@ public class ClientApiTests
         FileConversionHelper.SaveModelSliceOutputFileInfo(modelId, "part", output, "FBX", "S-" + modelId);
     }
 
-    static string ModelOfJob(N n, string job)
-    {
-        string e = null;
-        return System.Xml.Linq.XDocument.Parse(n.GetJobStatus(job, ref e)).Descendants("ModelId").Single().Value;
-    }
+    static string ModelOfJob(string jobStatus) => System.Xml.Linq.XDocument.Parse(jobStatus).Descendants("ModelId").Single().Value;
 
-    // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status, and the converted model listed, in
-    // the user's folder or the project, and downloaded with its outputs, thumbnail and QR codes.
+    sealed class Unseekable : MemoryStream { public Unseekable(byte[] data) : base(data) { } public override bool CanSeek => false; }
+
+    // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status (001 from the conversion log, 007 asking
+    // TPM first; an unknown job is not found), and the converted model listed, in the user's folder or the project, and downloaded
+    // with its outputs, thumbnail and QR codes.
     [Fact]
     public void ModelUpload_JobStatus_List_Downloads()
     {
@@ -140,7 +139,10 @@ public class ClientApiTests
         var jobs = Enumerable.Reverse(tpm.Jobs).Take(2).ToArray();
         Assert.Equal(new[] { "proj.stp", "self.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
         Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
-        string self = ModelOfJob(n, j), proj = ModelOfJob(n, jobs[0].Id.ToString());
+        string self = ModelOfJob(n.GetJobStatus(j, ref e)), proj = ModelOfJob(f.GetJobStatus(jobs[0].Id.ToString(), ref e));
+        Assert.Equal("", f.GetJobStatus("999999", ref e));
+        Assert.Contains("(404)", e);
+        e = null;
         Assert.Empty(n.GetModelList(null, ref e));
         Convert(self);
         Convert(proj);
@@ -160,6 +162,22 @@ public class ClientApiTests
             m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, DateTime.UtcNow), m => f.DownloadQrcodeForSliceLoad(m, "S-" + proj, png, ref fn, ref e, "t1") })
             Assert.Equal(0x89, Download(qr)[0]);
         Assert.Null(e);
+    }
+
+    // Uploads from a stream that cannot seek go in pieces whose size is known at the last: each is one file, one TPM job.
+    [Fact]
+    public void ModelUploadFromUnseekableStream()
+    {
+        string e = null, j = null;
+        var (n, f) = SignedIn(1000);
+        int before = tpm.Jobs.Count;
+        Assert.True(n.UploadFile(N.UploadFolder.Self, null, "stream1.stp", new Unseekable(Data), ref e, ref j));
+        Assert.True(f.UploadFile(F.UploadFolder.Self, null, "stream7.stp", new Unseekable(Data), null, ref e));
+        Assert.Null(e);
+        var jobs = tpm.Jobs.Skip(before).ToArray();
+        Assert.Equal(new[] { "stream1.stp", "stream7.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
+        Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
+        Assert.Equal(jobs[0].Id.ToString(), j);
     }
 
     // Documents (non-processed files), chunked and whole, to the common folder and a project: listed and downloaded.

@@ -22,6 +22,7 @@ public sealed class ApiHost : IDisposable
 {
     static readonly object DbLock = new object();
     static bool dbReady;
+    public const string TpmPortServer = "17007@127.0.0.1";
     readonly HttpServer server;
     public readonly HttpClient Client;
     public readonly string UserId;
@@ -36,6 +37,8 @@ public sealed class ApiHost : IDisposable
             // Mono's HttpUtility reads its encoder from the web configuration on first use, which swaps the test's App.config out.
             System.Web.Util.HttpEncoder.Current = System.Web.Util.HttpEncoder.Default;
             Directory.CreateDirectory("DraroTraTestData");
+            // The tests' own TPM port (where ConversionApiTests starts the TPM stand-in), never TPM's default 7007.
+            Environment.SetEnvironmentVariable("TPM_PORT_SERVER", TpmPortServer);
             var helper = new DatabaseConnectionHelper();
             helper.SetDbConfiguration();
             if (!helper.InitializeDatabase()) throw new InvalidOperationException(helper.LastConnectionError);

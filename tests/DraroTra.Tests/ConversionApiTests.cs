@@ -222,6 +222,23 @@ public class ConversionApiTests
         }
     }
 
+    // The CAD format names (Admin) listed, added, edited and deleted; an edit of an unknown id is refused.
+    [Fact]
+    public void CadFormatsListedAddedEditedDeleted()
+    {
+        using (var admin = new ApiHost("Admin"))
+        {
+            string[] format = { "FamilyDisplayName", "NX", "FamilyInternalName", "nx", "TsInstName", "nx12", "InternalName", "NX12", "Date", "2020-01-02" };
+            Body(Send(admin, "POST", "FileConversion/CadFormats/New", format.Concat(new[] { "DisplayName", "NX 12" }).ToArray()));
+            string id = System.Xml.Linq.XDocument.Parse(Body(Send(admin, "GET", "FileConversion/CadFormats"))).Descendants("InternalName").Single(n => n.Value == "NX12").Parent.Element("Id").Value;
+            Body(Send(admin, "POST", "FileConversion/CadFormats/Edit", format.Concat(new[] { "Id", id, "DisplayName", "NX 12.1" }).ToArray()));
+            Body(Send(admin, "POST", "FileConversion/CadFormats/Edit", format.Concat(new[] { "Id", "unknown" }).ToArray()), HttpStatusCode.BadRequest);
+            Assert.Contains("<DisplayName>NX 12.1</DisplayName>", Body(Send(admin, "GET", "FileConversion/CadFormats")));
+            Body(Send(admin, "POST", "FileConversion/CadFormats/Delete", "Id", id));
+            Assert.DoesNotContain("NX12", Body(Send(admin, "GET", "FileConversion/CadFormats")));
+        }
+    }
+
     // The TPM master stand-in on a local port, where the web server's TPM socket looks for it.
     static TpmMaster.TpmMasterServer Tpm()
     {

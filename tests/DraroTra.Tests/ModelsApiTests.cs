@@ -196,7 +196,7 @@ public class ModelsApiTests
                 Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, log + job)))[0]["Completed"].Type == JTokenType.Null);
                 Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, log + int.MaxValue).StatusCode);
                 tpm.Finish(job, "Completed", "converted");
-                Assert.Equal("Completed", JToken.Parse(Body(Send(host, HttpMethod.Get, "Tpm/JobStatus/" + job + "/" + id)))[0]["Status"].ToString());
+                Assert.Equal("Completed", JToken.Parse(Body(Send(host, HttpMethod.Get, "Tpm/JobStatus/" + job)))[0]["Status"].ToString());
                 FileConversionHelper.CreateFileConversionLog(DateTime.Now, Guid.NewGuid().ToString(), id, next, "Proc", "", "", null, "");
                 Assert.StartsWith("Updated", Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs")));
                 Assert.True(JToken.Parse(Body(Send(host, HttpMethod.Get, log + next)))[0]["Completed"].Type == JTokenType.Null);
@@ -204,7 +204,7 @@ public class ModelsApiTests
                 Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs"));
                 Assert.Equal("no licence", JToken.Parse(Body(Send(host, HttpMethod.Get, log + next)))[0]["Error"].ToString());
             }
-            finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
+            finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", ApiHost.TpmPortServer); }
         }
     }
     static MultipartFormDataContent Upload(string name, string text, params string[] kv)

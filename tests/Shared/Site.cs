@@ -64,7 +64,8 @@ sealed class Site : IDisposable
             try { c = listener.GetContext(); } catch (Exception) { return; }
             new Thread(() =>
             {
-                try { Answer(c.Request, c.Response); } catch (Exception e) { c.Response.StatusCode = 500; Console.Error.WriteLine(e); }
+                // A response already sent or closed (Mono's listener answers a POST without Content-Length 411 itself) keeps its status.
+                try { Answer(c.Request, c.Response); } catch (Exception e) { Console.Error.WriteLine(e); try { c.Response.StatusCode = 500; } catch (InvalidOperationException) { } }
                 c.Response.Close();
             }) { IsBackground = true }.Start();
         }

@@ -94,6 +94,8 @@ namespace DraroTra.Controllers
             return response;
         }
 
+        [HttpGet]
+        [Route("CadFormats")]
         public HttpResponseMessage ReturnAllCadFormats(HttpRequestMessage request)
         {
             HttpResponseMessage response = null;
@@ -149,6 +151,8 @@ namespace DraroTra.Controllers
             return response;
         }
 
+        [HttpPost]
+        [Route("CadFormats/New")]
         public HttpResponseMessage NewCadFormat(HttpRequestMessage request)
         {
             HttpResponseMessage response = null;
@@ -200,6 +204,8 @@ namespace DraroTra.Controllers
             return response;
         }
 
+        [HttpPost]
+        [Route("CadFormats/Edit")]
         public HttpResponseMessage EditCadFormats(HttpRequestMessage request)
         {
             HttpResponseMessage response = null;
@@ -258,6 +264,8 @@ namespace DraroTra.Controllers
             return response;
         }
 
+        [HttpPost]
+        [Route("CadFormats/Delete")]
         public HttpResponseMessage DeleteCadFormats(HttpRequestMessage request)
         {
             // Verify authorization

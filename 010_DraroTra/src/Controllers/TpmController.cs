@@ -21,11 +21,11 @@ namespace DraroTra.Controllers
     [RoutePrefix("Tpm")]
     public class TpmController : ApiController
     {
-        /// <summary>The status of TPM job tpmJobId producing model/output id, asked of TPM first when it answers.</summary>
+        /// <summary>The status of TPM job tpmJobId, asked of TPM first when it answers.</summary>
         [HttpGet]
-        [Route("JobStatus/{tpmJobId}/{id}")]
+        [Route("JobStatus/{tpmJobId}")]
         [EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]
-        public HttpResponseMessage GetJobStatus(HttpRequestMessage request, string tpmJobId, string id)
+        public HttpResponseMessage GetJobStatus(HttpRequestMessage request, string tpmJobId)
         {
             if (!int.TryParse(tpmJobId, out int jobId))
             {
@@ -34,7 +34,7 @@ namespace DraroTra.Controllers
             using (var context = new ApplicationDbContext())
             using (var tpm = new SocketConnectionToTpm())
             {
-                var logs = context.ConversionLogs.Where(a => a.TpmJobId == jobId && a.OutputFileId == id).ToList();
+                var logs = context.ConversionLogs.Where(a => a.TpmJobId == jobId).ToList();
                 if (tpm.WasSocketConnectSuccessfull())
                 {
                     logs.ForEach(log => UpdateLogFromTpm(context, tpm, log));

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using DraroTra.EFContext.Application;
@@ -72,18 +73,28 @@ namespace DraroTra.Logic
             string completeFile = null;
             var range = fileData.Headers.ContentRange ?? request.Content.Headers.ContentRange;
             string startTime = WebApiHelper.GetValuesFromNvc(formData, "StartTime").FirstOrDefault();
+            long rangeFrom = range?.From ?? -1, rangeTo = range?.To ?? -1, fileSize = range?.Length ?? -1;
+            // 001's and 007's uploads from a stream that cannot seek send "bytes a-b/*", b one past the last byte sent,
+            // and end with "bytes a-N/N", N the file's size (a form the header parser refuses): the size is known last.
+            var streamed = Regex.Match(fileData.Headers.TryGetValues("Content-Range", out var ranges) ? ranges.First() : "", @"^bytes (\d+)-(\d+)/(\*|\2)$");
+            if (streamed.Success)
+            {
+                rangeFrom = long.Parse(streamed.Groups[1].Value);
+                rangeTo = long.Parse(streamed.Groups[2].Value) - 1;
+                fileSize = streamed.Groups[3].Value == "*" ? -1 : rangeTo + 1;
+            }
 
             using (var db = new ApplicationDbContext())
             {
-                if (range != null && range.HasRange && range.HasLength && startTime != null)
+                if ((streamed.Success || range != null && range.HasRange && range.HasLength) && startTime != null)
                 {
                     var chunk = new UploadedFileChunk()
                     {
                         Id = Path.GetFileNameWithoutExtension(fileData.LocalFileName),
                         FileName = fileName,
-                        FileSize = range.Length.Value,
-                        RangeFrom = range.From ?? -1,
-                        RangeTo = range.To ?? -1,
+                        FileSize = fileSize,
+                        RangeFrom = rangeFrom,
+                        RangeTo = rangeTo,
                         ReceiveDate = DateTime.Now,
                         UserId = userId,
                         FormData = string.Join("&", formData.AllKeys.SelectMany(k => formData.GetValues(k).Select(v => k + "=" + v))),
