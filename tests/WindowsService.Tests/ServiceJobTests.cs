@@ -16,12 +16,14 @@ public class ServiceJobTests
 {
     static readonly BelraNor service;
     static readonly Site site;
+    const string NoTpm = "1@127.0.0.1"; // no TPM master answers there: the tests never reach one on the default port
 
     static ServiceJobTests()
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         if (Directory.Exists("data")) Directory.Delete("data", true);
         Directory.CreateDirectory("data");
+        Environment.SetEnvironmentVariable("TPM_PORT_SERVER", NoTpm);
         service = new BelraNor();
         site = new Site(System.Configuration.ConfigurationManager.AppSettings["TesServerUrl"]);
     }
@@ -132,7 +134,7 @@ public class ServiceJobTests
             service.RunTeamcenterDataUpdates(null);
             Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
         }
-        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); DraroTra.Global.HealthAnalyser = null; }
+        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", NoTpm); DraroTra.Global.HealthAnalyser = null; }
 
         using (var db = new ApplicationDbContext())
         {
@@ -147,7 +149,6 @@ public class ServiceJobTests
     public void TpmJobStatusRecordsFinishedJobsAndLogsAnUnreachableMaster()
     {
         // No TPM master answering: the web server answers 503 and the service logs it.
-        Environment.SetEnvironmentVariable("TPM_PORT_SERVER", "1@127.0.0.1");
         service.RunTpmJobStatusToTvpDatabaseUpdates(null);
         Assert.Contains(ServiceEvents("Check Fail"), e => e.EndsWith("The TPM master service is not reachable."));
 
@@ -166,6 +167,6 @@ public class ServiceJobTests
             using (var db = new ApplicationDbContext())
                 Assert.Equal("Completed", db.ConversionLogs.Find(log.Id).TpmStatus);
         }
-        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", null); }
+        finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", NoTpm); }
     }
 }
