@@ -3,7 +3,8 @@
 # Usage: 010_DraroTra/run-site.sh [start|stop]
 #   PORT (8080) is nginx's port, FCGI_PORT (9000) the FastCGI server's; RUN (/var/tmp/drarotra) holds
 #   DataDir, InstDir, the logs, the pid files and the served site: a linked copy of SITE whose Web.config
-#   names RUN's folders instead of /var/tmp/drarotra, so runs with their own RUN and ports don't clash.
+#   names RUN's folders instead of /var/tmp/drarotra and PORT as ServerUrlForTpm, so runs with their own RUN
+#   and ports don't clash.
 #   SITE (010_DraroTra/src) and NOBUILD=1 serve another, already built site.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
@@ -37,8 +38,11 @@ mkdir -p "$RUN/DataDir" "$RUN/InstDir" "$RUN/nginx"
 RUN=$(cd "$RUN" && pwd)
 rm -rf "$RUN/site"
 cp -rs "$SITE" "$RUN/site"
+# no C# sources in the served copy: a folder of them (src/Models) would shadow the route of the same name
+find "$RUN/site" -name "*.cs" -delete
+find "$RUN/site" -type d -empty -delete
 rm "$RUN/site/Web.config"
-sed "s#/var/tmp/drarotra/#$RUN/#g" "$SITE/Web.config" > "$RUN/site/Web.config"
+sed -e "s#/var/tmp/drarotra/#$RUN/#g" -e "s#http://127.0.0.1:8080/#http://127.0.0.1:$PORT/#" "$SITE/Web.config" > "$RUN/site/Web.config"
 
 cat > "$RUN/nginx.conf" <<CONF
 pid $RUN/nginx.pid;

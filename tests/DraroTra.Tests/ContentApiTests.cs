@@ -200,6 +200,25 @@ public class ContentApiTests
         }
     }
 
+    // The scene list pages by offset and limit (Bootstrap-table's query), with the total before paging.
+    [Fact]
+    public void ExternalScenesArePagedByOffsetAndLimit()
+    {
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            for (int i = 0; i < 5; i++)
+                Ok(host.Upload("ExternalScenes", $"s{i}.e57", new byte[] { 1 }, "Name", $"S{i}", "Folders", Call.FolderOf(host)));
+            System.Func<string, string> page = query =>
+            {
+                var json = host.Send("GET", "ExternalScenes?sort=Name&order=asc&" + query).Json();
+                return json["total"] + ":" + string.Join(",", json["rows"].Select(r => (string)r["Name"]));
+            };
+            Assert.Equal("5:S0,S1", page("offset=0&limit=2"));
+            Assert.Equal("5:S1,S2,S3", page("offset=1&limit=3"));
+            Assert.Equal("5:S4", page("offset=4&limit=1"));
+        }
+    }
+
     // Guides: a new guide with a new layout lands in the given folder, is listed, renamed and deleted; a guide needs a folder.
     [Fact]
     public void NewGuideIsListed()
@@ -267,6 +286,7 @@ public class ContentApiTests
             {
                 db.ModelFiles.Add(new DraroTra.EFModels.FileConversion.ModelFile { Id = model, Name = "clamp", CreatedDate = System.DateTime.Now, ModifiedDate = System.DateTime.Now });
                 db.SaveChanges();
+                Directory.CreateDirectory(Path.Combine("DraroTraTestData", "VRData", model)); // its output folder, which the model list reads
             }
             Assert.Contains(model, host.Send("GET", $"LibraryComponents/Categories/{category}/models").Body());
             Directory.CreateDirectory(Path.Combine("DraroTraTestData", "Properties", "Upload"));

@@ -29,7 +29,7 @@ public sealed class PageHost : MarshalByRefObject
     [Serializable]
     public sealed class Answer
     {
-        public int Status; public string Location, Body;
+        public int Status; public string Location, Type, Body;
     }
 
     /// <summary>Copies the site beside the test output, once per run, and starts its application domain; withGlobal
@@ -109,7 +109,7 @@ public sealed class PageHost : MarshalByRefObject
 
     public void SignOut() { cookies.Clear(); }
 
-    public Answer Get(string path) { return Send(path, null); }
+    public Answer Get(string path) { return Send("GET", path, null, null); }
 
     /// <summary>Gets the page, fills its form (fields named by their control ID) and posts it with the submit button of the given text.</summary>
     public Answer Post(string path, string button, params string[] idsAndValues)
@@ -123,7 +123,7 @@ public sealed class PageHost : MarshalByRefObject
                 if (name.EndsWith("$" + idsAndValues[i])) value = idsAndValues[i + 1];
             form.Add(HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(value));
         }
-        return Send(path, Encoding.UTF8.GetBytes(string.Join("&", form)));
+        return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(string.Join("&", form)));
     }
 
     static string Attribute(string tag, string name)
@@ -132,11 +132,12 @@ public sealed class PageHost : MarshalByRefObject
         return m.Success ? HttpUtility.HtmlDecode(m.Groups[1].Value) : null;
     }
 
-    Answer Send(string path, byte[] body)
+    /// <summary>A request with the cookies held, as a browser or an API client sends it.</summary>
+    public Answer Send(string method, string path, string contentType, byte[] body)
     {
         var output = new StringWriter();
         string[] parts = path.Split('?');
-        var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", output, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), body);
+        var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", output, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), method, contentType, body);
         HttpRuntime.ProcessRequest(request);
         request.Done.WaitOne(TimeSpan.FromMinutes(2));
         foreach (var cookie in request.SetCookies)
@@ -146,33 +147,33 @@ public sealed class PageHost : MarshalByRefObject
             string name = pair.Substring(0, eq), value = pair.Substring(eq + 1);
             if (value == "" || cookie.Contains("expires=Mon, 01-Jan-1900") || cookie.Contains("expires=Thu, 01-Jan-1970")) cookies.Remove(name); else cookies[name] = value;
         }
-        return new Answer { Status = request.Status, Location = request.Location, Body = output.ToString() };
+        return new Answer { Status = request.Status, Location = request.Location, Type = request.Type, Body = output.ToString() };
     }
 
     // A browser's request: the verb, the form body and the cookies it holds; keeps the answer's status and headers.
     sealed class Request : SimpleWorkerRequest
     {
-        readonly string path, cookie; readonly byte[] body;
-        public int Status = 200; public string Location;
+        readonly string path, cookie, method, contentType; readonly byte[] body;
+        public int Status = 200; public string Location, Type;
         public readonly List<string> SetCookies = new List<string>();
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Request(string page, string query, TextWriter output, string cookie, byte[] body) : base(page, query, output)
+        public Request(string page, string query, TextWriter output, string cookie, string method, string contentType, byte[] body) : base(page, query, output)
         {
-            this.path = "/" + page; this.cookie = cookie; this.body = body;
+            this.path = "/" + page; this.cookie = cookie; this.method = method; this.contentType = contentType; this.body = body;
         }
         // the whole path names the page (SimpleWorkerRequest would take what follows its first folder as path info)
         public override string GetUriPath() { return path; }
         public override string GetFilePath() { return path; }
         public override string GetPathInfo() { return ""; }
         public override string GetFilePathTranslated() { return GetAppPathTranslated() + path.Substring(1); }
-        public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
+        public override string GetHttpVerbName() { return method; }
         public override byte[] GetPreloadedEntityBody() { return body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
         public override string GetKnownRequestHeader(int index)
         {
             if (index == HeaderCookie) return cookie;
-            if (body != null && index == HeaderContentType) return "application/x-www-form-urlencoded";
+            if (body != null && index == HeaderContentType) return contentType;
             if (body != null && index == HeaderContentLength) return body.Length.ToString();
             return base.GetKnownRequestHeader(index);
         }
@@ -181,6 +182,7 @@ public sealed class PageHost : MarshalByRefObject
         public override void SendUnknownResponseHeader(string name, string value)
         {
             if (name == "Location") Location = value;
+            if (name == "Content-Type") Type = value;
             if (name == "Set-Cookie") SetCookies.Add(value);
         }
         public override void EndOfRequest() { Done.Set(); }

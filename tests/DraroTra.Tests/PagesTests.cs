@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The WebForms pages, built by the ASP.NET runtime and served through its pipeline in PageHost, behind the
@@ -26,9 +30,8 @@ public class PagesTests
         string src = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(src, "010_DraroTra", "src"))) src = Path.GetDirectoryName(src.TrimEnd('/'));
         src = Path.Combine(src, "010_DraroTra", "src");
-        // DataRetention manages the Windows service through WMI (System.Management), which Mono does not implement.
         return Directory.GetFiles(src, "*.aspx", SearchOption.AllDirectories).Select(f => f.Substring(src.Length + 1))
-            .Where(p => !p.EndsWith("DataRetention.aspx")).OrderBy(p => p).Select(p => new object[] { p });
+            .OrderBy(p => p).Select(p => new object[] { p });
     }
 
     static PageHost Admin()
@@ -57,6 +60,48 @@ public class PagesTests
         }
         Assert.True(answer.Status == 200, answer.Status + " " + answer.Location + " " + answer.Body);
         Assert.Contains("<li><a href='/ARWebServer/Manage/Users'>Manage Users</a></li>", answer.Body);
+    }
+
+    // Actions that need the hosted runtime, as a signed-in Admin: an upload through api/VRData is stored and named
+    // (no TPM master here: no job); a session saved with that model gives a session file with its download links;
+    // a project is made with its owner's permission; the default avatar is served at its one size; ServerSoftware
+    // reports this build's date (as About shows it) and the session server's build files.
+    [Fact]
+    public void HostedOnlyActionsAnswerWhatTheyComputed()
+    {
+        var host = Admin();
+        string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PagesSiteData");
+        Func<string, string, PageHost.Answer> post = (path, form) => host.Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(form));
+        var upload = new MultipartFormDataContent { { new StringContent("Self"), "UploadFolder" }, { new ByteArrayContent(new byte[] { 1, 2, 3 }), "files[]", "gear.stp" } };
+        var file = JObject.Parse(host.Send("POST", "api/VRData", upload.Headers.ContentType.ToString(), upload.ReadAsByteArrayAsync().Result).Body)["files"].Single();
+        Assert.Equal("gear.stp 3 -1", file["name"] + " " + file["size"] + " " + file["jobId"]);
+        Assert.Contains("File Format: STEP", (string)file["infoMsg"]);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(data, "DataDir", "InputData", (string)file["id"], "gear.stp")));
+
+        Assert.Equal(200, post("MultiUserSessions/Save", "SessionName=Review&ExperienceName=Walk&ModelId=" + file["modelId"]).Status);
+        var session = host.Get("MultiUserSessions/DownloadSessionInfo/Review");
+        Assert.Equal("application/octet-stream", session.Type);
+        Assert.Contains("<Name>Review</Name>", session.Body);
+        Assert.Contains($"/models/{file["modelId"]}</DownloadModelUrl>", session.Body);
+        Assert.Contains($"/experiences/{file["modelId"]}/Walk</DownloadExperienceUrl>", session.Body);
+
+        var project = post("Projects", "Name=Bridge&Description=Deck").Body;
+        Assert.StartsWith("Created project 'Bridge'.\nSet user '", project);
+        Assert.EndsWith("' ReadWriteManage permission", project);
+
+        var avatar = host.Get("UserData/any/avatar150");
+        Assert.Equal("200 image/png", avatar.Status + " " + avatar.Type);
+        Assert.Equal(404, host.Get("UserData/any/avatar64").Status);
+
+        string server = Path.Combine(data, "InstDir", "TPM", "Utilities", "MultiUserSession");
+        Directory.CreateDirectory(server);
+        File.WriteAllText(Path.Combine(server, "BuildDate.txt"), "2024-05-01\n");
+        File.WriteAllText(Path.Combine(server, "VersionNumber.txt"), "3.2.1\n");
+        var software = XDocument.Parse(host.Get("ClientApp/ServerSoftware").Body).Root.Elements().ToDictionary(e => (string)e.Element("Name"));
+        Assert.Equal("Wed, 01 May 2024 00:00:00 GMT 3.2.1", software["XRServer"].Element("BuildDate").Value + " " + software["XRServer"].Element("Version").Value);
+        string built = software["WebApplication"].Element("BuildDate").Value;
+        Assert.InRange(DateTime.Parse(built).ToUniversalTime(), File.GetLastWriteTimeUtc(typeof(DraroTra.Global).Assembly.Location).AddHours(-1), DateTime.UtcNow);
+        Assert.Contains(built, host.Get("About.aspx").Body);
     }
 
     // With Global.asax, as on the site: the refused licence sends pages to Error/Unlicensed (a redirect where

@@ -66,7 +66,7 @@ namespace DraroTra.Controllers
 			string sort = "desc";
 			string search = null;
 			Dictionary<string, object> filter = null;
-			ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref order, ref sort, ref search, ref filter);
+			ParseBootstrapTableQueryValues(request, ref limit, ref offset, ref order, ref sort, ref search, ref filter);
 			// Blank sort column or direction from the query falls back to newest-modified first.
 			if (string.IsNullOrWhiteSpace(order))
 			{

@@ -204,16 +204,23 @@ namespace ExperienceServer.ARWebServer.Manage
 
             // Read log in as
             string queryString = "select name, startname from Win32_Service where name = '" + tesServiceName + "'";
-            using (var searcher = new ManagementObjectSearcher(new SelectQuery(queryString)))
+            try
             {
-                foreach (var service in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher(new SelectQuery(queryString)))
                 {
-                    logonAs = service["startname"] as string;
-                    TesServiceRunAsSpan.InnerText = logonAs;
-                    // Only the first match is used. The return ends Page_Load, so any code added
-                    // after this loop is skipped whenever the service is found.
-                    return;
+                    foreach (var service in searcher.Get())
+                    {
+                        logonAs = service["startname"] as string;
+                        TesServiceRunAsSpan.InnerText = logonAs;
+                        // Only the first match is used. The return ends Page_Load, so any code added
+                        // after this loop is skipped whenever the service is found.
+                        return;
+                    }
                 }
+            }
+            catch (NotImplementedException)
+            {
+                // Mono on Linux has no WMI, so the account the service runs as stays unknown.
             }
         }
 
