@@ -104,7 +104,15 @@ namespace TvpClientApi_NetStandard2
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(this._serverUrl);
             webRequest.Method = "GET";
             Task<WebResponse> response = webRequest.GetResponseAsync();
-            response.Wait();
+            try
+            {
+                response.Wait();
+            }
+            catch (AggregateException ex) when (ex.InnerException is WebException)
+            {
+                ((WebException)ex.InnerException).Response?.Dispose();
+                return false;
+            }
             using (HttpWebResponse httpResponse = (HttpWebResponse)response.Result)
             {
                 // A 200 response is treated as not ready when it ended up under /Error/. This
@@ -200,7 +208,7 @@ namespace TvpClientApi_NetStandard2
                     // JSON parser. The capture stops at the first comma or quote, so both quoted
                     // and unquoted values are accepted. If nothing matches, jobId keeps the value
                     // the caller passed in.
-                    Regex r = new Regex(".*jobId\":?([^,\"]+)\"?.*");
+                    Regex r = new Regex(".*jobId\":?\"?([^,\"]+)\"?.*");
                     Match m = r.Match(RawResponse);
                     if (m.Success)
                     {
@@ -240,7 +248,7 @@ namespace TvpClientApi_NetStandard2
                         if (i == (numChunks - 1))
                         {
                             // last chunk
-                            Regex r = new Regex(".*jobId\":?([^,\"]+)\"?.*");
+                            Regex r = new Regex(".*jobId\":?\"?([^,\"]+)\"?.*");
                             Match m = r.Match(RawResponse);
                             if (m.Success)
                             {
@@ -270,7 +278,7 @@ namespace TvpClientApi_NetStandard2
                     if (endOfFile)
                     {
                         // last chunk
-                        Regex r = new Regex(".*jobId\":?([^,\"]+)\"?.*");
+                        Regex r = new Regex(".*jobId\":?\"?([^,\"]+)\"?.*");
                         Match m = r.Match(RawResponse);
                         if (m.Success)
                         {
@@ -640,6 +648,11 @@ namespace TvpClientApi_NetStandard2
                 queryFilters.Add("offset", offset.ToString());
             }
             
+            if (!string.IsNullOrWhiteSpace(projectId))
+            {
+                queryFilters.Add("projectId", projectId);
+            }
+
             if (reqDataType != null)
             {
                 queryFilters.Add("DataType", reqDataType);
