@@ -96,10 +96,18 @@ namespace TvpClientApi_NetStandard2
                     }
                 }
 
-                // Wait is outside the try below, so a failed request surfaces as an
-                // AggregateException to the caller instead of setting error.
+                // A failed request surfaces from Wait as an AggregateException, which sets error
+                // and returns false.
                 var response = request.GetResponseAsync();
-                response.Wait();
+                try
+                {
+                    response.Wait();
+                }
+                catch (AggregateException ex)
+                {
+                    error = string.Format("Error: {0}", (ex.InnerException ?? ex).Message);
+                    return false;
+                }
                 using (var webResponse = response.Result)
                 {
                     try
@@ -429,9 +437,14 @@ namespace TvpClientApi_NetStandard2
         {
             // Read data from stream in chunks of chunkSizeBytes
             byte[] chunkData = new byte[chunkSizeBytes];
-            // A single Read may return fewer bytes than requested even before the end, which this
-            // code treats as the last chunk.
-            int bytesActuallyRead = fileStream.Read(chunkData, 0, chunkSizeBytes);
+            // A single Read may return fewer bytes than requested even before the end, so reads
+            // repeat until the buffer is full or the stream ends.
+            int bytesActuallyRead = 0;
+            int bytesReadNow;
+            while (bytesActuallyRead < chunkSizeBytes && (bytesReadNow = fileStream.Read(chunkData, bytesActuallyRead, chunkSizeBytes - bytesActuallyRead)) != 0)
+            {
+                bytesActuallyRead += bytesReadNow;
+            }
 
             // TVP Server requires the rangeTo in the Content-Disposition and bytes header to be accurate
             // but adding fileStream.Length broke the TVP server - changed to '*'
