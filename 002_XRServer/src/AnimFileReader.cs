@@ -2,6 +2,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 // This class handles the importing of animation files
@@ -191,26 +192,26 @@ public class AnimFileReader
                     switch (attribute.Name)
                     {
                         case "num":
-                            // int.Parse and float.Parse use the current culture and throw on
-                            // malformed text.
+                            // int.Parse uses the current culture; int.Parse and float.Parse
+                            // throw on malformed text.
                             frame.Num = int.Parse(attribute.Value);
                             break;
                         case "location":
                             // Fewer than 12 space-separated values throws
                             // IndexOutOfRangeException. Values beyond the twelfth are ignored.
                             string[] comp = attribute.Value.Split(' ');
-                            frame.M00 = float.Parse(comp[0]);
-                            frame.M01 = float.Parse(comp[1]);
-                            frame.M02 = float.Parse(comp[2]);
-                            frame.M10 = float.Parse(comp[3]);
-                            frame.M11 = float.Parse(comp[4]);
-                            frame.M12 = float.Parse(comp[5]);
-                            frame.M20 = float.Parse(comp[6]);
-                            frame.M21 = float.Parse(comp[7]);
-                            frame.M22 = float.Parse(comp[8]);
-                            frame.M30 = float.Parse(comp[9]);
-                            frame.M31 = float.Parse(comp[10]);
-                            frame.M32 = float.Parse(comp[11]);
+                            frame.M00 = float.Parse(comp[0], CultureInfo.InvariantCulture);
+                            frame.M01 = float.Parse(comp[1], CultureInfo.InvariantCulture);
+                            frame.M02 = float.Parse(comp[2], CultureInfo.InvariantCulture);
+                            frame.M10 = float.Parse(comp[3], CultureInfo.InvariantCulture);
+                            frame.M11 = float.Parse(comp[4], CultureInfo.InvariantCulture);
+                            frame.M12 = float.Parse(comp[5], CultureInfo.InvariantCulture);
+                            frame.M20 = float.Parse(comp[6], CultureInfo.InvariantCulture);
+                            frame.M21 = float.Parse(comp[7], CultureInfo.InvariantCulture);
+                            frame.M22 = float.Parse(comp[8], CultureInfo.InvariantCulture);
+                            frame.M30 = float.Parse(comp[9], CultureInfo.InvariantCulture);
+                            frame.M31 = float.Parse(comp[10], CultureInfo.InvariantCulture);
+                            frame.M32 = float.Parse(comp[11], CultureInfo.InvariantCulture);
                             break;
                     }
                 }
