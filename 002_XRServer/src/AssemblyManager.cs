@@ -59,8 +59,8 @@ public class AssemblyManager
     {
         get
         {
-            // Throws if called at top level, where the active parent is null.
-            return _activeParentMesh.HasChildren;
+            // At top level, where the active parent is null, exploding is always allowed.
+            return _activeParentMesh == null || _activeParentMesh.HasChildren;
         }
     }
 
