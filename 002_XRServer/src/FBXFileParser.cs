@@ -212,6 +212,10 @@ public class FBXFileParser : MonoBehaviour
             else
             {
                 ReadTextInputFile();
+                if (_configData == null)
+                {
+                    return;
+                }
             }
 
             // Check our input file finally
@@ -436,6 +440,11 @@ public class FBXFileParser : MonoBehaviour
     /// </summary>
     void ReadTextInputFile()
     {
+        if (_configData == null)
+        {
+            return;
+        }
+
         // An empty first field means no job yet. After more than 60 such polls in a row the
         // application quits.
         if (_configData[0] == string.Empty)
@@ -484,16 +493,10 @@ public class FBXFileParser : MonoBehaviour
             }
 
             // read transparency settings (bool)
-            if (_configData[3] == "true")
-            {
-                _transparency = true;
-            }
+            _transparency = _configData[3] == "true";
 
             // read slivere control settings (bool)
-            if (_configData[4] == "true")
-            {
-                _excludeSlivers = true;
-            }
+            _excludeSlivers = _configData[4] == "true";
 
             // Sliver exclusion shifts the log path from field 5 to field 6. A volume that can't be
             // parsed turns exclusion back off, but field 6 is still used as the log path.
