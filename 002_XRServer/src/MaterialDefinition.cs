@@ -189,7 +189,7 @@ public class MaterialDefinition
     {
         // Guards against the null list when there are no map files; the two getters below throw in
         // that case instead.
-        return HasMapFiles && _mapFiles.Where(a => a.Type == type).Any();
+        return HasMapFiles && _mapFiles != null && _mapFiles.Where(a => a.Type == type).Any();
     }
 
     public string GetMapFileTypeName(string type)
