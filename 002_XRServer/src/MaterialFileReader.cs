@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -80,18 +81,18 @@ public class MaterialFileReader
                 case "Diffuse":
                     // Makes Diffuse equal = (R, G, B)
                     string[] values = mNode.Attributes[0].Value.Split(',');
-                    // Parsing uses the current culture, so a comma decimal separator would clash
-                    // with the comma list separator; fewer than three values throws out of the
+                    // Parsing uses the invariant culture, so the decimal separator is always a
+                    // point; fewer than three values throws out of the
                     // whole read.
-                    float red = float.Parse(values[0]);
-                    float green = float.Parse(values[1]);
-                    float blue = float.Parse(values[2]);
+                    float red = float.Parse(values[0], CultureInfo.InvariantCulture);
+                    float green = float.Parse(values[1], CultureInfo.InvariantCulture);
+                    float blue = float.Parse(values[2], CultureInfo.InvariantCulture);
                     diffuse = new Color(red, green, blue);
                     break;
                 case "Transparency":
                     // Only alpha changes here, so a Transparency node placed before Diffuse is
                     // overwritten by the new Colour's alpha of 1.
-                    diffuse.a = float.Parse(mNode.Attributes[0].Value);       
+                    diffuse.a = float.Parse(mNode.Attributes[0].Value, CultureInfo.InvariantCulture);       
                     break;
             }
         }
