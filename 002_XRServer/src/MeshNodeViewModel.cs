@@ -33,7 +33,7 @@ public class MeshNodeViewModel : MonoBehaviour
 	public void ChangeMaterials(bool isTransparent)
 	{
 		// Originals are captured once, on the first transparent call; later calls reuse them, so
-		// restoring before any transparent call fails on a null array.
+		// restoring before any transparent call leaves the current materials as they are.
 		bool isAllocated = _materials != null;
 
 		if (isTransparent)
@@ -73,6 +73,8 @@ public class MeshNodeViewModel : MonoBehaviour
 			for (int i = 0; i < transform.childCount; ++i)
 			{
 				transform.GetChild(i).GetComponent<Collider>().enabled = true;
+				if (!isAllocated)
+					continue;
 				var meshRenderer = transform.GetChild(i).GetComponent<MeshRenderer>();
 				if (_materials[i].Length == 1)
 				{
