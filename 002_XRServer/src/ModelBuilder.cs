@@ -198,6 +198,9 @@ public class ModelBuilder : MonoBehaviour
 		_materials = null;
 		_instanceNodes = null;
 		_objectTransforms.Clear();
+		_meshObjects.Clear();
+		_meshObjectsEntries.Clear();
+		_nodesAddedToFBX.Clear();
 	}
 
 	public void AllocateMeshes(int count)
@@ -1066,15 +1069,15 @@ public class ModelBuilder : MonoBehaviour
             Vector3 objectScale;
 
             // Instance nodes export their definition values; other nodes, such as MESH_ children,
-            // export their world position and rotation.
+            // export their local position and rotation.
             if (_instances.ContainsKey(node.name)) {
                 InstanceDefinition idefn = _instances[node.name];
                 objectPosition = idefn.Position;
                 objectTransform = idefn.Transform;
                 objectScale = idefn.Scale;
             } else {
-                objectPosition = node.position;
-                objectTransform = node.rotation;
+                objectPosition = node.localPosition;
+                objectTransform = node.localRotation;
                 objectScale = node.localScale;
             }
 
