@@ -43,6 +43,10 @@ public class ModelData
                 _modelObjects[model1] = new ModelObject(reader, version);
             }
         }
+        else
+        {
+            _modelObjects = new ModelObject[0];
+        }
     }
 
     private static int ReadCount(BinaryReader reader)
