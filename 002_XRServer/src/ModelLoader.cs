@@ -74,6 +74,8 @@ public class ModelLoader : MonoBehaviour
 
     private LoadStage _stage;
 
+    private bool _startPending;
+
     private Int32 _tasks;
 
     private String _file;
@@ -136,6 +138,8 @@ public class ModelLoader : MonoBehaviour
     public void CancelLoad()
     {
         // Drops pending tasks before the data they refer to is released.
+        _worker.CancelAsync();
+        _startPending = false;
         _processManager.Reset();
         progressPanelVM.SetProgress(1f);
         _assy = null;
@@ -162,7 +166,10 @@ public class ModelLoader : MonoBehaviour
         _stage = LoadStage.Loading;
         _processManager.Reset();
         
-        _worker.RunWorkerAsync();
+        if (_worker.IsBusy)
+            _startPending = true;
+        else
+            _worker.RunWorkerAsync();
     }
 
     /// <summary>
@@ -183,11 +190,17 @@ public class ModelLoader : MonoBehaviour
                 // A leading version byte above 3 is rejected before any other field is read.
                 if (version <= VERSION)
                 {
-                    _assy = new AssemblyDefinition(reader, version);
-                    _details = new ObjectDetailManager(reader, version);
+                    var assy = new AssemblyDefinition(reader, version);
+                    var details = new ObjectDetailManager(reader, version);
+                    if (_worker.CancellationPending)
+                        return;
+                    _assy = assy;
+                    _details = details;
                 }
                 else
                 {
+                    if (_worker.CancellationPending)
+                        return;
                     Error = "Incompatible file format.";
                     Debug.Log("Incompatible file format.");
                     _stage = LoadStage.Error;
@@ -200,6 +213,8 @@ public class ModelLoader : MonoBehaviour
         }
         catch (Exception e)
         {
+            if (_worker.CancellationPending)
+                return;
             Error = e.Message;
             _stage = LoadStage.Error;
         }
@@ -312,8 +327,10 @@ public class ModelLoader : MonoBehaviour
                 _stage = LoadStage.Rendering;
             });
         }
-        catch
+        catch (Exception e)
         {
+            Error = e.Message;
+            _stage = LoadStage.Error;
         }
     }
 
@@ -356,7 +373,8 @@ public class ModelLoader : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogException(e);
-
+            Error = e.Message;
+            _stage = LoadStage.Error;
         }
     }
 
@@ -369,6 +387,14 @@ public class ModelLoader : MonoBehaviour
             Instance = this;
             _worker.DoWork += (s, e) => LoadModel();
             _worker.WorkerSupportsCancellation = true;
+            _worker.RunWorkerCompleted += (s, e) =>
+            {
+                if (_startPending)
+                {
+                    _startPending = false;
+                    _worker.RunWorkerAsync();
+                }
+            };
         }
     }
 
