@@ -89,7 +89,7 @@ public class NetworkedServerManipulation : XRServer.BaseNetworkedBehaviour
 
     public override void PerformIntVectorArrayAction(int modelRef, int actionId, int value, Vector3[] vectors)
     {
-        if (_transformVectors == null || _transformVectors.Length < vectors.Length)
+        if (_transformVectors == null || _transformVectors.Length != vectors.Length)
             _transformVectors = new Vector3[vectors.Length];
 
         for (int i = 0; i < vectors.Length; ++i)
