@@ -140,7 +140,10 @@ public class NetworkedServerProductStructure : XRServer.BaseNetworkedBehaviour
                     if (!_activeOutlines.ContainsKey(modelRef))
                     {
                         _activeOutlines.Add(modelRef, new List<string>());
-                        _activeOutlineColours.Add(modelRef, new Dictionary<string, string>());
+                        if (!_activeOutlineColours.ContainsKey(modelRef))
+                        {
+                            _activeOutlineColours.Add(modelRef, new Dictionary<string, string>());
+                        }
                     }
 
                     _activeOutlines[modelRef].Add(sValue);
