@@ -117,6 +117,10 @@ public class NetworkedServerUndo : XRServer.BaseNetworkedBehaviour
     private void Undo()
     {
         int lastIdx = _undoActionStack.Count - 1;
+        if (lastIdx < 0)
+        {
+            return;
+        }
         Tuple<UndoActionType, byte[]> undoValue = _undoActionStack[lastIdx];
         _undoActionStack.RemoveAt(lastIdx);
 
@@ -126,6 +130,10 @@ public class NetworkedServerUndo : XRServer.BaseNetworkedBehaviour
     private void Redo()
     {
         int lastIdx = _redoActionStack.Count - 1;
+        if (lastIdx < 0)
+        {
+            return;
+        }
         Tuple<UndoActionType, byte[]> redoValue = _redoActionStack[lastIdx];
         _redoActionStack.RemoveAt(lastIdx);
 
