@@ -65,9 +65,9 @@ public class PointDistribution : MonoBehaviour
         float modelMinY = boundsOfModel.max.y - boundsOfModel.min.y;
         foreach (Vector3 i in points)
         {
-            // The centre is scaled by the extent along with the point, so origins sit at extent
-            // times (centre plus unit point).
-            Vector3 newOrigin = centerOfGravity * _extentsOfModel + i * _extentsOfModel;
+            // Only the unit point is scaled by the extent, so origins sit on a sphere of radius
+            // extent around the centre.
+            Vector3 newOrigin = centerOfGravity + i * _extentsOfModel;
             if (excludeSurfacesUnderFloor && newOrigin.y <= (floorLevel - modelMinY / 2f))
             {
                 continue;
@@ -75,9 +75,9 @@ public class PointDistribution : MonoBehaviour
             foreach (Vector3 u in points)
             {
                 _rayOrigin.transform.position = newOrigin;
-                _rayOrigin.transform.LookAt((centerOfGravity * _extentsOfModel + u * _extentsOfModel));
-                // The target passed here is not multiplied by the extent for the centre, unlike
-                // the LookAt target above, and CastRays aims again at this point.
+                _rayOrigin.transform.LookAt((centerOfGravity + u * _extentsOfModel));
+                // The target passed here matches the LookAt target above, and CastRays aims
+                // again at this point.
                 GameObject objectHit = _rayOrigin.GetComponent<RayCasts>().CastRays(centerOfGravity + u * _extentsOfModel, _extentsOfModel);
                 if (objectHit != null)
                 {
@@ -96,7 +96,7 @@ public class PointDistribution : MonoBehaviour
     public void ProcessHitObject(GameObject hitObject)
     {
         Dictionary<string, GameObject> meshedObjects = RenderBoundsCalc.Instance.MeshedObjects;
-        GameObject hitObjParent = hitObject.transform.parent.gameObject;
+        GameObject hitObjParent = hitObject.transform.parent != null ? hitObject.transform.parent.gameObject : null;
         string nameappender = "_reversed";
         string key = "";
         // Objects named with "_reversed" are mapped back to their base object through
@@ -125,7 +125,7 @@ public class PointDistribution : MonoBehaviour
         }
         else
         {
-            if ((_externalObjects.Contains(hitObject) || _externalObjects.Contains(meshedObjects[key])) && !_externalObjects.Contains(hitObjParent))
+            if (hitObjParent != null && (_externalObjects.Contains(hitObject) || _externalObjects.Contains(meshedObjects[key])) && !_externalObjects.Contains(hitObjParent))
             {
                 _externalObjects.Add(hitObjParent);
             }
