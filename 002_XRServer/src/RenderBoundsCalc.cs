@@ -69,12 +69,21 @@ public class RenderBoundsCalc : MonoBehaviour
         _pointDistribution = GetComponent<PointDistribution>();
         _sliverVolume = FBXFileParser.Instance.MaximumSliverVolume;
         
-        // _sumOfBounds starts as the default zero-sized box at the origin, so the summed bounds
-        // always include the origin.
+        // _sumOfBounds starts from the first renderer's bounds, so the summed bounds cover only
+        // the renderers.
+        bool boundsSet = false;
         foreach (MeshRenderer r in GetComponentsInChildren<MeshRenderer>())
         {
             //Apply bounds
-            _sumOfBounds.Encapsulate(r.bounds);
+            if (!boundsSet)
+            {
+                _sumOfBounds = r.bounds;
+                boundsSet = true;
+            }
+            else
+            {
+                _sumOfBounds.Encapsulate(r.bounds);
+            }
             
             //Dictionary to track duplicates
             //For some reason RealityComposer's FBX import will just auto add _## after mesh no matter what, as long as something else has that name.
@@ -102,7 +111,7 @@ public class RenderBoundsCalc : MonoBehaviour
                 }
                 else
                 {
-                    _duplicates[r.gameObject.name]++;
+                    _dupeName = r.gameObject.name;
                 }
 
                 //Checks it's not the base name if filling in for the first time, then checks for unique filename and applies
