@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -17,13 +18,15 @@ public class VREDSettingsFileReader
 
         foreach (XmlNode node in doc.DocumentElement.ChildNodes)
         {
+            if (node.NodeType != XmlNodeType.Element)
+                continue;
             Debug.Log(node.Name);
             
             // Each element must have at least one attribute, or this throws before the switch is
             // reached.
             Debug.Log(node.Attributes[0].Value);
             // Unknown element names are ignored; bad values make bool, int or float Parse throw,
-            // and the number parsers use the current culture.
+            // the int parsers use the current culture and the float parsers the invariant culture.
             switch (node.Name)
             {
                 case "AmbientOcclusion":
@@ -42,10 +45,10 @@ public class VREDSettingsFileReader
                     data.SetQuality(int.Parse(node.Attributes[0].Value));
                     break;
                 case "MinDistance":
-                    data.SetMinDistance(float.Parse(node.Attributes[0].Value));
+                    data.SetMinDistance(float.Parse(node.Attributes[0].Value, CultureInfo.InvariantCulture));
                     break;
                 case "MaxDistance":
-                    data.SetMaxDistance(float.Parse(node.Attributes[0].Value));
+                    data.SetMaxDistance(float.Parse(node.Attributes[0].Value, CultureInfo.InvariantCulture));
                     break;
                 case "IndirectIllumination":
                     data.SetIndirectIllumination(bool.Parse(node.Attributes[0].Value));
@@ -63,7 +66,7 @@ public class VREDSettingsFileReader
                     data.SetSubDivide(bool.Parse(node.Attributes[0].Value));
                     break;
                 case "MinEdgeLength":
-                    data.SetMinEdgeLength(float.Parse(node.Attributes[0].Value));
+                    data.SetMinEdgeLength(float.Parse(node.Attributes[0].Value, CultureInfo.InvariantCulture));
                     break;
             }
         }
