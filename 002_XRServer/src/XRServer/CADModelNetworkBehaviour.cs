@@ -58,8 +58,9 @@ namespace XRServer
         #region Network Lifecycle
 
         /// <summary>
-        /// Clients load whatever model is already replicated; the server instead resets every
-        /// variable to defaults, with scale 1 so the model is not collapsed.
+        /// Clients load whatever model is already replicated; the server instead resets the model
+        /// and transform variables to defaults, keeping any experience id already set, with scale 1
+        /// so the model is not collapsed.
         /// </summary>
         public override void OnNetworkSpawn()
         {
@@ -99,7 +100,7 @@ namespace XRServer
             else
             {
                 Log($"[{nameof(CADModelNetworkBehaviour)}] initialising for server");   
-                _expId.Value = new NGOString();
+                _expId.Value ??= new NGOString();
                 _modelId.Value = new NGOString();
                 _position.Value = Vector3.zero;
                 _rotation.Value = Vector3.zero;
