@@ -317,11 +317,20 @@ namespace ManagedZalnoMex
 
         /// <summary>
         /// Walks from the root object and reports the totals held in the counter fields. If no
-        /// object has the root name, the fields are reported unchanged.
+        /// object has the root name, the totals are reported as zero.
         /// </summary>
         public bool GetCounts(ref int triangles, ref int instTriangles, ref int vertices, ref int instVertices)
         {
             bool ret = true;
+
+            if (Assy == null)
+                return false;
+
+            m_triangles = 0;
+            m_instTriangles = 0;
+            m_vertices = 0;
+            m_instVertices = 0;
+            m_names.Clear();
 
             string rootobjectname = Assy.RootName;
 
@@ -348,6 +357,8 @@ namespace ManagedZalnoMex
         /// </summary>
         public bool CalculateExtents(ref float unitsInMm, ref List<float> exts)
         {
+            if (Assy == null)
+                return false;
             unitsInMm = Assy.Units;
             string rootobjectname = Assy.RootName;
 
@@ -492,7 +503,8 @@ namespace ManagedZalnoMex
         public bool CalculateExtentsSS(ref float unitsInMm, ref float minX, ref float minY, ref float minZ, ref float maxX, ref float maxY, ref float maxZ)
         {
             bool ret = false;
-            unitsInMm = Assy.Units;
+            if (Assy != null)
+                unitsInMm = Assy.Units;
             minX = 0.0f; maxX = 0.0f; minY = 0.0f; maxY = 0.0f; minZ = 0.0f; maxZ = 0.0f;
 
             Dictionary<string, float[]> partedMesh = new Dictionary<string, float[]>();
@@ -501,6 +513,7 @@ namespace ManagedZalnoMex
             {
                 if (Assy != null)
                 {
+                    ret = true;
                     var leaves = GetLeafNodes();
                     foreach (var leaf in leaves)
                     {
@@ -601,9 +614,9 @@ namespace ManagedZalnoMex
                                         System.Numerics.Matrix4x4 eigen_r = System.Numerics.Matrix4x4.CreateFromQuaternion(eigen_rotq);
                                         System.Numerics.Matrix4x4 eigen_s = System.Numerics.Matrix4x4.CreateScale(sca.x, sca.y, sca.z);
 
-                                        System.Numerics.Matrix4x4 xform = eigen_t * eigen_r * eigen_s;
+                                        System.Numerics.Matrix4x4 xform = eigen_s * eigen_r * eigen_t;
 
-                                        tuMatrix = tuMatrix * xform;
+                                        tuMatrix = xform * tuMatrix;
                                     }
 
                                     float x1 = extents[0];
@@ -632,6 +645,17 @@ namespace ManagedZalnoMex
                                         y2 = Math.Max(tv1.Y, tv2.Y);
                                         z1 = Math.Min(tv1.Z, tv2.Z);
                                         z2 = Math.Max(tv1.Z, tv2.Z);
+
+                                        for (int c = 0; c < 8; c++)
+                                        {
+                                            System.Numerics.Vector4 tc = System.Numerics.Vector4.Transform(new System.Numerics.Vector4((c & 1) == 0 ? extents[0] : extents[3], (c & 2) == 0 ? extents[1] : extents[4], (c & 4) == 0 ? extents[2] : extents[5], 1.0f), tuMatrix);
+                                            x1 = Math.Min(x1, tc.X);
+                                            x2 = Math.Max(x2, tc.X);
+                                            y1 = Math.Min(y1, tc.Y);
+                                            y2 = Math.Max(y2, tc.Y);
+                                            z1 = Math.Min(z1, tc.Z);
+                                            z2 = Math.Max(z2, tc.Z);
+                                        }
                                     }
 
                                     if (x1 < minX) minX = x1;
