@@ -119,6 +119,7 @@ namespace ManagedZalnoMex
                                     }
 
                                     WriteXmlNode(xmlParser, xmlWriter, modifiedAttributes);
+                                    modifiedAttributes.Clear();
                                 }
                                 else
                                 {
@@ -182,7 +183,7 @@ namespace ManagedZalnoMex
             switch (reader.NodeType)
             {
                 case XmlNodeType.Element:
-                    writer.WriteStartElement(reader.Prefix, reader.Name, reader.NamespaceURI);
+                    writer.WriteStartElement(reader.Prefix, reader.LocalName, reader.NamespaceURI);
                     if (reader.HasAttributes)
                     {
                         // Attributes are written sorted by name, so the output can reorder
@@ -203,7 +204,9 @@ namespace ManagedZalnoMex
                             {
                                 attrVal = modifiedAttributes[entry.Key];
                             }
-                            writer.WriteAttributeString(attrKey, attrVal);
+                            // A prefixed name (xmlns:x, x:k) is written with its prefix and namespace.
+                            var colon = attrKey.IndexOf(':');
+                            writer.WriteAttributeString(colon < 0 ? null : attrKey.Substring(0, colon), attrKey.Substring(colon + 1), colon < 0 ? null : reader.LookupNamespace(attrKey.Substring(0, colon)), attrVal);
                         }
                         if (modifiedAttributes != null)
                         {
@@ -240,10 +243,10 @@ namespace ManagedZalnoMex
                     // Work around for reading/writing values that contain base64 characters
                     do
                     {
-                        // Copies text in 4096-character chunks with WriteRaw, so characters are
-                        // not escaped again; a final chunk of 0 ends the loop.
+                        // Copies text in 4096-character chunks with WriteChars, so characters are
+                        // escaped as needed; a final chunk of 0 ends the loop.
                         cnt = reader.ReadValueChunk(buff, 0, buff.Length);
-                        writer.WriteRaw(buff, 0, cnt);
+                        writer.WriteChars(buff, 0, cnt);
                     } while (cnt > 0);
                     break;
 
@@ -267,7 +270,15 @@ namespace ManagedZalnoMex
                     writer.WriteWhitespace(reader.Value);
                     break;
 
-                // Node types with no case here, including CDATA and entity references, are dropped
+                case XmlNodeType.CDATA:
+                    writer.WriteCData(reader.Value);
+                    break;
+
+                case XmlNodeType.EntityReference:
+                    writer.WriteEntityRef(reader.Name);
+                    break;
+
+                // Node types with no case here are dropped
                 // from the output.
                 case XmlNodeType.Document:
                 case XmlNodeType.DocumentType:
