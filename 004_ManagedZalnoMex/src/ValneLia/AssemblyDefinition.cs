@@ -157,8 +157,8 @@ namespace ValneLia
                 // original one.
                 _scale.Set(_x.magnitude, _y.magnitude, _z.magnitude);
                 // Grows tiny axes by tens until each is over 0.1, e.g. length 0.05 becomes 0.5; a
-                // zero-length axis never stops this loop.
-                while (_x.magnitude <= 0.1 || _y.magnitude <= 0.1 || _z.magnitude <= 0.1)
+                // zero-length axis leaves the axes as they are.
+                while ((_x.magnitude <= 0.1 || _y.magnitude <= 0.1 || _z.magnitude <= 0.1) && _x.magnitude > 0 && _y.magnitude > 0 && _z.magnitude > 0)
                 {
                     _x *= 10;
                     _y *= 10;
@@ -292,7 +292,7 @@ namespace ValneLia
             _rootName = reader.ReadText();
             _units = reader.ReadSingle();
 
-            // When a flag is clear the dictionary stays null, so later lookups on it throw.
+            // When a flag is clear the dictionary is left empty.
             if (properties.HasFlag(Properties.HasInstances))
             {
                 var count = reader.ReadInt32();
@@ -300,6 +300,8 @@ namespace ValneLia
                 for (var i = 0; i < count; ++i)
                     _instances.Add(reader.ReadText(), new InstanceDefinition(reader));
             }
+            else
+                _instances = new Dictionary<string, InstanceDefinition>();
 
             if (properties.HasFlag(Properties.HasObjects))
             {
@@ -308,6 +310,8 @@ namespace ValneLia
                 for (var i = 0; i < count; ++i)
                     _objects.Add(reader.ReadText(), new ObjectDefinition(reader, 3));
             }
+            else
+                _objects = new Dictionary<string, ObjectDefinition>();
         }
 
         public void AssemblyDefinitionV1(BinaryReader reader)
