@@ -328,13 +328,16 @@ namespace ValneLia
                 reader.Read();
 
                 if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "doc")) {
-                    while (reader.Read() && !((reader.NodeType == XmlNodeType.EndElement) && (reader.Name == "doc"))) {
+                    reader.Read();
+                    while (!reader.EOF && !((reader.NodeType == XmlNodeType.EndElement) && (reader.Name == "doc"))) {
                         if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "path")) {
                             path = reader.ReadElementContentAsString();
                         } else if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "name")) {
                             localFile = reader.ReadElementContentAsString();
                         } else if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "type")) {
                             type = reader.ReadElementContentAsString();
+                        } else {
+                            reader.Read();
                         }
                     }
                 }
@@ -440,15 +443,15 @@ namespace ValneLia
                             }
 
                             string[] lines = convStr.Split('\n');
-                            for (int i = 0; i < lines.Length; i++) {
+                            for (int i = 0; i < lines.Length && !IsError; i++) {
 
                                 line = lines[i].Trim('\r');
 
                                 // The last element after the split has no trailing newline yet, so
                                 // it may be incomplete. It is held back as leftOverStr instead of
-                                // being parsed. Only the earlier elements are known to be whole
-                                // lines.
-                                if (i != (lines.Length - 1)) {
+                                // being parsed, unless the last read returned no data. Only the
+                                // earlier elements are known to be whole lines.
+                                if (i != (lines.Length - 1) || numRead == 0) {
                                     if (!string.IsNullOrEmpty(line)) {
 
                                         // lineNumber counts only non-empty lines, so it does not
@@ -472,7 +475,7 @@ namespace ValneLia
                                 }
 
                             }
-                        } while (numRead > 0);
+                        } while (numRead > 0 && !IsError);
 
                     } else {
                         String val = null;
