@@ -344,8 +344,8 @@ namespace ValneLia
 		}
 		
 		/// <summary>
-		/// A section whose flag is clear leaves its dictionaries null rather than empty, so a file
-		/// saved with no materials loads with _materialDefs null.
+		/// A clear models flag leaves the model dictionaries null rather than empty; a clear
+		/// materials flag leaves the material dictionaries empty.
 		/// </summary>
 		public void ObjectDetailManagerV3(BinaryReader reader, byte version)
 		{
@@ -381,6 +381,11 @@ namespace ValneLia
 					MaterialDefinition mat = new MaterialDefinition(reader, version);
 					_materialDefs.Add(matname, mat);
 				}
+			}
+			else
+			{
+				_materialDefs = new Dictionary<string, MaterialDefinition>();
+				_materials = new Dictionary<string, Material>();
 			}
 		}
 		#endregion
