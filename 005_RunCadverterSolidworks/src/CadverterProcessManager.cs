@@ -292,7 +292,10 @@ namespace RunCadverterSolidworks
             xdoc.XmlResolver = null;
             try
             {
-                LoadXml(filepath, xdoc);
+                if (!LoadXml(filepath, xdoc))
+                {
+                    throw new IOException(String.Format("Could not open file '{0}' for reading; it may be in use.", Path.GetFileName(filepath)));
+                }
 
                 XmlNode exeNode = xdoc.SelectSingleNode("//Filepath");
                 if (exeNode != null)
@@ -556,6 +559,11 @@ namespace RunCadverterSolidworks
                 catch (IOException) //file is probably in use.
                 {
                     attempts++;
+
+                    if (attempts < maxAttempts)
+                    {
+                        Thread.Sleep(1000);
+                    }
                 }
             }
 
