@@ -210,12 +210,12 @@ namespace TDPManager.TDP
         /// </summary>
         private FileEntry GetEntry(string name)
         {
-            // Stored names are compared with forward slashes turned into backslashes, so stored
-            // names only match if they use backslashes. The comparison is exact and
+            // Stored and requested names are both compared with forward slashes turned into
+            // backslashes, so either slash style matches. The comparison is exact and
             // case-sensitive.
             for (int i = 0; i < _contents.FileEntries.Count; i++)
             {
-                if (_contents.FileEntries[i].Name == name.Replace('/', '\\'))
+                if (_contents.FileEntries[i].Name.Replace('/', '\\') == name.Replace('/', '\\'))
                 {
                     return _contents.FileEntries[i];
                 }
