@@ -388,8 +388,8 @@ namespace TDPManager.TDP
                     if (name == entry.Name.Replace('\\', '/'))
                     {
                         _dirEntryMap.Remove(name);
-                        // Returning early here leaves IsModified unchanged when a folder entry is
-                        // removed.
+                        // Returning early here skips the file map once a folder entry is removed.
+                        IsModified = true;
                         return;
                     }
                 }
@@ -753,7 +753,8 @@ namespace TDPManager.TDP
                                         // Only valid on a fresh write stream, which starts at
                                         // zero; position cannot be set on streams that do not
                                         // support seeking.
-                                        outputStream.Position = 0;
+                                        if (outputStream.CanSeek)
+                                            outputStream.Position = 0;
                                         inputStream.CopyTo(outputStream);
                                         outputStream.Flush();
                                         retValue = true;
@@ -787,6 +788,7 @@ namespace TDPManager.TDP
         private bool CreateTDP(string filePath)
         {
             if (File.Exists(filePath)) return false;
+            bool allAdded = true;
 
             using (FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
@@ -809,11 +811,12 @@ namespace TDPManager.TDP
 
                     foreach (KeyValuePair<string, string> pair in _fileEntryMap)
                     {
-                        AddFileToTDPArchive(pair.Key, pair.Value, archive);
+                        if (!AddFileToTDPArchive(pair.Key, pair.Value, archive))
+                            allAdded = false;
                     }
                 }
             }
-            return File.Exists(filePath);
+            return allAdded && File.Exists(filePath);
         }
 
         /// <summary>
