@@ -71,12 +71,13 @@ namespace TDPManager.ViewModels
             bool isAuthenticated = false;
             string error = string.Empty;
 
+            var password = (p as PasswordBox).SecurePassword;
             var worker = new BackgroundWorker();
             worker.DoWork += (s, a) =>
             {
-                // Runs on the background worker, so UserName and the password are read off the UI
-                // thread; error is filled through the out parameter.
-                isAuthenticated = _experienceServer.SignIn(UserName, (p as PasswordBox).SecurePassword, out error);
+                // Runs on the background worker, so UserName is read off the UI thread; the password
+                // was copied on the UI thread; error is filled through the out parameter.
+                isAuthenticated = _experienceServer.SignIn(UserName, password, out error);
             };
 
             // Blocks until the progress dialog closes; both the dialog result and the sign-in
