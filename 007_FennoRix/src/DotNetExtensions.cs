@@ -55,10 +55,12 @@ namespace FennoRix
 
             result = default(TEnum);
 
-            // IsDefined matches names exactly, so only an exact-case name or a defined numeric
-            // string takes this early path; other text falls through to the flag and numeric
-            // parsing below.
-            if (Enum.IsDefined(enumType, value))
+            // IsDefined matches names exactly, so only an exact-case name (or any-case name when
+            // ignoreCase is set) or a defined numeric string takes this early path; other text
+            // falls through to the flag and numeric parsing below.
+            if (Enum.IsDefined(enumType, value) ||
+                (ignoreCase && Array.Exists(Enum.GetNames(enumType),
+                    n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase))))
             {
                 result = (TEnum)Enum.Parse(enumType, value, ignoreCase);
                 return true;
@@ -80,14 +82,15 @@ namespace FennoRix
                     return false;
 
                 Dictionary<string, object> dictEnumerates = new Dictionary<string,
-                                                                           object>();
+                                                                           object>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
                 var arrEnumNames = Enum.GetNames(enumType);
 
                 // Names and values come back in the same order, so index i pairs each name with
-                // its value; names are unique, so Add never meets a duplicate.
+                // its value; names equal under the comparer keep the first one.
                 for (int i = 0; i < arrEnumNames.Length; i++)
-                    dictEnumerates.Add(arrEnumNames[i], arrEnumValues.GetValue(i));
+                    if (!dictEnumerates.ContainsKey(arrEnumNames[i]))
+                        dictEnumerates.Add(arrEnumNames[i], arrEnumValues.GetValue(i));
 
                 ulong flag = 0;
 
@@ -95,8 +98,8 @@ namespace FennoRix
                 {
                     var strFormattedValue = strCheckValue.Trim();
 
-                    // The lookup is exact-case and only trims spaces, so an empty segment such as
-                    // in "A,,B" or a differently cased name makes the whole parse fail.
+                    // The lookup follows ignoreCase and only trims spaces, so an empty segment such
+                    // as in "A,,B" or an unmatched name makes the whole parse fail.
                     if (dictEnumerates.ContainsKey(strFormattedValue) == false)
                         return false;
 
