@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CalraTor
 {
@@ -19,12 +20,12 @@ namespace CalraTor
         {
             // Values that fail to parse or fall outside 0 to 1 become 0 rather than being clamped.
             // For example, "1.5" gives 0.
-            return Single.TryParse(data, out _resultF) && _resultF >= 0f && _resultF <= 1f ? _resultF : 0f;
+            return Single.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _resultF) && _resultF >= 0f && _resultF <= 1f ? _resultF : 0f;
         }
 
         public static float ToFloat(this string data)
         {
-            return Single.TryParse(data, out _resultF) ? _resultF : 0f;
+            return Single.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _resultF) ? _resultF : 0f;
         }
 
         public static int ToInt(this string data)
