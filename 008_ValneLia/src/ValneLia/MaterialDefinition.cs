@@ -97,6 +97,7 @@ namespace ValneLia
         }
 
         public MaterialDefinition(BinaryReader reader)
+            : this()
         {
             Properties headerData = (Properties)reader.ReadByte();
 
