@@ -111,6 +111,10 @@ namespace VelteMex
 
         public List<string> GetPaths(string instance, char separator)
         {
+            if (!ReadOk || Assy == null)
+            {
+                return new List<string>();
+            }
             return GetPathsToInstance(Assy, instance, separator);
         }
 
@@ -144,7 +148,7 @@ namespace VelteMex
                     for (int i = paths.Count - 1; i >= 0; i--)
                     {
                         var path = paths[i];
-                        if (paths.Any(p => p.EndsWith(path) && p != path))
+                        if (paths.Any(p => p.EndsWith(separator + path) && p != path))
                         {
                             paths.Remove(path);
                         }
@@ -176,7 +180,7 @@ namespace VelteMex
                     for (int i = paths.Count - 1; i >= 0; i--)
                     {
                         var path = paths[i];
-                        if (paths.Any(p =>  p.EndsWith(path) && p != path))
+                        if (paths.Any(p =>  p.EndsWith(separator + path) && p != path))
                         {
                             paths.Remove(path);
                         }
@@ -324,7 +328,7 @@ namespace VelteMex
                 for (int i = paths.Count - 1; i >= 0; i--)
                 {
                     var path = paths[i];
-                    if (paths.Any(p => p.EndsWith(path) && p != path))
+                    if (paths.Any(p => p.EndsWith(":" + path) && p != path))
                     {
                         paths.Remove(path);
                     }
@@ -334,7 +338,7 @@ namespace VelteMex
                 for (int i = subAssyPaths.Count - 1; i >= 0; i--)
                 {
                     var path = subAssyPaths[i];
-                    if (subAssyPaths.Any(p => p.EndsWith(path) && p != path))
+                    if (subAssyPaths.Any(p => p.EndsWith(":" + path) && p != path))
                     {
                         subAssyPaths.Remove(path);
                     }
@@ -383,7 +387,7 @@ namespace VelteMex
             for (int i = paths.Count - 1; i >= 0; i--)
             {
                 var path = paths[i];
-                if (paths.Any(p => p.EndsWith(path) && p != path))
+                if (paths.Any(p => p.EndsWith(delimiter + path) && p != path))
                 {
                     paths.Remove(path);
                 }
