@@ -173,15 +173,15 @@ namespace VelteMex
             if (leafFilePath != null)
             {
                 Console.WriteLine("  Leaf nodes:");
-                Console.WriteLine("    Count:               {0}", nPaths);
-                Console.WriteLine("    Including Instances: {0}", nLeafNodePaths);
+                Console.WriteLine("    Count:               {0}", nLeafNodePaths);
+                Console.WriteLine("    Including Instances: {0}", nPaths);
             }
 
             if (subAssyFilePath != null)
             {
                 Console.WriteLine("  Sub Assemblies:");
-                Console.WriteLine("    Count:               {0}", nSubAssyPaths);
-                Console.WriteLine("    Including Instances: {0}", nSubAssemblyNodePaths);
+                Console.WriteLine("    Count:               {0}", nSubAssemblyNodePaths);
+                Console.WriteLine("    Including Instances: {0}", nSubAssyPaths);
             }
         }
 
