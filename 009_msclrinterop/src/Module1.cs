@@ -138,9 +138,10 @@ namespace msclr.interop
         {
             if (disposing)
             {
-                // Both branches free the same buffer, so calling Dispose twice would free it
-                // twice.
+                // Both branches free the same buffer; this branch then clears the pointer, so a
+                // repeated Dispose frees nothing.
                 Module1.DeleteArray(_ptr);
+                _ptr = null;
                 GC.KeepAlive(this);
             }
             else
@@ -172,7 +173,10 @@ namespace msclr.interop
         {
             // A null input string leaves _ip zero, so there is nothing to free.
             if (_ip != IntPtr.Zero)
+            {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
+            }
         }
 
         [HandleProcessCorruptedStateExceptions]
