@@ -42,8 +42,8 @@ namespace DraroTra.ARWebServer.Data
         protected void Page_Load(object sender, EventArgs e)
         {
             urlPrefix = Page.ResolveClientUrl("~").TrimEnd('/');
-            // Admin, SubAdmin and CadFileUploader get these rights first; the role chain below can
-            // widen edit rights.
+            // Admin, SubAdmin and CadFileUploader get these rights first; the role chain below
+            // keeps edit rights to those roles.
             canEditDelete = User.IsInRole("Admin") || User.IsInRole("SubAdmin") || User.IsInRole("CadFileUploader");
             canDownload = User.IsInRole("Admin") || User.IsInRole("SubAdmin") || User.IsInRole("CadFileUploader");
             // Download-as is allowed for every user.
@@ -86,7 +86,7 @@ namespace DraroTra.ARWebServer.Data
             else if (User.Identity.IsAuthenticated)
             {
                 // Authenticated user but not a CadFileUploader
-                canEditDelete = true;
+                canEditDelete = false;
             }
 
             // The trees are built only for users who can upload.
