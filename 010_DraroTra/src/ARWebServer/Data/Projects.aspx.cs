@@ -55,9 +55,9 @@ namespace DraroTra.ARWebServer.Data
                 canCreate = true;
             }
 
-            // This runs after the role checks, so every user ends up with edit enabled whatever
-            // their role.
-            canEdit = true;
+            // This runs after the role checks, so edit stays enabled only for the Admin
+            // role.
+            canEdit = User.IsInRole("Admin");
 
     var initialCountyList = new List<string>();
     var sortedCountryList = new SortedDictionary<string, string>();
