@@ -87,9 +87,9 @@ namespace DraroTra.ARWebServer.Manage
 
                 /// Parse the address from the connection string
                 string serverName = null;
-                // The pattern needs a trailing semicolon, so a Data Source that is the last item
-                // in the string without one is not found and the name stays null.
-                System.Text.RegularExpressions.Regex rgexDs = new System.Text.RegularExpressions.Regex("Data Source=([^;]+);", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // The pattern accepts the Data Source or Server keyword, with or without a trailing
+                // semicolon.
+                System.Text.RegularExpressions.Regex rgexDs = new System.Text.RegularExpressions.Regex("\\b(?:Data Source|Server)\\s*=\\s*([^;]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 var matchDs = rgexDs.Match(connectionString.ConnectionString);
                 if (matchDs.Success)
                 {
