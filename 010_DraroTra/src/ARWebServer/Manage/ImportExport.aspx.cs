@@ -40,6 +40,7 @@ namespace DraroTra.ARWebServer.Manage
             // ignored.
             string[] filePaths = Directory.GetFiles(importexportDir, "*.zip", SearchOption.TopDirectoryOnly);
 
+            if (!IsPostBack)
             foreach (var filepath in filePaths)
 			{
                 selectzipfile.Items.Add(Path.GetFileName(filepath));
