@@ -5,6 +5,7 @@ using System.Data.Entity;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -168,10 +169,15 @@ namespace DraroTra.ARWebServer.Manage {
                         var userId = User.Identity.GetUserId();
                         var userName = User.Identity.GetUserName();
 
-                        // Fire-and-forget. The result and any exceptions from the task never reach
-                        // this page, and the button reports only that the task started.
+                        // Fire-and-forget. The result and any exception from the task go to the
+                        // event log, and the button reports only that the task started.
                         var actionTask = new Task(() => {
-                            MigrateSqliteToMssql(sqliteLocationFile, backupMssql, requireMssqlBackupOk, saveTsql, keepCurrentUser, userId, userName);
+                            try {
+                                MigrateSqliteToMssql(sqliteLocationFile, backupMssql, requireMssqlBackupOk, saveTsql, keepCurrentUser, userId, userName);
+                            }
+                            catch (Exception taskEx) {
+                                UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "Error", true, (int)LogSeverity.Error, userId, ExceptionUtility.WriteExceptionToString(taskEx));
+                            }
                         }, TaskCreationOptions.LongRunning | TaskCreationOptions.DenyChildAttach);
                         actionTask.Start();
 
@@ -314,8 +320,8 @@ namespace DraroTra.ARWebServer.Manage {
                         {
                             // Tables are deleted in list order, and each delete is immediately
                             // followed by the insert for that table. A foreign key from a table
-                            // not yet cleared can make a delete fail, and that exception is not
-                            // caught.
+                            // not yet cleared can make a delete fail, and that exception ends the
+                            // migration; the task writes it to the event log.
                             var deleteTableQuery = $"DELETE FROM {migrateTable};";
                             var deleteResult = theoremDb.Database.ExecuteSqlCommand(deleteTableQuery);
                             UsageLogHelper.AddUsageLogEntry("MigrateSqliteDatabase", "ClearExistingData", true,
@@ -495,10 +501,10 @@ namespace DraroTra.ARWebServer.Manage {
                                         else {
                                             string owo = "NULL";
                                             if (reader[j] != null) {
-                                                // Numbers and other values use the current culture's
-                                                // ToString, which matters for the decimal separator
-                                                // in floating-point values.
-                                                owo = $"{reader[j]}";
+                                                // Numbers and other values use the invariant culture's
+                                                // ToString, so floating-point values always use a
+                                                // point as decimal separator.
+                                                owo = Convert.ToString(reader[j], CultureInfo.InvariantCulture);
                                             }
 
                                             insertTableQuery.AppendFormat("{0}", owo);
