@@ -185,14 +185,14 @@ namespace Microsoft.AspNet.Identity
         }
 
         // lockout
-        internal bool IsLockedOut(TKey userId)
+        public bool IsLockedOut(TKey userId)
         {
             var user = Require(userId);
             return LockoutStore.GetLockoutEnabledAsync(user).Sync() && LockoutStore.GetLockoutEndDateAsync(user).Sync() >= DateTimeOffset.UtcNow;
         }
 
         /// <summary>Counts a failed attempt; at the limit the account is locked for DefaultAccountLockoutTimeSpan and the count starts again.</summary>
-        internal IdentityResult AccessFailed(TKey userId)
+        public IdentityResult AccessFailed(TKey userId)
         {
             var user = Require(userId);
             int count = LockoutStore.IncrementAccessFailedCountAsync(user).Sync();
@@ -204,7 +204,7 @@ namespace Microsoft.AspNet.Identity
             return this.Update(user);
         }
 
-        internal IdentityResult ResetAccessFailedCount(TKey userId)
+        public IdentityResult ResetAccessFailedCount(TKey userId)
         {
             var user = Require(userId);
             if (LockoutStore.GetAccessFailedCountAsync(user).Sync() == 0) return IdentityResult.Success;

@@ -124,9 +124,9 @@ namespace DraroTra.Account
                     if (!String.IsNullOrWhiteSpace(Email1.Text) && badSetup == false)
                     {
                         user = manager.FindByEmail(Email1.Text);
-                        if (user != null) //this external login is associated with a user who was created ahead of time in my app... so let's log them in...
+                        if (user != null) //this external login may be associated with a user who was created ahead of time in my app... so ask for their password before linking...
                         {
-                            LinkUserToLoginThenRedirect(signInManager, user, returnUrl);
+                            Password1.Focus();
                         }
                     }
                     externalLoginActionRequiredPanel.Visible = true;
@@ -260,10 +260,16 @@ namespace DraroTra.Account
                 {
                     return;
                 }
-                if (!manager.CheckPassword(curUser, password))
+                if (manager.IsLockedOut(curUser.Id))
                 {
                     return;
                 }
+                if (!manager.CheckPassword(curUser, password))
+                {
+                    manager.AccessFailed(curUser.Id);
+                    return;
+                }
+                manager.ResetAccessFailedCount(curUser.Id);
                 var loginInfo = Context.GetOwinContext().Authentication.GetExternalLoginInfo();
                 if (loginInfo == null)
                 {
