@@ -470,9 +470,9 @@ namespace DraroTra.Controllers
 
                                     if(doOverwrite && advProcSettingFile != null && advProcSettingFile.Id != fileGuid)
                                     {
-                                        // This path is built under destFolder, not directly under
+                                        // The existing record's folder sits directly under
                                         // AdvProcSettingDir.
-                                        string overwriteFileFolder = Path.Combine(destFolder, advProcSettingFile.Id);
+                                        string overwriteFileFolder = Path.Combine(AdvProcSettingDir, advProcSettingFile.Id);
                                         string overwriteFilePath = Path.Combine(overwriteFileFolder, Path.GetFileName(fullPath));
 
                                         int copyTries = 0;
@@ -502,6 +502,17 @@ namespace DraroTra.Controllers
                                                 copyTries++;
                                                 System.Threading.Thread.Sleep(250);
 
+                                            }
+                                        }
+
+                                        if (copyRetry)
+                                        {
+                                            try
+                                            {
+                                                Directory.Delete(destFolder, true);
+                                            }
+                                            catch
+                                            {
                                             }
                                         }
                                     }
@@ -754,13 +765,22 @@ namespace DraroTra.Controllers
 
                                         // Chunks are cleared only after a successful reassembly.
                                         // If reassembly fails, the chunks stay on disk and in the
-                                        // database, and the code below still copies whatever is at
-                                        // reassembledFile.
+                                        // database, and an error response is returned.
                                         if (FileConversionHelper.CreateFileFromUploadedChunks(reassembledFile, partialUploadsDir, uploadedItems))
                                         {
                                             // Clear database and file system of chunks since the file has been restored
 
                                             FileConversionHelper.ClearUploadedChunks(db, partialUploadsDir, uploadedItems);
+                                        }
+                                        else
+                                        {
+                                            var failRow = dt.NewRow();
+                                            failRow["error"] = "Upload failed.";
+                                            dt.Rows.Add(failRow);
+
+                                            response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                                            response.Content = new StringContent(JsonHelper.SerializeDataTableAsJsonString(dt), Encoding.UTF8);
+                                            return response;
                                         }
 
                                         string sourcePath = reassembledFile;
