@@ -230,6 +230,21 @@ namespace DraroTra.Controllers
                 return new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
             }
             modelId = g.ToString();
+            using (ApplicationDbContext context = new ApplicationDbContext())
+            {
+                string[] folderIds = context.FolderContents.Where(a => a.ContentId == modelId).Select(a => a.FolderId).Distinct().ToArray();
+                if (folderIds.Length > 0 && !(User.IsInRole("Admin") || User.IsInRole("SubAdmin") || User.IsInRole("ProgramManager")))
+                {
+                    string[] userFolders = FolderHelper.GetFolderIdsUserCanReadFrom(context, User.Identity.GetUserId());
+                    if (!folderIds.Any(a => userFolders.Contains(a)))
+                    {
+                        return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden)
+                        {
+                            Content = new StringContent("Please log in with an account with sufficient privileges", UTF8Encoding.UTF8)
+                        };
+                    }
+                }
+            }
             VRData vrData = new VRData(UTF8Encoding.UTF8);
             FileInfo expFileInfo = null;
 
@@ -964,7 +979,8 @@ namespace DraroTra.Controllers
             }
 
             string[] ids = WebApiHelper.GetValuesFromNvc(parameters, "Id");
-            bool deleteExternalExpFiles = WebApiHelper.GetValuesFromNvc(parameters, "DeleteOutput").FirstOrDefault() != null;
+            string deleteOutputString = WebApiHelper.GetValuesFromNvc(parameters, "DeleteOutput").FirstOrDefault();
+            bool deleteExternalExpFiles = deleteOutputString != null && !(bool.TryParse(deleteOutputString, out bool deleteOutputParsed) && !deleteOutputParsed);
 
             int idct = ids.Count();
             for (int i = 0; i < idct; i++)
