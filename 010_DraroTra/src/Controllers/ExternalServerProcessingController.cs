@@ -375,15 +375,15 @@ namespace DraroTra.Controllers
                             {
 // some javascript file uploaders send file name misformatted
                                 string chunkName = null;
-                                if (request.Content.Headers.ContentDisposition.FileNameStar != null)
+                                if (request.Content.Headers.ContentDisposition?.FileNameStar != null)
                                 {
                                     chunkName = request.Content.Headers.ContentDisposition.FileNameStar.Trim('\'', '"', ' ');
                                 }
-                                else if (request.Content.Headers.ContentDisposition.Parameters.Where(a => String.Compare(a.Name, "filename*", true) == 0).Any())
+                                else if (request.Content.Headers.ContentDisposition?.Parameters.Where(a => String.Compare(a.Name, "filename*", true) == 0).Any() == true)
                                 {
                                     chunkName = WebApiHelper.DecodeRfc5987(request.Content.Headers.ContentDisposition.Parameters.Where(a => String.Compare(a.Name, "filename*", true) == 0).Select(a => a.Value).FirstOrDefault());
                                 }
-                                else if (request.Content.Headers.ContentDisposition.FileName != null)
+                                else if (request.Content.Headers.ContentDisposition?.FileName != null)
                                 {
                                     chunkName = request.Content.Headers.ContentDisposition.FileName.Trim('\'', '"', ' ');
                                 }
