@@ -390,6 +390,10 @@ namespace DraroTra.Controllers
                                 string screenInfoUpdatedWithScreenFile = tpmConn.GetJobScreenOutput(jobId) ?? "Error obtaining screen file info";
                                 diagList = screenInfoUpdatedWithScreenFile;
                                 break;
+                            default:
+                                // No server-side source for this log type
+                                response = new HttpResponseMessage(HttpStatusCode.NotFound);
+                                return response;
                         }
                     }
                     response = new HttpResponseMessage(HttpStatusCode.OK);
