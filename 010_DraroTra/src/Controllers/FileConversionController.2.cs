@@ -120,11 +120,11 @@ namespace DraroTra.Controllers
 
                     if (frs != null && frs.ModelRotationCount > 0)
                     {
-                        var rotations = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId.Equals(frs.Id) && a.Number >= frs.ModelRotationCount).OrderBy(a => a.Number).ToArray();
-                        if (rotations != null && rotations.Length > frs.ModelRotationCount)
+                        var rotations = context.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId.Equals(frs.Id)).OrderBy(a => a.Number).ToArray();
+                        if (rotations != null && rotations.Length >= frs.ModelRotationCount)
                         {
                             //-- might not be in increments of one, be safe anyway
-                            foreach (var item in rotations.Skip(frs.ModelRotationCount))
+                            foreach (var item in rotations.Skip(frs.ModelRotationCount - 1))
                             {
                                 var outMsg = new List<string>();
                                 FolderHelper.DeleteModel(context, null, item.ModelId, false, true, out outMsg);
@@ -598,7 +598,7 @@ namespace DraroTra.Controllers
 
                                         var mlnm = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, mf.Id, false);
                                         bool extMdlNameExists = mlnm.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalModelId").Any();
-                                        string externalServerUrlValue = mlnm.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Name"] as string).FirstOrDefault();
+                                        string externalServerUrlValue = mlnm.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Value"] as string).FirstOrDefault();
                                         if (extMdlNameExists && Global.ExternalFileProcessingHelper != null && !Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer)
                                         {
                                             arrModelIdToConvert = externalServerUrlValue;
@@ -687,7 +687,7 @@ namespace DraroTra.Controllers
                     if (useInputAnyWayIfOutFilesIsBad)
                     {
                         FileInfo inputFile = null;
-                        if (fcl != null)
+                        if (fcl != null && fcl.InputFileId != null)
                         {
                             var inputFolder = Path.Combine(dataDirPath, "InputData", fcl.InputFileId);
                             if (Directory.Exists(inputFolder))
