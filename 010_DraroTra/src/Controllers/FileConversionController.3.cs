@@ -66,9 +66,9 @@ namespace DraroTra.Controllers
                     {
                         var frsmrs = rotationContext.FileReprocessingScheduleModelRotations.Where(a => a.ScheduleId == frs.Id && a.Number >= frs.ModelRotationCount);
                         var allFrsmrs = (frsmrs != null) ? frsmrs.OrderBy(a => a.Number).ToArray() : null;
-                        if (allFrsmrs != null && allFrsmrs.Length > frs.ModelRotationCount)
+                        if (allFrsmrs != null && allFrsmrs.Length > 0)
                         {
-                            foreach (var rFmrs in allFrsmrs.Skip(frs.ModelRotationCount))
+                            foreach (var rFmrs in allFrsmrs)
                             {
                                 List<string> removedOutputPaths = new List<string>();
                                 FolderHelper.DeleteModel(rotationContext, null, rFmrs.ModelId, false, true, out removedOutputPaths);
@@ -246,7 +246,7 @@ namespace DraroTra.Controllers
 
                         var md = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, mf.Id, false);
                         bool hasExternalModelId = md.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalModelId").Any();
-                        string externalServerUrl = md.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Name"] as string).FirstOrDefault();
+                        string externalServerUrl = md.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Value"] as string).FirstOrDefault();
                         
                         if (hasExternalModelId && Global.ExternalFileProcessingHelper != null && !Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer)
                         {
@@ -305,7 +305,7 @@ namespace DraroTra.Controllers
                     {
                         //Copy Input to Output and make a ModelPlaceHolder for the Output 
                         FileInfo existingInput = null;
-                        if (cif != null)
+                        if (cif != null && cif.InputFileId != null)
                         {
                             string expDirInput = Path.Combine(dataDirFull, "InputData", cif.InputFileId);
                             if (Directory.Exists(expDirInput))
@@ -465,7 +465,7 @@ namespace DraroTra.Controllers
                     string outFilePath = WebApiHelper.GetValuesFromNvc(nvc, outFilePathKey).FirstOrDefault();
                     string outFilePlusGuid = WebApiHelper.GetValuesFromNvc(nvc, outFilePlusGuidKey).FirstOrDefault();
 
-                    if (!string.IsNullOrWhiteSpace(outType) && !string.IsNullOrWhiteSpace(outFilePath))
+                    if (!string.IsNullOrWhiteSpace(outType) && !string.IsNullOrWhiteSpace(outFilePath) && IsPathInsideFolder(dataDirFull, outFilePath))
                     {
                         if (string.IsNullOrWhiteSpace(outFilePlusGuid))
                         {
