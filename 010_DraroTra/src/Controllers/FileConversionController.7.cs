@@ -410,7 +410,7 @@ namespace DraroTra.Controllers
                         string LogValue = string.Format("User {0} uploaded setting success = {1}", User.Identity.GetUserId(), success);
                         UsageLogHelper.AddUsageLogEntry("ConvSettingsFileUpload", "FileUpload", true, 3, User.Identity.GetUserId(), LogValue);
 
-                        response = new HttpResponseMessage(HttpStatusCode.OK);
+                        response = new HttpResponseMessage(success ? HttpStatusCode.OK : HttpStatusCode.BadRequest);
                         response.Content = new StringContent(json, System.Text.Encoding.UTF8);
 
                         return response;
