@@ -151,6 +151,9 @@ namespace DraroTra.Controllers {
                     if (sendResult != null) {
                         return sendResult;
                     }
+                    if (!idenDbCtx.ConversionLogs.Any(a => a.OutputFileId == modelId && a.InputFileId == inputId)) {
+                        return new HttpResponseMessage(HttpStatusCode.Forbidden);
+                    }
                 }
             }
             if (!string.IsNullOrWhiteSpace(customOptions) &&
@@ -224,7 +227,7 @@ namespace DraroTra.Controllers {
                                     var regexName = "quads_feature_angle";
                                     var settingRegex = new Regex(@"(?:^|\s+?)" + regexName +
                                         @"\s+([a-zA-Z0-9\.]+)(?:\s+?|$)");
-                                    var settingMatch = settingRegex.Match(configOptions);
+                                    var settingMatch = settingRegex.Match(configOptions ?? "");
                                     if (!settingMatch.Success) {
                                         configOptions += string.Format(" {0} {1}",
                                             regexName, quadAngle);
@@ -280,7 +283,9 @@ namespace DraroTra.Controllers {
                             var v2GltfAsGlb = WebApiHelper.GetValuesFromNvc(formData,
                                     "AdditionalOutputSettings:GLTF:ExportAsGlb")
                                 .FirstOrDefault();
-                            if (v2GltfAsGlb != null && bool.Parse(v2GltfAsGlb)) {
+                            var v2GltfAsGlbBool = false;
+                            if (v2GltfAsGlb != null && (string.Compare(v2GltfAsGlb, "on", true) == 0 ||
+                                (bool.TryParse(v2GltfAsGlb, out v2GltfAsGlbBool) && v2GltfAsGlbBool))) {
                                 configOptions += " gltf_export_as_glb";
                             }
                         }
@@ -377,6 +382,13 @@ namespace DraroTra.Controllers {
                     else {
                         rtnMsg = "Failed to submit to TPM at this time. Please try again later or verify that the TPM services are running and have sufficent licenses.";
                     }
+                    if (success == -1) {
+                        sendResult = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+                        sendResult.Content = new StringContent(rtnMsg, Encoding.UTF8);
+                        UsageLogHelper.AddUsageLogEntry("TpmJobSubmission", "JobResubmit",
+                            false, 2, User.Identity.GetUserId(), rtnMsg);
+                        return sendResult;
+                    }
                     lastConvLog.TpmJobId = success;
                     lastConvLog.TpmSubmitDateTime = delayStartTime.HasValue ? delayStartTime.Value : DateTime.Now;
                     lastConvLog.TpmStatus = "";
@@ -384,7 +396,9 @@ namespace DraroTra.Controllers {
                     lastConvLog.TpmCompletedDateTime = null;
 
                     lastConvLog.TpmOptionString = tpmOptionString;
-                    lastConvLog.UserSuppliedOptions = configOptions;
+                    if (resubmitChoice == "NewSettings") {
+                        lastConvLog.UserSuppliedOptions = configOptions;
+                    }
                     db.SaveChanges();
                 }
                 else {
