@@ -86,6 +86,10 @@ namespace DraroTra.Controllers {
 				errors.Add("Required parameter 'inputFileId' is missing");
 				invalidInput = true;
 			}
+			if (startDate == DateTime.MinValue || endDate == DateTime.MinValue) {
+				errors.Add("Please enter a valid start date and end date");
+				invalidInput = true;
+			}
 			if (weeklyScheduleTimes.Length < 1) {
 				errors.Add("Please enter one or more run schedules");
 				invalidInput = true;
@@ -199,6 +203,10 @@ namespace DraroTra.Controllers {
 			bool invalidInput = false;
 			if (id == null) {
 				errors.Add("Required parameter 'Id' is missing");
+				invalidInput = true;
+			}
+			if (startDate == DateTime.MinValue || endDate == DateTime.MinValue) {
+				errors.Add("Please enter a valid start date and end date");
 				invalidInput = true;
 			}
 			if (weeklyScheduleTimes.Length < 1) {
@@ -529,7 +537,7 @@ namespace DraroTra.Controllers {
 			if (!skipChecks) {
 				WeeklyScheduleTime matchedWeeklyScheduleTime = null;
 				using (ApplicationDbContext context = new ApplicationDbContext()) {
-					DateTime prevFixedAnchorWeek = frs.StartDate.AddDays(-(frs.StartDate.Day));
+					DateTime prevFixedAnchorWeek = frs.StartDate.AddDays(-((int)frs.StartDate.DayOfWeek));
 					var weeksFromStartWeek = now.Subtract(prevFixedAnchorWeek);
 					var wholeWeeksFromStartWeek = Convert.ToInt32(Math.Floor(weeksFromStartWeek.TotalDays / 7));
 					String day = ((int)now.DayOfWeek).ToString();
@@ -596,12 +604,14 @@ namespace DraroTra.Controllers {
 					} else {
 						responseContent = "Failed to submit to TPM at this time. Please try again later or verify that the TPM services are running and have sufficent licenses.";
 					}
-					latestLog.TpmJobId = jobId;
-					latestLog.TpmSubmitDateTime = sendTimeUtc != null ? sendTimeUtc : DateTime.Now;
-					latestLog.TpmStatus = "";
-					latestLog.TpmError = "";
-					latestLog.TpmCompletedDateTime = null;
-					context.SaveChanges();
+					if (result) {
+						latestLog.TpmJobId = jobId;
+						latestLog.TpmSubmitDateTime = sendTimeUtc != null ? sendTimeUtc : DateTime.Now;
+						latestLog.TpmStatus = "";
+						latestLog.TpmError = "";
+						latestLog.TpmCompletedDateTime = null;
+						context.SaveChanges();
+					}
 
 					if (result) {
 						var frsToUpdate = context.FileReprocessingSchedules.Where(a => a.Id == frs.Id).FirstOrDefault();
@@ -612,7 +622,7 @@ namespace DraroTra.Controllers {
 					}
 
 					UsageLogHelper.AddUsageLogEntry("TpmJobSubmission", "JobResubmit", true, 2, User.Identity.GetUserId(), responseContent);
-					var response = new HttpResponseMessage(HttpStatusCode.Accepted) {
+					var response = new HttpResponseMessage(result ? HttpStatusCode.Accepted : HttpStatusCode.ServiceUnavailable) {
 						Content = new StringContent(responseContent, Encoding.UTF8)
 					};
 					return response;
