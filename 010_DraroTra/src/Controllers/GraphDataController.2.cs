@@ -82,13 +82,18 @@ namespace DraroTra.Controllers
                         {
                             // Not Checked
                             node = ((List<Dictionary<string, object>>)dict["children"]).FirstOrDefault(a => (((string)a["name"]) ?? "") == "Not Checked");
-                            // The count is set only when the "Not Checked" node is first created.
+                            // The count is set when the "Not Checked" node is first created and
+                            // added to for each later unchecked row.
                             if (node == null)
                             {
                                 node = new Dictionary<string, object>();
                                 node.Add("name", "Not Checked");
                                 node.Add("size", res.i.Count);
                                 ((List<Dictionary<string, object>>)dict["children"]).Add(node);
+                            }
+                            else
+                            {
+                                node["size"] = (int)node["size"] + res.i.Count;
                             }
                         }
                         else if (!String.IsNullOrWhiteSpace(res.i.CadFormat))
@@ -163,6 +168,10 @@ namespace DraroTra.Controllers
                                 node.Add("size", res.i.Count);
                                 ((List<Dictionary<string, object>>)dict["children"]).Add(node);
                             }
+                            else
+                            {
+                                node["size"] = (int)node["size"] + res.i.Count;
+                            }
                         }
                         else if (!String.IsNullOrWhiteSpace(res.i.CadFormat))
                         {
@@ -231,6 +240,10 @@ namespace DraroTra.Controllers
                                 node.Add("size", res.i.Count);
                                 ((List<Dictionary<string, object>>)dict["children"]).Add(node);
                             }
+                            else
+                            {
+                                node["size"] = (int)node["size"] + res.i.Count;
+                            }
                         }
                         else if (!String.IsNullOrWhiteSpace(res.i.CadFormat))
                         {
@@ -296,6 +309,10 @@ namespace DraroTra.Controllers
                                 node.Add("name", "Not Checked");
                                 node.Add("size", res.i.Count);
                                 ((List<Dictionary<string, object>>)dict["children"]).Add(node);
+                            }
+                            else
+                            {
+                                node["size"] = (int)node["size"] + res.i.Count;
                             }
                         }
                         else if (!String.IsNullOrWhiteSpace(res.i.CadFormat))
