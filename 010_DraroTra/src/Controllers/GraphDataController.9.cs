@@ -100,7 +100,7 @@ namespace DraroTra.Controllers
                         int sections = 0;
                         int clicks = 0;
                         List<string> uniqueAttendees = new List<string>();
-                        foreach (var eventELog in session)
+                        foreach (var eventELog in session.OrderBy(e => e.DateTime))
                         {
                             if (eventELog.Category == "StartStop" && eventELog.Name == "Start")
                             {
@@ -245,7 +245,7 @@ namespace DraroTra.Controllers
                         DateTime? lastStartTime = null;
                         DateTime? lastEndTime = null;
                         var pedetterPattern = session.Count();
-                        foreach (var eventELog in session)
+                        foreach (var eventELog in session.OrderBy(e => e.DateTime))
                         {
                             if (eventELog.Category == "StartStop" && eventELog.Name == "Start")
                             {
