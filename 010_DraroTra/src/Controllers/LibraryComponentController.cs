@@ -271,8 +271,12 @@ namespace DraroTra.Controllers
                 basePartUrl = basePartUrl + "&" + request.RequestUri.Query.Substring(1);
             }
             modRequest.RequestUri = new Uri(basePartUrl);
-            // The new request copies only method, URI and content; the original headers, including
-            // Accept, are not carried over, so this route answers in the XML default.
+            // The new request copies method, URI, content and the Accept header; other original
+            // headers are not carried over.
+            foreach (var accept in request.Headers.Accept)
+            {
+                modRequest.Headers.Accept.Add(accept);
+            }
             modRequest.Content = request.Content;
             return ReturnVrFileList(modRequest);
         }
