@@ -287,8 +287,8 @@ namespace DraroTra.Controllers {
         using (ApplicationDbContext context = new ApplicationDbContext()) {
           if (context.Customers.Any(c => c.Id == customerId)) {
             // The customer is checked first and the machine second, and nothing is saved unless
-            // both exist. The reply below is still 200 "ok" when either one is missing, so a
-            // caller cannot tell that nothing was changed.
+            // both exist. The reply below is 404 when either one is missing, so a caller can
+            // tell that nothing was changed.
             Machine machine = context.Machines.Where(m => m.Id == id).FirstOrDefault();
             if (machine != null) {
               // All three fields are overwritten with whatever was posted. A MachineType or
@@ -298,11 +298,12 @@ namespace DraroTra.Controllers {
               machine.Description = description;
               machine.CustomerId = customerId;
               context.SaveChanges();
+              response = new HttpResponseMessage(HttpStatusCode.OK); // 200
             }
           }
         } // using
-        response = new HttpResponseMessage(HttpStatusCode.OK); // 200
-        response.Content = new StringContent("ok", UTF8Encoding.UTF8);
+        if (response == null) response = new HttpResponseMessage(HttpStatusCode.NotFound); // 404
+        response.Content = new StringContent(response.IsSuccessStatusCode ? "ok" : "Not found", UTF8Encoding.UTF8);
       } else {
         response = new HttpResponseMessage(HttpStatusCode.BadRequest); // 400
         response.Content = new StringContent("Invalid input");
