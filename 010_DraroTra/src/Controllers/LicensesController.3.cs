@@ -552,7 +552,7 @@ namespace DraroTra.Controllers
                 string userId = (row["UserId"] as string);
                 if (userId != null)
                 {
-                    row["UserName"] = UserIdTranslator[userId];
+                    row["UserName"] = (object)UserIdTranslator[userId] ?? DBNull.Value;
                 }
                 else
                 {
