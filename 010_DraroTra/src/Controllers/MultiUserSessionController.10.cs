@@ -617,11 +617,12 @@ namespace DraroTra.Controllers
                             var tryCounter = 0;
                             var maxTries = 10;
                             var moveSuccess = false;
+                            Exception lastError = null;
 
                             // The old folder is deleted and rebuilt, so only the newest file
                             // remains. Each failed attempt waits 250 ms, for at most 10 attempts,
-                            // about 2.5 seconds. After that the loop gives up silently and the
-                            // response is still 200.
+                            // about 2.5 seconds. After that the last error is logged and the
+                            // response is 500.
                             while (!moveSuccess && tryCounter < maxTries)
                             {
                                 try
@@ -634,11 +635,20 @@ namespace DraroTra.Controllers
                                     File.Copy(fileName, newFilePath2);
                                     moveSuccess = true;
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    lastError = ex;
                                     tryCounter++;
                                     Thread.Sleep(250);
                                 }
+                            }
+
+                            if (!moveSuccess)
+                            {
+                                ExceptionUtility.LogExceptionToFile(lastError, "template overwrite copy");
+                                response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                                response.Content = new StringContent("Failed to store the template file.", System.Text.Encoding.UTF8);
+                                return response;
                             }
                         }
 
