@@ -247,6 +247,10 @@ namespace DraroTra.Controllers
     [EnableCors(origins: "*", headers: "*", methods: "*", exposedHeaders: "ETag")]
     public HttpResponseMessage DeleteLogForSession(HttpRequestMessage request)
     {
+      // Only allow users in role 'Admin'
+      var roleResponse = WebApiHelper.RedirectUnlessInRole(User, "Admin");
+      if (roleResponse != null) { return roleResponse; }
+
       var contentType = request.Content.Headers.ContentType;
       var contentTypeString = (contentType == null) || (contentType.MediaType == null) ? "" : contentType.MediaType;
 
