@@ -476,9 +476,10 @@ namespace DraroTra.Controllers
                 }
                 else
                 {
-                    string logMessage = string.Format("SessionName={0} Creator={1} port={2}, Session with that name already running", sessionName, creatorUserName, port);
-                    UsageLogHelper.AddUsageLogEntry("Sessions", "CreateFailed", false, 2, null, logMessage);
-                    response = new HttpResponseMessage(HttpStatusCode.Conflict);
+                    string logMessage = string.Format("SessionName={0} Creator={1} port={2}, Joined running session", sessionName, creatorUserName, port);
+                    UsageLogHelper.AddUsageLogEntry("Sessions", "Joined", false, 2, null, logMessage);
+                    response = new HttpResponseMessage(HttpStatusCode.OK);
+                    response.Content = new StringContent(port.ToString(), System.Text.Encoding.UTF8);
                 }
             }
             else
