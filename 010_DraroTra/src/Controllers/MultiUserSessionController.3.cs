@@ -368,7 +368,7 @@ namespace DraroTra.Controllers
             {
                 invitor = db.UserProfiles.Where(a => a.Id == userId).Select(a => a.ContactName).FirstOrDefault();
                 var mus = Global.MultiUserSessionManager.GetSession(sessionName);
-                string sessionInstanceId = mus != null ? mus.CreatorUserId : null;
+                string sessionInstanceId = mus != null ? mus.InstanceId : null;
                 foreach (var inviteeUserId in inviteeUserIds)
                 {
                     var inviteeName = db.UserProfiles.Where(a => a.Id == inviteeUserId).Select(a => a.ContactName).FirstOrDefault();
