@@ -115,7 +115,7 @@ namespace DraroTra.Controllers
                     .Where(a => a.Name == name && a.Value == value)
                     .FirstOrDefault();
 
-                if (setting == null)
+                if (setting == null && svInput)
                 {
                     setting = new DefaultMultiUserSessionSetting
                     {
