@@ -336,14 +336,23 @@ namespace DraroTra.Controllers
                                     TemplateInstance templateInstance = context.TemplateInstances.Where(a => a.Id == templateInstanceId).FirstOrDefault();
                                     if (templateInstance != null)
                                     {
-                                        TemplateInstanceFile templateInstanceFile = new TemplateInstanceFile()
+                                        TemplateInstanceFile templateInstanceFile = context.TemplateInstanceFiles.Where(a => a.Id == fileGuid).FirstOrDefault();
+                                        if (templateInstanceFile == null)
                                         {
-                                            Id = fileGuid,
-                                            TemplateId = templateInstance.TemplateId,
-                                            TemplateInstanceId = templateInstance.Id,
-                                            CommentId = fileGuid
-                                        };
-                                        context.TemplateInstanceFiles.Add(templateInstanceFile);
+                                            templateInstanceFile = new TemplateInstanceFile()
+                                            {
+                                                Id = fileGuid,
+                                                TemplateId = templateInstance.TemplateId,
+                                                TemplateInstanceId = templateInstance.Id,
+                                                CommentId = fileGuid
+                                            };
+                                            context.TemplateInstanceFiles.Add(templateInstanceFile);
+                                        }
+                                        else
+                                        {
+                                            templateInstanceFile.TemplateId = templateInstance.TemplateId;
+                                            templateInstanceFile.TemplateInstanceId = templateInstance.Id;
+                                        }
                                         context.SaveChanges();
 
                                         Comments.Add(string.Format("Saved comment is a template instance file for template instance '{0}' {1}.", templateInstance.Name, templateInstance.Id));
