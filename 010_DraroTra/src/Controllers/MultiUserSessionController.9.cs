@@ -146,6 +146,12 @@ namespace DraroTra.Controllers
                         using (var applicationContext = new EFContext.Application.ApplicationDbContext())
                         {
                             var comment = applicationContext.MultiUserSessionComments.Where(a => a.Id == commentId).FirstOrDefault();
+                            if (comment != null && comment.AuthorUserId != authorId && !User.IsInRole("Admin"))
+                            {
+                                response = new HttpResponseMessage(HttpStatusCode.Forbidden);
+                                response.Content = new StringContent("Not allowed to edit this comment.");
+                                return response;
+                            }
                             if (comment != null)
                             {
                                 if (!String.IsNullOrWhiteSpace(text))
@@ -370,6 +376,10 @@ namespace DraroTra.Controllers
                     .Where(a => a.SessionName == sessionName).ToArray();
                 foreach (var comment in commentList)
                 {
+                    if (comment.AuthorUserId != userId && !User.IsInRole("Admin"))
+                    {
+                        continue;
+                    }
                     string commentId = comment.Id;
                     applicationContext.MultiUserSessionComments.Remove(comment);
                     applicationContext.SaveChanges();
