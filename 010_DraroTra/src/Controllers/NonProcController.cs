@@ -2049,7 +2049,7 @@ namespace DraroTra.Controllers
                                 System.Collections.Generic.IEnumerable<string> allEntries = null;
                                 try
                                 {
-                                    allEntries = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories);
+                                    allEntries = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).ToArray();
                                 }
                                 catch (Exception ex)
                                 {
@@ -2317,7 +2317,7 @@ namespace DraroTra.Controllers
                 System.Data.DataTable dt2 = dt.Clone();
                 foreach (System.Data.DataRow d in dt.Rows.Cast<System.Data.DataRow>().Skip(startIndex).Take(pageSize))
                 {
-                    dt2.Rows.Add(d);
+                    dt2.ImportRow(d);
                 }
                 dt.Dispose();
                 dt = dt2;
