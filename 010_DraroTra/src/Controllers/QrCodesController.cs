@@ -316,11 +316,10 @@ namespace DraroTra.Controllers
 
                 // ----- Put this new item into the requested folder. -----
                 string folderName = FolderHelper.GetFolderName(context, parentFolderId);
-                // Permission is checked again with the same user. For admins this can fail after
-                // the earlier bypass, and then the target is still created, just not filed in any
-                // folder; the response is still 200.
+                // Permission is checked again with the same user. Admins and SubAdmins keep the
+                // earlier bypass, so the target is filed in the requested folder.
                 FolderPermissionLevel folderPermissionLevel = FolderHelper.GetFolderUserPermission(context, parentFolderId, userId);
-                if (folderPermissionLevel >= FolderHelper.FolderPermissionLevel.ReadWrite)
+                if (User.IsInRole("Admin") || User.IsInRole("SubAdmin") || folderPermissionLevel >= FolderHelper.FolderPermissionLevel.ReadWrite)
                 {
                     // set as content in a project
                     FolderHelper.SetAsFolderContent(context, qrCodeImageTarget.Id, new string[] { parentFolderId });
@@ -608,8 +607,8 @@ namespace DraroTra.Controllers
 
                 // Check folder profile permissions
                 FolderPermissionLevel folderPermission = FolderHelper.GetFolderUserPermission(context, targetFolderId, userId);
-                // When the caller lacks ReadWrite, nothing is updated, yet the method still
-                // returns 200 OK with the success message.
+                // When the caller lacks ReadWrite, nothing is updated and 403 Forbidden is
+                // returned.
                 if (folderPermission >= FolderHelper.FolderPermissionLevel.ReadWrite)
                 {
                     var imageTarget = context.QrCodeImageTargets.Where(a => a.Id == id)
@@ -627,10 +626,9 @@ namespace DraroTra.Controllers
                         imageTarget.Description = description;
                         changesMade = true;
                     }
-                    // Unlike Name and Description above, TargetId is not null-checked. Omitting
-                    // "Model" clears the stored model id, and imageTarget is dereferenced here
-                    // even when the lookup returned null.
-                    if (imageTarget.TargetId != targetModelId)
+                    // TargetId changes only when "Model" is present, and imageTarget is
+                    // dereferenced here even when the lookup returned null.
+                    if (targetModelId != null && imageTarget.TargetId != targetModelId)
                     {
                         imageTarget.TargetId = targetModelId;
                         changesMade = true;
@@ -668,6 +666,12 @@ namespace DraroTra.Controllers
                         // ones stay.
                         RendererRecommendationHelper.UpdateQrCodeProperties(context, imageTarget.Id, rendererRecommendations);
                     }
+                }
+                else
+                {
+                    result = new HttpResponseMessage(HttpStatusCode.Forbidden);
+                    result.Content = new StringContent("No permission to edit QrCodeImageTarget", UTF8Encoding.UTF8);
+                    return result;
                 }
             }
 
