@@ -81,9 +81,9 @@ namespace DraroTra.Controllers
                 // that encoded the plus as %2B keep the parsed value.
                 if (rawRequestContent.Contains('+')) // Instantiate a regular expression which searches the rawRequestContent string to extract the password, even if it contains things like a + sign
                 {
-                    // The greedy group captures everything after "Password=" up to the end of the
-                    // line, so any fields posted after the password stay in the captured value.
-                    Regex r = new Regex(@"Password=(.*)");
+                    // The group captures everything after "Password=" up to the next "&" or the end
+                    // of the line, so fields posted after the password are not captured.
+                    Regex r = new Regex(@"Password=([^&\r\n]*)");
                     var matches = r.Matches(rawRequestContent);
 
                     // The override applies only when exactly one match is found. With zero or
@@ -351,8 +351,8 @@ namespace DraroTra.Controllers
             // Determine if the access token issuer is in fact a trusted authority for the audience. Any substitute URLs which the endpoint provides will be checked during token validation
             string oidcMetadataAuthoritativeIssuer = null;
             // Some providers publish a separate issuer for access tokens under
-            // "access_token_issuer". When it is present it is preferred over the main Issuer as
-            // the valid issuer.
+            // "access_token_issuer". When it is present it is accepted alongside the main Issuer
+            // as a valid issuer.
             if (oidcMetaData.AdditionalData.Keys.Where(a => a == "access_token_issuer").Any())
             {
                 oidcMetadataAuthoritativeIssuer = oidcMetaData.AdditionalData["access_token_issuer"] as string;
@@ -387,7 +387,8 @@ namespace DraroTra.Controllers
                     {
                         IssuerSigningKeys = oidcMetaData.SigningKeys, // Note: we can't use any key stores which require the key identifier because the id_token could be signed using another key or encryption type
                         ValidateIssuer = true,
-                        ValidIssuer = oidcMetadataAuthoritativeIssuer ?? oidcMetaData.Issuer,
+                        ValidIssuer = oidcMetaData.Issuer,
+                        ValidIssuers = oidcMetadataAuthoritativeIssuer != null ? new[] { oidcMetadataAuthoritativeIssuer } : null,
                         ValidateAudience = true,
                         ValidAudiences = acceptableAudiences
                     },
