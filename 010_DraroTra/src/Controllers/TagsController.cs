@@ -390,9 +390,9 @@ namespace DraroTra.Controllers
                 UsageLogHelper.AddUsageLogEntry("Tags", "DeleteKeyFailed", true, 2, User.Identity.GetUserId(), String.Join("\r\n", errors));
                 return response;
             }
-            // Model tags are removed and saved before the value check below, so a later refusal
-            // for existing values still leaves these model tags deleted.
-            context.ModelTags.RemoveRange(modelTags);
+            // Model tags are removed only when values may also be removed, so a refusal below for
+            // existing values leaves these model tags in place.
+            if (deleteValues) { context.ModelTags.RemoveRange(modelTags); }
             int count = context.SaveChanges();
             if (count > 0)
             {
@@ -402,7 +402,7 @@ namespace DraroTra.Controllers
             // Attempt to delete associated tag values
             //
             var tagValues = context.TagValues.Where(a => a.TagKeyId == tagKeyId).Select(tv => tv);
-            // This refusal comes after the model-tag deletion above has already been saved.
+            // Model tags exist only under values, so when this refuses nothing has been removed.
             if (!deleteValues && tagValues.FirstOrDefault() != null)
             {
                 response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
@@ -518,9 +518,9 @@ namespace DraroTra.Controllers
                 }
                 else
                 {
-                    // Saved immediately per key, so if the value check below then refuses this
-                    // key, its model tags are already gone.
-                    context.ModelTags.RemoveRange(modelTags);
+                    // Saved immediately per key; removed only when values may also be removed, so
+                    // a key refused by the value check below keeps its model tags.
+                    if (deleteValues) { context.ModelTags.RemoveRange(modelTags); }
                     int count = context.SaveChanges();
                     if (count > 0)
                     {
@@ -666,9 +666,9 @@ namespace DraroTra.Controllers
             }
             else if (tagKeyName != null)
             {
-                // Filters on the value's own Name, not on a key's name; with neither KeyId nor
+                // Filters on the name of the value's key; with neither KeyId nor
                 // KeyName given, an empty list is returned.
-                foreach (TagValue value in context.TagValues.Where(a => a.Name == tagKeyName))
+                foreach (TagValue value in context.TagValues.Where(a => context.TagKeys.Any(k => k.Id == a.TagKeyId && k.Name == tagKeyName)))
                 {
                     DataRow row = table.Rows.Add();
                     row["Id"] = value.Id;
@@ -849,7 +849,7 @@ namespace DraroTra.Controllers
             }
 
             bool modified = false;
-            // The key is changed only when TagKeyId is supplied; without it, a new name is not
+            // The key is changed only when TagKeyId is supplied; without it, a new name is
             // checked for uniqueness within the current key.
             if (tagKeyId != null)
             {
@@ -868,6 +868,12 @@ namespace DraroTra.Controllers
                 }
 
                 modified = true;
+            }
+            else if (context.TagValues.Where(a => a.TagKeyId == value.TagKeyId && a.Name == name && a.Id != value.Id).FirstOrDefault() != null)
+            {
+                response = new HttpResponseMessage(HttpStatusCode.BadRequest);
+                response.Content = new StringContent("TagValue name must be unique for TagKey");
+                return response;
             }
 
             // modified is true only after both the key and uniqueness checks have passed.
