@@ -390,6 +390,7 @@ namespace DraroTra.Controllers
                                 cadFileFound = cadReader.CadFormat;
                             }
                         }
+                        fileType = cadFileFound;
                     }
                     catch (Exception ex)
                     {
