@@ -562,7 +562,7 @@ namespace DraroTra.Controllers
                     }
                     catch (Exception) {}
 
-                    bool processFileOnServer = Global.ExternalFileProcessingHelper == null || Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer == false ? true : (cadFormatInfo.CadFormat == "JT" && ((Global.HealthAnalyser.TpmJobRunning || Global.HealthAnalyser.TpmJobRunningAsProcess) && Global.HealthAnalyser.TpmMasterRunning && User.IsInRole("LocalJtProcessing")));
+                    bool processFileOnServer = Global.ExternalFileProcessingHelper == null || Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer == false ? true : (cadFormatInfo != null && cadFormatInfo.CadFormat == "JT" && ((Global.HealthAnalyser.TpmJobRunning || Global.HealthAnalyser.TpmJobRunningAsProcess) && Global.HealthAnalyser.TpmMasterRunning && User.IsInRole("LocalJtProcessing")));
                     if (processFileOnServer)
                     {
                         casTk2JobId = Logic.FileConversionHelper.SendUploadedFileToTpm(
