@@ -433,10 +433,10 @@ namespace DraroTra.Controllers
                 // same answer.
                 if (tbl_delete != null)
                 {   // Goto the parent folder
-                    // GetFolderAntecedents lists the folder itself first, so LastOrDefault picks
-                    // the far end of the chain as the new home for the contents; when the chain
-                    // holds only this folder, that is the folder itself.
-                    Folder parent_folder = FolderHelper.GetFolderAntecedents(context, subfolderId).LastOrDefault(); // first is self
+                    // GetFolderAntecedents lists the root first and ends with the direct parent (the
+                    // folder itself is not in it), so LastOrDefault picks the direct parent as the
+                    // new home for the contents.
+                    Folder parent_folder = FolderHelper.GetFolderAntecedents(context, subfolderId).LastOrDefault();
                     if (parent_folder != null)
                     {   // First move contents to the parent folder
                         // Contents are repointed and saved before the folder row is removed, so no
