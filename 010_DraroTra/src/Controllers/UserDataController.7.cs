@@ -370,10 +370,8 @@ namespace DraroTra.Controllers
                         // The target is named after the user id only, and the size route value
                         // plays no part here.
                         var targetFilePath = Path.Combine(userImageDir, id);
-                        // File.Copy without overwrite throws if a file for this id already exists.
-                        // That exception faults the continuation and the awaited task, and the
-                        // temporary file is not deleted.
-                        File.Copy(filePath, targetFilePath);
+                        // File.Copy with overwrite replaces any file already saved for this id.
+                        File.Copy(filePath, targetFilePath, true);
                         File.Delete(filePath);
                         UsageLogHelper.AddUsageLogEntry("FileUpload", "FileSaved", true, 2, User.Identity.GetUserId(), string.Format("File {0} uploaded by {1} was saved with Id={2}.", Path.GetFileName(filePath), User.Identity.GetUserName(), fileGuid));
                         response = new HttpResponseMessage(HttpStatusCode.OK);
