@@ -157,10 +157,25 @@ namespace DraroTra.Controllers
 			outputDataTable.Columns.Add("Avatar3D", typeof(string));
 			outputDataTable.Columns.Add("Avatar3DColour", typeof(string));
 
+			//Check to see if users should be grouped by company
+			bool segregateUsersByCompany = false;
+			bool.TryParse(ConfigurationManager.AppSettings["SegregateUsersByCompany"], out segregateUsersByCompany);
+			bool restrictToCompany = segregateUsersByCompany && !User.IsInRole("Admin");
+
 			using (var context = new ApplicationDbContext())
 			{
+				string company = null;
+				if (restrictToCompany)
+				{
+					var userId = User.Identity.GetUserId();
+					if (userId != null)
+						company = context.UserProfiles.Where(a => a.Id == userId).Select(a => a.CompanyName).FirstOrDefault();
+				}
+				bool hasCompany = !string.IsNullOrWhiteSpace(company);
+
 				var query = from u in context.Users.Where(u => u.Enabled)
 							from up in context.UserProfiles.Where(up => up.Id == u.Id)
+							where !restrictToCompany || (hasCompany && up.CompanyName == company)
 							select new
 							{
 								Up = up,
