@@ -106,9 +106,9 @@ namespace DraroTra.Controllers
             // returning false means we are in charge of consuming the input stream
             System.Web.HttpContextBase ctx = hostContext as System.Web.HttpContextBase;
             // Only routes whose controller value is "uploading" skip input buffering; every other
-            // request keeps the default buffered input. The route value is read without a null
-            // check, so a route with no controller value throws here.
-            if (ctx != null && string.Equals(ctx.Request.RequestContext.RouteData.Values["controller"].ToString(), "uploading", StringComparison.InvariantCultureIgnoreCase))
+            // request keeps the default buffered input. A route with no controller value is
+            // treated as not matching.
+            if (ctx != null && string.Equals(Convert.ToString(ctx.Request.RequestContext.RouteData.Values["controller"]), "uploading", StringComparison.InvariantCultureIgnoreCase))
             {
                 return false;
             }
