@@ -197,7 +197,7 @@ namespace DraroTra.Controllers
       }
       else
       {
-        return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(userSuppliedOptions, System.Text.Encoding.UTF8, "text/html") };
+        return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(userSuppliedOptions, System.Text.Encoding.UTF8, "text/plain") };
       }
     }
 
