@@ -681,7 +681,7 @@ namespace DraroTra.Controllers
                         }
 
                         // Shrink wrap Axis rotation
-                        if (options.Contains("ShrinkWrap"))
+                        if (options != null && options.Contains("ShrinkWrap"))
                         {
                             using (ApplicationDbContext dbContext = new DraroTra.EFContext.Application.ApplicationDbContext())
                             {
@@ -952,10 +952,10 @@ namespace DraroTra.Controllers
                                 {
                                     // Get rid of chunks
                                     DraroTra.Logic.FileConversionHelper.ClearUploadedChunks(dbContext, dataDirPath, uploadedChunks);
-                                }
 
-                                uploadGuid = tmpGuid2;
-                                filePath = reassembledFilePath;
+                                    uploadGuid = tmpGuid2;
+                                    filePath = reassembledFilePath;
+                                }
                             }
                         }
                     }
