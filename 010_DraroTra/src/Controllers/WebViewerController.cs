@@ -363,9 +363,8 @@ namespace DraroTra.Controllers
 				xmlDoc.XmlResolver = null;
 				xmlDoc.LoadXml(xmlString);
 
-				// FirstChild - XmlDeclaration
-				// FirstChild.FirstChild - OptimizationJob
-				XmlNode node = xmlDoc.FirstChild.FirstChild;
+				// DocumentElement - OptimizationJob (FirstChild may be the XmlDeclaration)
+				XmlNode node = xmlDoc.DocumentElement.FirstChild;
 				while (node != null)
 				{
 					switch (node.Name)
@@ -478,9 +477,8 @@ namespace DraroTra.Controllers
 				xmlDoc.XmlResolver = null;
 				xmlDoc.LoadXml(xmlString);
 
-				// FirstChild - XmlDeclaration
-				// FirstChild.FirstChild - OptimizationJob
-				XmlNode node = xmlDoc.FirstChild.FirstChild;
+				// DocumentElement - OptimizationJob (FirstChild may be the XmlDeclaration)
+				XmlNode node = xmlDoc.DocumentElement.FirstChild;
 				while (node != null)
 				{
 					switch (node.Name)
