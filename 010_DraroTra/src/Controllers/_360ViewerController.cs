@@ -525,7 +525,8 @@ namespace DraroTra.Controllers
             DirectoryInfo packageDirectoryInfo = new DirectoryInfo(packageDest);
 
             foreach (FileInfo file in packageDirectoryInfo.GetFiles()) 
-                file.Delete();
+                if (file.Name != "360ViewerPackage.zip")
+                    file.Delete();
             
             foreach (DirectoryInfo subDirectory in packageDirectoryInfo.GetDirectories()) 
                 subDirectory.Delete(true);
@@ -608,7 +609,11 @@ namespace DraroTra.Controllers
 
             //Zip file
             string zipfilepath = Path.Combine(packageDest, "360ViewerPackage.zip");
-            ZipFile.CreateFromDirectory(tempfolderpath, zipfilepath);
+            string newzipfilepath = zipfilepath + ".new";
+            ZipFile.CreateFromDirectory(tempfolderpath, newzipfilepath);
+            if (File.Exists(zipfilepath))
+                File.Delete(zipfilepath);
+            File.Move(newzipfilepath, zipfilepath);
             DirectoryInfo tempinfo = new DirectoryInfo(tempfolderpath);
 
             foreach (var entry in tempinfo.GetFiles())
