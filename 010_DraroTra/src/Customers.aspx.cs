@@ -19,12 +19,11 @@ namespace DraroTra
       if (!Global.HasCompletedStep(Global.StartupSteps.CheckFlexLmLicenses))
       {
         var queryStr = "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode(this.Request.RawUrl);
-        // Passing false skips the ThreadAbortException, so execution continues past this block and
-        // the check below still runs.
+        // Passing false skips the ThreadAbortException, so execution continues until the return below.
         this.Response.Redirect("~/Error/PleaseWait" + queryStr, false);
-        // This ends the pipeline after the page, but the rest of Page_Load and rendering still
-        // happen.
+        // This ends the pipeline after the page, but rendering still happens.
         this.Context.ApplicationInstance.CompleteRequest();
+        return;
       }
 
       // If the FlexLM manager is not managing device-based licensing, the devices are features are entirely disabled:
