@@ -62,7 +62,7 @@ namespace DraroTra.EFContext.Application
         {
             if (!Global.ApplicationReady)
             {
-                return true;
+                return false;
             }
             return base.ShouldValidateEntity(dbEntityEntry);
         }
