@@ -126,9 +126,9 @@ namespace DraroTra.Error
                         interpretedCatalog = catalogMatch.Groups[1].Value;
                     }
 
-                    // The last connection error is joined into the format string itself, so any
-                    // braces in it are read as format placeholders.
-                    string errorDetails = string.Format(Global.DatabaseConnectionHelper.LastConnectionError + "\r\nDatabase Type: {0}\r\nData Source:   {1}\r\n", dbTypeName, interpretedDbSource);
+                    // The last connection error is passed as a format argument, so any
+                    // braces in it are shown as given.
+                    string errorDetails = string.Format("{0}\r\nDatabase Type: {1}\r\nData Source:   {2}\r\n", Global.DatabaseConnectionHelper.LastConnectionError, dbTypeName, interpretedDbSource);
                     // The catalog line is omitted for sources without one, such as a SQLite file
                     // path.
                     if (!string.IsNullOrWhiteSpace(interpretedCatalog))
@@ -172,7 +172,7 @@ namespace DraroTra.Error
                         interpretedCatalog = catalogMatch.Groups[1].Value;
                     }
 
-                    string errorDetails = string.Format(Global.DatabaseConnectionHelper.LastConnectionError + "\r\nDatabase Type: {0}\r\nData Source:   {1}\r\n", dbTypeName, interpretedDbSource);
+                    string errorDetails = string.Format("{0}\r\nDatabase Type: {1}\r\nData Source:   {2}\r\n", Global.DatabaseConnectionHelper.LastConnectionError, dbTypeName, interpretedDbSource);
                     if (!string.IsNullOrWhiteSpace(interpretedCatalog))
                     {
                         errorDetails += string.Format("Initial Catalog: {0}\r\n", interpretedCatalog);
