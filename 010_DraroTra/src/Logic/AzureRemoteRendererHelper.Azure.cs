@@ -241,9 +241,9 @@ namespace DraroTra.Logic
                 string accountName = ConfigurationManager.AppSettings["AzureStorageAccountName"];
                 var client = new Azure.Storage.Blobs.BlobServiceClient(new Uri(string.Format("https://{0}.blob.core.windows.net", accountName)), clientSecretCredential);
 
-                // The delegation key has no start time and is valid for 20 minutes. The SAS cannot
-                // be used past the key's expiry even when expireUtc is later.
-                Azure.Storage.Blobs.Models.UserDelegationKey userDelegationKey = client.GetUserDelegationKey(null, DateTimeOffset.UtcNow.AddMinutes(20));
+                // The delegation key has no start time and expires together with the SAS, so the
+                // SAS can be used until expireUtc.
+                Azure.Storage.Blobs.Models.UserDelegationKey userDelegationKey = client.GetUserDelegationKey(null, expireUtc);
                 UriBuilder uri = new UriBuilder(string.Format("https://{0}.blob.core.windows.net/{1}/{2}", accountName, blobContainerName, blobName));
                 // A delegation SAS is signed with the key together with the account name, not with
                 // the shared key.
@@ -350,9 +350,9 @@ namespace DraroTra.Logic
                 string accountName = ConfigurationManager.AppSettings["AzureStorageAccountName"];
                 var client = new Azure.Storage.Blobs.BlobServiceClient(new Uri(string.Format("https://{0}.blob.core.windows.net", accountName)), clientSecretCredential);
 
-                // The 20-minute delegation key caps the SAS lifetime. For example, the 12-hour SAS
-                // requested by the upload flow would be limited by this key.
-                Azure.Storage.Blobs.Models.UserDelegationKey userDelegationKey = client.GetUserDelegationKey(null, DateTimeOffset.UtcNow.AddMinutes(20));
+                // The delegation key expires together with the SAS. For example, the 12-hour SAS
+                // requested by the upload flow is signed by a key valid for those 12 hours.
+                Azure.Storage.Blobs.Models.UserDelegationKey userDelegationKey = client.GetUserDelegationKey(null, expireUtc);
                 UriBuilder uri = new UriBuilder(string.Format("https://{0}.blob.core.windows.net/{1}", accountName, blobContainerName));
                 uri.Query = builder.ToSasQueryParameters(userDelegationKey, accountName).ToString();
                 sasUrl = uri.Uri.ToString();
@@ -835,9 +835,8 @@ namespace DraroTra.Logic
                                 GetConversionProperties_20210101(accessToken, region, arrConversionId, ref properties);
                                 status = properties.Properties().Where(a => a.Name == "status").Select(a => a.Value.Value<string>()).FirstOrDefault();
                                 // The error is read as a string. If the service returns an error
-                                // object, this line throws and ends the task without further
-                                // logging.
-                                statusError = properties.Properties().Where(a => a.Name == "error").Select(a => a.Value.Value<string>()).FirstOrDefault();
+                                // object, its JSON text is kept instead.
+                                statusError = properties.Properties().Where(a => a.Name == "error").Select(a => (a.Value is JValue) ? a.Value.Value<string>() : a.Value.ToString()).FirstOrDefault();
 
                                 // Both the current and the older terminal status names are
                                 // matched, ignoring case.
