@@ -458,14 +458,18 @@ namespace DraroTra.Logic
             // Process the response
             if (reqResult.IsSuccessStatusCode == false)
             {
-                // The error body is parsed, and a body that is not a JSON object will throw here.
+                // The error body is parsed when it is a JSON object, and any other body is ignored.
                 // The parsed result is discarded.
                 var result = new JObject();
-                using (var sr = new StreamReader(reqResult.Content.ReadAsStreamAsync().Result))
-                using (var reader = new JsonTextReader(sr))
+                try
                 {
-                    result = (JObject)JToken.ReadFrom(reader);
+                    using (var sr = new StreamReader(reqResult.Content.ReadAsStreamAsync().Result))
+                    using (var reader = new JsonTextReader(sr))
+                    {
+                        result = (JObject)JToken.ReadFrom(reader);
+                    }
                 }
+                catch { }
             }
             else
             {
@@ -1656,13 +1660,14 @@ namespace DraroTra.Logic
                 // Process the response
                 if (reqResult.IsSuccessStatusCode == true)
                 {
+                    // Only continue when the page names a next link
+                    continueLoop = false;
                     // https://docs.microsoft.com/en-us/rest/api/mixedreality/remoterendering/conversions/list
                     try
                     {
                         Task<string> task3 = reqResult.Content.ReadAsStringAsync();
                         task3.Wait();
-                        // An empty success body leaves continueLoop set from the previous page. On
-                        // the first page that value is true, so the same url is requested again.
+                        // An empty success body ends paging.
                         if (task3.Result.Length > 0)
                         {
                             JObject responseJson = new JObject();
@@ -1696,8 +1701,8 @@ namespace DraroTra.Logic
                     {
                         string s_recordError = ExceptionUtility.WriteExceptionToString(ex);
                         error = error + s_recordError;
-                        // A parse failure on any page marks the whole listing as failed but does
-                        // not stop the loop.
+                        // A parse failure on any page marks the whole listing as failed and ends
+                        // paging.
                         b_success = false;
                     }
                 }
