@@ -8,6 +8,7 @@ namespace DraroTra.Logic
     using System.Diagnostics;
     using System.Text.RegularExpressions;
     using System.Linq;
+    using System.Globalization;
 
     /// <summary>
     /// This class will attempt to figure out the CAD format of the passed-in file.
@@ -623,12 +624,12 @@ namespace DraroTra.Logic
                     if (strLine.Contains("Unigraphics NX"))
                     {
                         // The dots in the pattern are unescaped, so any character is accepted as a
-                        // separator. double.Parse uses the current culture.
+                        // separator. The release is parsed with the invariant culture.
                         Match m = Regex.Match(strLine, @"NX (\d+.\d+).\d+.\d+");
                         if (m.Success)
                         {
                             string release = m.Groups[1].Value;
-                            releases.Add(double.Parse(release));
+                            releases.Add(double.Parse(release, CultureInfo.InvariantCulture));
                         }
                     }
                 }
@@ -781,7 +782,7 @@ namespace DraroTra.Logic
                 {
                     isStringFormat = true;
                 }
-                else if (strLine.StartsWith("<iso_10303_28_terse"))
+                else if (strLine != null && strLine.StartsWith("<iso_10303_28_terse"))
                 {
                     // Technically I haven't hit the second line for this, but I've hit the condition for this block.
                     isStepXmlFormatFirstLine = true;
@@ -803,7 +804,7 @@ namespace DraroTra.Logic
                         }
                     }
                 }
-                else if(isStepXmlFormatFirstLine)
+                else if(isStepXmlFormatFirstLine && strLine != null)
                 {
                     Regex regexStepXml = new Regex("[^\\r\\n]* schema=\"([^\\r\\n]*)\"");
                     using (StreamReader reader2 = new StreamReader(stream))
@@ -911,7 +912,7 @@ namespace DraroTra.Logic
 
             //   - Figure out which file version is supported by this installation of Catia (it will be suffixed with 'r<num>cadverter').
             List<string> validFiles = new List<string>();
-            String[] files = Directory.GetFiles(tsInstCatia, ".cmd", SearchOption.TopDirectoryOnly);
+            String[] files = Directory.GetFiles(tsInstCatia, "*.cmd", SearchOption.TopDirectoryOnly);
             Regex reg1 = new Regex(@"checkcatia5r(\d+)cadverter\.cmd");
             foreach (string file in files)
             {
