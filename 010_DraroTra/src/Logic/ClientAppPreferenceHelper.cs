@@ -17,8 +17,9 @@ namespace DraroTra.Logic
     {
         /// <summary>
         /// Converts the XML config string to a more easily parseable format indexed by column names, like a datarow.
+        /// A parse error is logged, and thrown on only when throwOnParseError is set.
         /// </summary>
-        public static DataTable ReadClientAppPrefsConfigAsDataTable(string clientAppPrefsXml)
+        public static DataTable ReadClientAppPrefsConfigAsDataTable(string clientAppPrefsXml, bool throwOnParseError = false)
         {
             DataTable clientAppPrefsTable = new DataTable();
             clientAppPrefsTable.Columns.Add("ClientType", typeof(string));
@@ -57,6 +58,8 @@ namespace DraroTra.Logic
                         // Only the inner exception is logged, which can be null. An IO failure
                         // when opening the file is not caught here.
                         UsageLogHelper.AddUsageLogEntry("Startup", "XmlParse", false, 1, null, clientAppPrefsXml + " " + x.InnerException?.ToString() );
+                        if (throwOnParseError)
+                            throw;
                     }
 
 
@@ -80,7 +83,8 @@ namespace DraroTra.Logic
             // this run. It is the keep-list for the removal step.
             List<string> inDbAndXmlIds = new List<string>();
 
-            DataTable configTable = ReadClientAppPrefsConfigAsDataTable(clientAppPrefsXml);
+            // A malformed file must not lead to removing the entries it was meant to keep.
+            DataTable configTable = ReadClientAppPrefsConfigAsDataTable(clientAppPrefsXml, removeEntriesNotInXml);
             foreach (DataRow dr in configTable.Rows)
             {
                 // Load preference entry from DataRow.
