@@ -64,7 +64,7 @@ namespace DraroTra.Logic
 
                 // A missing quality counts as 1.0, so "gzip;q=0.5, br" puts br first.
                 // OrderByDescending is stable, so equal qualities keep the client's header order.
-                encodings = encodings.OrderByDescending(a => a.Quality ?? 1.0).ToList();
+                encodings = encodings.Where(a => a.Quality != 0.0).OrderByDescending(a => a.Quality ?? 1.0).ToList();
                 // When no entry carries a q value, the server's order is used instead. For
                 // example, "gzip, deflate, br" becomes br, gzip, deflate. Tokens not in the list,
                 // including "*" and "identity", are dropped. This match is case-sensitive, unlike
