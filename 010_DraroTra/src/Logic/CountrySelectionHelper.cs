@@ -40,7 +40,7 @@ namespace DraroTra.Logic
             List<KeyValuePair<string, string>> valList;
             foreach (CultureInfo cultureInfo in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
             {
-                RegionInfo regionInfo = new RegionInfo(cultureInfo.LCID);
+                RegionInfo regionInfo = new RegionInfo(cultureInfo.Name);
                 // Several cultures share one region, so the first culture seen for a code wins;
                 // the "World" region is left out.
                 if (!uniqueMap.ContainsKey(regionInfo.TwoLetterISORegionName) &&
