@@ -135,7 +135,7 @@ namespace DraroTra.Logic
             {
                 using (StreamWriter sw = new StreamWriter(ms, Encoding.UTF8))
                 {
-                    using (var csvWriter = new CsvWriter(sw, System.Globalization.CultureInfo.CurrentCulture, false))
+                    using (var csvWriter = new CsvWriter(sw, System.Globalization.CultureInfo.CurrentCulture, true))
                     {
                         if (includeHeaders)
                         {
