@@ -58,9 +58,9 @@ namespace DraroTra.Logic
 
                     if (currentRule.AccessControlType.Equals(AccessControlType.Deny))
                     {
-                        // A rule counts only if it covers every requested bit. For example, a
-                        // request for Read|Write is not matched by a deny on Write alone.
-                        if ((currentRule.FileSystemRights & right) == right)
+                        // A deny rule counts if it covers any requested bit. For example, a
+                        // request for Read|Write is matched by a deny on Write alone.
+                        if ((currentRule.FileSystemRights & right) != 0)
                         {
                             if (currentRule.IsInherited)
                             {
