@@ -471,7 +471,15 @@ namespace DraroTra.Logic
                         string folderIdInLive = folderMap.Value;
                         string contentId = reader["ContentId"] as string;
                         bool isFolder = false;
-                        bool.TryParse(reader["IsFolder"] as string, out isFolder);
+                        object isFolderValue = reader["IsFolder"];
+                        if (isFolderValue is string)
+                        {
+                            bool.TryParse((string)isFolderValue, out isFolder);
+                        }
+                        else if (isFolderValue != null && !(isFolderValue is DBNull))
+                        {
+                            isFolder = Convert.ToBoolean(isFolderValue);
+                        }
 
                         // A (FolderId, ContentId) pair already present is not added again, so
                         // re-importing the same backup adds no duplicates.
