@@ -190,7 +190,7 @@ namespace DraroTra.Logic
             bool deleted = true;
             if (ReadDataRetentionSetting(DataRetentionRule.ExcelMetadata).DeleteNow)
             {
-                DeleteUploadedData(metadataUploadId);
+                DeleteMetadataExcelUpload(metadataUploadId);
             }
 
             return deleted;
@@ -269,7 +269,7 @@ namespace DraroTra.Logic
                             {
                                 // Metadata uploads use DeleteMetadataExcelUpload and the ExcelData
                                 // folder. The immediate hook OnMetadataExcelUpload calls
-                                // DeleteUploadedData instead.
+                                // DeleteMetadataExcelUpload as well.
                                 DeleteMetadataExcelUpload(metadataUploadId);
                             }
                         }
@@ -548,10 +548,9 @@ namespace DraroTra.Logic
                 {
                     if (Directory.Exists(vrDir))
                     {
-                        // Directory.GetFiles treats ".bellelin" as a pattern, so it matches only a file
-                        // named exactly ".bellelin", not every file ending in .bellelin. The folder itself
-                        // is kept.
-                        string[] bellelinFiles = Directory.GetFiles(vrDir, ".bellelin");
+                        // Directory.GetFiles with "*.bellelin" matches every file ending in .bellelin.
+                        // The folder itself is kept.
+                        string[] bellelinFiles = Directory.GetFiles(vrDir, "*.bellelin");
                         foreach (string bellelinPath in bellelinFiles)
                         {
                             File.Delete(bellelinPath);
