@@ -84,8 +84,8 @@ namespace DraroTra.Logic.Database.Sqlite
         }
 
         /// <summary>
-        /// Splits the body on every comma, so a type with arguments such as "DECIMAL(10,2)" is cut
-        /// in two. Parsing stops at the first table-level constraint, so any columns after it are
+        /// Splits the body on commas outside parentheses, so a type with arguments such as
+        /// "DECIMAL(10,2)" stays whole. Parsing stops at the first table-level constraint, so any columns after it are
         /// skipped.
         /// </summary>
         public static List<DatabaseColumnDefinition> ParseSqliteTableDefintion(string tableSql)
@@ -99,8 +99,8 @@ namespace DraroTra.Logic.Database.Sqlite
             if (match.Success)
             {
                 // the comma separates columns and table level constraints
-                var columns = match.Groups[2].Value
-                    .Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                var columns = Regex.Split(match.Groups[2].Value, @",(?![^()]*\))")
+                    .Where(a => a.Length > 0)
                     .Select(a => a.Trim()).ToList();
 
                 foreach (var column in columns)
@@ -127,8 +127,7 @@ namespace DraroTra.Logic.Database.Sqlite
         }
 
         /// <summary>
-        /// Type names counted as matching a .NET type. int and long both accept "INTEGER", and
-        /// nullable bool matches nothing.
+        /// Type names counted as matching a .NET type. int and long both accept "INTEGER".
         /// </summary>
         public static string[] GetSqliteDataTypeEquivalents(Type type)
         {
@@ -166,7 +165,7 @@ namespace DraroTra.Logic.Database.Sqlite
             {
                 result = new string[] { "DATETIME", "DATE" };
             }
-            else if (type == typeof(bool))
+            else if (type == typeof(bool) || type == typeof(bool?))
             {
                 result = new string[] { "BOOLEAN", "BIT" };
             }
