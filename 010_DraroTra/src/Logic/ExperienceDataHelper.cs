@@ -348,7 +348,7 @@ namespace DraroTra.Logic
         }
       }
 
-      // Each //Component element is expected to have a Name child. GUID is optional.
+      // Each //Component element has a Name child or, as made here, a Name attribute. GUID is optional.
       if( doc != null)
       {
         foreach(XmlElement comp in doc.SelectNodes( "//Component" ))
@@ -358,8 +358,8 @@ namespace DraroTra.Logic
           if( comp.SelectSingleNode("GUID") != null )
             compGuid = comp.SelectSingleNode("GUID").InnerText;
 
-          // Extract the 'Name' element value.
-          string compName = comp.SelectSingleNode( "Name" ).InnerText;
+          // Extract the 'Name' element or attribute value.
+          string compName = comp.SelectSingleNode( "Name" ) != null ? comp.SelectSingleNode( "Name" ).InnerText : comp.GetAttribute( "Name" );
             
           string compModelId = null;
           // Try to see if model id==compGuid. LPT's seem to use Guids for ids instead of their standard model ids.
@@ -1279,11 +1279,11 @@ namespace DraroTra.Logic
 
           if( doc != null )
           {
-            // Each Component is expected to have a Name child. Duplicate names are kept only once.
+            // Each Component has a Name child or a Name attribute. Duplicate names are kept only once.
             foreach( XmlElement comp in doc.SelectNodes( "//Component" ) )
             {
-              // Extract the 'Name' element value.
-              string value = comp.SelectSingleNode( "Name" ).InnerText;
+              // Extract the 'Name' element or attribute value.
+              string value = comp.SelectSingleNode( "Name" ) != null ? comp.SelectSingleNode( "Name" ).InnerText : comp.GetAttribute( "Name" );
 
               // Add/Update the cache.
               if( !referencedModelNames.Contains( value ) )
