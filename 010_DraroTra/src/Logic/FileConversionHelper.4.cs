@@ -91,6 +91,7 @@ namespace DraroTra.Logic
                                 ReleaseDate = cdReleaseDate
                             };
                             context.TheoremCds.Add(cd);
+                            context.SaveChanges();
                         }
 
                         // Find all conversions listed on this cd
