@@ -122,6 +122,8 @@ namespace DraroTra.Logic
                             // gave no full name.
                             if (cfi.CadFormatFull == null)
                                 uploadedFile.CadFormatFull = cfi.CadFormat + " " + cfi.CadFormatSub;
+                            else
+                                uploadedFile.CadFormatFull = cfi.CadFormatFull;
                         }
                         context.SaveChanges();
                         UsageLogHelper.AddUsageLogEntry("CadFormatIdentify",
@@ -158,6 +160,8 @@ namespace DraroTra.Logic
                         uploadedFile.CadFormat = cfi.CadFormat;
                         if (cfi.CadFormatFull == null)
                             uploadedFile.CadFormatFull = cfi.CadFormat + " " + cfi.CadFormatSub;
+                        else
+                            uploadedFile.CadFormatFull = cfi.CadFormatFull;
                     }
                     context.SaveChanges();
                     UsageLogHelper.AddUsageLogEntry("CadFormatIdentify",
@@ -185,10 +189,10 @@ namespace DraroTra.Logic
             Regex rfp_re = new Regex(@"^Reference\s*\{\s*FilePath\s*\{\s*""([^""]*)""\s*\}", RegexOptions.Multiline | RegexOptions.Compiled);
             Regex vn_re = new Regex(@"^Variant\s*\{\s*VariantName\s*\{\s*""([^""]*)""\s*\}", RegexOptions.Multiline | RegexOptions.Compiled);
             Regex ac_re = new Regex(@"^ActiveVariant\s*\{\s*""([^""]*)""\s*\}", RegexOptions.Multiline | RegexOptions.Compiled);
-            // Singleline lets ".*" cross line breaks, and it is greedy. So one match runs from a
-            // "Variant {" line to the last MaterialName block after it, and Group 1 holds every
+            // Singleline lets ".*?" cross line breaks, and it is lazy. So one match runs from a
+            // "Variant {" line to the first MaterialName block after it, and Group 1 holds every
             // quoted name in that block.
-            Regex mn_re = new Regex(@"^Variant\s*\{.*\s*MaterialName\s*\{((?:\s*""[^""]+""\s*)+)", RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.Singleline);
+            Regex mn_re = new Regex(@"^Variant\s*\{.*?\s*MaterialName\s*\{((?:\s*""[^""]+""\s*)+)", RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.Singleline);
             Regex nm_re = new Regex(@"""([^""]+)""", RegexOptions.Compiled);
             using (System.IO.StreamReader sr = new System.IO.StreamReader(stream))
             {
@@ -330,6 +334,8 @@ namespace DraroTra.Logic
             }
 
             // if options specifies an output path, add it to the output path string
+            if (additionalOutputPath != null)
+                additionalOutputPath = additionalOutputPath.TrimEnd(new[] { '\\' });
             if (!string.IsNullOrWhiteSpace(additionalOutputPath))
             {
                 tpmJobOptions += $" OutputPath \"{additionalOutputPath}\"";
