@@ -173,10 +173,10 @@ namespace DraroTra.Logic
                     long startByte = (long)chunkNumber * chunkSize;
                     if (chunkNumber == numChunks - 1)
                     {
-                        // For that 500 MiB file the last chunk is 500 MiB mod 200 MiB = 100 MiB.
+                        // For that 500 MiB file the last chunk is 500 MiB minus 400 MiB = 100 MiB.
                         // It starts at byte 419,430,400 and ends at byte 524,287,999, one before
                         // the file size.
-                        chunkSizeBytesThisIteration = fileSize % chunkSizeBytesThisIteration;
+                        chunkSizeBytesThisIteration = fileSize - startByte;
                     }
                     long endByte = startByte + chunkSizeBytesThisIteration - 1;
 
