@@ -47,18 +47,18 @@ namespace DraroTra.Logic
                 string infoString = null;
                 System.Text.StringBuilder infoBuilder = new System.Text.StringBuilder();
                 infoBuilder.Append("<table>");
-                infoBuilder.AppendFormat("<tr><td><b>File Name</b></td><td>{0}</td></tr>", fileName);
+                infoBuilder.AppendFormat("<tr><td><b>File Name</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(fileName));
                 // Rounded up to whole kilobytes, so 1025 bytes shows as "2Kb" and 0 bytes as
                 // "0Kb".
                 infoBuilder.AppendFormat("<tr><td><b>File Size</b></td><td>{0}</td></tr>", Math.Ceiling((decimal)fileSize / 1024).ToString() + "Kb");
-                infoBuilder.AppendFormat("<tr><td><b>File Format</b></td><td>{0}</td></tr>", fileFormat);
-                infoBuilder.AppendFormat("<tr><td><b>Uploaded By</b></td><td>{0}</td></tr>", userEmail);
+                infoBuilder.AppendFormat("<tr><td><b>File Format</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(fileFormat));
+                infoBuilder.AppendFormat("<tr><td><b>Uploaded By</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(userEmail));
                 // A missing date formats as an empty cell.
                 infoBuilder.AppendFormat("<tr><td><b>Uploaded Date</b></td><td>{0}</td></tr>", uploadDate.HasValue ? uploadDate.Value.ToString("F") : null);
                 infoBuilder.AppendFormat("<tr><td><b>JobId</b></td><td>{0}</td></tr>", tpmJobId);
                 infoBuilder.AppendFormat("<tr><td><b>Processing Submit</b></td><td>{0}</td></tr>", tpmSubmitDate.HasValue ? tpmSubmitDate.Value.ToString("F") : null);
                 infoBuilder.AppendFormat("<tr><td><b>Processing End</b></td><td>{0}</td></tr>", tpmCompleteDate.HasValue ? tpmCompleteDate.Value.ToString("F") : null);
-                infoBuilder.AppendFormat("<tr><td><b>Status</b></td><td>{0}</td></tr>", tpmStatus);
+                infoBuilder.AppendFormat("<tr><td><b>Status</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(tpmStatus));
                 infoBuilder.Append("</table>");
 
                 var emailMessage = new IdentityMessage { Destination = userEmail, Subject = string.Format("TVP server '{0}': File processing completed", serverRoot), Body = string.Format("<p>Your uploaded file was processed by pipeline server '{0}' successfully.</p>{1}", serverRoot, infoBuilder.ToString()) };
@@ -97,21 +97,21 @@ namespace DraroTra.Logic
                 string infoString = null;
                 System.Text.StringBuilder infoBuilder = new System.Text.StringBuilder();
                 infoBuilder.Append("<table>");
-                infoBuilder.AppendFormat("<tr><td><b>File Name</b></td><td>{0}</td></tr>", fileName);
+                infoBuilder.AppendFormat("<tr><td><b>File Name</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(fileName));
                 infoBuilder.AppendFormat("<tr><td><b>File Size</b></td><td>{0}</td></tr>", Math.Ceiling((decimal)fileSize / 1024).ToString() + "Kb");
-                infoBuilder.AppendFormat("<tr><td><b>File Format</b></td><td>{0}</td></tr>", fileFormat);
-                infoBuilder.AppendFormat("<tr><td><b>Uploaded By</b></td><td>{0}</td></tr>", userEmail);
+                infoBuilder.AppendFormat("<tr><td><b>File Format</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(fileFormat));
+                infoBuilder.AppendFormat("<tr><td><b>Uploaded By</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(userEmail));
                 infoBuilder.AppendFormat("<tr><td><b>Uploaded Date</b></td><td>{0}</td></tr>", uploadDate.HasValue ? uploadDate.Value.ToString("F") : null);
                 infoBuilder.AppendFormat("<tr><td><b>JobId</b></td><td>{0}</td></tr>", tpmJobId);
                 infoBuilder.AppendFormat("<tr><td><b>Processing Submit</b></td><td>{0}</td></tr>", tpmSubmitDate.HasValue ? tpmSubmitDate.Value.ToString("F") : null);
                 infoBuilder.AppendFormat("<tr><td><b>Processing End</b></td><td>{0}</td></tr>", tpmCompleteDate.HasValue ? tpmCompleteDate.Value.ToString("F") : null);
-                infoBuilder.AppendFormat("<tr><td><b>Status</b></td><td>{0}</td></tr>", tpmStatus);
-                infoBuilder.AppendFormat("<tr><td><b>Error</b></td><td>{0}</td></tr>", tpmError);
+                infoBuilder.AppendFormat("<tr><td><b>Status</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(tpmStatus));
+                infoBuilder.AppendFormat("<tr><td><b>Error</b></td><td>{0}</td></tr>", HttpUtility.HtmlEncode(tpmError));
                 infoBuilder.Append("</table>");
 
                 // send email to Pipeline Server Admin
                 string siteAdmin = ConfigurationManager.AppSettings["EmailToAdminAddress"];
-                var emailMessage1 = new IdentityMessage { Destination = siteAdmin, Subject = string.Format("TVP server '{0}': File processing failure", serverRoot), Body = string.Format("<p>'{2}' uploaded a file to pipeline server '{0}' but an error status was received when processing it.</p>{1}", serverRoot, infoBuilder.ToString(), userEmail) };
+                var emailMessage1 = new IdentityMessage { Destination = siteAdmin, Subject = string.Format("TVP server '{0}': File processing failure", serverRoot), Body = string.Format("<p>'{2}' uploaded a file to pipeline server '{0}' but an error status was received when processing it.</p>{1}", serverRoot, infoBuilder.ToString(), HttpUtility.HtmlEncode(userEmail)) };
                 infoString = null;
                 // The admin is always emailed first; if the user is also emailed, the result below
                 // overwrites this one, so the method returns only the last send's outcome.
