@@ -64,7 +64,7 @@ namespace DraroTra.Logic {
                     if (context.ModelFiles.Where(a => a.Id == id).FirstOrDefault() == null) {
                         string modelFilePath = Path.Combine(dataDir, id);
                         try {
-                            Directory.Delete(modelFilePath);
+                            Directory.Delete(modelFilePath, true);
                             deleted += 1;
                             string usage2 = string.Format("Deleted '{0}' as not found in model list", id);
                             UsageLogHelper.AddUsageLogEntry("DatabaseUpdate",
@@ -118,22 +118,23 @@ namespace DraroTra.Logic {
             //Get models that are in the database
             using (var context = new ApplicationDbContext()) {
                 string vrDataDir = Path.Combine(dataDir, "VRData");
-                foreach (ModelFile mf in context.ModelFiles) {
+                foreach (ModelFile mf in context.ModelFiles.ToList()) {
                     //loop through all the mf to get id (filePath)
                     //extract info from the binary
-                    string fileFullPath = Directory.GetFiles(Path.Combine(vrDataDir, mf.Id), "*.bin").FirstOrDefault();
+                    string modelDataDir = Path.Combine(vrDataDir, mf.Id);
+                    string fileFullPath = Directory.Exists(modelDataDir) ? Directory.GetFiles(modelDataDir, "*.bin").FirstOrDefault() : null;
                     if (fileFullPath != null) {
                         FileInfo fileInfo = new FileInfo(fileFullPath);
                         if (fileInfo.Exists) {
                             mf.CreatedDate = fileInfo.CreationTime;
                             mf.ModifiedDate = fileInfo.LastWriteTime;
                             mf.FileSize = fileInfo.Length;
-                            context.SaveChanges();
                         }
                     }
                 }
+                context.SaveChanges();
                 string expDir = Path.Combine(dataDir, "ExperienceData");
-                foreach (ExperienceFile ef in context.ExperienceFiles) {                    
+                foreach (ExperienceFile ef in context.ExperienceFiles.ToList()) {                    
                     string fileFullPath = Directory.GetFiles(Path.Combine(expDir, ef.Id), "*.exp").FirstOrDefault();
                     if (fileFullPath != null) {
                         FileInfo fileInfo = new FileInfo(fileFullPath);
@@ -146,7 +147,7 @@ namespace DraroTra.Logic {
                     }
                 }
                 string sceneDir = Path.Combine(dataDir, "ExternalSceneData");
-                foreach (ExternalScene es in context.ExternalScenes) {
+                foreach (ExternalScene es in context.ExternalScenes.ToList()) {
                     // Scenes take the first file of any type in their directory, whereas models
                     // need a .bin and experiences need a .exp.
                     string fileFullPath = Directory.GetFiles(Path.Combine(sceneDir, es.Id)).FirstOrDefault();
@@ -161,7 +162,7 @@ namespace DraroTra.Logic {
                     }
                 }
                 string outputDir = Path.Combine(dataDir, "OutputData");
-                foreach (OutputFile outputFile in context.OutputFiles) {
+                foreach (OutputFile outputFile in context.OutputFiles.ToList()) {
                     // Output files keep a full path in the record, so outputDir is not used to
                     // find them.
                     string filepath = outputFile.Filepath;
