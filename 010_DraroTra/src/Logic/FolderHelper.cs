@@ -220,7 +220,7 @@ namespace DraroTra.Logic
 
             //
             // Transfer Model File reference
-            foreach (ModelFile model in context.ModelFiles.Where(a => a.Id == modelId))
+            foreach (ModelFile model in context.ModelFiles.Where(a => a.Id == modelId).ToArray())
             {
                 // Because of this check, calling the method again with the same newModelId does
                 // not add a duplicate ModelFile. The original row is kept.
@@ -244,7 +244,7 @@ namespace DraroTra.Logic
 
             //
             // Transfer Folder content relationship
-            foreach (FolderContent folderContent in context.FolderContents.Where(a => a.ContentId == modelId))
+            foreach (FolderContent folderContent in context.FolderContents.Where(a => a.ContentId == modelId).ToArray())
             {
                 // The new model gets a link to only one folder, the first source link found. The
                 // original links are left in place.
@@ -279,7 +279,7 @@ namespace DraroTra.Logic
 
             //
             // Transfer model renderer recommendations
-            foreach (ModelRendererRecommendation recom in context.ModelRendererRecommendations.Where(a => a.ModelId == modelId))
+            foreach (ModelRendererRecommendation recom in context.ModelRendererRecommendations.Where(a => a.ModelId == modelId).ToArray())
             {
                 // Only the first recommendation is copied. Once the new model has any row, later
                 // source rows are skipped, and the same holds for tags and metadata below.
@@ -296,7 +296,7 @@ namespace DraroTra.Logic
 
             //
             // Transfer organizational tags
-            foreach (ModelTag modelOrgTag in context.ModelTags.Where(a => a.ModelId == modelId))
+            foreach (ModelTag modelOrgTag in context.ModelTags.Where(a => a.ModelId == modelId).ToArray())
             {
                 ModelTag exitingModelTag = context.ModelTags.Where(a => a.ModelId == newModelId).FirstOrDefault();
                 if (exitingModelTag == null)
@@ -312,7 +312,7 @@ namespace DraroTra.Logic
 
             //
             // Transfer model metadata
-            foreach (ModelMetadataEntries modelMeta in context.ModelMetadata.Where(a => a.ModelId == modelId))
+            foreach (ModelMetadataEntries modelMeta in context.ModelMetadata.Where(a => a.ModelId == modelId).ToArray())
             {
                 ModelMetadataEntries meta = context.ModelMetadata.Where(a => a.ModelId == newModelId).FirstOrDefault();
                 if (meta == null)
@@ -333,7 +333,7 @@ namespace DraroTra.Logic
             //
             // Transfer conversion log entries
             // these are stored as-is but need to update the output arguments / TPM log
-            foreach (FileConversionLog conversion in context.ConversionLogs.Where(a => a.OutputFileId == modelId))
+            foreach (FileConversionLog conversion in context.ConversionLogs.Where(a => a.OutputFileId == modelId).ToArray())
             {
                 string tpmoptions = conversion.TpmOptionString;
                 string userSuppliedOtions = conversion.UserSuppliedOptions;
