@@ -44,6 +44,7 @@ namespace DraroTra.Logic
                                        .Where(ci => ci.Id == cie.CategoryItemId)
                                        .OrderBy(c => c.Id)                                       
                                        .ThenBy(ci => ci.Id)
+                          orderby c.Id, ci.Id
                           select new
                           {
                               CategoryId = c.Id,
