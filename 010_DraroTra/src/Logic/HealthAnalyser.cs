@@ -443,10 +443,9 @@ namespace DraroTra.Logic
                     UsageLogHelper.AddUsageLogEntry("TpmService", "StartTpmJobService", false, 3, null, "");
                 }
 
-                // The re-check updates tpmJobRunning only, so the master flag is not refreshed
-                // after its start.
+                // The re-check updates both running flags after a start.
                 if (anyNewlyStarted)
-                    RunTpmHealthChecks(null, HealthChecks.TpmJobRunning);
+                    RunTpmHealthChecks(null, HealthChecks.TpmJobRunning | HealthChecks.TpmMasterRunning);
             }
             catch { }
 
@@ -613,15 +612,14 @@ namespace DraroTra.Logic
 
             if (socketOK)
             {
-                // Create external dictionary for the config site processlimits
-                Dictionary<string, int> configProcessLimits = processLimits.ToDictionary(k => k.Key, v => v.Value);
-
                 // Get the servers from the database
                 var jobServers = sc2t.GetJobServerMachines();
 
                 // Check each one
                 foreach (DataRow jobServer in jobServers.Rows)
                 {
+                    // Create external dictionary for the config site processlimits, one for each server
+                    Dictionary<string, int> configProcessLimits = processLimits.ToDictionary(k => k.Key, v => v.Value);
                     string serverName = jobServer["ServerName"] as string;
                     int currentMaxJobs = (int)jobServer["MaxJobs"];
                     int cpuLimit = (int)jobServer["CpuLimit"];
