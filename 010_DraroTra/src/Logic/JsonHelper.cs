@@ -41,7 +41,7 @@ namespace DraroTra.Logic
                         Type elementType = typeof(T).GetElementType();
                         Array array = Array.CreateInstance(elementType, jArray.Count);
                         int count = 0;
-                        foreach (JToken t in jArray.Values())
+                        foreach (JToken t in jArray)
                         {
                             // Nested arrays or objects are skipped, leaving that slot at the
                             // element type's default while the index still advances, so positions
