@@ -54,7 +54,7 @@ namespace DraroTra.Logic
                                 // When it is missing or does not match, thisColumnIndex stays -1,
                                 // which matches no header column, so the cell is ignored.
                                 Regex regex = new Regex("([a-zA-Z]+)(\\d+)");
-                                Match match = regex.Match(cell.CellReference);
+                                Match match = regex.Match(cell.CellReference?.Value ?? string.Empty);
                                 if (match.Success)
                                 {
                                     thisColumnIndex = GetColumnIndexFromLetters(match.Groups[1].Value);
