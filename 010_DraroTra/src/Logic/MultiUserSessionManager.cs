@@ -74,6 +74,8 @@ namespace DraroTra.Logic
         {
             bool rc = false;
 
+            lock(_portSelectLockobject)
+            {
             // update session list first
             UpdateRunningSessionList();
 
@@ -124,8 +126,9 @@ namespace DraroTra.Logic
                 {
                     // Only sessions that started are tracked. This list is the only record of
                     // which ports are taken.
-                    _sessions.Add(session);
+                    _sessions = new List<MultiUserSession>(_sessions) { session };
                 }
+            }
             }
 
             return rc;
@@ -143,7 +146,12 @@ namespace DraroTra.Logic
 
                 // Removed even when StopSession returns false, so the manager forgets the session
                 // and reuses its ports whatever the stop result was.
-                _sessions.Remove(session);
+                lock (_portSelectLockobject)
+                {
+                    List<MultiUserSession> remaining = new List<MultiUserSession>(_sessions);
+                    remaining.Remove(session);
+                    _sessions = remaining;
+                }
             }
 
             UpdateRunningSessionList();
@@ -809,6 +817,8 @@ namespace DraroTra.Logic
         /// </summary>
         public void UpdateRunningSessionList()
         {
+            lock (_portSelectLockobject)
+            {
             List<MultiUserSession> sessionsToDelete = new List<MultiUserSession>();
 
             foreach (MultiUserSession session in _sessions)
@@ -819,9 +829,12 @@ namespace DraroTra.Logic
                 }
             }
 
+            List<MultiUserSession> remaining = new List<MultiUserSession>(_sessions);
             foreach(MultiUserSession session in sessionsToDelete)
             {
-                _sessions.Remove(session);
+                remaining.Remove(session);
+            }
+            _sessions = remaining;
             }
         }
 
