@@ -386,7 +386,7 @@ namespace DraroTra.Logic
                     }
 
                 }
-                context.SaveChangesAsync();
+                context.SaveChanges();
             }
         }
         /// <summary>
