@@ -80,11 +80,11 @@ namespace DraroTra.Logic
                         if (value != DBNull.Value)
                         {
                             string csvField = value.ToString();
-                            if (csvField.StartsWith("\"") && csvField.EndsWith("\""))
+                            if (csvField.Contains('"'))
                             {
-                                csvField = "\"\"" + csvField + "\"\"";
+                                csvField = "\"" + csvField.Replace("\"", "\"\"") + "\"";
                             }
-                            if (csvField.Contains(','))
+                            else if (csvField.Contains(','))
                             {
                                 csvField = "\"" + csvField + "\"";
                             }
