@@ -30,9 +30,9 @@ namespace DraroTra.Logic
         /// Each getter returns a copy, so callers can enumerate it while other threads add or
         /// remove ids.
         /// </summary>
-        public String[] ModelIds { get { return _ModelIds.ToArray(); } }
-        public String[] SliceOutputIds { get { return _SliceOutputIds.ToArray(); } }
-        public String[] OutputIds { get { return _OutputIds.ToArray(); } }
+        public String[] ModelIds { get { lock (_EditLock) { return _ModelIds.ToArray(); } } }
+        public String[] SliceOutputIds { get { lock (_EditLock) { return _SliceOutputIds.ToArray(); } } }
+        public String[] OutputIds { get { lock (_EditLock) { return _OutputIds.ToArray(); } } }
 
         private Object _EditLock;
 
