@@ -22,10 +22,19 @@ namespace DraroTra.Logic
         public static List<KeyValuePair<string, string>> ParseRendererRecommendationsFromFormDataNvc(NameValueCollection nvc)
         {
             List<KeyValuePair<string, string>> returnData = new List<KeyValuePair<string, string>>();
-            // Indices are probed only from 0 to nvc.Count - 1. Each pair uses two form fields, so
-            // any index a valid form can hold falls in that range. Gaps are allowed: an index with
-            // no name field is simply skipped.
-            for (int i = 0; i < nvc.Count; i++)
+            // Indices are taken from the name fields present in the form and probed in ascending
+            // order, so gaps and indices above the field count are allowed.
+            SortedSet<int> indices = new SortedSet<int>();
+            const string namePrefix = "RendererRecommendation_Name_";
+            foreach (string key in nvc.AllKeys)
+            {
+                int index;
+                if (key != null && key.StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(namePrefix.Length), out index) && index >= 0)
+                {
+                    indices.Add(index);
+                }
+            }
+            foreach (int i in indices)
             { 
                 string propNameKey = string.Format("RendererRecommendation_Name_{0}", i);
                 string propValueKey = string.Format("RendererRecommendation_Value_{0}", i);
@@ -552,8 +561,7 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
-        /// Same rules as the other updates. Here each deletion is saved as soon as it is made,
-        /// while the query is still being enumerated.
+        /// Same rules as the other updates. Here each deletion is saved as soon as it is made.
         /// </summary>
         public static void UpdateGuideRendererRecommendations(ApplicationDbContext context, string guideId, List<KeyValuePair<string, string>> kvps, bool removeExisting)
         {
@@ -604,7 +612,7 @@ namespace DraroTra.Logic
                             where mr.GuideId == guideId
                             from r in context.RendererRecommendations where mr.RendererRecommendationId == r.Id
                             select new { mr, r };
-                foreach (var model_renderer in query)
+                foreach (var model_renderer in query.ToList())
                 {
                     if (!foundRecommenderIds.Contains(model_renderer.r.Id))
                     {
