@@ -156,10 +156,13 @@ namespace DraroTra.Logic
                     // The average is taken over whatever _history0 holds now. ProgressChanged adds
                     // items to it on another context, so this may not be exactly the last 30
                     // samples.
-                    averageValues.CpuLoad = _history0.Select(a => a.CpuLoad).Average();
-                    averageValues.RamCommitted = _history0.Select(a => a.RamCommitted).Average();
-                    averageValues.RamFreeMb = _history0.Select(a => a.RamFreeMb).Average();
-                    averageValues.DiskIdle = _history0.Select(a => a.DiskIdle).Average();
+                    lock (_history0)
+                    {
+                        averageValues.CpuLoad = _history0.Select(a => a.CpuLoad).Average();
+                        averageValues.RamCommitted = _history0.Select(a => a.RamCommitted).Average();
+                        averageValues.RamFreeMb = _history0.Select(a => a.RamFreeMb).Average();
+                        averageValues.DiskIdle = _history0.Select(a => a.DiskIdle).Average();
+                    }
                     _backgroundWorker.ReportProgress(1, averageValues);
                     i = 0;
                     j++;
@@ -170,10 +173,13 @@ namespace DraroTra.Logic
                     {
                         SystemResourceValues averageValuesAverage = new SystemResourceValues();
                         averageValuesAverage.MeasuredAt = DateTime.Now;
-                        averageValuesAverage.CpuLoad = _history1.Select(a => a.CpuLoad).Average();
-                        averageValuesAverage.RamCommitted = _history1.Select(a => a.RamCommitted).Average();
-                        averageValuesAverage.RamFreeMb = _history1.Select(a => a.RamFreeMb).Average();
-                        averageValuesAverage.DiskIdle = _history1.Select(a => a.DiskIdle).Average();
+                        lock (_history1)
+                        {
+                            averageValuesAverage.CpuLoad = _history1.Select(a => a.CpuLoad).Average();
+                            averageValuesAverage.RamCommitted = _history1.Select(a => a.RamCommitted).Average();
+                            averageValuesAverage.RamFreeMb = _history1.Select(a => a.RamFreeMb).Average();
+                            averageValuesAverage.DiskIdle = _history1.Select(a => a.DiskIdle).Average();
+                        }
                         _backgroundWorker.ReportProgress(2, averageValuesAverage);
                         j = 0;
                     }
@@ -190,20 +196,26 @@ namespace DraroTra.Logic
             if (e.ProgressPercentage == 0)
             {
                 SystemResourceValues val = (SystemResourceValues)e.UserState;
-                if (_history0.Count >= maxHistory0Values)
+                lock (_history0)
                 {
-                    _history0.RemoveAt(0);
+                    if (_history0.Count >= maxHistory0Values)
+                    {
+                        _history0.RemoveAt(0);
+                    }
+                    _history0.Add(val);
                 }
-                _history0.Add(val);
             }
             else if (e.ProgressPercentage == 1)
             {
                 SystemResourceValues val = (SystemResourceValues)e.UserState;
-                if (_history1.Count >= maxHistory1Values)
+                lock (_history1)
                 {
-                    _history1.RemoveAt(0);
+                    if (_history1.Count >= maxHistory1Values)
+                    {
+                        _history1.RemoveAt(0);
+                    }
+                    _history1.Add(val);
                 }
-                _history1.Add(val);
             }
             else if (e.ProgressPercentage == 2)
             {
