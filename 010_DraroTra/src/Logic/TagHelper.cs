@@ -161,7 +161,7 @@ namespace DraroTra.Logic
                     var tk0 = context.TagKeys.Where(a => a.Name == kvp.Key).FirstOrDefault();
                     // The value is looked up by name under the key of that name, not under the key
                     // of the existing mapping.
-                    var tv0 = context.TagValues.Where(a => a.Name == kvp.Value && a.TagKeyId == tk0.Id).FirstOrDefault();
+                    var tv0 = tk0 == null ? null : context.TagValues.Where(a => a.Name == kvp.Value && a.TagKeyId == tk0.Id).FirstOrDefault();
                     if (mtKvps != null)
                     {
                         // The mapping is moved only when the requested value differs and already
@@ -174,7 +174,7 @@ namespace DraroTra.Logic
                         }
                         modelTagIdList.Add(mtKvps.mt.Id);
                     }
-                    else
+                    else if (tv0 != null)
                     {
                         var mt0 = new ModelTag()
                         {
@@ -223,8 +223,8 @@ namespace DraroTra.Logic
         {
             foreach(XmlNode node in xDoc.SelectNodes("ArrayOfTagKey/TagKey"))
             {
-                // Child elements are matched case-insensitively here, but the removal pass further
-                // down looks for the exact element name "Name".
+                // Child elements are matched case-insensitively here and in the removal pass
+                // further down.
                 var tagKeyName = node.ChildNodes.Cast<XmlNode>().Where(a => string.Compare(a.Name, "Name", true) == 0).Select(a => a.InnerText).FirstOrDefault();
                 var tagKeyDesc = node.ChildNodes.Cast<XmlNode>().Where(a => string.Compare(a.Name, "Description", true) == 0).Select(a => a.InnerText).FirstOrDefault();
                 var tagKeyValues = node.ChildNodes.Cast<XmlNode>().Where(a => string.Compare(a.Name, "TagValues", true) == 0).Select(a=>a.ChildNodes).FirstOrDefault();
@@ -306,11 +306,11 @@ namespace DraroTra.Logic
                 using (var context = new ApplicationDbContext())
                 {
                     var tagKeysForDeletion = new List<TagKey>();
-                    foreach (var tk in context.TagKeys)
+                    foreach (var tk in context.TagKeys.ToList())
                     {
-                        // The match is on exact name text. A key whose Name element differs only
+                        // The match is on exact name text. A key whose name text differs only
                         // in case from the stored name is treated as missing and deleted.
-                        var tagKeyNode = xDoc.SelectNodes("ArrayOfTagKey/TagKey").Cast<XmlNode>().FirstOrDefault(a => a.SelectNodes("Name").Cast<XmlNode>().Any(nameNode => nameNode.InnerText == tk.Name));
+                        var tagKeyNode = xDoc.SelectNodes("ArrayOfTagKey/TagKey").Cast<XmlNode>().FirstOrDefault(a => a.ChildNodes.Cast<XmlNode>().Any(nameNode => string.Compare(nameNode.Name, "Name", true) == 0 && nameNode.InnerText == tk.Name));
                         if (tagKeyNode == null)
                         {
                             foreach(var tv in context.TagValues.Where(a => a.TagKeyId == tk.Id).ToList())
@@ -330,9 +330,9 @@ namespace DraroTra.Logic
                         {
                             foreach(var tv in context.TagValues.Where(a => a.TagKeyId == tk.Id).ToList())
                             {
-                                // When the key node has no TagValues/TagValue children, nothing
-                                // matches here, so every stored value of the key is removed.
-                                var tagValueNode = tagKeyNode.SelectNodes("TagValues/TagValue").Cast<XmlNode>().FirstOrDefault(a => a.SelectNodes("Name").Cast<XmlNode>().Any(nameNode => nameNode.InnerText == tv.Name));
+                                // When the key node has no TagValues children, nothing matches
+                                // here, so every stored value of the key is removed.
+                                var tagValueNode = tagKeyNode.ChildNodes.Cast<XmlNode>().Where(a => string.Compare(a.Name, "TagValues", true) == 0).SelectMany(a => a.ChildNodes.Cast<XmlNode>()).FirstOrDefault(a => a.ChildNodes.Cast<XmlNode>().Any(nameNode => string.Compare(nameNode.Name, "Name", true) == 0 && nameNode.InnerText == tv.Name));
                                 if(tagValueNode == null)
                                 {
                                     context.ModelTags.RemoveRange(context.ModelTags.Where(a => a.TagValueId == tv.Id));
@@ -435,11 +435,11 @@ namespace DraroTra.Logic
                 using (var context = new ApplicationDbContext())
                 {
                     var tagKeysForDeletion = new List<TagKey>();
-                    foreach (var tk in context.TagKeys)
+                    foreach (var tk in context.TagKeys.ToList())
                     {
                         // Array entries that are not objects, or that have no Name property, never
                         // match a stored key.
-                        var tkJson = jsonData.Where(a => a.Type == JTokenType.Object && ((JObject)a).Property("Name") != null && ((JObject)a).Property("Name").Value.Value<string>() == tk.Name).Select(a => (JObject)a).FirstOrDefault();
+                        var tkJson = jsonData.Where(a => a.Type == JTokenType.Object && ((JObject)a).Properties().Where(p => string.Compare(p.Name, "Name", true) == 0).Select(p => p.Value.Value<string>()).FirstOrDefault() == tk.Name).Select(a => (JObject)a).FirstOrDefault();
                         if (tkJson == null)
                         {
                             foreach (var tv in context.TagValues.Where(a => a.TagKeyId == tk.Id).ToList())
