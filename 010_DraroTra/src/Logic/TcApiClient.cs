@@ -42,12 +42,14 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
-        /// Reads the cache without taking _sessionLock, so it can run while a refresh is adding
-        /// entries. Returns null when no session matches the site URL.
+        /// Reads the cache under _sessionLock. Returns null when no session matches the site URL.
         /// </summary>
         public string FindSessionIdBySiteUrl( string siteUrl )
         {
-            return( _sessions.Where( a => string.Compare( a.SiteUrl, siteUrl, true ) == 0 ).Select( a => a.Id ).FirstOrDefault() );
+            lock( _sessionLock )
+            {
+                return( _sessions.Where( a => string.Compare( a.SiteUrl, siteUrl, true ) == 0 ).Select( a => a.Id ).FirstOrDefault() );
+            }
         }
 
         /// <summary>
@@ -218,8 +220,12 @@ namespace DraroTra.Logic
         {
             TeamcenterSessionManager.Instance.GetSessionsFromTcApiServer();
 
-            // Searched outside _sessionLock, like FindSessionIdBySiteUrl.
-            var result = _sessions.Where( a => string.Compare( a.SiteUrl, siteUrl, true ) == 0 ).FirstOrDefault();
+            // Searched under _sessionLock, like FindSessionIdBySiteUrl.
+            TcSession result;
+            lock( _sessionLock )
+            {
+                result = _sessions.Where( a => string.Compare( a.SiteUrl, siteUrl, true ) == 0 ).FirstOrDefault();
+            }
             if( result != null )
             {
                 return( result );
