@@ -1060,15 +1060,20 @@ namespace DraroTra.Logic
                     success = false;
                 }
 
-                if (topLevelJsonObject != null)
+                JToken locationValue = topLevelJsonObject?.GetValue("location");
+                if (locationValue != null)
                 {
                     // Unlike the session variant, "location" is looked up with exact case here.
                     string filePath =
-                            topLevelJsonObject.GetValue("location").Value<string>();
+                            locationValue.Value<string>();
 
                     downloadedFilePath = filePath;
 
                     success = true;
+                }
+                else
+                {
+                    error = "Response lacked 'location'.";
                 }
             }
             else
