@@ -20,6 +20,8 @@ namespace DraroTra.Logic.TpmSocket
         private UserSocketToMaster _usm;
         private bool _connectOk;
         private string _user;
+        private string _loginUser;
+        private string _loginPass;
 
         /// <summary>
         /// Reads the login from appSettings, with "Admin" and an empty password when the keys are
@@ -39,6 +41,8 @@ namespace DraroTra.Logic.TpmSocket
             _usm = new UserSocketToMaster(_settings);
             _connectOk = _usm.Connect(tpmUserAccount, tpmUserAccountPass);
             _user = tpmUserAccount;
+            _loginUser = tpmUserAccount;
+            _loginPass = tpmUserAccountPass;
         }
 
         /// <summary>
@@ -54,6 +58,8 @@ namespace DraroTra.Logic.TpmSocket
             _settings = new Settings();
             _usm = new UserSocketToMaster(_settings);
             _connectOk = _usm.Connect(user, pass);
+            _loginUser = user;
+            _loginPass = pass;
         }
 
         /// <summary>
@@ -69,8 +75,8 @@ namespace DraroTra.Logic.TpmSocket
             {
                 UsageLogHelper.AddUsageLogEntry("TpmSocket", "TpmMasterService", false, 3, null, "Socket connection is down");
 
-                // ReconnectSocket always logs in with the configured TpmUser/TpmPass, even when
-                // this instance was built with other credentials.
+                // ReconnectSocket logs in again with the credentials this instance was built
+                // with.
                 ReconnectSocket();
                 sc = IsSocketConnected();
                 co = AreCredentialsOk();
@@ -117,8 +123,8 @@ namespace DraroTra.Logic.TpmSocket
 
         public bool ReconnectSocket()
         {
-            string tpmUserAccount = ConfigurationManager.AppSettings["TpmUser"] ?? "Admin";
-            string tpmUserAccountPass = ConfigurationManager.AppSettings["TpmPass"] ?? "";
+            string tpmUserAccount = _loginUser;
+            string tpmUserAccountPass = _loginPass;
             _connectOk = _usm.Connect(tpmUserAccount, tpmUserAccountPass);
             return _connectOk;
         }
@@ -342,6 +348,7 @@ namespace DraroTra.Logic.TpmSocket
                     }
                     else
                     {
+                        noOfStages = int.Parse(processFields[1]);
                         optionsXmlFile = processFields[4];
                         optionId = int.Parse(processFields[5]);
                         failureString = processFields[6];
@@ -544,9 +551,10 @@ namespace DraroTra.Logic.TpmSocket
             int jobId = -1;
 
             // The archive is written next to the input as "<input>.zip"; ZipArchiveMode.Create
-            // with ZipFile.Open throws if that file already exists, so a second submit of the same
-            // path fails until the earlier zip is removed.
+            // with ZipFile.Open throws if that file already exists, so an earlier zip at that
+            // path is deleted first.
             string zipFil = inputFilePath + ".zip";
+            File.Delete(zipFil);
             using (ZipArchive archive = ZipFile.Open(zipFil, ZipArchiveMode.Create))
             {
                 archive.CreateEntryFromFile(inputFilePath, Path.GetFileName(inputFilePath));
@@ -865,7 +873,7 @@ namespace DraroTra.Logic.TpmSocket
                 foreach (string machine in machines)
                 {
                     // Split each row into columns
-                    var cols = machine.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    var cols = machine.Split(new[] { ';' }, StringSplitOptions.None);
 
                     // Check if the row has the expected number of columns before processing
                     if (cols.Length == 6)
