@@ -66,7 +66,8 @@ namespace DraroTra.Logic.TpmSocket
         {
             // Create entire String load
             message = string.Join("", message.Select(a => ((short)a >= 32 && (short)a < 128) ? a : '_').ToArray());
-            if (_masterClient?.IsBound == true)
+            var client = _masterClient;
+            if (client?.IsBound == true)
             {
                 int l;
                 var b = new byte[BUFFER_SIZE];
@@ -77,10 +78,15 @@ namespace DraroTra.Logic.TpmSocket
                 // other's replies on the shared socket.
                 lock (_lockObj)
                 {
-                    _masterClient.Send(ms, ms.Length, SocketFlags.None);
+                    client.Send(ms, ms.Length, SocketFlags.None);
                     // Reads one Receive of at most 8192 bytes; a reply longer than that, or split
                     // across packets, is cut short here.
-                    l = _masterClient.Receive(b, BUFFER_SIZE, SocketFlags.None);
+                    l = client.Receive(b, BUFFER_SIZE, SocketFlags.None);
+                    if (l == 0)
+                    {
+                        Interlocked.CompareExchange(ref _masterClient, null, client);
+                        client.Close();
+                    }
                 }
                 var reply = System.Text.Encoding.UTF8.GetString(b, 0, l);
                 reply = reply.TrimEnd('\x0');
@@ -213,8 +219,7 @@ namespace DraroTra.Logic.TpmSocket
         }
 
         /// <summary>
-        /// Reads until at least size bytes have arrived. If the peer closes early, Receive keeps
-        /// returning 0 and the loop does not end.
+        /// Reads until at least size bytes have arrived. If the peer closes early, it returns false.
         /// </summary>
         public bool DownloadFileFromPort(int uploadPort, int size, string fileName)
         {
@@ -243,6 +248,8 @@ namespace DraroTra.Logic.TpmSocket
                             while (bytesSoFar < size)
                             {
                                 l = S_in.Receive(buffer, BUFFER_SIZE, SocketFlags.None);
+                                if (l == 0)
+                                    return false;
                                 outFS.Write(buffer, 0, l);
                                 bytesSoFar += l;
                             }                            
@@ -268,9 +275,19 @@ namespace DraroTra.Logic.TpmSocket
             {
                 while (!_shutdownEvent.WaitOne(0))
                 {
-                    if (_masterClient == null || !_masterClient.IsBound)
+                    var current = _masterClient;
+                    if (current == null || !current.Connected)
                     {
-                        var hostEntry = Dns.GetHostEntry(_settings.Host ?? Dns.GetHostName());
+                        IPHostEntry hostEntry;
+                        try
+                        {
+                            hostEntry = Dns.GetHostEntry(_settings.Host ?? Dns.GetHostName());
+                        }
+                        catch (SocketException)
+                        {
+                            _shutdownEvent.WaitOne(MASTER_CONNECT_WAIT);
+                            continue;
+                        }
                         if (hostEntry == null)
                             return;
                         foreach (var ipAddress in hostEntry.AddressList)
@@ -282,14 +299,15 @@ namespace DraroTra.Logic.TpmSocket
                             {
                                 try
                                 {
-                                    _masterClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                                    _masterClient.Connect(new IPEndPoint(ipAddress, _settings.Port));
+                                    var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                                    socket.Connect(new IPEndPoint(ipAddress, _settings.Port));
 
-                                    if (_masterClient.Connected)
+                                    if (socket.Connected)
                                     {
                                         // The upload and download helpers connect to this address,
                                         // so it is set only after a successful connect.
                                         _masterAddress = ipAddress;
+                                        _masterClient = socket;
                                         break;
                                     }
 
