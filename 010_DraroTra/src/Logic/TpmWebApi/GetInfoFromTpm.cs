@@ -48,8 +48,11 @@ namespace DraroTra.Logic.TpmWebApi {
                     { "FileName",new JValue(Path.GetFileName(inputFilePath)) }
         }.ToString();
         wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-        // If the reply is not an integer, jobNum becomes 0 and the upload still goes to jobs/0.
-        Int32.TryParse(wc.UploadString(urlStr, "POST", jobSubmsgStr), out jobNum);
+        // If the reply is not an integer, no file is uploaded and the method reports false.
+        if (!Int32.TryParse(wc.UploadString(urlStr, "POST", jobSubmsgStr), out jobNum)) {
+          jobNum = -1;
+          throw new FormatException("Job creation reply is not a job number.");
+        }
 
         var url = urlStr + "/" + jobNum.ToString();
         byte[] allBytes = System.IO.File.ReadAllBytes(inputFilePath);
