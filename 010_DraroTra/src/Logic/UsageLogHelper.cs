@@ -100,7 +100,7 @@ namespace DraroTra.Logic
         public static bool RecordLoginFailureEvent(string userId, string userName, bool api, bool oidc, string msg, string deviceType = null)
         {
             var name = string.Format(@"{0}{1}Login", api ? "WebApi" : "Website", oidc ? "Oidc" : "");
-            var suppliedData = string.Format(@"user={0}, DeviceType={1}, msg={2}", userName, SanitiseDeviceType(deviceType), msg);
+            var suppliedData = string.Format(@"user={0}, DeviceType={1}, msg={2}", userName?.Replace(',', ' '), SanitiseDeviceType(deviceType), msg);
             return AddUsageLogEntry(@"SignInFailure", name, true, 1, userId, suppliedData);
         }
 
