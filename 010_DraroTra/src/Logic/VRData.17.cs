@@ -135,12 +135,12 @@ namespace DraroTra.Logic
 
                 // -1 means no paging in that direction; other negative values reach Skip and Take
                 // as given.
-                if (offset != -1)
+                if (offset != -1 && !hasFileOnly)
                 {
                     stemp1Record = stemp1Record.Skip(offset);
                 }
 
-                if (limit != -1)
+                if (limit != -1 && !hasFileOnly)
                 {
                     stemp1Record = stemp1Record.Take(limit);
                 }
@@ -184,7 +184,7 @@ namespace DraroTra.Logic
 
 
             // Comments are loaded per row after the context above is disposed, one call per
-            // instance on the page.
+            // instance loaded.
             for (int i = 0; i < ret.Rows.Count; i++)
             {
                 var row = ret.Rows[i];
@@ -198,8 +198,7 @@ namespace DraroTra.Logic
             }
 
             // Runs after comments are attached because the filter keeps only rows whose comment
-            // table has at least one row, so allModelCount and the page size can both exceed the
-            // rows returned.
+            // table has at least one row; the count and paging are then applied to the kept rows.
             if( hasFileOnly == true)
             {
                 // Walks backwards so RemoveAt does not shift the indexes of rows not yet visited.
@@ -212,6 +211,16 @@ namespace DraroTra.Logic
                         ret.Rows.RemoveAt(i);
                     }
 
+                }
+
+                allModelCount = ret.Rows.Count;
+                int start = Math.Max(offset, 0);
+                for (int i = ret.Rows.Count - 1; i >= 0; i--)
+                {
+                    if (i < start || (limit != -1 && i - start >= limit))
+                    {
+                        ret.Rows.RemoveAt(i);
+                    }
                 }
             }
             return ret;
