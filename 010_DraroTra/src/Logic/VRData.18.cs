@@ -26,7 +26,7 @@ namespace DraroTra.Logic
 					// Only outputs whose file still exists on disk get a row; output records
 					// without a file are skipped, not reported. Ordered by Type, then Name.
 					var list = (context.ModelOutputFiles.Where(mo => mo.ModelId == modelId).Select(mo => mo.OutputId)
-				.SelectMany(oid => context.OutputFiles.Where(of => of.Id == oid), (oid, of) => new { oid, of }).OrderBy(x => x.of.Type).ThenBy(x => x.of.Name).Select(x => x.of));
+				.SelectMany(oid => context.OutputFiles.Where(of => of.Id == oid), (oid, of) => new { oid, of }).OrderBy(x => x.of.Type).ThenBy(x => x.of.Name).Select(x => x.of)).ToList();
 					foreach (OutputFile item in list)
 					{
 						var fi = new FileInfo(item.Filepath);
@@ -46,8 +46,8 @@ namespace DraroTra.Logic
 									item.CreatedDate = fi.CreationTime;
 									item.ModifiedDate = fi.LastWriteTime;
 									item.FileSize = fi.Length;
-									// SaveChanges runs once per backfilled record while the query
-									// is still being enumerated.
+									// SaveChanges runs once per backfilled record, after the query
+									// results have been read into a list.
 									context.SaveChanges();
 								}
 								// For records already dated, Size comes from the stored FileSize,
@@ -76,7 +76,7 @@ namespace DraroTra.Logic
 				// Unlike the model variant, no user access check is made and no ordering is
 				// applied, so row order follows the database.
 				var list = (context.ExperienceOutputFiles.Where(mo => mo.ExperienceId == expId).Select(mo => mo.OutputId)
-				.SelectMany(oid => context.OutputFiles.Where(of => of.Id == oid), (oid, of) => of));
+				.SelectMany(oid => context.OutputFiles.Where(of => of.Id == oid), (oid, of) => of)).ToList();
 				foreach (OutputFile item in list)
                 {
                     var fi = new FileInfo(item.Filepath);
