@@ -233,10 +233,9 @@ namespace DraroTra.Logic
                 {
                     modelsWithReadPermission = modelsWithReadPermission.Where(a => !modeIdsToExcludeByProperty.Contains(a.m.Id));
                 }
-                // An empty match list turns the source format filter off instead of returning
-                // nothing. A format that matches no models therefore behaves the same as no format
-                // filter.
-                if (modelIdsReqSourceFormat.Count > 0)
+                // The source format filter applies whenever formats are given, so a format that
+                // matches no models returns nothing.
+                if (requiredSourceFormats != null && requiredSourceFormats.Length > 0)
                 {
                     modelsWithReadPermission = modelsWithReadPermission.Where(a => modelIdsReqSourceFormat.Contains(a.m.Id));
                 }
@@ -506,9 +505,9 @@ namespace DraroTra.Logic
                         // hyphenated folder name.
                         if (Guid.TryParse(modelId, out Guid modelGuid))
                         {
-                            // GetFiles throws if the folder for this model does not exist under
-                            // DataDir, and nothing here catches it.
-                            string testPath = System.IO.Directory.GetFiles(System.IO.Path.Combine(basePath, "VRData", modelGuid.ToString()), "*.glb").FirstOrDefault();
+                            // A model with no folder under DataDir leaves the flag false.
+                            string modelDir = System.IO.Path.Combine(basePath, "VRData", modelGuid.ToString());
+                            string testPath = System.IO.Directory.Exists(modelDir) ? System.IO.Directory.GetFiles(modelDir, "*.glb").FirstOrDefault() : null;
                             var fi = testPath != null ? new System.IO.FileInfo(testPath) : null;
                             if (fi != null && fi.Exists)
                             {
