@@ -548,7 +548,8 @@ namespace DraroTra.Logic
                                 // The search looks in <DataDir>\VRData\<model guid>, for example
                                 // D:\data\VRData\3f2b…\model.glb. Only the first .glb file found
                                 // is checked.
-                                string[] files = Directory.GetFiles(Path.Combine(dataDir, "VRData", vrDataPath.ToString()), "*.glb");
+                                string modelDir = Path.Combine(dataDir, "VRData", vrDataPath.ToString());
+                                string[] files = Directory.Exists(modelDir) ? Directory.GetFiles(modelDir, "*.glb") : new string[0];
                                 string fullPath = files.FirstOrDefault();
                                 if (fullPath != null)
                                 {
