@@ -1165,9 +1165,9 @@ namespace DraroTra.Logic
         public static Cookie ParseCookieStringAsCookie(string cookieString, string domainUrl)
         {
             Cookie cookie = null;
-            // Each match is one name=value pair. The value stops at the next '=' or ';'. The first
+            // Each match is one name=value pair. The value stops at the next ';'. The first
             // match becomes the cookie's name and value, and the later matches are its attributes.
-            var regEx = new Regex(@"\s*([^=]+)=([^=;]*);?");
+            var regEx = new Regex(@"\s*([^=]+)=([^;]*);?");
             MatchCollection matchCollection = regEx.Matches(cookieString);
             int matchCount = matchCollection.Count;
             if(matchCount > 0)
@@ -1373,37 +1373,34 @@ namespace DraroTra.Logic
                 memStream.CopyTo(stream);
             }
 
-            // GetResponse sits outside the try block, so a WebException for an error status is
-            // thrown to the caller and the catch blocks below do not handle it.
-            using (var httpResponse = httpWebRequest.GetResponse())
+            // GetResponse sits inside the try block, so a WebException for an error status is
+            // handled by the catch blocks below.
+            try
             {
-                try
+                using (var httpResponse = httpWebRequest.GetResponse())
+                using (Stream responseStream = httpResponse.GetResponseStream())
                 {
-                    using (Stream responseStream = httpResponse.GetResponseStream())
-                    {
-                        return new System.IO.StreamReader(responseStream).ReadToEnd();
-                    }
-                    
+                    return new System.IO.StreamReader(responseStream).ReadToEnd();
                 }
-                catch (WebException ex)
+            }
+            catch (WebException ex)
+            {
+                if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    if (ex.Status == WebExceptionStatus.ProtocolError)
-                    {
-                        HttpWebResponse response = (HttpWebResponse)ex.Response;
-                        error = string.Format("Errorcode: {0}", Convert.ToInt32(response.StatusCode));
-                    }
-                    else
-                    {
-                        error = string.Format("Error: {0}", ex.Status);
-                    }
-                    return null;
+                    HttpWebResponse response = (HttpWebResponse)ex.Response;
+                    error = string.Format("Errorcode: {0}", Convert.ToInt32(response.StatusCode));
                 }
-                catch (Exception ex)
+                else
                 {
-                    string exString = ExceptionUtility.WriteExceptionToString(ex);
-                    error = exString;
-                    return null;
+                    error = string.Format("Error: {0}", ex.Status);
                 }
+                return null;
+            }
+            catch (Exception ex)
+            {
+                string exString = ExceptionUtility.WriteExceptionToString(ex);
+                error = exString;
+                return null;
             }
         }
 
@@ -2200,7 +2197,8 @@ namespace DraroTra.Logic
                         return;
                     }
                 }
-                var task = response.Content.ReadAsStreamAsync();
+                // The body is buffered first, so the caller can still read it after logging.
+                var task = response.Content.LoadIntoBufferAsync().ContinueWith(t => { t.Wait(); return response.Content.ReadAsStreamAsync(); }).Unwrap();
                 if (task.Wait(waitSec * 1000))
                 {
                     string charSet = null;
