@@ -62,7 +62,7 @@ namespace DraroTra.Logic {
           // The XmlWriter is disposed first so its buffered output reaches the stream before it is
           // rewound and read.
           memStr.Position = 0;
-          using (var memStrReader = new StreamReader(memStr)) {
+          using (var memStrReader = new StreamReader(memStr, encoding)) {
             xmlStr = memStrReader.ReadToEnd();
           }
         }
