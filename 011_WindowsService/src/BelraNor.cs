@@ -617,8 +617,10 @@ namespace WindowsService
             logger.Info("Starting server processes ...");
 
             int cnt = 0;
+            int procIdx = -1;
             foreach (var kvp in this.processList)
             {
+                procIdx++;
                 string processName = kvp.Key;
                 Process process = kvp.Value;
                 StringBuilder msg = new StringBuilder();
@@ -687,9 +689,9 @@ namespace WindowsService
                         int processInfoCode = -1;
 
                         // Finally start the process
-                        processStartedOk[cnt] = RunProcess.StartProcess(process, processName, ref outputMessage, ref processInfoCode);
+                        processStartedOk[procIdx] = RunProcess.StartProcess(process, processName, ref outputMessage, ref processInfoCode);
                         msg.AppendLine("  " + outputMessage);
-                        if (this.processStartedOk[cnt])
+                        if (this.processStartedOk[procIdx])
                         {
                             cnt++;
                         }
@@ -1206,42 +1208,42 @@ namespace WindowsService
 
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
-            if (powerStatus.HasFlag(PowerBroadcastStatus.QuerySuspend))
+            if (powerStatus == PowerBroadcastStatus.QuerySuspend)
             {
                 logger.Info("The system has requested permission to suspend the computer.");
                 // A suspend query stops all helper processes and timers, as a service stop would.
                 // Nothing here restarts them on resume.
                 OnStop();
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.QuerySuspendFailed))
+            else if (powerStatus == PowerBroadcastStatus.QuerySuspendFailed)
             {
                 logger.Debug("The system was denied permission to suspend the computer.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.Suspend))
+            else if (powerStatus == PowerBroadcastStatus.Suspend)
             {
                 logger.Debug("The computer is about to enter a suspended state.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.ResumeCritical))
+            else if (powerStatus == PowerBroadcastStatus.ResumeCritical)
             {
                 logger.Debug("The system has resumed operation after a critical suspension caused by a failing battery.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.ResumeSuspend))
+            else if (powerStatus == PowerBroadcastStatus.ResumeSuspend)
             {
                 logger.Debug("The system has resumed operation after being suspended.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.ResumeAutomatic))
+            else if (powerStatus == PowerBroadcastStatus.ResumeAutomatic)
             {
                 logger.Debug("The computer has woken up automatically to handle an event.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.BatteryLow))
+            else if (powerStatus == PowerBroadcastStatus.BatteryLow)
             {
                 logger.Debug("Battery power is low.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.PowerStatusChange))
+            else if (powerStatus == PowerBroadcastStatus.PowerStatusChange)
             {
                 logger.Debug("A change in the power status of the computer is detected, such as a switch from battery power to A/C.");
             }
-            else if (powerStatus.HasFlag(PowerBroadcastStatus.OemEvent))
+            else if (powerStatus == PowerBroadcastStatus.OemEvent)
             {
                 logger.Debug("An Advanced Power Management (APM) BIOS signaled an APM OEM event.");
             }
