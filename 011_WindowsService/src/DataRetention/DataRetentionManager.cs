@@ -148,10 +148,9 @@ namespace WindowsService.DataRetention
         {
             bool result = true;
             DataRetentionSetting drs = DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnNonProc);
-            // ReadDataRetentionSetting returns null when no setting row exists, so every one of
-            // these handlers throws a NullReferenceException unless the rule has been written to
-            // the database first.
-            if (drs.DeleteNow) {
+            // ReadDataRetentionSetting returns null when no setting row exists; a missing row here
+            // means nothing is deleted.
+            if (drs != null && drs.DeleteNow) {
                 DeleteUploadedData(uploadId);
             }
             return result;
@@ -167,17 +166,17 @@ namespace WindowsService.DataRetention
         {
             bool result = true;
             DataRetentionSetting drsUpOk = DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcOk);
-            if (drsUpOk.DeleteNow)
+            if (drsUpOk != null && drsUpOk.DeleteNow)
             {
                 DeleteUploadedData(uploadId);
             }
-            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.BellelinFile).DeleteNow)
+            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.BellelinFile)?.DeleteNow == true)
             {
                 DeleteIntermediateData(modelId);
             }
             // Conversion logs are tied to the uploaded-file rule here, not to LogsOnProcOk, so an
             // immediate log deletion happens only when uploads on success are set to "Delete".
-            if (drsUpOk.DeleteNow) // log files follow same rule as uploaded files.
+            if (drsUpOk != null && drsUpOk.DeleteNow) // log files follow same rule as uploaded files.
             {
                 DeleteConversionLogFiles(modelId);
             }
@@ -193,11 +192,11 @@ namespace WindowsService.DataRetention
         public static bool OnDataProcessedFail(string uploadId, string modelId, int tpmJobId)
         {
             bool result = true;
-            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcFail).DeleteNow)
+            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcFail)?.DeleteNow == true)
             {
                 DeleteUploadedData(uploadId);
             }
-            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.LogsOnProcFail).DeleteNow)
+            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.LogsOnProcFail)?.DeleteNow == true)
             {
                 DeleteConversionLogFiles(modelId);
             }
@@ -211,7 +210,7 @@ namespace WindowsService.DataRetention
         public static bool OnMetadataExcelUpload(string metadataUploadId)
         {
             bool result = true;
-            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.ExcelMetadata).DeleteNow)
+            if (DataRetentionManager.ReadDataRetentionSetting(DataRetentionRule.ExcelMetadata)?.DeleteNow == true)
             {
                 DeleteMetadataExcelUpload(metadataUploadId);
             }
