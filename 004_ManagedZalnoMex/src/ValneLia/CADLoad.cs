@@ -181,7 +181,7 @@ namespace ValneLia
             }
         }
         /// <summary>
-        /// If HasModels is clear, no count follows and the object array stays null.
+        /// If HasModels is clear, no count follows and the object array is empty.
         /// </summary>
         public void ModelDataV3(BinaryReader reader)
         {
@@ -196,6 +196,10 @@ namespace ValneLia
                 {
                     _modelObjects[i] = new ModelObject(reader, 3);
                 }
+            }
+            else
+            {
+                _modelObjects = new ModelObject[0];
             }
         }
         /// <summary>
