@@ -381,8 +381,8 @@ public class RenderBoundsCalc : MonoBehaviour
             }
             else
             {
-                position = node.position;
-                rotation = node.rotation;
+                position = node.localPosition;
+                rotation = node.localRotation;
                 scale = node.localScale;
             }
 
