@@ -117,7 +117,7 @@ public class RayCasts : MonoBehaviour
                 submeshOfMesh.iCount = cleanTriangles.Count;
                 // Each mesh gets a unique, increasing index suffix, so a mesh hit again from
                 // another origin is exported again under a new name.
-                FBXExporter.Instance.AddMeshToExport("MESH_" + objectHit.name, "MESH_" + objectHit.name + "-" + _meshIndex++, cleanVertices.ToArray(), cleanVertices.Count, mNormals.ToArray(), mNormals.Count, new[]{ submeshOfMesh }, 1, new[] { mat }, objectHit.transform.parent.name);
+                FBXExporter.Instance.AddMeshToExport("MESH_" + objectHit.name, "MESH_" + objectHit.name + "-" + _meshIndex++, cleanVertices.ToArray(), cleanVertices.Count, mNormals.ToArray(), mNormals.Count, new[]{ submeshOfMesh }, 1, new[] { mat }, objectHit.transform.parent != null ? objectHit.transform.parent.name : "");
                 cleanVertices.Clear();
                 mNormals.Clear();
                 cleanTriangles.Clear();
