@@ -129,6 +129,8 @@ namespace ManagedZalnoMex
 
         public List<String> GetPaths(string instance, char separator)
         {
+            if (ReadOk == false || Assy == null)
+                return new List<String>();
             return GetPathsToInstance(Assy, instance, separator);
         }
 
@@ -167,7 +169,7 @@ namespace ManagedZalnoMex
                         for (int pi = temppaths.Count - 1; pi >= 0; pi--)
                         {
                             string path = temppaths[pi];
-                            if (temppaths.Any(p => p.EndsWith(path) && p != path))
+                            if (temppaths.Any(p => p.EndsWith(separator + path) && p != path))
                             {
                                 temppaths.Remove(path);
                             }
@@ -209,7 +211,7 @@ namespace ManagedZalnoMex
                         for (int pi = temppaths.Count - 1; pi >= 0; pi--)
                         {
                             string path = temppaths[pi];
-                            if (temppaths.Any(p => p.EndsWith(path) && p != path))
+                            if (temppaths.Any(p => p.EndsWith(separator + path) && p != path))
                             {
                                 temppaths.Remove(path);
                             }
@@ -756,7 +758,7 @@ namespace ManagedZalnoMex
                 for (int pi = leafnodes.Count - 1; pi >= 0; pi--)
                 {
                     string path = leafnodes[pi];
-                    if (leafnodes.Any(a => a.EndsWith(path) && a != path))
+                    if (leafnodes.Any(a => a.EndsWith(":" + path) && a != path))
                     {
                         leafnodes.Remove(path);
                     }
@@ -766,7 +768,7 @@ namespace ManagedZalnoMex
                 for (int pi = subassynodes.Count - 1; pi >= 0; pi--)
                 {
                     string path = subassynodes[pi];
-                    if (subassynodes.Any(a => a.EndsWith(path) && a != path))
+                    if (subassynodes.Any(a => a.EndsWith(":" + path) && a != path))
                     {
                         subassynodes.Remove(path);
                     }
@@ -850,12 +852,11 @@ We don't need 101 261 nor 100 261 because those are found in other paths
             // prune any paths that extend another path in the list
             for (int pi = paths.Count - 1; pi >= 0; pi--)
             {
-                // EndsWith compares raw text, so a path is also dropped when another path merely
-                // ends in the same characters. For example, with ':' as delimiter, "a:12" is
-                // pruned if "b:a:12" is present. Iterating backwards keeps the index valid after
-                // Remove.
+                // A path is dropped only when another path ends with the delimiter and it, so with
+                // ':' as delimiter "a:12" is pruned if "b:a:12" is present but not for "ba:12".
+                // Iterating backwards keeps the index valid after Remove.
                 string path = paths[pi];
-                if (paths.Any(p => p.EndsWith(path) && p != path))
+                if (paths.Any(p => p.EndsWith(delimiter + path) && p != path))
                 {
                     paths.Remove(path);
                 }
