@@ -725,6 +725,7 @@ namespace ValneLia
         };
 
         public MaterialDefinition(BinaryReader reader, byte version)
+            : this()
         {
             // This reads the single flag byte written by BinarySave. Fields whose flag is clear
             // keep the defaults set by the parameterless constructor's values.
