@@ -450,7 +450,7 @@ namespace FennoRix
             if (responseBody != null)
             {
                 //finally check response body for the job id
-                var rgx = new Regex(@".*jobId"":?([^,""]+)""?.*");
+                var rgx = new Regex(@".*jobId"":?""?([^,""]+)""?.*");
                 var match = rgx.Match(responseBody);
                 if (match.Success)
                 {
@@ -1218,7 +1218,8 @@ namespace FennoRix
         
             var formData = new Dictionary<String, string>();
 
-            // projectId is not added to this query.
+            if (!string.IsNullOrWhiteSpace(projectId)) { formData.Add("projectId", projectId); }
+
             formData.Add("sort", sort); // Name, ModifiedDate
             formData.Add("order", sortDecending ? "desc" : "asc");
 
