@@ -252,10 +252,12 @@ namespace FennoRix
         internal static HttpWebResponse UploadStreamChunkToRemoteUrl(string url, string fileDataFieldName, Cookie[] cookies, string filename, Stream fileStream, long rangeFrom, int chunkSizeBytes, ref bool isLastChunk, Dictionary<string, List<string>> formData, ref string error)
         {
             // The whole chunk is held in memory, so chunkSizeBytes bounds the memory used per
-            // call. A single Read may return fewer bytes than asked before the stream ends, and
-            // that is also taken as the last chunk.
+            // call. A single Read may return fewer bytes than asked before the stream ends, so
+            // reads repeat until the buffer is full or the stream ends.
             byte[] data = new byte[chunkSizeBytes];
-            int bytesRead = fileStream.Read(data, 0, chunkSizeBytes);
+            int bytesRead = 0, bytesReadNow;
+            while (bytesRead < chunkSizeBytes && (bytesReadNow = fileStream.Read(data, bytesRead, chunkSizeBytes - bytesRead)) != 0)
+                bytesRead += bytesReadNow;
             // Here rangeTo is rangeFrom plus the count read, which is one past the last byte sent.
             // Example: 1000 bytes read from offset 0 give "bytes 0-1000/...".
             long rangeTo = rangeFrom + bytesRead;
