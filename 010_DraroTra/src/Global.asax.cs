@@ -1282,7 +1282,7 @@ namespace DraroTra
             {
                 dataSrc = match.Groups[1].Value;
             }
-            var shortMsg = string.Format(DatabaseConnectionHelper.LastConnectionError + "\r\nDatabase Type: {0}\r\nData Source:   {1}", provider, dataSrc);
+            var shortMsg = string.Format("{0}\r\nDatabase Type: {1}\r\nData Source:   {2}", DatabaseConnectionHelper.LastConnectionError, provider, dataSrc);
             var title = "Failed to connect to database";
             var msg = "Please review the connection info below.";
 
@@ -1315,7 +1315,7 @@ namespace DraroTra
             {
                 dataSrc = match.Groups[1].Value;
             }
-            var shortMsg = string.Format(DatabaseConnectionHelper.LastConnectionError + "\r\nDatabase Type: {0}\r\nData Source:   {1}", provider, dataSrc);
+            var shortMsg = string.Format("{0}\r\nDatabase Type: {1}\r\nData Source:   {2}", DatabaseConnectionHelper.LastConnectionError, provider, dataSrc);
             var title = "Failed to read/write to database";
             var msg = "Please review the connection info below.";
 
