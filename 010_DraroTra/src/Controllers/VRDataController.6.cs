@@ -1453,7 +1453,7 @@ namespace DraroTra.Controllers
                                 if (Global.ExternalFileProcessingHelper != null)
                                 {
                                     processOnLocalServer = Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer == false
-                                                            || (format.CadFormat == "JT" && (Global.HealthAnalyser.TpmJobRunning || Global.HealthAnalyser.TpmJobRunningAsProcess)
+                                                            || (format != null && format.CadFormat == "JT" && (Global.HealthAnalyser.TpmJobRunning || Global.HealthAnalyser.TpmJobRunningAsProcess)
                                                                     && Global.HealthAnalyser.TpmMasterRunning && User.IsInRole("LocalJtProcessing"));
                                 }
                                 
