@@ -64,17 +64,15 @@ namespace DraroTra
       if (!Global.HasCompletedStep(Global.StartupSteps.CheckFlexLmLicenses))
       {
         var queryStr = "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode(this.Request.RawUrl);
-        // Redirect(false) does not stop execution, so if both checks fail, the PageNotFound
-        // redirect below overrides this one.
+        // Redirect(false) does not stop execution, so the return below ends Page_Load here.
         this.Response.Redirect("~/Error/PleaseWait" + queryStr, false);
         this.Context.ApplicationInstance.CompleteRequest();
+        return;
       }
 
       // If the FlexLM manager is not managing device-based licensing, the devices are features are entirely disabled:
       if (!Global.FlexLicManager.DeviceBasedLicensing)
       {
-        // This runs even after the wait redirect above, so the last Redirect call decides the
-        // Location header.
         this.Response.Redirect("~/Error/PageNotFound", false);
         this.Context.ApplicationInstance.CompleteRequest();
       }
