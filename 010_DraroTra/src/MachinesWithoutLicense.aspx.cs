@@ -64,12 +64,12 @@ namespace DraroTra
         // The return URL is encoded so its own query string survives as a single parameter.
         this.Response.Redirect("~/Error/PleaseWait" + queryStr, false);
         this.Context.ApplicationInstance.CompleteRequest();
+        return;
       }
 
       // If the FlexLM manager is not managing device-based licensing, the devices are features are entirely disabled:
       if (!Global.FlexLicManager.DeviceBasedLicensing)
       {
-        // Because Redirect(false) continues, this can overwrite the PleaseWait redirect set above.
         this.Response.Redirect("~/Error/PageNotFound", false);
         this.Context.ApplicationInstance.CompleteRequest();
       }
