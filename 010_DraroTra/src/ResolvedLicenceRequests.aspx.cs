@@ -18,15 +18,15 @@ namespace DraroTra
       if (!Global.HasCompletedStep(Global.StartupSteps.CheckFlexLmLicenses))
       {
         var queryStr = "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode(this.Request.RawUrl);
-        // Execution continues after this, so the licensing check below still runs.
+        // Execution continues after this until the return below.
         this.Response.Redirect("~/Error/PleaseWait" + queryStr, false);
         this.Context.ApplicationInstance.CompleteRequest();
+        return;
       }
 
       // If the FlexLM manager is not managing device-based licensing, the devices are features are entirely disabled:
       if (!Global.FlexLicManager.DeviceBasedLicensing)
       {
-        // When both checks fail, this redirect wins because it is applied last.
         this.Response.Redirect("~/Error/PageNotFound", false);
         this.Context.ApplicationInstance.CompleteRequest();
       }
