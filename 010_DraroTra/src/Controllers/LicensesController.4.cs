@@ -587,10 +587,11 @@ namespace DraroTra.Controllers
                         // Add audit log
                         string logMessage = String.Format("UserId {0} values set as: contactname={1}, companyName={2}, email={3}", customer.Id, customer.ContactName, customer.CompanyName, customer.EmailAddress);
                         Logic.UsageLogHelper.AddUsageLogEntry("LicenseCustomer", "Edit", true, 1, this.User.Identity.GetUserId(), logMessage);
+                        response = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK);
                     }
                 }
-                response = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK);
-                response.Content = new StringContent("ok", System.Text.Encoding.UTF8);
+                if (response == null) response = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
+                response.Content = new StringContent(response.IsSuccessStatusCode ? "ok" : "Not found", System.Text.Encoding.UTF8);
             }
             else
             {
