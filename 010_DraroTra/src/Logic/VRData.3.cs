@@ -252,9 +252,9 @@ namespace DraroTra.Logic
                     modelInFolderBaseQuery = modelInFolderBaseQuery.Where(a => a.f != null && a.f.Id != commonFolderId);
                 }
 
-                // The source-format filter is applied only when at least one model matched. If the
-                // given formats match no model, the list is not narrowed by format.
-                if (modelIdsReqSourceFormat.Count > 0)
+                // The source-format filter applies whenever formats are given, so formats that
+                // match no model return nothing.
+                if (requiredSourceFormats != null && requiredSourceFormats.Length > 0)
                 {
                     modelInFolderBaseQuery = modelInFolderBaseQuery.Where(a => modelIdsReqSourceFormat.Contains(a.m.Id));
                 }
