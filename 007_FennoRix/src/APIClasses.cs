@@ -361,8 +361,8 @@ namespace FennoRix
             Cookie cookie = null;
 
             // Each match is one name=value pair ended by an optional semicolon. The value stops at
-            // '=' or ';', so a value that itself holds '=' is cut short there.
-            var regex = new System.Text.RegularExpressions.Regex(@"\s*([^=]+)=([^=;]*);?");
+            // ';', so a value that itself holds '=' is kept whole.
+            var regex = new System.Text.RegularExpressions.Regex(@"\s*([^=]+)=([^;]*);?");
             var matches = regex.Matches(cookieString);
             int matchesCount = matches.Count;
 
