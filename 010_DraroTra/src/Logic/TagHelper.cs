@@ -107,16 +107,24 @@ namespace DraroTra.Logic
             return tbl;
         }
         /// <summary>
-        /// Reads pairs posted as Tag_Name_0/Tag_Value_0, Tag_Name_1/Tag_Value_1 and so on. Only
-        /// indices below the total number of form entries are tried. A missing index does not stop
-        /// the scan: with entries Tag_Name_0 and Tag_Name_2 and their values, four entries are
-        /// counted and indices 0 to 3 are checked.
+        /// Reads pairs posted as Tag_Name_0/Tag_Value_0, Tag_Name_1/Tag_Value_1 and so on. The
+        /// indices are taken from the name fields present in the form, in ascending order, so
+        /// gaps and indices above the number of form entries are allowed.
         /// </summary>
         public static List<KeyValuePair<string,string>> ParseTagsFromFormDataNvc(NameValueCollection nvc)
         {
             var tags = new List<KeyValuePair<string, string>>();
-            int count = nvc.Count;
-            for (int i = 0; i < count; i++)
+            var indices = new SortedSet<int>();
+            const string namePrefix = "Tag_Name_";
+            foreach (string key in nvc.AllKeys)
+            {
+                int index;
+                if (key != null && key.StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(namePrefix.Length), out index) && index >= 0)
+                {
+                    indices.Add(index);
+                }
+            }
+            foreach (int i in indices)
             {
                 var nameKey = string.Format("Tag_Name_{0}", i);
                 var valueKey = string.Format("Tag_Value_{0}", i);
