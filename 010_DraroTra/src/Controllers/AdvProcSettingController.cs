@@ -617,18 +617,17 @@ namespace DraroTra.Controllers
 
                             // The name comes from the request's own Content-Disposition: first the
                             // parsed filename* value, then a raw filename* parameter decoded as
-                            // RFC 5987, then the plain filename. This code assumes that header is
-                            // present and would throw otherwise. The result is used only in log
-                            // messages.
-                            if (request.Content.Headers.ContentDisposition.FileNameStar != null)
+                            // RFC 5987, then the plain filename; without that header it stays
+                            // null. The result is used only in log messages.
+                            if (request.Content.Headers.ContentDisposition?.FileNameStar != null)
                             {
                                 fileName = request.Content.Headers.ContentDisposition.FileNameStar.Trim(new[] { '\'', '"', ' ' });
                             }
-                            else if (request.Content.Headers.ContentDisposition.Parameters.Where(a => string.Compare(a.Name, "filename*", ignoreCase: true) == 0).Any())
+                            else if (request.Content.Headers.ContentDisposition?.Parameters.Where(a => string.Compare(a.Name, "filename*", ignoreCase: true) == 0).Any() == true)
                             {
                                 fileName = WebApiHelper.DecodeRfc5987(request.Content.Headers.ContentDisposition.Parameters.Where(a => string.Compare(a.Name, "filename*", ignoreCase: true) == 0).Select(a => a.Value).FirstOrDefault());
                             }
-                            else if (request.Content.Headers.ContentDisposition.FileName != null)
+                            else if (request.Content.Headers.ContentDisposition?.FileName != null)
                             {
                                 fileName = request.Content.Headers.ContentDisposition.FileName.Trim(new[] { '\'', '"', ' ' });
                             }
