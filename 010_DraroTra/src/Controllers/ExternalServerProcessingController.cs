@@ -464,6 +464,12 @@ namespace DraroTra.Controllers
                                                 // clear out uploaded chunks
                                                 FileConversionHelper.ClearUploadedChunks(dc, partialUploadsDir, foundChunks);
                                             }
+                                            else
+                                            {
+                                                response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                                                response.Content = new StringContent("Upload failed.", System.Text.Encoding.UTF8);
+                                                return response;
+                                            }
 
                                             // if the URL contains a model Id then use it, this model id is relevant for those 
                                             //   whose models are known but external server won't send back
