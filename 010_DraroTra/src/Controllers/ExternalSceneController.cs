@@ -457,19 +457,19 @@ namespace DraroTra.Controllers
 							// The file name is taken in order of preference from filename*, then a
 							// raw filename* parameter that needs RFC 5987 decoding, then plain
 							// filename. It is used only in log messages.
-							if (request.Content.Headers.ContentDisposition.FileNameStar != null)
+							if (request.Content.Headers.ContentDisposition?.FileNameStar != null)
 							{
 								guessFileName = request.Content.Headers.ContentDisposition.FileNameStar.Trim('\"', '\'', ' ');
 							}
 							// Is not marked properly for some reason
-							else if (request.Content.Headers.ContentDisposition.Parameters.Where(a => string.Compare(a.Name, "filename*", true) == 0).Any())
+							else if (request.Content.Headers.ContentDisposition?.Parameters.Where(a => string.Compare(a.Name, "filename*", true) == 0).Any() == true)
 							{
 								guessFileName = DecodeRfc5987(request.Content.Headers.ContentDisposition.Parameters
 									.Where(a => string.Compare(a.Name, "filename*", true) == 0)
 									.Select(a => a.Value)
 									.FirstOrDefault());
 							}
-							else if (request.Content.Headers.ContentDisposition.FileName != null)
+							else if (request.Content.Headers.ContentDisposition?.FileName != null)
 							{
 								guessFileName = request.Content.Headers.ContentDisposition.FileName.Trim('\"', '\'', ' ');
 							}
