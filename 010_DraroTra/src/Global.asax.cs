@@ -1273,10 +1273,9 @@ namespace DraroTra
                 provider = "SQLite";
             }
             string dataSrc = null;
-            // The Data Source value must be followed by a semicolon. "Data
-            // Source=C:\db.sqlite;Version=3;" gives "C:\db.sqlite", while a value at the end of
-            // the string with no semicolon leaves dataSrc null.
-            var regex = new Regex("Data Source=([^;]+);", RegexOptions.IgnoreCase);
+            // The Data Source value runs to the next semicolon or the end of the string. "Data
+            // Source=C:\db.sqlite;Version=3;" gives "C:\db.sqlite".
+            var regex = new Regex("Data Source=([^;]+)", RegexOptions.IgnoreCase);
             var match = regex.Match(ConnSettings.ConnectionString);
             if (match.Success)
             {
@@ -1309,7 +1308,7 @@ namespace DraroTra
                 provider = "SQLite";
             }
             string dataSrc = null;
-            var regex = new Regex("Data Source=([^;]+);", RegexOptions.IgnoreCase);
+            var regex = new Regex("Data Source=([^;]+)", RegexOptions.IgnoreCase);
             var match = regex.Match(ConnSettings.ConnectionString);
             if (match.Success)
             {
