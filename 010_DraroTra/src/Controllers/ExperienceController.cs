@@ -1478,7 +1478,9 @@ namespace DraroTra.Controllers
                     string nameVal = WebApiHelper.GetValuesFromNvc( nvc, nameFld ).FirstOrDefault();
                     string typeVal = WebApiHelper.GetValuesFromNvc( nvc, typeFld ).FirstOrDefault();
                     string pathVal = WebApiHelper.GetValuesFromNvc( nvc, pathFld ).FirstOrDefault();
-                    if(!string.IsNullOrWhiteSpace(typeVal) && !string.IsNullOrWhiteSpace(pathVal) )
+                    // Only files inside the data folder are recorded, as for a conversion's outputs.
+                    if(!string.IsNullOrWhiteSpace(typeVal) && !string.IsNullOrWhiteSpace(pathVal) &&
+                        Path.GetFullPath(pathVal).StartsWith(Path.GetFullPath(ConfigurationManager.AppSettings["DataDir"]).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) )
                     {
                         FileConversionHelper.SaveExperienceOutputFileInfo( expId, outId, nameVal, pathVal, typeVal );
                     }
