@@ -432,15 +432,15 @@ namespace DraroTra.Controllers
                                                     }
                                                 }
 
-                                                //-- skip saving types not desired currently
-                                                if (!string.IsNullOrWhiteSpace(tempAddOutSliceUid))
+                                                //-- skip saving types not desired currently; a file has to be within the data directory
+                                                if (!string.IsNullOrWhiteSpace(tempAddOutSliceUid) && (string.IsNullOrWhiteSpace(tmpAddOutPath) || IsPathInsideFolder(dataDirPath, tmpAddOutPath)))
                                                 {
                                                     FileConversionHelper.SaveModelSliceOutputFileInfo(tempAddOutOutputId, tmpAddOutName, tmpAddOutPath, tmpAddOutType, tempAddOutSliceUid);
 
                                                     msgOutFilesCount++;
                                                     msgOutFilesTypes.Add(tmpAddOutType);
                                                 }
-                                                else if (!string.IsNullOrWhiteSpace(tmpAddOutName) && !string.IsNullOrWhiteSpace(tmpAddOutType) && !string.IsNullOrWhiteSpace(tmpAddOutPath) && !string.IsNullOrWhiteSpace(tempAddOutOutputId))
+                                                else if (!string.IsNullOrWhiteSpace(tmpAddOutName) && !string.IsNullOrWhiteSpace(tmpAddOutType) && !string.IsNullOrWhiteSpace(tmpAddOutPath) && !string.IsNullOrWhiteSpace(tempAddOutOutputId) && IsPathInsideFolder(dataDirPath, tmpAddOutPath))
                                                 {
                                                     FileConversionHelper.SaveModelOutputFileInfo(tempAddOutOutputId, tmpAddOutName, tmpAddOutPath, tmpAddOutType);
 
