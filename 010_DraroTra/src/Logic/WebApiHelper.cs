@@ -148,6 +148,23 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
+        /// Gets the indices i of the numbered keys prefix + i (e.g. Tag_Name_0, Tag_Name_7) present in a NameValueCollection, in ascending order. Gaps and indices above the key count are kept.
+        /// </summary>
+        public static SortedSet<int> GetIndicesFromNvc(this NameValueCollection nvc, string prefix)
+        {
+            SortedSet<int> result = new SortedSet<int>();
+            foreach (string key in nvc.AllKeys)
+            {
+                int index;
+                if (key != null && key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(prefix.Length), out index) && index >= 0)
+                {
+                    result.Add(index);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Gets Guid strings from a NameValueCollection with one matching key that can be parsed as Guids. Returns empty array if NameValueCollection is null, key isn't found, there are no matching keys or key has empty value, and doesn't add strings not parsed as Guids.
         /// </summary>
         /// <param name="nvc">NameValueCollection of values from, for example, request.Content.ReadAsMultipartAsync().Result.</param>
