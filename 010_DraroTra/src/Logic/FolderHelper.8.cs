@@ -173,10 +173,9 @@ namespace DraroTra.Logic
 			string[] folderPermissions = Enum.GetNames(typeof(FolderPermissionLevel));
 
 			var updatedPermissions = new List<KeyValuePair<string, FolderPermissionLevel>>();
-			// The form's field count bounds the index, since each permission needs two fields
-			// (name and value); indexes from nvc.Count / 2 upward can never match a pair but are
-			// still probed.
-			for (int i = 0; i < nvc.Count; i++)
+			// The indices are taken from the name fields present, so gaps and indices above the
+			// form's field count are allowed.
+			foreach (int i in WebApiHelper.GetIndicesFromNvc(nvc, "FolderUserPermission_Name_"))
 			{
 				var permNameKey = string.Format("FolderUserPermission_Name_{0}", i);
 				var permLevelKey = string.Format("FolderUserPermission_Value_{0}", i);
