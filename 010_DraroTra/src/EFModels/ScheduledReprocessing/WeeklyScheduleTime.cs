@@ -67,9 +67,9 @@ namespace DraroTra.EFModels.ScheduledReprocessing
         {
             if (nvc == null) { return new WeeklyScheduleTime[0]; }
             List<WeeklyScheduleTime> output = new List<WeeklyScheduleTime>();
-            // Indexes are tried up to the total key count, so gaps in numbering are tolerated and
-            // entries are skipped rather than ending the loop.
-            for (var num = 0; num < nvc.Count; num++)
+            // Indexes are taken from the period keys present, so gaps in numbering and indexes
+            // above the key count are tolerated; gaps are skipped rather than ending the loop.
+            foreach (var num in WebApiHelper.GetIndicesFromNvc(nvc, "WeeklySchedule_Period_"))
             {
                 var periodKey = $"WeeklySchedule_Period_{num}";
                 var daysKey = $"WeeklySchedule_Days_{num}";
