@@ -359,7 +359,7 @@ namespace DraroTra.Controllers
                 }
 
                 //Save ExperienceFile record and record to stream in the file.
-                for (int i = 0; i < nvc.Count; i++)
+                foreach (int i in WebApiHelper.GetIndicesFromNvc(nvc, "Experience_Name_"))
                 {
                     string expNameKey = string.Format("Experience_Name_{0}", i);
                     string expTypeKey = string.Format("Experience_Type_{0}", i);
@@ -453,7 +453,7 @@ namespace DraroTra.Controllers
                 }
 
                 //Save OutputFile (outputFile) record and record to stream in the file.
-                for (int i = 0; i < nvc.Count; i++)
+                foreach (int i in WebApiHelper.GetIndicesFromNvc(nvc, "AdditionalOutputFile_Path_"))
                 {
                     string outNameKey = string.Format("AdditionalOutputFile_Name_{0}", i);
                     string outTypeKey = string.Format("AdditionalOutputFile_Type_{0}", i);
