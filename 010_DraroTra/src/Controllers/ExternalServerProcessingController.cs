@@ -690,7 +690,7 @@ namespace DraroTra.Controllers
             }
 
             List<KeyValuePair<string, string>> extSrvList = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < formData.Count; i++)
+            foreach (int i in WebApiHelper.GetIndicesFromNvc(formData, "ExternalServer_URL_"))
             {
                 // Get the keys of the numbered external server entry in the form data
                 string extTypeKey = String.Format("ExternalServer_Type_{0}", i);
