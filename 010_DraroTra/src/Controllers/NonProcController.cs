@@ -2393,7 +2393,7 @@ namespace DraroTra.Controllers
             // path lists (which signifies an instruction to delete the 
             // path list).
             List<System.Collections.Generic.KeyValuePair<string, string>> updatePaths = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < requestNvc.Count; i++) {
+            foreach (int i in WebApiHelper.GetIndicesFromNvc(requestNvc, "ExternalDirectory_Path_")) {
                 string typeKey = String.Format("ExternalDirectory_DataType_{0}", i);
                 string pathKey = String.Format("ExternalDirectory_Path_{0}", i);
 
