@@ -1465,13 +1465,8 @@ namespace DraroTra.Controllers
             string logMsg = "";
             using(ApplicationDbContext context = new ApplicationDbContext())
             {
-                int idx = 0;
-                while(true)
+                foreach(int idx in WebApiHelper.GetIndicesFromNvc( nvc, "AdditionalOutputFile_Path_" ))
                 {
-                    if(idx >= nvc.Count)
-                    {
-                        break;
-                    }
                     string nameFld = string.Format( "AdditionalOutputFile_Name_{0}", idx );
                     string typeFld = string.Format( "AdditionalOutputFile_Type_{0}", idx );
                     string pathFld = string.Format( "AdditionalOutputFile_Path_{0}", idx );
@@ -1484,7 +1479,6 @@ namespace DraroTra.Controllers
                     {
                         FileConversionHelper.SaveExperienceOutputFileInfo( expId, outId, nameVal, pathVal, typeVal );
                     }
-                    idx++;
                 }                        
             
                 FileConversionHelper.UpdateFileConversionLog( context, jobId, outId, status, error, ref logMsg );
