@@ -873,17 +873,17 @@ namespace DraroTra.Controllers
                                 }
                                 // Read content details
                                 string file_name = null;
-                                if (request.Content.Headers.ContentDisposition.FileNameStar != null)
+                                if (request.Content.Headers.ContentDisposition?.FileNameStar != null)
                                 {
                                     file_name = request.Content.Headers.ContentDisposition.FileNameStar.Trim(new char[] { '\'', '"', ' ' });
                                 }
-                                else if (request.Content.Headers.ContentDisposition.Parameters.Where(
-                                    a => string.Compare(a.Name, "filename*", true) == 0).Any())
+                                else if (request.Content.Headers.ContentDisposition?.Parameters.Where(
+                                    a => string.Compare(a.Name, "filename*", true) == 0).Any() == true)
                                 {
                                     file_name = WebApiHelper.DecodeRfc5987(request.Content.Headers.ContentDisposition.Parameters.Where(
                                     a => string.Compare(a.Name, "filename*", true) == 0).Select(a => a.Value).FirstOrDefault());
                                 }
-                                else if (request.Content.Headers.ContentDisposition.FileName != null)
+                                else if (request.Content.Headers.ContentDisposition?.FileName != null)
                                 {
                                     file_name = request.Content.Headers.ContentDisposition.FileName.Trim(new char[] { '\'', '"', ' ' });
                                 }
