@@ -1117,6 +1117,15 @@ namespace DraroTra.Controllers
                                             // Delete the temporary chunk files & Database records.
                                             FileConversionHelper.ClearUploadedChunks(ctx, partialUplaodsDir, uploadedChunks);
                                         }
+                                        else
+                                        {
+                                            var drFail = dt.NewRow();
+                                            drFail["error"] = "Upload failed.";
+                                            dt.Rows.Add(drFail);
+                                            resp = new System.Net.Http.HttpResponseMessage(HttpStatusCode.InternalServerError);
+                                            resp.Content = new StringContent(JsonHelper.SerializeDataTableAsJsonString(dt, true, true, false, true), System.Text.Encoding.UTF8);
+                                            return resp;
+                                        }
 
                                         // Create a new GUID
                                         string nonProcFileGuid = Guid.NewGuid().ToString();
