@@ -83,8 +83,10 @@ namespace DraroTra.Controllers
       }
 
       string[] ids = WebApiHelper.GetValuesFromNvc(formdata, "Id");
-      bool deleteExp = WebApiHelper.GetValuesFromNvc(formdata, "DeleteExp").FirstOrDefault() != null;
-      bool deleteOutput = WebApiHelper.GetValuesFromNvc(formdata, "DeleteOutput").FirstOrDefault() != null;
+      string deleteExpString = WebApiHelper.GetValuesFromNvc(formdata, "DeleteExp").FirstOrDefault();
+      bool deleteExp = deleteExpString != null && !(bool.TryParse(deleteExpString, out bool deleteExpParsed) && !deleteExpParsed);
+      string deleteOutputString = WebApiHelper.GetValuesFromNvc(formdata, "DeleteOutput").FirstOrDefault();
+      bool deleteOutput = deleteOutputString != null && !(bool.TryParse(deleteOutputString, out bool deleteOutputParsed) && !deleteOutputParsed);
 
       int count = ids.Count();
       for (int n = 0; n < count; n++)
