@@ -1551,15 +1551,19 @@ namespace DraroTra.Logic
         public static string UploadStreamChunkToRemoteUrl(string url, string fileDataFieldName, Cookie[] cookies, string filename, Stream fileStream, long rangeFrom, int chunkSizeBytes, ref bool isLastChunk, ref string error, Dictionary<string, List<string>> formFields)
         {
             // One buffer of chunkSizeBytes is allocated for each call. The stream stays open and
-            // advances by the number of bytes read, so the caller uploads chunks in order.
+            // advances by the number of bytes read, so the caller uploads chunks in order. A single
+            // Read may return fewer bytes than asked before the stream ends, so reads repeat until
+            // the buffer is full or the stream ends.
             byte[] buffer = new byte[chunkSizeBytes];
-            int bytes = fileStream.Read(buffer, 0, chunkSizeBytes);
+            int bytes = 0, bytesNow;
+            while (bytes < chunkSizeBytes && (bytesNow = fileStream.Read(buffer, bytes, chunkSizeBytes - bytes)) != 0)
+            {
+                bytes += bytesNow;
+            }
             long rangeTo = rangeFrom + bytes;
             string fileLength = "*";
             // A full buffer is taken to mean more data follows, so the total length stays "*". A
-            // short read marks the last chunk and sends rangeTo as the total. If a stream returns
-            // fewer bytes than asked before it ends, this rule marks a middle chunk as the last
-            // one.
+            // short read marks the last chunk and sends rangeTo as the total.
             if (bytes == chunkSizeBytes)
             {
                 isLastChunk = false;
