@@ -224,6 +224,13 @@ namespace DraroTra.Controllers
                             if (overwriteBool)
                             {
                                 MultiUserSessionComment existingComment = context.MultiUserSessionComments.Where(a => a.Id == commentId).FirstOrDefault();
+                                if (existingComment != null && existingComment.AuthorUserId != authorId && !User.IsInRole("Admin"))
+                                {
+                                    if (uploadedFileInfo != null && File.Exists(uploadedFileInfo.FullName)) File.Delete(uploadedFileInfo.FullName);
+                                    response = new HttpResponseMessage(HttpStatusCode.Forbidden);
+                                    response.Content = new StringContent("Not allowed to edit this comment.");
+                                    return response;
+                                }
                                 if (existingComment != null)
                                 {
                                     // overwrite comment file using update
