@@ -266,7 +266,7 @@ namespace WindowsService.Teamcenter
                         int arrIndex = 0;
                         // Nested arrays and objects are skipped, but the index still advances, so
                         // their slots keep the element type's default value.
-                        foreach (JToken jarrayToken in jarrayValue.Values())
+                        foreach (JToken jarrayToken in jarrayValue)
                         {
                             if (jarrayToken.Type != JTokenType.Array && jarrayToken.Type != JTokenType.Object && jarrayToken.Type != JTokenType.Property)
                             {
