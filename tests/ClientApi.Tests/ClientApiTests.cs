@@ -83,6 +83,7 @@ public partial class ClientApiTests
         var n = new N(site.Url); var f = new F(site.Url);
         for (int i = 0; i < 3; i++) Assert.True(n.IsReady() & f.IsReady());
         Assert.False(new F(site.Url + "none").IsReady());
+        Assert.False(new N(site.Url + "none").IsReady());
         Assert.False(n.SignIn(Email, "wrong") | f.SignIn(Email, "wrong"));
         // An id token alone: /OidcSignIn asks for the provider's access token too (400), and 007 throws on it.
         Assert.Throws<WebException>(() => f.SignIn("id-token"));
@@ -122,7 +123,9 @@ public partial class ClientApiTests
 
     static string ModelOfJob(string jobStatus) => System.Xml.Linq.XDocument.Parse(jobStatus).Descendants("ModelId").Single().Value;
 
-    sealed class Unseekable : MemoryStream { public Unseekable(byte[] data) : base(data) { } public override bool CanSeek => false; }
+    class Unseekable : MemoryStream { public Unseekable(byte[] data) : base(data) { } public override bool CanSeek => false; }
+    // A stream that, as network streams do, answers a read with fewer bytes than asked before its end.
+    sealed class Trickle : Unseekable { public Trickle(byte[] data) : base(data) { } public override int Read(byte[] b, int o, int c) => base.Read(b, o, Math.Min(c, 300)); }
 
     // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status (001 from the conversion log, 007 asking
     // TPM first; an unknown job is not found), and the converted model listed, in the user's folder or the project, and downloaded
@@ -152,6 +155,9 @@ public partial class ClientApiTests
         Assert.Empty(new F(site.Url).GetModelList(ref e));
         Assert.Equal(Data, Download(m => n.DownloadModel(m, self, ref fn, ref e)));
         Assert.Equal(Data, Download(m => f.DownloadModel(m, proj, ref fn, ref e)));
+        Assert.False(n.DownloadModel(new MemoryStream(), "none", ref fn, ref e));
+        Assert.Contains("(404)", e);
+        e = null;
         Assert.Equal(new byte[] { 1 }, Download(m => f.DownloadThumbnail(m, proj, ref fn, ref e)));
         Assert.Equal(new byte[] { 2 }, Download(m => n.DownloadOutput(m, self, "FBX", ref fn, ref e)));
         Assert.Equal(new byte[] { 2 }, Download(m => f.DownloadOutput(m, proj, "FBX", ref fn, ref e)));
@@ -180,6 +186,19 @@ public partial class ClientApiTests
         Assert.Equal(jobs[0].Id.ToString(), j);
     }
 
+    // A short read before the end of the stream does not end the upload: the whole file reaches TPM.
+    [Fact]
+    public void ModelUploadFromStreamWithShortReads()
+    {
+        string e = null, j = null;
+        var (n, f) = SignedIn(1000);
+        int before = tpm.Jobs.Count;
+        Assert.True(n.UploadFile(N.UploadFolder.Self, null, "trickle1.stp", new Trickle(Data), ref e, ref j));
+        Assert.True(f.UploadFile(F.UploadFolder.Self, null, "trickle7.stp", new Trickle(Data), null, ref e));
+        Assert.All(tpm.Jobs.Skip(before), t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
+        Assert.Equal(2, tpm.Jobs.Count - before);
+    }
+
     // Documents (non-processed files), chunked and whole, to the common folder and a project: listed and downloaded.
     [Fact]
     public void NonProcUpload_List_Download()
@@ -192,8 +211,9 @@ public partial class ClientApiTests
         Assert.True(f.UploadNonProcFile(F.UploadFolder.Project, project, "proj.pdf", new MemoryStream(Data), ref e, "pdf"));
         Assert.Null(e);
         var common = n.GetNonProcList(null, ref e).Single(d => d.Folder == "Common");
-        // Neither client sends the projectId of its non-proc list: all the user's documents come back.
-        var proj = f.GetNonProcList(project, ref e).Single(d => d.Folder == "P2");
+        // Both clients send the projectId of their non-proc list: only the project's documents come back.
+        Assert.Equal(n.GetNonProcList(project, ref e).Select(d => d.Id), f.GetNonProcList(project, ref e).Select(d => d.Id));
+        var proj = f.GetNonProcList(project, ref e).Single();
         Assert.Equal(("proj.pdf", Data.Length), (proj.Name, proj.FileSize));
         Assert.Equal(Data, Download(m => n.DownloadNonProc(m, proj.Id, ref fn, ref e)));
         Assert.Equal(Data, Download(m => f.DownloadNonProc(m, common.Id, ref fn, ref e)));

@@ -44,4 +44,21 @@ public class ApiTests
                 Assert.Equal(DraroTra.Logic.FolderHelper.GetUserFolderId(context, host.UserId), context.FolderContents.Single(c => c.ContentId == modelId).FolderId);
         }
     }
+
+    // An encoding the client refuses with q=0 is not used: "gzip;q=0, identity" gets an uncompressed answer.
+    [Fact]
+    public void EncodingRefusedWithQualityZeroIsNotUsed()
+    {
+        using (var host = new ApiHost("Admin"))
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "Models");
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip", 0));
+            request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("identity"));
+            HttpResponseMessage response = host.Client.SendAsync(request).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Empty(response.Content.Headers.ContentEncoding);
+            Assert.IsType<Newtonsoft.Json.Linq.JArray>(Newtonsoft.Json.Linq.JToken.Parse(response.Content.ReadAsStringAsync().Result));
+        }
+    }
 }

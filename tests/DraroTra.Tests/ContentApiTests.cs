@@ -24,6 +24,17 @@ public class ContentApiTests
             Assert.Equal(HttpStatusCode.Forbidden, user.Send("GET", "GraphData/UploadTimeline/json").StatusCode);
             Assert.Equal(7, admin.Send("GET", "GraphData/InputFileSizeBands/json").Json().Count());
             Assert.Equal(HttpStatusCode.BadRequest, admin.Send("GET", "GraphData/LoginTimeline/csv").StatusCode);
+            int unchecked_;
+            using (var db = new ApplicationDbContext()) // unchecked uploads of two more formats
+            {
+                string email = db.UserProfiles.Single(p => p.Id == user.UserId).EmailAddress;
+                foreach (string format in new[] { "A", "B" })
+                    db.UploadedFiles.Add(new DraroTra.EFModels.FileConversion.UploadedFile { Id = System.Guid.NewGuid().ToString(), UploadDateTime = System.DateTime.Now.AddMinutes(-1), UploadedBy = email, FileName = "f", CadFormat = format });
+                db.SaveChanges();
+                unchecked_ = db.UploadedFiles.Count(u => u.UploadedBy == email && !u.CadFormatChecked);
+            }
+            var formats = admin.Send("GET", $"GraphData/InputFileFormats?UserId={user.UserId}").Json();
+            Assert.Equal(unchecked_, (int)formats["children"].Single(n => (string)n["name"] == "Not Checked")["size"]);
         }
     }
 
@@ -75,6 +86,11 @@ public class ContentApiTests
             string key = (string)admin.Send("GET", "Tags/Keys").Json().Single(k => ((string)k["Name"]).EndsWith(admin.UserId))["Id"];
             Ok(admin.Send("POST", $"Tags/Keys/{key}/Values", "Name", "Red", "Description", "r"));
             Assert.Contains("Red", user.Send("GET", $"Tags/Keys/{key}/Values").Body());
+            // A key delete refused for its values keeps the model tags on them.
+            string value = (string)user.Send("GET", $"Tags/Keys/{key}/Values").Json()[0]["Id"];
+            using (var db = new ApplicationDbContext()) { db.ModelTags.Add(new DraroTra.EFModels.OrganizationalTag.ModelTag { Id = value, ModelId = "m", TagValueId = value }); db.SaveChanges(); }
+            Assert.Equal(HttpStatusCode.InternalServerError, admin.Send("DELETE", $"Tags/Keys/{key}?DeleteModelTags=true").StatusCode);
+            using (var db = new ApplicationDbContext()) Assert.True(db.ModelTags.Any(t => t.TagValueId == value));
             Assert.Contains("Red", admin.Send("GET", "Tags/Export/json").Body());
             Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "Tags/Keys", "Name", "X").StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, admin.Send("DELETE", $"Tags/Keys/{key}").StatusCode);
@@ -289,6 +305,7 @@ public class ContentApiTests
                 Directory.CreateDirectory(Path.Combine("DraroTraTestData", "VRData", model)); // its output folder, which the model list reads
             }
             Assert.Contains(model, host.Send("GET", $"LibraryComponents/Categories/{category}/models").Body());
+            Assert.Contains(model, host.Send("GET", $"LibraryComponents/Categories/{category}/models").Json().ToString()); // JSON, as asked
             Directory.CreateDirectory(Path.Combine("DraroTraTestData", "Properties", "Upload"));
             File.WriteAllText(Path.Combine("DraroTraTestData", "Properties", "Upload", "LibraryComponent.txt"), "Vice\n\n");
             string categories = host.Send("GET", "LibraryComponents/Categories").Body();

@@ -10,6 +10,7 @@ using DraroTra.EFModels.FileConversion;
 using DraroTra.EFModels.TpmFileConversion;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ConversionApiTests;
 
 // File conversion and processing through the app's own Web API routes (ApiHost), on the test SQLite database.
 public class ConversionApiTests
@@ -79,6 +80,19 @@ public class ConversionApiTests
         }
     }
 
+    // A CD imported last with no conversion pairs is stored too.
+    [Fact]
+    public void CdImportStoresLastCdWithoutConversions()
+    {
+        using (var admin = new ApiHost("Admin"))
+        {
+            var form = new MultipartFormDataContent();
+            form.Add(new StringContent("<ArrayOfCD><CD><Name>R40</Name><InstallationPath>/cds/R40</InstallationPath><ReleaseDate>2021-01-01</ReleaseDate></CD></ArrayOfCD>"), "file", "cds.xml");
+            Body(admin.Client.PostAsync("FileConversion/Cds/Import", form).Result);
+            Assert.Contains("<Name>R40</Name>", Body(Send(admin, "GET", "FileConversion/Cds")));
+        }
+    }
+
     // A TPM process with a required conversion and a configuration of it: listed for uploaders, edited and deleted by Admin.
     [Fact]
     public void TpmProcessesAndConfigurations()
@@ -143,7 +157,7 @@ public class ConversionApiTests
     }
 
     // A weekly reprocessing schedule of an uploaded model: created by its uploader (refused to a user without access
-    // to the model), edited, run (011's timer) when due or told to skip the checks: resubmitted to the TPM master, then deleted.
+    // to the model or without an end date), edited, run (011's timer) when due or told to skip the checks: resubmitted to the TPM master, then deleted.
     [Fact]
     public void FileReprocessingScheduleCreateEditRunDelete()
     {
@@ -159,6 +173,9 @@ public class ConversionApiTests
             string[] form = { "InputFileId", inputId, "ModelId", modelId, "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC", "Enabled", "on",
                 "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "1,3", "WeeklySchedule_Times_0", "02:00" };
             Body(Send(other, "POST", "FileReprocessingSchedules", form), HttpStatusCode.Forbidden);
+            string[] noEndDate = (string[])form.Clone();
+            noEndDate[7] = "";
+            Assert.Contains("valid start date and end date", Body(Send(owner, "POST", "FileReprocessingSchedules", noEndDate), HttpStatusCode.BadRequest));
             Body(Send(owner, "POST", "FileReprocessingSchedules", form));
             string id;
             using (var context = new ApplicationDbContext())
@@ -173,7 +190,7 @@ public class ConversionApiTests
     }
 
     // An upload is submitted to the TPM master (stand-in) as job 1; resubmitted with another configuration and output as job 2,
-    // the options kept in its conversion log and answered back. Another uploader may not read them; unknown input: 404.
+    // the options kept in its conversion log and answered back; the GLB checkbox's "on" is accepted. Another uploader may not read them; unknown input: 404.
     [Fact]
     public void ResubmitTpmJobKeepsOptionsShownInConversionInfo()
     {
@@ -194,6 +211,8 @@ public class ConversionApiTests
             Assert.StartsWith("tol 0.7", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions")));
             Assert.Equal("GLTF", Body(Send(owner, "GET", "FileConversion/ConversionInfo/" + modelId + "/requestedoutputs")).Trim());
             Body(Send(other, "GET", "FileConversion/ConversionInfo/" + modelId + "/useroptions"), HttpStatusCode.Forbidden);
+            Assert.Contains("resubmitted as job 3 ", Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", inputId, "ModelId", modelId,
+                "ResubmitChoice", "NewSettings", "Config", "Default", "AdditionalOutput", "GLTF", "AdditionalOutputSettings:GLTF:ExportAsGlb", "on")));
             Body(Send(owner, "POST", "FileConversion/ResubmitTpmJob", "InputId", Guid.NewGuid().ToString(), "ModelId", modelId), HttpStatusCode.NotFound);
         }
     }
@@ -240,7 +259,7 @@ public class ConversionApiTests
     }
 
     // The TPM master stand-in on a local port, where the web server's TPM socket looks for it.
-    static TpmMaster.TpmMasterServer Tpm()
+    internal static TpmMaster.TpmMasterServer Tpm()
     {
         Environment.SetEnvironmentVariable("TPM_PORT_SERVER", "17007@127.0.0.1");
         return new TpmMaster.TpmMasterServer(17007, "TpmJobs");
@@ -255,7 +274,7 @@ public class ConversionApiTests
     }
 
     // External-server processing: SubAdmin keeps the list of external servers (no stored credential here), and a
-    // processing server sends back a converted model, then an experience for it; an experience needs a model id.
+    // processing server sends back a converted model (whole and as a chunk), then an experience for it; an experience needs a model id.
     [Fact]
     public void ExternalServerListAndResultsReceived()
     {
@@ -269,6 +288,11 @@ public class ConversionApiTests
 
             string modelId = Body(PostFile(processor, "ESP/Receive", "part.bin", "DataType", "BIN"));
             Assert.True(File.Exists(Path.Combine("DraroTraTestData", "VRData", modelId, "part.bin")));
+            var chunk = new MultipartFormDataContent { { new StringContent("BIN"), "DataType" }, { new StringContent(Guid.NewGuid().ToString()), "StartTime" },
+                { new ByteArrayContent(new byte[] { 7, 7 }), "file", "chunk.bin" } };
+            chunk.Headers.ContentRange = new System.Net.Http.Headers.ContentRangeHeaderValue(0, 1, 2); // one chunk, no outer Content-Disposition
+            string chunkedId = Body(processor.Client.PostAsync("ESP/Receive", chunk).Result);
+            Assert.True(File.Exists(Path.Combine("DraroTraTestData", "VRData", chunkedId, "chunk.bin")));
             Body(PostFile(processor, "ESP/Receive/" + modelId, "walk.exp", "DataType", "Experience", "Experience_Name", "Walk", "Experience_Type", "DesignReview", "Experience_Desc", "d"));
             using (var context = new ApplicationDbContext())
                 Assert.Equal("Walk", context.ModelExperiences.Where(m => m.ModelId == modelId).Join(context.ExperienceFiles, m => m.ExperienceId, e => e.Id, (m, e) => e.Name).Single());
@@ -399,45 +423,15 @@ public class ConversionApiTests
     // A Teamcenter item subscribed to by an uploader with a Teamcenter user id (node read from the Teamcenter API stand-in),
     // its node answered through the API, its schedule edited (not by another uploader), then checked for updates as 011's
     // timer does: the new file is downloaded and submitted to the TPM master (stand-in); then unsubscribed. Unknown id: 404.
+    // The user's notification builds the site's address with VirtualPathUtility, so this runs in its own AppDomain
+    // (see UsersApiTests.AdminCreatesAndEditsUser).
     [Fact]
     public void TeamcenterSubscribeCheckForUpdatesUnsubscribe()
     {
-        SetStarted("_TeamcenterApiAvailable", true);
-        SetStarted("_httpClient", new HttpClient());
-        SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
-        string store = Path.GetFullPath("TcStore"), fileUid = Guid.NewGuid().ToString("N");
-        Directory.CreateDirectory(Path.Combine(store, "nodes"));
-        Directory.CreateDirectory(Path.Combine(store, "files", fileUid));
-        File.WriteAllText(Path.Combine(store, "nodes", "item1.json"), "{\"itemId\":\"P-1\",\"itemName\":\"Bracket\",\"itemRevUid\":\"rev1\",\"itemRevId\":\"A\",\"fileUid\":\"" + fileUid + "\"}");
-        File.WriteAllBytes(Path.Combine(store, "files", fileUid, "bracket.jt"), new byte[] { 1, 2, 3 });
-        DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser();
-        using (var tpm = Tpm())
-        using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
-        using (var uploader = new ApiHost("CadFileUploader"))
-        using (var other = new ApiHost("CadFileUploader"))
-        {
-            using (var context = new ApplicationDbContext())
-            {
-                context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = uploader.UserId, TcUserId = "tcu" });
-                context.SaveChanges();
-            }
-            Assert.Contains("Bracket", Body(Send(uploader, "GET", "Teamcenter/Api/ptme/item1")));
-            string[] schedule = { "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
-                "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00" };
-            Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", new[] { "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self" }.Concat(schedule).ToArray()));
-            string id;
-            using (var context = new ApplicationDbContext())
-                id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
-            Body(Send(other, "PUT", "Teamcenter/EditSubscription/" + id, schedule), HttpStatusCode.NotFound);
-            Assert.Contains("Edited subscription", Body(Send(uploader, "PUT", "Teamcenter/EditSubscription/" + id, schedule)));
-            string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
-            Assert.Contains("Downloaded file 'bracket.jt'", actions);
-            Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
-            Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
-            Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
-            using (var context = new ApplicationDbContext())
-                Assert.False(context.TeamcenterNodeSubscriptions.Any(s => s.Id == id));
-        }
+        var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+        var domain = AppDomain.CreateDomain("Teamcenter", null, setup);
+        try { string failure = ((TeamcenterSubscribeRun)domain.CreateInstanceAndUnwrap(typeof(TeamcenterSubscribeRun).Assembly.FullName, typeof(TeamcenterSubscribeRun).FullName)).Run(); Assert.True(failure == null, failure); }
+        finally { AppDomain.Unload(domain); }
     }
 
     // A Teamcenter item imported by an uploader with a Teamcenter user id, through the Teamcenter API stand-in on one site or, in
@@ -504,5 +498,54 @@ public class ConversionApiTests
         var settings = ((System.Configuration.Configuration)system.GetType().GetProperty("Configuration", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(system)).AppSettings.Settings;
         settings.Remove(key);
         settings.Add(key, value);
+    }
+}
+
+public class TeamcenterSubscribeRun : MarshalByRefObject
+{
+    public string Run()
+    {
+        try
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/"); // the site's virtual root
+            SetStarted("_TeamcenterApiAvailable", true);
+            SetStarted("_httpClient", new HttpClient());
+            SetStarted("_ServerUrlForTpm", "http://127.0.0.1/");
+            string store = Path.GetFullPath("TcStore"), fileUid = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(store, "nodes"));
+            Directory.CreateDirectory(Path.Combine(store, "files", fileUid));
+            File.WriteAllText(Path.Combine(store, "nodes", "item1.json"), "{\"itemId\":\"P-1\",\"itemName\":\"Bracket\",\"itemRevUid\":\"rev1\",\"itemRevId\":\"A\",\"fileUid\":\"" + fileUid + "\"}");
+            File.WriteAllBytes(Path.Combine(store, "files", fileUid, "bracket.jt"), new byte[] { 1, 2, 3 });
+            DraroTra.Global.HealthAnalyser = new DraroTra.Logic.HealthAnalyser();
+            using (var tpm = Tpm())
+            using (new TeamcenterApi.TeamcenterApiServer("http://127.0.0.1:18761/", store))
+            using (var uploader = new ApiHost("CadFileUploader"))
+            using (var other = new ApiHost("CadFileUploader"))
+            {
+                using (var context = new ApplicationDbContext())
+                {
+                    context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = uploader.UserId, TcUserId = "tcu" });
+                    context.SaveChanges();
+                }
+                Assert.Contains("Bracket", Body(Send(uploader, "GET", "Teamcenter/Api/ptme/item1")));
+                string[] schedule = { "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
+                    "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00" };
+                Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", new[] { "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self" }.Concat(schedule).ToArray()));
+                string id;
+                using (var context = new ApplicationDbContext())
+                    id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
+                Body(Send(other, "PUT", "Teamcenter/EditSubscription/" + id, schedule), HttpStatusCode.NotFound);
+                Assert.Contains("Edited subscription", Body(Send(uploader, "PUT", "Teamcenter/EditSubscription/" + id, schedule)));
+                string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
+                Assert.Contains("Downloaded file 'bracket.jt'", actions);
+                Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
+                Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
+                Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
+                using (var context = new ApplicationDbContext())
+                    Assert.False(context.TeamcenterNodeSubscriptions.Any(s => s.Id == id));
+            }
+            return null;
+        }
+        catch (Exception ex) { return ex.ToString(); }
     }
 }

@@ -62,6 +62,7 @@ public class LicensingApiTests
             Assert.Equal(HttpStatusCode.OK, Send(host, "POST", "License/EditCustomer/" + id, Form("ContactName=Bo&CompanyName=Co&EmailAddress=" + email)).StatusCode);
             Assert.Equal("Bo", (string)JArray.Parse(Text(Send(host, "GET", "License/Customer/" + id)))[0]["ContactName"]);
             Assert.Equal(HttpStatusCode.BadRequest, Send(host, "POST", "License/EditCustomer/" + id, Form("ContactName=Bo")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, "POST", "License/EditCustomer/x" + id, Form("ContactName=Bo&CompanyName=Co&EmailAddress=" + email)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(host, "POST", "License/DeleteCustomer", Form("CustomerId=" + id)).StatusCode);
             Assert.Equal("[]", Text(Send(host, "GET", "License/Customer/" + id)));
         }
@@ -78,6 +79,7 @@ public class LicensingApiTests
             string customer = JArray.Parse(Text(Send(host, "GET", "License/Customers"))).Single(c => (string)c["EmailAddress"] == email)["CustomerId"].ToString();
             Assert.Equal(HttpStatusCode.OK, Send(host, "POST", "License/NewMachine", Form("MachineId=" + machine + "&Description=d&MachineType=PC")).StatusCode);
             Send(host, "POST", "License/EditMachine/" + machine, Form("MachineType=HoloLens&Description=e&CustomerId=" + customer));
+            Assert.Equal(HttpStatusCode.NotFound, Send(host, "POST", "License/EditMachine/x" + machine, Form("MachineType=PC&CustomerId=" + customer)).StatusCode);
             var row = JArray.Parse(Text(Send(host, "GET", "License/Machines"))).Single(m => (string)m["MachineId"] == machine);
             Assert.Equal(email, (string)row["EmailAddress"]);
             Assert.Equal("HoloLens", (string)row["Type"]);

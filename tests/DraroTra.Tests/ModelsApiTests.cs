@@ -86,6 +86,36 @@ public class ModelsApiTests
         }
     }
 
+    // The model list (a user's and an admin's) keeps a model whose data folder is not on disk yet; asked for a source
+    // format that no model was converted from (ReqSourceExtPartFormat), it lists none.
+    [Fact]
+    public void ModelListKeepsModelWithoutDataFolderAndFiltersBySourceFormat()
+    {
+        using (var host = Host("CadFileUploader"))
+        using (var admin = Host("Admin"))
+        {
+            string id = Model(host);
+            Directory.Delete(Path.Combine("DraroTraTestData", "VRData", id), true);
+            foreach (var h in new[] { host, admin })
+            {
+                Assert.Contains(id, Body(Send(h, HttpMethod.Get, "Models")));
+                Assert.DoesNotContain(id, Body(Send(h, HttpMethod.Get, "Models?ReqSourceExtPartFormat=true")));
+            }
+        }
+    }
+
+    // A model edit keeps a renderer recommendation numbered at or above the form's field count (rows removed client-side).
+    [Fact]
+    public void ModelEditKeepsPairNumberedAboveFieldCount()
+    {
+        using (var host = Host("CadFileUploader"))
+        {
+            string id = Model(host);
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Put, "Models/" + id, Form("RendererRecommendation_Name_2", "Colour", "RendererRecommendation_Value_2", "Blue")).StatusCode);
+            Assert.Contains("Blue", Body(Send(host, HttpMethod.Get, "BinaryModels/" + id + "/RendererRecommendations")));
+        }
+    }
+
     // Folder permissions: another uploader can neither read nor delete the model; a missing or malformed id is 404.
     [Fact]
     public void ModelsOfOtherUsersAndMissingIdsAreRefused()
@@ -130,6 +160,24 @@ public class ModelsApiTests
             Assert.StartsWith("Deleted 1 Models", Body(Send(host, HttpMethod.Delete, "Models", Form("Id", id))));
             Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "Models/" + id + "/info").StatusCode);
             using (var db = new ApplicationDbContext()) Assert.False(db.FolderContents.Any(a => a.ContentId == id));
+        }
+    }
+
+    // DELETE /Models with DeleteExp=false removes the model but keeps the experience made from it.
+    [Fact]
+    public void ModelDeleteWithDeleteExpFalseKeepsExperience()
+    {
+        using (var host = Host("CadFileUploader"))
+        {
+            string id = Model(host), exp = Guid.NewGuid().ToString();
+            using (var db = new ApplicationDbContext())
+            {
+                db.ExperienceFiles.Add(new ExperienceFile { Id = exp, Name = "walk", Type = "DesignReview", CreatedDate = DateTime.Now, ModifiedDate = DateTime.Now });
+                db.ModelExperiences.Add(new ModelExperience { ModelId = id, ExperienceId = exp });
+                db.SaveChanges();
+            }
+            Assert.StartsWith("Deleted 1 Models", Body(Send(host, HttpMethod.Delete, "Models", Form("Id", id, "DeleteExp", "false"))));
+            using (var db = new ApplicationDbContext()) Assert.True(db.ExperienceFiles.Any(e => e.Id == exp));
         }
     }
 
@@ -265,6 +313,7 @@ public class ModelsApiTests
             Assert.Equal(HttpStatusCode.Forbidden, Send(user, HttpMethod.Post, "NonProc/ExternalDirectories", Form("ExternalDirectory_DataType_0", "Document", "ExternalDirectory_Path_0", dir)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Post, "NonProc/ExternalDirectories", Form("ExternalDirectory_DataType_0", "Document", "ExternalDirectory_Path_0", dir)).StatusCode);
             Assert.Equal(1, (int)JToken.Parse(Body(Send(admin, HttpMethod.Get, "NonProc/ExternalDirectories"))).Single(d => d["Path"].ToString() == dir)["FileCount"]);
+            Assert.Equal(HttpStatusCode.OK, Send(admin, HttpMethod.Get, "NonProc/ExternalDirectories?offset=0&limit=1").StatusCode);
             string summary = Body(Send(admin, HttpMethod.Post, "NonProc/RescanExternalDirectories", Form("RemoveNotFound", "false")));
             Assert.Contains("Added 1 new Document entries", summary);
             Assert.Contains("Added 0 new ScanData entries", summary);
@@ -350,6 +399,8 @@ public class ModelsApiTests
             Assert.Equal("step", Body(Send(host, HttpMethod.Get, "WebViewer/Results/" + model + "/" + conn + "/STEP")));
             Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "WebViewer/OptimizationJobCompleted", Form("JobId", "5", "OutputId", conn, "Status", "Ok")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "WebViewer/OutputJobCompleted/STEP", Form("JobId", "6", "OutputId", conn, "OutputFormat", "STEP")).StatusCode);
+            // TPM's XML notice begins with an XML declaration.
+            Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Post, "WebViewer/OptimizationJobCompleted", new StringContent("<?xml version=\"1.0\"?><OptimizationJob><JobId>7</JobId><OutputId>" + conn + "</OutputId></OptimizationJob>", System.Text.Encoding.UTF8, "application/xml")).StatusCode);
             Assert.Contains("loadOptGltf", calls);
             Assert.Contains("downloadResults", calls);
         }
@@ -372,6 +423,7 @@ public class ModelsApiTests
             Assert.Contains("Scale", Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id + "/RendererRecommendations")));
             Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Put, "QrCodes/ImageTargets/" + id, Form("Name", "gate", "Folder", folder)).StatusCode);
             Assert.Contains("gate", Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id)));
+            Assert.Contains(model, Body(Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id))); // the edit left out "Model"
             Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Delete, "QrCodes/ImageTargets", Form("Id", id)).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send(host, HttpMethod.Get, "QrCodes/ImageTargets/" + id).StatusCode);
         }
@@ -412,6 +464,11 @@ public class SignInApiTests : MarshalByRefObject
             Assert.Equal("Logout successful", host.Client.GetAsync("SignOut").Result.Content.ReadAsStringAsync().Result);
             Assert.NotNull(owin.Authentication.AuthenticationResponseRevoke);
             Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("OidcSignIn", new StringContent("")).Result.StatusCode);
+            // A literal plus sign in the password (as a proxy passes it on), with a field after the password.
+            var manager = Microsoft.AspNet.Identity.Owin.OwinContextExtensions.GetUserManager<DraroTra.ApplicationUserManager>(owin);
+            Microsoft.AspNet.Identity.UserManagerExtensions.ChangePassword(manager, host.UserId, "Passw0rd!x", "Pass+w0rd!x");
+            var raw = new StringContent("Email=" + email + "&Password=Pass+w0rd!x&DeviceType=PC", System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+            Assert.Equal("Login successful", host.Client.PostAsync("SignIn", raw).Result.Content.ReadAsStringAsync().Result);
             return null;
         }
         catch (Exception ex) { return ex.ToString(); }

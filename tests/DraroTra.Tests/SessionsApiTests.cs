@@ -134,6 +134,40 @@ public class SessionsApiTests
         }
     }
 
+    // A checklist comment that is already its template instance's file is overwritten in place.
+    [Fact]
+    public void ChecklistCommentIsOverwritten()
+    {
+        Start();
+        using (var host = new ApiHost("CadFileUploader"))
+        {
+            string name = "t" + Id();
+            Send(host, "POST", "MultiUserSessions/Templates", Multipart("Name=" + name + "&Type=Checklist&Description=d", new byte[] { 5 }));
+            string template = (string)JArray.Parse(Text(Send(host, "GET", "MultiUserSessions/Templates"))).Single(t => (string)t["Name"] == name)["Id"];
+            string instance = Text(Send(host, "POST", "MultiUserSessions/NewTemplateInstance/" + template, Form("Name=i&SessionName=" + name)));
+            string comment = "SessionName=" + name + "&Author=me&ModelId=m1&Type=Checklist&TemplateInstanceId=" + instance + Placement;
+            string id = Text(Send(host, "POST", "MultiUserSessions/Comment", Multipart(comment, new byte[] { 1 })));
+            Assert.Equal(HttpStatusCode.OK, Send(host, "POST", "MultiUserSessions/Comment", Multipart(comment + "&Overwrite=true&Id=" + id, new byte[] { 2 })).StatusCode);
+        }
+    }
+
+    // Another user's edit or session-wide delete leaves a comment as its author wrote it.
+    [Fact]
+    public void CommentIsKeptFromOtherUsersEditAndSessionDelete()
+    {
+        Start();
+        using (var author = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        {
+            string name = "s" + Id();
+            string id = Text(Send(author, "POST", "MultiUserSessions/Comment", Multipart("SessionName=" + name + "&Author=me&ModelId=m1&Type=Text&CommentText=hi" + Placement)));
+            Assert.Equal(HttpStatusCode.Forbidden, Send(other, "PUT", "MultiUserSessions/Comment/" + id, Multipart("SessionName=" + name + "&Author=x&CommentText=edited")).StatusCode);
+            Send(other, "DELETE", "MultiUserSessions/CommentList/Session/" + name);
+            using (var context = new ApplicationDbContext())
+                Assert.Equal("hi", context.MultiUserSessionComments.Single(c => c.Id == id).Text);
+        }
+    }
+
     // The comment PDF report is made by the TPM's 3D PDF output, which needs a FlexLM licence.
     [Fact]
     public void CommentPdfReportNeedsTheLicensed3DPdfOutput()
@@ -201,12 +235,33 @@ public class SessionsApiTests
             string name = "n" + Id();
             Assert.Equal(HttpStatusCode.Forbidden, Send(user, "POST", "MultiUserSessions/Settings", Form("Name=" + name + "&Value=v")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(admin, "POST", "MultiUserSessions/Settings", Form("Name=" + name + "&Value=v")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(admin, "POST", "MultiUserSessions/Settings", Form("Name=" + name + "&Value=")).StatusCode);
             string id = (string)JArray.Parse(Text(Send(admin, "GET", "MultiUserSessions/Settings"))).Single(s => (string)s["Name"] == name)["Id"];
             Assert.Equal(HttpStatusCode.OK, Send(admin, "PUT", "MultiUserSessions/Settings", Form("Id=" + id + "&Name=" + name + "&Value=w")).StatusCode);
             Assert.Equal("w", (string)JArray.Parse(Text(Send(admin, "GET", "MultiUserSessions/Settings"))).Single(s => (string)s["Name"] == name)["Value"]);
             Assert.Equal(HttpStatusCode.NotFound, Send(admin, "PUT", "MultiUserSessions/Settings", Form("Id=x" + id + "&Name=a&Value=b")).StatusCode);
             Send(admin, "DELETE", "MultiUserSessions/Settings", Form("Id=" + id));
             Assert.DoesNotContain(JArray.Parse(Text(Send(admin, "GET", "MultiUserSessions/Settings"))), s => (string)s["Name"] == name);
+        }
+    }
+
+    [Fact]
+    public void SessionLogIsDeletedByAdminsOnly()
+    {
+        Start();
+        using (var admin = new ApiHost("Admin"))
+        using (var user = new ApiHost("CadFileUploader"))
+        {
+            string id = Guid.NewGuid().ToString();
+            using (var context = new ApplicationDbContext())
+            {
+                context.MultiUserSessionEventLogs.Add(new DraroTra.EFModels.MultiUserSession.MultiUserSessionEventLog { Id = id, SessionName = "s" + Id(), Category = "c", Name = "n", DateTime = DateTime.Now });
+                context.SaveChanges();
+            }
+            Assert.Equal(HttpStatusCode.Forbidden, Send(user, "DELETE", "MultiUserSessions/Logs", Form("Id=" + id)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(admin, "DELETE", "MultiUserSessions/Logs", Form("Id=" + id)).StatusCode);
+            using (var context = new ApplicationDbContext())
+                Assert.False(context.MultiUserSessionEventLogs.Any(l => l.Id == id));
         }
     }
 

@@ -183,6 +183,51 @@ map_Kd tex.png
         Assert.Contains("<pdn_instance child=\"root\" name=\"bracket\" />", text);
     }
 
+    // The last mesh line without a newline, counts asked twice, a material saved with its default alpha.
+    [Fact]
+    public void RoundTripKeepsLastMeshLineCountsAndMaterialDefaults()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "m.xml"), bin = Path.Combine(dir, "m.bin");
+        File.WriteAllText(xml, Model.Replace("f 1 2 3\n</obj_detail>", "f 1 2 3</obj_detail>"));
+        Assert.True(Convert(xml, bin));
+        int t = 0, ti = 0, v = 0, vi = 0;
+        using (var reader = new DrBinaryReader(bin))
+        {
+            reader.GetCounts(ref t, ref ti, ref v, ref vi);
+            reader.GetCounts(ref t, ref ti, ref v, ref vi);
+            Assert.Equal(new[] { 3, 3, 7, 7 }, new[] { t, ti, v, vi });
+            Assert.Equal(1f, reader.Details._materialDefs["red"].Alpha);
+        }
+    }
+
+    // Two top-level instances "sub1" and "xsub1" of the same sub-assembly: both paths to p1 are kept.
+    [Fact]
+    public void KeepsPathsThroughParentsWhoseNamesEndAlike()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "m.xml"), bin = Path.Combine(dir, "m.bin");
+        File.WriteAllText(xml, Model.Replace("<child id='sub1'/>", "<child id='sub1'/><child id='xsub1'/>")
+            .Replace("<pdn_instance name='sub1' child='asm'/>", "<pdn_instance name='sub1' child='asm'/><pdn_instance name='xsub1' child='asm'/>"));
+        Assert.True(Convert(xml, bin));
+        using (var reader = new DrBinaryReader(bin))
+            Assert.Equal(new[] { "sub1:p1", "xsub1:p1" }, reader.GetPaths("p1", ':'));
+        using (var reader = new VelteMex.DrBinaryReader(bin))
+            Assert.Equal(new[] { "sub1:p1", "xsub1:p1" }, reader.GetPaths("p1", ':'));
+    }
+
+    // Renaming the root part keeps other children and escaped text as they were.
+    [Fact]
+    public void RenamingTheRootPartKeepsTheRestOfTheFile()
+    {
+        string xml = Path.Combine(Dir(), "p.xml");
+        File.WriteAllText(xml, "<psobject_obj><obj_counts pdn_instance_count='1' pdn_object_count='2'><obj_block_count details='1'><obj_detail_count name='root'/>"
+            + "</obj_block_count></obj_counts><pdn_object name='NULL'><children><child id='root'/><child id='b'/></children></pdn_object>"
+            + "<pdn_instance name='root' child='root'/><obj_block><obj_detail name='root'>o a &amp; b</obj_detail></obj_block></psobject_obj>");
+        new EditIntermediateXml(xml).RenamePartWithRoot("bracket");
+        var doc = System.Xml.Linq.XDocument.Load(xml);
+        Assert.Equal(new[] { "bracket", "b" }, doc.Descendants("child").Select(c => (string)c.Attribute("id")));
+        Assert.Equal("o a & b", doc.Descendants("obj_detail").Single().Value);
+    }
+
     [Fact]
     public void ParsesOptions()
     {

@@ -55,6 +55,16 @@ namespace RunCadverterSolidworks.Tests
             Assert.Contains("with return code 0", System.Text.Encoding.UTF8.GetString(_log.ToArray()));
         }
 
+        [Fact]
+        public void WaitsOutABriefLockOnTheRequest()
+        {
+            string message = null, request = Request("<Filepath>/bin/sh</Filepath>");
+            var writer = new FileStream(request, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            new Thread(() => { Thread.Sleep(1500); writer.Dispose(); }).Start();
+            Assert.False(Manager().ReadTextFileAddCadverterProcessToList(request, ref message));
+            Assert.Contains("'/bin/sh' is not cadrun", message);
+        }
+
         [Theory]
         [InlineData("<ArgumentString>x</ArgumentString>", "is null or whitespace")]
         [InlineData("<Filepath>/bin/sh</Filepath>", "'/bin/sh' is not cadrun")]

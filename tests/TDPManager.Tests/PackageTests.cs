@@ -190,6 +190,22 @@ public class PackageTests : IDisposable
         Assert.Equal("Failed to upload file.\nNo authenticated user", dialogs.Shown);
     }
 
+    // A nested entry named with '/' (as Path.Combine names it here) takes its flag; a saved package saved as another file keeps its content.
+    [Fact]
+    public void SavedPackage_SavedAsAnotherFile_KeepsFlagsAndContent()
+    {
+        var p = new PackageModel(P("A.tdp"), true);
+        Assert.True(p.AddFiles(new[] { P("notes.txt"), P("sub") }));
+        p.SetAttached("sub/inner.plmxml", true);
+        Assert.True(p.Save(p.FileName));
+
+        Assert.True(new PackageModel(p.FileName).Save(P("B.tdp")));
+        var again = new PackageModel(P("B.tdp"));
+        Assert.True(again.IsAttached("sub/inner.plmxml"));
+        using (var zip = ZipFile.OpenRead(P("B.tdp")))
+            Assert.Equal("data of notes.txt", new StreamReader(zip.GetEntry("notes.txt").Open()).ReadToEnd());
+    }
+
     [Fact]
     public void ErrorPaths()
     {

@@ -46,6 +46,16 @@ public class ServiceJobTests
     }
 
     [Fact]
+    public void PowerStatusChangeDoesNotStopTheService()
+    {
+        // A switch from battery to mains power (not a suspend query) leaves the service running.
+        var other = new BelraNor();
+        typeof(BelraNor).GetMethod("OnPowerEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(other, new object[] { System.ServiceProcess.PowerBroadcastStatus.PowerStatusChange });
+        Assert.False(other.IsStopping());
+    }
+
+    [Fact]
     public void RetentionDeletesOnlyWhatIsOlderThanItsRule()
     {
         using (var db = new ApplicationDbContext())
@@ -95,10 +105,10 @@ public class ServiceJobTests
 
         service.RunScheduledFileReprocessing(null);
 
-        // The web server resubmitted the conversion (no TPM server here: job -1) and the service logged its summary.
+        // The web server tried to resubmit the conversion (no TPM server here: refused, the job kept) and the service logged its summary.
         using (var db = new ApplicationDbContext())
-            Assert.Equal(-1, db.ConversionLogs.Find(log.Id).TpmJobId);
-        Assert.Contains("Active=1, ToRun=1, SubmitOk=1, SubmitFail=0", ServiceEvents("Summary"));
+            Assert.Equal(7, db.ConversionLogs.Find(log.Id).TpmJobId);
+        Assert.Contains("Active=1, ToRun=1, SubmitOk=0, SubmitFail=1", ServiceEvents("Summary"));
     }
 
     // As Application_Start sets them with Ford_TeamcenterApiAvailable and a Teamcenter API URL (SelmeNiaApiServerUrl in App.config).

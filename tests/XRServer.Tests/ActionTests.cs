@@ -61,6 +61,18 @@ public class ActionTests
         Assert.All(types, t => Assert.Equal(empty[t], a.State(t)));
     }
 
+    // A shorter vector array replaces a longer one in the state a late joiner gets.
+    [Fact]
+    public void ManipulationStateHoldsOnlyTheLatestVectors()
+    {
+        var a = Host.Server(1).Load();
+        a.IntBoolActionServerRpc((int)T.Manipulation, 0, 0, 4, true);
+        a.IntVectorArrayActionServerRpc((int)T.Manipulation, 0, 0, 0, new[] { Vector3.one, Vector3.one });
+        a.IntVectorArrayActionServerRpc((int)T.Manipulation, 0, 0, 0, new[] { Vector3.up });
+        Read(a, T.Manipulation, r => Assert.Equal(new object[] { true, true, (short)4, (short)1, 0f, 1f, 0f, (short)0 },
+            new object[] { r.ReadBoolean(), r.ReadBoolean(), r.ReadInt16(), r.ReadInt16(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadInt16() }));
+    }
+
     // Each layout action alone gives its record; the checklist records are always in the state.
     [Theory]
     [InlineData(LayoutAction.ToggleTableView, new byte[] { 0, 1, 8, 0, 0 })]
