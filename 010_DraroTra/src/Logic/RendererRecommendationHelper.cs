@@ -24,17 +24,7 @@ namespace DraroTra.Logic
             List<KeyValuePair<string, string>> returnData = new List<KeyValuePair<string, string>>();
             // Indices are taken from the name fields present in the form and probed in ascending
             // order, so gaps and indices above the field count are allowed.
-            SortedSet<int> indices = new SortedSet<int>();
-            const string namePrefix = "RendererRecommendation_Name_";
-            foreach (string key in nvc.AllKeys)
-            {
-                int index;
-                if (key != null && key.StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(namePrefix.Length), out index) && index >= 0)
-                {
-                    indices.Add(index);
-                }
-            }
-            foreach (int i in indices)
+            foreach (int i in WebApiHelper.GetIndicesFromNvc(nvc, "RendererRecommendation_Name_"))
             { 
                 string propNameKey = string.Format("RendererRecommendation_Name_{0}", i);
                 string propValueKey = string.Format("RendererRecommendation_Value_{0}", i);

@@ -114,17 +114,7 @@ namespace DraroTra.Logic
         public static List<KeyValuePair<string,string>> ParseTagsFromFormDataNvc(NameValueCollection nvc)
         {
             var tags = new List<KeyValuePair<string, string>>();
-            var indices = new SortedSet<int>();
-            const string namePrefix = "Tag_Name_";
-            foreach (string key in nvc.AllKeys)
-            {
-                int index;
-                if (key != null && key.StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(namePrefix.Length), out index) && index >= 0)
-                {
-                    indices.Add(index);
-                }
-            }
-            foreach (int i in indices)
+            foreach (int i in WebApiHelper.GetIndicesFromNvc(nvc, "Tag_Name_"))
             {
                 var nameKey = string.Format("Tag_Name_{0}", i);
                 var valueKey = string.Format("Tag_Value_{0}", i);
