@@ -123,9 +123,7 @@ public partial class ClientApiTests
 
     static string ModelOfJob(string jobStatus) => System.Xml.Linq.XDocument.Parse(jobStatus).Descendants("ModelId").Single().Value;
 
-    class Unseekable : MemoryStream { public Unseekable(byte[] data) : base(data) { } public override bool CanSeek => false; }
-    // A stream that, as network streams do, answers a read with fewer bytes than asked before its end.
-    sealed class Trickle : Unseekable { public Trickle(byte[] data) : base(data) { } public override int Read(byte[] b, int o, int c) => base.Read(b, o, Math.Min(c, 300)); }
+    sealed class Unseekable : MemoryStream { public Unseekable(byte[] data) : base(data) { } public override bool CanSeek => false; public override int Read(byte[] b, int o, int c) => base.Read(b, o, Math.Min(c, 300)); }
 
     // Chunked uploads (Content-Range above ChunkSizeBytes) sent to TPM, the job's status (001 from the conversion log, 007 asking
     // TPM first; an unknown job is not found), and the converted model listed, in the user's folder or the project, and downloaded
@@ -170,7 +168,8 @@ public partial class ClientApiTests
         Assert.Null(e);
     }
 
-    // Uploads from a stream that cannot seek go in pieces whose size is known at the last: each is one file, one TPM job.
+    // Uploads from a stream that cannot seek, and that answers reads with fewer bytes than asked before its end, go in
+    // pieces whose size is known at the last: each is one whole file, one TPM job.
     [Fact]
     public void ModelUploadFromUnseekableStream()
     {
@@ -184,19 +183,6 @@ public partial class ClientApiTests
         Assert.Equal(new[] { "stream1.stp", "stream7.stp" }, jobs.Select(t => Path.GetFileName(t.FileName)));
         Assert.All(jobs, t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
         Assert.Equal(jobs[0].Id.ToString(), j);
-    }
-
-    // A short read before the end of the stream does not end the upload: the whole file reaches TPM.
-    [Fact]
-    public void ModelUploadFromStreamWithShortReads()
-    {
-        string e = null, j = null;
-        var (n, f) = SignedIn(1000);
-        int before = tpm.Jobs.Count;
-        Assert.True(n.UploadFile(N.UploadFolder.Self, null, "trickle1.stp", new Trickle(Data), ref e, ref j));
-        Assert.True(f.UploadFile(F.UploadFolder.Self, null, "trickle7.stp", new Trickle(Data), null, ref e));
-        Assert.All(tpm.Jobs.Skip(before), t => Assert.Equal(Data, File.ReadAllBytes(t.FileName)));
-        Assert.Equal(2, tpm.Jobs.Count - before);
     }
 
     // Documents (non-processed files), chunked and whole, to the common folder and a project: listed and downloaded.
