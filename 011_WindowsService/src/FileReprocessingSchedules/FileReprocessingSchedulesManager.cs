@@ -61,8 +61,8 @@ namespace WindowsService.FileReprocessingSchedules {
 			}
 
             // A schedule is skipped when its latest run start or end falls in the current slot.
-            // Only the time of day is compared, so a run in the same slot on an earlier date also
-            // causes a skip.
+            // The date is compared too, so a run in the same slot on an earlier date does not
+            // cause a skip.
             schedules = schedules.Where(frs => {
                 TimeSpan? startTimeSlot = null;
                 if (frs.LatestRunStart != null) {
@@ -80,8 +80,8 @@ namespace WindowsService.FileReprocessingSchedules {
                         0
                     );
                 }
-                if ((startTimeSlot != null && currentTimeSlot.Equals(startTimeSlot.Value)) ||
-                    (endTimeSlot != null && currentTimeSlot.Equals(endTimeSlot.Value))) {
+                if ((startTimeSlot != null && frs.LatestRunStart.Value.Date == timeNow.Date && currentTimeSlot.Equals(startTimeSlot.Value)) ||
+                    (endTimeSlot != null && frs.LatestRunEnd.Value.Date == timeNow.Date && currentTimeSlot.Equals(endTimeSlot.Value))) {
                     return false;
                 }
                 return true;
@@ -117,13 +117,13 @@ namespace WindowsService.FileReprocessingSchedules {
             // Let master know about the schedules that need to be ran
             schedules = schedules.Where(frs => {
                 var startB = frs.StartDate;   // Get a copy to mangle
-				var wstd = startB.AddDays( -1 * frs.StartDate.Day )
+				var wstd = startB.AddDays( -1 * (int)frs.StartDate.DayOfWeek )
 							.AddHours( -1 * frs.StartDate.Hour )
 							.AddMinutes( -1 * frs.StartDate.Minute )
 							.AddSeconds( -1 * frs.StartDate.Second );
 
-                // The day, hour, minute and second are subtracted, so a StartDate of day 10 at
-                // 14:30 gives midnight of the last day of the previous month. Whole weeks are
+                // The day of week, hour, minute and second are subtracted, so a StartDate gives
+                // midnight of the Sunday that starts its week. Whole weeks are
                 // counted from that point.
                 var wholeWeeksFromStartWeek = Convert.ToInt32(
                     Math.Floor((timeNow - wstd).TotalDays / 7));
