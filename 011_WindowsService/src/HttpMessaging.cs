@@ -187,6 +187,7 @@ namespace WindowsService {
                 // The elapsed read time is discarded here as well, so a zero read time together
                 // with a null result means the read timed out.
                 readResponseTime = new TimeSpan(0);
+                t.Result.Dispose();
                 return null;
             }
             response = t.Result;
