@@ -40,7 +40,7 @@ namespace WindowsService.Teamcenter
 
             int stepMins = 15; // 00:00, 00:15, ...
             // Rounds the time down to its 15-minute slot, e.g. 14:37 becomes 14:30. The slot
-            // ignores the date, so the same time on another day falls in the same slot.
+            // ignores the date, so the skip below compares the date as well.
             TimeSpan currentTimeSlot = new TimeSpan(timeNow.Hour, timeNow.Minute - timeNow.Minute % stepMins, 0);
 
             // Get a list of active subscriptions to check
@@ -68,7 +68,7 @@ namespace WindowsService.Teamcenter
                     latestScheduledCheckTimeSlot = new TimeSpan(tns.LatestScheduledCheck.Value.Hour, tns.LatestScheduledCheck.Value.Minute - tns.LatestScheduledCheck.Value.Minute % stepMins, 0);
                 }
 
-                if (latestScheduledCheckTimeSlot.HasValue && currentTimeSlot.Equals(latestScheduledCheckTimeSlot.Value)) return false;
+                if (latestScheduledCheckTimeSlot.HasValue && tns.LatestScheduledCheck.Value.Date == timeNow.Date && currentTimeSlot.Equals(latestScheduledCheckTimeSlot.Value)) return false;
 
                 return true;
             }).ToList();
@@ -92,11 +92,11 @@ namespace WindowsService.Teamcenter
             {
                 // Find periods of time where we should check
                 var startDateCropped = frs.StartDate;
-                // Subtracts the start's day of month, hour, minute and second, e.g. the 10th at
-                // 14:30:20 becomes the last day of the previous month at 00:00:00. Milliseconds
+                // Subtracts the start's day of week, hour, minute and second, e.g. a Wednesday at
+                // 14:30:20 becomes the Sunday before at 00:00:00. Milliseconds
                 // are kept.
                 startDateCropped = startDateCropped
-                    .AddDays(-1 * frs.StartDate.Day)
+                    .AddDays(-1 * (int)frs.StartDate.DayOfWeek)
                     .AddHours(-1 * frs.StartDate.Hour)
                     .AddMinutes(-1 * frs.StartDate.Minute)
                     .AddSeconds(-1 * frs.StartDate.Second);
