@@ -525,7 +525,7 @@ namespace DraroTra.Controllers {
 			if (frs.LatestRunEnd != null) {
 				lastRunEnd = new TimeSpan(frs.LatestRunEnd.Value.Hour, frs.LatestRunEnd.Value.Minute - (frs.LatestRunEnd.Value.Minute % intervalMinutes), 0);
 			}
-			if ((lastRunStart != null && currentTime.Equals(lastRunStart.Value)) || (lastRunEnd != null && currentTime.Equals(lastRunEnd.Value))) {
+			if ((lastRunStart != null && frs.LatestRunStart.Value.Date == now.Date && currentTime.Equals(lastRunStart.Value)) || (lastRunEnd != null && frs.LatestRunEnd.Value.Date == now.Date && currentTime.Equals(lastRunEnd.Value))) {
 				errors = new List<string>();
 				errors.Add("Schedule has already started or ended this time slot.");
 				return WebApiHelper.RedirectBadRequestInvalidInput(Request, errors);
@@ -537,7 +537,7 @@ namespace DraroTra.Controllers {
 			if (!skipChecks) {
 				WeeklyScheduleTime matchedWeeklyScheduleTime = null;
 				using (ApplicationDbContext context = new ApplicationDbContext()) {
-					DateTime prevFixedAnchorWeek = frs.StartDate.AddDays(-((int)frs.StartDate.DayOfWeek));
+					DateTime prevFixedAnchorWeek = frs.StartDate.Date.AddDays(-((int)frs.StartDate.DayOfWeek));
 					var weeksFromStartWeek = now.Subtract(prevFixedAnchorWeek);
 					var wholeWeeksFromStartWeek = Convert.ToInt32(Math.Floor(weeksFromStartWeek.TotalDays / 7));
 					String day = ((int)now.DayOfWeek).ToString();
