@@ -183,7 +183,13 @@ public class ConversionApiTests
             form[form.Length - 1] = "04:15";
             Assert.Contains("deleted 1 schedule times", Body(Send(owner, "PUT", "FileReprocessingSchedules/Edit/" + id, form)));
             Assert.Contains("isn't due to run now", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "x", "y"), HttpStatusCode.BadRequest));
+            using (var context = new ApplicationDbContext())
+            {
+                context.FileReprocessingSchedules.Find(id).LatestRunStart = DateTime.Now.AddDays(-7); // last week's run in this slot
+                context.SaveChanges();
+            }
             Assert.Contains("Tpm Job 1 resubmitted as job 2", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.Accepted));
+            Assert.Contains("already started or ended this time slot", Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + id, "SkipChecks", "true"), HttpStatusCode.BadRequest));
             Body(Send(owner, "PUT", "FileReprocessingSchedules/Run/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.BadRequest);
             Assert.Contains("Deleted 1", Body(Send(owner, "POST", "FileReprocessingSchedules/Delete", "Id", id)));
         }

@@ -96,7 +96,7 @@ public class ServiceJobTests
             db.UploadedFiles.Add(new UploadedFile { Id = "frs-up", UploadDateTime = now, FileName = "part.step" });
             db.ConversionLogs.Add(log);
             db.TpmProcesses.Add(new TpmProcess { Id = "p", Name = "Default" });
-            db.FileReprocessingSchedules.Add(new FileReprocessingSchedule { Id = "frs", UploadedFileId = "frs-up", ModelId = "frs-model", StartDate = now.AddDays(-1), Enabled = true });
+            db.FileReprocessingSchedules.Add(new FileReprocessingSchedule { Id = "frs", UploadedFileId = "frs-up", ModelId = "frs-model", StartDate = now.AddDays(-8), LatestRunStart = now.AddDays(-7), Enabled = true });
             db.FileReprocessingSchedules.Add(new FileReprocessingSchedule { Id = "frs-later", UploadedFileId = "frs-up", ModelId = "frs-model", StartDate = now.AddDays(1), Enabled = true });
             db.WeeklyScheduledTimes.Add(DueNow("frs"));
             db.WeeklyScheduledTimes.Add(DueNow("frs-later"));
@@ -127,7 +127,7 @@ public class ServiceJobTests
         {
             foreach (var (id, uid) in new[] { ("tc", "item1"), ("tc-gone", "gone") })
             {
-                db.TeamcenterNodeSubscriptions.Add(new TeamcenterNodeSubscription { Id = id, UID = uid, ItemUID = uid, TcUserId = "tcu", ModelId = id + "-model", StartDate = now.AddDays(-1), AddedDateTime = now, Enabled = true });
+                db.TeamcenterNodeSubscriptions.Add(new TeamcenterNodeSubscription { Id = id, UID = uid, ItemUID = uid, TcUserId = "tcu", ModelId = id + "-model", StartDate = now.AddDays(-8), LatestScheduledCheck = id == "tc" ? now.AddDays(-7) : (DateTime?)null, AddedDateTime = now, Enabled = true });
                 db.WeeklyScheduledTimes.Add(DueNow(id));
                 db.TeamcenterNodeSubscriptionFileProcessingSettings.Add(new TeamcenterNodeSubscriptionFileProcessingSettings { Id = id + "-p", SubscriptionId = id, TpmProcess = "Default" });
             }
