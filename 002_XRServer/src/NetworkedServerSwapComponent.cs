@@ -108,7 +108,6 @@ public class NetworkedServerSwapComponent : XRServer.BaseNetworkedBehaviour
         {
             case SwapComponentAction.LoadAlternativeModel:
                 int alternativeModelRef = value;
-                string text2 = text;
 
                 if (!_alternativeModels.ContainsKey(modelRef))
                 {
@@ -117,7 +116,7 @@ public class NetworkedServerSwapComponent : XRServer.BaseNetworkedBehaviour
 
                 AlternativeModelStruct currModel = default(AlternativeModelStruct);
                 currModel.InstanceID = alternativeModelRef;
-                currModel.GUID = new Guid(text2);
+                currModel.GUID = new Guid(text);
 
                 if (!_alternativeModels[modelRef].Contains(currModel))
                 {

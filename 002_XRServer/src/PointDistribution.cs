@@ -110,7 +110,7 @@ public class PointDistribution : MonoBehaviour
             // A reversed hit adds its base object once; a plain hit adds itself.
             if (hitObject.name.Contains(nameappender) && !_externalObjects.Contains(meshedObjects[key]))
             {
-                _externalObjects.Add(((GameObject)meshedObjects[(hitObject.name.Replace(nameappender, ""))]));
+                _externalObjects.Add(meshedObjects[(hitObject.name.Replace(nameappender, ""))]);
             }
             else if (!hitObject.name.Contains(nameappender))
             {

@@ -894,7 +894,7 @@ We don't need 101 261 nor 100 261 because those are found in other paths
             {
                 // Each byte is XORed with the same constant. Applying the XOR twice restores the
                 // original byte, so writing uses the same step. The result is decoded as UTF-8.
-                encodedBytes[i] = (byte)(((byte)encodedBytes[i]) ^ 0x89);
+                encodedBytes[i] = (byte)(encodedBytes[i] ^ 0x89);
             }
 
             // decode
