@@ -163,8 +163,8 @@ public class AssemblyManager
 
     public Dictionary<string, MeshTree> GetAllInstances()
     {
-        var temp = new Dictionary<string, MeshTree>();
-        _meshTree.GetNodes(temp);
-        return temp;
+        var instances = new Dictionary<string, MeshTree>();
+        _meshTree.GetNodes(instances);
+        return instances;
     }
 }

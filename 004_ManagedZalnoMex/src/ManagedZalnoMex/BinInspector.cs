@@ -68,26 +68,26 @@ namespace ManagedZalnoMex
 
         private void display_stats()
         {
-            string o = "";
+            string stats = "";
             // Starts at min = MaxValue and max = MinValue so the first point replaces both. If
             // CalculateExtents adds no points, these sentinels are shown as they stand. MinValue
             // is the smallest positive float, not the most negative, so a maximum that stays at or
             // below zero can be shown as that tiny positive value.
-            List<float> r = new List<float> { float.MaxValue, float.MaxValue, float.MaxValue, float.MinValue, float.MinValue, float.MinValue };
-            float s = 1.0f;
+            List<float> extents = new List<float> { float.MaxValue, float.MaxValue, float.MaxValue, float.MinValue, float.MinValue, float.MinValue };
+            float unitsInMm = 1.0f;
             
 
-          dbr.CalculateExtents(ref s, ref r);
+          dbr.CalculateExtents(ref unitsInMm, ref extents);
 			
-            o += " Instances: " + dbr.Assy.Instances.Count().ToString() + "\n";
-            o += " Objects:   " + dbr.Assy.Objects.Count().ToString() + "\n";
-            o += " Models:    " + dbr.Details._models.Count().ToString() + "\n\n";
+            stats += " Instances: " + dbr.Assy.Instances.Count().ToString() + "\n";
+            stats += " Objects:   " + dbr.Assy.Objects.Count().ToString() + "\n";
+            stats += " Models:    " + dbr.Details._models.Count().ToString() + "\n\n";
 
-            o += " Extents\n";
-            o += "\tmin: " + r[0].ToString() + "\t" + r[1].ToString() + "\t" + r[2].ToString() + "\n";
-            o += "\tmax: " + r[3].ToString() + "\t" + r[4].ToString() + "\t" + r[5].ToString() + "\n";
+            stats += " Extents\n";
+            stats += "\tmin: " + extents[0].ToString() + "\t" + extents[1].ToString() + "\t" + extents[2].ToString() + "\n";
+            stats += "\tmax: " + extents[3].ToString() + "\t" + extents[4].ToString() + "\t" + extents[5].ToString() + "\n";
 
-            richTextBox1.Text = o;
+            richTextBox1.Text = stats;
         }
 
         private void processObj(ValneLia.ObjectDefinition obj, TreeNode parent_node)

@@ -18,7 +18,7 @@ namespace ManagedZalnoMex
         {
             // Scans only the first obj_counts element; any mismatch there stops the scan with
             // false, so later elements never change the result.
-            var flag = false;
+            var isPart = false;
             var loop = true;
             using (XmlReader xmlParser = XmlReader.Create(_xmlFilePath))
             {
@@ -48,7 +48,7 @@ namespace ManagedZalnoMex
                                 // count as a root entry.
                                 if ((xmlParser.Name == "obj_detail_count") && (string.Compare(xmlParser.GetAttribute("name"), "root") == 0))
                                 {
-                                    flag = true;
+                                    isPart = true;
                                 }
                                 loop = false;
                             }
@@ -64,7 +64,7 @@ namespace ManagedZalnoMex
                     }
                 }
             }
-            return flag;
+            return isPart;
         }
 
         // Renames root defintion to given part name
@@ -73,7 +73,7 @@ namespace ManagedZalnoMex
         {
             // Always returned as true; failures surface only as exceptions from the reader, writer
             // or file calls.
-            var flag = true;
+            var renamed = true;
             var writePdnObjects = false;
             var wroteFirstPdnInst = false;
             // Output goes to a sibling file first so the input can still be read while the new
@@ -174,7 +174,7 @@ namespace ManagedZalnoMex
                 System.IO.File.Delete(_xmlFilePath);
                 System.IO.File.Copy(tmpOutputXml, _xmlFilePath);
             }
-            return flag;
+            return renamed;
         }
 
         // Utility function to clone XML node

@@ -64,10 +64,10 @@ namespace ManagedZalnoMex {
 				// Counting reads a ".bin" file with the managed reader; any other input is counted
 				// by the native converter.
 				if ( !m_bellelinFilePath.ToLower ().EndsWith (".bin") ) {
-					string nodelistgco1 = m_nodelistgco ? m_leafFilePath : null;
-					string nodelistgco2 = m_nodelistgco ? m_subAssyFilePath : null;
+					string gcoLeafFilePath = m_nodelistgco ? m_leafFilePath : null;
+					string gcoSubAssyFilePath = m_nodelistgco ? m_subAssyFilePath : null;
 
-					GcoDrClr.GcoDrClr.CountBellelinTriangles (m_bellelinFilePath, nodelistgco1, nodelistgco2, args);
+					GcoDrClr.GcoDrClr.CountBellelinTriangles (m_bellelinFilePath, gcoLeafFilePath, gcoSubAssyFilePath, args);
 				} else {
 					var swCount1 = new Stopwatch ();
 					swCount1.Start ();
