@@ -11,10 +11,10 @@ namespace DraroTra.Account
 {
     public partial class EnableAuthenticator : System.Web.UI.Page
     {
-        OtpHashMode _h;
-        int _d = 6;
-        int _p = 30;
-        private TimeCorrection _tc = TimeCorrection.UncorrectedInstance;
+        OtpHashMode _hashMode;
+        int _digits = 6;
+        int _period = 30;
+        private TimeCorrection _timeCorrection = TimeCorrection.UncorrectedInstance;
         public string urlPrefix;
 
         public String _secretKey { get; private set; }
@@ -28,7 +28,7 @@ namespace DraroTra.Account
 
             // Generate the QR code
             string currUserEmail = User.Identity.GetUserName();
-            _qrCodeText = this.MakeUriWithToptSetupupInfo(currUserEmail, "TVP", _h, _d, _p);
+            _qrCodeText = this.MakeUriWithToptSetupupInfo(currUserEmail, "TVP", _hashMode, _digits, _period);
         }
 
         private string MakeUriWithToptSetupupInfo(string userEmail, string issuer, OtpHashMode algorithm, int digits, int period)
@@ -55,13 +55,13 @@ namespace DraroTra.Account
         {
             if (AuthCode.Text != null)
             {
-                string userId = ((System.Security.Principal.IIdentity)User.Identity).GetUserId();
-                string userEmail = ((System.Security.Principal.IIdentity)User.Identity).GetUserName();
+                string userId = User.Identity.GetUserId();
+                string userEmail = User.Identity.GetUserName();
 
                 // Verify TOPT
                 string otp_code = AuthCode.Text.Replace(" ", "");
                 long timeStepMatched = 0;
-                var otp = new Totp(Base32Encoding.ToBytes(_secretKey), _p, _h, _d, _tc);
+                var otp = new Totp(Base32Encoding.ToBytes(_secretKey), _period, _hashMode, _digits, _timeCorrection);
                 if (otp.VerifyTotp(otp_code, out timeStepMatched, VerificationWindow.RfcSpecifiedNetworkDelay)) 
                 {
                     ErrorMessage.Text = string.Empty;
@@ -72,7 +72,7 @@ namespace DraroTra.Account
                     action_description += string.Format(" code={0}, timestepMatched={1}, remaingseconds={2}",
                         AuthCode.Text, timeStepMatched, remainingSeconds);
 
-                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT", true, (int)LogSeverity.Important, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
+                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT", true, (int)LogSeverity.Important, User.Identity.GetUserId(), action_description);
                 }
                 else
                 {
@@ -84,7 +84,7 @@ namespace DraroTra.Account
                     action_description += string.Format(" code={0}, timestepMatched={1}, remaingseconds={2}",
                         AuthCode.Text, timeStepMatched, remainingSeconds);
 
-                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT Fail", true, (int)LogSeverity.Important, ((System.Security.Principal.IIdentity)User.Identity).GetUserId(), action_description);
+                    UsageLogHelper.AddUsageLogEntry("UserAccount", "Enable 2FA TOPT Fail", true, (int)LogSeverity.Important, User.Identity.GetUserId(), action_description);
                 }
             }
         }

@@ -21,16 +21,16 @@ namespace DraroTra.Logic
 			}
 
             // Only the returned flag is used; the out values are ignored.
-            string deviceIp;
-			string flexlm;
-			if (GetLatestAutodeskMayaInstallDirFromRegistry(out deviceIp, out flexlm))
+            string mayaInstallDir;
+			string mayaLicenseServer;
+			if (GetLatestAutodeskMayaInstallDirFromRegistry(out mayaInstallDir, out mayaLicenseServer))
 			{
 				ret.Add("MAYA");
 			}
 
-            string deviceIp2;
-			string flexlm2;
-			if (GetLatestAutodeskAliasInstallDirFromRegistry(out deviceIp2, out flexlm2))
+            string aliasInstallDir;
+			string aliasLicenseServer;
+			if (GetLatestAutodeskAliasInstallDirFromRegistry(out aliasInstallDir, out aliasLicenseServer))
 			{
 				ret.Add("ALIAS");
 			}

@@ -1083,17 +1083,17 @@ namespace DraroTra.Logic
 
             //Serialize NameValueCollection
             System.Text.StringBuilder dataString = new StringBuilder();
-            int i0 = 0;
+            int paramCount = 0;
             foreach (string key in logInParameters.AllKeys)
             {
-                foreach (string i in logInParameters.GetValues(key))
+                foreach (string value in logInParameters.GetValues(key))
                 {
-                    if (i0 > 0)
+                    if (paramCount > 0)
                     {
                         dataString.Append("&");
                     }
-                    dataString.AppendFormat("{0}={1}", HttpUtility.UrlEncode(key), HttpUtility.UrlEncode(i));
-                    i0++;
+                    dataString.AppendFormat("{0}={1}", HttpUtility.UrlEncode(key), HttpUtility.UrlEncode(value));
+                    paramCount++;
                 }
             }
 
@@ -1150,23 +1150,23 @@ namespace DraroTra.Logic
             {
                 // RemoveEmptyEntries drops the empty pieces left by consecutive or trailing commas
                 // before the expires pairs are matched.
-                string[] i0 = setCookieString.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                for (int i1 = 0; i1 < i0.Length; i1++)
+                string[] parts = setCookieString.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < parts.Length; i++)
                 {
                     // A Set-Cookie header that holds several cookies is joined with commas, but an
                     // expires date such as "Wed, 09 Jun" also holds a comma. When a piece contains
                     // "expires=" after its start, it is joined back to the next piece. This
                     // assumes the date holds exactly one comma.
-                    if (i0[i1].IndexOf("expires=", StringComparison.OrdinalIgnoreCase) > 0 && i1 + 1 < i0.Length)
+                    if (parts[i].IndexOf("expires=", StringComparison.OrdinalIgnoreCase) > 0 && i + 1 < parts.Length)
                     {
-                        result.Add(i0[i1] + "," + i0[i1 + 1]);
+                        result.Add(parts[i] + "," + parts[i + 1]);
                         // Skips the piece that was just merged into the current cookie, so it is
                         // not added again as a cookie of its own.
-                        i1++; //advance the extra iteration.
+                        i++; //advance the extra iteration.
                     }
                     else
                     {
-                        result.Add(i0[i1]);
+                        result.Add(parts[i]);
                     }
                 }
             }

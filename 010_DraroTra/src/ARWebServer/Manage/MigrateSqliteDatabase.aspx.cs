@@ -475,11 +475,11 @@ namespace DraroTra.ARWebServer.Manage {
                                         // intact.
                                         if (type.IsAssignableFrom(typeof(string))) {
                                             // normal string
-                                            string owo = "NULL";
+                                            string valueLiteral = "NULL";
                                             if (reader[j] != null) {
-                                                owo = $@"N'{reader.GetString(j).Replace("'", "''")}'";
+                                                valueLiteral = $@"N'{reader.GetString(j).Replace("'", "''")}'";
                                             }
-                                            insertTableQuery.AppendFormat("{0}", owo);
+                                            insertTableQuery.AppendFormat("{0}", valueLiteral);
                                         }
                                         else if (type.IsAssignableFrom(typeof(DateTime))) {
                                             string ts = "NULL";
@@ -499,15 +499,15 @@ namespace DraroTra.ARWebServer.Manage {
                                             insertTableQuery.Append("NULL");
                                         }
                                         else {
-                                            string owo = "NULL";
+                                            string valueLiteral = "NULL";
                                             if (reader[j] != null) {
                                                 // Numbers and other values use the invariant culture's
                                                 // ToString, so floating-point values always use a
                                                 // point as decimal separator.
-                                                owo = Convert.ToString(reader[j], CultureInfo.InvariantCulture);
+                                                valueLiteral = Convert.ToString(reader[j], CultureInfo.InvariantCulture);
                                             }
 
-                                            insertTableQuery.AppendFormat("{0}", owo);
+                                            insertTableQuery.AppendFormat("{0}", valueLiteral);
                                         }
 
                                         if (j < reader.VisibleFieldCount - 1) {
