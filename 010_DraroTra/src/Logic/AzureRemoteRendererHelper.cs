@@ -1272,7 +1272,7 @@ namespace DraroTra.Logic
                         responseJson = (JObject)JToken.Parse(task.Result);
 
                         // Check if there are more conversions than this page holds
-                        string s_nextLink = ( string ) responseJson.Properties().Where(a => a.Name == "nextLink").Select(a => (string)a.Value).FirstOrDefault();
+                        string s_nextLink = responseJson.Properties().Where(a => a.Name == "nextLink").Select(a => (string)a.Value).FirstOrDefault();
                         if (s_nextLink != null)
                         {
                             nextLink = s_nextLink;
@@ -1292,12 +1292,12 @@ namespace DraroTra.Logic
                         {
                             // Some entries carry "conversionId" and others carry "id". The second
                             // is tried when the first is absent.
-                            string id = (string)conversionInfo.Properties().Where(a => a.Name == "conversionId").Select(a => a.Value.Value<string>()).FirstOrDefault();
+                            string id = conversionInfo.Properties().Where(a => a.Name == "conversionId").Select(a => a.Value.Value<string>()).FirstOrDefault();
                             if (id == null)
                             {
-                                id = (string)conversionInfo.Properties().Where(a => a.Name == "id").Select(a => a.Value.Value<string>()).FirstOrDefault();
+                                id = conversionInfo.Properties().Where(a => a.Name == "id").Select(a => a.Value.Value<string>()).FirstOrDefault();
                             }
-                            string status = (string)conversionInfo.Properties().Where(a => a.Name == "status").Select(a => (string)a.Value).FirstOrDefault();
+                            string status = conversionInfo.Properties().Where(a => a.Name == "status").Select(a => (string)a.Value).FirstOrDefault();
                             string s_error = null;
                             JObject responseError = conversionInfo.Properties().Where(a => a.Name == "error").Select(a => (JObject)a.Value).FirstOrDefault();
                             if (responseError != null)
@@ -1674,7 +1674,7 @@ namespace DraroTra.Logic
                             responseJson = (JObject)JToken.Parse(task3.Result);
 
                             // Check if there are more conversions than this page holds
-                            string s_nextLink = (string)responseJson.Properties().Where(a => a.Name == "@nextLink").Select(a => (string)a.Value).FirstOrDefault();
+                            string s_nextLink = responseJson.Properties().Where(a => a.Name == "@nextLink").Select(a => (string)a.Value).FirstOrDefault();
                             if (s_nextLink != null)
                             {
                                 nextLink = s_nextLink;

@@ -18,7 +18,7 @@ namespace DraroTra.Logic
             if (jsonData.TryGetValue(key, StringComparison.InvariantCultureIgnoreCase, out propArray))
             {
                 // Arrays and objects come back as their JSON text; a missing key gives null.
-                value = ((JToken)propArray).ToString();
+                value = propArray.ToString();
             }
             return value;
         }

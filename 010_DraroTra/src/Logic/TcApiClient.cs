@@ -91,7 +91,7 @@ namespace DraroTra.Logic
                     {
                         using( Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader( streamReader ) )
                         {
-                            array = (JArray)JArray.Load( reader );
+                            array = JArray.Load( reader );
                         }
                     }
                 }
@@ -176,7 +176,7 @@ namespace DraroTra.Logic
                     {
                         using( Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader( streamReader ) )
                         {
-                            jsonObjResp = (JObject)JObject.Load( reader );
+                            jsonObjResp = JObject.Load( reader );
                         }
                     }
                 }

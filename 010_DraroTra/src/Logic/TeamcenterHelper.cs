@@ -495,7 +495,7 @@ namespace DraroTra.Logic
                     {
                         // A body that is not a JSON object throws. The catch turns that into error
                         // and a false return.
-                        JsonObject responseTopLevelJson = (JsonObject)JsonNode.Parse(ticketResponse).AsObject();
+                        JsonObject responseTopLevelJson = JsonNode.Parse(ticketResponse).AsObject();
                         JsonObject statusJsonObject = responseTopLevelJson["status"] as JsonObject;
 
                         // Without a "status" object, every entry stays false but the call still
@@ -960,7 +960,7 @@ namespace DraroTra.Logic
                     response.Wait(15 * 1000);
                     using (Stream ticketResponse = response.Result)
                     {
-                        JsonObject responseTopLevelJson = (JsonObject)JsonNode.Parse(ticketResponse).AsObject();
+                        JsonObject responseTopLevelJson = JsonNode.Parse(ticketResponse).AsObject();
                         JsonObject statusJsonObject = responseTopLevelJson["status"] as JsonObject;
 
                         if (statusJsonObject != null)

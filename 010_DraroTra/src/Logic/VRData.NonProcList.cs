@@ -66,7 +66,7 @@ namespace DraroTra.Logic
                 // Visible folders are the union of the common (when shown), personal and project
                 // trees. The same id may come from more than one tree, which the Contains test
                 // below tolerates.
-                string[] folderIds = folderTable.Rows.Cast<DataRow>().Select(a => a["Id"] as string).ToArray() as string[];
+                string[] folderIds = folderTable.Rows.Cast<DataRow>().Select(a => a["Id"] as string).ToArray();
                 var queryableFolderTable = context.Folders.Where(f => folderIds.Contains(f.Id));
                 var queryable = from f in queryableFolderTable
                                 from fc in context.FolderContents.Where(c => c.FolderId == f.Id)
