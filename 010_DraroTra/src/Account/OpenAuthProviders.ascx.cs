@@ -74,8 +74,7 @@ namespace DraroTra.Account
         public IEnumerable<string> GetProviderNames()
         {
             var types = Context.GetOwinContext().Authentication.GetExternalAuthenticationTypes();
-            var result = types.Select(t => t.AuthenticationType);
-            return result;
+            return types.Select(t => t.AuthenticationType);
         }
     }
 }

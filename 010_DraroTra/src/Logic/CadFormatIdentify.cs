@@ -491,8 +491,7 @@ namespace DraroTra.Logic
         public bool IsNumericExtensionCreoFile(string filename)
         {
             Regex regexCreo = new Regex(".*\\.(?:asm|prt)\\.\\d+");
-            bool isMatch = regexCreo.IsMatch(filename ?? "");
-            return isMatch;
+            return regexCreo.IsMatch(filename ?? "");
         }
 
         /// <summary>

@@ -270,8 +270,7 @@ namespace DraroTra.Logic
                     }
                 }
             }
-            string[] passArray = passUrls.ToArray();
-            return passArray;
+            return passUrls.ToArray();
         }
         /// <summary>
         /// Same filtering as the front-end method, but reads the back-end URL setting.
@@ -298,8 +297,7 @@ namespace DraroTra.Logic
                     }
                 }
             }
-            string[] passArray = passUrls.ToArray();
-            return passArray;
+            return passUrls.ToArray();
         }
     }
 }

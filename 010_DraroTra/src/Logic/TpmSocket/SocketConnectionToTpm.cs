@@ -411,15 +411,13 @@ namespace DraroTra.Logic.TpmSocket
 
         public string GetInstallDir()
         {
-            string dir = _usm.SendMessageString("getInstallDir");
-            return dir;
+            return _usm.SendMessageString("getInstallDir");
         }
 
         public string GetProcessResults(string processName, int startTime, int duration)
         {
             string parms = string.Join(_settings.ItemSeparators, new string[] { processName, startTime.ToString(), duration.ToString() });
-            string log = _usm.SendMessageString("getProcessResults" + parms);
-            return log;
+            return _usm.SendMessageString("getProcessResults" + parms);
         }
 
         public string GetJobUserInfo(int jobId)
@@ -431,8 +429,7 @@ namespace DraroTra.Logic.TpmSocket
         public string GetJobScreenOutput(int jobId)
         {
             string jid = jobId.ToString();
-            string log = _usm.SendMessageString("getJobLog" + jid);
-            return log;
+            return _usm.SendMessageString("getJobLog" + jid);
         }
 
         public string GetJobValidationReport(int jobId)
@@ -444,15 +441,13 @@ namespace DraroTra.Logic.TpmSocket
         public string GetJobDiagnostics(int jobId)
         {
             string jid = jobId.ToString();
-            string log = _usm.SendMessageString("getJobDiagnostics" + jid);
-            return log;
+            return _usm.SendMessageString("getJobDiagnostics" + jid);
         }
 
         public string GetJobAdvancedTraceLog(int jobId)
         {
             string jid = jobId.ToString();
-            string log = _usm.SendMessageString("getAdvancedTrace" + jid);
-            return log;
+            return _usm.SendMessageString("getAdvancedTrace" + jid);
         }
 
         public bool GetJobDetails(int jobId, ref string processName, ref string inputFilePath, ref DateTime submissionDateUtc,
@@ -500,8 +495,7 @@ namespace DraroTra.Logic.TpmSocket
         public string GetJobOptions(int jobId)
         {
             string jid = jobId.ToString();
-            string log = _usm.SendMessageString("getJobOptions" + jid);
-            return log;
+            return _usm.SendMessageString("getJobOptions" + jid);
         }
 
         /// <summary>
@@ -540,8 +534,7 @@ namespace DraroTra.Logic.TpmSocket
 
         public string GetFileTransferMode()
         {
-            string result = _usm.SendMessageString("getFileTransferMode");
-            return result;
+            return _usm.SendMessageString("getFileTransferMode");
         }
 
         
