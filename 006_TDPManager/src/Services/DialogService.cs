@@ -113,9 +113,9 @@ namespace TDPManager.Services
                         // When the given folder is missing, the configured defaultFilepath is used
                         // if it exists, else the user's Documents folder.
                         dir = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                        string dir2 = ConfigurationManager.AppSettings["defaultFilepath"];
-                        if (Directory.Exists(dir2))
-                            dir = dir2;
+                        string defaultDir = ConfigurationManager.AppSettings["defaultFilepath"];
+                        if (Directory.Exists(defaultDir))
+                            dir = defaultDir;
                     }
 
                     dialog.InitialDirectory = dir;
@@ -149,9 +149,9 @@ namespace TDPManager.Services
                     if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir))
                     {
                         dir = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                        string dir2 = ConfigurationManager.AppSettings["defaultFilepath"];
-                        if (System.IO.Directory.Exists(dir2))
-                            dir = dir2;
+                        string defaultDir = ConfigurationManager.AppSettings["defaultFilepath"];
+                        if (System.IO.Directory.Exists(defaultDir))
+                            dir = defaultDir;
                     }
 
                     dialog.InitialDirectory = dir;
@@ -201,9 +201,9 @@ namespace TDPManager.Services
                     if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir))
                     {
                         dir = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                        string dir2 = ConfigurationManager.AppSettings["defaultFilepath"];
-                        if (System.IO.Directory.Exists(dir2))
-                            dir = dir2;
+                        string defaultDir = ConfigurationManager.AppSettings["defaultFilepath"];
+                        if (System.IO.Directory.Exists(defaultDir))
+                            dir = defaultDir;
                     }
 
                     dialog.InitialDirectory = dir;
