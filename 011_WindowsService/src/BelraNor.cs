@@ -152,22 +152,22 @@ namespace WindowsService
             // including those in the managers started by the timers.
             DbConfiguration.SetConfiguration(ctxConfig);
 
-            bool b = false;
-            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["Lanromex_TeamcenterStartWebService"], out b))
+            bool enabled = false;
+            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["Lanromex_TeamcenterStartWebService"], out enabled))
             {
-                tc_StartWebService = b;
+                tc_StartWebService = enabled;
             }
-            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["Lanromex_TeamcenterRunSubscribedNodeUpdateChecks"], out b))
+            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["Lanromex_TeamcenterRunSubscribedNodeUpdateChecks"], out enabled))
             {
-                tc_RunSubscribedNodeUpdateChecks = b;
+                tc_RunSubscribedNodeUpdateChecks = enabled;
             }
-            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScheduledFileReprocessing_RunChecks"], out b))
+            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScheduledFileReprocessing_RunChecks"], out enabled))
             {
-                sfp_RunScheduledChecks = b;
+                sfp_RunScheduledChecks = enabled;
             }
-            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["TpmJobList_RunChecks"], out b))
+            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["TpmJobList_RunChecks"], out enabled))
             {
-                tpm_RunPeriodicJobListChecks = b;
+                tpm_RunPeriodicJobListChecks = enabled;
             }
         }
 
@@ -1378,10 +1378,9 @@ namespace WindowsService
 
             bool retVal = false;
 
-            string url = serverUrl;
             HttpRequestMessage request = new HttpRequestMessage();
             request.Method = HttpMethod.Head;
-            request.RequestUri = new Uri(url);
+            request.RequestUri = new Uri(serverUrl);
             request.Content = null;
             HttpResponseMessage response = SendRequestToApi(request, httpTimeoutSeconds);
             if (response == null || !response.IsSuccessStatusCode)

@@ -85,21 +85,21 @@ namespace WindowsService {
             if (dateTimeString == null) dateTimeString = String.Format("{0:yyyyMMdd_HHmmss}", DateTime.Now);
             String stdOut = Path.Combine(logDir, dateTimeString + "_" + name.Replace(" ", "") + "_StdOut.txt");
             String stdErr = Path.Combine(logDir, dateTimeString + "_" + name.Replace(" ", "") + "_StdErr.txt");
-            process.OutputDataReceived += (object sender, DataReceivedEventArgs args1) => {
+            process.OutputDataReceived += (object sender, DataReceivedEventArgs e) => {
                 // Each line opens, appends to and closes the file, so it can be read or rotated
                 // while the process runs. The final event of a stream carries null Data, which
                 // writes an empty line.
                 using (var outputFile = new FileStream(stdOut, FileMode.Append, FileAccess.Write, FileShare.Read)) {
                     using (var outputWriter = new StreamWriter(outputFile)) {
-                        outputWriter.WriteLine(args1.Data);
+                        outputWriter.WriteLine(e.Data);
                         outputWriter.Flush();
                     }
                 }
             };
-            process.ErrorDataReceived += (object sender, DataReceivedEventArgs args1) => {
+            process.ErrorDataReceived += (object sender, DataReceivedEventArgs e) => {
                 using (var outputFile = new FileStream(stdErr, FileMode.Append, FileAccess.Write, FileShare.Read)) {
                     using (var outputWriter = new StreamWriter(outputFile)) {
-                        outputWriter.WriteLine(args1.Data);
+                        outputWriter.WriteLine(e.Data);
                         outputWriter.Flush();
                     }
                 }

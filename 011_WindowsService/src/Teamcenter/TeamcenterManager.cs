@@ -29,12 +29,12 @@ namespace WindowsService.Teamcenter
             int TcNodeSubscriptionsTotalCheckFail = 0;
             int TcNodeSubscriptionsTotalCheckOkUpdate = 0;
 
-            bool temp = false;
+            bool enabled = false;
 
             bool DebugLogging = false;
-            if (bool.TryParse(ConfigurationManager.AppSettings["Lanromex_TeamcenterDebugLogging"], out temp))
+            if (bool.TryParse(ConfigurationManager.AppSettings["Lanromex_TeamcenterDebugLogging"], out enabled))
             {
-                DebugLogging = temp;
+                DebugLogging = enabled;
             }
             DateTime timeNow = DateTime.Now;
 

@@ -16,13 +16,13 @@ namespace WindowsService.Tpm
 
         public static void RunScheduled(BelraNor service)
         {
-            bool temp = false;
+            bool enabled = false;
 
             bool DebugLogging = false;
             // A missing or unparsable setting leaves debug logging off.
-            if (bool.TryParse(ConfigurationManager.AppSettings["TpmJobListChecks_DebugLogging"], out temp))
+            if (bool.TryParse(ConfigurationManager.AppSettings["TpmJobListChecks_DebugLogging"], out enabled))
             {
-                DebugLogging = temp;
+                DebugLogging = enabled;
             }
 
             // TesServerUrl takes priority; TvpServerUrl is used only when it is empty or
