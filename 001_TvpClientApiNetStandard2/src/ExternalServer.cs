@@ -181,14 +181,12 @@ namespace TvpClientApi_NetStandard2
                     if (properties.TryGetValue(key, out val))
                     {
                         string name_key = string.Format("RendererRecommendation_Name_{0}", i);
-                        string name_val = key;
 
-                        metaData.Add(name_key, new List<string>() { name_val });
+                        metaData.Add(name_key, new List<string>() { key });
 
                         string value_key = string.Format("RendererRecommendation_Value_{0}", i);
-                        string value_val = val;
 
-                        metaData.Add(value_key, new List<string>() { value_val });
+                        metaData.Add(value_key, new List<string>() { val });
                     }
                 }
             }
@@ -341,8 +339,7 @@ namespace TvpClientApi_NetStandard2
 
             string acceptEncoding = "gzip, deflate";
 
-            string retVal = HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "FileConversion/TpmProcessConfigs", this._authCookies, ref error, acceptFormat, acceptEncoding);
-            return retVal;
+            return HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "FileConversion/TpmProcessConfigs", this._authCookies, ref error, acceptFormat, acceptEncoding);
         }
 
         public FileProcessingConfigListItem[] GetConfigList(ref string error)
@@ -467,8 +464,7 @@ namespace TvpClientApi_NetStandard2
 
             string acceptEncoding = "gzip, deflate";
 
-            string retVal = HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "models" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
-            return retVal;
+            return HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "models" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
         }
 
         public ModelListItem[] GetModelList(string projectId, ref string error, string sort = "ModifiedDate", bool sortDecending = true, string search = null, int limit = 0, int offset = 0, string reqOutputType = null)
@@ -573,8 +569,7 @@ namespace TvpClientApi_NetStandard2
 
             string acceptEncoding = "gzip, deflate";
 
-            string retVal = HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "projects" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
-            return retVal;
+            return HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "projects" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
         }
 
         public ProjectListItem[] GetProjectList(ref string error, string sort = "Name", bool sortDecending = true, string search = null, int limit = 0, int offset = 0)
@@ -686,8 +681,7 @@ namespace TvpClientApi_NetStandard2
 
             string acceptEncoding = "gzip, deflate";
 
-            string retVal = HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "nonproc" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
-            return retVal;
+            return HttpMessaging.SendGetRequest(this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "nonproc" + queryString, this._authCookies, ref error, acceptFormat, acceptEncoding);
         }
 
         public NonProcListItem[] GetNonProcList(string projectId, ref string error, string sort = "ModifiedDate", bool sortDecending = true, string search = null, int limit = 0, int offset = 0, string reqDataType = null)
@@ -731,17 +725,15 @@ namespace TvpClientApi_NetStandard2
 
         public bool DownloadOutput(Stream destinationStream, string modelId, string type, ref string filename, ref string error)
         {
-            string _serverUrl = this._serverUrl;
             // The modelId and type values are joined into the path without encoding.
-            string url = _serverUrl + ((!_serverUrl.EndsWith("/")) ? "/" : "") + "Output/" + modelId + "/" + type;
+            string url = this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "Output/" + modelId + "/" + type;
 
             return HttpMessaging.SentHttpGetRequestSaveContentToStream(destinationStream, ref filename, url, this._authCookies, ref error, null, null);
         }
 
         public bool DownloadModel(Stream destinationStream, string modelId, ref string filename, ref string error)
         {
-            string _serverUrl = this._serverUrl;
-            string url = _serverUrl + ((!_serverUrl.EndsWith("/")) ? "/" : "") + "Models/" + modelId;
+            string url = this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "Models/" + modelId;
 
             return HttpMessaging.SentHttpGetRequestSaveContentToStream(destinationStream, ref filename, url, this._authCookies, ref error, null, null);
         }
@@ -825,8 +817,7 @@ namespace TvpClientApi_NetStandard2
 
         public bool DownloadNonProc(Stream destinationStream, string id, ref string filename, ref string error)
         {
-            string _serverUrl = this._serverUrl;
-            string url = _serverUrl + ((!_serverUrl.EndsWith("/")) ? "/" : "") + "NonProc/" + id;
+            string url = this._serverUrl + ((!this._serverUrl.EndsWith("/")) ? "/" : "") + "NonProc/" + id;
 
             return HttpMessaging.SentHttpGetRequestSaveContentToStream(destinationStream, ref filename, url, this._authCookies, ref error, null, null);
         }
