@@ -351,12 +351,10 @@ namespace FennoRix
                     if (properties.TryGetValue(key, out value))
                     {
                         var propname = string.Format("RendererRecommendation_Name_{0}",x);
-                        var propvalue = key;
-                        formData.Add(propname,new List<string> { propvalue });
+                        formData.Add(propname,new List<string> { key });
 
                         var rvname = string.Format("RendererRecommendation_Value_{0}", x);
-                        var rvValue = value;
-                        formData.Add(rvname, new List<string> { rvValue });
+                        formData.Add(rvname, new List<string> { value });
                     }
                 }
             }
@@ -397,7 +395,7 @@ namespace FennoRix
                     for (int chunk = 0; chunk < totalChunks; chunk++)
                     {
                         //Set default and parse variables in order to send chunks info in API parameters
-                        long chunkSizeBytes = (long)_chunkSizeBytes;
+                        long chunkSizeBytes = _chunkSizeBytes;
                         // The cast to long comes before the multiply so the offset can't overflow
                         // int. For example, chunk 11 times 209,715,200 is 2,306,867,200, which is
                         // above Int32.MaxValue (2,147,483,647).
@@ -562,7 +560,7 @@ namespace FennoRix
                     for (int chunk = 0; chunk < totalChunks; chunk++)
                     {
                         //Set default and parse variables in order to send chunks info in API parameters
-                        long chunkSizeBytes = (long)_chunkSizeBytes;
+                        long chunkSizeBytes = _chunkSizeBytes;
                         // The cast to long before the multiply keeps offsets past 2 GiB from
                         // overflowing int.
                         long chunkStart = (long)chunk * _chunkSizeBytes;
