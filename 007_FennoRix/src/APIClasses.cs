@@ -564,9 +564,9 @@ namespace FennoRix
             XElement xExperiences = xElem.Element("ArrayOfExperience");
             if (xExperiences != null && xExperiences.HasElements)
             {
-                foreach (XElement xElem1 in xExperiences.Elements())
+                foreach (XElement xExperience in xExperiences.Elements())
                 {
-                    ModelExperienceFile expItem = new ModelExperienceFile(xElem1);
+                    ModelExperienceFile expItem = new ModelExperienceFile(xExperience);
                     // A constructor never returns null, so this check never filters anything. A
                     // bad child throws from its constructor instead.
                     if (expItem != null)
@@ -579,11 +579,11 @@ namespace FennoRix
             XElement xOutputs = xElem.Element("ArrayOfOutput");
             if (xOutputs != null && xOutputs.HasElements)
             {
-                foreach (XElement xElem2 in xOutputs.Elements())
+                foreach (XElement xOutput in xOutputs.Elements())
                 {
-                    ModelOutputFile expItem = new ModelOutputFile(xElem2);
-                    if (expItem != null)
-                        outputs.Add(expItem);
+                    ModelOutputFile outputItem = new ModelOutputFile(xOutput);
+                    if (outputItem != null)
+                        outputs.Add(outputItem);
                 }
             }
 
@@ -592,12 +592,12 @@ namespace FennoRix
             XElement xRecommendations = xElem.Element("ArrayOfRendererRecommendation");
             if (xRecommendations != null && xRecommendations.HasElements)
             {
-                foreach (XElement xElem3 in xRecommendations.Elements())
+                foreach (XElement xRecommendation in xRecommendations.Elements())
                 {
                     XName recNameAttr = XName.Get("Name");
-                    XName recNameValue = XName.Get("Value");
-                    string recName = xElem3.Attribute(recNameAttr).Value;
-                    string recValue = xElem3.Attribute(recNameValue).Value;
+                    XName recValueAttr = XName.Get("Value");
+                    string recName = xRecommendation.Attribute(recNameAttr).Value;
+                    string recValue = xRecommendation.Attribute(recValueAttr).Value;
                     // Each recommendation needs Name and Value attributes, and a repeated Name
                     // throws on Dictionary.Add.
                     recommendations.Add(recName, recValue);
