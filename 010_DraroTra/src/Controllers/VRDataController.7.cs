@@ -1,8 +1,0 @@
-using System.Web.Http;
-
-namespace DraroTra.Controllers
-{
-    public partial class VRDataController : ApiController
-    {
-    }
-}
