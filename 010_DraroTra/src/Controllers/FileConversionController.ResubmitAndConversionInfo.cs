@@ -483,7 +483,7 @@ namespace DraroTra.Controllers {
                 }
             }
             bool foundMatch = false;
-            string listList = null;
+            string requestedOutputList = null;
 
             using (var db = new ApplicationDbContext()) {
                 var conversionLog = db.ConversionLogs
@@ -497,12 +497,12 @@ namespace DraroTra.Controllers {
                     foreach (Match listItemMatch in listRegex.Matches(conversionLog.TpmOptionString)) {
                         allOutputs.AppendLine(listItemMatch.Groups[1].Value);
                     }
-                    listList = allOutputs.ToString();
+                    requestedOutputList = allOutputs.ToString();
                 }
             }
-            if (foundMatch && listList != null) {
+            if (foundMatch && requestedOutputList != null) {
                 sendResult = new HttpResponseMessage(HttpStatusCode.OK);
-                sendResult.Content = new StringContent(listList, Encoding.UTF8);
+                sendResult.Content = new StringContent(requestedOutputList, Encoding.UTF8);
             }
             else {
                 sendResult = new HttpResponseMessage(HttpStatusCode.NotFound);

@@ -596,9 +596,9 @@ namespace DraroTra.Controllers
                                         mf.ModifiedDate = fileInfo.LastWriteTime;
                                         context.SaveChanges();
 
-                                        var mlnm = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, mf.Id, false);
-                                        bool extMdlNameExists = mlnm.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalModelId").Any();
-                                        string externalServerUrlValue = mlnm.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Value"] as string).FirstOrDefault();
+                                        var rendererRecommendations = RendererRecommendationHelper.GetModelRendererRecommendationsDataTable(context, mf.Id, false);
+                                        bool extMdlNameExists = rendererRecommendations.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalModelId").Any();
+                                        string externalServerUrlValue = rendererRecommendations.Rows.Cast<DataRow>().Where(a => a["Name"] as string == "ExternalServerUrl").Select(a => a["Value"] as string).FirstOrDefault();
                                         if (extMdlNameExists && Global.ExternalFileProcessingHelper != null && !Global.ExternalFileProcessingHelper.ProcessFilesOnExternalServer)
                                         {
                                             arrModelIdToConvert = externalServerUrlValue;

@@ -218,8 +218,8 @@ namespace DraroTra.Controllers
 			cc.Private = true;
 			
 			var at = new MediaTypeHeaderValue("application/octet-stream");
-			var hRArgs = new Dictionary<string, string>();
-			var response = WebApiHelper.ReturnFileAsHttpResponse(Request, fi, fileName, cc, at, hRArgs);
+			var customHeaders = new Dictionary<string, string>();
+			var response = WebApiHelper.ReturnFileAsHttpResponse(Request, fi, fileName, cc, at, customHeaders);
 			if (response.IsSuccessStatusCode)
 				UsageLogHelper.RecordModelAccessEvent(User.Identity.GetUserId(), id, fi.Name);
 			return response;
@@ -450,13 +450,13 @@ namespace DraroTra.Controllers
 					
 					if (createNewLayout)
 					{
-						string exp1item3 = null;
+						string layoutExperienceId = null;
 						string experience1Type = "Guide";
 						string experienceName1 = $"Factory Layout for {"Guide"}";
 						ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-								false, null, ref exp1item3);
+								false, null, ref layoutExperienceId);
 
-						layoutGuid = exp1item3;
+						layoutGuid = layoutExperienceId;
 					}
 					else if (useDefaultLayout)
 					{
@@ -845,13 +845,13 @@ namespace DraroTra.Controllers
 
 			if (createNewLayout)
 			{
-				string exp1item3 = null;
+				string layoutExperienceId = null;
 				string experience1Type = "Guide";
 				string experienceName1 = $"Factory Layout for {"Guide"}";
 				ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-						false, null, ref exp1item3);
+						false, null, ref layoutExperienceId);
 
-				layoutGuid = exp1item3;
+				layoutGuid = layoutExperienceId;
 			}
 			else if (useDefaultLayout)
 			{
@@ -1048,13 +1048,13 @@ namespace DraroTra.Controllers
 			// If we're creating a new layout, build a new experience from the asset system
 			if (createNewLayout)
 			{
-				string exp1item3 = null;
+				string layoutExperienceId = null;
 				string experience1Type = "Guide";
 				string experienceName1 = $"Factory Layout for {"Guide"}";
 				ExperienceDataHelper.CreateFactoryLayoutExperience(experience1Type, experienceName1, null,
-						false, null, ref exp1item3);
+						false, null, ref layoutExperienceId);
 
-				layoutGuid = exp1item3;
+				layoutGuid = layoutExperienceId;
 			}
 			else if (useDefaultLayout)
 			{

@@ -1205,9 +1205,9 @@ namespace DraroTra.Controllers
 
         // The DeleteExisting field is matched without regard to case; anything that does not parse
         // as a boolean leaves it false.
-        var tmp = nvc.AllKeys.Where(a => String.Compare("DeleteExisting", a, true) == 0).Select(a => nvc[a]).FirstOrDefault();
+        var deleteExistingText = nvc.AllKeys.Where(a => String.Compare("DeleteExisting", a, true) == 0).Select(a => nvc[a]).FirstOrDefault();
         bool deleteExisting = false;
-        Boolean.TryParse(tmp, out deleteExisting);
+        Boolean.TryParse(deleteExistingText, out deleteExisting);
 
         List<string> errors = new List<string>();
         if (String.Compare(contentType, "application/json", true) == 0)

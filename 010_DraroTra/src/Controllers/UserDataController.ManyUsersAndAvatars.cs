@@ -307,12 +307,12 @@ namespace DraroTra.Controllers
             using (var db = new ApplicationDbContext())
             {
                 // A missing profile and a profile without an avatar both fall back to "n1".
-                var id2 = db.UserProfiles.Where(up => up.Id == id).Select(up => up.Avatar).FirstOrDefault();
-                if (id2 == null)
-                    id2 = "n1";
+                var avatarId = db.UserProfiles.Where(up => up.Id == id).Select(up => up.Avatar).FirstOrDefault();
+                if (avatarId == null)
+                    avatarId = "n1";
                 // The file name combines the avatar value and the requested size, e.g. avatar "n1"
                 // with size 64 gives "n1_64.png" under ~/Images/avatars.
-                filename = Path.Combine(HttpContext.Current.Server.MapPath("~/Images/avatars"), string.Format("{0}_{1}.png", id2, size));
+                filename = Path.Combine(HttpContext.Current.Server.MapPath("~/Images/avatars"), string.Format("{0}_{1}.png", avatarId, size));
 
                 if ((filename != null) && File.Exists(filename))
                 {

@@ -78,15 +78,15 @@ namespace DraroTra.Controllers
     /// </summary>
     public class ThrottledMultipartFormDataStreamProvider : MultipartFormDataStreamProvider
     {
-        private int _pbs;
+        private int _bytesPerSec;
 
         public ThrottledMultipartFormDataStreamProvider(string path, int bytesPerSec) : base(path)
         {
-            this._pbs = bytesPerSec;
+            this._bytesPerSec = bytesPerSec;
         }
         public ThrottledMultipartFormDataStreamProvider(string path, int bytesPerSec, int bufferSize) : base(path, bufferSize)
         {
-            this._pbs = bytesPerSec;
+            this._bytesPerSec = bytesPerSec;
         }
 
 
@@ -94,7 +94,7 @@ namespace DraroTra.Controllers
         {
             // Every part's stream is wrapped with the same rate; the base provider still decides
             // where the file goes.
-            return new ThrottledStream(base.GetStream(parent, headers), this._pbs);
+            return new ThrottledStream(base.GetStream(parent, headers), this._bytesPerSec);
         }
 
     }
