@@ -255,8 +255,7 @@ namespace DraroTra.Controllers
             // ToTable copies the rows in the view's sorted order; setting the Sort alone would not
             // reorder the Rows collection that gets serialized.
             dtCommands = dtCommands.DefaultView.ToTable();
-            var message = WebApiHelper.DataTableToJsonResponse( dtCommands, false, dtCommands.Rows.Count, true );
-            return message;
+            return WebApiHelper.DataTableToJsonResponse( dtCommands, false, dtCommands.Rows.Count, true );
         }
 
         /// <summary>

@@ -234,8 +234,7 @@ namespace DraroTra.Controllers
             if (Boolean.TryParse(crc_only, out isCrcOnly) && isCrcOnly)
             {
                 // instead, return a SHA1 hex string of the dataset
-                var crcstrResponse = WebApiHelper.DataTableToSha1StringResponse(dt);
-                return crcstrResponse;
+                return WebApiHelper.DataTableToSha1StringResponse(dt);
             }
 
             if (contentType.Contains("application/json"))

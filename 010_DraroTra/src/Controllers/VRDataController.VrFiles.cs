@@ -74,8 +74,7 @@ namespace DraroTra.Controllers
              System.Data.DataTable dt = model.GetSingleVrDataFileListDataTable(curUserId, id,ShowSourceFormatSpecified);
             if (dt.Rows.Count == 0)
             {
-                var responseNotFound = new HttpResponseMessage(HttpStatusCode.NotFound);
-                return responseNotFound;
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
             }
             else if (dt.Rows.Count > 0)
             {
