@@ -38,7 +38,7 @@ namespace DraroTra.Controllers
             // instead of forbidden.
             if (!Global.TeamcenterApiAvailable) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.NotFound); }
             // check current user has access to this resource
-            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User as System.Security.Principal.IPrincipal, new string[] { "Admin", "TeamcenterAdmin" });
+            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, new string[] { "Admin", "TeamcenterAdmin" });
             // Any non-null result from the role helper means the user is in neither listed role.
             // Only the 403 status is used; the redirect details are dropped.
             if (redirectParams != null) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.Forbidden); }
@@ -116,7 +116,7 @@ namespace DraroTra.Controllers
         {
             if (!Global.TeamcenterApiAvailable) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.NotFound); }
             // check current user has access to this resource
-            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User as System.Security.Principal.IPrincipal, new string[] { "Admin", "TeamcenterAdmin" });
+            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, new string[] { "Admin", "TeamcenterAdmin" });
             if (redirectParams != null) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.Forbidden); }
 
             if (this.Request.Headers.Accept != null) { if (this.Request.Headers.Accept.Where(a => a.MediaType == "application/json").Any()) { } }
@@ -158,7 +158,7 @@ namespace DraroTra.Controllers
         {
             if (!Global.TeamcenterApiAvailable) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.NotFound); }
             // check current user has access to this resource
-            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User as System.Security.Principal.IPrincipal, new string[] { "Admin", "TeamcenterAdmin" });
+            var redirectParams = WebApiHelper.RedirectUnlessInAnyListedRole(this.User, new string[] { "Admin", "TeamcenterAdmin" });
             if (redirectParams != null) { return new System.Net.Http.HttpResponseMessage(HttpStatusCode.Forbidden); }
 
             if (this.Request.Headers.Accept != null) { if (this.Request.Headers.Accept.Where(a => a.MediaType == "application/json").Any()) { } }

@@ -203,7 +203,7 @@ namespace DraroTra.Controllers
             // Both the supplied and the generated password pass the same validator. A generated
             // password that still fails is reported like a supplied one. .Result blocks until
             // validation finishes.
-            oPasswordResult = ((UserManager<ApplicationUser>)oUserManager).PasswordValidator.ValidateAsync(sPassword).Result;
+            oPasswordResult = oUserManager.PasswordValidator.ValidateAsync(sPassword).Result;
 
             if (!oPasswordResult.Succeeded)
             {

@@ -477,9 +477,9 @@ namespace DraroTra.Controllers
             }
 
 
-            string Id = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Id").FirstOrDefault() as string;
-            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault() as string;
-            string val = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault() as string;
+            string Id = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Id").FirstOrDefault();
+            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault();
+            string val = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault();
 
             bool retValid = true;
             if (string.IsNullOrWhiteSpace(name))
@@ -572,8 +572,8 @@ namespace DraroTra.Controllers
                 bodyContentFormDataNameValueCollection = WebApiHelper.ParseHttpContentAsJsonFormData(request.Content);
             }
 
-            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault() as string;
-            string value = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault() as string;
+            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault();
+            string value = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault();
 
             bool success = true;
 
@@ -652,8 +652,8 @@ namespace DraroTra.Controllers
                 bodyContentFormDataNameValueCollection = WebApiHelper.ParseHttpContentAsJsonFormData(request.Content);
             }
             string[] Ids = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Id");
-            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault() as string;
-            string value = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault() as string;
+            string name = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Name").FirstOrDefault();
+            string value = WebApiHelper.GetValuesFromNvc(bodyContentFormDataNameValueCollection, "Value").FirstOrDefault();
 
             bool retValid = true;
             bool success = true;
