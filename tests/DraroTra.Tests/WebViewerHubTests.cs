@@ -130,6 +130,10 @@ public class HubRun : MarshalByRefObject
             Assert.True(((ApplyOptimizationResponse)Call(a, "receiveCommandFileString", modelId, "hide all")).ExistingDataFound);
             Assert.Equal(new[] { $"loadOptGltf {modelId} AfterCommandFileOptimization" }, a.Calls.Skip(1));
             Assert.Equal(job, tpm.Jobs.Last());
+            // The same command file for another model is that model's own job, not the first model's result.
+            string otherModelId = Model(owner);
+            Assert.False(Call(a, "receiveCommandFileString", otherModelId, "hide all") is ApplyOptimizationResponse);
+            Assert.Contains($"ModelId {otherModelId} OutputId {a.Hub.ConnectionId}", tpm.Jobs.Last().Options);
 
             b.Hub.Reconnect().Wait();
             Assert.Equal(HttpStatusCode.OK, Notify(owner, "WebViewer/OutputJobCompleted/OBJ", b.Hub.ConnectionId));

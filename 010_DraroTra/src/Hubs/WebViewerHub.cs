@@ -8,6 +8,7 @@ using System.Configuration;
 using System.Text;
 using System;
 using System.Linq;
+using System.Collections.Concurrent;
 using DraroTra.EFContext.Application;
 
 namespace DraroTra.Hubs
@@ -15,6 +16,9 @@ namespace DraroTra.Hubs
     [HubName("webViewerHub")]
     public class WebViewerHub : Hub<IWebViewerClient>
     {
+        // The model that each connection's optimization results are for
+        private static readonly ConcurrentDictionary<string, string> resultModelIds = new ConcurrentDictionary<string, string>();
+
         [HubMethodName("receiveCommandFileString")]
         public async Task<ServerMethodResponseBase> ReceiveCommandFileString(string modelId, string commandFileText)
         {
@@ -70,6 +74,17 @@ namespace DraroTra.Hubs
             }
             const bool lookForExistingResults = true;
             string existingResultFile = null; 
+            // Command files kept for another model must not match this model's
+            string resultModelId = null;
+            resultModelIds.TryGetValue(this.Context.ConnectionId, out resultModelId);
+            resultModelIds[this.Context.ConnectionId] = modelId;
+            if (resultModelId != modelId && Directory.Exists(destDirPath) == true)
+            {
+                foreach (string commandFilePath in Directory.GetFiles(destDirPath).Where(a => String.Compare(Path.GetExtension(a), ".commandfile", true) == 0).ToArray())
+                {
+                    File.Delete(commandFilePath);
+                }
+            }
             if (lookForExistingResults && Directory.Exists(destDirPath) == true)
             {
                 // Try finding matching commandfile text
@@ -309,6 +324,8 @@ namespace DraroTra.Hubs
         public override Task OnDisconnected(bool stopCalled)
         {
             string tempDir = Path.Combine(ConfigurationManager.AppSettings["DataDir"], "Temp","WebViewer", this.Context.ConnectionId);
+            string resultModelId;
+            resultModelIds.TryRemove(this.Context.ConnectionId, out resultModelId);
             try
             {
                 if (Directory.Exists(tempDir) == true)
