@@ -151,7 +151,7 @@ public class SessionsApiTests
         }
     }
 
-    // Another user's edit or session-wide delete leaves a comment as its author wrote it.
+    // Another user's edit, overwrite or session-wide delete leaves a comment as its author wrote it.
     [Fact]
     public void CommentIsKeptFromOtherUsersEditAndSessionDelete()
     {
@@ -162,6 +162,7 @@ public class SessionsApiTests
             string name = "s" + Id();
             string id = Text(Send(author, "POST", "MultiUserSessions/Comment", Multipart("SessionName=" + name + "&Author=me&ModelId=m1&Type=Text&CommentText=hi" + Placement)));
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, "PUT", "MultiUserSessions/Comment/" + id, Multipart("SessionName=" + name + "&Author=x&CommentText=edited")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(other, "POST", "MultiUserSessions/Comment", Multipart("SessionName=" + name + "&Author=x&ModelId=m1&Type=Text&CommentText=edited&Overwrite=true&Id=" + id + Placement)).StatusCode);
             Send(other, "DELETE", "MultiUserSessions/CommentList/Session/" + name);
             using (var context = new ApplicationDbContext())
                 Assert.Equal("hi", context.MultiUserSessionComments.Single(c => c.Id == id).Text);
