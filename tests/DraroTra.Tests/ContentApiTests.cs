@@ -251,7 +251,7 @@ public class ContentApiTests
         }
     }
 
-    // Scan data (the non-processed files of type ScanData): upload, list, rename, download, delete.
+    // Scan data (the non-processed files of type ScanData): upload, list, rename, download, delete; each is handed on at its /NonProc address.
     [Fact]
     public void ScanDataUploadListDelete()
     {
@@ -259,18 +259,23 @@ public class ContentApiTests
         {
             Ok(host.Upload("ScanData", "room.pts", new byte[] { 7 }, "DataType", "ScanData", "UploadFolder", "Self"));
             string id = (string)host.Send("GET", "ScanData").Json().Single()["Id"];
-            Ok(host.Send("PUT", $"ScanData/{id}", "Name", "room2.pts"));
+            var renamed = host.Send("PUT", $"ScanData/{id}", "Name", "room2.pts");
+            Ok(renamed);
+            Assert.Equal($"/NonProc/{id}", renamed.RequestMessage.RequestUri.AbsolutePath);
             Assert.Equal(new byte[] { 7 }, host.Client.GetByteArrayAsync($"ScanData/{id}").Result);
             Ok(host.Send("DELETE", "ScanData", "Id", id));
             Assert.Empty(host.Send("GET", "ScanData").Json());
+            Assert.Equal("/NonProc/upload", host.Upload("ScanData/upload", "hall.pts", new byte[] { 8 }, "DataType", "ScanData", "UploadFolder", "Self").RequestMessage.RequestUri.AbsolutePath);
         }
     }
 
-    // 360 viewer: a package made from an uploaded image in the user's folder, downloaded and deleted; writing to the read-only Common folder is refused.
+    // 360 viewer: a package made from an uploaded image in the user's folder, downloaded and deleted; writing to the read-only Common folder
+    // is refused, as is a download by a user without rights to the folder.
     [Fact]
     public void Viewer360PackageFromImage()
     {
         using (var host = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
         {
             var uploaded = host.Upload("NonProc", "site.jpg", new byte[] { 0xFF, 0xD8 }, "UploadFolder", "Self");
             Ok(uploaded);
@@ -282,6 +287,7 @@ public class ContentApiTests
             Ok(host.Send("POST", "360Viewer/New", form.Concat(new[] { "Folder", Call.FolderOf(host) }).ToArray()));
             string id = (string)host.Send("GET", "360Viewer").Json().Single(v => (string)v["Name"] == "Site")["Id"];
             Assert.True(host.Client.GetByteArrayAsync($"360Viewer/{id}").Result.Length > 0);
+            Assert.Equal(HttpStatusCode.Forbidden, other.Send("GET", $"360Viewer/{id}").StatusCode);
             Ok(host.Send("DELETE", "360Viewer", "Id", id));
             Assert.Empty(host.Send("GET", "360Viewer").Json());
         }

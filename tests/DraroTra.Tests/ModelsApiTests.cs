@@ -104,7 +104,8 @@ public class ModelsApiTests
         }
     }
 
-    // A model edit keeps a renderer recommendation numbered at or above the form's field count (rows removed client-side).
+    // A model edit keeps a renderer recommendation numbered at or above the form's field count (rows removed client-side),
+    // and an edit without a Name keeps the model's name.
     [Fact]
     public void ModelEditKeepsPairNumberedAboveFieldCount()
     {
@@ -113,10 +114,11 @@ public class ModelsApiTests
             string id = Model(host);
             Assert.Equal(HttpStatusCode.OK, Send(host, HttpMethod.Put, "Models/" + id, Form("RendererRecommendation_Name_2", "Colour", "RendererRecommendation_Value_2", "Blue")).StatusCode);
             Assert.Contains("Blue", Body(Send(host, HttpMethod.Get, "BinaryModels/" + id + "/RendererRecommendations")));
+            using (var db = new ApplicationDbContext()) Assert.Equal("m", db.ModelFiles.Find(id).Name);
         }
     }
 
-    // Folder permissions: another uploader can neither read nor delete the model; a missing or malformed id is 404.
+    // Folder permissions: another uploader can neither read (file, info, part metadata) nor delete the model; a missing or malformed id is 404.
     [Fact]
     public void ModelsOfOtherUsersAndMissingIdsAreRefused()
     {
@@ -127,6 +129,9 @@ public class ModelsApiTests
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id + "/info").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Metadata/" + id).StatusCode);
+            foreach (string part in new[] { "/p1", "/part/p", "/partinstance/p1" })
+                Assert.Equal(HttpStatusCode.Forbidden, Send(other, HttpMethod.Get, "Models/" + id + part).StatusCode);
+            Assert.Contains("Mass", Body(Send(owner, HttpMethod.Get, "Models/" + id + "/p1")));
             Assert.DoesNotContain(id, Body(Send(other, HttpMethod.Get, "Models")));
             Send(other, HttpMethod.Delete, "Models", Form("Id", id));
             Assert.Equal(HttpStatusCode.OK, Send(owner, HttpMethod.Get, "Models/" + id + "/info").StatusCode);

@@ -593,6 +593,13 @@ namespace DraroTra.Controllers
 								}
 							}
 
+							if (!fileCopiedSuccessfully)
+							{
+								response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+								response.Content = new StringContent("Upload failed, the guide file could not be placed.", System.Text.Encoding.UTF8);
+								return response;
+							}
+
 							// new id must be guid used for folder, and persist over session
 							fileGuid = guideFile.Id;
 						}

@@ -78,8 +78,7 @@ namespace DraroTra.Controllers
         public HttpResponseMessage ReturnScanDataFile(string id, HttpRequestMessage request)
         {
             var p = new NonProcController();
-            // Unlike the other actions, this one adds a slash after "/NonProc", so "/ScanData/abc"
-            // becomes "/NonProc/abc".
+            // A slash follows "/NonProc", so "/ScanData/abc" becomes "/NonProc/abc".
             var nonprocpath = "/NonProc/" + string.Join("", request.RequestUri.Segments.Skip(2));
             var query = request.RequestUri.Query;
             request.RequestUri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, nonprocpath, query).Uri;
@@ -97,7 +96,7 @@ namespace DraroTra.Controllers
         public async Task<HttpResponseMessage> ReceiveScanDataFile(System.Net.Http.HttpRequestMessage request)
         {
             var p = new NonProcController { ControllerContext = ControllerContext }; // the upload reads the controller's Request
-            var nonprocpath = "/NonProc" + string.Join("", request.RequestUri.Segments.Skip(2));
+            var nonprocpath = "/NonProc/" + string.Join("", request.RequestUri.Segments.Skip(2));
             // The query is passed on unchanged. Only the listing actions force DataType.
             var query = request.RequestUri.Query;
             request.RequestUri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, nonprocpath, query).Uri;
@@ -110,7 +109,7 @@ namespace DraroTra.Controllers
         public HttpResponseMessage Edit(string id, HttpRequestMessage request)
         {
             var p = new NonProcController();
-            var nonprocpath = "/NonProc" + string.Join("", request.RequestUri.Segments.Skip(2));
+            var nonprocpath = "/NonProc/" + string.Join("", request.RequestUri.Segments.Skip(2));
             var query = request.RequestUri.Query;
             request.RequestUri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, nonprocpath, query).Uri;
             return p.Edit(id, request);
@@ -134,7 +133,7 @@ namespace DraroTra.Controllers
         public HttpResponseMessage RetrieveScanDataFileProperties(string id, HttpRequestMessage request)
         {
             var p = new NonProcController();
-            var nonprocpath = "/NonProc" + string.Join("", request.RequestUri.Segments.Skip(2));
+            var nonprocpath = "/NonProc/" + string.Join("", request.RequestUri.Segments.Skip(2));
             var query = request.RequestUri.Query;
             request.RequestUri = new UriBuilder(request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port, nonprocpath, query).Uri;
             return p.RetrieveNonProcFileProperties(id, request);
@@ -158,9 +157,9 @@ namespace DraroTra.Controllers
         {
             var p = new NonProcController();
             string queryString1 = request.RequestUri.Query;
-            // The rewrite matches the one in ReturnScanDataFileList, so external directory
+            // The query rewrite matches the one in ReturnScanDataFileList, so external directory
             // listings are also forced to DataType=ScanData.
-            string nonprocpath1 = "/NonProc" + string.Join("", request.RequestUri.Segments.Skip(2));
+            string nonprocpath1 = "/NonProc/" + string.Join("", request.RequestUri.Segments.Skip(2));
 
             var newQuery1 = "";
             if (!string.IsNullOrWhiteSpace(queryString1))

@@ -218,6 +218,11 @@ namespace DraroTra.Controllers
       int numRows = 0;
       using (ApplicationDbContext context = new ApplicationDbContext())
       {
+        if (!(this.User.IsInRole("Admin") || this.User.IsInRole("SubAdmin")) &&
+            FolderHelper.GetFolderUserPermission(context, FolderHelper.GetItemFolderId(context, modelId), User.Identity.GetUserId(), false) < FolderHelper.FolderPermissionLevel.Read)
+        {
+          return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+        }
         DataTable dt = ModelMetadataHelper.ReadMetadataForModelPart(context, modelId, name, false);
         DataTable dtInst = ModelMetadataHelper.ReadMetadataForModelPartInstance(context, modelId, name);
         foreach (DataRow row in dtInst.Rows)
@@ -274,6 +279,11 @@ namespace DraroTra.Controllers
       XmlDocument xmlDoc = null;
       using (ApplicationDbContext context = new ApplicationDbContext())
       {
+        if (!(this.User.IsInRole("Admin") || this.User.IsInRole("SubAdmin")) &&
+            FolderHelper.GetFolderUserPermission(context, FolderHelper.GetItemFolderId(context, modelId), User.Identity.GetUserId(), false) < FolderHelper.FolderPermissionLevel.Read)
+        {
+          return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+        }
         DataTable dt = ModelMetadataHelper.ReadMetadataForModelPart(context, modelId, name, false);
         xmlDoc = ModelMetadataHelper.MetadataTableToCategoryItemXml(dt);
       }
@@ -308,6 +318,11 @@ namespace DraroTra.Controllers
       XmlDocument xmlDoc = null;
       using (ApplicationDbContext context = new ApplicationDbContext())
       {
+        if (!(this.User.IsInRole("Admin") || this.User.IsInRole("SubAdmin")) &&
+            FolderHelper.GetFolderUserPermission(context, FolderHelper.GetItemFolderId(context, modelId), User.Identity.GetUserId(), false) < FolderHelper.FolderPermissionLevel.Read)
+        {
+          return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+        }
         DataTable dt = ModelMetadataHelper.ReadMetadataForModelPartInstance(context, modelId, name);
         xmlDoc = ModelMetadataHelper.MetadataTableToCategoryItemXml(dt);
       }

@@ -200,9 +200,9 @@ namespace DraroTra.Controllers
                             System.Data.DataTable dt = Global.MultiUserSessionManager.GetSessionList();
                             nameChangeOk = dt.Rows.Count == 0; //Only allow renames when everyone is out of the system.
                         }
-                        // A rename is saved only when the posted name differs, so a missing Name
-                        // field (null) will set the name to null if the model currently has one.
-                        if (nameChangeOk && dataFile != null && dataFile.Name != newName)
+                        // A rename is saved only when a Name is posted and differs; a missing Name
+                        // field keeps the current name.
+                        if (nameChangeOk && dataFile != null && newName != null && dataFile.Name != newName)
                         {
                             string oldName = dataFile.Name;
                             dataFile.Name = newName;

@@ -760,6 +760,14 @@ namespace DraroTra.Controllers
                 return new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent("No File Found", Encoding.UTF8) };
             }
 
+            // - Check that user may read from the package's folder -
+            using (var ctx = new ApplicationDbContext())
+            {
+                if (!(User.IsInRole("Admin") || User.IsInRole("SubAdmin")) &&
+                    FolderHelper.GetFolderUserPermission(ctx, FolderHelper.GetItemFolderId(ctx, id), User.Identity.GetUserId()) < FolderHelper.FolderPermissionLevel.Read)
+                    return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
+
             // - Fill in Http Header fields -
             string? friendlyDownloadName = null; // No friendly filename on this one
             CacheControlHeaderValue? cacheControl = new CacheControlHeaderValue()

@@ -125,9 +125,10 @@ namespace DraroTra.Logic
 
             string provider = ConfigurationManager.ConnectionStrings["DefaultConnection"].ProviderName;
 
-            // This delete runs before the transaction below begins, so the removed rows are gone
-            // even if the inserts later throw. A provider name other than the two handled here
+            // The delete runs in the same transaction as the inserts below, so the removed rows
+            // come back if the inserts throw. A provider name other than the two handled here
             // deletes nothing.
+            DbContextTransaction dbContextTransaction = context.Database.BeginTransaction();
             if (bRemoveExisting)
             {
                 switch (provider)
@@ -147,9 +148,9 @@ namespace DraroTra.Logic
                 }
             }
 
-            // All updates and inserts share one transaction, so an exception before Commit leaves
-            // none of this table's rows written.
-            using (DbContextTransaction dbContextTransaction = context.Database.BeginTransaction())
+            // The delete, updates and inserts share one transaction, so an exception before Commit
+            // leaves none of this table's rows written or removed.
+            using (dbContextTransaction)
             {
                 string updateCmd =
                 "UPDATE ModelMetadataEntries\r\n" +
