@@ -46,7 +46,8 @@ public class TotpAuthenticatorTokenProvider : IUserTokenProvider<ApplicationUser
 
         public Task<bool> ValidateAsync(string purpose, string token, UserManager<ApplicationUser, string> manager, ApplicationUser user)
         {
-            byte[] totpSecretBytes = Base32Encoding.ToBytes("1234567890");
+            // Each account's own secret: its security stamp, as the phone and e-mail code providers key their codes.
+            byte[] totpSecretBytes = System.Text.Encoding.Unicode.GetBytes(user.SecurityStamp);
             int timeToLive = 30;
             OtpHashMode hashMode = OtpHashMode.Sha256;
             int digits = 6;

@@ -52,9 +52,9 @@ public sealed class PageHost : MarshalByRefObject
         foreach (var file in Directory.GetFiles(outDir).Where(f => !f.EndsWith("SQLite.Interop.dll"))) Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
         // One native SQLite in the process: both domains load the test output's (a second copy crashes in sqlite3_step).
         symlink(Path.Combine(outDir, "SQLite.Interop.dll"), Path.Combine(site, "bin", "SQLite.Interop.dll"));
-        // Its own DataDir, and the screens that settings hide switched on (tags, subfolders, database, user licences).
+        // Its own DataDir, and the screens that settings hide switched on (tags, subfolders, database, user licences, reset without e-mail).
         File.WriteAllText(Path.Combine(site, "Web.config"), File.ReadAllText(Path.Combine(src, "Web.config")).Replace("/var/tmp/drarotra/", data + "/")
-            .Replace("\"UserBasedLicensing\" value=\"false\"", "\"UserBasedLicensing\" value=\"true\"").Replace("<appSettings>", "<appSettings><add key='EnableTags' value='true'/><add key='EnableSubFolders' value='true'/><add key='AllowManageDatabase' value='true'/>"));
+            .Replace("\"UserBasedLicensing\" value=\"false\"", "\"UserBasedLicensing\" value=\"true\"").Replace("<appSettings>", "<appSettings><add key='EnableTags' value='true'/><add key='EnableSubFolders' value='true'/><add key='AllowManageDatabase' value='true'/><add key='AllowResetNoSmtp' value='true'/>"));
         Directory.CreateDirectory(Path.Combine(data, "DataDir"));
         host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", site);
         host.RunApplicationStart(withGlobal);

@@ -64,7 +64,8 @@ public class PagesTests
 
     // Actions that need the hosted runtime, as a signed-in Admin: an upload through api/VRData is stored and named
     // (no TPM master here: no job); a session saved with that model gives a session file with its download links;
-    // a project is made with its owner's permission; the default avatar is served at its one size; ServerSoftware
+    // a project is made with its owner's permission; the default avatar is served at its one size, and an uploaded
+    // one in its place at the size it was uploaded for; ServerSoftware
     // reports this build's date (as About shows it) and the session server's build files.
     [Fact]
     public void HostedOnlyActionsAnswerWhatTheyComputed()
@@ -92,6 +93,10 @@ public class PagesTests
         var avatar = host.Get("UserData/any/avatar150");
         Assert.Equal("200 image/png", avatar.Status + " " + avatar.Type);
         Assert.Equal(404, host.Get("UserData/any/avatar64").Status);
+        string profile = XDocument.Parse(host.Get("UserData/UserProfiles").Body).Descendants("Id").First().Value;
+        var image = new MultipartFormDataContent { { new ByteArrayContent(Encoding.ASCII.GetBytes("own picture")), "file", "me.png" } };
+        Assert.Equal(200, host.Send("POST", $"UserData/{profile}/avatar150", image.Headers.ContentType.ToString(), image.ReadAsByteArrayAsync().Result).Status);
+        Assert.Equal("own picture", host.Get($"UserData/{profile}/avatar150").Body);
 
         string server = Path.Combine(data, "InstDir", "TPM", "Utilities", "MultiUserSession");
         Directory.CreateDirectory(server);
@@ -114,6 +119,24 @@ public class PagesTests
             Assert.Equal("302 /Error/Unlicensed.aspx", answer.Status + " " + answer.Location);
         Assert.Contains("Cannot connect to license server", host.Get("Error/Unlicensed.aspx").Body);
         Assert.Equal(403, host.Get("License/Features").Status);
+    }
+
+    // Reset without e-mail (AllowResetNoSmtp): a visitor who is not signed in is not shown a new password for an
+    // account, whose password stays; the user signed in, or the Admin, gets the new password shown.
+    [Fact]
+    public void ResetWithoutEmailShowsNewPasswordToUserOrAdminOnly()
+    {
+        var host = PageHost.Start();
+        string email = host.CreateUser(false, Password);
+        Func<PageHost.Answer> reset = () => host.Post("Account/ForgotPassword.aspx", "Reset password", "Email", email);
+        host.SignOut();
+        adminSignedIn = false;
+        Assert.DoesNotContain("new password is", reset().Body);
+        Assert.Equal("/", host.Post("Account/Login.aspx", "Log in", "Email", email, "Password", Password).Location);
+        Assert.Contains("new password is", reset().Body);
+        host.SignOut();
+        Admin();
+        Assert.Contains("new password is", reset().Body);
     }
 
     // Register (the account starts disabled), log in while disabled, then with a wrong and the right password,

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using DraroTra.EFContext.Application;
 using DraroTra.Logic;
+using Microsoft.AspNet.Identity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -169,6 +170,24 @@ public class UsersApiTests
             Assert.StartsWith("Gender=Male", user.Send("GET", $"UserData/{user.UserId}/3davatar").Body());
             Assert.Equal(HttpStatusCode.Forbidden, other.Send("POST", $"UserData/{user.UserId}/3davatar", "Avatar3D_Gender", "Female").StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, other.Send("POST", $"UserData/{user.UserId}/EditUserProfile", "ContactName", "X").StatusCode);
+        }
+    }
+
+    // The authenticator's code is checked against the account's own secret: a code that holds for one account
+    // does not hold for another.
+    [Fact]
+    public void AuthenticatorCodeHoldsForItsOwnAccountOnly()
+    {
+        using (var user = new ApiHost("CadFileUploader"))
+        using (var other = new ApiHost("CadFileUploader"))
+        using (var context = new ApplicationDbContext())
+        using (var manager = new DraroTra.ApplicationUserManager(new Microsoft.AspNet.Identity.EntityFramework.UserStore<DraroTra.Models.ApplicationUser>(context)))
+        {
+            var owner = manager.FindById(user.UserId);
+            string code = new OtpNet.Totp(System.Text.Encoding.Unicode.GetBytes(owner.SecurityStamp), 30, OtpNet.OtpHashMode.Sha256, 6).ComputeTotp();
+            var provider = new DraroTra.TotpAuthenticatorTokenProvider();
+            Assert.True(provider.ValidateAsync("TwoFactor", code, manager, owner).Result);
+            Assert.False(provider.ValidateAsync("TwoFactor", code, manager, manager.FindById(other.UserId)).Result);
         }
     }
 

@@ -76,8 +76,9 @@ namespace DraroTra.Account
                     string sent_description = string.Format("Password reset request sent for Email={0}", Email.Text);
                     DraroTra.Logic.UsageLogHelper.AddUsageLogEntry("UserAccount", "ForgotPassword", false, (int)LogSeverity.Important, null, sent_description);
                 }
-                else if (allowResetNoEmail)
+                else if (allowResetNoEmail && (User.Identity.GetUserId() == user.Id || User.IsInRole("Admin")))
                 {
+                    // Without e-mail the new password is shown on this page, so only to the user signed in or an Admin.
                     String tempPassword = userManager.GeneratePasswordResetToken(user.Id);
 
                     // generate a random password

@@ -349,7 +349,8 @@ namespace DraroTra.Controllers
                 return response;
             }
 
-            string userImageDir = System.Configuration.ConfigurationManager.AppSettings["UserData"];
+            // The avatars folder, where the GET route of the same path reads the image.
+            string userImageDir = HttpContext.Current.Server.MapPath("~/Images/avatars");
 
             string fileGuid = id;
             // The provider writes each uploaded part to userImageDir under a generated temporary
@@ -367,12 +368,21 @@ namespace DraroTra.Controllers
                     if (streamProvider.FileData.Count > 0)
                     {
                         string filePath = streamProvider.FileData[0].LocalFileName;
-                        // The target is named after the user id only, and the size route value
-                        // plays no part here.
-                        var targetFilePath = Path.Combine(userImageDir, id);
-                        // File.Copy with overwrite replaces any file already saved for this id.
+                        // The target is named as the GET route reads it, e.g. "<id>_150.png" for
+                        // size 150, and the profile's avatar is set to the id.
+                        var targetFilePath = Path.Combine(userImageDir, string.Format("{0}_{1}.png", id, size));
+                        // File.Copy with overwrite replaces any file already saved for this id and size.
                         File.Copy(filePath, targetFilePath, true);
                         File.Delete(filePath);
+                        using (var db = new ApplicationDbContext())
+                        {
+                            var profile = db.UserProfiles.Find(id);
+                            if (profile != null)
+                            {
+                                profile.Avatar = id;
+                                db.SaveChanges();
+                            }
+                        }
                         UsageLogHelper.AddUsageLogEntry("FileUpload", "FileSaved", true, 2, User.Identity.GetUserId(), string.Format("File {0} uploaded by {1} was saved with Id={2}.", Path.GetFileName(filePath), User.Identity.GetUserName(), fileGuid));
                         response = new HttpResponseMessage(HttpStatusCode.OK);
                         return response;

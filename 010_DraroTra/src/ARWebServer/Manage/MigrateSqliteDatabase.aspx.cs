@@ -328,8 +328,9 @@ namespace DraroTra.ARWebServer.Manage {
                                 (int)LogSeverity.Info, userId, $@"Deleted {deleteResult} rows from table ""{migrateTable}""");
                         }
 
-                        // We need all the columns, except integer primary keys
+                        // We need all the columns, integer primary keys included
                         var migrateTableColumnNames = new List<string>();
+                        bool keepIdentity = false;
                         var sqliteTableColumnsForNames = SqliteSqlHelper.GetColumnsOfTableFromSqliteDatabase(sqliteConnection, migrateTable);
                         var efTableColumnsForNames = dih.GetEntityFrameworkCodeFirstTableColumns(theoremDb, migrateTable);
                         if (sqliteTableColumnsForNames != null) {
@@ -338,14 +339,14 @@ namespace DraroTra.ARWebServer.Manage {
                                     var efColumn = efTableColumnsForNames.Where(b => b.Name == column.Name);
                                     var efColumnDefinition = efColumn.FirstOrDefault();
 
-                                    // Integer primary keys are skipped so SQL Server generates new
-                                    // identity values. The SQLite ids are not kept, and foreign
-                                    // keys that pointed at them keep the old numbers.
+                                    // Integer primary keys keep their SQLite ids (identity insert on
+                                    // where SQL Server generates them), so the foreign keys that point
+                                    // at them still find their rows.
                                     if (efColumnDefinition?.IsPrimaryKey == true &&
                                         (efColumnDefinition.Type == typeof(Int16) ||
                                             efColumnDefinition.Type == typeof(Int32) ||
                                                 efColumnDefinition.Type == typeof(Int64))) {
-                                        continue;
+                                        keepIdentity = true;
                                     }
                                     migrateTableColumnNames.Add(column.Name);
                                 }
@@ -404,6 +405,8 @@ namespace DraroTra.ARWebServer.Manage {
                         var pagesCount = (int) Math.Ceiling((double) rowCount / rowStep);
 
                         var insertTableQueryBase = new StringBuilder();
+                        var identityInsert = keepIdentity ? $"IF OBJECTPROPERTY(OBJECT_ID('{migrateTable}'), 'TableHasIdentity') = 1 SET IDENTITY_INSERT {migrateTable} {{0}};\r\n" : "";
+                        insertTableQueryBase.AppendFormat(identityInsert, "ON");
                         insertTableQueryBase.AppendFormat($"INSERT INTO {migrateTable} (\r\n");
                         var insertTableColumnNames = new List<string>();
                         insertTableColumnNames.AddRange(migrateTableColumnNames);
@@ -517,6 +520,7 @@ namespace DraroTra.ARWebServer.Manage {
                                     insertTableQuery.Append(")");
                                 }
                             }
+                            insertTableQuery.Append(keepIdentity ? ";\r\n" : "").AppendFormat(identityInsert, "OFF");
 
                             if (saveTsql && importSqlLog != null) {
                                 // leaveOpen is true so disposing the writer keeps the shared log
