@@ -313,8 +313,8 @@ public class ConversionApiTests
         typeof(DraroTra.Global).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, value);
     }
 
-    // Teamcenter site definitions and their root nodes, kept by a Teamcenter admin who has a Teamcenter user id;
-    // 404 while no Teamcenter API is configured, 403 for other roles or without a Teamcenter user id.
+    // Teamcenter site definitions and their root nodes (listed searched, sorted and paged), kept by a Teamcenter admin who
+    // has a Teamcenter user id; 404 while no Teamcenter API is configured, 403 for other roles or without a Teamcenter user id.
     [Fact]
     public void TeamcenterServersAndRootNodes()
     {
@@ -339,9 +339,16 @@ public class ConversionApiTests
             using (var context = new ApplicationDbContext())
                 serverId = context.TeamcenterServerDefinitions.Single(d => d.SiteUrl == site).Id;
             Assert.Contains(site, Body(Send(tcAdmin, "GET", "Teamcenter/Servers")));
+            Assert.DoesNotContain(site, Body(Send(tcAdmin, "GET", "Teamcenter/Servers?search=no-such-server")));
             Body(Send(tcAdmin, "PUT", "Teamcenter/Servers/" + serverId, "Name", site, "Description", "edited", "SiteUrl", site));
             Body(Send(tcAdmin, "POST", "Teamcenter/Servers/" + serverId + "/RootNodes", "Name", "Root", "Uid", "uidA"));
             Assert.Contains("uidA", Body(Send(tcAdmin, "GET", "Teamcenter/Servers/" + serverId + "/RootNodes")));
+            Body(Send(tcAdmin, "POST", "Teamcenter/Servers/" + serverId + "/RootNodes", "Name", "Spare", "Uid", "uidS"));
+            foreach (string query in new[] { "?sort=Uid&order=asc&offset=1&limit=1", "?search=spare" })
+            {
+                string roots = Body(Send(tcAdmin, "GET", "Teamcenter/Servers/" + serverId + "/RootNodes" + query));
+                Assert.True(roots.Contains("uidS") && !roots.Contains("uidA"), query + " " + roots);
+            }
             string rootId;
             using (var context = new ApplicationDbContext())
                 rootId = context.TeamcenterServerRootUids.Single(r => r.Uid == "uidA").Id;
@@ -423,6 +430,49 @@ public class ConversionApiTests
             Body(Send(uploader, "GET", "AzureRemoteRendering/ConversionLogs"), HttpStatusCode.Forbidden);
             Body(Send(admin, "GET", "AzureRemoteRendering/Sessions"), HttpStatusCode.NotImplemented);
             Body(Send(admin, "GET", "AzureSpatialAnchors/AsaAccessToken"), HttpStatusCode.NotImplemented);
+        }
+    }
+
+    // With a storage account key set, a model's blob SAS URL made again lasts the default 7 days when no ExpiresIn is given,
+    // and the expiry recorded for the model is the shorter one asked for.
+    [Fact]
+    public void ModelSasUrlRegeneratedForRequestedTime()
+    {
+        var controller = typeof(DraroTra.Controllers.AzureRemoteRenderingController);
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(controller.TypeHandle);
+        string modelId = Guid.NewGuid().ToString();
+        string[] keys = { "AzureStorageAccountName", "AzureStorageAccountKey", "RemoteRendererOutputBlobContainerName" }, flags = { "_haveArrStorageAccountInfo", "_canMakeSasUrls" };
+        Setting(keys[0], "account");
+        Setting(keys[1], Convert.ToBase64String(new byte[64]));
+        Setting(keys[2], "output");
+        foreach (string flag in flags)
+            controller.GetField(flag, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, true);
+        using (var user = new ApiHost("CadFileUploader"))
+        try
+        {
+            using (var context = new ApplicationDbContext())
+            {
+                context.RemoteRenderableModels.Add(new DraroTra.EFModels.Azure.RemoteRenderableModel { Id = Guid.NewGuid().ToString(), ModelId = modelId, BlobName = "car.arrAsset" });
+                context.SaveChanges();
+            }
+            string url = Body(Send(user, "POST", "AzureRemoteRendering/RegenerateBlobSas/" + modelId, "x", "y"));
+            var expires = DateTimeOffset.Parse(Uri.UnescapeDataString(System.Text.RegularExpressions.Regex.Match(url, "[?&]se=([^&]+)").Groups[1].Value));
+            Assert.True(expires > DateTimeOffset.UtcNow.AddDays(6), url);
+            using (var context = new ApplicationDbContext())
+            {
+                context.RemoteRenderableModels.Single(m => m.ModelId == modelId).SasUrlExpiryDate = DateTime.Now.AddMinutes(-1);
+                context.SaveChanges();
+            }
+            Body(Send(user, "POST", "AzureRemoteRendering/RegenerateBlobSas/" + modelId, "ExpiresIn", "01:00:00"));
+            using (var context = new ApplicationDbContext())
+                Assert.True(context.RemoteRenderableModels.Single(m => m.ModelId == modelId).SasUrlExpiryDate < DateTime.Now.AddHours(2));
+        }
+        finally
+        {
+            foreach (string flag in flags)
+                controller.GetField(flag, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            foreach (string key in keys)
+                Setting(key, "");
         }
     }
 
@@ -531,12 +581,18 @@ public class TeamcenterSubscribeRun : MarshalByRefObject
                 using (var context = new ApplicationDbContext())
                 {
                     context.TeamcenterUserIds.Add(new DraroTra.EFModels.Teamcenter.TeamcenterUserId { UserId = uploader.UserId, TcUserId = "tcu" });
+                    foreach (string name in new[] { "TcOne", "TcTwo" })
+                        context.TpmProcesses.Add(new TpmProcess { Id = Guid.NewGuid().ToString(), Name = name + fileUid });
                     context.SaveChanges();
                 }
+                // With no alternate process the options are made for the default process, which the job is then run with.
+                string defaultProcess = DraroTra.Logic.FileConversionHelper.DecideTpmProcess(), otherProcess;
+                using (var context = new ApplicationDbContext())
+                    otherProcess = context.TpmProcesses.Select(p => p.Name).ToList().First(n => n != defaultProcess);
                 Assert.Contains("Bracket", Body(Send(uploader, "GET", "Teamcenter/Api/ptme/item1")));
                 string[] schedule = { "StartDate", "2020-01-01", "EndDate", "2099-01-01", "DateLocale", "en-US", "DateTimeZone", "UTC",
                     "WeeklySchedule_Period_0", "1", "WeeklySchedule_Days_0", "2", "WeeklySchedule_Times_0", "03:00" };
-                Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", new[] { "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self" }.Concat(schedule).ToArray()));
+                Body(Send(uploader, "POST", "Teamcenter/ImportSubscribe", new[] { "SubmitAction", "Subscribe", "Uid", "item1", "Type", "Item", "UploadFolder", "Self", "Process", otherProcess }.Concat(schedule).ToArray()));
                 string id;
                 using (var context = new ApplicationDbContext())
                     id = context.TeamcenterNodeSubscriptions.Single(s => s.AddedBy == uploader.UserId).Id;
@@ -545,6 +601,7 @@ public class TeamcenterSubscribeRun : MarshalByRefObject
                 string actions = Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + id, "x", "y"));
                 Assert.Contains("Downloaded file 'bracket.jt'", actions);
                 Assert.EndsWith("bracket.jt", tpm.Jobs.Single().FileName);
+                Assert.Equal(defaultProcess, tpm.Jobs.Single().Process);
                 Body(Send(uploader, "PUT", "Teamcenter/CheckForUpdates/" + Guid.NewGuid(), "x", "y"), HttpStatusCode.NotFound);
                 Body(Send(uploader, "DELETE", "Teamcenter/Unsubscribe/" + id, "x", "y"));
                 using (var context = new ApplicationDbContext())

@@ -605,7 +605,8 @@ namespace DraroTra.Controllers
 
             // Process max days
             TimeSpan expiresIn = TimeSpan.MinValue;
-            TimeSpan.TryParse(reqExpiresIn, out expiresIn);
+            if (!TimeSpan.TryParse(reqExpiresIn, out expiresIn))
+                expiresIn = TimeSpan.MinValue;
             DateTimeOffset expiresAt = DateTimeOffset.MinValue;
             DateTimeOffset.TryParse(reqExpiresAt, out expiresAt);
 
@@ -646,7 +647,7 @@ namespace DraroTra.Controllers
                     if (string.Compare(v.ContainerName, containerName, true) != 0)
                         v.ContainerName = containerName;
                     v.SasUrl = blobUri;
-                    v.SasUrlExpiryDate = DateTime.Now.AddDays(numDaysAccess);
+                    v.SasUrlExpiryDate = expireTime.LocalDateTime;
                     context.SaveChanges();
 
                     var msg = new HttpResponseMessage(HttpStatusCode.OK);

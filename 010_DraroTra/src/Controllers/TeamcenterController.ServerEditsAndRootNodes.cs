@@ -254,10 +254,16 @@ namespace DraroTra.Controllers
             if (currentUserCdsid == null) { responseMessage = new System.Net.Http.HttpResponseMessage(HttpStatusCode.Forbidden); responseMessage.Content = new StringContent("No CDSID found for current user", Encoding.UTF8); return responseMessage; }
 
             var queryResults = TeamcenterHelper.GetTeamcenterServerDefinedRootNodes(tcServerId);
+            // The search keeps the rows with a value that contains it, in any letter case; the sort
+            // is applied when it names a column of the table.
+            if (!string.IsNullOrWhiteSpace(search)) { foreach (var row in queryResults.Rows.Cast<System.Data.DataRow>().Where(r => !r.ItemArray.OfType<string>().Any(v => v.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)).ToList()) { queryResults.Rows.Remove(row); } }
+            if (queryResults.Columns.Contains(sortColumn)) { queryResults.DefaultView.Sort = sortColumn + (sortOrder.StartsWith("desc") ? " DESC" : " ASC"); queryResults = queryResults.DefaultView.ToTable(); }
 
-            // The row count is taken from the full result before any paging, so clients get the
-            // overall total alongside a page.
+            // The row count is taken from the searched result before any paging, so clients get
+            // the overall total alongside a page.
             var totalRows = queryResults.Rows.Count;
+            // The parser fills pageSize with the offset and pageNum with the limit.
+            if (pageSize != DEFAULT_PAGE_SIZE && pageNum != DEFAULT_PAGE_NUM) { foreach (var row in queryResults.Rows.Cast<System.Data.DataRow>().Where((r, i) => i < pageSize || i >= pageSize + pageNum).ToList()) { queryResults.Rows.Remove(row); } }
 
             if (responseFormat.Contains(mimeTypeJson))
             {

@@ -160,9 +160,8 @@ namespace DraroTra.Controllers
             string sortDir = "desc";
             string search = null;
             Dictionary<string, object> filterArr = null;
-            // Paging, sort and search values are parsed and defaulted, but only offset and limit
-            // are used below, and only to flag the response as paged; the table itself is never
-            // sliced or sorted here.
+            // Paging, sort and search values are parsed and defaulted; the table is searched,
+            // sorted and sliced below.
             WebApiHelper.ParseBootstrapTableQueryValues(request, ref offset, ref limit, ref sortField, ref sortDir, ref search, ref filterArr);
             if (string.IsNullOrWhiteSpace(sortField))
                 sortField = "Name";
@@ -200,9 +199,26 @@ namespace DraroTra.Controllers
                     else
                     {
                         DataTable dt = TeamcenterHelper.GetTeamcenterServerListings(rootNodesOnly);
-                        // The total is the full row count from the helper. With offset=10&limit=5
-                        // the total is still every row, and the response is marked as paged.
+                        // The search keeps the rows with a value that contains it, in any letter
+                        // case; the sort is applied when it names a column of plain values.
+                        if (!string.IsNullOrWhiteSpace(search))
+                        {
+                            foreach (var row in dt.Rows.Cast<DataRow>().Where(r => !r.ItemArray.OfType<string>().Any(v => v.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)).ToList())
+                                dt.Rows.Remove(row);
+                        }
+                        if (dt.Columns.Contains(sortField) && dt.Columns[sortField].DataType != typeof(DataTable))
+                        {
+                            dt.DefaultView.Sort = sortField + (sortDir.StartsWith("desc") ? " DESC" : " ASC");
+                            dt = dt.DefaultView.ToTable();
+                        }
+                        // The total is the searched row count. With offset=10&limit=5 the total is
+                        // still every such row, and only the rows of that page are returned.
                         int totalResultCount = dt.Rows.Count;
+                        if (offset != -1 && limit != -1)
+                        {
+                            foreach (var row in dt.Rows.Cast<DataRow>().Where((r, i) => i < offset || i >= offset + limit).ToList())
+                                dt.Rows.Remove(row);
+                        }
                         // JSON is chosen only when the Accept header lists exactly
                         // application/json; anything else, including a missing header, gets XML.
                         if (mediaType.Contains("application/json"))

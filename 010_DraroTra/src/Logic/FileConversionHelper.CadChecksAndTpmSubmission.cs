@@ -353,7 +353,7 @@ namespace DraroTra.Logic
                         SubscriptionId = subscriptionId,
                         ServerOptions = serverOptions,
                         TpmOptionString = tpmJobOptions,
-                        TpmProcess = process,
+                        TpmProcess = tpmProcessName,
                         UserSuppliedOptions = options
                     };
                 context.TeamcenterNodeSubscriptionFileProcessingSettings.Add(newSettings);
