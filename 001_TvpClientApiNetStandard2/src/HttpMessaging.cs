@@ -449,7 +449,7 @@ namespace TvpClientApi_NetStandard2
             // TVP Server requires the rangeTo in the Content-Disposition and bytes header to be accurate
             // but adding fileStream.Length broke the TVP server - changed to '*'
             // Check that this is not the last chunk - Need number of bytes here instead of reading to end
-            long rangeTo = rangeFrom + bytesActuallyRead;
+            long rangeTo = rangeFrom + bytesActuallyRead - 1;
             // The total length is sent as "*" until the final chunk, when it becomes the end
             // position reached, so the stream's length is never needed.
             string streamLength = "*";
@@ -462,7 +462,7 @@ namespace TvpClientApi_NetStandard2
             else // fix rangeTo and streamLength since all data has been read, and return success
             {
                 isLastChunk = true;
-                streamLength = rangeTo.ToString();
+                streamLength = (rangeTo + 1).ToString();
             }
 
             string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");

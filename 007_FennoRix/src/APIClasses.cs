@@ -258,21 +258,21 @@ namespace FennoRix
             int bytesRead = 0, bytesReadNow;
             while (bytesRead < chunkSizeBytes && (bytesReadNow = fileStream.Read(data, bytesRead, chunkSizeBytes - bytesRead)) != 0)
                 bytesRead += bytesReadNow;
-            // Here rangeTo is rangeFrom plus the count read, which is one past the last byte sent.
-            // Example: 1000 bytes read from offset 0 give "bytes 0-1000/...".
-            long rangeTo = rangeFrom + bytesRead;
+            // rangeTo is the last byte sent, as in an HTTP Content-Range.
+            // Example: 1000 bytes read from offset 0 give "bytes 0-999/...".
+            long rangeTo = rangeFrom + bytesRead - 1;
             string fileLengthString = "*";
 
             // A full buffer means more data may follow, so the total length stays "*". A short
-            // read marks the last chunk and reports rangeTo as the total. A stream whose size is
-            // an exact multiple of the chunk size therefore ends with one more call that reads 0
-            // bytes.
+            // read marks the last chunk and reports rangeTo + 1 as the total. A stream whose
+            // size is an exact multiple of the chunk size therefore ends with one more call that
+            // reads 0 bytes.
             if (bytesRead == chunkSizeBytes)
                 isLastChunk = false;
             else
             {
                 isLastChunk = true;
-                fileLengthString = rangeTo.ToString();
+                fileLengthString = (rangeTo + 1).ToString();
             }
 
             string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");

@@ -74,14 +74,15 @@ namespace DraroTra.Logic
             var range = fileData.Headers.ContentRange ?? request.Content.Headers.ContentRange;
             string startTime = WebApiHelper.GetValuesFromNvc(formData, "StartTime").FirstOrDefault();
             long rangeFrom = range?.From ?? -1, rangeTo = range?.To ?? -1, fileSize = range?.Length ?? -1;
-            // 001's and 007's uploads from a stream that cannot seek send "bytes a-b/*", b one past the last byte sent,
-            // and end with "bytes a-N/N", N the file's size (a form the header parser refuses): the size is known last.
-            var streamed = Regex.Match(fileData.Headers.TryGetValues("Content-Range", out var ranges) ? ranges.First() : "", @"^bytes (\d+)-(\d+)/(\*|\2)$");
+            // 001's and 007's uploads from a stream that cannot seek send "bytes a-b/*" and end with "bytes a-b/N", N the
+            // file's size, known last; a stream whose size is a multiple of the piece ends with an empty "bytes N-(N-1)/N"
+            // (a form the header parser refuses).
+            var streamed = Regex.Match(fileData.Headers.TryGetValues("Content-Range", out var ranges) ? ranges.First() : "", @"^bytes (\d+)-(\d+)/(\*|\d+)$");
             if (streamed.Success)
             {
                 rangeFrom = long.Parse(streamed.Groups[1].Value);
-                rangeTo = long.Parse(streamed.Groups[2].Value) - 1;
-                fileSize = streamed.Groups[3].Value == "*" ? -1 : rangeTo + 1;
+                rangeTo = long.Parse(streamed.Groups[2].Value);
+                fileSize = streamed.Groups[3].Value == "*" ? -1 : long.Parse(streamed.Groups[3].Value);
             }
 
             using (var db = new ApplicationDbContext())

@@ -1560,10 +1560,10 @@ namespace DraroTra.Logic
             {
                 bytes += bytesNow;
             }
-            long rangeTo = rangeFrom + bytes;
+            long rangeTo = rangeFrom + bytes - 1;
             string fileLength = "*";
             // A full buffer is taken to mean more data follows, so the total length stays "*". A
-            // short read marks the last chunk and sends rangeTo as the total.
+            // short read marks the last chunk and sends rangeTo + 1 as the total.
             if (bytes == chunkSizeBytes)
             {
                 isLastChunk = false;
@@ -1571,7 +1571,7 @@ namespace DraroTra.Logic
             else
             {
                 isLastChunk = true;
-                fileLength = rangeTo.ToString();
+                fileLength = (rangeTo + 1).ToString();
             }
 
             //Build the Uri  
