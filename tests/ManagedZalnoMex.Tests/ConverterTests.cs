@@ -200,6 +200,26 @@ map_Kd tex.png
         }
     }
 
+    // A model read from a .bin and saved again at version 3 keeps its vertices, UVs and faces.
+    [Fact]
+    public void ModelReadBackAndSavedAtVersion3KeepsItsGeometry()
+    {
+        string dir = Dir(), xml = Path.Combine(dir, "m.xml"), bin = Path.Combine(dir, "m.bin");
+        File.WriteAllText(xml, Model);
+        Assert.True(Convert(xml, bin));
+        var saved = new MemoryStream();
+        using (var reader = new DrBinaryReader(bin))
+        {
+            reader.Details.BinarySave(new BinaryWriter(saved), 3, true);
+            saved.Position = 0;
+            var box = reader.Details.GetModel("box").Objects[0];
+            var again = new ValneLia.ObjectDetailManager(new BinaryReader(saved), 3).GetModel("box").Objects[0];
+            Assert.Equal(box.VertexArray, again.VertexArray);
+            Assert.Equal(box.TexturesArray, again.TexturesArray);
+            Assert.Equal(box.FaceArray, again.FaceArray);
+        }
+    }
+
     // Two top-level instances "sub1" and "xsub1" of the same sub-assembly: both paths to p1 are kept.
     [Fact]
     public void KeepsPathsThroughParentsWhoseNamesEndAlike()

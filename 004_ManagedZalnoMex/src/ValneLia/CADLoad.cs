@@ -392,9 +392,9 @@ namespace ValneLia
                 writer.Write(faceVertex);
         }
         /// <summary>
-        /// Each flag depends on whether anything was added through the Add methods, not on the
-        /// array size. When a flag is set, the whole preallocated array is written, including any
-        /// unfilled entries.
+        /// Each flag depends on whether anything was added through the Add methods or read from a
+        /// stream, not on the array size. When a flag is set, the whole preallocated array is
+        /// written, including any unfilled entries.
         /// </summary>
         public void BinarySaveV3(BinaryWriter writer)
         {
@@ -466,14 +466,16 @@ namespace ValneLia
 
         public ModelObject(BinaryReader reader, byte version)
         {
-            _vertexIndex = 0;
-            _normalIndex = 0;
-            _textureIndex = 0;
-            _faceIndex = 0;
             if (version <= 2)
                 ModelObjectV1(reader, version);
             else
                 ModelObjectV3(reader);
+            // What was read counts as filled, so BinarySaveV3 flags and writes each section read.
+            _vertexIndex = _vertices?.Length ?? 0;
+            _normalIndex = _normals?.Length ?? 0;
+            _textureIndex = _textures?.Length ?? 0;
+            _colourIndex = _vertexColours?.Length ?? 0;
+            _faceIndex = _faces?.Length ?? 0;
         }
         /// <summary>
         /// The version argument matters only for the UV section. In version 1 the textures array is
