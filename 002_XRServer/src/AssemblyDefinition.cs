@@ -4,11 +4,13 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// Bits read as a UInt32 from v3 files; earlier versions assume every v1 flag.
+/// Bits read as a UInt32 from v3 files; earlier versions assume every v1 flag. An assembly can have
+/// instances, objects, both or neither.
 /// </summary>
 [Flags]
 public enum AssemblyDefProps : uint
 {
+    None = 0x0,
     // v1
     HasInstances = 0x1,
     HasObjects = 0x2,

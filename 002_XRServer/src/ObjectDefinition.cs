@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
-/// Read as a UInt32 from v3 files; older files assume HasChildren.
+/// Read as a UInt32 from v3 files; older files assume HasChildren. None means no children.
 /// </summary>
 [Flags]
 public enum ObjectDefProps : uint
 {
+    None = 0x0,
     // v1
     HasChildren = 0x1,
     // v3

@@ -100,6 +100,8 @@ public class SessionsApiTests
             Assert.Equal(HttpStatusCode.BadRequest, Send(user, "POST", "MultiUserSessions/Save", Form("ModelId=m1")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(user, "POST", "MultiUserSessions/Save", Form("SessionName=" + name + "&ModelId=m1&ExperienceName=e1")).StatusCode);
             Assert.Contains(JArray.Parse(Text(Send(admin, "GET", "MultiUserSessions/GetPrevious?savedonly=true"))), s => (string)s["Name"] == name);
+            Send(user, "POST", "MultiUserSessions/Save", Form("SessionName=" + name + "<" + "&ModelId=m1"));
+            Assert.Contains(System.Xml.Linq.XDocument.Parse(Text(admin.Client.GetAsync("MultiUserSessions/GetPrevious?savedonly=true").Result)).Root.Elements(), s => (string)s.Attribute("name") == name + "<");
             Assert.DoesNotContain(JArray.Parse(Text(Send(user, "GET", "MultiUserSessions/GetPrevious?savedonly=true"))), s => (string)s["Name"] == name);
             Assert.Equal(HttpStatusCode.Forbidden, Send(user, "DELETE", "MultiUserSessions/Save", Form("SessionName=" + name)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(admin, "DELETE", "MultiUserSessions/Save", Form("SessionName=" + name)).StatusCode);

@@ -95,6 +95,7 @@ namespace ManagedZalnoMex {
 					Console.WriteLine (" Time: {0}", DateTime.Now.ToString ("R"));
 				}
 				Console.WriteLine ("GCO->OBJ returning completion code {0}", result ? 0 : 1);
+				return result ? 0 : 1;
 			}
 			else {
 				var objNameToGcoPathDict = new Dictionary<string, string> ();
@@ -139,10 +140,9 @@ namespace ManagedZalnoMex {
 				}
 
 				Console.WriteLine ("GCO->DR returning completion code {0}", result ? 0 : 1);
+				return result ? 0 : 1;
 			}
 
-			// The process exits with 0 even after a failed conversion; the completion code is only
-			// printed.
 			return 0;
 		}
 		static bool LicenseCheck () {

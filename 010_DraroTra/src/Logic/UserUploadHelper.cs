@@ -1061,7 +1061,7 @@ $table.on('check.bs.table uncheck.bs.table check-all.bs.table uncheck-all.bs.tab
         var procName = $(this).bootstrapTable('getSelections')[0]['Name'];
         var procId = $(this).bootstrapTable('getSelections')[0]['Id'];
             $('#Process').val(procName);
-            $('#table-TpmConfigs').bootstrapTable('refresh', {url: '" + urlPrefix + "/FileConversion/TpmProcess/" + procIdDefault + @"/Configs'});
+            $('#table-TpmConfigs').bootstrapTable('refresh', {url: '" + urlPrefix + @"/FileConversion/TpmProcess/' + procId + '/Configs'});
     }
     else {
         $('#Process').val('');

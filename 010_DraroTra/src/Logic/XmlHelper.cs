@@ -210,9 +210,6 @@ namespace DraroTra.Logic {
             colValueStr = dr[dc] == DBNull.Value ? null : ((DateTime)dr[dc]).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
           } else if (dc.DataType == typeof(string)) {
             colValueStr = (dr[dc] != DBNull.Value) ? dr[dc].ToString() : null;
-            // HtmlEncode here is applied again by attribute escaping on output, so "&" is written
-            // as "&amp;amp;".
-            colValueStr = HttpUtility.HtmlEncode(colValueStr);
           } else {
             colValueStr = (dr[dc] != DBNull.Value) ? dr[dc].ToString() : null;
           }
