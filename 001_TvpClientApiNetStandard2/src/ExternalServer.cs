@@ -349,13 +349,13 @@ namespace TvpClientApi_NetStandard2
             ExternalServer.ModelListFormat listFormat = ExternalServer.ModelListFormat.XML;
             string configListXml = this.GetConfigList(listFormat, ref error);
 
-            // Parsing only happens when error is still null. Because this overload doesn't reset
-            // error, a non-null value passed in by the caller skips the request result and yields
-            // an empty array.
-            if (error == null)
+            // Parsing only happens when error is still null or empty. Because this overload doesn't
+            // reset error, a non-empty value passed in by the caller skips the request result and
+            // yields an empty array.
+            if (string.IsNullOrEmpty(error))
             {
                 XDocument xDoc = null;
-                if (error == null)
+                if (string.IsNullOrEmpty(error))
                 {
                     // process and parse file content
                     try

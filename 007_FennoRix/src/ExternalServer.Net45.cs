@@ -863,7 +863,7 @@ namespace FennoRix
             var headers = new Dictionary<HttpRequestHeader, string>
                 {
                     { HttpRequestHeader.AcceptEncoding, "gzip, deflate" },
-                    { HttpRequestHeader.IfModifiedSince, ifModifiedSince.ToString("R") },
+                    { HttpRequestHeader.IfModifiedSince, ifModifiedSince.ToUniversalTime().ToString("R") },
                 };
 
             var response = HttpMessaging.SendGetRequest(uploadUri, _authCookies, headers, ref error);
@@ -999,7 +999,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {
@@ -1106,7 +1106,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {
@@ -1162,7 +1162,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {
@@ -1258,7 +1258,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {
@@ -1312,7 +1312,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {
@@ -1364,7 +1364,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null) {
+            if (string.IsNullOrEmpty(error)) {
                 try {
                     doc = XDocument.Parse(resultString);
                 } catch (Exception ex) {
@@ -1410,7 +1410,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null) {
+            if (string.IsNullOrEmpty(error)) {
                 try {
                     doc = XDocument.Parse(resultString);
                 } catch (Exception ex) {
@@ -1497,7 +1497,7 @@ namespace FennoRix
             }
 
             XDocument doc = null;
-            if (error == null)
+            if (string.IsNullOrEmpty(error))
             {
                 try
                 {

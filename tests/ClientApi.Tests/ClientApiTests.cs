@@ -215,6 +215,9 @@ public partial class ClientApiTests
         string project = Project(f, "P3");
         Assert.Contains("Default", n.GetConfigList(ref e).Select(c => c.Name));
         Assert.Equal(n.GetConfigList(ref e).Select(c => c.OptionsString), f.GetConfigList(ref e).Select(c => c.OptionsString));
+        // An error that the caller starts empty and the request leaves empty: both clients still read the list.
+        string e1 = "", e7 = "";
+        Assert.Equal(n.GetConfigList(ref e1).Select(c => c.Name), f.GetConfigList(ref e7).Select(c => c.Name));
         Assert.Contains(project, n.GetProjectList(ref e).Select(p => p.Id));
         Assert.Empty(f.GetInputFormatList(ref e));
         Assert.Empty(f.GetOutputFormatList(ref e));

@@ -845,7 +845,7 @@ namespace DraroTra.Controllers
             {
                 foreach (var filename in blobNames)
                 {
-                    var ParentFolder = Path.GetDirectoryName(filename);
+                    var ParentFolder = Path.GetDirectoryName(filename)?.Replace('\\', '/');
                     var displayName = Path.GetFileName(filename);
                     var outputFilename = Path.GetFileNameWithoutExtension(displayName) + ".arrAsset";
 
@@ -975,7 +975,7 @@ namespace DraroTra.Controllers
                         arrStatus = resultObject.Properties().Where(a => a.Name == "status")
                             .Select(a => a.Value.Value<string>()).FirstOrDefault();
                         arrError = resultObject.Properties().Where(a => a.Name == "error")
-                            .Select(a => a.Value.Value<string>()).FirstOrDefault();
+                            .Select(a => (a.Value is JValue) ? a.Value.Value<string>() : a.Value.ToString()).FirstOrDefault();
 
                         UsageLogHelper.AddUsageLogEntry("AzureRemoteRenderer", "CheckConversion", false, 1, null, $"ModelId: {modelId} ConvId: {arrConversionId} BlobName:{blobName} Status: {arrStatus} Error: {arrError}");
 
@@ -993,7 +993,7 @@ namespace DraroTra.Controllers
                             {
                                 var containerName = outputContainerName;
                                 var displayName = Path.GetFileName(blobName);
-                                var outputFilename = Path.Combine(Path.GetDirectoryName(blobName), Path.GetFileNameWithoutExtension(displayName) + ".arrAsset");
+                                var outputFilename = Path.Combine(Path.GetDirectoryName(blobName), Path.GetFileNameWithoutExtension(displayName) + ".arrAsset").Replace('\\', '/');
 
                                 //
                                 // Make a SAS URL for each new model...
@@ -1580,7 +1580,7 @@ namespace DraroTra.Controllers
                     //
                     // Delete all blobs in the same folder
                     //
-                    var itemFolder = Path.GetDirectoryName(filename);
+                    var itemFolder = Path.GetDirectoryName(filename)?.Replace('\\', '/');
                     if (!string.IsNullOrEmpty(itemFolder) && itemFolder != "/" && itemFolder != "\\")
                     {
                         var blobsInItemFolder = container.GetBlobs(BlobTraits.None, BlobStates.None, itemFolder + "/");
@@ -1645,7 +1645,7 @@ namespace DraroTra.Controllers
                     //
                     // Delete all blobs in the same folder
                     //
-                    var itemFolder = Path.GetDirectoryName(filename);
+                    var itemFolder = Path.GetDirectoryName(filename)?.Replace('\\', '/');
                     if (!string.IsNullOrEmpty(itemFolder) && itemFolder != "/" && itemFolder != "\\")
                     {
                         var blobsInItemFolder = container.GetBlobs(BlobTraits.None, BlobStates.None, itemFolder + "/");
