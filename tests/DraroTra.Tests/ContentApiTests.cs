@@ -33,8 +33,14 @@ public class ContentApiTests
                 db.SaveChanges();
                 unchecked_ = db.UploadedFiles.Count(u => u.UploadedBy == email && !u.CadFormatChecked);
             }
+            using (var db = new ApplicationDbContext()) // another user's checked upload with no format is not in this user's chart
+            {
+                db.UploadedFiles.Add(new DraroTra.EFModels.FileConversion.UploadedFile { Id = System.Guid.NewGuid().ToString(), UploadDateTime = System.DateTime.Now.AddMinutes(-1), UploadedBy = "other@example.com", FileName = "o.other", CadFormatChecked = true });
+                db.SaveChanges();
+            }
             var formats = admin.Send("GET", $"GraphData/InputFileFormats?UserId={user.UserId}").Json();
             Assert.Equal(unchecked_, (int)formats["children"].Single(n => (string)n["name"] == "Not Checked")["size"]);
+            Assert.DoesNotContain(".other", formats.ToString());
         }
     }
 
@@ -169,6 +175,9 @@ public class ContentApiTests
             var press = host.Send("GET", "ExperienceData/ProductionLayout/Component").Json().Single(c => (string)c["Guid"] == guid);
             Assert.Equal(2, (int)press["Sum"]);
             Assert.Contains("Line", host.Send("GET", "ExperienceData/ProductionLayout/Component/Press").Body());
+            var layout = new System.Xml.XmlDocument(); // same name, different types: counted together
+            layout.LoadXml("<layout xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'><Component xsi:type='A'><Name>Press</Name></Component><Component xsi:type='B'><Name>Press</Name></Component></layout>");
+            Assert.Equal(2, DraroTra.Logic.ExperienceDataHelper.GetComponentNameCountsFromXml(layout)["Press"].Item2);
         }
     }
 
@@ -235,7 +244,7 @@ public class ContentApiTests
         }
     }
 
-    // Guides: a new guide with a new layout lands in the given folder, is listed, renamed and deleted; a guide needs a folder.
+    // Guides: a new guide with a new layout lands in the given folder, is listed, renamed (given a new layout) and deleted; a guide needs a folder.
     [Fact]
     public void NewGuideIsListed()
     {
@@ -244,8 +253,11 @@ public class ContentApiTests
             Assert.Equal(HttpStatusCode.BadRequest, host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new").StatusCode);
             Ok(host.Send("POST", "Guides/New", "Name", "Fit", "LayoutOption", "new", "Folder", Call.FolderOf(host)));
             string id = (string)host.Send("GET", "Guides").Json().Single()["Id"];
-            Ok(host.Send("PUT", $"Guides/{id}", "Name", "Fit 2", "Folder", Call.FolderOf(host)));
+            string layout;
+            using (var db = new ApplicationDbContext()) layout = db.GuideFiles.Single(g => g.Id == id).ProductionLayoutId;
+            Ok(host.Send("PUT", $"Guides/{id}", "Name", "Fit 2", "Folder", Call.FolderOf(host), "LayoutOption", "new"));
             Assert.Contains("Fit 2", host.Send("GET", $"Guides/{id}/info").Body());
+            using (var db = new ApplicationDbContext()) Assert.NotEqual(layout, db.GuideFiles.Single(g => g.Id == id).ProductionLayoutId);
             Ok(host.Send("DELETE", "Guides", "Id", id));
             Assert.Empty(host.Send("GET", "Guides").Json());
         }
@@ -320,7 +332,7 @@ public class ContentApiTests
         }
     }
 
-    // Material definitions: made, listed in the XML database, renamed and deleted by Admin; other roles are refused.
+    // Material definitions: made, listed (searched, sorted, paged) and in the XML database, renamed and deleted by Admin; other roles are refused.
     [Fact]
     public void MaterialDefinitionLifecycle()
     {
@@ -330,6 +342,9 @@ public class ContentApiTests
             Assert.Equal(HttpStatusCode.Forbidden, user.Send("POST", "MaterialDefinitions", "Name", "Steel").StatusCode);
             Ok(admin.Send("POST", "MaterialDefinitions", "Name", "Steel" + admin.UserId.Substring(0, 8), "Refs", "st"));
             string id = (string)admin.Send("GET", "MaterialDefinitions").Json().Single(m => (string)m["Name"] == "Steel" + admin.UserId.Substring(0, 8))["Id"];
+            Ok(admin.Send("POST", "MaterialDefinitions", "Name", "Brass" + admin.UserId.Substring(0, 8), "Refs", "br"));
+            var page = admin.Send("GET", $"MaterialDefinitions?search={admin.UserId.Substring(0, 8)}&sort=Name&order=desc&offset=1&limit=1").Json();
+            Assert.Equal("2:Brass" + admin.UserId.Substring(0, 8), page["total"] + ":" + string.Join(",", page["rows"].Select(r => (string)r["Name"])));
             Ok(admin.Send("PUT", $"MaterialDefinitions/{id}", "Name", "Iron" + admin.UserId.Substring(0, 8), "Refs", "st", "MAP_GLTF", "true"));
             Assert.Contains("Iron" + admin.UserId.Substring(0, 8), admin.Send("GET", "MaterialDefinitions/MaterialDbXml").Body());
             Ok(admin.Send("DELETE", "MaterialDefinitions", "Id", id));

@@ -347,16 +347,17 @@ namespace DraroTra.Controllers
                 }
 
                 // This second pass collects checked uploads that have no detected format, so they
-                // can be grouped by file extension. It follows countryCode only, even when a user
-                // filter was given above.
+                // can be grouped by file extension. Like the pass above, a user filter takes
+                // precedence over countryCode.
                 List<String> CheckedFileNames = null;
-                if (countryCode.Equals("All"))
+                if (countryCode.Equals("All") || !String.IsNullOrEmpty(userFilter))
                 {
                     // With "All", every checked upload in the window with an empty format is
-                    // included.
+                    // included; with a user filter, only that user's.
                     CheckedFileNames = context.UploadedFiles
                         .Where(b => b.CadFormatChecked
                             && String.IsNullOrEmpty(b.CadFormat) 
+                            && (String.IsNullOrEmpty(userFilter) || context.UserProfiles.Any(up => up.Id.Equals(userFilter) && b.UploadedBy.Equals(up.EmailAddress)))
                             && datetimeDaysAgo <= b.UploadDateTime && b.UploadDateTime <= datetimeNow)
                         .Select(b => b.FileName)
                         .ToList();

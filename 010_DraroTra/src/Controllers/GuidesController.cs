@@ -1005,8 +1005,8 @@ namespace DraroTra.Controllers
 			// INPUT VALIDATION
 			/////////////////////////////
 			bool editPermissions = true;
-			bool createNewLayout = false;
-			bool useDefaultLayout = false;
+			bool createNewLayout = string.Compare(layoutOption, "new", true) == 0;
+			bool useDefaultLayout = string.Compare(layoutOption, "default", true) == 0;
 			
 			var errorMessages = new List<string>();
 			bool allDataValid = true;

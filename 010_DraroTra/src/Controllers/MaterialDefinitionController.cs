@@ -87,8 +87,37 @@ namespace DraroTra.Controllers
             {
                 // Rows are filled first and the definitions are read in a second pass over the
                 // table, so the MaterialMappings query has finished before the per-row queries run
-                // on the same context.
-                foreach (var mm in context.MaterialMappings)
+                // on the same context. The search, the Name and Refs filters, the sort and the
+                // paging are applied to the query; matCount is the number of matches before paging.
+                IQueryable<MaterialMapping> mmQuery = context.MaterialMappings;
+                if (!String.IsNullOrWhiteSpace(jsonData))
+                {
+                    jsonData = jsonData.ToLower();
+                    mmQuery = mmQuery.Where(m => m.Name.ToLower().Contains(jsonData) || m.RefNames.ToLower().Contains(jsonData));
+                }
+                if (oFilters != null && oFilters.ContainsKey("Name"))
+                {
+                    string name = oFilters["Name"].ToString().ToLower();
+                    mmQuery = mmQuery.Where(m => m.Name.ToLower().Contains(name));
+                }
+                if (oFilters != null && oFilters.ContainsKey("Refs"))
+                {
+                    string refs = oFilters["Refs"].ToString().ToLower();
+                    mmQuery = mmQuery.Where(m => m.RefNames.ToLower().Contains(refs));
+                }
+                matCount = mmQuery.Count();
+                bool descending = sortType.StartsWith("desc");
+                if (sortName == "Id")
+                    mmQuery = descending ? mmQuery.OrderByDescending(m => m.Id) : mmQuery.OrderBy(m => m.Id);
+                else if (sortName == "Refs")
+                    mmQuery = descending ? mmQuery.OrderByDescending(m => m.RefNames) : mmQuery.OrderBy(m => m.RefNames);
+                else
+                    mmQuery = descending ? mmQuery.OrderByDescending(m => m.Name.ToLower()) : mmQuery.OrderBy(m => m.Name.ToLower());
+                if (skip != -1)
+                    mmQuery = mmQuery.Skip(skip);
+                if (take != -1)
+                    mmQuery = mmQuery.Take(take);
+                foreach (var mm in mmQuery)
                 {
                     DataRow dr2 = dt.Rows.Add(); 
                     dr2["Id"] = mm.Id;
@@ -157,10 +186,6 @@ namespace DraroTra.Controllers
                     if (dri["MapOn_ALIAS"] == DBNull.Value)
                         dri["MapOn_ALIAS"] = false;
 
-
-                    // matCount ends equal to the number of mappings and is sent as the total
-                    // count.
-                    matCount++;
                 }
             }
             if (dr.Contains("application/json"))

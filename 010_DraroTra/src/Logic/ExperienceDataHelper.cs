@@ -517,7 +517,7 @@ namespace DraroTra.Logic
     public static Dictionary<string, Tuple<string, int>> GetComponentNameCountsFromXml( XmlDocument xDoc )
     {
       // Keys are component names. Each value holds the type and the number of occurrences.
-      // Example: two "Pump" components of the same type give Pump -> (type, 2).
+      // Example: two "Pump" components give Pump -> (type, 2); the last one's type is kept.
       Dictionary<string, Tuple<string, int>> dict = new Dictionary<string, Tuple<string, int>>();
 
       foreach( XmlElement comp in xDoc.SelectNodes( "//Component" ) )
@@ -528,14 +528,14 @@ namespace DraroTra.Logic
         // Determine the Qualified Type name.
         string type = comp.GetAttribute( "type", "http://www.w3.org/2001/XMLSchema-instance" );
         // The xsi:type attribute is checked first, then a plain type attribute. An empty result is
-        // stored as null, so untyped components compare equal to each other.
+        // stored as null.
         if( string.IsNullOrEmpty( type ) )
           type = comp.GetAttribute( "type" );
         if( type == string.Empty )
           type = null;
 
         // Add/Update the cache.
-        if( dict.Where( a => a.Key == name && a.Value.Item1 == type ).Any() )
+        if( dict.ContainsKey( name ) )
         {
           dict[name] = new Tuple<string, int>( type, dict[name].Item2 + 1 );
         }
