@@ -256,6 +256,10 @@ public class ModelsApiTests
                 tpm.Finish(next, "Failed", "no licence");
                 Body(Send(host, HttpMethod.Post, "TPM/UpdateAllConversionLogs"));
                 Assert.Equal("no licence", JToken.Parse(Body(Send(host, HttpMethod.Get, log + next)))[0]["Error"].ToString());
+                // A job report longer than one read comes back whole over the master connection.
+                tpm.Finish(next, "Failed", new string('e', 9000));
+                using (var master = new DraroTra.Logic.TpmSocket.SocketToMaster(new DraroTra.Logic.TpmSocket.Models.Settings()))
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => master.IsConnected, 10000) && master.SendMessageString("getJobDetails" + next).Contains(new string('e', 9000) + ";"));
             }
             finally { Environment.SetEnvironmentVariable("TPM_PORT_SERVER", ApiHost.TpmPortServer); }
         }

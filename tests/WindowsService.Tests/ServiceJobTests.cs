@@ -86,6 +86,22 @@ public class ServiceJobTests
     }
 
     [Fact]
+    public void RetentionHookWithoutSettingRowRunsLaterRules()
+    {
+        // No DataRetention_UploadedFileOnProcOk row: the web server's success hook skips that rule and still applies BellelinFile.
+        using (var db = new ApplicationDbContext())
+        {
+            db.TesSettings.Add(new TesSetting { Id = "r3", Name = "DataRetention_BellelinFile", Value = "Delete" });
+            db.SaveChanges();
+        }
+        Directory.CreateDirectory(Data("VRData", "hook-model"));
+        File.WriteAllText(Data("VRData", "hook-model", "m.bellelin"), "x");
+
+        Assert.True(DraroTra.Logic.DataRetentionManager.OnDataProcessedSuccess("hook-up", "hook-model", 1));
+        Assert.False(File.Exists(Data("VRData", "hook-model", "m.bellelin")));
+    }
+
+    [Fact]
     public void DueScheduleIsRunAndLogged()
     {
         Directory.CreateDirectory(Data("InputData", "frs-up"));

@@ -63,8 +63,8 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
-        /// Returns null when no setting is stored for the rule. The On* callers dereference the
-        /// result without a null check, so every rule they use needs a stored row.
+        /// Returns null when no setting is stored for the rule. The On* callers then treat the
+        /// rule as not set to "Delete".
         /// </summary>
         public static DataRetentionSetting ReadDataRetentionSetting(DataRetentionRule drr)
         {
@@ -136,7 +136,7 @@ namespace DraroTra.Logic
         {
             bool deleted = true;
             DataRetentionSetting drs = ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnNonProc);
-            if (drs.DeleteNow)
+            if (drs != null && drs.DeleteNow)
             {
                 DeleteUploadedData(uploadId);
             }
@@ -144,22 +144,22 @@ namespace DraroTra.Logic
         }
 
         /// <summary>
-        /// Each rule is read with its own context, so any rule without a stored row throws a
-        /// NullReferenceException before the later rules are checked. modelId is used both as the
-        /// viewer-data folder name and as the log folder name.
+        /// Each rule is read with its own context; a rule without a stored row deletes nothing, and
+        /// the later rules are still checked. modelId is used both as the viewer-data folder name
+        /// and as the log folder name.
         /// </summary>
         public static bool OnDataProcessedSuccess(string uploadId, string modelId, int tpmJobId)
         {
             bool deleted = true;
-            if (ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcOk).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcOk)?.DeleteNow == true)
             {
                 DeleteUploadedData(uploadId);
             }
-            if (ReadDataRetentionSetting(DataRetentionRule.BellelinFile).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.BellelinFile)?.DeleteNow == true)
             {
                 DeleteIntermediateData(modelId);
             }
-            if (ReadDataRetentionSetting(DataRetentionRule.LogsOnProcOk).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.LogsOnProcOk)?.DeleteNow == true)
             {
                 DeleteConversionLogFiles(modelId);
             }
@@ -173,11 +173,11 @@ namespace DraroTra.Logic
         public static bool OnDataProcessedFail(string uploadId, string modelId, int tpmJobId)
         {
             bool deleted = true;
-            if (ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcFail).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.UploadedFileOnProcFail)?.DeleteNow == true)
             {
                 DeleteUploadedData(uploadId);
             }
-            if (ReadDataRetentionSetting(DataRetentionRule.LogsOnProcFail).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.LogsOnProcFail)?.DeleteNow == true)
             {
                 DeleteConversionLogFiles(modelId);
             }
@@ -188,7 +188,7 @@ namespace DraroTra.Logic
         public static bool OnMetadataExcelUpload(string metadataUploadId)
         {
             bool deleted = true;
-            if (ReadDataRetentionSetting(DataRetentionRule.ExcelMetadata).DeleteNow)
+            if (ReadDataRetentionSetting(DataRetentionRule.ExcelMetadata)?.DeleteNow == true)
             {
                 DeleteMetadataExcelUpload(metadataUploadId);
             }

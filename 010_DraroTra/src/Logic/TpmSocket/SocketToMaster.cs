@@ -69,8 +69,10 @@ namespace DraroTra.Logic.TpmSocket
             var client = _masterClient;
             if (client?.IsBound == true)
             {
-                int l;
+                int l, len, colon;
                 var b = new byte[BUFFER_SIZE];
+                var got = new System.IO.MemoryStream();
+                string reply;
 
                 // Frame is "S<length>:<text>", e.g. "hello" goes out as "S5:hello".
                 var ms = System.Text.Encoding.UTF8.GetBytes($"S{message.Length}:{message}");
@@ -79,16 +81,22 @@ namespace DraroTra.Logic.TpmSocket
                 lock (_lockObj)
                 {
                     client.Send(ms, ms.Length, SocketFlags.None);
-                    // Reads one Receive of at most 8192 bytes; a reply longer than that, or split
-                    // across packets, is cut short here.
-                    l = client.Receive(b, BUFFER_SIZE, SocketFlags.None);
+                    // The reply comes in the same frame: reads until its header and <length> bytes
+                    // of text have arrived, however many Receive calls that takes, or the master
+                    // closes the connection.
+                    do
+                    {
+                        l = client.Receive(b, BUFFER_SIZE, SocketFlags.None);
+                        got.Write(b, 0, l);
+                        reply = System.Text.Encoding.UTF8.GetString(got.ToArray());
+                        colon = reply.IndexOf(':');
+                    } while (l > 0 && (colon < 0 || int.TryParse(reply.Substring(1, colon - 1), out len) && got.Length - colon - 1 < len));
                     if (l == 0)
                     {
                         Interlocked.CompareExchange(ref _masterClient, null, client);
                         client.Close();
                     }
                 }
-                var reply = System.Text.Encoding.UTF8.GetString(b, 0, l);
                 reply = reply.TrimEnd('\x0');
                 if (!string.IsNullOrWhiteSpace(reply))
                     return reply.Substring(reply.IndexOf(':') + 1);

@@ -138,18 +138,21 @@ namespace DraroTra.Logic.TpmSocket
                 byte[] b = new byte[BUFFER_SIZE];
                 StringBuilder str = new StringBuilder();
                 string reply;
-                int l;
+                int l, got = 0, colon, size;
                 var ms = System.Text.Encoding.UTF8.GetBytes($"S{message.Length}:{message}");
                 lock (_lockObj)
                 {
                     _masterClient.Send(ms, ms.Length, SocketFlags.None);
-                    // Keeps reading while each Receive fills the 1024-byte buffer; a reply of an
-                    // exact multiple of 1024 blocks for one more read.
+                    // Keeps reading until the "S<length>:" header and <length> bytes of text have
+                    // arrived, however many Receive calls that takes, or the master closes the
+                    // connection.
                     do
                     {
                         l = _masterClient.Receive(b, BUFFER_SIZE, SocketFlags.None);
                         str.Append(System.Text.Encoding.UTF8.GetString(b, 0, l));
-                    } while (l == BUFFER_SIZE);
+                        got += l;
+                        colon = str.ToString().IndexOf(':');
+                    } while (l > 0 && str[0] == 'S' && (colon < 0 || int.TryParse(str.ToString(1, colon - 1), out size) && got - colon - 1 < size));
 
                     reply = str.ToString();
                     if (!string.IsNullOrWhiteSpace(reply) && reply.StartsWith("S"))
